@@ -1,0 +1,28 @@
+#nullable enable
+
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+using TortaBex;
+
+namespace Licensing.Serialization {
+  [JsonSourceGenerationOptions(
+    PropertyNamingPolicy = JsonKnownNamingPolicy.SnakeCaseLower,
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
+  [JsonSerializable(typeof(ActivationRequest))]
+  [JsonSerializable(typeof(LinkRequest))]
+  [JsonSerializable(typeof(TokenResponse))]
+  [JsonSerializable(typeof(CheckResponse))]
+  [JsonSerializable(typeof(InstallationList))]
+  [JsonSerializable(typeof(SavedCredential))]
+  [JsonSerializable(typeof(LeasePayload))]
+  [JsonSerializable(typeof(PermanentPayload))]
+  [JsonSerializable(typeof(OfflineActivationRequest))]
+  [JsonSerializable(typeof(ReleasePayload))]
+  [JsonSerializable(typeof(ReleaseEnvelope))]
+  [JsonSerializable(typeof(SignedLease))]
+  [JsonSerializable(typeof(JsonElement))]
+  internal partial class AuthJsonContext : JsonSerializerContext {
+  }
+}
