@@ -3,9 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace BroadcastMonitor.Core;
 
-public enum ScopeReferenceShape { Marker, Vertical, Horizontal, Outline }
-public enum ScopeReferenceAnchor { Start, Center, End }
-
 /// <summary>A versioned diagnostic reference expressed in SDR scope units.</summary>
 public sealed record ScopeReference
 {
