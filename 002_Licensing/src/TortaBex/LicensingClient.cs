@@ -68,18 +68,28 @@ public sealed class LicensingClient:IDisposable {
 
    // The delay comes before each poll so the first request already respects the server interval.
    await Task.Delay(wait,_clock,cancellation).ConfigureAwait(false);
-   try{var token=await _http.SendAsync<TokenResponse>(state,null,cancellation).ConfigureAwait(false);
-    // The gate is taken only after the network call; the reference check below then rejects a
-    // token for a request replaced while polling.
-    await _gate.WaitAsync(cancellation).ConfigureAwait(false);try{
-     if(!ReferenceEquals(_pendingLink,pending))throw new SoftwareAuthException("LinkExpired","The pending product link is no longer the active request. Start a fresh request.",0);
-    if(IsPermanentOffline){_pendingLink=null;throw new SoftwareAuthException("OfflineOnlyAccount","This product is already linked in permanent offline mode. Online device linking is not used.",0);}SaveTokenlessLicense(token.License,token.LicenseTime,token.Lease);_pendingLink=null;return token.License;
-    }finally{_gate.Release();}
-   }
+   try{return await RedeemLinkAsync(pending,state,cancellation).ConfigureAwait(false);}
    catch(SoftwareAuthException e) when(e.Code is"AuthorizationPending"or"SlowDown"){if(e.Code=="SlowDown")wait+=TimeSpan.FromSeconds(5);}
   }
   // Each "SlowDown" reply adds five seconds to the poll interval, as handled in the catch above.
   throw new SoftwareAuthException("LinkExpired","The pending product link expired. Start a fresh link request.",0);
+ }
+ /// <summary>
+ /// Polls once for the pending link; null while the account owner has not approved it yet.
+ /// </summary>
+ public async Task<LicenseInfo?> CheckLinkAsync(CancellationToken cancellation=default){
+  var pending=ActivePendingLink();
+  try{return await RedeemLinkAsync(pending,new ActivationRequest{Action="linkToken",DeviceCode=pending.DeviceCode,InstallationId=_saved.InstallationId,CallbackState=pending.CallbackState},cancellation).ConfigureAwait(false);}
+  catch(SoftwareAuthException e) when(e.Code is"AuthorizationPending"or"SlowDown"){return null;}
+ }
+ async Task<LicenseInfo> RedeemLinkAsync(LinkRequest pending,ActivationRequest state,CancellationToken cancellation){
+    var token=await _http.SendAsync<TokenResponse>(state,null,cancellation).ConfigureAwait(false);
+    // The gate is taken only after the network call; the reference check below then rejects a
+    // token for a request replaced while polling.
+    await _gate.WaitAsync(cancellation).ConfigureAwait(false);try{
+     if(!ReferenceEquals(_pendingLink,pending))throw new SoftwareAuthException("LinkExpired","The pending product link is no longer the active request. Start a fresh request.",0);
+    if(IsPermanentOffline){_pendingLink=null;throw new SoftwareAuthException("OfflineOnlyAccount","This product is already linked in permanent offline mode. Online device linking is not used.",0);}SaveTokenlessLicense(token.License,token.LicenseTime,token.Lease);_saved=_saved with{AccessToken=token.AccessToken};_store.SetSavedCredential(_saved);_pendingLink=null;return token.License;
+    }finally{_gate.Release();}
  }
  LinkRequest ActivePendingLink(){if(_pendingLink is null||_clock.GetElapsedTime(_pendingLink.StartedAt).TotalSeconds>=_pendingLink.ExpiresIn){_pendingLink=null;throw new SoftwareAuthException("LinkExpired","The pending product link expired. Start a fresh link request.",0);}return _pendingLink;}
  void SaveTokenlessLicense(LicenseInfo l,DateTimeOffset serverTime,SignedLease? lease){

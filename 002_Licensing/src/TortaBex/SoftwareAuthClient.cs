@@ -78,7 +78,7 @@ namespace Licensing.Serialization
             return DateTimeOffset.FromUnixTimeMilliseconds((long)(seconds * 1000m));
         }
 
-        internal async Task<T> PostAsync<T>(ActivationRequest payload, string? bearer, CancellationToken ct)
+        internal async Task<T> SendAsync<T>(ActivationRequest payload, string? bearer, CancellationToken ct)
         {
             using HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, baseUri);
             request.Content = JsonContent.Create(payload, JsonOptions.A<ActivationRequest>());

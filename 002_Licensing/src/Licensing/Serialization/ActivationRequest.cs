@@ -20,5 +20,6 @@ namespace Licensing.Serialization
         public string? CallbackState { get; init; }
         public string? DeviceCode { get; init; }
         public string? InstallationKey { get; init; }
+        public string? LinkCode { get; init; }
     }
 }
