@@ -115,6 +115,58 @@ internal static class GeneratedTestPatterns
 
     private static Signal FromShared(GeneratedSdrSignal.Sample sample) => new(sample.Y, sample.U, sample.V);
 
+    /// <summary>
+    /// Renders a pattern id as one frame of pixels: HDR ids as 12-bit RGB, every other id as
+    /// legal-range 10-bit v210 with each chroma pair averaged from its two pixels.
+    /// </summary>
+    internal static byte[] Create(int width, int height, string id)
+    {
+        if (GeneratedHdrPatterns.IsHdr(id)) return GeneratedHdrPatterns.Create(width, height, id);
+        if (width <= 0 || height <= 0) throw new ArgumentOutOfRangeException(nameof(width), "Pattern size must be positive.");
+        Func<int, int, Signal> sample;
+        Func<int, int> rowGroup = row => row;
+        if (GeneratedSdrSignal.Supports(id))
+        {
+            // The projector charts exist only at 1920×1080, so other sizes sample them scaled.
+            var projector = id is "projector-dark" or "projector-light";
+            int sourceWidth = projector ? PhotographicScene.Width : width, sourceHeight = projector ? PhotographicScene.Height : height;
+            sample = (x, y) => FromShared(GeneratedSdrSignal.Read(id, (int)((long)x * sourceWidth / width),
+                (int)((long)y * sourceHeight / height), sourceWidth, sourceHeight));
+            rowGroup = row => GeneratedSdrSignal.RowGroup(id, row, height);
+        }
+        else if (id.StartsWith("scene-", StringComparison.Ordinal) && Choices.Any(choice => choice.Id == id))
+        {
+            var scene = PhotographicScene.Load(id["scene-".Length..]);
+            var chart = id is "scene-practice-chart-table" or "scene-practice-chart-portrait"
+                ? new ChipChart(width, height, id.EndsWith("portrait", StringComparison.Ordinal)) : null;
+            sample = (x, y) => chart is not null && chart.TrySample(x, y, out var patch) ? patch : FromRgb(scene.Sample(x, y, width, height));
+        }
+        else throw new ArgumentException($"Unknown test pattern '{id}'.", nameof(id));
+        var stride = GeneratedHdrPatterns.RowBytes(width, id);
+        var pixels = new byte[checked(stride * height)];
+        var line = new Signal[(width + 5) / 6 * 6];
+        var groups = new Dictionary<int, int>();
+        for (var y = 0; y < height; y++)
+        {
+            var row = pixels.AsSpan(y * stride, stride);
+            // Rows of one group are identical, so the first row of the group is copied.
+            if (groups.TryGetValue(rowGroup(y), out var first)) { pixels.AsSpan(first * stride, stride).CopyTo(row); continue; }
+            groups[rowGroup(y)] = y;
+            // Padding pixels of the last six-pixel group repeat the last real pixel.
+            for (var x = 0; x < line.Length; x++) line[x] = x < width ? sample(x, y) : line[width - 1];
+            for (int x = 0, offset = 0; x < line.Length; x += 6, offset += 16)
+            {
+                int Cb(int pair) => Average(line[x + pair * 2].U, line[x + pair * 2 + 1].U);
+                int Cr(int pair) => Average(line[x + pair * 2].V, line[x + pair * 2 + 1].V);
+                Write(row, offset, Cb(0) | line[x].Y << 10 | Cr(0) << 20);
+                Write(row, offset + 4, line[x + 1].Y | Cb(1) << 10 | line[x + 2].Y << 20);
+                Write(row, offset + 8, Cr(1) | line[x + 3].Y << 10 | Cb(2) << 20);
+                Write(row, offset + 12, line[x + 4].Y | Cr(2) << 10 | line[x + 5].Y << 20);
+            }
+        }
+        return pixels;
+    }
+
     internal static byte[] DecodeSceneJpeg(Stream resource)
     {
         // Decoding goes through System.Drawing, which this code only supports on Windows, so other

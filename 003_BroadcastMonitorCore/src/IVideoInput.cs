@@ -34,6 +34,14 @@ public interface IVideoInputPropertyPages
 }
 
 /// <summary>Provider-specific discovery details for the UI's device panel.</summary>
+/// <summary>
+/// A provider whose discovery waits on its own devices or network, so the catalog runs it in
+/// parallel with the other providers.
+/// </summary>
+public interface IIndependentInputDiscovery : IVideoInputProvider
+{
+}
+
 public interface IVideoInputProviderStatus
 {
     /// <summary>User-presentable explanation of why discovery returned no inputs.</summary>

@@ -137,7 +137,7 @@ internal sealed class InputSignalHealth
             // While frames keep arriving within 10 seconds, a source that still reports Starting,
             // Connected, NoSignal or BufferingSignal is shown as Buffering, because the frames
             // prove data is flowing. The underlying message is kept.
-            if (received && idle < TimeSpan.FromSeconds(10) && underlying.State is VideoInputState.Starting or VideoInputState.Connected or VideoInputState.NoSignal or VideoInputState.BufferingSignal)
+            if (received && idle < TimeSpan.FromSeconds(10) && underlying.State is VideoInputState.Starting or VideoInputState.Connected or VideoInputState.NoSignal or VideoInputState.Buffering)
                 return new VideoInputStatus(VideoInputState.Buffering, underlying.Message);
             // This check comes after the Buffering override, so a NoSignal from the source only
             // shows through once frames stop for 10 seconds or were never received.

@@ -486,3 +486,28 @@ internal static class JpegXlNative
 		}
 	}
 }
+
+/// <summary>JxlEncoderStatus values of the libjxl C API.</summary>
+internal static class JxlEncoderStatus
+{
+	internal const int Success = 0;
+	internal const int Error = 1;
+	internal const int NeedsMoreOutput = 2;
+}
+
+/// <summary>JxlDecoderStatus values of the libjxl C API; the event values are also its subscription flags.</summary>
+internal static class JxlDecoderStatus
+{
+	internal const int Success = 0;
+	internal const int Error = 1;
+	internal const int NeedsMoreInput = 2;
+	internal const int NeedsImageOutBuffer = 5;
+	internal const int BasicInfo = 0x40;
+	internal const int FullImage = 0x1000;
+}
+
+/// <summary>JxlOrientation values of the libjxl C API.</summary>
+internal static class JxlOrientation
+{
+	internal const int Identity = 1;
+}

@@ -409,10 +409,10 @@ public static class LutGradeFitter
 
             foreach (var simplify in new Func<LutGlobalGrade, LutGlobalGrade>[]
             {
-                g => { g.Shadows = Vector2.Zero; return g; }, g => { g.Midtones = Vector2.Zero; return g; }, g => { g.Highlights = Vector2.Zero; return g; },
-                g => { g.Temperature = 0; return g; }, g => { g.Tint = 0; return g; }, g => { g.Hue = 0; return g; },
-                g => { g.Contrast = 1; return g; }, g => { g.Gamma = 1; return g; }, g => { g.Saturation = 1; return g; },
-                g => { g.BlackKnee = 0; return g; }, g => { g.WhiteKnee = 0; return g; }
+                g => g with { Shadows = Vector2.Zero }, g => g with { Midtones = Vector2.Zero }, g => g with { Highlights = Vector2.Zero },
+                g => g with { Temperature = 0 }, g => g with { Tint = 0 }, g => g with { Hue = 0 },
+                g => g with { Contrast = 1 }, g => g with { Gamma = 1 }, g => g with { Saturation = 1 },
+                g => g with { BlackKnee = 0 }, g => g with { WhiteKnee = 0 }
             })
             {
                 Accept(grade.WithGlobal(simplify(grade.Global)), true);

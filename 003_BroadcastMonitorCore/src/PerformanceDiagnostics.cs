@@ -132,7 +132,7 @@ return groups.Values.Where(group => group.Summary.Count > 0)
 }
 
 /// <summary>Timed segment. An inactive sample performs no timing work.</summary>
-public readonly struct Sample
+public readonly struct Sample : IDisposable
 {
 readonly OperationPerformanceCollector? owner;
 readonly object context;
@@ -152,6 +152,8 @@ if (owner is not null) owner.Complete(context, workload, Stopwatch.GetElapsedTim
 }
 /// <summary>Completes using elapsed time supplied by the caller.</summary>
 public void CompleteMilliseconds(double milliseconds) => owner?.Complete(context, workload, milliseconds);
+/// <summary>Completes the span where it is scoped by <c>using</c>.</summary>
+public void Dispose() => Complete();
 }
 
 public static OperationPerformanceCollector Shared { get; } = new();

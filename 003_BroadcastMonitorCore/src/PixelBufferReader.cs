@@ -158,7 +158,7 @@ public readonly ref struct PixelBufferReader
     public SignalRgba ReadEncoded(int x, int y)
     {
         var codes = ReadCodes(x, y); double scale = codes.Scale;
-        bool narrow = range != PixelBufferRange.FullRgb;
+        bool narrow = range != PixelBufferRange.Full;
         // 16-bit code paths use scale/256 per 8-bit step and the others (scale+1)/256, so 10-bit
         // gives 4 and 8-bit gives 1; narrow black is then 16*4=64 and 10-bit white 64+219*4=940.
         double black = Format is PixelBufferFormat.Yuv420P16LittleEndian or PixelBufferFormat.P016 or PixelBufferFormat.Rgb12LittleEndian ? scale / 256d : (scale + 1) / 256d;
@@ -178,7 +178,7 @@ public readonly ref struct PixelBufferReader
         // instead of dividing by zero.
         double alpha = alphaMode == VideoAlphaMode.Opaque ? 1 : codes.Alpha / scale;
         if (alphaMode == VideoAlphaMode.Premultiplied) rgb = alpha == 0 ? new(0, 0, 0, 0) : new(rgb.Red / alpha, rgb.Green / alpha, rgb.Blue / alpha, alpha);
-        rgb.Alpha = alpha; return rgb;
+        return rgb with { Alpha = alpha };
     }
 
     /// <summary>Fills non-premultiplied RGBA without clamping, preserving supers and out-of-range values; NaN/infinity remain exact sample values.</summary>

@@ -114,7 +114,7 @@ public sealed class ReceptionDiagnostics : IAsyncDisposable {
                 if (item is AudioPacket audio) { AnalyzeAudio(audio); continue; }
                 var frame = (VideoFrame)item;
                 try {
-                    using OperationPerformanceCollector.Sample performanceSample = OperationPerformanceCollector.Shared.IsEnabled
+                    OperationPerformanceCollector.Sample performanceSample = OperationPerformanceCollector.Shared.IsEnabled
                         ? OperationPerformanceCollector.Shared.Begin(new(
                             "Reception diagnostics video", "CPU", frame.Width, frame.Height,
                             frame.PixelFormat.ToString(), "", 0, 0, 0))

@@ -148,7 +148,7 @@ public sealed class SharedFrameSource : IDisposable
         // pair. For example, X 10 with width 100 passes, while X 11 fails the parity test.
         var fits = region.SourceWidth == frame.Width && region.SourceHeight == frame.Height
             && (region.DisplayMode != AnalysisRegionDisplayMode.Crop
-                || frame.PixelFormat is not (VideoPixelFormat.Uyvy or VideoPixelFormat.V210)
+                || frame.PixelFormat is not (VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
                 || ((region.Bounds.X | region.Bounds.Width) & 1) == 0);
         if (!fits)
         {

@@ -27,7 +27,7 @@ public sealed class TestPatternInputProvider : IVideoInputProvider
 		var frame = VideoFrame.Rent(
 			pixels.Length, width, height, GeneratedHdrPatterns.RowBytes(width, patternId), GeneratedHdrPatterns.PixelFormat(patternId),
 			0, TimeSpan.Zero, true, GeneratedHdrPatterns.ColorSpace(patternId), GeneratedHdrPatterns.Transfer(patternId), 1,
-			displayFrameRate: 0, codeRange: GeneratedHdrPatterns.CodeRange(patternId));
+			framesPerSecond: 0, codeRange: GeneratedHdrPatterns.CodeRange(patternId));
 		// The rented buffer is at least as long as the generated pattern; only the pattern's bytes
 		// are copied in.
 		pixels.CopyTo(frame.WritablePixels);

@@ -124,7 +124,7 @@ internal sealed class TestPatternInputSource(VideoInputDescriptor descriptor) : 
 				samples[frameIndex * 2 + 1] = amplitude * Math.Sin(2 * Math.PI * 1000 * time + 0.8 * Math.Sin(time * .4));
 			}
 			audioPosition = target;
-			AudioArrived?.Invoke(AudioPacket.FromOwnedSamples(samples, 2, 48000, processingGain: 1));
+			AudioArrived?.Invoke(AudioPacket.FromOwnedSamples(samples, 2, 48000, positiveClipLevel: 1));
 			// Deadlines come from the frame index rather than the previous wait, so late frames
 			// catch up instead of accumulating delay.
 			var wait = interval * (double)nextFrame - clock.Elapsed;
@@ -139,9 +139,9 @@ internal sealed class TestPatternInputSource(VideoInputDescriptor descriptor) : 
 		// Frame count within the current second from the sub-second ticks; for example 0.5 s at 25
 		// frames per second gives 12.
 		byte frames = (byte)(nanoseconds % TimeSpan.TicksPerSecond * nominalFrameRate / TimeSpan.TicksPerSecond);
-		return new(VideoTimecodeSource.GeneratedCounter, (byte)localTime.Hour, (byte)localTime.Minute,
+		return new(VideoTimecodeSource.Generated, (byte)localTime.Hour, (byte)localTime.Minute,
 			(byte)localTime.Second, frames, VideoTimecodeFlags.None,
-			nominalFrameRate: nominalFrameRate, frameNumber: nanoseconds, nanosecondsPerSecond: TimeSpan.TicksPerSecond);
+			NominalFrameRate: nominalFrameRate, RawValue: nanoseconds, RawTimeScale: TimeSpan.TicksPerSecond);
 	}
 
 	internal static byte[] CreatePattern(int width, int height, string patternId) =>

@@ -48,8 +48,8 @@ public sealed class VideoFrame : IDisposable
                 // factory; this caller then blocks on the shared Lazy instead of running its own
                 // copy.
                 if (resources.TryGetValue(cacheKey, out entry)) access = entry.Resource.IsValueCreated
-                    ? FrameResourceCacheAccess.Hit
-                    : FrameResourceCacheAccess.Waited;
+                    ? FrameResourceCacheAccess.ExistingReady
+                    : FrameResourceCacheAccess.ExistingPending;
                 else if (resources.Count < 16
                     && retainedBytes <= ResourceCacheByteLimit - resourceBytes)
                 {

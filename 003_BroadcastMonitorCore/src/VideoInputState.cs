@@ -10,5 +10,9 @@ public enum VideoInputState
     /// <summary>
     /// Buffering is a distinct state separate from Running and NoSignal.
     /// </summary>
-    Buffering
+    Buffering,
+    /// <summary>
+    /// The source has reached its sender or device and waits for the first picture.
+    /// </summary>
+    Connected
 }

@@ -22,6 +22,8 @@ public enum VideoScanType
     Interlaced,
     /// <summary>Progressive transport divided into field-like planes, such as PsF or segmented frames.</summary>
     ProgressiveSegmentedFrame,
+    /// <summary>Scan signalled by each picture rather than by the interface.</summary>
+    PerPicture,
     /// <summary>
     /// Unknown comes last, so it is not the default value.
     /// </summary>

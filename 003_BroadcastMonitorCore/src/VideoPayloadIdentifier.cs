@@ -103,9 +103,9 @@ public static class VideoPayloadIdentifierDecoder
         // range, so 10-bit full and 10-bit legal share a depth.
         int depthValue = hdSd ? (linkControl == 0 ? 8 : 10) :
             ((linkControl == 0 || linkControl == 1) ? 10 : 12);
-        VideoCodeRange range = hd720 ? VideoCodeRange.Legal :
-            hd1080 ? (linkControl == 3 ? VideoCodeRange.Full : VideoCodeRange.Legal) :
-            (linkControl == 0 || linkControl == 3 ? VideoCodeRange.Full : VideoCodeRange.Legal);
+        VideoCodeRange range = hd720 ? VideoCodeRange.Limited :
+            hd1080 ? (linkControl == 3 ? VideoCodeRange.Full : VideoCodeRange.Limited) :
+            (linkControl == 0 || linkControl == 3 ? VideoCodeRange.Full : VideoCodeRange.Limited);
         int lines = uhd ? 2160 : standardByte is 0x84 or 0x88 ? 720 : 1080;
         // The sampling byte's 0x40 bit selects 2048 over 1920 columns, and 2160-line doubles it.
         // For example, 0x40 on 0xCE gives 4096 × 2160.
