@@ -1,3 +1,4 @@
+using System.Net.Http;
 using TortaBex;
 using BroadcastMonitor.CommonInputs;
 using BroadcastMonitor.Core;

@@ -10,6 +10,11 @@ using Velopack.Sources;
 
 namespace BroadcastMonitor.App;
 
+/// <summary>
+/// The changes listed for one release version, as plain text items.
+/// </summary>
+internal sealed record UpdateReleaseNote(string Version,string[] Items);
+
 internal sealed record UpdateReleaseNotes(UpdateReleaseNote[] Releases,string Notice)
 {
  internal const string Marker="<!-- BroadcastMonitor release history v1 -->";
