@@ -10,7 +10,7 @@ namespace TortaBex;
 /// </summary>
 internal sealed class FileCredentialStore(AuthOptions options, string? directory) : ICredentialStore
 {
-    private readonly string folder = directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TortaBex", options.ProductKey);
+    private readonly string folder = directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TortaBex", options.ProductKey);
 
     private string FilePath => Path.Combine(folder, "credential.json");
 
