@@ -81,12 +81,12 @@ internal sealed class TrackBuffer : IDisposable
         {
             // The writer creates every object and stamps the header; a reader only opens existing
             // objects and must agree with that header before it reads any slot.
-            mapping = writer ? WindowsObjects.Mapping(resources.MappingName, resources.MappingBytes, true) : MemoryMappedFile.OpenExisting(resources.MappingName);
+            mapping = writer ? WindowsObjects.Mapping(resources.MappingName, resources.MappingBytes, true) : WindowsObjects.Mapping(resources.MappingName, resources.MappingBytes, false);
             view = mapping.CreateViewAccessor(0, resources.MappingBytes);
             for (int index = 0; index < mutexes.Length; index++)
                 mutexes[index] = writer ? WindowsObjects.Mutex(resources.MutexNames[index], out _) : Mutex.OpenExisting(resources.MutexNames[index]);
 
-            available = writer ? WindowsObjects.Event(resources.EventName) : EventWaitHandle.OpenExisting(resources.EventName);
+            available = writer ? WindowsObjects.Event(resources.EventName) : WindowsObjects.Event(resources.EventName, false);
             if (writer) WriteHeader();
             else { ValidateHeader(); InitializeCursor(); }
         }
@@ -115,7 +115,7 @@ internal sealed class TrackBuffer : IDisposable
         }
         else
         {
-            AudioDescriptor audio = descriptor.Audio!;
+            AudioFormat audio = descriptor.Audio!;
             view.Write(64, audio.SampleFormat); view.Write(68, audio.SampleRate); view.Write(72, audio.Channels);
             view.Write(76, audio.ChannelMask); view.Write(80, audio.MaxFramesPerPacket);
         }

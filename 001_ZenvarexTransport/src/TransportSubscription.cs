@@ -226,7 +226,7 @@ public sealed class TransportSubscription : IAsyncDisposable
             try{packets=buffer.Read();}
             catch(TransportException error){DisconnectReason=error;connected=false;shutdown.Cancel();pipe.Dispose();throw;}
         }
-        if(native.Kind is not TransportTrackKind.Video) return packets;
+        if(native.Kind is not TrackKind.Video) return packets;
         // Conversion runs outside the gate; when the native and delivered formats are equal the
         // payload is passed through and only the format label is set.
         return [.. packets.Select(packet=>packet with {Video=delivery.Video,Payload=native.Video==delivery.Video?packet.Payload:VideoFormatConverter.Convert(packet.Payload,native.Video,delivery.Video)})];
