@@ -49,7 +49,7 @@ class Program
             // discovery, leaving room for connecting plus the 15-second read window.
             probe.CancelAfter(TimeSpan.FromSeconds(20));
             var subscription = await TransportSubscription.ConnectAsync(source,
-                receiverCapabilities: args[0] == "--resolve-probe"
+                capabilities: args[0] == "--resolve-probe"
                     ? new() { PixelFormats = [ 5u ] }
                     : null, cancellationToken: probe.Token);
             await using (subscription)

@@ -128,7 +128,7 @@ internal static class BridgeAudioChecks
                 }
                 stereo.Data[0][0] = 1.25f;
                 audioActive(bridge, false);
-                await Until(() => receiver.Descriptor.State == SourceState.Ended && !wants(bridge));
+                await Until(() => receiver.Descriptor.State == SourceState.Paused && !wants(bridge));
                 // Drains packets queued before the pause so the later count only sees replays.
                 receiver.ReadAvailable(BridgeSource.AudioId);
                 await Task.Delay(100);

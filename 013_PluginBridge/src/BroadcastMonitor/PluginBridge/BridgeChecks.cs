@@ -48,7 +48,7 @@ internal static class BridgeChecks
                         return descriptor is not null;
                     });
                     if (descriptor!.ApplicationId != "zenvarex.resolve.prototype" || !descriptor.Name.StartsWith("DaVinci Resolve") || descriptor.Tracks.Any(track => track.Kind == TrackKind.Audio)) throw new Exception("Resolve identity/video-only declaration failed.");
-                    await using var receiver = await TransportSubscription.ConnectAsync(descriptor, videoFormatSupport: new ReceiverCapabilities { PixelFormats = [bgraFloat] });
+                    await using var receiver = await TransportSubscription.ConnectAsync(descriptor, capabilities: new ReceiverCapabilities { PixelFormats = [bgraFloat] });
                     await UntilAsync(() => receiver.ReadAvailable(BridgeServer.VideoId).Any(packet => packet.Payload.SequenceEqual(expected) && packet.Video.Alpha == AlphaMode.Straight && packet.Video.RateDenominator == 1001));
                     await UntilAsync(() =>
                     {
@@ -207,7 +207,7 @@ internal static class BridgeChecks
                 setActive(bridge, false);
                 await UntilAsync(() => receiver.Descriptor.State == SourceState.Paused && !wantsFrame(bridge));
                 setActive(bridge, true);
-                await UntilAsync(() => receiver.Descriptor.State == SourceState.Live && wantsFrame(bridge));
+                await UntilAsync(() => receiver.Descriptor.State == SourceState.Running && wantsFrame(bridge));
                 // The same process ID shows the pause and resume were signalled in place rather
                 // than by a restart.
                 if (receiver.Descriptor.ProcessId != descriptor!.ProcessId) throw new Exception("Activity toggles restarted the helper.");
@@ -279,7 +279,7 @@ internal static class BridgeChecks
                 if (playing(bridge, pinned.AddrOfPinnedObject(), 8, 2, 16, 30000, 1001, 2, 1, 1)) throw new Exception("Unsubscribed playback copied pixels.");
                 if (!stopped(bridge, pinned.AddrOfPinnedObject(), 8, 2, 16, 30000, 1001, 2, 1, 1)) throw new Exception("Final stopped edit was dropped without subscribers.");
                 // Conversion is disabled, so the receiver sees the held bytes exactly as stored.
-                await using var receiver = await TransportSubscription.ConnectAsync(source!, videoFormatSupport: new ReceiverCapabilities { PixelFormats = [2], AllowVideoConversion = false });
+                await using var receiver = await TransportSubscription.ConnectAsync(source!, capabilities: new ReceiverCapabilities { PixelFormats = [2], AllowVideoConversion = false });
                 await UntilAsync(() => receiver.ReadAvailable(BridgeServer.VideoId).Any(packet => packet.Payload.All(value => value == 73)));
             }
             finally { pinned.Free(); }
@@ -372,7 +372,7 @@ internal static class BridgeChecks
                     // The previous receiver is closed only after the new helper has published,
                     // then a fresh one subscribes.
                     if (receiver is not null) { await receiver.DisposeAsync(); receiver = null; }
-                    receiver = await TransportSubscription.ConnectAsync(descriptor!, videoFormatSupport: new ReceiverCapabilities { PixelFormats = [.. VideoFormats.Layouts.Select(layout => layout.Id)], AllowVideoConversion = false });
+                    receiver = await TransportSubscription.ConnectAsync(descriptor!, capabilities: new ReceiverCapabilities { PixelFormats = [.. VideoFormats.Layouts.Select(layout => layout.Id)], AllowVideoConversion = false });
                     ReceivedPacket? packet = null;
                     await UntilAsync(() => { packet = receiver.ReadAvailable(BridgeServer.VideoId).LastOrDefault(); return packet is not null; });
                     var expectedPixelFormat = profile == 9 ? 4u : definition.Layout;
@@ -438,7 +438,7 @@ internal static class BridgeChecks
                     if (receiver is null)
                     {
                         await UntilAsync(() => { submit(bridge, pixels, 8, 2, signedStride, 30000, 1001, profile, 4, 3); descriptor = TransportDiscovery.GetSources().FirstOrDefault(source => source.SourceId == id && source.IsAvailable); return descriptor is not null; });
-                        receiver = await TransportSubscription.ConnectAsync(descriptor!, videoFormatSupport: new ReceiverCapabilities { PixelFormats = [.. VideoFormats.Layouts.Select(layout => layout.Id)], AllowVideoConversion = false });
+                        receiver = await TransportSubscription.ConnectAsync(descriptor!, capabilities: new ReceiverCapabilities { PixelFormats = [.. VideoFormats.Layouts.Select(layout => layout.Id)], AllowVideoConversion = false });
                     }
                     ReceivedPacket? received = null;
                     await UntilAsync(() => { submit(bridge, pixels, 8, 2, signedStride, 30000, 1001, profile, 4, 3); received = receiver.ReadAvailable(BridgeServer.VideoId).LastOrDefault(packet => packet.Video.PixelFormat == definition.Layout && packet.Video.Alpha == definition.Alpha && packet.Video.Primaries == nativeFormat.Primaries); return received is not null; });
@@ -451,7 +451,7 @@ internal static class BridgeChecks
                     // conversion must match the managed converter byte for byte.
                     if (profile == 9)
                     {
-                        await using var converted = await TransportSubscription.ConnectAsync(TransportDiscovery.GetSources().Single(source => source.SourceId == id && source.IsAvailable), videoFormatSupport: new ReceiverCapabilities { PixelFormats = [4] });
+                        await using var converted = await TransportSubscription.ConnectAsync(TransportDiscovery.GetSources().Single(source => source.SourceId == id && source.IsAvailable), capabilities: new ReceiverCapabilities { PixelFormats = [4] });
                         await UntilAsync(() =>
                         {
                             submit(bridge, pixels, 8, 2, signedStride, 30000, 1001, profile, 4, 3);
@@ -523,7 +523,7 @@ internal static class BridgeChecks
                     throw new Exception("Optimized output did not disclose float-to-RGB10 quantization or its native descriptor.");
                 // Formats 4 and 5 are both allowed, and conversion is off, so the layout received
                 // is the one the sender chose.
-                await using var receiver = await TransportSubscription.ConnectAsync(source!, videoFormatSupport: new ReceiverCapabilities { PixelFormats = [4, 5], AllowVideoConversion = false });
+                await using var receiver = await TransportSubscription.ConnectAsync(source!, capabilities: new ReceiverCapabilities { PixelFormats = [4, 5], AllowVideoConversion = false });
                 ReceivedPacket? packet = null;
                 await UntilAsync(() =>
                 {

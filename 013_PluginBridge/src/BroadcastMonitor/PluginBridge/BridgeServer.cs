@@ -318,7 +318,7 @@ internal sealed class BridgeSource : IAsyncDisposable
             if (Source is null) return;
             // Publish only while the corresponding preview is open.
             bool video = videoActive.WaitOne(0), audio = audioActive.WaitOne(0);
-            var state = video || audio ? SourceState.Active : SourceState.Idle;
+            var state = video || audio ? SourceState.Running : SourceState.Paused;
             if (Source.Descriptor.State != state || Source.Descriptor.Name != name)
                 await Source.UpdateStatusAsync(name, state, token);
             // Demand events tell the plug-in whether to send anything. Each is set only while its
