@@ -50,7 +50,7 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
         if (video.PixelFormat != Zenvarex.Transport.VideoFormats.V210 && video.Transfer is "srgb" or "linear") return new(CompatibilityStatus.Incompatible, "Native high-precision transfer conversion is not supported for sRGB/linear samples.");
         // The same transfers on V210 are accepted but marked Degraded, because CopyVideo rewrites
         // the samples.
-        if (video.PixelFormat == Zenvarex.Transport.VideoFormats.V210 && video.Transfer is "srgb" or "linear") return new(CompatibilityStatus.Degraded, "sRGB/linear RGB samples are converted to Rec.709; alpha and its interpretation are retained.");
+        if (video.PixelFormat == Zenvarex.Transport.VideoFormats.V210 && video.Transfer is "srgb" or "linear") return new(CompatibilityStatus.CompatibleWithConversion, "sRGB/linear RGB samples are converted to Rec.709; alpha and its interpretation are retained.");
         return new(CompatibilityStatus.Compatible, "Supported directly; native samples and alpha interpretation are retained.");
     }
     public string Id => "zenvarex";
@@ -74,11 +74,11 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
                 var result = Capabilities.Evaluate(source, track);
                 // Each video entry is paired with the first usable audio track of the same source.
                 // Several video tracks may share that one audio track.
-                var matchingAudio = audioTracks.FirstOrDefault(track => Capabilities.Evaluate(source, track).Status is CompatibilityStatus.Compatible or CompatibilityStatus.Degraded);
+                var matchingAudio = audioTracks.FirstOrDefault(track => Capabilities.Evaluate(source, track).Status is CompatibilityStatus.Compatible or CompatibilityStatus.CompatibleWithConversion);
                 var format = track.Video;
                 var name = source.Name == source.ApplicationName ? source.Name : $"{source.Name} ({source.ApplicationName})";
                 var label = $"ZENVAREX Transport · {name}{(videoTracks.Length>1 ? $" · {track.Name}" : "")}";
-                var compatible = result.Status is CompatibilityStatus.Compatible or CompatibilityStatus.Degraded;
+                var compatible = result.Status is CompatibilityStatus.Compatible or CompatibilityStatus.CompatibleWithConversion;
                 descriptors.Add(new(Id,id,label + (compatible?"":" · incompatible"),format == null ? Array.Empty<VideoMode>() : [new("auto","Automatic",format.Width,format.Height,format.RateDenominator,format.RateNumerator,VideoScanType.Progressive)])
                 {HasAudio=matchingAudio!=null,IsCompatible=compatible,CompatibilityReason=result.Reason});
                 // Keyed by ID, so a repeated ID in a later iteration replaces the earlier
@@ -92,7 +92,7 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
                 // source.
                 var id = $"{source.SourceId:N}/audio/{track.TrackId:N}";
                 var result = Capabilities.Evaluate(source, track);
-                var compatible = result.Status is CompatibilityStatus.Compatible or CompatibilityStatus.Degraded;
+                var compatible = result.Status is CompatibilityStatus.Compatible or CompatibilityStatus.CompatibleWithConversion;
                 descriptors.Add(new(Id,id,$"ZENVAREX Transport · {source.Name} · {track.Name} ({source.ApplicationName})" + (compatible?"":" · incompatible"),Array.Empty<VideoMode>())
                 {HasVideo=false,HasAudio=true,IsCompatible=compatible,CompatibilityReason=result.Reason});
                 selections[id] = new(source.SourceId,null,track.TrackId);
@@ -135,7 +135,7 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
         var transfer = format.Transfer switch { "rec709" or "srgb" or "linear" => VideoTransferFunction.Rec709, "pq" => VideoTransferFunction.Pq, "hlg" => VideoTransferFunction.Hlg, _ => VideoTransferFunction.Unknown };
         var frame = VideoFrame.Rent(packet.Payload.Length, format.Width, format.Height, format.Stride, pixelFormat, (long)packet.Sequence,
             Zenvarex.Transport.TransportClock.ToTimeSpan(packet.TimestampQpc), true, primaries, transfer, (double)format.PixelAspectNumerator/format.PixelAspectDenominator, metadata,
-            (double)format.RateNumerator/format.RateDenominator, Zenvarex.Transport.TransportClock.ToTimeSpan(packet.TimestampQpc), format.Alpha);
+            (double)format.RateNumerator/format.RateDenominator, Zenvarex.Transport.TransportClock.ToTimeSpan(packet.TimestampQpc), (VideoAlphaMode)format.Alpha);
         packet.Payload.CopyTo(frame.WritablePixels);
         // All other formats and transfers are returned with their samples untouched.
         if (pixelFormat != VideoPixelFormat.V210 || format.Transfer is not ("srgb" or "linear")) return frame;
@@ -156,7 +156,7 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
                 // capped at 255, remapped, then multiplied back. Example: alpha 128 and code 64
                 // give (64·255+64)/128 = 128, so the output is (table[128]·128+127)/255. Zero
                 // alpha yields zero.
-                for (int c = 0; c < 3; c++) { byte encoded = (byte)(source >> c*8); if (format.Alpha == Zenvarex.Transport.AlphaMode.Unassociated) { int linear = alpha == 0 ? 0 : Math.Min(255,(encoded*255+alpha/2)/alpha); encoded = (byte)((transfer709[linear]*alpha+127)/255); } else encoded = transfer709[encoded]; result |= (uint)encoded << (c*8); }
+                for (int c = 0; c < 3; c++) { byte encoded = (byte)(source >> c*8); if (format.Alpha == Zenvarex.Transport.AlphaMode.Straight) { int linear = alpha == 0 ? 0 : Math.Min(255,(encoded*255+alpha/2)/alpha); encoded = (byte)((transfer709[linear]*alpha+127)/255); } else encoded = transfer709[encoded]; result |= (uint)encoded << (c*8); }
                 row[x] = result;
             }
         }
@@ -207,12 +207,12 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
                         var state=connection.Descriptor.State;
                         // Pending packets are read and discarded while there is no signal, so
                         // stale frames are not delivered when the signal returns.
-                        if(state is Zenvarex.Transport.SourceState.Error or Zenvarex.Transport.SourceState.Retired or Zenvarex.Transport.SourceState.Occluded)
+                        if(state is Zenvarex.Transport.SourceState.Faulted or Zenvarex.Transport.SourceState.Stopped or Zenvarex.Transport.SourceState.Paused)
                         { foreach(var id in ids)connection.ReadAvailable(id); SetStatus(VideoInputState.WaitingForSignal,"ZENVAREX Transport source has no signal."); }
                         else foreach(var track in connection.Tracks){var tstate=track.State;
                             // Audio-track loss changes status only when there is no video.
                             // Otherwise video status takes precedence.
-                            if(tstate is Zenvarex.Transport.SourceState.Error or Zenvarex.Transport.SourceState.Retired or Zenvarex.Transport.SourceState.Occluded)
+                            if(tstate is Zenvarex.Transport.SourceState.Faulted or Zenvarex.Transport.SourceState.Stopped or Zenvarex.Transport.SourceState.Paused)
                             { connection.ReadAvailable(track.TrackId);if(track.Kind==TrackKind.Video||selection.VideoId==null)SetStatus(VideoInputState.WaitingForSignal,"ZENVAREX Transport track has no signal."); continue; }
                             foreach(var packet in connection.ReadAvailable(track.TrackId))
                             if(track.Kind==TrackKind.Video)

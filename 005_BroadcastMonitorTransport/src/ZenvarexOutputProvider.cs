@@ -87,7 +87,7 @@ public sealed class ZenvarexOutputProvider : IVideoOutputProvider
     {
         // Ids must be "zenvarex:" followed by a non-empty Guid; the device id becomes that Guid in "N"
         // form.
-        if (!id.StartsWith("zenvarex:", StringComparison.Ordinal) || !Guid.TryParse(id[4..], out Guid value) || value == Guid.Empty) throw new ArgumentException("Invalid ZENVAREX output identity.");
+        if (!id.StartsWith("zenvarex:", StringComparison.Ordinal) || !Guid.TryParse(id[9..], out Guid value) || value == Guid.Empty) throw new ArgumentException("Invalid ZENVAREX output identity.");
         return new(ProviderId, value.ToString("N"), "ZENVAREX Transport · " + name, Modes);
     }
     public IReadOnlyList<VideoOutputDescriptor> Discover()
@@ -107,8 +107,8 @@ public sealed class ZenvarexOutputProvider : IVideoOutputProvider
 }
 
 public static class ZenvarexRouting
-{ public static Guid[] SourceIds(IEnumerable<string> inputIds) => inputIds.Where(id => id?.StartsWith("zenvarex:", StringComparison.Ordinal) ?? false).Select(id => Guid.TryParse(id[4..].Split('/')[0], out Guid value) ? value : Guid.Empty).Where(id => id != Guid.Empty).Distinct().Order().ToArray();
+{ public static Guid[] SourceIds(IEnumerable<string> inputIds) => inputIds.Where(id => id?.StartsWith("zenvarex:", StringComparison.Ordinal) ?? false).Select(id => Guid.TryParse(id[9..].Split('/')[0], out Guid value) ? value : Guid.Empty).Where(id => id != Guid.Empty).Distinct().Order().ToArray();
   /// <summary>
   /// Outputs that are not "zenvarex:" Guid ids are not checked for loops.
   /// </summary>
-  public static void Validate(string outputId, IEnumerable<string> inputIds) { if (outputId?.StartsWith("zenvarex:", StringComparison.Ordinal) == true && Guid.TryParse(outputId[4..], out Guid output)) ZenvarexTransport.TransportRouting.EnsureNoCycle(output, SourceIds(inputIds)); } }
+  public static void Validate(string outputId, IEnumerable<string> inputIds) { if (outputId?.StartsWith("zenvarex:", StringComparison.Ordinal) == true && Guid.TryParse(outputId[9..], out Guid output)) ZenvarexTransport.TransportRouting.EnsureNoCycle(output, SourceIds(inputIds)); } }
