@@ -48,7 +48,7 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
         // Only V210 has a remap path for sRGB or linear transfers, so these transfers are rejected
         // for every other pixel format.
         if (video.PixelFormat != Zenvarex.Transport.VideoFormats.V210 && video.Transfer is "srgb" or "linear") return new(CompatibilityStatus.Incompatible, "Native high-precision transfer conversion is not supported for sRGB/linear samples.");
-        // The same transfers on V210 are accepted but marked Degraded, because CopyVideo rewrites
+        // The same transfers on V210 are accepted as compatible with conversion, because CopyVideo rewrites
         // the samples.
         if (video.PixelFormat == Zenvarex.Transport.VideoFormats.V210 && video.Transfer is "srgb" or "linear") return new(CompatibilityStatus.CompatibleWithConversion, "sRGB/linear RGB samples are converted to Rec.709; alpha and its interpretation are retained.");
         return new(CompatibilityStatus.Compatible, "Supported directly; native samples and alpha interpretation are retained.");
