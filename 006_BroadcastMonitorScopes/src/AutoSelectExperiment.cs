@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using BroadcastMonitor.Core;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
+using System.IO;
 
 namespace BroadcastMonitor.Scopes;
 

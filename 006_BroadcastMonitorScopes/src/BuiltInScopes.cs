@@ -1,9 +1,7 @@
 using System.Runtime.CompilerServices;
 using BroadcastMonitor.Core;
-using static BroadcastMonitor.Core.V210Reader;
 using System.Buffers.Binary;
 using System.Windows;
-using static BroadcastMonitor.Core.ImageSampling;
 
 namespace BroadcastMonitor.Scopes;
 

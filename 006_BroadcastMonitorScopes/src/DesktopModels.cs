@@ -2,6 +2,7 @@ using BroadcastMonitor.Core;
 using System.Text.Json;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
+using System.IO;
 
 namespace BroadcastMonitor.Scopes;
 

@@ -2,6 +2,7 @@ using BroadcastMonitor.Core;
 using OpenCvSharp;
 using OpenCvSharp.Dnn;
 using System.Runtime.InteropServices;
+using System.IO;
 
 namespace BroadcastMonitor.Scopes;
 

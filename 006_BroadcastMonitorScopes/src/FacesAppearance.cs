@@ -1,7 +1,6 @@
 using System.Windows;
 
 using BroadcastMonitor.Core;
-using BroadcastMonitor.Hardware;
 
 using OpenCvSharp;
 using OpenCvSharp.Dnn;

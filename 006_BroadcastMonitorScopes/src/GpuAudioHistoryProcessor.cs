@@ -7,6 +7,8 @@ using Vortice.DXGI;
 using Vortice.Mathematics;
 using SharpGen.Runtime;
 using Color = Vortice.Mathematics.Color4;
+using System.IO;
+using Rect = System.Windows.Rect;
 
 namespace BroadcastMonitor.Scopes;
 

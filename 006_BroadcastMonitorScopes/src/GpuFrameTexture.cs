@@ -6,6 +6,7 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
+using Feature = Vortice.Direct3D11.Feature;
 
 namespace BroadcastMonitor.Scopes;
 

@@ -7,6 +7,8 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
+using Rect = System.Windows.Rect;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace BroadcastMonitor.Scopes;
 

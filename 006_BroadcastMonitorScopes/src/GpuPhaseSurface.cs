@@ -8,6 +8,7 @@ using global::BroadcastMonitor.Core;
 using Vortice.Direct3D11;
 using Vortice.Mathematics;
 using DXMap = Vortice.Direct3D11.MapFlags;
+using Rect = System.Windows.Rect;
 
 namespace BroadcastMonitor.Scopes;
 

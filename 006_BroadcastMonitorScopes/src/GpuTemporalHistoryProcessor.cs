@@ -8,6 +8,7 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.Mathematics;
 using Colour = Vortice.Mathematics.Color4;
+using BroadcastMonitor.Core;
 
 namespace BroadcastMonitor.Scopes;
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace BroadcastMonitor.Scopes;
 

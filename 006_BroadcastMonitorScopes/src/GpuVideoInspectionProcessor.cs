@@ -8,6 +8,9 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
 using Format=Vortice.DXGI.Format;
+using System.IO;
+using MapFlags = Vortice.Direct3D11.MapFlags;
+using Feature = Vortice.Direct3D11.Feature;
 
 namespace BroadcastMonitor.Scopes;
 internal sealed class GpuVideoInspectionProcessor:IDisposable

@@ -1,3 +1,4 @@
+using BroadcastMonitor.Core;
 namespace BroadcastMonitor.Scopes;
 
 /// <summary>

@@ -1,3 +1,4 @@
+using BroadcastMonitor.Core;
 namespace BroadcastMonitor.Scopes;
 
 /// <summary>Applies HSV definitions after zero-copy luma and component-plane reads.</summary>

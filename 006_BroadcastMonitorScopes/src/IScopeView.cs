@@ -1,9 +1,7 @@
 using System.Text.Json;
 using System.Buffers.Binary;
 using BroadcastMonitor.Core;
-using static BroadcastMonitor.Core.V210Reader;
 using System.Windows;
-using static BroadcastMonitor.Core.ImageSampling;
 
 namespace BroadcastMonitor.Scopes;
 

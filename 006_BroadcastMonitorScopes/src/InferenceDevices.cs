@@ -1,6 +1,7 @@
 using BroadcastMonitor.Core;
 using Microsoft.ML.OnnxRuntime;
 using System.Text.Json;
+using System.IO;
 
 namespace BroadcastMonitor.Scopes;
 

@@ -7,6 +7,8 @@ using Vortice.Direct3D;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
+using MapFlags = Vortice.Direct3D11.MapFlags;
+using Feature = Vortice.Direct3D11.Feature;
 
 namespace BroadcastMonitor.Scopes;
 

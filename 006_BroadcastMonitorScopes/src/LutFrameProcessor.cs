@@ -5,6 +5,7 @@ using System.Threading;
 using BroadcastMonitor.Core;
 using SharpGen.Runtime;
 using Vortice.Direct3D11;
+using System.IO;
 
 namespace BroadcastMonitor.Scopes;
 

@@ -1,4 +1,5 @@
 using BroadcastMonitor.Core;
+using System.IO;
 
 namespace BroadcastMonitor.Scopes;
 

@@ -1,5 +1,6 @@
 using BroadcastMonitor.Segmentation;
 using Microsoft.ML.OnnxRuntime;
+using System.IO;
 
 namespace BroadcastMonitor.Scopes;
 

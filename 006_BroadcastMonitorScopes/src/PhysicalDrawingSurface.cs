@@ -11,6 +11,7 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Wpf;
 using BroadcastMonitor.Core;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 
 namespace BroadcastMonitor.Scopes;
 

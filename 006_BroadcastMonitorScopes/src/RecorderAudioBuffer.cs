@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using BroadcastMonitor.Core;
+using System.IO;
 
 namespace BroadcastMonitor.Scopes;
 

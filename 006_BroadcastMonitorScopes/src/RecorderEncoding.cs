@@ -6,6 +6,7 @@ using System.IO.Pipes;
 using System.Linq;
 using System.Text;
 using BroadcastMonitor.Core;
+using System.IO;
 
 namespace BroadcastMonitor.Scopes;
 

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using System.Windows.Media.Imaging;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
+using MapFlags = Vortice.Direct3D11.MapFlags;
 namespace BroadcastMonitor.Scopes;
 public static class ScopeSnapshot
 {

@@ -5,7 +5,7 @@ using System.Windows;
 using BroadcastMonitor.Core;
 using BroadcastMonitor.Segmentation;
 using OpenCvSharp;
-using PictureExposedSkin;
+using static BroadcastMonitor.Scopes.PictureExposedSkin;
 using Point = System.Windows.Point;
 using Rect = System.Windows.Rect;
 

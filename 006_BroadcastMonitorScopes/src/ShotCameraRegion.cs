@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using OpenCvSharp;
 using BroadcastMonitor;
-using BroadcastMonitor.Core.Acquisition;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using BroadcastMonitor.Scopes.Modernization;
 
 namespace BroadcastMonitor.Scopes
 {

@@ -6,6 +6,7 @@ using BroadcastMonitor.Core;
 using Microsoft.ML.OnnxRuntime;
 using Microsoft.ML.OnnxRuntime.Tensors;
 using OpenCvSharp;
+using Rect = System.Windows.Rect;
 
 namespace BroadcastMonitor.Scopes;
 

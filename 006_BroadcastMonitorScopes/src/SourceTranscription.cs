@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading.Channels;
 using BroadcastMonitor.Core;
 using Whisper.net;
+using System.IO;
 
 namespace BroadcastMonitor.Scopes;
 
