@@ -13,3 +13,6 @@ internal sealed record ScopeControlState(
     string? Unit = null,
     IReadOnlyList<ScopeControlChoice>? Choices = null,
     bool WholeNumber = false);
+
+/// <summary>One selectable value of a choice control: the key sent back to Execute, and its label.</summary>
+internal sealed record ScopeControlChoice(string Id, string Label);
