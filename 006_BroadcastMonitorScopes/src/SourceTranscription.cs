@@ -325,7 +325,7 @@ public sealed class SourceTranscription : ISourceTranscriptionProvider, IDisposa
                     }
                 }
                 if (npu is not null)
-                    await using (var stream = new SpeechAudioStream(selected.Channel))
+                    await using (var stream = new SpeechAudioStream(source.Audio, selected.Channel))
                     await using (stream.Whisper.ConfigureAwait(false))
                     {
                         var captureTask = Capture(stream);
@@ -344,7 +344,7 @@ public sealed class SourceTranscription : ISourceTranscriptionProvider, IDisposa
                                     if (!publish(caption.Text, new SpeechTranscriptionMetadata(selected.Model, resolvedOutput.resolved.Channel + 1,
                                         selected.Language, caption.Language ?? selected.Language, chunk.Start + caption.Start,
                                         chunk.Start + caption.End, chunk.Start, caption.Probability, caption.MinProbability,
-                                        caption.MaxProbability, caption.NoSpeechProbability, caption.Tokens ?? Array.Empty<WhisperNpuCaptionToken>(),
+                                        caption.MaxProbability, caption.NoSpeechProbability, caption.Tokens ?? Array.Empty<SpeechTranscriptionToken>(),
                                         npu.ModelPath), ref resolvedOutput)) return;
                             }
                         }
@@ -359,7 +359,7 @@ public sealed class SourceTranscription : ISourceTranscriptionProvider, IDisposa
                     }
                 else
                 {
-                    await using var stream = new SpeechAudioStream(selected.Channel);
+                    await using var stream = new SpeechAudioStream(source.Audio, selected.Channel);
                     await using var whisper = stream.Whisper.ConfigureAwait(false);
                     var captureTask = Capture(stream);
                     try
