@@ -193,6 +193,54 @@ sealed class AutoSelectExperiment : IDisposable {
     }
     internal Memory<float> PreparedInput => input.Buffer;
 
+    /// <summary>
+    /// Writes the BGRA frame (or the crop of it) into the input tensor as the profile asks: RGB or
+    /// BGR order, NCHW or NHWC, values 0–1 less Mean over Std, bilinear sampling. Unless the
+    /// profile stretches, the picture keeps its display aspect, centred, and the rest of the input
+    /// is black. Returns the part of the input the picture covers.
+    /// </summary>
+    (int Left, int Top, int Width, int Height) FillInput(VideoFrame frame, CropRectangle? crop) {
+        int width = Profile.Width, height = Profile.Height;
+        int cropX = crop?.X ?? 0, cropY = crop?.Y ?? 0, cropWidth = crop?.Width ?? frame.Width, cropHeight = crop?.Height ?? frame.Height;
+        int left = 0, top = 0, projectedWidth = width, projectedHeight = height;
+        if (!Profile.Stretch) {
+            double aspect = cropWidth * frame.PixelAspectRatio / cropHeight;
+            if (aspect >= (double)width / height) projectedHeight = Math.Clamp((int)Math.Round(width / aspect), 1, height);
+            else projectedWidth = Math.Clamp((int)Math.Round(height * aspect), 1, width);
+            left = (width - projectedWidth) / 2;
+            top = (height - projectedHeight) / 2;
+        }
+        bool nchw = Profile.InputLayout == "NCHW";
+        var values = input.Buffer.Span;
+        int plane = width * height;
+        float Normalize(float value, int channel) => (value - Profile.Mean[channel]) / Profile.Std[channel];
+        for (int channel = 0; channel < 3; channel++) {
+            float black = Normalize(0, channel);
+            for (int index = 0; index < plane; index++) values[nchw ? channel * plane + index : index * 3 + channel] = black;
+        }
+        var pixels = frame.Pixels;
+        for (int y = 0; y < projectedHeight; y++) {
+            float sy = cropY + Math.Clamp((y + 0.5f) * cropHeight / projectedHeight - 0.5f, 0, cropHeight - 1);
+            int y0 = (int)sy, y1 = Math.Min(y0 + 1, cropY + cropHeight - 1);
+            float ty = sy - y0;
+            for (int x = 0; x < projectedWidth; x++) {
+                float sx = cropX + Math.Clamp((x + 0.5f) * cropWidth / projectedWidth - 0.5f, 0, cropWidth - 1);
+                int x0 = (int)sx, x1 = Math.Min(x0 + 1, cropX + cropWidth - 1);
+                float tx = sx - x0;
+                int index = (y + top) * width + x + left;
+                for (int channel = 0; channel < 3; channel++) {
+                    // BGRA byte 2 is red; a BGR profile takes blue first.
+                    int component = Profile.Bgr ? channel : 2 - channel;
+                    float a = pixels[y0 * frame.RowBytes + x0 * 4 + component], b = pixels[y0 * frame.RowBytes + x1 * 4 + component];
+                    float c = pixels[y1 * frame.RowBytes + x0 * 4 + component], d = pixels[y1 * frame.RowBytes + x1 * 4 + component];
+                    float upper = a + (b - a) * tx, lower = c + (d - c) * tx;
+                    values[nchw ? channel * plane + index : index * 3 + channel] = Normalize((upper + (lower - upper) * ty) / 255, channel);
+                }
+            }
+        }
+        return (left, top, projectedWidth, projectedHeight);
+    }
+
     internal PictureExposedSkin.Regions ClassifyPrepared(
         (int Left, int Top, int Width, int Height) projection, bool keepMargin) {
         var (projectionLeft, projectionTop, projectionWidth, projectionHeight) = projection;

@@ -467,6 +467,28 @@ sealed class PictureExposedSkin : IDisposable {
             }
         }
     }
+    /// <summary>
+    /// Lifts an underexposed SDR picture before inference, so dark skin still reaches the model:
+    /// when the window's mean Y′ is under 0.25, every value is raised by one power that brings the
+    /// mean to 0.25 (exponent at least 0.5), which keeps black and white where they are. PQ and HLG
+    /// pictures are left alone.
+    /// </summary>
+    internal static void LiftDarkSdrInput(Span<float> rgb, VideoTransferFunction transfer, ModelWindow window) {
+        if (transfer is VideoTransferFunction.Pq or VideoTransferFunction.Hlg) return;
+        double sum = 0;
+        for (int y = 0; y < window.Height; y++)
+            for (int x = 0; x < window.Width; x++) {
+                int p = ((y + window.Top) * Side + x + window.Left) * 3;
+                sum += 0.2126 * rgb[p] + 0.7152 * rgb[p + 1] + 0.0722 * rgb[p + 2];
+            }
+        double mean = sum / Math.Max(1, window.Width * window.Height);
+        if (mean >= 0.25 || mean <= 0.001) return;
+        float exponent = (float)Math.Max(0.5, Math.Log(0.25) / Math.Log(mean));
+        for (int y = 0; y < window.Height; y++) {
+            var row = rgb.Slice(((y + window.Top) * Side + window.Left) * 3, window.Width * 3);
+            for (int i = 0; i < row.Length; i++) row[i] = MathF.Pow(row[i], exponent);
+        }
+    }
     public void Dispose() {
         // Taking the lock waits for any inference still running before the session is disposed.
         using var _ = sync.EnterScope();
