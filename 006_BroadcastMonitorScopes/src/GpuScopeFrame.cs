@@ -81,4 +81,15 @@ public sealed partial class GpuScopeFrame : IDisposable
         if (Interlocked.Decrement(ref references) != 0) return;
         mutex.Dispose(); texture.Dispose();
     }
+    /// <summary>
+    /// IDXGIKeyedMutex::AcquireSync with its HRESULT returned, not thrown: WAIT_TIMEOUT (258) and
+    /// WAIT_ABANDONED (128) are success codes that the wrapper's AcquireSync cannot report.
+    /// AcquireSync is slot 8 of the interface's vtable (IUnknown 0–2, IDXGIObject 3–6,
+    /// IDXGIDeviceSubObject 7).
+    /// </summary>
+    internal static unsafe SharpGen.Runtime.Result AcquireMutex(IDXGIKeyedMutex mutex, ulong key, uint milliseconds)
+    {
+        var vtable = *(void***)mutex.NativePointer;
+        return new SharpGen.Runtime.Result(((delegate* unmanaged[Stdcall]<nint, ulong, uint, int>)vtable[8])(mutex.NativePointer, key, milliseconds));
+    }
 }

@@ -685,3 +685,9 @@ internal sealed class GpuTraceProcessor : IDisposable
         context.PSSetShaderResource(9, null);
     }
 }
+
+/// <summary>Size limits the GPU trace path guards: Direct3D 11's largest texture side.</summary>
+internal static class Guard
+{
+    internal const int MaxPixels = 16384;
+}

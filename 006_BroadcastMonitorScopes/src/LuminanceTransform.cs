@@ -56,6 +56,33 @@ internal sealed partial class LuminanceTransform
         var bias = Avx.BlendVariable(Vector256.Create(0.5), Vector256.Create(-0.5), Avx.Compare(d, Vector256<double>.Zero, FloatComparisonMode.OrderedLessThanNonSignaling));
         return Avx.ConvertToVector128Int32WithTruncation(Avx.Add(d, bias));
     }
+    /// <summary>
+    /// Eight Y′CbCr samples to R′G′B′ through the same tables as ReadRgb (ReadRgbUnclamped when
+    /// unclamped): luma and red/blue chroma are gathered, green comes from GreenDelta on the
+    /// centred chroma.
+    /// </summary>
+    internal unsafe void ConvertYuvBatch(Vector256<int> y, Vector256<int> cb, Vector256<int> cr,
+        out Vector256<int> red, out Vector256<int> green, out Vector256<int> blue, bool unclamped)
+    {
+        Vector256<int> luma, redOffset, blueOffset;
+        fixed (int* lumaTable = unclamped ? yTermUnclamped : yTerm, redTable = redChroma, blueTable = blueChroma)
+        {
+            luma = Avx2.GatherVector256(lumaTable, y, 4);
+            redOffset = Avx2.GatherVector256(redTable, cr, 4);
+            blueOffset = Avx2.GatherVector256(blueTable, cb, 4);
+        }
+        var half = Vector256.Create((Scale + 1) / 2);
+        Vector256<int> centredCb = cb - half, centredCr = cr - half;
+        var greenOffset = Vector256.Create(GreenDelta(centredCb.GetLower(), centredCr.GetLower()),
+            GreenDelta(centredCb.GetUpper(), centredCr.GetUpper()));
+        red = luma + redOffset;
+        green = luma + greenOffset;
+        blue = luma + blueOffset;
+        if (unclamped) return;
+        red = Clamp(red);
+        green = Clamp(green);
+        blue = Clamp(blue);
+    }
     private Vector256<int> Clamp(Vector256<int> value) => Avx2.Min(Avx2.Max(value, Vector256<int>.Zero), Vector256.Create(Scale));
 
     internal Vector256<int> ReadEightPlotBatch(System.ReadOnlySpan<byte> row, int x, VideoPixelFormat format, out Vector256<int> red, out Vector256<int> green, out Vector256<int> blue)

@@ -41,9 +41,9 @@ internal static class SpeechVoiceLanguages
 }
 
 /// <summary>A sample phrase to hear a voice with, or the provider's own recording of it.</summary>
-internal sealed record SpeechVoiceSample(string Id, string Name, string Text, bool ProviderPreview = false)
+internal sealed record SpeechVoiceSample(string Id, string Label, string Text, bool ProviderPreview = false)
 {
-    public override string ToString() => Name;
+    public override string ToString() => Label;
 }
 
 internal static class SpeechVoiceSamples

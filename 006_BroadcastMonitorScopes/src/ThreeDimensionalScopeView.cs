@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using BroadcastMonitor.Core;
@@ -646,5 +647,39 @@ internal sealed partial class ThreeDimensionalScopeView : RealtimeScopeView, ISc
                     Volume: new GpuVolumeSettings(selectedMode, cameraYaw, cameraPitch,
                         zoom, lineTrace, showGamutBoundary)));
         return result;
+    }
+    /// <summary>
+    /// Marks the eight cube corners and labels the three axes running from the corner at
+    /// (−0.5, −0.5, −0.5): each axis's name and its value at the far end, in the units of the mode
+    /// (AxisOffset and AxisScale undo the mapping into the cube).
+    /// Labels are pushed away from the cube's projected centre.
+    /// </summary>
+    private static void DrawReferenceAxes(byte[] pixels, int size, int mode,
+        Func<double, double, double, (int X, int Y)> project,
+        Action<double, double, double, string, Vector?> label,
+        Action<double, double, double> corner)
+    {
+        for (int index = 0; index < 8; index++)
+            corner((index & 1) == 0 ? -0.5 : 0.5, (index & 2) == 0 ? -0.5 : 0.5, (index & 4) == 0 ? -0.5 : 0.5);
+        var names = ThreeDimensionalGamut.AxisNames(mode);
+        var centre = project(0, 0, 0);
+        for (int axis = 0; axis < 3; axis++)
+        {
+            double Value(double coordinate) =>
+                (coordinate + ThreeDimensionalGamut.AxisOffset(mode, axis)) * ThreeDimensionalGamut.AxisScale(mode, axis);
+            (double X, double Y, double Z) At(double t) => axis switch
+            {
+                0 => (t, -0.5, -0.5),
+                1 => (-0.5, t, -0.5),
+                _ => (-0.5, -0.5, t),
+            };
+            Vector Outward((double X, double Y, double Z) point)
+            {
+                var screen = project(point.X, point.Y, point.Z);
+                return new Vector(screen.X - centre.X, screen.Y - centre.Y);
+            }
+            var far = At(0.5);
+            label(far.X, far.Y, far.Z, names[axis] + " " + Value(0.5).ToString("0.##", CultureInfo.InvariantCulture), Outward(far));
+        }
     }
 }
