@@ -184,9 +184,8 @@ sealed class AudioMonitorOutput : IDisposable
         }
         Stop();
         sampleRate = requestedSampleRate;
-        provider = new BufferedWaveProvider(WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, 2))
+        provider = new BufferedWaveProvider(WaveFormat.CreateIeeeFloatWaveFormat(sampleRate, 2), TimeSpan.FromMilliseconds(250))
         {
-            BufferDuration = TimeSpan.FromMilliseconds(250),
             DiscardOnBufferOverflow = true,
             ReadFully = false
         };

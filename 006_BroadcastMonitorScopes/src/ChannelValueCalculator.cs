@@ -45,16 +45,16 @@ internal sealed class ChannelValueCalculator
     internal static bool IsNativeYuv(PlotChannel channel)
         => channel is PlotChannel.Luma or PlotChannel.Cb or PlotChannel.Cr or PlotChannel.ChromaMagnitude;
     internal static bool IsExtrema(PlotChannel channel)
-        => channel is >= PlotChannel.Minimum and <= PlotChannel.Saturation;
+        => channel is >= PlotChannel.Minimum and <= PlotChannel.Chroma;
     internal static bool NeedsLinear(PlotChannel channel)
-        => channel == PlotChannel.CieY || channel is >= PlotChannel.LinearR and <= PlotChannel.LinearB;
+        => channel == PlotChannel.Y || channel is >= PlotChannel.LinearR and <= PlotChannel.LinearB;
     internal double Value(PlotChannel channel, VideoFrame frame, int x, int y, int red, int green, int blue)
     {
         if (channel is PlotChannel.R or PlotChannel.G or PlotChannel.B)
             return (channel == PlotChannel.R ? red : channel == PlotChannel.G ? green : blue) * inverseScale;
         if (IsExtrema(channel))
             return Extrema(channel, Math.Min(red, Math.Min(green, blue)), Math.Max(red, Math.Max(green, blue)));
-        if (channel == PlotChannel.CieY)
+        if (channel == PlotChannel.Y)
             return Transform.PlotLuminance(red, green, blue) / 32768.0;
         if (channel is >= PlotChannel.LinearR and <= PlotChannel.LinearB)
         {

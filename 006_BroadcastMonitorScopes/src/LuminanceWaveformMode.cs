@@ -19,7 +19,7 @@ public sealed class LuminanceWaveformMode : IWaveformMode
         Span<WaveformSample> destination)
     {
         ComponentReader.LinearLuminanceTraceNative(frame, x, y, out var level, out var scale);
-        destination[0] = new WaveformSample(level, scale, lane: 0);
+        destination[0] = new WaveformSample(level, scale, Lane: 0);
         return 1;
     }
 

@@ -39,6 +39,41 @@ internal sealed class RecorderVideoInput {
              checked(width * height * (Format == "gbrapf32le" ? 16 : Format == "gbrpf32le" ? 12 : 6));
   }
 
+  /// <summary>
+  /// The encoder pixel format for "auto": the captured layout when the encoder takes it,
+  /// otherwise the supported format that best keeps alpha (when the source has it), then bit
+  /// depth, then chroma resolution, earlier entries of the encoder's list winning ties. With no
+  /// list from the encoder, "auto" is kept and ffmpeg chooses.
+  /// </summary>
+  internal static string ChooseOutput(string captured, IReadOnlyList<string> supported, bool alpha) {
+    var candidates = supported.Where(format => format != "auto").ToArray();
+    if (candidates.Length == 0) return "auto";
+    if (candidates.Contains(captured)) return captured;
+    int depth = Depth(captured), chroma = Chroma(captured);
+    return candidates.Select((format, index) => (format, index, score:
+        (HasAlpha(format) == alpha ? 4 : 0) + (Depth(format) >= depth ? 2 : 0) + (Chroma(format) == chroma ? 1 : 0)))
+      .OrderByDescending(item => item.score).ThenBy(item => item.index).First().format;
+  }
+
+  internal static bool HasAlpha(string format) =>
+    format.StartsWith("yuva", StringComparison.Ordinal) || format.StartsWith("gbrap", StringComparison.Ordinal)
+    || format is "bgra" or "rgba" or "argb" or "abgr" or "ya8" or "ya16le" or "rgba64le" or "bgra64le";
+
+  /// <summary>Bits per component: "p10"/"p010"/"10le" give 10, "f32" gives 32, plain names 8.</summary>
+  internal static int Depth(string format) {
+    if (format.Contains("f32", StringComparison.Ordinal)) return 32;
+    if (format.Contains("64", StringComparison.Ordinal) || format.Contains("16", StringComparison.Ordinal)) return 16;
+    if (format.Contains("12", StringComparison.Ordinal)) return 12;
+    if (format.Contains("10", StringComparison.Ordinal) || format.Contains("210", StringComparison.Ordinal)) return 10;
+    return 8;
+  }
+
+  /// <summary>Chroma subsampling as 420, 422 or 444 (RGB counts as 444).</summary>
+  internal static int Chroma(string format) =>
+    format.Contains("420", StringComparison.Ordinal) || format.StartsWith("nv12", StringComparison.Ordinal) || format.StartsWith("p010", StringComparison.Ordinal) || format.StartsWith("p016", StringComparison.Ordinal) ? 420
+    : format.Contains("422", StringComparison.Ordinal) || format.StartsWith("p210", StringComparison.Ordinal) || format.StartsWith("uyvy", StringComparison.Ordinal) || format.StartsWith("yuyv", StringComparison.Ordinal) ? 422
+    : 444;
+
   internal void Pack(VideoFrame frame, byte[] destination) {
     // Only opens a measurement when collection is enabled; otherwise the default value is
     // completed harmlessly in finally.

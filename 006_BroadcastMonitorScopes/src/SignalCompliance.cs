@@ -87,11 +87,11 @@ public sealed class SignalComplianceHistory
     {
         lock (sync)
         {
-            // Any recorded issue outranks everything; Compliant needs every expected stream seen,
+            // Any recorded issue outranks everything; Pass needs every expected stream seen,
             // no incomplete reading since reset, and evidence from each stream's latest reading.
-            var status = issues.Count > 0 ? SignalComplianceStatus.NonCompliant :
+            var status = issues.Count > 0 ? SignalComplianceStatus.Fail :
                 latest.Count < expectedStreams || latest.Count == 0 ? SignalComplianceStatus.Waiting :
-                !incomplete && latest.Values.All(value => value.HasEvidence) ? SignalComplianceStatus.Compliant :
+                !incomplete && latest.Values.All(value => value.HasEvidence) ? SignalComplianceStatus.Pass :
                 SignalComplianceStatus.Unknown;
             return new(status,
                 latest.Values.Select(value => $"{value.Stream}: {value.Profile}").ToArray(),

@@ -2,7 +2,7 @@ using BroadcastMonitor.Core;
 
 namespace BroadcastMonitor.Scopes;
 
-public readonly record struct WaveformSample(int Level, int Scale, int Lane, int Weight = 1);
+public readonly record struct WaveformSample(int Level, int Scale, int Lane = 0, int Weight = 1);
 
 internal static class WaveformGridLabels
 {

@@ -20,7 +20,7 @@ internal readonly record struct WaveformReferenceLevels(int BitDepth, int Maximu
     private static bool IsLuma(IWaveformMode mode) => mode is LumaWaveformMode or ColorizedLumaWaveformMode;
 
     internal static bool Supports(IWaveformMode mode) =>
-        IsLuma(mode) || mode is RgbParadeWaveformMode or YrgbParadeWaveformMode || mode is ComponentWaveformMode { Channel: PlotChannel.Red or PlotChannel.Green or PlotChannel.Blue };
+        IsLuma(mode) || mode is RgbParadeWaveformMode or YrgbParadeWaveformMode || mode is ComponentWaveformMode { Channel: PlotChannel.R or PlotChannel.G or PlotChannel.B };
 
     internal static WaveformReferenceLevels Resolve(VideoFrame frame, IWaveformMode mode, WaveformRange selection)
     {
