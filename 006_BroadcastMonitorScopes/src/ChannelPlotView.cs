@@ -230,24 +230,24 @@ internal sealed class ChannelPlotView : RealtimeScopeView, IScopeControls
                 DrawReferences(width, height, zoom, panX, panY);
             }
             SetAnalysisTrace(output, frame, new GpuTraceSettings(
-                missing: false,
-                outOfGamut: false,
-                graticule: colorTrace && !comparisonRender,
-                waveformLuminance: false,
-                falseColor: false,
+                false,
+                false,
+                colorTrace && !comparisonRender,
+                false,
+                false,
                 nativeResolution,
                 zoom,
                 WhiteTrace ? 100 : traceIntensity,
-                channelGridLines: true,
-                reversedWaveform: false,
-                persistencePercent: persistence.Percent,
-                persistenceEpoch: PersistenceEpoch,
-                persistenceSpace: 0,
-                traceWidth: WhiteTrace ? 1.0 : traceWidth.Value,
-                harmonicHue: 0,
-                panY: panY,
-                harmonicRotation: -1,
-                panX: panX));
+                true,
+                false,
+                persistence.Percent,
+                PersistenceEpoch,
+                0,
+                WhiteTrace ? 1.0 : traceWidth.Value,
+                0,
+                panY,
+                -1,
+                panX));
             // The GPU applies persistence through its own epoch, so the CPU-side history is reset
             // so that it cannot blend stale frames if rendering falls back to the CPU.
             persistence.Reset();

@@ -465,8 +465,8 @@ namespace BroadcastMonitor.Scopes
                     false, ChannelValueCalculator.NeedsLinear(xChannel) || ChannelValueCalculator.NeedsLinear(yChannel), colorTrace, false, false, native,
                     1, WhiteTrace ? 100 : traceIntensity, false, false, persistence.Percent,
                     PersistenceEpoch, 0, WhiteTrace ? 1 : traceWidth.Value, 0, 0, -1, 0, false, 0, false,
-                    33, 67, (int)xChannel, (int)yChannel, lx: lx, ly: ly,
-                    hueBackground: -1));
+                    33, 67, (int)xChannel, (int)yChannel, ChannelLogX: lx, ChannelLogY: ly,
+                    VectorTraceColor: -1));
                 // The GPU path keeps its own persistence, so the CPU history is reset to avoid
                 // showing stale frames once the view falls back to CPU.
                 persistence.Reset();

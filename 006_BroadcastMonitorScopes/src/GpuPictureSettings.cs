@@ -5,7 +5,7 @@ namespace BroadcastMonitor.Scopes;
 /// default instance zeroes all fields, giving HueEnd 0, DetailStrength 0 and PeakingColor 0 rather
 /// than the parameter defaults below.
 /// </summary>
-internal readonly record struct GpuPictureSettings(
+internal record struct GpuPictureSettings(
     VideoChannelView Channel,
     bool Grayscale,
     bool High,

@@ -8,7 +8,7 @@ namespace BroadcastMonitor.Scopes;
 /// a parameter changes equality. Defaults keep ShadowSplit 33 below HighlightSplit 67; XChannel,
 /// YChannel, ChromaticityGamut and VectorTraceColor default to -1.
 /// </summary>
-internal readonly record struct GpuTraceSettings(
+internal record struct GpuTraceSettings(
     bool Vector,
     bool LinearLight,
     bool Colored,

@@ -282,7 +282,7 @@ internal static class PictureTransparency
             Avx2.ShiftRightLogical(value, 8), 8);
 }
 
-internal readonly record struct PictureViewport(double Zoom = 1, double CenterX = .5, double CenterY = .5)
+internal record struct PictureViewport(double Zoom = 1, double CenterX = .5, double CenterY = .5)
 {
     internal static PictureViewport Fit => new(1, .5, .5);
     internal static PictureViewport UpperThird => new(2, .5, 1.0 / 3);

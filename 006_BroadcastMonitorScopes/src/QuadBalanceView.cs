@@ -267,17 +267,17 @@ internal sealed class QuadBalanceView : RealtimeScopeView, IScopeControls
             // Comparisons without decorations get none.
             if (!comparisonRender || comparisonDecorations)
                 DrawReferences(pixels, size, frame.ColorSpace);
-            SetAnalysisTrace(result, frame, new GpuTraceSettings(VectorOverlay: false, Graticule: false,
-                SourceColor: colorTrace && (!comparisonRender || comparisonDisplay is ComparisonDisplay.Mix or ComparisonDisplay.Difference or ComparisonDisplay.Split),
-                ChannelDrive: false, RgbChannels: false, TargetResolution: native, Weight: 1,
-                Intensity: WhiteTrace ? 100 : traceIntensity, DensityMode: gpuDensity, TargetRatioLocked: false,
-                PersistencePercent: persistence.Percent, PersistenceEpoch,
-                Smearing: 0, WideWidth: WhiteTrace ? 1.0 : traceWidth.Value, ExpandWidth: 0, ExpandSpread: 0,
-                ColorMonitor: -1, Dispersion: 0, PointMode: false, BlueOrange: 0,
-                FinerRendering: false, FinerSoftness: 33, FinerStructure: 67,
-                HistoryWindow: -1, TelestrationOpacity: -1, SuppressLiveDensity: true,
-                QuadChannels: quadrantColors,
-                QuadRotate: EffectiveRotation));
+            SetAnalysisTrace(result, frame, new GpuTraceSettings(false, false,
+                colorTrace && (!comparisonRender || comparisonDisplay is ComparisonDisplay.Mix or ComparisonDisplay.Difference or ComparisonDisplay.Split),
+                false, false, native, 1,
+                WhiteTrace ? 100 : traceIntensity, gpuDensity, false,
+                persistence.Percent, PersistenceEpoch,
+                0, WhiteTrace ? 1.0 : traceWidth.Value, 0, 0,
+                -1, 0, false, 0,
+                false, 33, 67,
+                -1, -1, QuadBalance: true,
+                QuadChannelColors: quadrantColors,
+                QuadRotate45: EffectiveRotation));
             // Persistence is passed to the GPU settings, so the CPU persistence history is dropped
             // to avoid stale trails when falling back.
             persistence.Reset();

@@ -1,6 +1,6 @@
 namespace BroadcastMonitor.Scopes;
 
-internal readonly record struct ScopeColorInspection(
+internal record struct ScopeColorInspection(
     bool Monochrome = false,
     bool Invert = false,
     bool WhiteTrace = false)

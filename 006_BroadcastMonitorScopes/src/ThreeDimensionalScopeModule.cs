@@ -4,7 +4,7 @@ using BroadcastMonitor.Core;
 
 namespace BroadcastMonitor.Scopes;
 
-internal readonly record struct VolumePoint(double X, double Y, double Z);
+internal record struct VolumePoint(double X, double Y, double Z);
 internal readonly record struct ProjectedVolumePoint(double X, double Y, double Depth);
 internal readonly record struct VolumeTriangle(VolumePoint A, VolumePoint B, VolumePoint C);
 internal readonly record struct VolumeEdge(VolumePoint A, VolumePoint B);

@@ -637,12 +637,12 @@ internal sealed partial class ThreeDimensionalScopeView : RealtimeScopeView, ISc
         }
         if (useGpu)
             SetAnalysisTrace(result, frame,
-                new GpuTraceSettings(ColorOnly: false, Luma: false, IncludeRed: true,
-                    IncludeGreen: false, IncludeBlue: false, Outside709: false, Gain: 1,
-                    TraceIntensityPercent: traceIntensity,
-                    TraceObeys709: false, ColorMapEnabled: false,
-                    ColorMapHistogram: 0, ColorMapRevision: 0, ColorMapBins: 0,
-                    TraceWidthPercent: traceWidth.Value,
+                new GpuTraceSettings(false, false, true,
+                    false, false, false, 1,
+                    traceIntensity,
+                    false, false,
+                    0, 0, 0,
+                    traceWidth.Value,
                     WhiteTrace: WhiteTrace,
                     Volume: new GpuVolumeSettings(selectedMode, cameraYaw, cameraPitch,
                         zoom, lineTrace, showGamutBoundary)));
