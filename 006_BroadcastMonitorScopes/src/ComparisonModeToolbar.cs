@@ -203,7 +203,7 @@ internal sealed class ComparisonModeToolbar : WrapPanel
             var (first, second, mix) = mode switch
             {
                 ComparisonDisplay.AmberBlue or ComparisonDisplay.RoseTeal =>
-                    (ComparisonRaster.PaletteBrushes(mode).First, ComparisonRaster.PaletteBrushes(mode).Second, Brushes.White),
+                    (ComparisonRaster.PaletteBrushes(mode).Primary, ComparisonRaster.PaletteBrushes(mode).Complement, (Brush)Brushes.White),
                 ComparisonDisplay.GreenMagenta => (Brushes.Lime, Brushes.Magenta, Brushes.White),
                 ComparisonDisplay.BlueYellow => yellowFirst ? (Brushes.Yellow, Brushes.Blue, Brushes.White) : (Brushes.Blue, Brushes.Yellow, Brushes.White),
                 ComparisonDisplay.RedCyan => (Brushes.Red, Brushes.Cyan, Brushes.White),

@@ -9,11 +9,11 @@ static class ComparisonRasterSimd
         int count, ComparisonDisplay display, bool whiteTrace)
     {
         // Returns how many leading pixels were composited, always a multiple of the vector width;
-        // the caller finishes the rest. The unsigned subtraction matches DifferenceHighlight,
+        // the caller finishes the rest. The unsigned subtraction matches Difference,
         // SideBySide and the enum value right after each, so those modes get 0.
         if (!Vector.IsHardwareAccelerated
             || count < Vector<uint>.Count
-            || (uint)display - (uint)ComparisonDisplay.DifferenceHighlight <= 1
+            || (uint)display - (uint)ComparisonDisplay.Difference <= 1
             || (uint)display - (uint)ComparisonDisplay.SideBySide <= 1)
         {
             return 0;
@@ -27,7 +27,7 @@ static class ComparisonRasterSimd
         var alpha = new Vector<uint>(0xFF000000U);
         var color = new Vector<uint>(0xFFFFFFU);
         var palette = display is ComparisonDisplay.AmberBlue or ComparisonDisplay.RoseTeal
-            ? ComparisonRaster.Palette(display).Base
+            ? ComparisonRaster.Palette(display).Primary
             : default;
         int index = 0;
         for (; index <= count - Vector<uint>.Count; index += Vector<uint>.Count)
@@ -43,7 +43,7 @@ static class ComparisonRasterSimd
                 // opaque black; the alpha bit pattern comes from the OR.
                 composited = ~Vector.Equals((left | right) & color, Vector<uint>.Zero) | alpha;
             }
-            else if (display == ComparisonDisplay.Blend)
+            else if (display == ComparisonDisplay.Mix)
             {
                 // Per-byte rounded-up average of both pixels. Masking with 0xFE stops the shift
                 // carrying a bit into the next channel. Example: 10 and 13 give (15) - (6 >> 1) =

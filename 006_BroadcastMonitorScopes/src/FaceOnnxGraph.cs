@@ -63,7 +63,7 @@ static class FaceOnnxGraph
   return Write(fields);
  }
 
- internal readonly record struct Field(int Number, int Wire, ReadOnlyMemory<byte> Value, ulong Integer);
+ internal record struct Field(int Number, int Wire, ReadOnlyMemory<byte> Value, ulong Integer = 0);
 
  internal static Field[] Read(ReadOnlyMemory<byte> message)
  {

@@ -259,8 +259,8 @@ internal sealed class GpuBitmapPresenter : PhysicalDrawingSurface
         if (split == default) split = new(0.5, 0.5, true, false, false, false, false, false);
         var settings = new GpuPictureSettings(channel, false, false, false, false,
             100, 0, 65, 75, false, 200, 2, true,
-            (!ComparisonRaster.SourceChannels(display) && display is not (ComparisonDisplay.SideBySide or ComparisonDisplay.Wipe
-                or ComparisonDisplay.Checkerboard or ComparisonDisplay.Butterfly or ComparisonDisplay.Blend or ComparisonDisplay.Toggle))
+            (!ComparisonRaster.SourceChannels(display) && display is not (ComparisonDisplay.SideBySide or ComparisonDisplay.Split
+                or ComparisonDisplay.Source1 or ComparisonDisplay.Source2 or ComparisonDisplay.Mix))
             || channel == VideoChannelView.Luma,
             canvas, width, height);
         // Picture processing needs feature level 11_0. It can be turned off with the environment
