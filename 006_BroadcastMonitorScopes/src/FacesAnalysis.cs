@@ -20,7 +20,7 @@ internal static class FacesAnalysis
     ];
 
     internal static bool IsSkinPatch(FaceDetection face, double x, double y, bool includeForehead = true) =>
-        IsSkinPatch(face, x, y, includeForehead ? FaceSkinRegion.Interior : FaceSkinRegion.LeftCheek | FaceSkinRegion.RightCheek);
+        IsSkinPatch(face, x, y, includeForehead ? FaceSkinRegion.All : FaceSkinRegion.LeftCheek | FaceSkinRegion.RightCheek);
 
     internal static bool IsSkinPatch(FaceDetection face, double x, double y, FaceSkinRegion selected) =>
         (SkinRegion(face, x, y) & selected) != 0;
@@ -410,7 +410,7 @@ internal static class FacesAnalysis
                 // it is flagged for checking.
                 hue = last - first > targets.HueHigh - targets.HueLow ? FaceAdjustment.Check
                     : first < targets.HueLow ? FaceAdjustment.Decrease
-                    : last > targets.HueHigh ? FaceAdjustment.Increase : FaceAdjustment.Hold;
+                    : last > targets.HueHigh ? FaceAdjustment.Increase : FaceAdjustment.Okay;
             }
         }
         var exposure = FaceAdjustment.Waiting;
@@ -418,7 +418,7 @@ internal static class FacesAnalysis
         bool shadowLimited = scene is { Exposure.Median: < 10, NearBlackPercent: >= 10 };
         if (measured.Length == 0) exposure = clipLimited && shadowLimited ? FaceAdjustment.Check :
             clipLimited ? FaceAdjustment.Decrease : shadowLimited ? FaceAdjustment.Increase :
-            scene is null ? FaceAdjustment.Waiting : FaceAdjustment.Hold;
+            scene is null ? FaceAdjustment.Waiting : FaceAdjustment.Okay;
         else
         {
             double first = measured.Min(face => face.Exposure.Median);
@@ -434,7 +434,7 @@ internal static class FacesAnalysis
                     (scene is not null && (first <= 0 || scene.High99 * targets.ExposureLow / first > 95)))
                 || (lower && scene is { NearBlackPercent: >= 10 })
                 ? FaceAdjustment.Check :
-                lift ? FaceAdjustment.Increase : lower ? FaceAdjustment.Decrease : FaceAdjustment.Hold;
+                lift ? FaceAdjustment.Increase : lower ? FaceAdjustment.Decrease : FaceAdjustment.Okay;
         }
         double Distance(double hue)
         {
@@ -444,7 +444,7 @@ internal static class FacesAnalysis
         // A cast is trusted only when its P10–P90 spread is within 0.06; a median beyond ±0.025
         // suggests a temperature change.
         var temperature = scene is { TemperatureCast: { } cast } && cast.High - cast.Low <= 0.06
-            ? cast.Median > 0.025 ? FaceAdjustment.Increase : cast.Median < -0.025 ? FaceAdjustment.Decrease : FaceAdjustment.Hold
+            ? cast.Median > 0.025 ? FaceAdjustment.Increase : cast.Median < -0.025 ? FaceAdjustment.Decrease : FaceAdjustment.Okay
             : scene is null ? FaceAdjustment.Waiting : FaceAdjustment.Check;
         if (temperature == FaceAdjustment.Increase || temperature == FaceAdjustment.Decrease)
         {
@@ -536,7 +536,7 @@ internal static class FacesAnalysis
         var mergedChroma = Combine(chroma, targets.SaturationLow, targets.SaturationHigh,
             "Brightness-compensated face chroma differs across the selected guide: natural complexion differences can explain this. Compare references before considering shared broadcast chroma or prosumer picture-profile saturation.", true);
         var merged = new FaceMeasurements(new(exposureAdjustment, measured.Min(face => face.Exposure.Low), worstHighlight),
-            mergedHue, mergedChroma, measured.Sum(face => face.Samples), FaceSkinRegion.Interior, false, null,
+            mergedHue, mergedChroma, measured.Sum(face => face.Samples), FaceSkinRegion.All, false, null,
             null, false, mergedChroma);
         string single = Recommend(merged, targets);
         // The "within guides" verdict is omitted once other advice exists, to avoid contradicting

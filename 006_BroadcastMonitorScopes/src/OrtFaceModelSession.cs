@@ -27,8 +27,8 @@ internal class OrtFaceModelSession : IFaceModelSession, IDisposable
   InferenceDevice device = null)
  {
   var created = device == null ? CreateSession(path, useNpu, adapt, profilePrefix) :
-   ProfiledModelSession.Open(new HardwareProfileModel("", path, width == 640 ? HardwareModelKind.Detection :
-   width == 112 ? HardwareModelKind.Alignment : HardwareModelKind.Embedding, [path]), device);
+   ProfiledModelSession.Open(new HardwareProfileModel("", path, width == 640 ? HardwareModelKind.YuNet :
+   width == 112 ? HardwareModelKind.SFace : HardwareModelKind.Landmarks, [path]), device);
   try
   {
    var metadata = created.InputMetadata.Single().Value;

@@ -96,7 +96,7 @@ internal sealed class PictureRegionHistory
                     // A label is carried only when it is confident (margin at least 32), differs
                     // from the current one, and has been carried fewer than MaximumAge times. This
                     // stops a stale label from persisting indefinitely.
-                    if (carried == PicturePersonRegion.None || carried == label || carriedAge >= MaximumAge
+                    if (carried == PicturePersonRegion.Background || carried == label || carriedAge >= MaximumAge
                         || old.Regions.Margin[source] < 32) continue;
                     // The copies are made lazily, so a frame with nothing carried returns the
                     // original regions unchanged.
@@ -118,7 +118,7 @@ internal sealed class PictureRegionHistory
 
     /// <summary>Unlabelled cells may take a carried label up to a higher margin than cells already labelled.</summary>
     internal static bool CanBorrow(PicturePersonRegion label, byte margin)
-        => margin <= (label == PicturePersonRegion.None ? 32 : 18);
+        => margin <= (label == PicturePersonRegion.Background ? 32 : 18);
 
     /// <summary>
     /// Finds the current image block back inside the previous luma image by a sum of absolute

@@ -28,7 +28,7 @@ internal sealed class PictureSkinGuide : IDisposable
     internal static PictureSkinGuide? For(VideoFrame frame, PictureSkinGuideMode mode,
         AutoSelectExperiment? model = null)
     {
-        if (mode == PictureSkinGuideMode.Off) return null;
+        if (mode == PictureSkinGuideMode.WholePicture) return null;
         // Only the exposed-skin mode uses a model, so other modes drop it and share a cache key
         // with model-free requests.
         if (mode != PictureSkinGuideMode.ExposedSkin) model = null;
@@ -85,7 +85,7 @@ internal sealed class PictureSkinGuide : IDisposable
                 // cells.
                 int centreX = Math.Min(width - 1, cellX * step + step / 2);
                 int centreY = Math.Min(height - 1, cellY * step + step / 2);
-                if (FacesAnalysis.SkinRegion(detection, centreX, centreY))
+                if (FacesAnalysis.SkinRegion(detection, centreX, centreY) != FaceSkinRegion.None)
                     effective[cellY * logicalWidth + cellX] = 1;
             }
         }

@@ -136,7 +136,7 @@ public static class ShotEvaluationMonitor
             using var slot = RealtimeScopeView.AnalysisRenderSlots.TryEnter();
             if (slot is null) { EvaluatorActivity.Current?.Record(EvaluatorConsumer.Shot, EvaluatorEvent.BusySkips); return; }
             EvaluatorActivity.Current?.Record(EvaluatorConsumer.Shot, EvaluatorEvent.Starts);
-            using var measured = OperationPerformanceCollector.Shared.Begin(new PerformanceWorkload("Shot evaluator", "CPU and shared analysis") { Stage = PerformanceStage.PresentationSnapshot });
+            using var measured = OperationPerformanceCollector.Shared.Begin(new PerformanceWorkload("Shot evaluator", "CPU and shared analysis", 0, 0, "") { Stage = PerformanceStage.PresentationSnapshot });
             var analysisRevision = Volatile.Read(ref revision);
             try
             {
@@ -197,7 +197,7 @@ public static class ShotEvaluationMonitor
                     // gathered for the previous shot.
                     if (sceneChanged) evidenceRevision++;
                     EvaluatorActivity.Current?.Record(EvaluatorConsumer.Shot, EvaluatorEvent.ProcessedFrames);
-                    EvaluatorActivity.Current?.Record(EvaluatorConsumer.Shot, analyzer.FullEvaluation ? EvaluatorEvent.FullEvaluations : EvaluatorEvent.PredictedUpdates);
+                    EvaluatorActivity.Current?.Record(EvaluatorConsumer.Shot, analyzer.FullEvaluation ? EvaluatorEvent.FullEvaluations : EvaluatorEvent.TemporalUpdates);
                     status = frame.IsAnalysisFrozen || requestedTransport.Item1 ? $"{(frame.IsAnalysisFrozen ? "Frozen selection" : "Paused source")} • static measurements{(analyzer.UsedSubjectSegmentation ? " • Sapiens2 skin / regions" : "")} • temporal evidence unavailable"
                         : $"{options.Style} • SDR Rec.709 • {(analyzer.UsedSubjectSegmentation ? "Sapiens2 skin / regions • " : "")}{(sceneChanged ? "New shot · evidence reset • " : "")}{analyzer.GraphicsMask.Coverage:P0} excluded";
                 }

@@ -68,7 +68,7 @@ internal static class ShotQualityChecks
         if (style is ShotStyle.Wide or ShotStyle.Creative)
             return new ShotResult("◇", $"Brightness gap {difference:0} IRE · judge in context", false, true);
         return difference < 10
-            ? new ShotResult(style == ShotStyle.Graphics_Overlays ? "◇" : "!", style == ShotStyle.Graphics_Overlays ? "Similar brightness · add separation if subject emphasis is intended" : "Subject blends in · consider background / rim light", false, style == ShotStyle.Graphics_Overlays, style == ShotStyle.Graphics_Overlays ? null : "Add rim light")
+            ? new ShotResult(style == ShotStyle.Presenter ? "◇" : "!", style == ShotStyle.Presenter ? "Similar brightness · add separation if subject emphasis is intended" : "Subject blends in · consider background / rim light", false, style == ShotStyle.Presenter, style == ShotStyle.Presenter ? null : "Add rim light")
             : new ShotResult("☑", $"Brightness separation · {difference:0} IRE", true, false);
     }
     internal static ShotResult StyleConsistency(ShotTemporalReading temporal, bool focusHunting, ShotStyle style)

@@ -116,8 +116,8 @@ internal sealed class ShotSubjectSegmentation
 				FacesAnalysis.Range(exposures[category]),
 				hues[category].Count >= 16 ? FacesAnalysis.HueRange(hues[category]) : null,
 				saturations[category].Count >= 16 ? FacesAnalysis.Range(saturations[category]) : null,
-				exposures[category].Count, FaceSkinRegion.Native, false,
-				Chroma: chroma[category].Count >= 16 ? FacesAnalysis.Range(chroma[category]) : null))
+				exposures[category].Count, FaceSkinRegion.None, false,
+				ExposureNormalizedChroma: chroma[category].Count >= 16 ? FacesAnalysis.Range(chroma[category]) : null))
 			.ToArray();
 		ShotMask[] Masks(ShotMaskBuilder builder)
 			=> builder.Build() is { } mask ? new[] { mask } : Array.Empty<ShotMask>();

@@ -18,7 +18,7 @@ internal static class VectorscopeWhiteBalance
     {
         // Rebuilds an RGB triple from a chromaticity offset, inverts the gamut matrix with a
         // cofactor inverse, then re-encodes to Cb/Cr with this space's luma weights.
-        static double Angle(double deltaU, double deltaV)
+        double Angle(double deltaU, double deltaV)
         {
             var red = 1.5 * deltaU / .312213329959194 -
                 .2967450099642552 * deltaV / .09747716340420853;
@@ -27,8 +27,8 @@ internal static class VectorscopeWhiteBalance
             // BT.2020 uses its own primaries; every other supported space falls back to BT.709.
             var matrix = ChromaticityReference
                 .Matrix(space == VideoColorSpace.BT2020
-                    ? ChromaticityGamut.Bt2020
-                    : ChromaticityGamut.Bt709);
+                    ? ChromaticityGamut.Rec2020
+                    : ChromaticityGamut.Rec709);
             // A cofactor expansion of the row-major 3×3 matrix; a zero determinant would make the
             // inverse undefined.
             var determinant = matrix[0] * (matrix[4] * matrix[8] - matrix[5] * matrix[7]) -
