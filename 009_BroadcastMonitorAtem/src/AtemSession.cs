@@ -1,6 +1,7 @@
-using Core=BroadcastMonitor.Core.Switching;
 using System.Collections.Concurrent;using System.Runtime.InteropServices;using System.Threading.Channels;
 namespace BroadcastMonitor.Atem;
+// Inside the namespace, so the alias is found before the namespace BroadcastMonitor.Core.
+using Core=BroadcastMonitor.Core.Switching;
 /// <summary>
 /// All SDK calls and state reads run on one background worker thread; callers only queue commands
 /// and await their tasks, so native calls never overlap.
@@ -27,8 +28,8 @@ public sealed class AtemSession:Core.ISwitcherSession,IAsyncDisposable,Core.ISwi
 /// </summary>
 AtemSession(string address,Func<Action<bool>,IAtemConnection> factory){state=Core.SwitcherState.Empty(address);this.factory=factory;
 // The worker is a background MTA thread, so it never keeps the process alive and the native
-// interfaces are used from a multithreaded apartment.
-worker=new Thread(Run){IsBackground=true,Name="ATEM SDK control"};worker.SetApartmentState(ApartmentState.MTA);Core.SwitcherState initial=state;_=Task.Run(()=>NotifySubscribersAsync(initial));worker.Start();}
+// interfaces are used from a multithreaded apartment. Apartments exist only on Windows.
+worker=new Thread(Run){IsBackground=true,Name="ATEM SDK control"};if(OperatingSystem.IsWindows())worker.SetApartmentState(ApartmentState.MTA);Core.SwitcherState initial=state;_=Task.Run(()=>NotifySubscribersAsync(initial));worker.Start();}
 public static Task<AtemSession> ConnectAsync(string address,CancellationToken cancellationToken=default)
 =>ConnectAsync(address,changed=>AtemConnection.Connect(address,changed),cancellationToken);
 internal static async Task<AtemSession> ConnectAsync(string address,Func<Action<bool>,IAtemConnection> factory,CancellationToken cancellationToken=default)

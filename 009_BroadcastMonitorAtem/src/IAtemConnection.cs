@@ -1,5 +1,6 @@
-using Core=BroadcastMonitor.Core.Switching;
 namespace BroadcastMonitor.Atem;
+// Inside the namespace, so the alias is found before the namespace BroadcastMonitor.Core.
+using Core=BroadcastMonitor.Core.Switching;
 /// <summary>
 /// All members are called only from the session's worker thread.
 /// </summary>

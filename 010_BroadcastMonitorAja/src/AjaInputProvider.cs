@@ -2,7 +2,7 @@ using BroadcastMonitor.Core;
 
 namespace BroadcastMonitor.Aja;
 
-public sealed class AjaInputProvider : IIndependentInputDiscovery
+public sealed class AjaInputProvider : IIndependentInputDiscovery, IVideoInputProviderStatus
 {
     private readonly IAjaApi _api;
     public AjaInputProvider() : this(AjaNative.Instance) { }

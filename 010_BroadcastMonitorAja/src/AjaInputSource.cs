@@ -78,14 +78,14 @@ internal sealed class AjaInputSource(IAjaApi api, AjaPort port, VideoInputDescri
                     var mode = frame.Mode.ToVideoMode();
                     uint bytes = frame.VideoBytes;
                     // Heights up to 576 are treated as standard definition and tagged Rec.601,
-                    // larger rasters Rec.709; the rented frame is released after the handlers
-                    // return, so handlers must copy what they keep.
-                    using var captured = VideoFrame.Rent((int)bytes, mode.Width, mode.Height, frame.Mode.RowBytes, VideoPixelFormat.Pixvid10Bit422,
+                    // larger rasters Rec.709; the handler owns the rented frame, which is released
+                    // here only when nobody listens.
+                    var captured = VideoFrame.Rent((int)bytes, mode.Width, mode.Height, frame.Mode.RowBytes, VideoPixelFormat.Pixvid10Bit422,
                         ++_sequence, timer.Elapsed, true, mode.Height <= 576 ? VideoColorSpace.Rec601 : VideoColorSpace.Rec709, VideoTransferFunction.Sdr,
                         averageFrameRate: mode.FramesPerSecond);
                     video.AsSpan(0, captured.Length).CopyTo(captured.WritablePixels);
                     SetStatus(VideoInputState.Running, $"AJA · {mode.DisplayName} · 10-bit YUV · dropped {frame.Dropped}");
-                    FrameArrived?.Invoke(captured);
+                    if (FrameArrived is { } frames) frames(captured); else captured.Dispose();
                     if (frame.AudioBytes > 0)
                     {
                         // Audio arrives as interleaved 32-bit signed samples; dividing by 2^31

@@ -352,7 +352,7 @@ internal sealed partial class DeckLinkInputSource :
             // released.
             var audio = captureSettings.AudioBits == 16
                 ? DeckLinkCaptureSettings.CopyPcm16(new ReadOnlySpan<short>((void*)bytes, count), channels)
-                : AudioPacket.FromPcm32(new ReadOnlySpan<int>((void*)bytes, count), channels);
+                : AudioPacket.FromPcm32(new ReadOnlySpan<int>((void*)bytes, count), channels, 48000);
             try
             {
                 // The packet time is requested in TimeSpan ticks, so it converts directly. When it
@@ -719,8 +719,8 @@ internal sealed partial class DeckLinkInputSource :
         if (Interlocked.CompareExchange(ref restartWorkerRunning, 1, 0) != 0) return;
         var worker = new Thread(RestartWorker) { IsBackground = true, Name = $"DeckLink format restart ({Descriptor.DisplayName})" };
         // An MTA thread lets the SDK's COM objects be called here without marshalling to another
-        // apartment.
-        worker.SetApartmentState(ApartmentState.MTA);
+        // apartment. Apartments exist only on Windows.
+        if (OperatingSystem.IsWindows()) worker.SetApartmentState(ApartmentState.MTA);
         worker.Start();
     }
 

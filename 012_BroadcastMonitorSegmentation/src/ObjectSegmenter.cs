@@ -8,6 +8,12 @@ public readonly record struct ObjectSelectionPrompt(
     int Y,
     ObjectSelectionOperation Operation = ObjectSelectionOperation.Replace);
 
+/// <summary>One prompt for one frozen slot (0 or 1) of a frozen selection.</summary>
+public readonly record struct ObjectSelectionEdit(int Slot, ObjectSelectionPrompt Prompt);
+
+/// <summary>One image-space point of a brush stroke.</summary>
+public readonly record struct ObjectSelectionPoint(int X, int Y);
+
 public enum ObjectSelectionOperation
 {
     Replace,

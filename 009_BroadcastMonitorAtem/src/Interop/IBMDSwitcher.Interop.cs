@@ -7,7 +7,7 @@ namespace BroadcastMonitor.Atem.Interop;
  [ComImport][InterfaceType(ComInterfaceType.InterfaceIsIUnknown)][Guid("00E7C247-9504-452b-AC97-F56EC3A180DE")]
  public interface IBMDSwitcher
  {
-   void GetProductName([MarshalAs(UnmanagedType.BStr)] out string productName);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetProductName([MarshalAs(UnmanagedType.BStr)] out string productName);
    void GetVideoMode(out int videoMode);
    void SetVideoMode(int videoMode);
    void DoesSupportVideoMode(int videoMode, [MarshalAs(UnmanagedType.Bool)] out bool supported);
@@ -29,7 +29,7 @@ namespace BroadcastMonitor.Atem.Interop;
    void GetTimeCodeLocked([MarshalAs(UnmanagedType.Bool)] out bool timeCodeLocked);
    void GetTimeCodeMode(out int timeCodeMode);
    void SetTimeCodeMode(int timeCodeMode);
-   void GetAreOutputsConfigurable([MarshalAs(UnmanagedType.Bool)] out bool configurable);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetAreOutputsConfigurable([MarshalAs(UnmanagedType.Bool)] out bool configurable);
    void GetSuperSourceCascade([MarshalAs(UnmanagedType.Bool)] out bool cascade);
    void SetSuperSourceCascade([MarshalAs(UnmanagedType.Bool)] bool cascade);
    void SuspendStreaming(uint durationMs);
@@ -69,23 +69,23 @@ namespace BroadcastMonitor.Atem.Interop;
  [ComImport][InterfaceType(ComInterfaceType.InterfaceIsIUnknown)][Guid("0B182DF9-3732-4B1C-921B-C3B914AD441F")]
  public interface IBMDSwitcherInput
  {
-   void GetPortType(out int type);
-   void GetInputAvailability(out int availability);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetPortType(out int type);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetInputAvailability(out int availability);
    void SetShortName([MarshalAs(UnmanagedType.BStr)] string name);
-   void GetShortName([MarshalAs(UnmanagedType.BStr)] out string name);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetShortName([MarshalAs(UnmanagedType.BStr)] out string name);
    void SetLongName([MarshalAs(UnmanagedType.BStr)] string name);
-   void GetLongName([MarshalAs(UnmanagedType.BStr)] out string name);
-   void AreNamesDefault([MarshalAs(UnmanagedType.Bool)] out bool isDefault);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetLongName([MarshalAs(UnmanagedType.BStr)] out string name);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int AreNamesDefault([MarshalAs(UnmanagedType.Bool)] out bool isDefault);
    void ResetNames();
-   void IsProgramTallied([MarshalAs(UnmanagedType.Bool)] out bool isTallied);
-   void IsPreviewTallied([MarshalAs(UnmanagedType.Bool)] out bool isTallied);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int IsProgramTallied([MarshalAs(UnmanagedType.Bool)] out bool isTallied);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int IsPreviewTallied([MarshalAs(UnmanagedType.Bool)] out bool isTallied);
    /// <summary>
    /// The result is a flag set of connectors; SetCurrentExternalPortType takes exactly one of those
    /// flags.
    /// </summary>
-   void GetAvailableExternalPortTypes(out int types);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetAvailableExternalPortTypes(out int types);
    void SetCurrentExternalPortType(int value);
-   void GetCurrentExternalPortType(out int value);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetCurrentExternalPortType(out int value);
    /// <summary>
    /// Input IDs are 64-bit and are the same IDs used as sources for aux, program and preview.
    /// </summary>
@@ -96,9 +96,9 @@ namespace BroadcastMonitor.Atem.Interop;
  [ComImport][InterfaceType(ComInterfaceType.InterfaceIsIUnknown)][Guid("52C745A8-89B1-449A-A149-C43F5108DAE7")]
  public interface IBMDSwitcherInputAux
  {
-   void GetInputSource(out long input);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetInputSource(out long input);
    void SetInputSource(long input);
-   void GetInputAvailabilityMask(out int availabilityMask);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetInputAvailabilityMask(out int availabilityMask);
    void AddCallback(IBMDSwitcherInputAuxCallback callback);
    void RemoveCallback(IBMDSwitcherInputAuxCallback callback);
  }
@@ -131,9 +131,9 @@ namespace BroadcastMonitor.Atem.Interop;
  [ComImport][InterfaceType(ComInterfaceType.InterfaceIsIUnknown)][Guid("6604B7AD-A814-46B2-8C69-C1C38815419A")]
  public interface IBMDSwitcherMixEffectBlock
  {
-   void GetProgramInput(out long value);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetProgramInput(out long value);
    void SetProgramInput(long value);
-   void GetPreviewInput(out long value);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetPreviewInput(out long value);
    void SetPreviewInput(long value);
    void GetPreviewLive([MarshalAs(UnmanagedType.Bool)] out bool value);
    void GetPreviewTransition([MarshalAs(UnmanagedType.Bool)] out bool value);
@@ -152,7 +152,7 @@ namespace BroadcastMonitor.Atem.Interop;
    void SetFadeToBlackFullyBlack([MarshalAs(UnmanagedType.Bool)] bool value);
    void GetInFadeToBlack([MarshalAs(UnmanagedType.Bool)] out bool value);
    void GetFadeToBlackInTransition([MarshalAs(UnmanagedType.Bool)] out bool value);
-   void GetInputAvailabilityMask(out int value);
+   [MethodImpl(MethodImplOptions.PreserveSig)] int GetInputAvailabilityMask(out int value);
    void CreateIterator(ref Guid iid,out nint ppv);
    void AddCallback(IBMDSwitcherMixEffectBlockCallback callback);
    void RemoveCallback(IBMDSwitcherMixEffectBlockCallback callback);
