@@ -2,8 +2,8 @@
 // not served here. It declares only the interfaces, classes and enum members that
 // BroadcastMonitor.DeckLink calls, as plain managed types (no COM, no vtable layout). The classes
 // behave as on a machine without Desktop Video: creating one fails with "class not registered"
-// (REGDB_E_CLASSNOTREG), so discovery finds no device. Enum values are the SDK's four-character
-// codes where known; here they only need to be distinct, because no driver is reached.
+// (REGDB_E_CLASSNOTREG), so discovery finds no device. Enum values are written as four-character
+// codes in the SDK's manner; here they only need to be distinct, because no driver is reached.
 using System.Runtime.InteropServices;
 
 namespace DeckLinkAPI;
