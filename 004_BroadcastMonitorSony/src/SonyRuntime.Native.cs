@@ -21,5 +21,5 @@ internal struct SonyControlProperty {
 internal struct SonyBaseLookState { public ulong Revision; public uint Current, Readable; }
 internal struct SonyImage { public uint Length, Required, Frame; }
 
-internal enum SonyLutNameStatus { Waiting, Found, Unavailable, Missing, Ambiguous }
-internal enum SonyLutImportState { Waiting, Imported, InvalidName, Busy, StorageFull, InvalidSlot, InvalidFile, Rejected }
+internal enum SonyLutNameStatus { Pending, Found, Unavailable, Missing, Ambiguous }
+internal enum SonyLutImportState { Pending, Imported, InvalidName, Busy, StorageFull, InvalidSlot, InvalidFile, Rejected }
