@@ -134,7 +134,7 @@ internal sealed record CameraCaptureSettings(CameraCaptureMethod Method, CameraC
         // Anything that is not exactly three valid parts falls back to Auto capture, with the
         // whole string looked up as a DirectShow Id.
         if (parts.Length != 3 || !Enum.TryParse(parts[0], out CameraCaptureMethod method) || !Enum.IsDefined(method))
-            return new CameraCaptureSettings(CameraCaptureMethod.Auto, directShow.Find(saved!) ?? new(), new());
+            return new CameraCaptureSettings(CameraCaptureMethod.Automatic, directShow.Find(saved!) ?? new(), new());
         // An Id that is no longer offered resolves to Automatic instead of failing.
         return new CameraCaptureSettings(method, directShow.Find(parts[1]) ?? new(), mediaFoundation.Find(parts[2]) ?? new());
     }
@@ -143,5 +143,5 @@ internal sealed record CameraCaptureSettings(CameraCaptureMethod Method, CameraC
     /// itself.
     /// </summary>
     internal static IReadOnlyList<CameraCaptureMethod> Attempts(CameraCaptureMethod selected, IReadOnlyList<CameraCaptureMethod> available) =>
-        selected == CameraCaptureMethod.Auto ? available : [selected];
+        selected == CameraCaptureMethod.Automatic ? available : [selected];
 }

@@ -31,13 +31,13 @@ internal sealed class CameraDiagnosticObservation
         // snapshot. A non-positive width means no concrete format was configured.
         get { var delivered = Volatile.Read(in this.delivered); return delivered is null || delivered.Width <= 0 ? "" : $" Negotiated: {delivered.DisplayName}."; }
     }
-    internal void Opened() => Volatile.Write(ref stage, (int)CameraFailureStage.Opened);
+    internal void Opened() => Volatile.Write(ref stage, (int)CameraFailureStage.Format);
     internal void Configured(CameraCaptureRequest format)
     {
         // The format is published before the stage, so a reader that sees Configured can also see
         // the delivered format.
         Volatile.Write(ref delivered, format);
-        Volatile.Write(ref stage, (int)CameraFailureStage.Configured);
+        Volatile.Write(ref stage, (int)CameraFailureStage.Frames);
     }
     internal Task<string> Completion => completion.Task;
     internal void Observe(int width, int height, int fourCC, double negotiatedFps = 0)

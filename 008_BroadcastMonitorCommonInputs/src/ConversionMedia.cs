@@ -54,3 +54,25 @@ public sealed record FileConversionSettings(
     bool LutOutputsRec709 = false,
     ConversionAudio[] Audio = null,
     int VideoBitrateKbps = 0);
+
+/// <summary>One probed stream; text fields are "" and numbers 0 where ffprobe reports nothing.</summary>
+/// <param name="Index">Stream index in the file.</param>
+/// <param name="Type">"video", "audio" or another codec type.</param>
+/// <param name="FrameRate">Average frame rate as ffprobe writes it, such as "30000/1001".</param>
+/// <param name="Layout">Audio channel layout name, such as "5.1".</param>
+/// <param name="Transfer">Colour transfer name, such as "smpte2084".</param>
+/// <param name="Range">Colour range, "tv" or "pc".</param>
+public sealed record ConversionStream(
+    int Index,
+    string Type,
+    string Codec,
+    string PixelFormat,
+    int Width,
+    int Height,
+    string FrameRate,
+    string Layout,
+    int Channels,
+    string Language,
+    string FieldOrder,
+    string Transfer,
+    string Range);

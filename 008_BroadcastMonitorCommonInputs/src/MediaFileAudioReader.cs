@@ -126,7 +126,7 @@ internal sealed class MediaFileAudioReader : IMediaFileAudioReader
 
    public static bool IsDecoderFailure(Exception error) =>
       error is COMException or InvalidOperationException or NotSupportedException or ArgumentException
-         or IOException or Win32Exception;
+         or IOException or Win32Exception or DllNotFoundException;
 
    public void PublishUntil(TimeSpan fileTime, Action<AudioPacket> publish)
    {

@@ -252,8 +252,7 @@ public sealed class MediaInputProvider : IVideoInputProvider
                     : new OpenCvInputSource(descriptor, registration.Location,
                     loopFile: true, letterbox: true, decodeOptions: new(
                         registration.DecoderMode switch { FileVideoDecoderMode.Hardware => true,
-                            FileVideoDecoderMode.Software => false, _ => null },
-                        PreferHardware: true),
+                            FileVideoDecoderMode.Software => false, _ => null }),
                     decoderPolicyChanged: mode => UpdateDecoderMode(registration.Id, mode));
 
             // The looping flag passed to the constructor is overridden here for files, so
@@ -302,7 +301,7 @@ public sealed class MediaInputProvider : IVideoInputProvider
         // remembered.
         if (string.IsNullOrWhiteSpace(preferenceId))
             return new OpenCvInputSource(descriptor, camera.Index, camera.AudioDeviceId,
-                formats, mediaFoundationLink: camera.MediaFoundationLink, mediaFoundationFormats: mfFormats);
+                formats, mediaFoundationLink: camera.MediaFoundationLink, mfFormats: mfFormats);
         string? preferred;
         using (sync.EnterScope())
             if (!cameraFormatPreferences.TryGetValue(preferenceId, out preferred) &&

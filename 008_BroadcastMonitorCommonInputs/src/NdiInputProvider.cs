@@ -254,7 +254,7 @@ internal sealed class NdiInputSource(
         // Converts picture aspect to pixel aspect. For example, 16:9 at 1920x1080 gives 1.777… *
         // 1080 / 1920 = 1.0. A missing, non-finite or non-positive value falls back to square
         // pixels.
-        var pixelAspectRatio = source.PictureAspectRatio is double aspect && double.IsFinite(aspect) &&
+        var pixelAspectRatio = source.PictureAspectRatio is float aspect && double.IsFinite(aspect) &&
                                aspect > 0
             ? aspect * source.Height / source.Width
             : 1d;

@@ -473,8 +473,8 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
 
     private static double ReadPixelAspectRatio(VideoCapture source, double fallback = 1)
     {
-        double width = source.Get(VideoCaptureProperties.SarNum);
-        double height = source.Get(VideoCaptureProperties.SarDen);
+        double width = source.Get(VideoCaptureProperties.SARNum);
+        double height = source.Get(VideoCaptureProperties.SARDen);
         return double.IsFinite(width) && double.IsFinite(height) && width > 0 && height > 0
             ? width / height
             : fallback;

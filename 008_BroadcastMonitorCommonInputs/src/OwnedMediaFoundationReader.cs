@@ -94,7 +94,7 @@ private void RefreshFormat()
 
 public uint ChannelMask { get; private set; }
 public override WaveFormat WaveFormat => format; public override long Length => length;
-public override long Position => position;
+public override long Position { get => position; set => Seek(value); }
 public override int Read(byte[] buffer, int offset, int count) => Read(buffer.AsSpan(offset, count));
 /// <summary>
 /// The native reader is released on every path; the wrapped stream is disposed only from Dispose,
