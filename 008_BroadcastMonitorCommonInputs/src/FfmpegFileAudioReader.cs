@@ -43,7 +43,7 @@ internal sealed partial class FfmpegFileAudioReader : IMediaFileAudioReader
         try
         {
             var (tracks, duration) = Probe(executable, path, cancellationToken);
-            return track < 0 || track >= tracks ? null : new(executable, path, track, duration, cancellationToken);
+            return track < 0 || track >= tracks ? null : new FfmpegFileAudioReader(executable, path, track, duration, cancellationToken);
         }
         catch (Exception error) when (MediaFileAudioReader.IsDecoderFailure(error)) { return null; }
     }
