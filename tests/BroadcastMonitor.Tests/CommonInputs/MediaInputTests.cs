@@ -36,6 +36,54 @@ public sealed class MediaInputTests : IDisposable
         Assert.Equal(new byte[] { 10, 120, 250, 255 }, pixel);
     }
 
+    /// <summary>A 2×2 red PNG tagged with a matrix profile of sRGB primaries and linear curves.</summary>
+    private static byte[] LinearSrgbRedPng()
+    {
+        static byte[] Be(int value) => [(byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value];
+        static byte[] Xyz(double x, double y, double z) => [.. "XYZ "u8, 0, 0, 0, 0, .. Be((int)Math.Round(x * 65536)), .. Be((int)Math.Round(y * 65536)), .. Be((int)Math.Round(z * 65536))];
+        byte[] curve = [.. "curv"u8, 0, 0, 0, 0, 0, 0, 0, 0];
+        (string Tag, byte[] Body)[] tags = [("rXYZ", Xyz(0.4360747, 0.2225045, 0.0139322)), ("gXYZ", Xyz(0.3850649, 0.7168786, 0.0971045)),
+            ("bXYZ", Xyz(0.1430804, 0.0606169, 0.7141733)), ("rTRC", curve), ("gTRC", curve), ("bTRC", curve)];
+        var header = new byte[128];
+        "RGB XYZ "u8.CopyTo(header.AsSpan(16));
+        List<byte> table = [.. Be(tags.Length)], bodies = [];
+        foreach (var (tag, body) in tags)
+        {
+            table.AddRange([.. System.Text.Encoding.ASCII.GetBytes(tag), .. Be(132 + 12 * tags.Length + bodies.Count), .. Be(body.Length)]);
+            bodies.AddRange(body);
+        }
+        using var compressed = new MemoryStream();
+        using (var zlib = new System.IO.Compression.ZLibStream(compressed, System.IO.Compression.CompressionLevel.Optimal, true)) zlib.Write([.. header, .. table, .. bodies]);
+        using var image = new Mat(2, 2, MatType.CV_8UC3, new Scalar(0, 0, 255));
+        byte[] png = image.ImEncode(".png");
+        // The iCCP chunk goes right after IHDR (8-byte signature + 25-byte chunk).
+        byte[] typeAndData = [.. "iCCPtest"u8, 0, 0, .. compressed.ToArray()];
+        uint crc = uint.MaxValue;
+        foreach (byte value in typeAndData)
+        {
+            crc ^= value;
+            for (int bit = 0; bit < 8; bit++) crc = (crc >> 1) ^ ((crc & 1) != 0 ? 0xEDB88320u : 0);
+        }
+        return [.. png[..33], .. Be(typeAndData.Length - 4), .. typeAndData, .. Be((int)~crc), .. png[33..]];
+    }
+
+    [Fact]
+    public async Task EmbeddedProfileIsConvertedToDisplayP3()
+    {
+        string path = Path.Combine(folder, "tagged.png");
+        File.WriteAllBytes(path, LinearSrgbRedPng());
+        await using var source = await OpenAsync(new MediaInputProvider(), path);
+        var arrived = Completion<(VideoColorSpace, byte[])>();
+        source.FrameArrived += frame => { using (frame) arrived.TrySetResult((frame.ColorSpace, frame.Pixels[..4].ToArray())); };
+
+        await source.StartAsync();
+
+        // Linear sRGB red is (0.82, 0.03, 0.02) in linear Display P3, which the sRGB curve encodes as 234, 51, 35.
+        var (colorSpace, pixel) = await arrived.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(VideoColorSpace.DisplayP3, colorSpace);
+        Assert.Equal(new byte[] { 35, 51, 234, 255 }, pixel);
+    }
+
     [Fact]
     public async Task VideoFilePlaysAndLoops()
     {
