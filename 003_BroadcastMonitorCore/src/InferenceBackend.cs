@@ -8,5 +8,7 @@ public enum InferenceBackend
     /// </summary>
     Auto = 0,
     Cpu = 1,
-    IntelNpu = 2
+    IntelNpu = 2,
+    Cuda = 3,
+    AmdNpu = 4
 }

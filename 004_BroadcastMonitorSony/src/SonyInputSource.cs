@@ -117,7 +117,7 @@ internal sealed partial class SonyInputSource(ISonyApi api, SonyCameraInfo camer
             if (worker is not null) return;
             _settings.Validate(_camera);
             stop = new();
-            SetStatus(VideoInputState.Connecting, "Connecting Sony camera");
+            SetStatus(VideoInputState.Starting, "Connecting Sony camera");
             worker = Task.Run(() => CaptureAsync(stop.Token));
         }
         finally { lifecycle.Release(); }
@@ -160,10 +160,10 @@ internal sealed partial class SonyInputSource(ISonyApi api, SonyCameraInfo camer
             // Only a worker that has finished or failed is restarted here. A running worker picks
             // up the new quality through qualityRevision without a restart.
             if (worker is not null && (worker.IsCompleted ||
-                Status.State == VideoInputState.Failed))
+                Status.State == VideoInputState.Faulted))
             {
                 await StopCoreAsync().ConfigureAwait(false);
-                SetStatus(VideoInputState.Connecting, "Applying Sony monitoring quality");
+                SetStatus(VideoInputState.Starting, "Applying Sony monitoring quality");
                 stop = new();
                 worker = Task.Run(() => CaptureAsync(stop.Token));
             }
@@ -289,7 +289,7 @@ internal sealed partial class SonyInputSource(ISonyApi api, SonyCameraInfo camer
                                 now, received);
                         if (activeLevel != quality.Level)
                         {
-                            SetStatus(VideoInputState.Degraded,
+                            SetStatus(VideoInputState.Connected,
                                 $"Sony · switching to {SonyMonitoringFormats.LevelLabel(quality.Level)} · {quality.Reason}");
                             _api.SetQuality(handle, quality.Level);
                             activeLevel = quality.Level;
@@ -414,7 +414,7 @@ internal sealed partial class SonyInputSource(ISonyApi api, SonyCameraInfo camer
                                 throw new IOException("No new Sony live-view frames for 15 seconds. " +
                                     _api.DescribeConnection(handle) + " " + receiveHint);
                             if (gap > TimeSpan.FromSeconds(2))
-                                SetStatus(VideoInputState.Degraded,
+                                SetStatus(VideoInputState.Connected,
                                     string.IsNullOrEmpty(receiveHint)
                                         ? _api.DescribeConnection(handle)
                                         : receiveHint);
@@ -430,13 +430,13 @@ internal sealed partial class SonyInputSource(ISonyApi api, SonyCameraInfo camer
                     if (quality.Downgrade(formatException.Message,
                         Stopwatch.GetElapsedTime(started), received))
                     {
-                        SetStatus(VideoInputState.Degraded,
+                        SetStatus(VideoInputState.Connected,
                             "Sony Auto · " + quality.Reason + " · trying " +
                             SonyMonitoringFormats.LevelLabel(quality.Level));
                     }
                     else
                     {
-                        SetStatus(VideoInputState.Failed, formatException.Message);
+                        SetStatus(VideoInputState.Faulted, formatException.Message);
                         return;
                     }
                 }
@@ -447,22 +447,22 @@ internal sealed partial class SonyInputSource(ISonyApi api, SonyCameraInfo camer
                         receiveHint = await firewall.SuggestAsync(_camera.Address, _settings.LocalAddress,
                             port, Stopwatch.GetElapsedTime(started), token).ConfigureAwait(false);
                     }
-                    SetStatus(VideoInputState.Degraded, $"Sony: {receiveProblem.Message} {receiveHint} · retrying");
+                    SetStatus(VideoInputState.Connected, $"Sony: {receiveProblem.Message} {receiveHint} · retrying");
                 }
                 catch (SonyMonitoringConflictException localConflict)
                 {
                     receiveHint = "";
-                    SetStatus(VideoInputState.Degraded,
+                    SetStatus(VideoInputState.Connected,
                         "Sony: " + localConflict.Message + " · retrying");
                 }
                 catch (SonyConnectionRejectedException rejectedLane)
                 {
-                    SetStatus(VideoInputState.Failed, rejectedLane.Message);
+                    SetStatus(VideoInputState.Faulted, rejectedLane.Message);
                     return;
                 }
                 catch (Exception failure)
                 {
-                    SetStatus(VideoInputState.Degraded,
+                    SetStatus(VideoInputState.Connected,
                         "Sony: " + failure.Message + " · retrying");
                 }
                 finally
@@ -480,7 +480,7 @@ internal sealed partial class SonyInputSource(ISonyApi api, SonyCameraInfo camer
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
         catch (Exception exception)
         {
-            SetStatus(VideoInputState.Failed, "Sony: " + exception.Message);
+            SetStatus(VideoInputState.Faulted, "Sony: " + exception.Message);
         }
         finally
         {

@@ -121,24 +121,24 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
         if (packet.Payload.Length != format.PayloadBytes) throw new ArgumentException("Raster length differs from its descriptor.");
         var pixelFormat = format.PixelFormat switch
         {
-            Zenvarex.Transport.VideoFormats.Bgra8 => VideoPixelFormat.Bgra8,
-            Zenvarex.Transport.VideoFormats.Bgrx8 => VideoPixelFormat.Bgrx8,
-            Zenvarex.Transport.VideoFormats.Nv12 => VideoPixelFormat.Nv12,
-            Zenvarex.Transport.VideoFormats.Ayuv8 => VideoPixelFormat.Ayuv8,
-            Zenvarex.Transport.VideoFormats.V308 => VideoPixelFormat.V308,
-            Zenvarex.Transport.VideoFormats.V210 => VideoPixelFormat.V210,
+            Zenvarex.Transport.VideoFormats.Bgra8 => VideoPixelFormat.Rgb10,
+            Zenvarex.Transport.VideoFormats.Bgrx8 => VideoPixelFormat.BgraFloat,
+            Zenvarex.Transport.VideoFormats.Nv12 => VideoPixelFormat.Uyvy8,
+            Zenvarex.Transport.VideoFormats.Ayuv8 => VideoPixelFormat.V210,
+            Zenvarex.Transport.VideoFormats.V308 => VideoPixelFormat.Bgra16,
+            Zenvarex.Transport.VideoFormats.V210 => VideoPixelFormat.Bgra8,
             _ => throw new NotSupportedException("Unsupported ZENVAREX video pixel format.")
         };
-        var primaries = format.Primaries switch { "rec709" => VideoColorSpace.Rec709, "rec2020" => VideoColorSpace.Rec2020, "rec601_525" or "rec601_625" => VideoColorSpace.Rec601, _ => VideoColorSpace.UnknownRgb };
+        var primaries = format.Primaries switch { "rec709" => VideoColorSpace.Rec709, "rec2020" => VideoColorSpace.Rec2020, "rec601_525" or "rec601_625" => VideoColorSpace.Rec601, _ => VideoColorSpace.Unknown };
         // sRGB and linear are labelled Rec709 because the V210 path below rewrites those samples
         // into Rec.709. Other formats never reach that path, since EvaluateTrack rejects them.
-        var transfer = format.Transfer switch { "rec709" or "srgb" or "linear" => VideoTransferFunction.Rec709, "pq" => VideoTransferFunction.Pq, "hlg" => VideoTransferFunction.Hlg, _ => VideoTransferFunction.Unknown };
+        var transfer = format.Transfer switch { "rec709" or "srgb" or "linear" => VideoTransferFunction.Sdr, "pq" => VideoTransferFunction.Pq, "hlg" => VideoTransferFunction.Hlg, _ => VideoTransferFunction.Unknown };
         var frame = VideoFrame.Rent(packet.Payload.Length, format.Width, format.Height, format.Stride, pixelFormat, (long)packet.Sequence,
             Zenvarex.Transport.TransportClock.ToTimeSpan(packet.TimestampQpc), true, primaries, transfer, (double)format.PixelAspectNumerator/format.PixelAspectDenominator, metadata,
             (double)format.RateNumerator/format.RateDenominator, Zenvarex.Transport.TransportClock.ToTimeSpan(packet.TimestampQpc), format.Alpha);
         packet.Payload.CopyTo(frame.WritablePixels);
         // All other formats and transfers are returned with their samples untouched.
-        if (pixelFormat != VideoPixelFormat.V210 || format.Transfer is not ("srgb" or "linear")) return frame;
+        if (pixelFormat != VideoPixelFormat.Bgra8 || format.Transfer is not ("srgb" or "linear")) return frame;
         // Normalize the samples instead of labelling one transfer with another encoding.
         var transfer709 = format.Transfer == "srgb" ? SrgbTo709 : format.Transfer == "linear" ? LinearTo709 : null;
         if (transfer709 == null) return frame;
@@ -181,7 +181,7 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
         public event Action<AudioPacket>? AudioArrived;
         public event Action<VideoInputStatus>? StatusChanged;
         public async Task StartAsync(CancellationToken cancellationToken = default)
-        { await lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false); try { ObjectDisposedException.ThrowIf(disposed,this); if(worker!=null)return; stop=new(); SetStatus(VideoInputState.Connecting,"Connecting to ZENVAREX Transport…"); worker=Task.Run(()=>ReceiveAsync(stop.Token)); } finally { lifecycle.Release(); } }
+        { await lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false); try { ObjectDisposedException.ThrowIf(disposed,this); if(worker!=null)return; stop=new(); SetStatus(VideoInputState.Starting,"Connecting to ZENVAREX Transport…"); worker=Task.Run(()=>ReceiveAsync(stop.Token)); } finally { lifecycle.Release(); } }
         private async Task ReceiveAsync(CancellationToken token)
         {
             while (!token.IsCancellationRequested)
@@ -191,7 +191,7 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
                     // The source is looked up again on every attempt, so a source that disappears
                     // and returns with the same ID is picked up again.
                     var source=Zenvarex.Transport.TransportDiscovery.GetSources().FirstOrDefault(source=>source.SourceId==selection.SourceId&&source.IsAvailable);
-                    if(source==null){SetStatus(VideoInputState.WaitingForSignal,"ZENVAREX Transport source stopped; waiting for it to return.");await Task.Delay(1000,token).ConfigureAwait(false);continue;}
+                    if(source==null){SetStatus(VideoInputState.NoSignal,"ZENVAREX Transport source stopped; waiting for it to return.");await Task.Delay(1000,token).ConfigureAwait(false);continue;}
                     // Only the track IDs present in the selection are subscribed. An audio-only
                     // selection subscribes one track.
                     var ids=new[]{selection.VideoId,selection.AudioId}.Where(id=>id.HasValue).Select(id=>id!.Value).ToArray();
@@ -208,12 +208,12 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
                         // Pending packets are read and discarded while there is no signal, so
                         // stale frames are not delivered when the signal returns.
                         if(state is Zenvarex.Transport.SourceState.Error or Zenvarex.Transport.SourceState.Retired or Zenvarex.Transport.SourceState.Occluded)
-                        { foreach(var id in ids)connection.ReadAvailable(id); SetStatus(VideoInputState.WaitingForSignal,"ZENVAREX Transport source has no signal."); }
+                        { foreach(var id in ids)connection.ReadAvailable(id); SetStatus(VideoInputState.NoSignal,"ZENVAREX Transport source has no signal."); }
                         else foreach(var track in connection.Tracks){var tstate=track.State;
                             // Audio-track loss changes status only when there is no video.
                             // Otherwise video status takes precedence.
                             if(tstate is Zenvarex.Transport.SourceState.Error or Zenvarex.Transport.SourceState.Retired or Zenvarex.Transport.SourceState.Occluded)
-                            { connection.ReadAvailable(track.TrackId);if(track.Kind==TrackKind.Video||selection.VideoId==null)SetStatus(VideoInputState.WaitingForSignal,"ZENVAREX Transport track has no signal."); continue; }
+                            { connection.ReadAvailable(track.TrackId);if(track.Kind==TrackKind.Video||selection.VideoId==null)SetStatus(VideoInputState.NoSignal,"ZENVAREX Transport track has no signal."); continue; }
                             foreach(var packet in connection.ReadAvailable(track.TrackId))
                             if(track.Kind==TrackKind.Video)
                             {
@@ -221,9 +221,9 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
                                 // Descriptor JSON is rebuilt only when the generation changes, and
                                 // the same metadata object is shared by every frame in that
                                 // generation.
-                                if (packet.GenerationId!=generation){generation=packet.GenerationId;metadata=new(null,null,null,[new VideoAncillaryPacket(VideoAncillaryPacketKind.UnknownPackets,JsonSerializer.SerializeToUtf8Bytes(track with{Video=format}),"ZENVAREX Transport descriptor JSON")],null);}
+                                if (packet.GenerationId!=generation){generation=packet.GenerationId;metadata=new(null,null,null,[new VideoAncillaryPacket(VideoAncillaryPacketKind.VendorSpecific,JsonSerializer.SerializeToUtf8Bytes(track with{Video=format}),"ZENVAREX Transport descriptor JSON")],null);}
                                 var frame=CopyVideo(packet,format,metadata);
-                                SetStatus(VideoInputState.Receiving,"Receiving ZENVAREX Transport video; native precision and alpha retained");
+                                SetStatus(VideoInputState.Running,"Receiving ZENVAREX Transport video; native precision and alpha retained");
                                 // Without subscribers the rented frame is released here; otherwise
                                 // disposing it falls to the handlers.
                                 if(FrameArrived==null)frame.Dispose();else FrameArrived(frame);
@@ -231,18 +231,18 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
                             else
                             {
                                 AudioArrived?.Invoke(CopyAudio(packet,track.Audio!));
-                                if(selection.VideoId==null)SetStatus(VideoInputState.Receiving,"Receiving ZENVAREX Transport audio");
+                                if(selection.VideoId==null)SetStatus(VideoInputState.Running,"Receiving ZENVAREX Transport audio");
                             }
                         }
                         // Polling interval between reads. Cancellation here ends the loop through
                         // the OperationCanceledException filter.
                         await Task.Delay(10,token).ConfigureAwait(false);
                     }
-                    if(!token.IsCancellationRequested)SetStatus(VideoInputState.WaitingForSignal,"ZENVAREX Transport disconnected; waiting to reconnect.");
+                    if(!token.IsCancellationRequested)SetStatus(VideoInputState.NoSignal,"ZENVAREX Transport disconnected; waiting to reconnect.");
                 }
                 }
                 catch(OperationCanceledException)when(token.IsCancellationRequested){break;}
-                catch(Exception ex){if(!token.IsCancellationRequested)SetStatus(VideoInputState.WaitingForSignal,$"ZENVAREX Transport: {ex.Message}");}
+                catch(Exception ex){if(!token.IsCancellationRequested)SetStatus(VideoInputState.NoSignal,$"ZENVAREX Transport: {ex.Message}");}
                 // One-second back-off before reconnecting after a disconnect or an error.
                 try {await Task.Delay(1000,token).ConfigureAwait(false);}catch(OperationCanceledException){break;}
             }

@@ -307,7 +307,7 @@ public sealed class AncillarySnapshotView : Grid, IScopeView, IScopeControls
                 fields.Add(new(label + " format", caption.Format.ToString(), VideoAncillaryPacketKind.Caption, captionIdentity + ":format"));
                 fields.Add(new(label + " service", ((caption.ServiceNumber?.ToString() ?? "Unspecified")+" "+caption.Language).TrimEnd(), VideoAncillaryPacketKind.Caption, captionIdentity + ":service"));
                 fields.Add(new(label + " payload", Preview(caption.Payload), VideoAncillaryPacketKind.Caption, captionIdentity + ":payload"));
-                if (caption.Format == VideoCaptionFormat.Utf8)
+                if (caption.Format == VideoCaptionFormat.AudioTranscription)
                     fields.Add(new(label + " text", System.Text.Encoding.UTF8.GetString(caption.Payload.Span), VideoAncillaryPacketKind.Caption, captionIdentity + ":text"));
             }
             var current = new Dictionary<string, string>();
@@ -648,7 +648,7 @@ public sealed class AncillarySnapshotView : Grid, IScopeView, IScopeControls
     }
     private static void AppendSignalFields(List<Field> fields, VideoSignalMetadata signal)
     {
-        void Add(string key, string value) => fields.Add(new(key, value, VideoAncillaryPacketKind.SignalMetadata));
+        void Add(string key, string value) => fields.Add(new(key, value, VideoAncillaryPacketKind.SourceMetadata));
         Add("Capture dimensions", $"{signal.Width} × {signal.Height}");
         Add("Capture pixel format", signal.CapturePixelFormat ?? "Not reported");
         Add("Capture cadence", signal.FramesPerSecond > 0 ? signal.FramesPerSecond.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture) + " frames/s" : "Not reported");

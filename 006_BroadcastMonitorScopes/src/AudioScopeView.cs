@@ -368,7 +368,7 @@ public sealed unsafe partial class AudioScopeView : Grid, IScopeColorInspection,
 
     /// <summary>Creates the production audio scope view.</summary>
     public AudioScopeView()
-        : this(BroadcastMonitor.Core.ProductEdition.Paid)
+        : this(BroadcastMonitor.Core.ProductEdition.Syrono)
     {
     }
 }

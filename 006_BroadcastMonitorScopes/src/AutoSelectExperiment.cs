@@ -136,7 +136,7 @@ sealed class AutoSelectExperiment : IDisposable {
             ValidateOutputShape(profile, om.Dimensions, allowDynamic: true);
             // A blank warm-up frame runs one full inference so shape or provider failures surface
             // here, where the session is disposed, instead of on the first live frame.
-            using var warmup = VideoFrame.Rent(16, 2, 2, 8, VideoPixelFormat.Bgra32, 0, TimeSpan.Zero, true);
+            using var warmup = VideoFrame.Rent(16, 2, 2, 8, VideoPixelFormat.Bgra8, 0, TimeSpan.Zero, true);
             warmup.WritablePixels.Clear();
             Classify(warmup);
         }
@@ -154,7 +154,7 @@ sealed class AutoSelectExperiment : IDisposable {
             (long)Profile.Width * Profile.Height * sizeof(ushort) + (refineEdges ? (long)input.Width * input.Height / 4 : 0),
             source => {
                 try {
-                    using var bgra = VideoFrameConverter.Convert(source, VideoPixelFormat.Bgra32);
+                    using var bgra = VideoFrameConverter.Convert(source, VideoPixelFormat.Bgra8);
                     var regions = Classify(bgra);
                     return refineEdges && regions.Labels.Length > 0 ? PictureRegionEdges.Refine(bgra, regions) : regions;
                 } catch (Exception) {
@@ -172,7 +172,7 @@ sealed class AutoSelectExperiment : IDisposable {
         cancellation.ThrowIfCancellationRequested();
         using var faces = FacesDetector.Acquire(frame, false, EvaluatorConsumer.Other);
         if (faces.Value.Detections.Length == 0) return baseline;
-        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra32);
+        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8);
         return PicturePausedAccessory.Refine(frame, baseline, faces.Value.Detections,
             (crop, margin) => Classify(bgra, crop, margin, cancellation),
             cancellation, Profile.AccessoryBits, Profile.FaceBits);

@@ -212,7 +212,7 @@ internal sealed class ChannelPlotView : RealtimeScopeView, IScopeControls
         traceWidth.SetPlotSize(targetWidth, targetHeight);
         int width = Math.Max(1, targetWidth), height = Math.Max(1, targetHeight);
         var output = ScopeFrame.Rent(width, height, DisplayAspectRatio, frame.Sequence, frame.Timestamp, frame.HasSignal,
-            VideoColorSpace.Rec709Display, VideoTransferFunction.Gamma24);
+            VideoColorSpace.Rec709, VideoTransferFunction.Sdr);
         pixels = output.WritableBuffer;
         // The rented buffer may still hold an earlier frame, so it is cleared to black before
         // anything is drawn.
@@ -304,7 +304,7 @@ internal sealed class ChannelPlotView : RealtimeScopeView, IScopeControls
         ChannelPlotFixedProjection projection = new(transform.Scale, width, height, zoom, panX, panY);
         VideoPixelFormat format = frame.PixelFormat;
         VideoSampleMask? nativeMask = HasSampleMask ? frame.SampleMask : null;
-        bool floatRgb = format == VideoPixelFormat.Rgbf16Le;
+        bool floatRgb = format == VideoPixelFormat.BgraFloat;
         // The vectorized column path needs every column (step 1), SIMD support, and no view-level
         // mask. Float RGB also needs the native mask, if any, to be readable as RGB blocks; V210
         // needs no mask at all.

@@ -77,7 +77,7 @@ internal sealed class ChannelValueCalculator
         }
         // Packed YUV frames are read from their stored codes instead of the RGB arguments, so luma
         // and chroma reflect the sampled values directly.
-        if (frame.PixelFormat is VideoPixelFormat.Yuv422_8 or VideoPixelFormat.Yuv422_10)
+        if (frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             if (channel == PlotChannel.Luma)
                 return (PackedYuvReader.ReadLuma(frame, x, y) - black) * inverseLumaRange;
@@ -182,7 +182,7 @@ internal sealed class ChannelValueCalculator
         }
         if (IsNativeYuv(xc) && IsNativeYuv(yc))
         {
-            if (frame.PixelFormat is VideoPixelFormat.Yuv422_8 or VideoPixelFormat.Yuv422_10)
+            if (frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
             {
                 // A single packed read supplies both axes, avoiding a second fetch from the frame.
                 PackedYuvReader.Read(frame, x, y, out int yy, out int cbCode, out int crCode, out _);

@@ -453,7 +453,7 @@ namespace BroadcastMonitor.Scopes
             int size = Math.Max(1, Math.Min(Math.Min(targetWidth, targetHeight), useGpu ? 16384 : 512));
             int length = checked(size * size);
             ScopeFrame output = ScopeFrame.Rent(size, size, 1, frame.Sequence, frame.Timestamp,
-                frame.HasSignal, VideoColorSpace.Unspecified, VideoTransferFunction.Unspecified);
+                frame.HasSignal, VideoColorSpace.Unknown, VideoTransferFunction.Unknown);
             byte[] pixels = output.WritableBuffer;
             Array.Clear(pixels, 0, length * 4);
             bool lx = logarithmicX, ly = logarithmicY;
@@ -490,7 +490,7 @@ namespace BroadcastMonitor.Scopes
             bool excursions = HasExcursionRange(xc) || HasExcursionRange(yc);
             // Component axes keep the selected format's exact luma/chroma samples and decode no RGB at all.
             bool directYuv = !accumulateColor && ChannelValueCalculator.IsNativeYuv(xc) &&
-                ChannelValueCalculator.IsNativeYuv(yc) && frame.PixelFormat is VideoPixelFormat.Yuv422_8 or VideoPixelFormat.Yuv422_10;
+                ChannelValueCalculator.IsNativeYuv(yc) && frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
             VideoSampleMask? nativeMask = HasSampleMask ? frame.SampleMask : null;
             // Batching needs an interleaved format, SIMD support and no extra SampleMask. A native
             // mask is allowed only when its selected blocks match the frame.
@@ -549,7 +549,7 @@ namespace BroadcastMonitor.Scopes
                         void AddBatch(ReadOnlySpan<byte> source, int batchX, int batchY, uint lanes)
                         {
                             Vector256<int> r = default, g = default, b = default;
-                            if (frame.PixelFormat == VideoPixelFormat.PackedFloat16)
+                            if (frame.PixelFormat == VideoPixelFormat.BgraFloat)
                                 PackedRgbSimd.ReadFloatCodes(source, batchX, ref r, ref g, ref b);
                             else
                                 PackedRgbSimd.ReadBgra16Codes(source, batchX, ref r, ref g, ref b);
@@ -606,7 +606,7 @@ namespace BroadcastMonitor.Scopes
                         {
                             // 10-bit 4:2:2 is read in v210 groups of six pixels, so x/6 is the
                             // group index; other formats read eight pixels at a time.
-                            int lanes = frame.PixelFormat == VideoPixelFormat.Yuv422_10 ? 6 : 8;
+                            int lanes = frame.PixelFormat == VideoPixelFormat.V210 ? 6 : 8;
                             while (x <= frame.Width - lanes)
                             {
                                 Vector256<int> br, bg, bb;

@@ -19,8 +19,8 @@ internal static class ChromaticityReference
     public static ChromaticityGamut Resolve(ChromaticityGamut selected, VideoColorSpace source) =>
         selected != ChromaticityGamut.Source ? selected : source switch
         {
-            VideoColorSpace.Bt601 => ChromaticityGamut.Rec601,
-            VideoColorSpace.Bt2020 => ChromaticityGamut.Rec2020,
+            VideoColorSpace.Rec601 => ChromaticityGamut.Rec601,
+            VideoColorSpace.Rec2020 => ChromaticityGamut.Rec2020,
             VideoColorSpace.DisplayP3 => ChromaticityGamut.DisplayP3,
             _ => ChromaticityGamut.Rec709
         };

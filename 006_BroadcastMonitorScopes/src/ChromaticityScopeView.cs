@@ -146,7 +146,7 @@ internal sealed class ChromaticityScopeView : RealtimeScopeView, IScopeControls
         traceWidth.SetPlotSize(targetWidth, targetHeight);
         var size = Math.Max(1, Math.Min(targetWidth, targetHeight));
         var result = ScopeFrame.Rent(size, size, 1, frame.Sequence, frame.Timestamp, frame.HasSignal,
-            VideoColorSpace.Rec709, VideoTransferFunction.Linear);
+            VideoColorSpace.Rec709, VideoTransferFunction.Sdr);
         pixels = result.WritableBuffer; Array.Clear(pixels, 0, size * size * 4);
         var gamut = ChromaticityReference.Resolve(SelectedGamut, frame.ColorSpace);
         var zoom = magnification.Value;
@@ -197,10 +197,10 @@ internal sealed class ChromaticityScopeView : RealtimeScopeView, IScopeControls
         var transform = LuminanceTransform.For(frame);
         var extendedRgb = ExtendedRgbReader.Supports(frame.PixelFormat);
         var nativeMask = HasSampleMask ? frame.SampleMask : null;
-        var selectedBatches = stepX == 1 && extendedRgb && frame.PixelFormat != VideoPixelFormat.BayerRggb &&
+        var selectedBatches = stepX == 1 && extendedRgb && frame.PixelFormat != VideoPixelFormat.Gbrp16 &&
                               LuminanceTransform.IsSimdSupported && SampleMask == null &&
                               SelectedRgbBlocks.Matches(frame, nativeMask);
-        var extendedBatches = stepX == 1 && extendedRgb && frame.PixelFormat != VideoPixelFormat.BayerRggb &&
+        var extendedBatches = stepX == 1 && extendedRgb && frame.PixelFormat != VideoPixelFormat.Gbrp16 &&
                               !HasSampleMask && LuminanceTransform.IsSimdSupported;
         // The projection depends on every field of this key; it is rebuilt whenever gamut,
         // transfer, scale, size, zoom or pan changes, and reused across frames otherwise.
@@ -299,7 +299,7 @@ internal sealed class ChromaticityScopeView : RealtimeScopeView, IScopeControls
         highlight?.Merge();
         void ReadGeneric(ReadOnlySpan<byte> row, int x, out Vector256<int> red, out Vector256<int> green, out Vector256<int> blue)
         {
-            if (frame.PixelFormat == VideoPixelFormat.Rgba16Float)
+            if (frame.PixelFormat == VideoPixelFormat.BgraFloat)
                 PackedRgbSimd.ReadFloatNominal(row, x, out red, out green, out blue);
             else
                 PackedRgbSimd.ReadBgra16Nominal(row, x, out red, out green, out blue);

@@ -27,7 +27,7 @@ public sealed class ColorizedLumaWaveformMode : IWaveformMode, IColorizedWavefor
         {
             // Nv12 and v210 keep their native luma; other formats get luma derived from RGB on the
             // 32 768 scale.
-            case VideoPixelFormat.Nv12 or VideoPixelFormat.v210: break;
+            case VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210: break;
             default:
                 level = ComponentReader.DerivedLuma(red, green, blue, levelScale);
                 levelScale = 32_768;

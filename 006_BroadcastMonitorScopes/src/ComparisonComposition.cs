@@ -121,7 +121,7 @@ internal sealed record ComparisonAlignment(Rect First, Rect Second, Rect Area,
 		// out-of-range region.
 		var left = Math.Clamp((int)Math.Floor(region.X * frame.Width), 0, frame.Width - 1);
 		var right = Math.Clamp((int)Math.Ceiling(region.Right * frame.Width), left + 1, frame.Width);
-		if (frame.PixelFormat == VideoPixelFormat.Bgra32 || frame.PixelFormat == VideoPixelFormat.MonochromeA8)
+		if (frame.PixelFormat == VideoPixelFormat.Uyvy8 || frame.PixelFormat == VideoPixelFormat.V210)
 		{
 			// These formats get an even left edge and an even width of at least 2. With width 101,
 			// a region of .3 to .6 becomes columns 30 to 62.

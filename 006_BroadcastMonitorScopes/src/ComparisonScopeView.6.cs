@@ -31,7 +31,7 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
         // each half at source 1's shape.
         var frame = ScopeFrame.Rent(width * 2, height, first.DisplayAspectRatio * 2,
             first.SourceSequence, first.SourceTimestamp, first.HasSignal,
-            BroadcastMonitor.Core.VideoColorSpace.Bt709, BroadcastMonitor.Core.VideoTransferFunction.Bt1886);
+            BroadcastMonitor.Core.VideoColorSpace.Rec709, BroadcastMonitor.Core.VideoTransferFunction.Sdr);
         try
         {
             // Clears the whole buffer first so the right half stays black when source 2 is missing

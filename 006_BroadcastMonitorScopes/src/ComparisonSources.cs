@@ -46,7 +46,7 @@ internal sealed class ComparisonFaceProvider : IComparisonSubjectProvider, IDisp
         tracker.Update(detections, now);
         var result = new List<ComparisonSubject>();
         // Decode once, before the loop.
-        using var rgba = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8888);
+        using var rgba = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8);
         // Tracks lost for under 3 time units still show, keeping subjects steady through short
         // dropouts.
         foreach (var track in tracker.Slots.OfType<FacesTracker.Track>().Where(track => track.Visible || now - track.LastSeen < 3))

@@ -69,7 +69,7 @@ public sealed class SignalComplianceAnalysis
             {
                 color = "Rec.2100";
             }
-            bool limited = frame.PixelFormat is VideoPixelFormat.Yuv420Limited8 or VideoPixelFormat.Yuv420Limited10;
+            bool limited = frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
             string profile = $"{color} / {gamma} / {frame.BitDepth}-bit {(limited ? "limited YCbCr" : "full RGB")}";
             List<SignalComplianceIssue> issues = [];
             // The synchronization timestamp, when present, wins so that video and audio

@@ -41,7 +41,7 @@ static class ComponentExtendedLevels
         }
 
         Vector256<int> red = default, green = default, blue = default;
-        if (format == VideoPixelFormat.Rgb10PqFloat32x3)
+        if (format == VideoPixelFormat.BgraFloat)
             PackedRgbSimd.ReadFloatCodes(row, x, ref red, ref green, ref blue);
         else
             PackedRgbSimd.ReadBgra16Codes(row, x, ref red, ref green, ref blue);

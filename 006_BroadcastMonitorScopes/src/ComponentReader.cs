@@ -197,14 +197,14 @@ internal static class ComponentReader
     public static void LumaNative(VideoFrame frame, int x, int y, out int luma, out int scale)
     {
         var format = frame.PixelFormat;
-        if (format is VideoPixelFormat.Rgb0 or VideoPixelFormat.Rgba8
-            or VideoPixelFormat.Bgr0 or VideoPixelFormat.Abgr8
-            or VideoPixelFormat.Argb8)
+        if (format is VideoPixelFormat.Rgb10 or VideoPixelFormat.Rgb12
+            or VideoPixelFormat.Bgra16 or VideoPixelFormat.BgraFloat
+            or VideoPixelFormat.Gbrp16)
         {
             PackedRgbReader.Read(frame, x, y, out var red, out var green, out var blue, out scale);
             luma = Rec709Luma(red, green, blue);
         }
-        else if (format is VideoPixelFormat.Y216 or VideoPixelFormat.I420_10)
+        else if (format is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             PackedYuvReader.Read(frame, x, y, out luma,
                 out _, out _, out scale);
@@ -221,15 +221,15 @@ internal static class ComponentReader
     public static void LumaTraceNative(VideoFrame frame, int x, int y, out int luma, out int scale)
     {
         var format = frame.PixelFormat;
-        if (format is VideoPixelFormat.Rgb0 or VideoPixelFormat.Rgba8
-            or VideoPixelFormat.Bgr0 or VideoPixelFormat.Abgr8
-            or VideoPixelFormat.Argb8)
+        if (format is VideoPixelFormat.Rgb10 or VideoPixelFormat.Rgb12
+            or VideoPixelFormat.Bgra16 or VideoPixelFormat.BgraFloat
+            or VideoPixelFormat.Gbrp16)
         {
             PackedRgbReader.Read(frame, x, y, out var red, out var green, out var blue, out scale);
             luma = DerivedLuma(red, green, blue, scale);
             scale = 32768;
         }
-        else if (format is VideoPixelFormat.Y216 or VideoPixelFormat.I420_10)
+        else if (format is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             PackedYuvReader.Read(frame, x, y, out luma,
                 out _, out _, out scale);
@@ -246,7 +246,7 @@ internal static class ComponentReader
 
     internal static void YCrCbTraceNative(VideoFrame frame, int x, int y, out int luma, out int cr, out int cb, out int scale)
     {
-        if (frame.PixelFormat is VideoPixelFormat.Y216 or VideoPixelFormat.I420_10)
+        if (frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             YCrCbNative(frame, x, y, out luma, out cr, out cb, out scale);
             return;
@@ -262,7 +262,7 @@ internal static class ComponentReader
     /// </summary>
     public static void YCrCbNative(VideoFrame frame, int x, int y, out int luma, out int cr, out int cb, out int scale)
     {
-        if (frame.PixelFormat is VideoPixelFormat.Y216 or VideoPixelFormat.I420_10)
+        if (frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             PackedYuvReader.Read(frame, x, y, out luma, out cb, out cr, out scale);
             return;
@@ -282,9 +282,9 @@ internal static class ComponentReader
     public static void RgbNative(VideoFrame frame, int x, int y, out int red, out int green, out int blue, out int scale)
     {
         var format = frame.PixelFormat;
-        if (format is VideoPixelFormat.Rgb0 or VideoPixelFormat.Rgba8
-            or VideoPixelFormat.Bgr0 or VideoPixelFormat.Abgr8
-            or VideoPixelFormat.Argb8)
+        if (format is VideoPixelFormat.Rgb10 or VideoPixelFormat.Rgb12
+            or VideoPixelFormat.Bgra16 or VideoPixelFormat.BgraFloat
+            or VideoPixelFormat.Gbrp16)
         {
             PackedRgbReader.Read(frame, x, y, out red, out green, out blue, out scale);
             return;
@@ -306,7 +306,7 @@ internal static class ComponentReader
 
     public static void RgbAndLumaNative(VideoFrame frame, int x, int y, out int red, out int green, out int blue, out int luma, out int scale)
     {
-        if (frame.PixelFormat is VideoPixelFormat.Y216 or VideoPixelFormat.I420_10)
+        if (frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             PackedYuvReader.Read(frame, x, y, out luma, out var cb, out var cr,
                 out scale);
@@ -338,8 +338,8 @@ internal static class ComponentReader
         var luma = Math.Clamp(DivideRoundSigned((long)(yy - floor) * scale, width), 0, scale);
         var (redCr, greenCb, greenCr, blueCb) = colorSpace switch
         {
-            VideoColorSpace.Bt601 => (91881, -22553, -46802, 116130),
-            VideoColorSpace.Bt2020 => (96639, -10784, -37444, 123299),
+            VideoColorSpace.Rec601 => (91881, -22553, -46802, 116130),
+            VideoColorSpace.Rec2020 => (96639, -10784, -37444, 123299),
             _ => (103206, -12275, -30677, 121609),
         };
         var deltaCb = cb - neutral;

@@ -42,7 +42,7 @@ sealed class ComponentWaveformMode : IWaveformMode
         // Native Y'CbCr channels on NV12 or 10-bit 4:2:0 frames come from the planes directly, so
         // RGB is not read and stays 0.
         if (!ChannelValueCalculator.IsNativeYuv(Channel) ||
-            frame.PixelFormat is not (VideoPixelFormat.Nv12 or VideoPixelFormat.Yuv420P10Le))
+            frame.PixelFormat is not (VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210))
         {
             var row = frame.Pixels.Slice(y * frame.RowBytes, frame.RowBytes);
             // Extrema channels read unclamped RGB so values outside nominal range stay visible in

@@ -34,13 +34,13 @@ internal sealed class VideoInspectionRow
             LayoutV = new double[Red.Length];
         }
         int x;
-        if (frame.PixelFormat is VideoPixelFormat.GBRP10 or VideoPixelFormat.GBRP12)
+        if (frame.PixelFormat is VideoPixelFormat.Bgra16 or VideoPixelFormat.BgraFloat)
         {
             Yuv = false;
             Scale = 32768;
             ExtendedInspectionRgbReader.Read(frame, row, Red, Green, Blue, true);
         }
-        else if (frame.PixelFormat == VideoPixelFormat.Gray16)
+        else if (frame.PixelFormat == VideoPixelFormat.Gbrp16)
         {
             Yuv = false;
             Scale = 65535;
@@ -156,7 +156,7 @@ internal sealed class VideoInspectionRow
     {
         // Gray16, and any format the extended RGB reader does not handle, falls back to the
         // generic reader with the frame's signalled code range applied.
-        if (frame.PixelFormat == VideoPixelFormat.Gray16) { Read(frame, row, simd, true); return; }
+        if (frame.PixelFormat == VideoPixelFormat.Gbrp16) { Read(frame, row, simd, true); return; }
         if (!ExtendedRgbReader.Supports(frame.PixelFormat)) { Read(frame, row, simd, true); return; }
         EnsureCapacity(frame.Width);
         ExtendedInspectionRgbReader.Read(frame, row, Red, Green, Blue, simd, true);
@@ -169,7 +169,7 @@ internal sealed class VideoInspectionRow
     {
         // Gray16 takes the generic path and keeps the scale Read assigns. Every other format here
         // is read as extended RGB with the scale fixed at 32768.
-        if (frame.PixelFormat == VideoPixelFormat.Gray16)
+        if (frame.PixelFormat == VideoPixelFormat.Gbrp16)
         {
             Read(frame, row, simd);
             return;
@@ -185,22 +185,22 @@ internal sealed class VideoInspectionRow
         EnsureCapacity(frame.Width);
         // Scale serves two purposes. It is the nominal maximum code, and for packed RGB it is also
         // the bit mask that pulls out each component, either 255 for 8 bits or 1023 for 10 bits.
-        Yuv = frame.PixelFormat is VideoPixelFormat.Uyvy422 or VideoPixelFormat.Uyvy422_10;
+        Yuv = frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         Scale = frame.PixelFormat switch
         {
-            VideoPixelFormat.Uyvy422_10 or VideoPixelFormat.R210 => 1023,
-            VideoPixelFormat.YUVP010 => 4095,
-            VideoPixelFormat.Gray16 => 65535,
-            VideoPixelFormat.GBRP10 or VideoPixelFormat.GBRP12 => 32768,
+            VideoPixelFormat.V210 or VideoPixelFormat.Rgb10 => 1023,
+            VideoPixelFormat.Rgb12 => 4095,
+            VideoPixelFormat.Gbrp16 => 65535,
+            VideoPixelFormat.Bgra16 or VideoPixelFormat.BgraFloat => 32768,
             _ => 255
         };
         int x = 0;
         if (simd && System.Runtime.Intrinsics.X86.Avx2.IsSupported &&
-            frame.PixelFormat != VideoPixelFormat.YUVP010 &&
+            frame.PixelFormat != VideoPixelFormat.Rgb12 &&
             !ExtendedRgbReader.Supports(frame.PixelFormat))
         {
             // A 10-bit UYVY block yields 6 pixels per step, and the other formats yield 8.
-            int step = frame.PixelFormat == VideoPixelFormat.Uyvy422_10 ? 6 : 8;
+            int step = frame.PixelFormat == VideoPixelFormat.V210 ? 6 : 8;
             for (; x <= frame.Width - step; x += step)
             {
                 System.Runtime.Intrinsics.Vector256<int> first, second, third;
@@ -214,18 +214,18 @@ internal sealed class VideoInspectionRow
                     // R210 words are byte-swapped within each 32-bit lane before the fields are
                     // extracted. Its components then sit at bits 20, 10 and 0, while the other
                     // packed formats use bits 16, 8 and 0.
-                    if (frame.PixelFormat == VideoPixelFormat.R210)
+                    if (frame.PixelFormat == VideoPixelFormat.Rgb10)
                         words = System.Runtime.Intrinsics.X86.Avx2.Shuffle(words,
                             System.Runtime.Intrinsics.Vector256.Create((byte)3, 2, 1, 0, 7, 6, 5, 4, 11, 10, 9, 8, 15, 14, 13, 12,
                                 3, 2, 1, 0, 7, 6, 5, 4, 11, 10, 9, 8, 15, 14, 13, 12));
                     var u = System.Runtime.Intrinsics.Vector256.AsUInt32(words);
                     var mask = System.Runtime.Intrinsics.Vector256.Create((uint)Scale);
                     first = System.Runtime.Intrinsics.Vector256.AsInt32(
-                        (frame.PixelFormat == VideoPixelFormat.R210
+                        (frame.PixelFormat == VideoPixelFormat.Rgb10
                             ? System.Runtime.Intrinsics.X86.Avx2.ShiftRightLogical(u, 20)
                             : System.Runtime.Intrinsics.X86.Avx2.ShiftRightLogical(u, 16)) & mask);
                     second = System.Runtime.Intrinsics.Vector256.AsInt32(
-                        (frame.PixelFormat == VideoPixelFormat.R210
+                        (frame.PixelFormat == VideoPixelFormat.Rgb10
                             ? System.Runtime.Intrinsics.X86.Avx2.ShiftRightLogical(u, 10)
                             : System.Runtime.Intrinsics.X86.Avx2.ShiftRightLogical(u, 8)) & mask);
                     third = System.Runtime.Intrinsics.Vector256.AsInt32(u & mask);
@@ -248,7 +248,7 @@ internal sealed class VideoInspectionRow
             // The level and chroma offsets depend on the scale, on whether the row is YUV, and on
             // the signalled range when useSignalRange is set. Otherwise the range is detected
             // automatically.
-            var (levelLow, levelHigh, chromaLow, chromaScale) = VideoInspectionAnalysis.Range(Scale, Yuv, useSignalRange ? frame.CodeRange : VideoCodeRange.Auto);
+            var (levelLow, levelHigh, chromaLow, chromaScale) = VideoInspectionAnalysis.Range(Scale, Yuv, useSignalRange ? frame.CodeRange : VideoCodeRange.Unknown);
             var low = System.Runtime.Intrinsics.Vector256.Create((double)levelLow);
             var high = System.Runtime.Intrinsics.Vector256.Create((double)levelHigh);
             x = 0;

@@ -54,16 +54,16 @@ internal sealed class EvaluatorActivity : IDisposable
         // Block layout: acquisitions, builds, ready, pending, uncached, cross-consumer reuses.
         int i = enriched ? 6 : 0;
         cache[i]++;
-        if (access == FrameResourceCacheAccess.Ready)
+        if (access == FrameResourceCacheAccess.ExistingReady)
             cache[i + 2]++;
-        if (access == FrameResourceCacheAccess.Pending)
+        if (access == FrameResourceCacheAccess.ExistingPending)
             cache[i + 3]++;
         if (access == FrameResourceCacheAccess.Uncached)
             cache[i + 4]++;
         // Uncached access never counts as a cross-consumer reuse, even when crossConsumer is true.
         if (crossConsumer
-            && (access == FrameResourceCacheAccess.Ready
-                || access == FrameResourceCacheAccess.Pending))
+            && (access == FrameResourceCacheAccess.ExistingReady
+                || access == FrameResourceCacheAccess.ExistingPending))
             cache[i + 5]++;
     }
 

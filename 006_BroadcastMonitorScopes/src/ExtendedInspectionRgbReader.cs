@@ -15,7 +15,7 @@ internal static class ExtendedInspectionRgbReader
         // Limited remap applies only when the caller asks for signal range and the frame declares
         // limited range.
         bool limited = useSignalRange && frame.CodeRange == VideoCodeRange.Limited;
-        if (frame.PixelFormat == VideoPixelFormat.I422_12)
+        if (frame.PixelFormat == VideoPixelFormat.Gbrp16)
         {
             for (int x = 0; x < frame.Width; x++)
             {
@@ -27,7 +27,7 @@ internal static class ExtendedInspectionRgbReader
                 blue[x] = limited ? (b * 256 - 16) / 219 : b;
             }
         }
-        else if (frame.PixelFormat == VideoPixelFormat.I422_16)
+        else if (frame.PixelFormat == VideoPixelFormat.Bgra16)
             Read16(row[..checked(frame.Width * 8)], red, green, blue, limited, simd);
         else
             ReadFloat(row[..checked(frame.Width * 16)], red, green, blue, limited, simd);

@@ -19,7 +19,7 @@ internal static class ExtendedVideoSignalLevels
         // nothing was read.
         if (first >= last || frame.Width <= 0)
             return (double.PositiveInfinity, double.NegativeInfinity);
-        return frame.PixelFormat == VideoPixelFormat.P010
+        return frame.PixelFormat == VideoPixelFormat.Bgra16
             ? Read16(frame, first, last, simd) : ReadFloat(frame, first, last, simd);
     }
     private static (double First, double Last) Read16(VideoFrame frame, int first, int last, bool simd)

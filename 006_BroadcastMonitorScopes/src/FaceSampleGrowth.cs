@@ -80,11 +80,11 @@ sealed class FaceSampleGrowth
    double overdrive = 0.2126 * luma + 0.7152 * green + 0.0722 * blue;
    double overdriveCb = (blue - overdrive) / 1.8556;
    double overdriveCr = (luma - overdrive) / 1.5748;
-   if (frame.PixelFormat is Core.VideoPixelFormat.V010Planar or Core.VideoPixelFormat.V010Semiplanar)
+   if (frame.PixelFormat is Core.VideoPixelFormat.V210 or Core.VideoPixelFormat.Uyvy8)
    {
     Core.PackedYuvReader.Read(frame, x, y, out int luma10,
      out int blue10, out int red10, out _);
-    int rangeScale = frame.PixelFormat == Core.VideoPixelFormat.V010Planar ? 4 : 1;
+    int rangeScale = frame.PixelFormat == Core.VideoPixelFormat.V210 ? 4 : 1;
     // Packed 10-bit samples replace the RGB-derived values with limited-range Y, Cb and Cr. A
     // rangeScale of 4 turns the 8-bit code values 16, 219, 128 and 224 into 64, 876, 512 and 896.
     overdrive = (luma10 - 16d * rangeScale) / (219d * rangeScale);

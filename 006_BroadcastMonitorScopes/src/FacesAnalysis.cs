@@ -125,10 +125,10 @@ internal static class FacesAnalysis
                 double broadcastCb = (blue - exposure) / 1.8556, broadcastCr = (red - exposure) / 1.5748;
                 // For Y'CbCr sources the stored code values replace the RGB-derived ones, using
                 // 8-bit studio range (16–235 luma, 128-centred chroma) scaled by 4 for 10-bit.
-                if (frame.PixelFormat is VideoPixelFormat.Yuv422_8 or VideoPixelFormat.Yuv420P10Le)
+                if (frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
                 {
                     PackedYuvReader.Read(frame, px, py, out int y, out int cb, out int cr, out _);
-                    int scale = frame.PixelFormat == VideoPixelFormat.Yuv420P10Le ? 4 : 1;
+                    int scale = frame.PixelFormat == VideoPixelFormat.V210 ? 4 : 1;
                     exposure = (y - 16.0 * scale) / (219.0 * scale);
                     broadcastCb = (cb - 128.0 * scale) / (224.0 * scale);
                     broadcastCr = (cr - 128.0 * scale) / (224.0 * scale);
@@ -296,10 +296,10 @@ internal static class FacesAnalysis
                 if (frame.SampleMask is { } coreMask && !coreMask.Includes(px, py)) continue;
                 if (include?.Invoke(px, py) == false) continue;
                 double luma;
-                if (frame.PixelFormat is VideoPixelFormat.Yuv422_8 or VideoPixelFormat.Yuv420P10Le)
+                if (frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
                 {
                     PackedYuvReader.Read(frame, px, py, out int y, out _, out _, out _);
-                    int scale = frame.PixelFormat == VideoPixelFormat.Yuv420P10Le ? 4 : 1;
+                    int scale = frame.PixelFormat == VideoPixelFormat.V210 ? 4 : 1;
                     luma = (y - 16.0 * scale) * 100 / (219.0 * scale);
                 }
                 else

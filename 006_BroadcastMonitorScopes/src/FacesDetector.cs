@@ -76,7 +76,7 @@ internal sealed class FacesDetector(
                                 "BROADCASTMONITOR_FACE_GPU") == "1";
                         // Auto falls back to the NPU only when the GPU was not chosen and
                         // calibration favours the NPU for the faces workload.
-                        bool npu = backend == InferenceBackend.Npu ||
+                        bool npu = backend == InferenceBackend.IntelNpu ||
                             (backend == InferenceBackend.Auto && !gpu &&
                              BackendCalibration.UseIntelNpu(
                                  CalibrationWorkload.Faces));

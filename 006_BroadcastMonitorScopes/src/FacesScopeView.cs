@@ -666,7 +666,7 @@ namespace BroadcastMonitor.Scopes
 					{
 						admissionTime.Complete();
 						EvaluatorActivity.Current?.Record(EvaluatorConsumer.Faces, EvaluatorEvent.Starts);
-						OperationPerformanceCollector.Sample analysis = OperationPerformanceCollector.Shared.Begin(workload with { Stage = PerformanceStage.Analysis });
+						OperationPerformanceCollector.Sample analysis = OperationPerformanceCollector.Shared.Begin(workload with { Stage = PerformanceStage.Processing });
 						// If the epoch moved while waiting for an analysis slot, the work is
 						// skipped entirely.
 						snapshot = generation == Volatile.Read(ref epoch)
@@ -685,7 +685,7 @@ namespace BroadcastMonitor.Scopes
 					// kept for the status tooltip.
 					snapshot = Hold("Experimental • analysis interrupted • last detected faces held") with { Error = ex.ToString() };
 				}
-				OperationPerformanceCollector.Sample dispatch = OperationPerformanceCollector.Shared.Begin(workload with { Stage = PerformanceStage.Dispatch });
+				OperationPerformanceCollector.Sample dispatch = OperationPerformanceCollector.Shared.Begin(workload with { Stage = PerformanceStage.Synchronization });
 				try
 				{
 					await Dispatcher.InvokeAsync(() =>
@@ -697,7 +697,7 @@ namespace BroadcastMonitor.Scopes
 							// it was computed.
 							if (!disposed && generation == epoch && !frozen && snapshot != null)
 							{
-								OperationPerformanceCollector.Sample presentation = OperationPerformanceCollector.Shared.Begin(workload with { Stage = PerformanceStage.Presentation });
+								OperationPerformanceCollector.Sample presentation = OperationPerformanceCollector.Shared.Begin(workload with { Stage = PerformanceStage.Publication });
 								Present(snapshot);
 								PublishOutput();
 								presentation.Complete();
@@ -837,7 +837,7 @@ namespace BroadcastMonitor.Scopes
 				{
 					sceneHistory.Dequeue();
 				}
-				using (VideoFrame display = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra32))
+				using (VideoFrame display = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8))
 				{
 					var tiles = new Tile[MaximumPanes];
 					for (int slot = 0; slot < MaximumPanes; slot++)

@@ -49,7 +49,7 @@ internal sealed class GpuFrameTexture : IDisposable
     }
 
     internal static int UploadHeight(VideoFrame frame) =>
-        checked(frame.Height * (frame.PixelFormat == VideoPixelFormat.P016 ? 3 : 1));
+        checked(frame.Height * (frame.PixelFormat == VideoPixelFormat.Gbrp16 ? 3 : 1));
 
     internal static int UploadRowBytes(VideoFrame frame) =>
         checked((frame.RowBytes + 3) / 4 * 4);
@@ -58,20 +58,20 @@ internal sealed class GpuFrameTexture : IDisposable
     {
         long minimumRowBytes = frame.PixelFormat switch
         {
-            VideoPixelFormat.NV12 or VideoPixelFormat.P010 => frame.Width * 4L,
-            VideoPixelFormat.RGBA64 => frame.Width * 8L,
-            VideoPixelFormat.P016 => frame.Width * 2L,
-            VideoPixelFormat.V210 => frame.Width * 16L,
-            VideoPixelFormat.UYVY => (frame.Width + 1L) / 2L * 4L,
-            VideoPixelFormat.V210E => (frame.Width + 5L) / 6L * 16L,
-            VideoPixelFormat.UYVA => (frame.Width * 9L + 1L) / 2L,
+            VideoPixelFormat.Bgra8 or VideoPixelFormat.Rgb10 => frame.Width * 4L,
+            VideoPixelFormat.Bgra16 => frame.Width * 8L,
+            VideoPixelFormat.Gbrp16 => frame.Width * 2L,
+            VideoPixelFormat.BgraFloat => frame.Width * 16L,
+            VideoPixelFormat.Uyvy8 => (frame.Width + 1L) / 2L * 4L,
+            VideoPixelFormat.V210 => (frame.Width + 5L) / 6L * 16L,
+            VideoPixelFormat.Rgb12 => (frame.Width * 9L + 1L) / 2L,
             _ => long.MaxValue
         };
         return frame.Width is > 0 and <= 16384 &&
             frame.Height > 0 &&
-            (long)frame.Height * (frame.PixelFormat == VideoPixelFormat.P016 ? 3 : 1) <= 16384 &&
+            (long)frame.Height * (frame.PixelFormat == VideoPixelFormat.Gbrp16 ? 3 : 1) <= 16384 &&
             frame.RowBytes >= minimumRowBytes && frame.RowBytes <= 65536 &&
-            frame.Length >= (long)frame.RowBytes * frame.Height * (frame.PixelFormat == VideoPixelFormat.P016 ? 3 : 1);
+            frame.Length >= (long)frame.RowBytes * frame.Height * (frame.PixelFormat == VideoPixelFormat.Gbrp16 ? 3 : 1);
     }
 
     public void Dispose() =>
@@ -121,7 +121,7 @@ internal sealed class GpuTexturePool : IDisposable
             // RGBA64 sources take the resident path only with dedicated video memory or when the
             // processor prefers BGRA16 on shared memory; otherwise they fall through to a plain
             // upload.
-            if (source.PixelFormat != VideoPixelFormat.RGBA64 ||
+            if (source.PixelFormat != VideoPixelFormat.Bgra16 ||
                 GpuLutProcessor.PreferBgra16OnSharedMemory(source, baked) || dedicatedVideoMemory.Value)
             {
                 // residentSync serialises creation of the shared processor against Dispose; sync

@@ -27,7 +27,7 @@ internal sealed class GpuLutProcessor : IDisposable
 
     internal static bool SupportsResident(VideoFrame source, CubeLut lut)
     {
-        if (source.PixelFormat is VideoPixelFormat.Bgr10A2Shared or VideoPixelFormat.Bgra16Shared)
+        if (source.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             return false;
         }
@@ -98,7 +98,7 @@ internal sealed class GpuLutProcessor : IDisposable
         // layout.
         int outputStructuredRowBytes = source.PixelFormat switch
         {
-            VideoPixelFormat.Bgr10A2 => ((source.Width * 9 + 1) / 2 + 3) / 4,
+            VideoPixelFormat.Rgb12 => ((source.Width * 9 + 1) / 2 + 3) / 4,
             VideoPixelFormat.Bgra16 => source.Width * sizeof(ushort),
             _ => 0
         };
@@ -170,7 +170,7 @@ internal sealed class GpuLutProcessor : IDisposable
         {
             ID3D11ComputeShader activeShader = source.PixelFormat switch
             {
-                VideoPixelFormat.Bgr10A2 => twelveShader ??= device!.CreateComputeShader(ScopeShaderPreparation.Get("LutProcess.hlsl", "CSMain12", "cs_5_0").Span),
+                VideoPixelFormat.Rgb12 => twelveShader ??= device!.CreateComputeShader(ScopeShaderPreparation.Get("LutProcess.hlsl", "CSMain12", "cs_5_0").Span),
                 VideoPixelFormat.Bgra16 => sixteenShader ??= device!.CreateComputeShader(ScopeShaderPreparation.Get("LutProcess.hlsl", "CSMain16", "cs_5_0").Span),
                 _ => shader!,
             };
@@ -181,7 +181,7 @@ internal sealed class GpuLutProcessor : IDisposable
             context.CSSetUnorderedAccessView(0, outputView);
             // Bgr10A2 threads each cover 8 pixels horizontally, so the x extent is divided by 8
             // before the 16x16 group rounding: width 1920 gives 240 and then 15 groups.
-            int dispatchWidth = source.PixelFormat == VideoPixelFormat.Bgr10A2 ? (source.Width + 7) / 8 : source.Width;
+            int dispatchWidth = source.PixelFormat == VideoPixelFormat.Rgb12 ? (source.Width + 7) / 8 : source.Width;
             context.Dispatch((uint)((dispatchWidth + 15) / 16), (uint)((source.Height + 15) / 16), 1);
         }
         finally

@@ -82,12 +82,12 @@ internal sealed class GpuVideoInspectionProcessor:IDisposable
         // smaller, so uploads never read past a row.
         long rowBytes=frame.PixelFormat switch
         {
-            VideoPixelFormat.Yuy2=>(frame.Width+1L)/2L*4L,
+            VideoPixelFormat.Uyvy8=>(frame.Width+1L)/2L*4L,
             VideoPixelFormat.V210=>(frame.Width+5L)/6L*16L,
-            VideoPixelFormat.P010=>(frame.Width*9L+1L)/2L,
-            VideoPixelFormat.Rgbx8=>frame.Width*8L,
-            VideoPixelFormat.Uyvy=>frame.Width*2L,
-            VideoPixelFormat.R16G16B16A16=>frame.Width*16L,
+            VideoPixelFormat.Rgb12=>(frame.Width*9L+1L)/2L,
+            VideoPixelFormat.Bgra16=>frame.Width*8L,
+            VideoPixelFormat.Gbrp16=>frame.Width*2L,
+            VideoPixelFormat.BgraFloat=>frame.Width*16L,
             _=>frame.Width*4L
         };
         return frame.HasSignal && frame.Width>0 && frame.Height>0 &&
@@ -318,7 +318,7 @@ internal sealed class GpuVideoInspectionProcessor:IDisposable
         I(data,48,settings.Transfer==VideoTransferFunction.Pq?1:2);
         I(data,52,settings.LegalRgb?1:0);
         I(data,56,settings.Hdr?(int)frame.CodeRange:0);
-        I(data,60,frame.ColorSpace==VideoColorSpace.YCgCoR_YCgCoB?1:0);
+        I(data,60,frame.ColorSpace==VideoColorSpace.DisplayP3?1:0);
         var (kr,kb)=VideoInspectionAnalysis.Weights(frame.ColorSpace);
         D(data,64,kr);D(data,72,kb);D(data,80,settings.HlgPeak);
         // At a peak of 1000 the log term is zero, so this value is 1.2. It grows by 0.42 for each

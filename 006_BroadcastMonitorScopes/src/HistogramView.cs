@@ -55,7 +55,7 @@ internal sealed class HistogramView : RealtimeScopeView, IChannelInspection, ISc
     private long[][] workerSelectedHueSaturations = Array.Empty<long[]>();
     private AnalysisTraceHighlight? histogramHighlight;
 
-    public HistogramView() : this(ProductEdition.Enterprise)
+    public HistogramView() : this(ProductEdition.Syrono)
     {
     }
 
@@ -236,7 +236,7 @@ internal sealed class HistogramView : RealtimeScopeView, IChannelInspection, ISc
         bool logarithmic = logarithmicCounts;
         int width = Math.Max(1, targetWidth), height = Math.Max(1, targetHeight);
         var rented = ScopeFrame.Rent(width, height, 16.0 / 9.0, frame.Sequence, frame.Timestamp, frame.HasSignal,
-            VideoColorSpace.ItuBt709, VideoTransferFunction.Gamma22);
+            VideoColorSpace.Rec709, VideoTransferFunction.Srgb);
         pixels = rented.WritableBuffer;
         // Every pixel starts as opaque black (0xFF000000 in BGRA), so bars and the background add
         // onto a known base.
@@ -283,7 +283,7 @@ internal sealed class HistogramView : RealtimeScopeView, IChannelInspection, ISc
         binLookup.Configure(bins);
         // Planar 16-bit RGB prepares the 65535 table that AccumulatePlanarRgb reads through
         // Unsigned16Bins.
-        if (nativeResolution && frame.PixelFormat == VideoPixelFormat.Bgr48 && selected is RgbParadeWaveformMode)
+        if (nativeResolution && frame.PixelFormat == VideoPixelFormat.Gbrp16 && selected is RgbParadeWaveformMode)
             binLookup.PrepareScale(65535);
         if (nativeResolution && (selected is RgbParadeWaveformMode or YCrCbParadeWaveformMode or SaturationWaveformMode)
             && ExtendedRgbReader.SupportsInterleaved(frame.PixelFormat))
@@ -376,7 +376,7 @@ internal sealed class HistogramView : RealtimeScopeView, IChannelInspection, ISc
         // Unmasked planar 16-bit RGB parades count straight from the three planes.
         if (UsePlanarRgbBins
             && native
-            && frame.PixelFormat == VideoPixelFormat.Bgr48
+            && frame.PixelFormat == VideoPixelFormat.Gbrp16
             && selectedMode is RgbParadeWaveformMode
             && !HasSampleMask
             && frame.SampleMask is null
@@ -489,7 +489,7 @@ internal sealed class HistogramView : RealtimeScopeView, IChannelInspection, ISc
         // Native YCbCr channels from UYVY or V210 are read by mode.Level directly; the RGB reads
         // are skipped and zeros passed.
         bool directYuv = ChannelValueCalculator.IsNativeYuv(mode.Channel)
-            && frame.PixelFormat is VideoPixelFormat.Uyvy or VideoPixelFormat.V210;
+            && frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         // Component levels are read on a 32768 scale, so every GetBin here uses that scale.
         binLookup.PrepareScale(32768);
         int stepX = native ? 1 : Math.Max(1, (frame.Width + bins - 1) / bins);
@@ -922,7 +922,7 @@ internal sealed class HistogramView : RealtimeScopeView, IChannelInspection, ISc
     private void AccumulateSelectedParadeBatches(VideoFrame frame, VideoSampleMask mask, bool yCrCb)
     {
         if (mask.IncludedPixels == 0L) return;
-        bool isFloat = frame.PixelFormat == VideoPixelFormat.RgbaFloat;
+        bool isFloat = frame.PixelFormat == VideoPixelFormat.BgraFloat;
         var memory = frame.PixelMemory;
         Parallel.For(0, workerHistograms.Length, ScopeParallel.Options, worker =>
         {
@@ -978,8 +978,8 @@ internal sealed class HistogramView : RealtimeScopeView, IChannelInspection, ISc
         // studio-range luma to 0-1023.
         int yMultiplier = (int)Math.Round(1023.0 * coefficientScale / 876.0);
         (double rCrVideo, double gCbVideo, double gCrVideo, double bCbVideo) = frame.ColorSpace switch
-        { VideoColorSpace.ItuBt601 => (1.402, -0.344136, -0.714136, 1.772),
-          VideoColorSpace.ItuBt2020 => (1.4746, -0.164553, -0.571353, 1.8814),
+        { VideoColorSpace.Rec601 => (1.402, -0.344136, -0.714136, 1.772),
+          VideoColorSpace.Rec2020 => (1.4746, -0.164553, -0.571353, 1.8814),
           _ => (1.5748, -0.1873, -0.4681, 1.8556) };
         // Each colour multiplier combines the matrix coefficient with the 1023/896 chroma span in
         // 16.16 fixed point; BT.601 and BT.2020 pick their own coefficients and anything else uses

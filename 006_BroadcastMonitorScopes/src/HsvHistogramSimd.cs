@@ -16,7 +16,7 @@ internal static class HsvHistogramSimd
         out Vector256<int> value)
     {
         Vector256<float> red = default, green = default, blue = default;
-        if (format == VideoPixelFormat.ScRgbFloat16)
+        if (format == VideoPixelFormat.BgraFloat)
         {
             PackedRgbSimd.ReadFloatChannels(row, x, ref red, ref green, ref blue);
         }

@@ -87,7 +87,7 @@ internal sealed class IntelGpuShared : IDisposable {
         if (width <= 0 || height <= 0 || left < 0 || top < 0 || width > 768 - left || height > 1024 - top)
             throw new ArgumentOutOfRangeException(nameof(width), "Invalid Sapiens2 letterbox geometry.");
         token.ThrowIfCancellationRequested();
-        using var forced = frame.Acquire(VideoPixelFormat.Bgra32);
+        using var forced = frame.Acquire(VideoPixelFormat.Bgra8);
         using var gpuLease = forced.AcquireResource<GpuFrameTexture>(new GpuFrameTexture.Key(device.NativePointer),
             (long)GpuFrameTexture.UploadRowBytes(forced) * GpuFrameTexture.UploadHeight(forced), Uploaded);
         var bg = gpuLease.Value;
@@ -111,7 +111,7 @@ internal sealed class IntelGpuShared : IDisposable {
         context.End(completed);
         context.Flush();
         var sample = OperationPerformanceCollector.Shared.Begin(new("Sapiens2 shared input handoff",
-                "D3D11 to OpenVINO", width, height, "Float32") { Stage = PerformanceStage.GpuCompute });
+                "D3D11 to OpenVINO", width, height, "Float32") { Stage = PerformanceStage.InputPreparation });
         while (true) {
             // DoNotFlush is used because the flush above has already submitted the work; polling
             // stops on cancellation but leaves the dispatch in flight.

@@ -38,7 +38,7 @@ internal sealed partial class LuminanceTransform
     public Vector256<int> ReadEightBatch(System.ReadOnlySpan<byte> row, int x, VideoPixelFormat format, out Vector256<int> red, out Vector256<int> green, out Vector256<int> blue) { ReadEightRgb(row, x, format, out red, out green, out blue); return LinearBatch(red, green, blue); }
     public void ReadEightRgb(System.ReadOnlySpan<byte> row, int x, VideoPixelFormat format, out Vector256<int> red, out Vector256<int> green, out Vector256<int> blue, bool unclamped = false)
     {
-        if (format != VideoPixelFormat.Uyvy10) { PackedRgbSimd.Read(row, x, format, out red, out green, out blue); return; }
+        if (format != VideoPixelFormat.Uyvy8) { PackedRgbSimd.Read(row, x, format, out red, out green, out blue); return; }
         NativeYuvSimd.Read(row, x, format, out var y, out var cb, out var cr); ConvertYuvBatch(y, cb, cr, out red, out green, out blue, unclamped);
     }
     public Vector256<int> ReadV210Batch(System.ReadOnlySpan<byte> row, int group, out Vector256<int> red, out Vector256<int> green, out Vector256<int> blue) { ReadV210Rgb(row, group, out red, out green, out blue); return LinearBatch(red, green, blue); }
@@ -70,12 +70,12 @@ internal sealed partial class LuminanceTransform
     public static LuminanceTransform For(VideoFrame frame, bool lutInput = false)
     {
         // Float formats use 32768 as a level scale, so table indices span 0..32768.
-        var scale = frame.PixelFormat is VideoPixelFormat.V210 or VideoPixelFormat.ArgbWide10 ? 1023
-            : frame.PixelFormat == VideoPixelFormat.Argb12 ? 4095
-            : frame.PixelFormat == VideoPixelFormat.Argb16 ? 65535 : frame.PixelFormat is VideoPixelFormat.Argb16Float or VideoPixelFormat.RgbPlanar16Float ? 32768 : 255;
-        var color = frame.ColorSpace is VideoColorSpace.Rec601 or VideoColorSpace.Rec2020 or VideoColorSpace.P3 ? frame.ColorSpace : VideoColorSpace.Rec709;
-        var transfer = frame.TransferFunction is VideoTransferFunction.Pq or VideoTransferFunction.Hlg or VideoTransferFunction.Gamma22 ? frame.TransferFunction : VideoTransferFunction.Gamma24;
-        var fullYuv = lutInput && frame.CodeRange == VideoCodeRange.Full && frame.PixelFormat is VideoPixelFormat.V210 or VideoPixelFormat.Uyvy10;
+        var scale = frame.PixelFormat is VideoPixelFormat.V210 or VideoPixelFormat.Rgb10 ? 1023
+            : frame.PixelFormat == VideoPixelFormat.Rgb12 ? 4095
+            : frame.PixelFormat == VideoPixelFormat.Gbrp16 ? 65535 : frame.PixelFormat is VideoPixelFormat.Bgra16 or VideoPixelFormat.BgraFloat ? 32768 : 255;
+        var color = frame.ColorSpace is VideoColorSpace.Rec601 or VideoColorSpace.Rec2020 or VideoColorSpace.DisplayP3 ? frame.ColorSpace : VideoColorSpace.Rec709;
+        var transfer = frame.TransferFunction is VideoTransferFunction.Pq or VideoTransferFunction.Hlg or VideoTransferFunction.Srgb ? frame.TransferFunction : VideoTransferFunction.Sdr;
+        var fullYuv = lutInput && frame.CodeRange == VideoCodeRange.Full && frame.PixelFormat is VideoPixelFormat.V210 or VideoPixelFormat.Uyvy8;
         // Instances are shared per key across threads, so they must stay immutable after
         // construction.
         return Cache.GetOrAdd((scale, color, transfer, fullYuv), key => new LuminanceTransform(key.Scale, key.Color, key.Transfer, key.FullYuv));
@@ -133,13 +133,13 @@ internal sealed partial class LuminanceTransform
     internal int PlotLuminance(int red, int green, int blue) => ScopeCalculations.Plot((plotRed[Math.Clamp(red, 0, Scale)] + plotGreen[Math.Clamp(green, 0, Scale)] + plotBlue[Math.Clamp(blue, 0, Scale)]) / 65536f);
     public void ReadRgb(VideoFrame frame, System.ReadOnlySpan<byte> row, int x, VideoPixelFormat format, out int red, out int green, out int blue)
     {
-        if (format == VideoPixelFormat.Argb16)
+        if (format == VideoPixelFormat.Gbrp16)
             ExtendedRgbReader.ReadLevels(frame, row, x, format, out red, out green, out blue);
         else ReadRgb(row, x, format, out red, out green, out blue);
     }
     public void ReadRgbUnclamped(VideoFrame frame, System.ReadOnlySpan<byte> row, int x, VideoPixelFormat format, out int red, out int green, out int blue)
     {
-        if (format == VideoPixelFormat.Argb16)
+        if (format == VideoPixelFormat.Gbrp16)
             ExtendedRgbReader.ReadLevels(frame, row, x, format, out red, out green, out blue);
         else ReadRgbUnclamped(row, x, format, out red, out green, out blue);
     }
@@ -148,12 +148,12 @@ internal sealed partial class LuminanceTransform
     {
         if (ExtendedRgbReader.Supports(format)) { ExtendedRgbReader.ReadLevels(row, x, format, out red, out green, out blue); return; }
         if (format == VideoPixelFormat.Bgra8) { var offset = x * 4; blue = row[offset]; green = row[offset + 1]; red = row[offset + 2]; return; }
-        if (format == VideoPixelFormat.ArgbWide10) { var v = BinaryPrimitives.ReadUInt32BigEndian(row.Slice(x * 4)); red = (int)(v >>> 20) & 1023; green = (int)(v >>> 10) & 1023; blue = (int)v & 1023; return; }
-        if (format == VideoPixelFormat.Argb12) { red = Twelve(row, x * 3); green = Twelve(row, x * 3 + 1); blue = Twelve(row, x * 3 + 2); return; }
+        if (format == VideoPixelFormat.Rgb10) { var v = BinaryPrimitives.ReadUInt32BigEndian(row.Slice(x * 4)); red = (int)(v >>> 20) & 1023; green = (int)(v >>> 10) & 1023; blue = (int)v & 1023; return; }
+        if (format == VideoPixelFormat.Rgb12) { red = Twelve(row, x * 3); green = Twelve(row, x * 3 + 1); blue = Twelve(row, x * 3 + 2); return; }
         int y, cb, cr;
         // UYVY stores one byte per component in Cb Y Cr Y order. x & ~1 picks the even pixel of
         // the pair sharing chroma, so pixels 4 and 5 both read Cb at byte 8 and Cr at byte 10.
-        if (format == VideoPixelFormat.Uyvy10) { var pair = (x & ~1) * 2; y = row[x * 2 + 1]; cb = row[pair]; cr = row[pair + 2]; }
+        if (format == VideoPixelFormat.Uyvy8) { var pair = (x & ~1) * 2; y = row[x * 2 + 1]; cb = row[pair]; cr = row[pair + 2]; }
         else { var first = (x / 6) * 16; var phase = x % 6; var yPhase = phase * 2 + 1; var chromaPhase = (phase >> 1) * 4; var crPhase = chromaPhase + 2; y = Component(row, first, yPhase); cb = Component(row, first, chromaPhase); cr = Component(row, first, crPhase); }
         var luma = yTerm[y];
         red = Math.Clamp(luma + redChroma[cr], 0, Scale);
@@ -169,9 +169,9 @@ internal sealed partial class LuminanceTransform
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public void ReadRgbUnclamped(System.ReadOnlySpan<byte> row, int x, VideoPixelFormat format, out int red, out int green, out int blue)
     {
-        if (format is VideoPixelFormat.Bgra8 or VideoPixelFormat.ArgbWide10 or VideoPixelFormat.Argb12 or VideoPixelFormat.Argb16Float or VideoPixelFormat.RgbPlanar16Float) { ReadRgb(row, x, format, out red, out green, out blue); return; }
+        if (format is VideoPixelFormat.Bgra8 or VideoPixelFormat.Rgb10 or VideoPixelFormat.Rgb12 or VideoPixelFormat.Bgra16 or VideoPixelFormat.BgraFloat) { ReadRgb(row, x, format, out red, out green, out blue); return; }
         int y, cb, cr;
-        if (format == VideoPixelFormat.Uyvy10) { var pair = (x & ~1) * 2; y = row[x * 2 + 1]; cb = row[pair]; cr = row[pair + 2]; }
+        if (format == VideoPixelFormat.Uyvy8) { var pair = (x & ~1) * 2; y = row[x * 2 + 1]; cb = row[pair]; cr = row[pair + 2]; }
         else { var first = (x / 6) * 16; var phase = x % 6; var yPhase = phase * 2 + 1; var chromaPhase = (phase >> 1) * 4; var crPhase = chromaPhase + 2; y = Component(row, first, yPhase); cb = Component(row, first, chromaPhase); cr = Component(row, first, crPhase); }
         var luma = yTermUnclamped[y];
         red = luma + redChroma[cr];

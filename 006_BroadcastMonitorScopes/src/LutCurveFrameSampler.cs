@@ -33,7 +33,7 @@ internal readonly ref struct LutCurveFrameSampler
         transform = ExtendedRgbReader.Supports(this.frame.PixelFormat) ? null : LuminanceTransform.For(this.frame, cameraBase is not null || originalLut is not null);
         normalize = transform is null ? 1 : 1f / transform.Scale;
         // Planar 16-bit float gets 0, so any division by this scale must handle zero.
-        baseOutputScale = frame.PixelFormat switch { VideoPixelFormat.RgbPlanar16Float => 0, VideoPixelFormat.Argb16Float => 32768, VideoPixelFormat.Argb12 => 4095, VideoPixelFormat.ArgbWide10 => 1023, _ => 255 };
+        baseOutputScale = frame.PixelFormat switch { VideoPixelFormat.BgraFloat => 0, VideoPixelFormat.Bgra16 => 32768, VideoPixelFormat.Rgb12 => 4095, VideoPixelFormat.Rgb10 => 1023, _ => 255 };
         global = new LutBuilderGrade.GlobalStage(grade);
         left = bounds?.X ?? 0; top = bounds?.Y ?? 0; sampleWidth = bounds?.Width ?? frame.Width; sampleHeight = bounds?.Height ?? frame.Height;
         // Only shrinks, never enlarges. A 1920x1080 area with maxDimension 256 gives factor 0.1333

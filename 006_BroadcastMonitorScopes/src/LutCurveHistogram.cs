@@ -36,9 +36,9 @@ internal sealed class LutCurveHistogram
 			? hue
 			: kind switch
 			{
-				LutCurveKind.Red => channels[0],
-				LutCurveKind.Green => channels[1],
-				LutCurveKind.Blue => channels[2],
+				LutCurveKind.RedVsRed => channels[0],
+				LutCurveKind.GreenVsGreen => channels[1],
+				LutCurveKind.BlueVsBlue => channels[2],
 				_ => LutBuilderGrade.UsesSaturation(kind) ? saturation : luma,
 			};
 		return values;

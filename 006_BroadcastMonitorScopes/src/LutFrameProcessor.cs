@@ -60,16 +60,16 @@ public static class LutFrameProcessor
 	{
 		// Planar 16-bit input is written as float BGRA; formats the extended reader handles keep
 		// their format, R12Lb and Bgra8 keep theirs, and everything else becomes Rgb10.
-		var format = source.PixelFormat == VideoPixelFormat.Rgb10BigEndianPlanar16LittleEndian
+		var format = source.PixelFormat == VideoPixelFormat.Gbrp16
 			? VideoPixelFormat.BgraFloat
 			: ExtendedRgbReader.Supports(source.PixelFormat)
 			? source.PixelFormat
-			: source.PixelFormat == VideoPixelFormat.R12Lb ? VideoPixelFormat.R12Lb : source.PixelFormat == VideoPixelFormat.Bgra8 ? VideoPixelFormat.Bgra8 : VideoPixelFormat.Rgb10;
+			: source.PixelFormat == VideoPixelFormat.Rgb12 ? VideoPixelFormat.Rgb12 : source.PixelFormat == VideoPixelFormat.Bgra8 ? VideoPixelFormat.Bgra8 : VideoPixelFormat.Rgb10;
 		var rowBytes = format switch
 		{
 			VideoPixelFormat.BgraFloat => source.Width * 16,
 			VideoPixelFormat.Bgra16 => source.Width * 8,
-			VideoPixelFormat.R12Lb => (source.Width * 36 + 7) / 8,
+			VideoPixelFormat.Rgb12 => (source.Width * 36 + 7) / 8,
 			_ => source.Width * 4,
 		};
 		var result = VideoFrame.Rent(
@@ -80,7 +80,7 @@ public static class LutFrameProcessor
 			source.PixelAspectRatio, source.AncillaryData,
 			source.FramesPerSecond,
 			source.SynchronizationTimestamp,
-			format == VideoPixelFormat.Bgra8 || ExtendedRgbReader.Supports(format) ? source.AlphaMode : VideoAlphaMode.Unspecified);
+			format == VideoPixelFormat.Bgra8 || ExtendedRgbReader.Supports(format) ? source.AlphaMode : VideoAlphaMode.Opaque);
 		result.PlaybackRestartVersion = source.PlaybackRestartVersion;
 		return result;
 	}
@@ -94,7 +94,7 @@ public static class LutFrameProcessor
 			var result = RentResult(source);
 			try
 			{
-				if (source.PixelFormat == VideoPixelFormat.Rgb10BigEndianPlanar16LittleEndian)
+				if (source.PixelFormat == VideoPixelFormat.Gbrp16)
 				{
 					ApplyPlanar16(source, result, lut);
 					return result;
@@ -105,7 +105,7 @@ public static class LutFrameProcessor
 					return result;
 				}
 				var transform = LuminanceTransform.For(source, true);
-				var scale = result.PixelFormat == VideoPixelFormat.R12Lb ? 4095
+				var scale = result.PixelFormat == VideoPixelFormat.Rgb12 ? 4095
 					: result.PixelFormat == VideoPixelFormat.Bgra8 ? 255
 					: 1023;
 				Parallel.For(0, source.Height, y =>
@@ -115,10 +115,10 @@ public static class LutFrameProcessor
 					var pixels = MemoryMarshal.Cast<byte, uint>(output);
 					// The 12-bit writer ORs nibbles into shared bytes, so the row must start at
 					// zero.
-					if (result.PixelFormat == VideoPixelFormat.R12Lb) output.Clear();
+					if (result.PixelFormat == VideoPixelFormat.Rgb12) output.Clear();
 					for (var x = 0; x < source.Width; x++)
 					{
-						if (source.PixelFormat is VideoPixelFormat.BgraFloat or VideoPixelFormat.Rgb10BigEndianPlanar16LittleEndian)
+						if (source.PixelFormat is VideoPixelFormat.BgraFloat or VideoPixelFormat.Gbrp16)
 						{
 							ExtendedRgbReader.ReadNormalized(source, input, x, source.PixelFormat, out var normalizedRed, out var normalizedGreen, out var normalizedBlue, out _);
 							var result16 = Vector3.Clamp(lut.Sample(new((float)normalizedRed, (float)normalizedGreen, (float)normalizedBlue)), Vector3.Zero, Vector3.One);
@@ -126,7 +126,7 @@ public static class LutFrameProcessor
 							BinaryPrimitives.WriteSingleLittleEndian(output.Slice(offset, 4), result16.Z);
 							BinaryPrimitives.WriteSingleLittleEndian(output.Slice(offset + 4, 4), result16.Y);
 							BinaryPrimitives.WriteSingleLittleEndian(output.Slice(offset + 8, 4), result16.X);
-							if (source.PixelFormat == VideoPixelFormat.Rgb10BigEndianPlanar16LittleEndian)
+							if (source.PixelFormat == VideoPixelFormat.Gbrp16)
 								BinaryPrimitives.WriteSingleLittleEndian(output.Slice(offset + 12, 4), 1);
 							else input.Slice(offset + 12, 4).CopyTo(output.Slice(offset + 12, 4));
 							continue;

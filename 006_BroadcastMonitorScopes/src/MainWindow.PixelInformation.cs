@@ -217,7 +217,7 @@ internal sealed record PointInspectorSample(
         int count = (right - left + 1) * (bottom - top + 1);
         var luminance = LuminanceTransform.For(frame, false);
         int scale = luminance.Scale;
-        bool packed = frame.PixelFormat is VideoPixelFormat.UYVY or VideoPixelFormat.V210;
+        bool packed = frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         double sumRed = 0, sumGreen = 0, sumBlue = 0, sumCb = 0, sumCr = 0, sumY = 0;
         for (int sampleY = top; sampleY <= bottom; sampleY++) {
             var row = frame.Pixels.Slice(sampleY * frame.RowBytes, frame.RowBytes);

@@ -42,7 +42,7 @@ internal static class PictureAnalysisSimd
         {
             // Any colour space other than Bt709 or Bt2020 is treated as Bt601, which keeps the
             // cache to at most three colour spaces.
-            VideoColorSpace color = frame.ColorSpace is VideoColorSpace.Bt709 or VideoColorSpace.Bt2020 ? frame.ColorSpace : VideoColorSpace.Bt601;
+            VideoColorSpace color = frame.ColorSpace is VideoColorSpace.Rec709 or VideoColorSpace.Rec2020 ? frame.ColorSpace : VideoColorSpace.Rec601;
             palette = ChromaColors.GetOrAdd((color, channel == VideoChannelView.Cb, scale, !native), static key => BuildPalette(key.Color, key.Cb, key.Scale, key.FullRange));
         }
         int x = 0;

@@ -12,7 +12,7 @@ internal static class PictureBroadcastLimiter
     internal static VideoFrame Clip(VideoFrame source)
     {
         VideoPixelFormat format = source.PixelFormat;
-        if (format is not (VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210 or VideoPixelFormat.V210c or VideoPixelFormat.V210a))
+        if (format is not (VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210 or VideoPixelFormat.Bgra16 or VideoPixelFormat.BgraFloat))
             return source.Acquire();
         var clipped = VideoFrame.Rent(source.Length, source.Width, source.Height, source.RowBytes, format, source.Sequence,
             source.Timestamp, source.HasSignal, source.ColorSpace, source.TransferFunction, source.PixelAspectRatio, source.AncillaryData,
@@ -46,7 +46,7 @@ internal static class PictureBroadcastLimiter
                         words[word] = (words[word] & ~(0x3FFu << shift)) | (value << shift);
                     }
                 }
-                else if (format == VideoPixelFormat.V210c)
+                else if (format == VideoPixelFormat.Bgra16)
                 {
                     Span<ushort> words = MemoryMarshal.Cast<byte, ushort>(row);
                     for (int x = 0; x < source.Width; x++)

@@ -110,8 +110,8 @@ sealed class PictureExposedSkin : IDisposable {
         try {
             // A blank 2×2 warm-up frame is run through the model, so driver or hardware failures
             // surface here as a setup error instead of on the first live frame.
-            using var shape = VideoFrame.Rent(16, 2, 2, 8, VideoPixelFormat.Bgra32, 0, TimeSpan.Zero,
-                true, VideoColorSpace.Srgb, VideoTransferFunction.Srgb);
+            using var shape = VideoFrame.Rent(16, 2, 2, 8, VideoPixelFormat.Bgra8, 0, TimeSpan.Zero,
+                true, VideoColorSpace.Rec709, VideoTransferFunction.Srgb);
             shape.WritablePixels.Clear();
             var instance = new PictureExposedSkin(path);
             try { instance.DetectRegions(shape, false); }
@@ -209,7 +209,7 @@ sealed class PictureExposedSkin : IDisposable {
                         var coarse = ReadRegions(source, false, subjectDetail, false, tracker);
                         if (coarse.Labels.Length == 0) return coarse;
                         using var visual = VideoFrameConverter.Convert(source,
-                            VideoPixelFormat.Bgra32);
+                            VideoPixelFormat.Bgra8);
                         return PictureRegionEdges.Refine(visual, coarse);
                     })) return resource.Value;
         }
@@ -251,7 +251,7 @@ sealed class PictureExposedSkin : IDisposable {
         cancellation.ThrowIfCancellationRequested();
         using var faces = FacesDetector.Acquire(frame, false, EvaluatorConsumer.Other);
         if (faces.Value.Detections.Length == 0) return baseline;
-        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra32);
+        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8);
         return PicturePausedAccessory.Refine(frame, baseline, faces.Value.Detections, (crop, keepMargin) => {
             var window = ModelWindow.For(crop.Width * frame.PixelAspectRatio / crop.Height);
             // 65,536 is Side × Side, which gives one margin byte per model cell.
@@ -264,7 +264,7 @@ sealed class PictureExposedSkin : IDisposable {
     internal PictureSkinGuide Detect(VideoFrame frame) =>
         CreateGuide(frame.Width, frame.Height, DetectRegions(frame).Labels);
     private Regions DetectRegions(VideoFrame frame, bool keepMargin = false) {
-        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra32);
+        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8);
         var window = ModelWindow.For(frame.DisplayAspectRatio);
         var margin = keepMargin ? new byte[65_536] : null;
         var tile = Run(bgra, window, scores: default,
@@ -277,7 +277,7 @@ sealed class PictureExposedSkin : IDisposable {
             tracker?.Finish(frame, plan, null);
             return DetectRegions(frame, keepMargin);
         }
-        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra32);
+        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8);
         var fullWindow = ModelWindow.For(frame.DisplayAspectRatio);
         const int scoreStride = Side * Side * Classes;
         // Keep the scratch scores for both tiles live until the final merge has consumed them.
@@ -326,13 +326,13 @@ sealed class PictureExposedSkin : IDisposable {
             Resource = profiledDevice?.ResourceKey ?? ""
         };
         var preparationTimer = OperationPerformanceCollector.Shared.Begin(
-            workload with { Stage = PerformanceStage.Preparation });
+            workload with { Stage = PerformanceStage.Synchronization });
         // The shared input tensor and session are guarded by this lock. The preparation timer
         // measures the time spent waiting for it.
         using var locked = sync.EnterScope();
         preparationTimer.Complete();
         var inputTimer = OperationPerformanceCollector.Shared.Begin(
-            workload with { Stage = PerformanceStage.ColorTransform });
+            workload with { Stage = PerformanceStage.InputPreparation });
         PrepareInput(frame, input.Buffer.Span, window, crop);
         LiftDarkSdrInput(input.Buffer.Span, frame.TransferFunction, window);
         inputTimer.Complete();
@@ -361,12 +361,12 @@ sealed class PictureExposedSkin : IDisposable {
             Resource = profiledDevice?.ResourceKey ?? ""
         };
         var inferenceTimer = OperationPerformanceCollector.Shared.Begin(
-            workload with { Stage = PerformanceStage.Inference });
+            workload with { Stage = PerformanceStage.Processing });
         using var results = session!.Run(
             new[] { NamedOnnxValue.CreateFromTensor("input_29", input) });
         inferenceTimer.Complete();
         var postTimer = OperationPerformanceCollector.Shared.Begin(
-            workload with { Stage = PerformanceStage.Postprocess });
+            workload with { Stage = PerformanceStage.ResultProcessing });
         var logits = results.Single().AsTensor<float>().ToDenseTensor().Buffer;
         var tile = Classify(logits.Span, scores, margin);
         postTimer.Complete();

@@ -41,14 +41,14 @@ internal static class PictureFalseColor
         VideoChannelView channel = VideoChannelView.FalseColor,
         int targetLower = 40,
         int targetUpper = 60,
-        VideoColorSpace colorSpace = VideoColorSpace.Bt709)
+        VideoColorSpace colorSpace = VideoColorSpace.Rec709)
         => ExposureColorMapping.Map(
             luma, black, range, preserveDetail,
             channel switch
             {
                 VideoChannelView.FalseColorB => ExposurePalette.B,
                 VideoChannelView.FalseColorC => ExposurePalette.C,
-                VideoChannelView.LumaTarget => ExposurePalette.LumaTarget,
+                VideoChannelView.LumaTarget => ExposurePalette.Target,
                 _ => ExposurePalette.A
             }, targetLower, targetUpper, colorSpace);
 

@@ -76,7 +76,7 @@ internal sealed class PictureFalseColorReference : FrameworkElement
                 var (blue, green, red) = PictureFalseColor.Map(
                     index - 100, 0, 1000,
                     preserveDetail, channel, lower, upper,
-                    VideoColorSpace.Bt709);
+                    VideoColorSpace.Rec709);
                 var brush = new SolidColorBrush(Color.FromRgb(red, green, blue));
                 // A frozen brush is read-only and can be shared across renders without change
                 // tracking.

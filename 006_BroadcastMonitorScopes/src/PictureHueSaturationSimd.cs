@@ -16,7 +16,7 @@ internal static class PictureHueSaturationSimd
         // scalar path.
         if (!Avx2.IsSupported || ExtendedRgbReader.Supports(frame.PixelFormat))
             return 0;
-        var yuv = frame.PixelFormat is VideoPixelFormat.Uyvy or VideoPixelFormat.V210;
+        var yuv = frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         // A V210 group holds 6 pixels, so the loop steps 6 at a time and stores those pixels one
         // by one.
         var batch = frame.PixelFormat == VideoPixelFormat.V210 ? 6 : 8;

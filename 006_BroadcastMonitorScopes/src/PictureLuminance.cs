@@ -20,12 +20,12 @@ internal static class PictureLuminance
         var v210 = format == VideoPixelFormat.V210;
         var extended = ExtendedRgbReader.Supports(format);
         // Rgb32 always takes the scalar loop, even when AVX2 is present.
-        var simd = Avx2.IsSupported && format != VideoPixelFormat.Rgb32;
+        var simd = Avx2.IsSupported && format != VideoPixelFormat.Gbrp16;
         var batch = v210 ? 6 : 8;
         // Extended rows need 8 or 16 bytes per pixel for the full-width vector loads; checked
         // makes an overflowing width throw instead of wrapping.
         var wideRowBytes = extended && simd
-            ? checked(width * (format == VideoPixelFormat.Rgba64 ? 8 : 16))
+            ? checked(width * (format == VideoPixelFormat.Bgra16 ? 8 : 16))
             : 0;
         Parallel.For(0, frame.Height, ScopeParallel.Options, y =>
         {
@@ -98,7 +98,7 @@ internal static class PictureLuminance
         VideoPixelFormat format, LuminanceTransform transform)
     {
         ref var bytes = ref MemoryMarshal.GetReference(row);
-        if (format == VideoPixelFormat.Rgba64)
+        if (format == VideoPixelFormat.Bgra16)
         {
             // RGBA memory order; codes above 32768 clamp to it.
             var offset = (nuint)(x * 8);

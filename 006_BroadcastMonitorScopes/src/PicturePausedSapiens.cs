@@ -93,7 +93,7 @@ internal sealed class PicturePausedSapiens : IDisposable
             }
             // A blank 2×2 frame is read once so that loading and device warm-up happen here
             // instead of on the first real paused frame.
-            using var neutral = VideoFrame.Rent(16, 2, 2, 8, VideoPixelFormat.Bgra32);
+            using var neutral = VideoFrame.Rent(16, 2, 2, 8, VideoPixelFormat.Bgra8);
             neutral.WritablePixels.Clear();
             TryRead(neutral, null, CancellationToken.None);
         }
@@ -230,7 +230,7 @@ internal sealed class PicturePausedSapiens : IDisposable
         await Task.Run(() =>
         {
             using var model = new PicturePausedSapiens(folder, preferOpenVino, cancellation);
-            using var neutral = VideoFrame.Rent(16, 2, 2, 8, VideoPixelFormat.Bgra32);
+            using var neutral = VideoFrame.Rent(16, 2, 2, 8, VideoPixelFormat.Bgra8);
             neutral.WritablePixels.Clear();
             model.ReadWithFallback(neutral, null, cancellation);
         }, cancellation).ConfigureAwait(false);
@@ -333,7 +333,7 @@ internal sealed class PicturePausedSapiens : IDisposable
     PictureExposedSkin.Regions Read(VideoFrame frame, PictureExposedSkin.Regions? mediaPipe, CancellationToken cancellation,
         bool nativeLabels = false)
     {
-        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra32);
+        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8);
         // For native labels the width is scaled by the pixel aspect ratio, so the letterbox keeps
         // the displayed shape. Scale fits the larger dimension into 768×1024. For example,
         // 1920×1080 gives a scale of 0.4, which makes the inner area 768×432 with top 296.

@@ -174,7 +174,7 @@ internal sealed class PictureRegionHistory
 
     private static Image Thumbnail(VideoFrame frame)
     {
-        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra32);
+        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8);
         ReadOnlySpan<byte> y = bgra.Pixels;
         byte[] rgb = new byte[ImageWidth * ImageHeight * 3], luma = new byte[ImageWidth * ImageHeight];
         for (int py = 0; py < ImageHeight; py++)

@@ -86,7 +86,7 @@ internal readonly struct PictureSkinFixedMatcher
     internal Vector256<int> Match(ReadOnlySpan<byte> row, int x)
     {
         Vector256<int> y, cb, cr;
-        if (format is VideoPixelFormat.Auto or VideoPixelFormat.Y10)
+        if (format is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             NativeYuvSimd.Read(row, x, format, out y, out cb, out cr);
             // Removes the video black offset and scales the 219-code luma range so nominal white
@@ -167,7 +167,7 @@ internal readonly struct PictureSkinFixedMatcher
         LuminanceTransform transform)
     {
         int y0, cb0, cr0;
-        if (format is VideoPixelFormat.Auto or VideoPixelFormat.Y10)
+        if (format is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             // Reads from the frame by position instead of the row, unlike the vector path.
             PackedYuvReader.Read(frame, x, y, out var yv, out var cb, out var cr, out _);

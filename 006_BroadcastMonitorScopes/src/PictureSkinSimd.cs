@@ -11,7 +11,7 @@ internal static class PictureSkinSimd
     {
         if (matcher.UsesFixedPoint) return matcher.FixedPoint.Match(row, x);
         int sampleScale = frame.SampleScale;
-        if (frame.PixelFormat is VideoPixelFormat.Auto or VideoPixelFormat.Y10)
+        if (frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             NativeYuvSimd.Read(row, x, frame.PixelFormat, out var yv, out var cbv, out var crv);
             // Same offset scaling as the fixed-point path: 1 for 8-bit, 4 for 10-bit samples.
@@ -29,8 +29,8 @@ internal static class PictureSkinSimd
         // BT.709 weights are the fallback for any colour space not listed.
         var (luma, blueLuma) = frame.ColorSpace switch
         {
-            VideoColorSpace.Bt601 => (0.299f, 0.114f),
-            VideoColorSpace.Bt2020 => (0.2627f, 0.0593f),
+            VideoColorSpace.Rec601 => (0.299f, 0.114f),
+            VideoColorSpace.Rec2020 => (0.2627f, 0.0593f),
             _ => (0.2126f, 0.0722f),
         };
         var ly = red * Vector256.Create(luma) + green * Vector256.Create(1f - luma - blueLuma)

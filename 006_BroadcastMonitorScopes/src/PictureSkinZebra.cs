@@ -48,7 +48,7 @@ internal sealed record PictureSkinZebra(double HueLow, double HueHigh, double Sa
             // stride.
             Span<byte> output = pixels.AsSpan(y * frame.Width * 4, frame.Width * 4);
             var x = 0;
-            var step = frame.PixelFormat == VideoPixelFormat.Hio422 ? 6 : 8;
+            var step = frame.PixelFormat == VideoPixelFormat.V210 ? 6 : 8;
             if (LuminanceTransform.SupportsSimd(frame.PixelFormat))
             {
                 // Whole vector groups only. The mask is read just for the first step lanes.
@@ -237,7 +237,7 @@ internal sealed record PictureSkinZebra(double HueLow, double HueHigh, double Sa
     public static void ReadSignal(ReadOnlySpan<byte> row, int x, int y, VideoFrame frame, LuminanceTransform transform,
         out float luma, out float cb, out float cr)
     {
-        if (frame.PixelFormat is VideoPixelFormat.Hio420 or VideoPixelFormat.Hio422)
+        if (frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             PackedYuvReader.Read(frame, x, y, out var storedLuma, out var storedCb, out var storedCr, out var maximum);
             // Stored values are rescaled to 8-bit limited range. A maximum of 1023 gives scale 4,

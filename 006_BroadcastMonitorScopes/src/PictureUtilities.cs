@@ -148,8 +148,8 @@ internal static class PictureTransparency
         var width = frame.Width;
         var height = frame.Height;
         var stride = width * 4;
-        var hasAlpha = frame.AlphaMode != VideoAlphaMode.None &&
-                (frame.PixelFormat == VideoPixelFormat.Bgra32 ||
+        var hasAlpha = frame.AlphaMode != VideoAlphaMode.Opaque &&
+                (frame.PixelFormat == VideoPixelFormat.Bgra8 ||
                  ExtendedRgbReader.Supports(frame.PixelFormat));
         var premultiplied = frame.AlphaMode == VideoAlphaMode.Premultiplied;
         // With no alpha to show, only the alpha byte is forced to 255 and colors stay as they are.
@@ -160,7 +160,7 @@ internal static class PictureTransparency
         }
         // Converted only when the frame carries alpha. A null value makes the row loop take 255 as
         // source alpha.
-        var bgra = hasAlpha ? VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra32) : null;
+        var bgra = hasAlpha ? VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8) : null;
         try
         {
             // Independent rows with fixed work: worker count cannot change the

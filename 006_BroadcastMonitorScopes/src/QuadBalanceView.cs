@@ -257,7 +257,7 @@ internal sealed class QuadBalanceView : RealtimeScopeView, IScopeControls
         // size.
         var length = checked(size * size);
         var result = ScopeFrame.Rent(size, size, 1, frame.Sequence, frame.Timestamp, frame.HasSignal,
-            VideoColorSpace.Bt709, VideoTransferFunction.Bt709);
+            VideoColorSpace.Rec709, VideoTransferFunction.Sdr);
         var pixels = result.WritableBuffer;
         // Rented buffers may hold an earlier frame. Four bytes per cell (BGRA) are cleared.
         Array.Clear(pixels, 0, length * 4);
@@ -303,12 +303,12 @@ internal sealed class QuadBalanceView : RealtimeScopeView, IScopeControls
         var weightedColor = sourceColor || highlight != null;
         // Bgra32 and V210 are kept on the scalar path even when the transform reports SIMD
         // support.
-        var simd = LuminanceTransform.SupportsSimd(frame.PixelFormat) && frame.PixelFormat is not (VideoPixelFormat.Bgra32 or VideoPixelFormat.V210);
+        var simd = LuminanceTransform.SupportsSimd(frame.PixelFormat) && frame.PixelFormat is not (VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210);
         var nativeMask = HasSampleMask ? frame.SampleMask : null;
         void accumulateExtendedBatch(System.ReadOnlySpan<byte> row, int x, int y, uint lanes, long[] local)
         {
             Vector256<int> red = default, green = default, blue = default;
-            if (frame.PixelFormat == VideoPixelFormat.RgbFloat32LE)
+            if (frame.PixelFormat == VideoPixelFormat.BgraFloat)
                 PackedRgbSimd.ReadFloatCodes(row, x, ref red, ref green, ref blue);
             else
                 PackedRgbSimd.ReadBgra16Codes(row, x, ref red, ref green, ref blue);
@@ -470,8 +470,8 @@ internal sealed class QuadBalanceView : RealtimeScopeView, IScopeControls
     {
         var (redWeight, blueWeight) = colorSpace switch
         {
-            VideoColorSpace.Bt601 => (0.299, 0.114),
-            VideoColorSpace.Bt2020 => (0.2627, 0.0593),
+            VideoColorSpace.Rec601 => (0.299, 0.114),
+            VideoColorSpace.Rec2020 => (0.2627, 0.0593),
             _ => (0.2126, 0.0722),
         };
         // Y′ = wr·R + wg·G + wb·B with wg = 1 − wr − wb. For a fixed green, luma is lowest with R

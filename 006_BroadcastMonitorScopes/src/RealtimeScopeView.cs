@@ -32,7 +32,7 @@ internal abstract class RealtimeScopeView : Grid, IScopeColorInspection, IScopeC
     protected CropRectangle? HighlightBounds(VideoFrame frame)
     {
         AnalysisRegion? region = RenderAnalysisRegion ?? source?.AnalysisRegion;
-        return region is not { DisplayMode: AnalysisRegionDisplayMode.Outside }
+        return region is not { DisplayMode: AnalysisRegionDisplayMode.Highlight }
             || region.SourceWidth != frame.Width || region.SourceHeight != frame.Height
             ? null : region.Bounds;
     }
@@ -110,7 +110,7 @@ internal abstract class RealtimeScopeView : Grid, IScopeColorInspection, IScopeC
         InvalidateRender();
     }
     private bool HighlightAnalysisRegion =>
-        (RenderAnalysisRegion ?? source?.AnalysisRegion) is { DisplayMode: AnalysisRegionDisplayMode.Outside };
+        (RenderAnalysisRegion ?? source?.AnalysisRegion) is { DisplayMode: AnalysisRegionDisplayMode.Highlight };
     /// <summary>Applies shared inspection only when the representation asks for it and the source is complete.</summary>
     internal ScopeFrame RenderWithInspection(
         VideoFrame frame, int width, int height)
@@ -173,7 +173,7 @@ internal abstract class RealtimeScopeView : Grid, IScopeColorInspection, IScopeC
     private void ApplyComplianceHighlight(VideoFrame frame, ScopeFrame result)
     {
         if (!FlagValuesOutOfCompliance || !frame.HasSignal
-            || (frame.PixelFormat is not (VideoPixelFormat.V210 or VideoPixelFormat.Uyvy422Full)))
+            || (frame.PixelFormat is not (VideoPixelFormat.V210 or VideoPixelFormat.Uyvy8)))
         {
             return;
         }
@@ -1508,7 +1508,7 @@ internal abstract class RealtimeScopeView : Grid, IScopeColorInspection, IScopeC
         Func<int, int, IEnumerable<Point>> projection, Rect region,
         AnalysisRegion? selection = null, Func<int, int, bool>? membership = null)
     {
-        bool selected = selection is { DisplayMode: AnalysisRegionDisplayMode.Inside }
+        bool selected = selection is { DisplayMode: AnalysisRegionDisplayMode.Crop }
             && selection.Bounds.Width == frame.Width && selection.Bounds.Height == frame.Height;
         int sourceWidth = selected ? selection!.SourceWidth : frame.Width, sourceHeight = selected ? selection!.SourceHeight : frame.Height;
         HashSet<Point> points = [];
@@ -2131,7 +2131,7 @@ internal abstract class RealtimeScopeView : Grid, IScopeColorInspection, IScopeC
         Func<int, int, bool> matches, AnalysisRegion? selection = null,
         Func<int, int, bool>? membership = null, int? sampleRow = null)
     {
-        bool selected = selection is { DisplayMode: AnalysisRegionDisplayMode.Inside }
+        bool selected = selection is { DisplayMode: AnalysisRegionDisplayMode.Crop }
             && selection.Bounds.Width == frame.Width && selection.Bounds.Height == frame.Height;
         int sourceWidth = selected ? selection!.SourceWidth : frame.Width, sourceHeight = selected ? selection!.SourceHeight : frame.Height;
         double scale = Math.Min(1, 480d / Math.Max(sourceWidth, sourceHeight));

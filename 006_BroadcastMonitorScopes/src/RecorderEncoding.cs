@@ -216,7 +216,7 @@ public static class RecorderEncoding
         string[] pixelFormats = await PixelFormatsAsync(executable, settings.VideoCodec, stop);
         if (settings.PixelFormat == "auto")
             settings = settings with { PixelFormat = RecorderVideoInput.ChooseOutput(captured.Format,
-                pixelFormats, first.AlphaMode != VideoAlphaMode.None) };
+                pixelFormats, first.AlphaMode != VideoAlphaMode.Opaque) };
         int width = first.Width;
         int height = first.Height;
 
@@ -302,7 +302,7 @@ public static class RecorderEncoding
             {
                 // This exact finite expression performs FFmpeg's linear 10-bit TV/PC code conversion
                 // in 32-bit float rather than performing a second range transition.
-                string alpha = first.AlphaMode == VideoAlphaMode.None ? "gbrp16le" : "gbrap16le";
+                string alpha = first.AlphaMode == VideoAlphaMode.Opaque ? "gbrp16le" : "gbrap16le";
                 // Maps legal 16-bit codes 4096..60160 onto 0..65535. Example: 4096 gives 0 and
                 // 60160 gives 65535.
                 const string expression = "(val-4096)*65535/56064";
@@ -521,8 +521,8 @@ public static class RecorderEncoding
     }
 
     private static string Matrix(VideoColorSpace color) =>
-        color == VideoColorSpace.BT601 ? "smpte170m" :
-        color == VideoColorSpace.BT2020 ? "bt2020" : "bt709";
+        color == VideoColorSpace.Rec601 ? "smpte170m" :
+        color == VideoColorSpace.Rec2020 ? "bt2020" : "bt709";
 
     private static bool IsYuv(string format) =>
         format.StartsWith("yuv", StringComparison.Ordinal) ||
@@ -546,21 +546,21 @@ public static class RecorderEncoding
         {
             arguments.AddRange(["-color_primaries", frame.ColorSpace switch
             {
-                VideoColorSpace.BT2020 => "bt2020",
-                VideoColorSpace.BT601 => "smpte170m",
-                VideoColorSpace.P3 => "smpte432",
+                VideoColorSpace.Rec2020 => "bt2020",
+                VideoColorSpace.Rec601 => "smpte170m",
+                VideoColorSpace.DisplayP3 => "smpte432",
                 _ => "bt709"
             }]);
             if (yuv != null) arguments.AddRange(["-colorspace", yuv.Value
-                ? frame.ColorSpace == VideoColorSpace.BT2020 ? "bt2020nc" : Matrix(frame.ColorSpace)
+                ? frame.ColorSpace == VideoColorSpace.Rec2020 ? "bt2020nc" : Matrix(frame.ColorSpace)
                 : "rgb"]);
         }
         if (frame.TransferFunction != VideoTransferFunction.Unknown) arguments.AddRange(["-color_trc",
             frame.TransferFunction switch
             {
-                VideoTransferFunction.PQ => "smpte2084",
-                VideoTransferFunction.HLG => "arib-std-b67",
-                VideoTransferFunction.SRGB => "iec61966-2-1",
+                VideoTransferFunction.Pq => "smpte2084",
+                VideoTransferFunction.Hlg => "arib-std-b67",
+                VideoTransferFunction.Srgb => "iec61966-2-1",
                 _ => "bt709"
             }]);
         return arguments;

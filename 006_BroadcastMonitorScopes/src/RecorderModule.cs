@@ -8,7 +8,7 @@ public sealed class RecorderModule : IScopeModule {
   public string Id => "recorder";
   public string DisplayName => "Recorder";
   public string Description => "Record video and audio with a scrolling thumbnail history";
-  public IScopeView CreateView(ProductEdition edition = ProductEdition.Maestro) {
+  public IScopeView CreateView(ProductEdition edition = ProductEdition.Syrono) {
     // Refuses to build the view instead of returning a limited one.
     if (!EditionPolicy.AllowsScope(edition, Id)) throw new InvalidOperationException("Recorder requires a paid edition.");
     return new RecorderView();

@@ -21,13 +21,13 @@ internal sealed class RecorderVideoInput {
     height = frame.Height;
     sourceFormat = frame.PixelFormat;
     Format = frame.PixelFormat switch {
-      VideoPixelFormat.Uyvy422 => "uyvy422",
+      VideoPixelFormat.Uyvy8 => "uyvy422",
       VideoPixelFormat.V210 => "yuv422p10le",
-      VideoPixelFormat.Bgra => frame.AlphaMode != VideoAlphaMode.Premultiplied ? "bgra" : "gbrapf32le",
-      VideoPixelFormat.Rgb48Le => "gbrp16le",
-      VideoPixelFormat.Rgb48Be => "gbrp10le",
-      VideoPixelFormat.R12BgGbRg => "gbrp12le",
-      VideoPixelFormat.RgFloat32 or VideoPixelFormat.RgbaFloat32 => frame.AlphaMode == VideoAlphaMode.Opaque ? "gbrpf32le" : "gbrapf32le",
+      VideoPixelFormat.Bgra8 => frame.AlphaMode != VideoAlphaMode.Premultiplied ? "bgra" : "gbrapf32le",
+      VideoPixelFormat.Gbrp16 => "gbrp16le",
+      VideoPixelFormat.Rgb10 => "gbrp10le",
+      VideoPixelFormat.Rgb12 => "gbrp12le",
+      VideoPixelFormat.BgraFloat or VideoPixelFormat.Bgra16 => frame.AlphaMode == VideoAlphaMode.Opaque ? "gbrpf32le" : "gbrapf32le",
       _ => "gbrapf32le"
     };
     // Buffer size in bytes per layout; planar 10-bit 4:2:2 holds full-width luma plus two
@@ -77,7 +77,7 @@ internal sealed class RecorderVideoInput {
         return;
       }
       // Only 8-bit BGRA can reach the float path; any other layout here has no reader.
-      if (frame.PixelFormat != VideoPixelFormat.Bgra) throw new NotSupportedException($"Recorder packing does not support {frame.PixelFormat}.");
+      if (frame.PixelFormat != VideoPixelFormat.Bgra8) throw new NotSupportedException($"Recorder packing does not support {frame.PixelFormat}.");
       var pixels = width * height;
       System.Threading.Tasks.Parallel.For(0, height, y => {
         for (var x = 0; x < width; x++) {
@@ -156,7 +156,7 @@ internal sealed class RecorderVideoInput {
     var pixels = width * height;
     // Without the 12-bit layout, each pixel is one big-endian 32-bit word with red, green and blue
     // in 10-bit fields from the top.
-    var twelve = sourceFormat == VideoPixelFormat.R12BgGbRg;
+    var twelve = sourceFormat == VideoPixelFormat.Rgb12;
     System.Threading.Tasks.Parallel.For(0, height, row => {
       var source = frame.Pixels.Slice(row * frame.RowBytes, frame.RowBytes);
       var destinationWords = MemoryMarshal.Cast<byte, ushort>(destination.Span);
@@ -195,7 +195,7 @@ internal sealed class RecorderVideoInput {
     var pixels = width * height;
     // The 16-bit source stores each component as an unsigned word scaled so 32768 is 1.0; the
     // other source reads four floats per pixel in blue, green, red, alpha order.
-    var sixteen = sourceFormat == VideoPixelFormat.RgbaFloat32;
+    var sixteen = sourceFormat == VideoPixelFormat.Bgra16;
     var writeAlpha = Format == "gbrapf32le";
     var premultiplied = frame.AlphaMode == VideoAlphaMode.Premultiplied;
     System.Threading.Tasks.Parallel.For(0, height, row => {

@@ -76,7 +76,7 @@ public sealed class ScopeFrame : IDisposable
     public long SourceSequence { get; }
     public TimeSpan SourceTimestamp { get; }
     public bool HasSignal { get; }
-    public static VideoPixelFormat PixelFormat => VideoPixelFormat.Bgra32;
+    public static VideoPixelFormat PixelFormat => VideoPixelFormat.Bgra8;
     public ScopeAlphaMode AlphaMode { get; private set; }
     internal ScopeColorInspection? InspectionColors { get; set; }
     internal bool PictureSideBySide { get; set; }
@@ -156,8 +156,8 @@ public sealed class ScopeFrame : IDisposable
         long sourceSequence,
         TimeSpan sourceTimestamp,
         bool hasSignal,
-        VideoColorSpace colorSpace = VideoColorSpace.Bt709,
-        VideoTransferFunction transferFunction = VideoTransferFunction.Bt709)
+        VideoColorSpace colorSpace = VideoColorSpace.Rec709,
+        VideoTransferFunction transferFunction = VideoTransferFunction.Sdr)
     {
         ValidateDimensions(width, height);
         // Four bytes per BGRA pixel; checked turns an oversized raster into an exception instead

@@ -182,7 +182,7 @@ public sealed class ScopeOutputCapture : IDisposable
                     var width = (int)desc.Width;
                     var height = (int)desc.Height;
                     frame = ScopeFrame.Rent(width, height, (double)width / height, submittedRevision,
-                        TimeSpan.Zero, true, VideoColorSpace.BT709, transfer: VideoTransferFunction.Gamma22);
+                        TimeSpan.Zero, true, VideoColorSpace.Rec709, transfer: VideoTransferFunction.Srgb);
                     frame.SetAlphaMode(submittedAlphaMode);
                     // Rows are copied one at a time when the driver pads RowPitch; for example a
                     // 1918-wide texture may report a pitch of 7680 instead of 7672 bytes.
@@ -254,7 +254,7 @@ public sealed class ScopeOutputCapture : IDisposable
     {
         var frame = ScopeFrame.Rent(bitmap.PixelWidth, bitmap.PixelHeight,
             (double)bitmap.PixelWidth / bitmap.PixelHeight, 0, TimeSpan.Zero, true,
-            VideoColorSpace.BT709, transfer: VideoTransferFunction.Gamma22);
+            VideoColorSpace.Rec709, transfer: VideoTransferFunction.Srgb);
         // If pixel copy fails the rented frame is returned before rethrowing, so it is never
         // leaked.
         try { bitmap.CopyPixels(frame.WritableBuffer, frame.RowBytes, 0); return frame; }

@@ -177,7 +177,7 @@ internal static class ScopePresentationBenchmark
         var warmCounts = includeEvaluators
             ? OperationPerformanceCollector.Shared.Snapshot()
                 .Where(summary => summary.Power == warmPower &&
-                    summary.Workload.Stage is PerformanceStage.Complete)
+                    summary.Workload.Stage is PerformanceStage.EndToEnd)
                 .GroupBy(summary => summary.Workload.Operation)
                 .ToDictionary(group => group.Key, group => group.Sum(summary => summary.Count))
             : new Dictionary<string, long>();
@@ -335,7 +335,7 @@ internal static class ScopePresentationBenchmark
                 OperationPerformanceCollector.Shared.Snapshot()
                     .Where(summary => summary.Power == warmPower &&
                         summary.Workload.Operation == operation &&
-                        summary.Workload.Stage == PerformanceStage.Complete)
+                        summary.Workload.Stage == PerformanceStage.EndToEnd)
                     .Sum(summary => summary.Count) >
                     warmCounts.GetValueOrDefault(operation));
         }

@@ -20,11 +20,11 @@ internal sealed class ScopeReferenceEditor : ContentControl
         root.Children.Add(new TextBlock { Text = "Edit reference · " + plane.Label, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
         TextBox Field(string label, string value) { root.Children.Add(new TextBlock { Text = label, Margin = new(0, 6, 0, 2) }); var box = new TextBox { Text = value, Padding = new(6, 4, 6, 4) }; box.SetResourceReference(Control.BackgroundProperty, "ControlBrush"); box.SetResourceReference(Control.ForegroundProperty, "TextBrush"); box.SetResourceReference(Control.BorderBrushProperty, "BorderBrush"); box.SetResourceReference(TextBoxBase.CaretBrushProperty, "TextBrush"); root.Children.Add(box); return box; }
         var name = Field("Name", reference.Name);
-        bool horizontal = reference.Shape == ScopeReferenceShape.HorizontalLine, vertical = reference.Shape == ScopeReferenceShape.VerticalLine;
+        bool horizontal = reference.Shape == ScopeReferenceShape.Horizontal, vertical = reference.Shape == ScopeReferenceShape.Vertical;
         // Horizontal lines hide X and vertical lines hide Y; every other shape shows both. Color
         // references label the axes as hue and saturation only when the plane uses those units.
-        var x = vertical || !horizontal ? Field((reference.Shape == ScopeReferenceShape.Color && plane.XUnit == "degrees hue" ? "Hue (" : "X location (") + plane.XUnit + ")", reference.X.ToString("G", CultureInfo.CurrentCulture)) : null;
-        var y = horizontal || !vertical ? Field((reference.Shape == ScopeReferenceShape.Color && plane.YUnit == "% saturation" ? "Saturation (" : "Y location (") + plane.YUnit + ")", reference.Y.ToString("G", CultureInfo.CurrentCulture)) : null;
+        var x = vertical || !horizontal ? Field((reference.Shape == ScopeReferenceShape.Point && plane.XUnit == "degrees hue" ? "Hue (" : "X location (") + plane.XUnit + ")", reference.X.ToString("G", CultureInfo.CurrentCulture)) : null;
+        var y = horizontal || !vertical ? Field((reference.Shape == ScopeReferenceShape.Point && plane.YUnit == "% saturation" ? "Saturation (" : "Y location (") + plane.YUnit + ")", reference.Y.ToString("G", CultureInfo.CurrentCulture)) : null;
         ComboBox? anchor = null;
         if (plane.Picture)
         {
@@ -38,7 +38,7 @@ internal sealed class ScopeReferenceEditor : ContentControl
         var radius = reference.Shape == ScopeReferenceShape.Circle ? Field("Radius (" + plane.XUnit + ")", reference.Radius.ToString("G", CultureInfo.CurrentCulture)) : null;
         // Width follows the axis the shape spans: X units for vertical lines and circles, Y units
         // otherwise. Color references have no width.
-        var width = reference.Shape == ScopeReferenceShape.Color ? null : Field("Width (" + ((vertical || radius is not null) ? plane.XUnit : plane.YUnit) + ")", reference.Width.ToString("G", CultureInfo.CurrentCulture));
+        var width = reference.Shape == ScopeReferenceShape.Point ? null : Field("Width (" + ((vertical || radius is not null) ? plane.XUnit : plane.YUnit) + ")", reference.Width.ToString("G", CultureInfo.CurrentCulture));
         root.Children.Add(new TextBlock { Text = "Color", Margin = new(0, 6, 0, 2) });
         var color = new ScopeReferenceColorPicker((Color)ColorConverter.ConvertFromString(reference.Color));
         root.Children.Add(color);

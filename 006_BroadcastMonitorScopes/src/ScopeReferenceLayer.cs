@@ -658,9 +658,9 @@ internal sealed class ScopeReferenceLayer : Grid, IScopeReferences
                 : current with
                 {
                     X = dragOriginal!.X + (current.Shape == ScopeReferenceShape.Horizontal ? 0 :
-                        (plane.Picture && current.Anchor == ScopeReferenceAnchor.Right ? -1 : 1) * (picture.X - dragStart.X)),
+                        (plane.Picture && current.Anchor == ScopeReferenceAnchor.End ? -1 : 1) * (picture.X - dragStart.X)),
                     Y = dragOriginal.Y + (current.Shape == ScopeReferenceShape.Vertical ? 0 :
-                        (plane.Picture && current.Anchor == ScopeReferenceAnchor.Right ? -1 : 1) * (picture.Y - dragStart.Y))
+                        (plane.Picture && current.Anchor == ScopeReferenceAnchor.End ? -1 : 1) * (picture.Y - dragStart.Y))
                 };
         // An invalid candidate is dropped, and the reference stays where it was. The move still
         // counts as handled, so the host does not treat it as its own drag.

@@ -60,7 +60,7 @@ internal readonly record struct ScopeSampleVectors(
         // Native YUV formats skip this early path so their decoded Y, Cb and Cr are used directly
         // further down rather than being recomputed from RGB.
         if (kind == 1 &&
-            format is not (VideoPixelFormat.Nv12 or VideoPixelFormat.Uyvy422))
+            format is not (VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210))
         {
             if (ExtendedRgbReader.SupportsInterleaved(format))
                 ReadExtendedYCrCb(row, x, format, out y, out cr, out cb);
@@ -76,7 +76,7 @@ internal readonly record struct ScopeSampleVectors(
         }
         if (kind == 2 && ExtendedRgbReader.SupportsInterleaved(format))
         {
-            if (format is VideoPixelFormat.Bgra64)
+            if (format is VideoPixelFormat.Bgra16)
                 PackedRgbSimd.ReadBgra16Nominal(row, x, ref r, ref g, ref b);
             else
                 PackedRgbSimd.ReadFloatNominal(row, x, ref r, ref g, ref b);
@@ -84,13 +84,13 @@ internal readonly record struct ScopeSampleVectors(
         }
         if (ExtendedRgbReader.SupportsInterleaved(format))
         {
-            if (format is VideoPixelFormat.FloatRgba)
+            if (format is VideoPixelFormat.BgraFloat)
                 PackedRgbSimd.ReadFloatCodes(row, x, ref r, ref g, ref b);
             else
                 PackedRgbSimd.ReadBgra16Codes(row, x, ref r, ref g, ref b);
             if (kind == 3) return ColorizedExtendedLuma(r, g, b, brightness);
         }
-        else if (format is VideoPixelFormat.Nv12 or VideoPixelFormat.Uyvy422)
+        else if (format is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             NativeYuvSimd.Read(row, x, format, out y, out cb, out cr);
             // RGB is only needed for kinds beyond the YCrCb parade; luma and parade kinds 0 and 1
@@ -100,8 +100,8 @@ internal readonly record struct ScopeSampleVectors(
         else PackedRgbSimd.Read(row, x, format, ref r, ref g, ref b);
         int hsvScale = scale;
         if (!ExtendedRgbReader.SupportsInterleaved(format) &&
-            format != VideoPixelFormat.Nv12 &&
-            format != VideoPixelFormat.Uyvy422 &&
+            format != VideoPixelFormat.Uyvy8 &&
+            format != VideoPixelFormat.V210 &&
             kind is 0 or 3)
         {
             // Rec. 709 luma weights scaled so they sum to 65536; dividing by 2*scale with scale
@@ -199,7 +199,7 @@ internal readonly record struct ScopeSampleVectors(
         out Vector256<int> y, out Vector256<int> cr, out Vector256<int> cb)
     {
         Vector256<int> r = default, g = default, b = default;
-        if (format is VideoPixelFormat.FloatRgba)
+        if (format is VideoPixelFormat.BgraFloat)
             PackedRgbSimd.ReadFloatCodes(row, x, ref r, ref g, ref b);
         else PackedRgbSimd.ReadBgra16Codes(row, x, ref r, ref g, ref b);
         ScopeCalculations.Chroma(r, g, b, 32768,

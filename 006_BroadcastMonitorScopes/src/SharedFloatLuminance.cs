@@ -34,7 +34,7 @@ internal sealed class SharedFloatLuminance : IDisposable
         long pixels = (long)frame.Width * frame.Height;
         // Only the AVX2 decoder of 720p to 4K float frames is served here.
         if (!Avx2.IsSupported
-            || frame.PixelFormat != VideoPixelFormat.RGBpf32
+            || frame.PixelFormat != VideoPixelFormat.BgraFloat
             || pixels is < 921_600 or > 8_294_400)
             return null;
         // The frame caches one field per key and charges pixels * 2 bytes, one ushort per pixel.

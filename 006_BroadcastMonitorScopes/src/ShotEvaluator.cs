@@ -136,7 +136,7 @@ public static class ShotEvaluationMonitor
             using var slot = RealtimeScopeView.AnalysisRenderSlots.TryEnter();
             if (slot is null) { EvaluatorActivity.Current?.Record(EvaluatorConsumer.Shot, EvaluatorEvent.BusySkips); return; }
             EvaluatorActivity.Current?.Record(EvaluatorConsumer.Shot, EvaluatorEvent.Starts);
-            using var measured = OperationPerformanceCollector.Shared.Begin(new PerformanceWorkload("Shot evaluator", "CPU and shared analysis") { Stage = PerformanceStage.PresentationSnapshot });
+            using var measured = OperationPerformanceCollector.Shared.Begin(new PerformanceWorkload("Shot evaluator", "CPU and shared analysis") { Stage = PerformanceStage.Processing });
             var analysisRevision = Volatile.Read(ref revision);
             try
             {

@@ -458,13 +458,13 @@ internal sealed class ShotSpatialEvidence
         // Rec. 709 luma weights on RGB, scaled to 0–100 of the transform's full scale; e.g.
         // r=g=b=Scale gives 100.
         luma = (0.2126 * r + 0.7152 * g + 0.0722 * b) * 100 / transform.Scale;
-        if (frame.PixelFormat == VideoPixelFormat.Uyvy422 ||
-            frame.PixelFormat == VideoPixelFormat.P210)
+        if (frame.PixelFormat == VideoPixelFormat.Uyvy8 ||
+            frame.PixelFormat == VideoPixelFormat.V210)
         {
             // Packed YUV formats read Y directly instead, so luma comes from the coded value
             // rather than from converted RGB.
             PackedYuvReader.Read(frame, x, y, out var y10, out _, out _, out _);
-            var scale = frame.PixelFormat == VideoPixelFormat.P210 ? 4 : 1;
+            var scale = frame.PixelFormat == VideoPixelFormat.V210 ? 4 : 1;
             // Maps video-range Y to 0–100: 8-bit 16→0, 235→100; P210 is ×4, so 64→0, 940→100.
             // Values outside the legal range land below 0 or above 100.
             luma = (y10 - 16.0 * scale) * 100 / (219.0 * scale);

@@ -85,12 +85,12 @@ internal sealed class ShotSubjectSegmentation
 				double v = (r - (0.2126 * r + 0.7152 * g + 0.0722 * b)) / 1.5748;
 				// For packed YUV the stored chroma replaces the RGB-derived u and v, centred on
 				// 128 and scaled by 224, or by 4x both for Yuv422.
-				if (frame.PixelFormat is BroadcastMonitor.Core.VideoPixelFormat.Yuv420
-					or BroadcastMonitor.Core.VideoPixelFormat.Yuv422)
+				if (frame.PixelFormat is BroadcastMonitor.Core.VideoPixelFormat.Uyvy8
+					or BroadcastMonitor.Core.VideoPixelFormat.V210)
 				{
 					BroadcastMonitor.Core.PackedYuvReader.Read(frame, x, y, out int yValue,
 						out int u16, out int v16, out int _);
-					double rangeScale = frame.PixelFormat == BroadcastMonitor.Core.VideoPixelFormat.Yuv422 ? 4 : 1;
+					double rangeScale = frame.PixelFormat == BroadcastMonitor.Core.VideoPixelFormat.V210 ? 4 : 1;
 					u = (u16 - 128d * rangeScale) / (224 * rangeScale);
 					v = (v16 - 128d * rangeScale) / (224 * rangeScale);
 				}

@@ -167,7 +167,7 @@ public sealed class SourceTranscription : ISourceTranscriptionProvider, IDisposa
                 captions:
                 [
                     new VideoCaptionData(
-                        VideoCaptionFormat.ClosedCaption608,
+                        VideoCaptionFormat.AudioTranscription,
                         Encoding.UTF8.GetBytes(text),
                         selected.Channel + 1,
                         metadata?.DetectedLanguage ?? selected.Language,
@@ -307,7 +307,7 @@ public sealed class SourceTranscription : ISourceTranscriptionProvider, IDisposa
 
                 OperationPerformanceCollector.Sample beginChunk(string backend, SpeechAudioChunk chunk) =>
                     OperationPerformanceCollector.Shared.Begin(new PerformanceWorkload(
-                        "Speech transcription chunk", backend, chunk.Samples.Length, 1, "16000", model.Id) { Stage = PerformanceStage.Pipeline });
+                        "Speech transcription chunk", backend, chunk.Samples.Length, 1, "16000", model.Id) { Stage = PerformanceStage.EndToEnd });
                 bool publish(string segment, SpeechTranscriptionMetadata metadata, ref (SpeechTranscriptionSettings resolved, string skippedNote) resolvedOutput)
                 {
                     var text = segment.Trim();

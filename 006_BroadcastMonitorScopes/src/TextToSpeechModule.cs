@@ -18,7 +18,7 @@ public sealed class TextToSpeechModule : IScopeModule
     public string Description =>
         "Speak announcements using Windows or linked AI voices on a selected audio output";
 
-    public IScopeView CreateView(ProductEdition edition = ProductEdition.Lifetime)
+    public IScopeView CreateView(ProductEdition edition = ProductEdition.Syrono)
     {
         // The edition check runs before any view is built, so a disallowed edition gets an
         // exception and never a partly constructed view.

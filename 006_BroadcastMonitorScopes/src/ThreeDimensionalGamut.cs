@@ -30,8 +30,8 @@ internal static class ThreeDimensionalGamut
     /// </summary>
     internal static (double Kr, double Kb) Coefficients(VideoColorSpace color) => color switch
     {
-        VideoColorSpace.Bt601 => (0.299, 0.114),
-        VideoColorSpace.Bt2020Ncl => (0.2627, 0.0593),
+        VideoColorSpace.Rec601 => (0.299, 0.114),
+        VideoColorSpace.Rec2020 => (0.2627, 0.0593),
         _ => (0.2126, 0.0722),
     };
 

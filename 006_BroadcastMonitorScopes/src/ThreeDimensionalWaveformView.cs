@@ -56,7 +56,7 @@ internal sealed class ThreeDimensionalWaveformView : RealtimeScopeView, IScopeCo
         yield return ScopeControl.Action("clear-history", "Clear history", ClearHistory);
     }
 
-    public ThreeDimensionalWaveformView(ProductEdition edition = ProductEdition.Enterprise, TemporalScopeKind kind = TemporalScopeKind.Waveform)
+    public ThreeDimensionalWaveformView(ProductEdition edition = ProductEdition.Syrono, TemporalScopeKind kind = TemporalScopeKind.Waveform)
     {
         this.kind = kind;
         modes = kind switch

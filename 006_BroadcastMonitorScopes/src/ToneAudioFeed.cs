@@ -6,7 +6,7 @@ namespace BroadcastMonitor.Scopes;
 internal sealed class ToneAudioFeed
 {
     private State state = new(0, new VideoInputStatus(
-        VideoInputState.Disconnected, "Press Play in Tone Generator."));
+        VideoInputState.Stopped, "Press Play in Tone Generator."));
     private ChannelWriter<Delivery>? listener;
 
     internal VideoInputStatus Status =>
@@ -15,13 +15,13 @@ internal sealed class ToneAudioFeed
     internal event Action<VideoInputStatus>? Changed;
 
     internal long Begin() =>
-        SetStatus(VideoInputState.Receiving, "Generated audio");
+        SetStatus(VideoInputState.Running, "Generated audio");
 
     internal void Stop() =>
-        SetStatus(VideoInputState.Disconnected, "Press Play in Tone Generator.");
+        SetStatus(VideoInputState.Stopped, "Press Play in Tone Generator.");
 
     internal void Close() =>
-        SetStatus(VideoInputState.Closed, "Tone Generator was closed.");
+        SetStatus(VideoInputState.Stopped, "Tone Generator was closed.");
 
     /// <summary>
     /// Each real change bumps the generation, so packets stamped under an earlier Play are dropped.

@@ -8,7 +8,7 @@ public sealed class ToneGeneratorModule : IScopeModule
     public string DisplayName => "Tone Generator";
     public string Description => "Generate test tones, frequency sweeps, and noise on a Windows audio output";
 
-    public IScopeView CreateView(ProductEdition edition = ProductEdition.Pro)
+    public IScopeView CreateView(ProductEdition edition = ProductEdition.Professional)
     {
         // The edition check runs before any view is created, so an edition without this scope gets
         // an exception instead of a panel.

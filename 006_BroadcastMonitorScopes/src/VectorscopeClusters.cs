@@ -88,8 +88,8 @@ internal static class VectorscopeClusters
         return Math.Abs(mean) > 0.025 && Math.Sqrt(((X - mean) * (X - mean) + (Y - mean) * (Y - mean) + (Z - mean) * (Z - mean)) / 3) < Math.Abs(mean) * .18;
     }
     private static double LogChange(double first, double second) =>
-        Math.Log(Math.Max(0.0001, VideoInspectionAnalysis.Decode(second, BroadcastMonitor.Core.VideoTransferFunction.Linear))) -
-        Math.Log(Math.Max(0.0001, VideoInspectionAnalysis.Decode(first, BroadcastMonitor.Core.VideoTransferFunction.Linear)));
+        Math.Log(Math.Max(0.0001, VideoInspectionAnalysis.Decode(second, BroadcastMonitor.Core.VideoTransferFunction.Sdr))) -
+        Math.Log(Math.Max(0.0001, VideoInspectionAnalysis.Decode(first, BroadcastMonitor.Core.VideoTransferFunction.Sdr)));
 
     internal sealed record BandCenter(int Band, double U, double V);
     internal sealed record Result(Cluster[] Clusters, int Suggested, bool Hdr, BroadcastMonitor.Core.VideoColorSpace ColorSpace = default);

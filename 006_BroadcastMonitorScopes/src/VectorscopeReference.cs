@@ -16,8 +16,8 @@ internal static class VectorscopeReference
     public static (double Red, double Blue, double RedCoefficient, double BlueCoefficient) Matrix(
         VideoColorSpace colorSpace) => colorSpace switch
         {
-            VideoColorSpace.BT601 => (.299, .114, 1.402, 1.772),
-            VideoColorSpace.BT2020 => (.2627, .0593, 1.4746, 1.8814),
+            VideoColorSpace.Rec601 => (.299, .114, 1.402, 1.772),
+            VideoColorSpace.Rec2020 => (.2627, .0593, 1.4746, 1.8814),
             _ => (.2126, .0722, 1.5748, 1.8556)
         };
 
@@ -27,9 +27,9 @@ internal static class VectorscopeReference
     public static (int Red, int Green, int Blue) LumaWeights(VideoColorSpace colorSpace) =>
         colorSpace switch
         {
-            VideoColorSpace.BT601 => (19595, 38470, 7471),
-            VideoColorSpace.BT2020 => (17216, 44433, 3887),
-            VideoColorSpace.DciP3 => (15006, 45334, 5196),
+            VideoColorSpace.Rec601 => (19595, 38470, 7471),
+            VideoColorSpace.Rec2020 => (17216, 44433, 3887),
+            VideoColorSpace.DisplayP3 => (15006, 45334, 5196),
             _ => (13933, 46871, 4732)
         };
 
@@ -55,6 +55,6 @@ internal static class VectorscopeReference
 
     /// <summary>Returns whether skin-guide geometry is applicable.</summary>
     public static bool SupportsSkinGuide(VideoFrame frame) =>
-        frame.ColorSpace is VideoColorSpace.Unspecified or VideoColorSpace.BT709 &&
-        frame.TransferFunction is VideoTransferFunction.Gamma or VideoTransferFunction.Bt709;
+        frame.ColorSpace is VideoColorSpace.Unknown or VideoColorSpace.Rec709 &&
+        frame.TransferFunction is VideoTransferFunction.Srgb or VideoTransferFunction.Sdr;
 }

@@ -14,7 +14,7 @@ public static class VectorscopeTraceColor
         int cb,
         int cr,
         int scale,
-        VideoColorSpace colorSpace = VideoColorSpace.BT709)
+        VideoColorSpace colorSpace = VideoColorSpace.Rec709)
     {
         // 10-bit samples centre on 512 with a 896-code span; everything else is treated as 8-bit,
         // centred on 128 with a 224 span.
@@ -28,7 +28,7 @@ public static class VectorscopeTraceColor
         int cb,
         int cr,
         int scale,
-        VideoColorSpace colorSpace = VideoColorSpace.BT709)
+        VideoColorSpace colorSpace = VideoColorSpace.Rec709)
     {
         // Centre is half of scale rounded up, e.g. a scale of 255 gives a centre of 128.
         var center = (scale + 1) / 2;
@@ -46,8 +46,8 @@ public static class VectorscopeTraceColor
         // Unspecified.
         var (rv, gu, gv, bu) = colorSpace switch
         {
-            VideoColorSpace.BT601 => (91881, -22553, -46802, 116130),
-            VideoColorSpace.BT2020 => (96639, -10784, -37444, 123299),
+            VideoColorSpace.Rec601 => (91881, -22553, -46802, 116130),
+            VideoColorSpace.Rec2020 => (96639, -10784, -37444, 123299),
             _ => (103206, -12275, -30677, 121609)
         };
         var u = cb - center;

@@ -57,7 +57,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         // the combined frame.
         int sectionWidth = Math.Min(Math.Max(1, targetWidth / 3), Math.Max(1, (int)Math.Round(plot * laneAspect)));
         var combined = ScopeFrame.Rent(sectionWidth * 3, plot, DisplayAspectRatio, frame.Sequence, frame.Timestamp, frame.HasSignal,
-            VideoColorSpace.Rgb, VideoTransferFunction.Linear);
+            VideoColorSpace.Rec709, VideoTransferFunction.Sdr);
         renderShadowBoundary = shadowBoundary; renderHighlightBoundary = highlightBoundary;
         var gpu = (!CustomLayout || !LayoutReference) && SampleMask == null && !inspectionMonochrome && gpuTrace && GpuTraceAvailable &&
             GpuTraceProcessor.Supports(frame);
@@ -113,7 +113,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         int traceIntensity = WhiteTrace ? 100 : this.traceIntensity;
         int size = Math.Max(1, Math.Min(targetWidth, targetHeight));
         var plot = ScopeFrame.Rent(size, size, 1.0, frame.Sequence, frame.Timestamp, frame.HasSignal,
-            VideoColorSpace.Rgb, VideoTransferFunction.Linear);
+            VideoColorSpace.Rec709, VideoTransferFunction.Sdr);
         pixels = plot.WritableBuffer;
         // A rented plot may still carry a previous frame's content.
         Array.Clear(pixels, 0, size * size * 4);
@@ -130,8 +130,8 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         double magnification = magnificationControl.Value;
         // This is the full-scale code value per format, used to normalise RGB chroma. The Rgba16
         // formats use 32768.
-        int rgbScale = frame.PixelFormat switch { VideoPixelFormat.P210 => 1023, VideoPixelFormat.P212 => 4095, VideoPixelFormat.P416 => 65535,
-            VideoPixelFormat.Rgba16Premultiplied or VideoPixelFormat.Rgba16Straight => 32768, _ => 255 };
+        int rgbScale = frame.PixelFormat switch { VideoPixelFormat.Rgb10 => 1023, VideoPixelFormat.Rgb12 => 4095, VideoPixelFormat.Gbrp16 => 65535,
+            VideoPixelFormat.Bgra16 or VideoPixelFormat.BgraFloat => 32768, _ => 255 };
         var (kr, kb, axisV, axisU) = VectorscopeReference.Matrix(frame.ColorSpace);
         var (rw, gw, bw) = VectorscopeReference.LumaWeights(frame.ColorSpace);
         double kg = 1 - kr - kb;
@@ -144,8 +144,8 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         // The YUV step maps the chroma excursion from the centre code (112 at 8 bits, 448 at 10
         // bits) onto the radius in 16.16 fixed point.
         int yuvCenter = frame.BitDepth == 10 ? 512 : 128, yuvStep = (int)Math.Round(magnification * radius * 65536 / (frame.BitDepth == 10 ? 448 : 112));
-        bool rgbSource = frame.PixelFormat is VideoPixelFormat.Bgra32 or VideoPixelFormat.P210 or VideoPixelFormat.P212 or
-            VideoPixelFormat.Rgba16Premultiplied or VideoPixelFormat.Rgba16Straight or VideoPixelFormat.P416;
+        bool rgbSource = frame.PixelFormat is VideoPixelFormat.Bgra8 or VideoPixelFormat.Rgb10 or VideoPixelFormat.Rgb12 or
+            VideoPixelFormat.Bgra16 or VideoPixelFormat.BgraFloat or VideoPixelFormat.Gbrp16;
         // 4:2:2 YUV shares one chroma per two pixels, so columns are stepped by two unless every
         // pixel needs its own sample.
         int baseStepX = SourceTrace || RgbProjection || rgbSource || activeBand >= 0 ? 1 : 2;
@@ -158,7 +158,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         var nativeMask = HasSampleMask ? frame.SampleMask : null;
         bool scanProjectionMask = stepX == 1 && SampleMask == null && SelectedRgbBlocks.Matches(frame, nativeMask);
         bool batchExtended = stepX == 1 && !RgbProjection && activeBand < 0 && ScopeColorSimd.IsSupported && extendedRgb &&
-            frame.PixelFormat != VideoPixelFormat.P416 && SampleMask == null && (!HasSampleMask || SelectedRgbBlocks.Matches(frame, nativeMask));
+            frame.PixelFormat != VideoPixelFormat.Gbrp16 && SampleMask == null && (!HasSampleMask || SelectedRgbBlocks.Matches(frame, nativeMask));
         bool batchChromaPairs = baseStepX == 2 && stepX == 2 &&
             activeBand < 0 && SampleMask == null && SelectedRgbBlocks.Matches(frame, nativeMask);
         int planeColumns = (frame.Width + baseStepX - 1) / baseStepX;
@@ -171,14 +171,14 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         var hsvKernelTier = 0;
         if (!gpuDensity)
         {
-        if (frame.PixelFormat <= VideoPixelFormat.P416)
+        if (frame.PixelFormat <= VideoPixelFormat.Gbrp16)
         {
             bool tightHsv = NativeHsvPolynomial.IsSimdSupported && PlanarKernel == PlanarVectorKernel.Reference && cpuArithmetic == VectorCpuArithmetic.Float32 && hueSaturation && nativeResolution &&
-                frame.PixelFormat == VideoPixelFormat.P416 && frame.Width >= 3840 && frame.Height >= 2160 && activeBand < 0 &&
+                frame.PixelFormat == VideoPixelFormat.Gbrp16 && frame.Width >= 3840 && frame.Height >= 2160 && activeBand < 0 &&
                 !HasSampleMask && frame.SampleMask == null && SampleMask == null && HighlightBounds(frame) == null;
             bool reusableHsv = tightHsv && HsvFrameHasRuns(frame);
             // Worker count scales with the processor count, capped below oversubscription.
-            int requestedWorkers = PlanarWorkers > 0 && frame.PixelFormat == VideoPixelFormat.P416 && RgbProjection
+            int requestedWorkers = PlanarWorkers > 0 && frame.PixelFormat == VideoPixelFormat.Gbrp16 && RgbProjection
                 ? Math.Clamp(PlanarWorkers, 1, Math.Min(12, Math.Max(1, System.Environment.ProcessorCount - 2)))
                 : HsvWorkerDegree(System.Environment.ProcessorCount, size2, tightHsv, reusableHsv);
             // Workers never exceed the row count, so each worker can get at least one row. Empty
@@ -202,7 +202,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
             var kernel = ResolvePlanarKernel();
             if (tightHsv && !reusableHsv) kernel = PlanarVectorKernel.HsvDynamicTightSquare;
             hsvKernelTier = kernel is PlanarVectorKernel.HsvDynamicSquareParallel or PlanarVectorKernel.HsvDynamic8Square or PlanarVectorKernel.HsvDynamicTightSquare or PlanarVectorKernel.HsvAdaptiveSquareParallel ? 3 : kernel is PlanarVectorKernel.HsvDynamicSquareLookup ? 2 : kernel is PlanarVectorKernel.HsvDynamicSquare or PlanarVectorKernel.HsvDynamicSquareLegacy or PlanarVectorKernel.HsvAdaptiveSquare ? 1 : 0;
-            bool planarRows = frame.PixelFormat == VideoPixelFormat.P416 && PlanarKernel != PlanarVectorKernel.Reference &&
+            bool planarRows = frame.PixelFormat == VideoPixelFormat.Gbrp16 && PlanarKernel != PlanarVectorKernel.Reference &&
                 stepX == 1 && activeBand < 0 && !HasSampleMask && frame.SampleMask == null && SampleMask == null && highlight == null;
             var packedLayout = NativeHsvPolynomial.IsSimdSupported && planarRows && hueSaturation &&
                 (kernel is PlanarVectorKernel.HsvFusedPacked or PlanarVectorKernel.HsvFusedPackedNarrow)
@@ -455,8 +455,8 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         // Rec.709 coefficients are the fallback for any colour space other than BT.601 or BT.2020.
         var (kr, kb, cr, cb) = colorSpace switch
         {
-            VideoColorSpace.Bt601 => (0.299, 0.114, 1.402, 1.772),
-            VideoColorSpace.Bt2020 => (0.2627, 0.0593, 1.4746, 1.8814),
+            VideoColorSpace.Rec601 => (0.299, 0.114, 1.402, 1.772),
+            VideoColorSpace.Rec2020 => (0.2627, 0.0593, 1.4746, 1.8814),
             _ => (0.2126, 0.0722, 1.5748, 1.8556)
         };
         double kg = 1 - kr - kb;

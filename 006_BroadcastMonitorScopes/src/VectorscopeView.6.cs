@@ -170,7 +170,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         // then derived back from that height, so both stay within the target and at least one
         // pixel.
         int height = Math.Max(1, Math.Min(targetHeight, (int)Math.Floor((targetWidth + .5) / aspect))), width = Math.Min(targetWidth, Math.Max(1, (int)Math.Round(height * aspect)));
-        var scopeFrame = ScopeFrame.Rent(width, height, aspect, frame.Sequence, frame.Timestamp, frame.HasSignal, VideoColorSpace.Unspecified, VideoTransferFunction.Unspecified);
+        var scopeFrame = ScopeFrame.Rent(width, height, aspect, frame.Sequence, frame.Timestamp, frame.HasSignal, VideoColorSpace.Unknown, VideoTransferFunction.Unknown);
         try
         {
         pixels = scopeFrame.WritableBuffer;
@@ -207,7 +207,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
             layoutRows = Enumerable.Range(0, workers).Select(_ => new VideoInspectionRow()).ToArray();
         var highlight = PrepareHighlight(frame, length, workers);
         var (kr, kb, rCr, bCb) = VectorscopeReference.Matrix(frame.ColorSpace);
-        bool paired = !SourceTrace && !RgbProjection && activeBand < 0 && frame.PixelFormat is VideoPixelFormat.Uyvy422 or VideoPixelFormat.Yuyv422;
+        bool paired = !SourceTrace && !RgbProjection && activeBand < 0 && frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         // Packed 4:2:2 formats hold one chroma pair per two pixels, so the horizontal step is kept
         // a multiple of 2 in order that every sample lands on a pair boundary.
         int pairStep = paired ? 2 : 1, stepX = nativeResolution ? pairStep : Math.Max(pairStep, frame.Width / Math.Max(1, width)) / pairStep * pairStep, stepY = rowStep;
@@ -252,7 +252,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
             throw;
         }
     }
-    private static bool LayoutNativeSimdSupported(VideoFrame frame) => System.Runtime.Intrinsics.X86.Avx2.IsSupported && frame.Width >= 64 && frame.PixelFormat != VideoPixelFormat.Plane420;
+    private static bool LayoutNativeSimdSupported(VideoFrame frame) => System.Runtime.Intrinsics.X86.Avx2.IsSupported && frame.Width >= 64 && frame.PixelFormat != VideoPixelFormat.Gbrp16;
 
     private void PrepareLayoutPalette(int width, int height, VideoColorSpace space, VectorscopeLayoutTransform transform)
     {

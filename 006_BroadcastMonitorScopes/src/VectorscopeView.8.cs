@@ -174,7 +174,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
             Vector256<int> reds = default(Vector256<int>);
             Vector256<int> greens = default(Vector256<int>);
             Vector256<int> blues = default(Vector256<int>);
-            if (frame.PixelFormat == VideoPixelFormat.RgbaF32)
+            if (frame.PixelFormat == VideoPixelFormat.BgraFloat)
             {
                 PackedRgbSimd.ReadFloatCodes(source, x, ref reds, ref greens, ref blues);
             }
@@ -546,9 +546,9 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                             sampleX = x + 1;
                         }
 
-                        if (frame.PixelFormat is VideoPixelFormat.Bgra or VideoPixelFormat.Rgba or VideoPixelFormat.RgbaF32 or VideoPixelFormat.Bgra16 or VideoPixelFormat.Rgba16 or VideoPixelFormat.Rgb10A2)
+                        if (frame.PixelFormat is VideoPixelFormat.Bgra8 or VideoPixelFormat.Rgb10 or VideoPixelFormat.BgraFloat or VideoPixelFormat.Bgra16 or VideoPixelFormat.Rgb12 or VideoPixelFormat.Gbrp16)
                         {
-                            if (frame.PixelFormat == VideoPixelFormat.Bgra)
+                            if (frame.PixelFormat == VideoPixelFormat.Bgra8)
                             {
                                 ReadOnlySpan<byte> pixels = frame.Pixels;
                                 int offset = row.y * frame.RowBytes + x * 4;

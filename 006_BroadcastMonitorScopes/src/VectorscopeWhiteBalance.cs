@@ -7,9 +7,9 @@ internal static class VectorscopeWhiteBalance
 {
     /// <summary>Supports BT.709-family and BT.2020 components with gamma or BT.709 transfer.</summary>
     public static bool Supports(VideoFrame frame) =>
-        frame.ColorSpace is VideoColorSpace.Unspecified or VideoColorSpace.BT709 or
-            VideoColorSpace.BT2020 &&
-        frame.TransferFunction is VideoTransferFunction.Gamma or VideoTransferFunction.Bt709;
+        frame.ColorSpace is VideoColorSpace.Unknown or VideoColorSpace.Rec709 or
+            VideoColorSpace.Rec2020 &&
+        frame.TransferFunction is VideoTransferFunction.Srgb or VideoTransferFunction.Sdr;
 
     /// <summary>
     /// Converts the chromaticity of the checker blocks flanking the luminance ramp to YUV angles.
@@ -26,7 +26,7 @@ internal static class VectorscopeWhiteBalance
                 3.8021699933571633 * deltaV / .19495432680841707;
             // BT.2020 uses its own primaries; every other supported space falls back to BT.709.
             var matrix = ChromaticityReference
-                .Matrix(space == VideoColorSpace.BT2020
+                .Matrix(space == VideoColorSpace.Rec2020
                     ? ChromaticityGamut.Bt2020
                     : ChromaticityGamut.Bt709);
             // A cofactor expansion of the row-major 3×3 matrix; a zero determinant would make the

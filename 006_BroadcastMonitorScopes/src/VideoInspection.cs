@@ -59,7 +59,7 @@ internal static class VideoInspectionAnalysis
 
     public static NativeVideoSample Read(VideoFrame frame, ReadOnlySpan<byte> row, int x, bool useSignalRange = false)
     {
-        if( frame.PixelFormat == VideoPixelFormat.PlanarGbrp16)
+        if( frame.PixelFormat == VideoPixelFormat.Gbrp16)
         {
             PlanarRgb16Reader.ReadRow( frame, row, x, out int planarR, out int planarG, out int planarB);
             double planarRed = planarR / (double)ushort.MaxValue;
@@ -95,27 +95,27 @@ internal static class VideoInspectionAnalysis
 
         int scale = frame.PixelFormat switch
         {
-            VideoPixelFormat.Yuv422p10 or VideoPixelFormat.X2BGR10LE => 1023,
-            VideoPixelFormat.X2RGB12LE => 4095,
-            VideoPixelFormat.PlanarGbrp16 => ushort.MaxValue,
-            VideoPixelFormat.FloatGbrpS => 32768,
-            VideoPixelFormat.FloatS => 32768,
+            VideoPixelFormat.V210 or VideoPixelFormat.Rgb10 => 1023,
+            VideoPixelFormat.Rgb12 => 4095,
+            VideoPixelFormat.Gbrp16 => ushort.MaxValue,
+            VideoPixelFormat.Bgra16 => 32768,
+            VideoPixelFormat.BgraFloat => 32768,
             _ => 255
         };
-        bool yuv = frame.PixelFormat is VideoPixelFormat.UYVY or VideoPixelFormat.Yuv422p10;
+        bool yuv = frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         int first;
         int second;
         int third;
 
         switch( frame.PixelFormat)
         {
-            case VideoPixelFormat.BGRA:
+            case VideoPixelFormat.Bgra8:
                 second = row[x * 4 + 2];
                 third = row[x * 4 + 1];
                 first = row[x * 4];
                 break;
 
-            case VideoPixelFormat.X2BGR10LE:
+            case VideoPixelFormat.Rgb10:
             {
                 // The word is read big-endian, so the component taken from bit 20 up becomes the
                 // sample's first value, the one from bit 10 its second, and the low 10 bits its
@@ -127,13 +127,13 @@ internal static class VideoInspectionAnalysis
                 break;
             }
 
-            case VideoPixelFormat.X2RGB12LE:
+            case VideoPixelFormat.Rgb12:
                 second = Twelve( row, x * 3);
                 third = Twelve( row, x * 3 + 1);
                 first = Twelve( row, x * 3 + 2);
                 break;
 
-            case VideoPixelFormat.UYVY:
+            case VideoPixelFormat.Uyvy8:
                 second = row[x * 2 + 1];
                 // UYVY stores U Y0 V Y1 per pixel pair. Chroma comes from the even pixel's group,
                 // and luma from this pixel's own byte.
@@ -141,7 +141,7 @@ internal static class VideoInspectionAnalysis
                 first = row[(x & ~1) * 2 + 2];
                 break;
 
-            case VideoPixelFormat.Yuv422p10:
+            case VideoPixelFormat.V210:
                 // A 16-byte group holds six pixels as twelve 10-bit components, three per 32-bit
                 // word. For x = 7 the group starts at byte 16 and component is 1, so luma is
                 // component 3: word 1, shift 0.
@@ -158,7 +158,7 @@ internal static class VideoInspectionAnalysis
                 throw new NotSupportedException( $"Unsupported pixel format {frame.PixelFormat}");
         }
 
-        (int offset, int range, int chromaOffset, int chromaRange) = Range( scale, yuv, useSignalRange ? frame.CodeRange : VideoCodeRange.Unspecified);
+        (int offset, int range, int chromaOffset, int chromaRange) = Range( scale, yuv, useSignalRange ? frame.CodeRange : VideoCodeRange.Unknown);
 
         if( !yuv)
         {
@@ -182,7 +182,7 @@ internal static class VideoInspectionAnalysis
         int multiplier = (scale + 1) / 256;
         // YUV with no signalled range is treated as limited. RGB with no signalled range is
         // treated as full.
-        bool limited = range == VideoCodeRange.Limited || (range == VideoCodeRange.Unspecified && yuv);
+        bool limited = range == VideoCodeRange.Limited || (range == VideoCodeRange.Unknown && yuv);
         return (limited ? 16 * multiplier : 0, limited ? 219 * multiplier : scale, 128 * multiplier, limited ? 224 * multiplier : scale);
     }
 
@@ -201,14 +201,14 @@ internal static class VideoInspectionAnalysis
     public static (double KrNumerator, double KbNumerator) Weights(VideoColorSpace color)
         => color switch
         {
-            VideoColorSpace.Bt601 => (0.299, 0.114),
-            VideoColorSpace.Bt2020 => (0.2627, 0.0593),
-            VideoColorSpace.YCgCo => (0.2289746, 0.0792869),
+            VideoColorSpace.Rec601 => (0.299, 0.114),
+            VideoColorSpace.Rec2020 => (0.2627, 0.0593),
+            VideoColorSpace.DisplayP3 => (0.2289746, 0.0792869),
             _ => (0.2126, 0.0722)
         };
 
     internal static (double KrNumerator, double KbNumerator) DecodeWeights(VideoColorSpace color)
-        => Weights( color == VideoColorSpace.YCgCo ? VideoColorSpace.Bt709 : color);
+        => Weights( color == VideoColorSpace.DisplayP3 ? VideoColorSpace.Rec709 : color);
 
     public static double Decode(double encoded, VideoTransferFunction transfer)
     {

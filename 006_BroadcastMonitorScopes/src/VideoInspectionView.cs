@@ -199,7 +199,7 @@ internal sealed partial class VideoInspectionView : RealtimeScopeView, IScopeCon
                     measurement.MinimumRgb, measurement.MaximumRgb, 0, 0));
             var output = ScopeFrame.Rent(width, height, DisplayAspectRatio,
                 frame.Sequence, frame.Timestamp, frame.HasSignal,
-                VideoColorSpace.Srgb, VideoTransferFunction.Srgb);
+                VideoColorSpace.Rec709, VideoTransferFunction.Srgb);
             output.InspectionColors = InspectionColors;
             try
             {
@@ -440,7 +440,7 @@ internal sealed partial class VideoInspectionView : RealtimeScopeView, IScopeCon
         int width = Math.Clamp(targetWidth, 320, 1280);
         int height = Math.Clamp(targetHeight, 180, 720);
         var output = ScopeFrame.Rent(width, height, DisplayAspectRatio, frame.Sequence,
-            frame.Timestamp, frame.HasSignal, VideoColorSpace.Srgb, VideoTransferFunction.Srgb);
+            frame.Timestamp, frame.HasSignal, VideoColorSpace.Rec709, VideoTransferFunction.Srgb);
         try
         {
             var pixels = output.WritableBuffer;
@@ -715,7 +715,7 @@ internal sealed partial class VideoInspectionView : RealtimeScopeView, IScopeCon
                         {
                             // Float RGB formats other than Rgbaf16 are judged on normalized
                             // values, not integer codes.
-                            if (extendedRgb && frame.PixelFormat != VideoPixelFormat.Rgbaf16)
+                            if (extendedRgb && frame.PixelFormat != VideoPixelFormat.Gbrp16)
                                 illegal = VideoInspectionAnalysis.IllegalExtendedRgb(minimumRgb, maximumRgb);
                             else
                             {

@@ -50,8 +50,8 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         regionHeight = frame.Height;
         // Free-form regions on Yuv420P10 and P010 frames step by two columns; all other shapes and
         // formats step by one.
-        regionXStep = analysisRegionShape == AnalysisRegionShape.FreeForm &&
-                      frame.PixelFormat is VideoPixelFormat.Yuv420P10 or VideoPixelFormat.P010
+        regionXStep = analysisRegionShape == AnalysisRegionShape.Rectangle &&
+                      frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210
             ? 2
             : 1;
         regionPointerStart = pointer;

@@ -103,7 +103,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
                 if (!options.RefineEdges || stable.Labels.Length == 0)
                     return stable;
                 using var edges = VideoFrameConverter.Convert(
-                    frame, VideoPixelFormat.Format32bppBgra);
+                    frame, VideoPixelFormat.Bgra8);
                 return PictureRegionEdges.Refine(edges, stable);
             });
         return lease.Value;
@@ -271,7 +271,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
             // Sampling needs a live BGRA picture with no mask and no PQ or HLG transfer; otherwise
             // picking stays active with a prompt.
             if (displayed is not
-                { HasSignal: true, PixelFormat: VideoPixelFormat.Format32bppBgra,
+                { HasSignal: true, PixelFormat: VideoPixelFormat.Bgra8,
                   IsAnalysisFrozen: false } ||
                 retained!.SampleMask != null ||
                 retained.TransferFunction is VideoTransferFunction.Pq or
@@ -505,7 +505,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
                     outputCaptionSeed = null;
                 captionDecoder.Decode(data);
                 if (sample.IsDerived &&
-                    data.Format == VideoCaptionFormat.Transcription &&
+                    data.Format == VideoCaptionFormat.AudioTranscription &&
                     !captionsSuspended &&
                     (string?)captionChannelSelector.SelectedItem ==
                         "Audio transcription")

@@ -126,7 +126,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 	private double PictureWidth =>
 		Math.Max(0, ActualWidth - (falseColorReference.Visibility == Visibility.Visible ? 64 : 0) - (PointInspectorEnabled ? InspectorPaneWidth : 0));
 
-	public VideoPreviewView() : this(ProductEdition.Full, autoStart: true)
+	public VideoPreviewView() : this(ProductEdition.Syrono, autoStart: true)
 	{
 	}
 
@@ -470,7 +470,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 		}
 		// A plain tightly packed BGRA frame (row bytes equal to width × 4) is submitted directly
 		// without picture processing.
-		if (comparisonInput is null && plainPicture && frame.PixelFormat == VideoPixelFormat.Bgra && frame.RowBytes == frame.Width * 4)
+		if (comparisonInput is null && plainPicture && frame.PixelFormat == VideoPixelFormat.Bgra8 && frame.RowBytes == frame.Width * 4)
 		{
 			using ScopeFrame bitmap = ScopeFrame.Wrap(
 				frame.Width,

@@ -496,7 +496,7 @@ private StackPanel InitializeSkinZebra()
 private void UpdateSkinModelNote()
 {
     AutoSelectExperiment? model = SkinModel;
-    skinModelSetup.Visibility = edition != ProductEdition.Essentials && skinGuideMode == PictureSkinGuideMode.ExposedSkin && (model is not null || !PictureExposedSkin.IsReady) ? Visibility.Visible : Visibility.Collapsed;
+    skinModelSetup.Visibility = edition != ProductEdition.Express && skinGuideMode == PictureSkinGuideMode.ExposedSkin && (model is not null || !PictureExposedSkin.IsReady) ? Visibility.Visible : Visibility.Collapsed;
     skinGuideNote.Text = skinGuideMode switch
     {
         PictureSkinGuideMode.FaceGuided => "Check detected cheeks and forehead. If no face is detected, nothing matches.",

@@ -498,8 +498,8 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 		// is also discarded when an adaptive mask on a BGRA frame starts at an odd X or has an odd
 		// width. This applies to any source's region, not only the owned one.
 		if (region.SourceWidth != frame.Width || region.SourceHeight != frame.Height
-			|| region.DisplayMode == AnalysisRegionDisplayMode.AdaptiveMask
-			&& (frame.PixelFormat is VideoPixelFormat.Bgra32 or VideoPixelFormat.Bgra32Hdr)
+			|| region.DisplayMode == AnalysisRegionDisplayMode.Crop
+			&& (frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
 			&& ((region.Bounds.X | region.Bounds.Width) & 1) != 0)
 		{
 			source!.SetAnalysisRegion(null);

@@ -27,7 +27,7 @@ internal sealed class VideoSignalLevelAnalysis
 
         // These formats carry no colour levels to measure, so a fixed empty result comes back and
         // no scan is counted.
-        if (frame.PixelFormat is VideoPixelFormat.A15Alpha or VideoPixelFormat.Depth10 or VideoPixelFormat.Depth16 or VideoPixelFormat.Depth48)
+        if (frame.PixelFormat is VideoPixelFormat.Bgra8 or VideoPixelFormat.Rgb10 or VideoPixelFormat.Rgb12 or VideoPixelFormat.Rgb12)
             return new(0, 1, 0, 0);
 
         bool extended = ExtendedRgbReader.Supports(frame.PixelFormat);
@@ -84,7 +84,7 @@ internal sealed class VideoSignalLevelAnalysis
         int excursion = 0, worst = 0;
         // v210 samples are 10-bit, so legal-range limits and offsets are scaled by 4 (16..235
         // becomes 64..940).
-        int depth = frame.PixelFormat == VideoPixelFormat.v210 ? 4 : 1;
+        int depth = frame.PixelFormat == VideoPixelFormat.V210 ? 4 : 1;
         Vector256<double> colorMinOut = Vector256.Create(1d), colorMaxOut = Vector256<double>.Zero;
         Vector256<int> yMinLowerVector = Vector256.Create(1023),
             yMaxLowerVector = Vector256<int>.Zero;
@@ -93,7 +93,7 @@ internal sealed class VideoSignalLevelAnalysis
         var (redWeight, blueWeight) = VideoInspectionAnalysis.DecodeWeights(frame.ColorSpace);
         var mathSimd = new MathSimdParameters(redWeight, blueWeight, depth);
         // A v210 step yields six samples; eight-lane formats take eight at a time.
-        int relationStride = frame.PixelFormat == VideoPixelFormat.v210 ? 6 : 8;
+        int relationStride = frame.PixelFormat == VideoPixelFormat.V210 ? 6 : 8;
         for (int row = first; row < last; ++row)
         {
             var span = frame.Pixels.Slice(row * frame.RowBytes, frame.RowBytes);

@@ -24,10 +24,10 @@ internal readonly record struct WaveformReferenceLevels(int BitDepth, int Maximu
 
     internal static WaveformReferenceLevels Resolve(VideoFrame frame, IWaveformMode mode, WaveformRange selection)
     {
-        var chroma = frame.PixelFormat is VideoPixelFormat.I420Planar10 or VideoPixelFormat.I420Planar12;
+        var chroma = frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         // Frames with no signal, unsupported modes, NV12 10-bit, or planar YUV with a non-luma
         // mode get the default, which has no range.
-        if (!frame.HasSignal || !Supports(mode) || frame.PixelFormat == VideoPixelFormat.Nv12SemiPlanar10 || chroma && !IsLuma(mode))
+        if (!frame.HasSignal || !Supports(mode) || frame.PixelFormat == VideoPixelFormat.BgraFloat || chroma && !IsLuma(mode))
             return default;
 
         var component = chroma ? "Y′" : IsLuma(mode) ? "Derived Y′" : mode is YrgbParadeWaveformMode ? "RGB + derived Y′" : "RGB";

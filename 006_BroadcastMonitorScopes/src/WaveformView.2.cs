@@ -72,7 +72,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
 
     internal static ValueStatistics MeasurePackedLumaCandidate(VideoFrame frame, bool simd)
     {
-        bool tenBit = frame.PixelFormat == VideoPixelFormat.Uyvy422Ten;
+        bool tenBit = frame.PixelFormat == VideoPixelFormat.V210;
         int full = tenBit ? 1023 : 255;
         // This is how many luma samples one NativeYuvSimd.Read yields for the format. Ten-bit rows
         // fill only 6 of the 8 int lanes, so only the first `batch` lanes are folded into the
@@ -143,7 +143,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
     {
         LuminanceTransform transform = LuminanceTransform.For(frame, false);
         int kind = ScopeSampleVectors.Kind(mode);
-        int batch = frame.PixelFormat == VideoPixelFormat.Uyvy422Ten ? 6 : 8;
+        int batch = frame.PixelFormat == VideoPixelFormat.V210 ? 6 : 8;
         bool brightness = mode is ColorizedLumaWaveformMode { ApplyLumaBrightness: true };
         bool extendedColor = (kind is 3 or 4 or 5) && ExtendedRgbReader.Supports(frame.PixelFormat);
         int[] columns = PackedRgbColumns(frame.Width, plotWidth);
@@ -238,7 +238,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         // rows 135–269.
         int workers = (long)frame.Width * frame.Height >= 921_600
             ? Math.Min(frame.Height, ScopeParallel.MaxDegree) : 1;
-        bool isFloat = frame.PixelFormat == VideoPixelFormat.RgbaHalfFloat;
+        bool isFloat = frame.PixelFormat == VideoPixelFormat.BgraFloat;
         ReadOnlyMemory<byte> pixels = frame.PixelMemory;
         RgbCodeReduction Rows(int first, int last)
         {
@@ -350,7 +350,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         int blueOffset = layout == ParadeLayout.Horizontal ? 2 * width / 3 : 0;
         int[] redDensity = density[0], greenDensity = density[1], blueDensity = density[2];
         var highlight = waveformHighlightBounds;
-        bool isFloat = frame.PixelFormat == VideoPixelFormat.RgbaHalfFloat;
+        bool isFloat = frame.PixelFormat == VideoPixelFormat.BgraFloat;
         ReadOnlyMemory<byte> memory = frame.PixelMemory;
         if (!measure)
         {

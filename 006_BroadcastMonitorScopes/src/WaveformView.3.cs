@@ -109,10 +109,10 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         rowLookup.ConfigureZoom(height, logarithmic, InspectionMagnification, renderVerticalPan);
         // More than one of these conditions can hold. Each call reconfigures the same lookup, so
         // their order decides the final scale.
-        if (frame.PixelFormat == VideoPixelFormat.P016 &&
+        if (frame.PixelFormat == VideoPixelFormat.Gbrp16 &&
             (selectedMode is RgbParadeWaveformMode || selectedMode is YrgbParadeWaveformMode))
             rowLookup.PrepareScale(65535);
-        if (frame.PixelFormat is not (VideoPixelFormat.Nv12 or VideoPixelFormat.P010) &&
+        if (frame.PixelFormat is not (VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210) &&
             (selectedMode is LumaWaveformMode or ColorizedLumaWaveformMode or LuminanceWaveformMode or
             ColorizedLuminanceWaveformMode or HueWaveformMode or SaturationWaveformMode or
             YCrCbParadeWaveformMode or YrgbParadeWaveformMode))
@@ -220,7 +220,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             }
             else foreach (var plane in highlightWaveformDensity) Array.Clear(plane);
         }
-        var canUsePlanarRgb = UsePlanarRgbDensity && frame.PixelFormat == VideoPixelFormat.P016 && native
+        var canUsePlanarRgb = UsePlanarRgbDensity && frame.PixelFormat == VideoPixelFormat.Gbrp16 && native
             && !sampleGeometry && !comparisonRender && !HasSampleMask && frame.SampleMask == null
             && SampleMask == null && waveformHighlightBounds == null
             && plotWidth <= frame.Width
@@ -231,7 +231,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
                 frame.PixelFormat, ScopeSampleVectors.Kind(selectedMode));
         var usesHighlightedSimd = waveformHighlightBounds != null && usesNativeExtended;
         var usesNativeYuv = waveformHighlightBounds == null &&
-            frame.PixelFormat is VideoPixelFormat.Nv12 or VideoPixelFormat.P010;
+            frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         // Value indicators are measured only up to a fixed pixel count. The RGB capture has a
         // lower limit unless the layout scale is 32768.
         var needsValueIndicators = native && !sampleGeometry && !usesNativeYuv && frame.SampleMask == null && plotWidth <= frame.Width
@@ -240,7 +240,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             ? HsvIndicatorLevel(selectedMode) : IndicatorLevel.None;
         var indicatorScale = VideoPixelLayoutInfo.Scale(frame.PixelFormat);
         using var rgbCapture = needsValueIndicators && selectedMode is RgbParadeWaveformMode
-            && frame.PixelFormat != VideoPixelFormat.Bgra32
+            && frame.PixelFormat != VideoPixelFormat.Bgra8
             && (indicatorScale == 32768 || (long)frame.Width * frame.Height <= 8_294_400)
             ? new RgbIndicatorCapture(frame.Width * frame.Height, indicatorScale, plotWidth) : null;
         using var semanticIndicators = new IndicatorLevelCapture(
@@ -302,18 +302,18 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             measuredIndicators = FillLuminanceDensity(frame, selectedMode, width, height, plotWidth, native);
         else if (usesHighlightedSimd)
             FillPackedRgbBatches(frame, selectedMode, selectedLayout, width, plotWidth, hsvLevels, rgbCapture);
-        else if (waveformHighlightBounds == null && !sampleGeometry && native && frame.PixelFormat == VideoPixelFormat.Bgra32 &&
+        else if (waveformHighlightBounds == null && !sampleGeometry && native && frame.PixelFormat == VideoPixelFormat.Bgra8 &&
             selectedMode is LumaWaveformMode or YCrCbParadeWaveformMode or RgbParadeWaveformMode
             or ColorizedLumaWaveformMode or HueWaveformMode or SaturationWaveformMode)
             FillNativeBgraDensity(frame, selectedMode, selectedLayout, width, height, plotWidth, logarithmic, hsvLevels);
         else if (waveformHighlightBounds == null && !sampleGeometry && native &&
-            frame.PixelFormat is VideoPixelFormat.Nv12 or VideoPixelFormat.P010 &&
+            frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210 &&
             selectedMode is LumaWaveformMode or YCrCbParadeWaveformMode or RgbParadeWaveformMode
             or ColorizedLumaWaveformMode or HueWaveformMode or SaturationWaveformMode)
             FillNativeYuvDensity(frame, selectedMode, selectedLayout, width, height, plotWidth, logarithmic);
         else if (usesNativeExtended &&
-            frame.PixelFormat is VideoPixelFormat.V210 or VideoPixelFormat.P012 or VideoPixelFormat.YCbCr24
-            or VideoPixelFormat.YCbCr30 or VideoPixelFormat.P016)
+            frame.PixelFormat is VideoPixelFormat.Rgb10 or VideoPixelFormat.Rgb12 or VideoPixelFormat.Bgra16
+            or VideoPixelFormat.BgraFloat or VideoPixelFormat.Gbrp16)
             FillPackedRgbBatches(frame, selectedMode, selectedLayout, width, plotWidth, hsvLevels, rgbCapture);
         else
             Parallel.For(0, plotWidth, ScopeParallel.Options, column => AccumulateSampledColumn(
@@ -362,10 +362,10 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
 
         var traceMaximum = frame.PixelFormat switch
         {
-            VideoPixelFormat.P010 or VideoPixelFormat.V210 => 1023,
-            VideoPixelFormat.P012 => 4095,
-            VideoPixelFormat.P016 => 65535,
-            VideoPixelFormat.YCbCr24 or VideoPixelFormat.YCbCr30 => 32768,
+            VideoPixelFormat.V210 or VideoPixelFormat.Rgb10 => 1023,
+            VideoPixelFormat.Rgb12 => 4095,
+            VideoPixelFormat.Gbrp16 => 65535,
+            VideoPixelFormat.Bgra16 or VideoPixelFormat.BgraFloat => 32768,
             _ => 255
         };
         // The fill is roughly the number of plot rows per code value. When code values are spaced

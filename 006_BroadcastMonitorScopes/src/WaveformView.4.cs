@@ -20,9 +20,9 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         int scale = frame.BitDepth == 10 ? 1023 : 255, black = scale == 1023 ? 64 : 16, v = scale == 1023 ? 876 : 219, center = scale == 1023 ? 512 : 128, uv = scale == 1023 ? 448 : 112, yMultiplier = (int)Math.Round(scale / (double)v * 65536);
         var (rCr, gCb, gCr, bCb) = frame.ColorSpace switch
         {
-            VideoColorSpace.Bt601 =>
+            VideoColorSpace.Rec601 =>
             (1.402, -0.344136, -0.714136, 1.772),
-            VideoColorSpace.Bt2020 =>
+            VideoColorSpace.Rec2020 =>
             (1.4746, -0.164553, -0.571353, 1.8814),
             _ =>
             (1.5748, -0.1873, -0.4681, 1.8556)
@@ -421,14 +421,14 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
     {
         var pixelFormat = frame.PixelFormat;
         // Only packed 8-bit YUV and V210 carry luma natively. Other formats derive it from RGB.
-        bool native = pixelFormat is VideoPixelFormat.Yuv8 or VideoPixelFormat.V210;
+        bool native = pixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         bool nativeLuma = kind == IndicatorLevel.Luma && native;
 
         // An unmasked native luma measurement can read Y samples straight from the packed data.
         if (nativeLuma && frame.SampleMask == null && includes == null)
             return MeasurePackedLuma(frame, pixelFormat);
 
-        if (optimizeBgra && BgraLumaMethod != BgraLumaBenchmarkMethod.SourceOrder && kind == IndicatorLevel.Luma && pixelFormat == VideoPixelFormat.Bgra32 && frame.SampleMask == null && includes == null && frame.Width <= 32768)
+        if (optimizeBgra && BgraLumaMethod != BgraLumaBenchmarkMethod.SourceOrder && kind == IndicatorLevel.Luma && pixelFormat == VideoPixelFormat.Bgra8 && frame.SampleMask == null && includes == null && frame.Width <= 32768)
             return MeasureBgraLumaCandidate(frame, BgraLumaMethod);
 
         var calculator = component is null ? null : ComponentWaveformMode.Prepare(frame);

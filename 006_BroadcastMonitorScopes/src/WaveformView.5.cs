@@ -39,7 +39,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         var mask = frame.SampleMask;
         // The packed YUV fast path is only taken when every pixel counts: no predicate and no
         // sample mask. It also needs a non-empty frame at most 32768 pixels wide.
-        if (optimizedYuv && includes is null && mask is null && frame.Width > 0 && frame.Width <= 32768 && frame.Height > 0 && frame.PixelFormat is VideoPixelFormat.V210 or VideoPixelFormat.UYVY)
+        if (optimizedYuv && includes is null && mask is null && frame.Width > 0 && frame.Width <= 32768 && frame.Height > 0 && frame.PixelFormat is VideoPixelFormat.V210 or VideoPixelFormat.Uyvy8)
             return MeasureYuvRgb(frame, simd: true, stripeRows: 256);
         // Batching is allowed for a mask only when SelectedRgbBlocks accepts that mask for this
         // frame. Any per-pixel predicate forces the slow loop below.

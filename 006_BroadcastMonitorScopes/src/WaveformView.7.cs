@@ -299,7 +299,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
               if (LuminanceTransform.SupportsSimd(this.frame.PixelFormat) && this.format != VideoPixelFormat.V210) {
                 // A 4:2:2 vector read has to start on a pixel pair. An odd start pixel is handled
                 // on its own first, so the 8-wide loop begins on an even x.
-                if ((x & 1) != 0 && (this.format == VideoPixelFormat.Uyvy || this.format == VideoPixelFormat.Yuyv)) {
+                if ((x & 1) != 0 && (this.format == VideoPixelFormat.Uyvy8 || this.format == VideoPixelFormat.Uyvy8)) {
                   int red, green, blue;
                   this.transform.ReadRgb(this.frame, row, x, this.format, out red, out green, out blue);
                   this.AddLuminance(x, y, this.transform.PlotLuminance(red, green, blue), red, green, blue);
@@ -376,7 +376,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             // is read through the mode.
             if (x <= end - this.batch
                 && (format != VideoPixelFormat.V210 || x % 6 == 0)
-                && (format != VideoPixelFormat.Uyvy && format != VideoPixelFormat.Yuyv || (x & 1) == 0)) {
+                && (format != VideoPixelFormat.Uyvy8 && format != VideoPixelFormat.Uyvy8 || (x & 1) == 0)) {
               ScopeSampleVectors vectors = ScopeSampleVectors.Read(row, x, format, this.transform, this.kind, this.brightness);
               if (this.hsvLevels != null) {
                 for (int lane = 0; lane < this.batch; lane++) {

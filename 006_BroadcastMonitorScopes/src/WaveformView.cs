@@ -141,7 +141,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         var calculator = ComponentWaveformMode.Prepare(frame);
         var transform = calculator.Transform;
         var excursions = ChannelValueCalculator.IsExtrema(mode.Channel);
-        var directYuv = ChannelValueCalculator.IsNativeYuv(mode.Channel) && frame.PixelFormat is VideoPixelFormat.Y210 or VideoPixelFormat.YV16;
+        var directYuv = ChannelValueCalculator.IsNativeYuv(mode.Channel) && frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         rowLookup.PrepareScale(32768);
         var sampleMask = HasSampleMask ? frame.SampleMask : null;
         // The batched path needs native resolution, no comparison, no more plot columns than
@@ -242,7 +242,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         // 401 columns.
         var lumaWidth = tiled ? width / 2 : width;
         var chromaWidth = tiled ? width - lumaWidth : width;
-        if (extended && frame.PixelFormat != VideoPixelFormat.Rgba128Float && LuminanceTransform.IsSimdSupported && native && !comparisonRender && SampleMask is null && chromaWidth <= frame.Width
+        if (extended && frame.PixelFormat != VideoPixelFormat.Gbrp16 && LuminanceTransform.IsSimdSupported && native && !comparisonRender && SampleMask is null && chromaWidth <= frame.Width
             && (!HasSampleMask || SelectedRgbBlocks.Matches(frame, frame.SampleMask)))
         {
             var sampleMask = HasSampleMask ? frame.SampleMask : null;
@@ -379,7 +379,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
                             blue = (packed & byteMask).AsInt32();
                         }
                         else
-                            PackedRgbSimd.Read(row, x, VideoPixelFormat.Bgra32, ref red, ref green, ref blue);
+                            PackedRgbSimd.Read(row, x, VideoPixelFormat.Bgra8, ref red, ref green, ref blue);
                         // The weights sum to 65536, and the added 255 is half of 510, so the
                         // divide rounds to nearest. White gives (255·65536 + 255) / 510 = 32768,
                         // which matches the 32768 code scale used elsewhere.

@@ -27,7 +27,7 @@ public sealed class YrgbParadeWaveformMode : IWaveformMode
 		// Channel lanes are drawn with the pixel value as their opacity; the luma lane starts with
 		// the same opacity.
 		int lumaOpacity = pixel;
-		if (frame.PixelFormat is not (VideoPixelFormat.YCbCr422 or VideoPixelFormat.YCbCr444))
+		if (frame.PixelFormat is not (VideoPixelFormat.V210 or VideoPixelFormat.Uyvy8))
 		{
 			analyzedLuma = ComponentReader.DerivedLuma(red, green, blue, pixel);
 			// A derived luma lane always uses this constant opacity instead of the pixel value.

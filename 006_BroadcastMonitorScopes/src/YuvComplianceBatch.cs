@@ -22,7 +22,7 @@ internal readonly struct YuvComplianceBatch
 	{
 		// A 4:2:2 row is processed six pixels per vector, other formats eight; this width also
 		// marks which formats use 10-bit codes.
-		Width = frame.PixelFormat == VideoPixelFormat.YCbCr422 ? 6 : 8;
+		Width = frame.PixelFormat == VideoPixelFormat.V210 ? 6 : 8;
 		// The 4:2:2 path works in codes four times the 8-bit ones, so 16 becomes 64 and 235
 		// becomes 940.
 		int scale = Width == 6 ? 4 : 1;

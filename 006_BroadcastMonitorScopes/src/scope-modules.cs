@@ -15,5 +15,5 @@ public interface IScopeModule
 	/// <summary>
 	/// The edition defaults to Unrestricted when the caller does not pass one.
 	/// </summary>
-	IScopeView CreateView(ProductEdition edition = ProductEdition.Unrestricted);
+	IScopeView CreateView(ProductEdition edition = ProductEdition.Syrono);
 }

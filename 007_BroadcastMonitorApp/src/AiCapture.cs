@@ -61,7 +61,7 @@ internal sealed record AiCapture(
 
     internal static BitmapSource SourceImage(VideoFrame frame)
     {
-        using var converted = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra32);
+        using var converted = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8);
         var pixels = converted.Pixels.ToArray();
         // Forces every alpha byte to 255 so source frames encode opaque. Rows are addressed by
         // RowBytes, which may exceed Width*4, so padding bytes stay untouched.

@@ -25,7 +25,7 @@ internal sealed class AiChatWindow : Window
     /// The default is Trial until the owner assigns a real edition source. It is read on every
     /// check, so a licence change applies to the next action.
     /// </summary>
-    internal Func<ProductEdition> AppLicensingEdition { get; set; } = () => ProductEdition.Trial;
+    internal Func<ProductEdition> AppLicensingEdition { get; set; } = () => ProductEdition.Free;
     internal Action<AiScopeAttachment>? AppendScopeAttachment { get; private set; }
     internal Func<IReadOnlyList<ReferenceFrame>> ReadReferenceFrames { get; set; } = () => [];
     internal Func<ReferenceFrame, Task>? AppendReferenceFrame { get; private set; }

@@ -27,7 +27,7 @@ internal static class AppLicensing
     /// <summary>
     /// Design is shown to users under the Deck name.
     /// </summary>
-    internal static string EditionDisplayName => (Edition == ProductEdition.Design ? ProductEdition.Deck : Edition).ToString();
+    internal static string EditionDisplayName => (Edition == ProductEdition.Syrono ? ProductEdition.Professional : Edition).ToString();
     internal static bool CanOutput => EditionPolicy.AllowsOutput(Edition);
 
     internal static bool CanUseLocation(string location, bool receiveRtmp = false)
@@ -47,7 +47,7 @@ internal static class AppLicensing
     internal static async Task CheckAuthorizationAsync()
     {
         var client = Client;
-        if (client is null) { edition = ProductEdition.Unlicensed; return; }
+        if (client is null) { edition = ProductEdition.Free; return; }
         bool valid = await client.IsAuthorizedAsync();
         var license = client.License;
         // A valid answer with no licence object leaves the current edition unchanged instead of
@@ -131,6 +131,6 @@ internal static class AppLicensing
         try { await refresh.ConfigureAwait(false); }
         catch (Exception) { }
         Client?.Dispose();
-        Client = null; edition = ProductEdition.Unlicensed;
+        Client = null; edition = ProductEdition.Free;
     }
 }

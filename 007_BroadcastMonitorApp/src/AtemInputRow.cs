@@ -29,9 +29,9 @@ internal sealed record AtemInputRow(long Id, string ShortName, string LongName, 
     private static string PortName(SwitcherPortType type) => type switch
     {
         SwitcherPortType.ColorBars => "Color bars", SwitcherPortType.ColorGenerator => "Color generator",
-        SwitcherPortType.MediaPlayerFill => "Media player fill", SwitcherPortType.MediaPlayerKey => "Media player key",
-        SwitcherPortType.ProgramOutput => "M/E output", SwitcherPortType.AuxOutput => "AUX output",
-        SwitcherPortType.KeyOutput => "Key output", SwitcherPortType.External => "External direct",
+        SwitcherPortType.MediaPlayerFill => "Media player fill", SwitcherPortType.MediaPlayerCut => "Media player key",
+        SwitcherPortType.MixEffectOutput => "M/E output", SwitcherPortType.AuxOutput => "AUX output",
+        SwitcherPortType.KeyCutOutput => "Key output", SwitcherPortType.ExternalDirect => "External direct",
         _ => type.ToString()
     };
 }

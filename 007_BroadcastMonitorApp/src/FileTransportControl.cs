@@ -187,7 +187,7 @@ internal sealed class FileTransportControl : UserControl
 
     private void Update()
     {
-        bool missing = route?.Status.State == VideoInputState.Missing;
+        bool missing = route?.Status.State == VideoInputState.Faulted;
         status.Text = missing ? route!.Status.Message : ""; status.Visibility = missing ? Visibility.Visible : Visibility.Collapsed;
         // Without playback only the play button label is set. The loop, slider and readouts are
         // left alone because their layout hides or disables them.

@@ -163,7 +163,7 @@ sealed class LicenseWindow : Window
         details.Text = AppLicensing.Edition switch
         {
             ProductEdition.Free => "Picture and Clock views. Register to unlock additional scopes and Picture features.",
-            ProductEdition.Standard => "Full Picture features, additional scopes, Y/Y′ and parade modes. Output, video files, audio RTA, and user scope references require Professional edition.",
+            ProductEdition.Express => "Full Picture features, additional scopes, Y/Y′ and parade modes. Output, video files, audio RTA, and user scope references require Professional edition.",
             ProductEdition.Professional => "All features.",
             _ => "All features unlocked.",
         };

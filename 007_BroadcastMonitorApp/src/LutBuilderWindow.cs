@@ -43,7 +43,7 @@ internal sealed partial class LutBuilderWindow : Window
         // The Global reset keeps the original LUT and the bypass state and returns every other
         // setting to identity.
         AddTab("Global", globalScroll, () => Edit(LutBuilderGrade.Identity with { OriginalLut = grade.OriginalLut, Bypassed = grade.Bypassed }), () => grade.Global.HasValue, value => Edit(grade with { Global = value ? LutGlobalGrade.Identity : null }));
-        AddTab("Channel", channelTabs, () => Edit(grade with { Channel = null }), () => grade.Channel.HasValue, value => Edit(grade with { Channel = value ? new(LutCurveKind.Red, LutSplineCurve.Identity, LutSplineCurve.Identity, LutSplineCurve.Identity) : null }));
+        AddTab("Channel", channelTabs, () => Edit(grade with { Channel = null }), () => grade.Channel.HasValue, value => Edit(grade with { Channel = value ? new(LutCurveKind.RedVsRed, LutSplineCurve.Identity, LutSplineCurve.Identity, LutSplineCurve.Identity) : null }));
         // Switching channel sub-tabs re-measures the global panel.
         channelTabs.SelectionChanged += (_, e) => { if (e.AddedItems.Count > 0) globalTools.InvalidateMeasure(); };
         foreach ((LutCurveKind kind, string title, string output) in CurveTabs.Concat(ChannelKinds.Select(kind => (kind, kind.ToString().ToLowerInvariant(), "luma"))))

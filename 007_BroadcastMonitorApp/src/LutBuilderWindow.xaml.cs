@@ -39,19 +39,19 @@ internal sealed partial class LutBuilderWindow : Window
         """, Title, MessageBoxButton.OK, MessageBoxImage.Information);
 
     private static readonly LutCurveKind[] ChannelKinds = [
-        LutCurveKind.RedByRed,
-        LutCurveKind.GreenByGreen,
-        LutCurveKind.BlueByBlue];
+        LutCurveKind.RedVsRed,
+        LutCurveKind.GreenVsGreen,
+        LutCurveKind.BlueVsBlue];
 
     private static readonly (LutCurveKind Kind, string Caption, string Sample)[] CurveTabs = [
-        (LutCurveKind.LumaByLuma, "Luma", "Luma"),
-        (LutCurveKind.HueByHue, "Hue", "Hue"),
-        (LutCurveKind.HueBySaturation, "Hue", "Saturation"),
-        (LutCurveKind.HueByLuma, "Hue", "Luma"),
-        (LutCurveKind.LumaByHue, "Luma", "Hue"),
-        (LutCurveKind.LumaBySaturation, "Luma", "Saturation"),
-        (LutCurveKind.SaturationBySaturation, "Saturation", "Saturation"),
-        (LutCurveKind.SaturationByLuma, "Saturation", "Luma"),
+        (LutCurveKind.LumaVsLuma, "Luma", "Luma"),
+        (LutCurveKind.HueVsHue, "Hue", "Hue"),
+        (LutCurveKind.HueVsSaturation, "Hue", "Saturation"),
+        (LutCurveKind.HueVsLuma, "Hue", "Luma"),
+        (LutCurveKind.LumaVsHue, "Luma", "Hue"),
+        (LutCurveKind.LumaVsSaturation, "Luma", "Saturation"),
+        (LutCurveKind.SaturationVsSaturation, "Saturation", "Saturation"),
+        (LutCurveKind.SaturationVsLuma, "Saturation", "Luma"),
     ];
 
     private void LutWindow_SourceInitialized(object? sender, EventArgs e) => WindowTheme.ApplyDarkTitleBar(this);

@@ -117,8 +117,8 @@ internal sealed class OutputSourcePresenter : IDisposable
         if (blocked is not null) command?.Cancel();
         OutputSourceInfo routeInfo = service.DescribeOutput(id);
         bool visible = allowed() && presented()
-            && display() != OutputSourceDisplayMode.Hidden
-            && settings.Kind is SwitcherAssignmentKind.SwitcherOutput or SwitcherAssignmentKind.Program or SwitcherAssignmentKind.Preview;
+            && display() != OutputSourceDisplayMode.DontShowSource
+            && settings.Kind is SwitcherAssignmentKind.Output or SwitcherAssignmentKind.Program or SwitcherAssignmentKind.Preview;
         // Drop failures only for a route that changed or became unavailable. A routine tally/source
         // report for the same output must not erase a rejected select or failed dispatch.
         if (activeSource != id || activeConnection != routeInfo.ConnectionId ||
@@ -141,15 +141,15 @@ internal sealed class OutputSourcePresenter : IDisposable
         left.Visibility = top.Visibility = bottom.Visibility = Visibility.Collapsed;
         // Program and Preview assignments still show the label but never the source rail, since
         // only a SwitcherOutput can be re-routed here.
-        if (!visible || settings.Kind != SwitcherAssignmentKind.SwitcherOutput ||
-            display() is not (OutputSourceDisplayMode.Left or OutputSourceDisplayMode.Top or OutputSourceDisplayMode.Bottom))
+        if (!visible || settings.Kind != SwitcherAssignmentKind.Output ||
+            display() is not (OutputSourceDisplayMode.SelectSourceOnLeft or OutputSourceDisplayMode.SelectSourceOnTop or OutputSourceDisplayMode.SelectSourceOnBottom))
         {
             StopScrolling();
             return;
         }
-        ContentControl selected = display() == OutputSourceDisplayMode.Top ? top
-            : display() == OutputSourceDisplayMode.Bottom ? bottom : left;
-        bool vertical = display() == OutputSourceDisplayMode.Left;
+        ContentControl selected = display() == OutputSourceDisplayMode.SelectSourceOnTop ? top
+            : display() == OutputSourceDisplayMode.SelectSourceOnBottom ? bottom : left;
+        bool vertical = display() == OutputSourceDisplayMode.SelectSourceOnLeft;
         ConfigureRail(vertical);
         // Move this rail, with its own scroll and scroll buttons, into the selected host.
         if (!ReferenceEquals(selected.Content, rail))
@@ -308,7 +308,7 @@ internal sealed class OutputSourcePresenter : IDisposable
         OutputSourceInfo routeInfo = service.DescribeOutput(id);
         string? protectionReason = protection?.Invoke(id);
         menu.IsEnabled = protectionReason is null && !disposed && allowed() && command is null
-            && settings.Kind is SwitcherAssignmentKind.SwitcherOutput && routeInfo.CanSelect && route is not null;
+            && settings.Kind is SwitcherAssignmentKind.Output && routeInfo.CanSelect && route is not null;
         menu.ToolTip = protectionReason ?? (settings.Kind is SwitcherAssignmentKind.Program or SwitcherAssignmentKind.Preview
             ? "Bus assignments are read-only here." : routeInfo.Label);
         ToolTipService.SetShowOnDisabled(menu, true);
@@ -348,8 +348,8 @@ internal sealed class OutputSourcePresenter : IDisposable
         OutputSourceInfo info = service.DescribeOutput(id);
         // The route is sent only for a SwitcherOutput that can select, has both output and current
         // source ids, lists the chosen input, and is not already on it.
-        if (settings.Kind != SwitcherAssignmentKind.SwitcherOutput
-            || requireSelector && display() is not (OutputSourceDisplayMode.Left or OutputSourceDisplayMode.Top or OutputSourceDisplayMode.Bottom)
+        if (settings.Kind != SwitcherAssignmentKind.Output
+            || requireSelector && display() is not (OutputSourceDisplayMode.SelectSourceOnLeft or OutputSourceDisplayMode.SelectSourceOnTop or OutputSourceDisplayMode.SelectSourceOnBottom)
             || !info.CanSelect || info.OutputId is null || info.SourceId is null
             || !info.Sources.Any(input => input.Id == inputId)
             || info.SourceId == inputId || route is null) return;

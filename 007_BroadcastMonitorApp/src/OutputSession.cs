@@ -58,12 +58,12 @@ sealed class OutputSession
         (Volatile.Read(ref activeOutput) as IVideoOutputSubscriptions)?.ActiveVideoSubscriptions ?? 0;
     internal string VideoSourceState => source.VideoRoute?.Status.State switch
     {
-        VideoInputState.Connecting => "connecting",
-        VideoInputState.Live => "live",
+        VideoInputState.Starting => "connecting",
+        VideoInputState.Running => "live",
         VideoInputState.Buffering => "buffering",
         VideoInputState.NoSignal => "no-signal",
         VideoInputState.Faulted => "faulted",
-        VideoInputState.Offline => "offline",
+        VideoInputState.Stopped => "offline",
         _ => "composite"
     };
     internal long SentFrames => Interlocked.Read(ref sentFrames);

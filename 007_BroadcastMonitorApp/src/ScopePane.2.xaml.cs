@@ -87,18 +87,18 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         // assignments. It also needs a selected video input that tally settings support.
         if (disposed || outputSourcePresenter is null || tallyAllowed?.Invoke() != true ||
             sourceTally!.Get(InputId).Kind is not
-                (SwitcherAssignmentKind.MultiView or SwitcherAssignmentKind.TrueRouting or
-                SwitcherAssignmentKind.AbsoluteRouting)) return;
+                (SwitcherAssignmentKind.Output or SwitcherAssignmentKind.Program or
+                SwitcherAssignmentKind.Preview)) return;
         var current = InputSelector.SelectedItem as VideoInputDescriptor;
         if (current is null || !SourceTallySettings.Supports(current)) return;
         var display = new MenuItem { Header = "Output source display" };
         foreach (var (mode, name) in new[]
         {
-            (OutputSourceDisplayMode.Hidden, "Don't Show Source"),
-            (OutputSourceDisplayMode.Label, "Show Source"),
-            (OutputSourceDisplayMode.Top, "Select Source on Top"),
-            (OutputSourceDisplayMode.Left, "Select Source on Left"),
-            (OutputSourceDisplayMode.Bottom, "Select Source on Bottom"),
+            (OutputSourceDisplayMode.DontShowSource, "Don't Show Source"),
+            (OutputSourceDisplayMode.ShowSource, "Show Source"),
+            (OutputSourceDisplayMode.SelectSourceOnTop, "Select Source on Top"),
+            (OutputSourceDisplayMode.SelectSourceOnLeft, "Select Source on Left"),
+            (OutputSourceDisplayMode.SelectSourceOnBottom, "Select Source on Bottom"),
         })
         {
             var item = new MenuItem

@@ -206,8 +206,8 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         // connecting, and otherwise the slot reads connecting or offline.
         return slotRoute?.Status.State switch
         {
-            VideoInputState.Connecting => "connecting",
-            VideoInputState.Live => "live",
+            VideoInputState.Starting => "connecting",
+            VideoInputState.Running => "live",
             VideoInputState.NoSignal => "no-signal",
             VideoInputState.Faulted => "faulted",
             VideoInputState.Buffering => "buffering",

@@ -111,7 +111,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         // missing or unavailable. A stopped route also triggers this, except for tone routes,
         // which rest in Stopped until Play is pressed.
         if (primaryChanged || (!primaryConnecting && (route is null ||
-            route.Status.State == VideoInputState.Unavailable || (!isAnyToneRoute && route.Status.State == VideoInputState.Stopped))))
+            route.Status.State == VideoInputState.Faulted || (!isAnyToneRoute && route.Status.State == VideoInputState.Stopped))))
         {
             selectingInput = true;
             try
@@ -417,11 +417,11 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         }
         PaneStatus.Text = status.State switch
         {
-            VideoInputState.Playing => routeLabel,
-            VideoInputState.Connecting => routeLabel + " · BUFFERING",
+            VideoInputState.Running => routeLabel,
+            VideoInputState.Buffering => routeLabel + " · BUFFERING",
             VideoInputState.Stopped when tone => routeLabel + " · Press Play",
             VideoInputState.Stopped => routeLabel + " · Waiting for Source",
-            VideoInputState.Unavailable => routeLabel + " · Check source settings",
+            VideoInputState.Faulted => routeLabel + " · Check source settings",
             _ => routeLabel + " · " + ScopeStatusPresentation.State(status.State)
         };
         PaneStatus.ToolTip = status.Message;

@@ -237,11 +237,11 @@ public partial class ScopePane : UserControl
         var format = frame.PixelFormat switch
         {
             VideoPixelFormat.V210 => "V210",
-            VideoPixelFormat.R210 => "R210",
-            VideoPixelFormat.R12L => "R12L",
+            VideoPixelFormat.Rgb10 => "R210",
+            VideoPixelFormat.Rgb12 => "R12L",
             VideoPixelFormat.Bgra16 => "BGRA16",
-            VideoPixelFormat.PlanarRgb16 => "PLANAR RGB16",
-            VideoPixelFormat.FloatBgra => "FLOAT BGRA",
+            VideoPixelFormat.Gbrp16 => "PLANAR RGB16",
+            VideoPixelFormat.BgraFloat => "FLOAT BGRA",
             _ => frame.PixelFormat.ToString().ToUpperInvariant()
         };
         var space = frame.ColorSpace switch
@@ -249,7 +249,7 @@ public partial class ScopePane : UserControl
             VideoColorSpace.Rec601 => "REC.601",
             VideoColorSpace.Rec709 => "REC.709",
             VideoColorSpace.Rec2020 => "REC.2020",
-            VideoColorSpace.DciP3 => "Display P3",
+            VideoColorSpace.DisplayP3 => "Display P3",
             _ => "COLOR UNKNOWN"
         };
         var transfer = frame.TransferFunction switch

@@ -551,7 +551,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         // before the refresh, or when the live route has failed. Passing null as sender marks the
         // call as programmatic, so it is not recorded as a user choice.
         if (!updateChoicesOnly && (audioRoute == null || selected?.Id != (AudioInputSelector.SelectedItem as VideoInputDescriptor)?.Id ||
-                                   audioRoute.Status.State is VideoInputState.Faulted or VideoInputState.Disconnected))
+                                   audioRoute.Status.State is VideoInputState.Faulted or VideoInputState.Stopped))
             AudioInput_Changed(null!, null!);
     }
 

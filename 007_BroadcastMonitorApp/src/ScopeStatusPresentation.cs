@@ -54,8 +54,8 @@ internal static class ScopeStatusPresentation
         VideoInputState.Running => "Live",
         VideoInputState.Starting => "Connecting…",
         VideoInputState.Buffering => "Buffering…",
-        VideoInputState.Waiting => "Waiting for source",
-        VideoInputState.Failed => "Input unavailable · Check source settings",
+        VideoInputState.NoSignal => "Waiting for source",
+        VideoInputState.Faulted => "Input unavailable · Check source settings",
         _ => "Stopped"
     };
 }

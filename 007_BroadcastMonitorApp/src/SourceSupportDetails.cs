@@ -19,7 +19,7 @@ internal static class SourceSupportDetails
     internal static string DescribeTransfer(VideoTransferFunction transfer) => transfer switch
     {
         VideoTransferFunction.Unknown => "Unknown",
-        VideoTransferFunction.SRgb => "sRGB",
+        VideoTransferFunction.Srgb => "sRGB",
         _ => transfer.ToString().ToUpperInvariant(),
     };
 

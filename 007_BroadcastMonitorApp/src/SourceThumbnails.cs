@@ -87,8 +87,8 @@ internal sealed class SourceThumbnails
         var pixels = new byte[width * height * 4];
         var (cbToBlue, cbToGreen, crToGreen, crToRed) = frame.ColorSpace switch
         {
-            VideoColorSpace.Rec709 => (516, -100, -208, 409),
-            VideoColorSpace.DisplayP3 => (548, -48, -166, 430),
+            VideoColorSpace.Rec601 => (516, -100, -208, 409),
+            VideoColorSpace.Rec2020 => (548, -48, -166, 430),
             _ => (541, -55, -136, 459)
         };
         for (var y = 0; y < height; y++)
@@ -109,7 +109,7 @@ internal sealed class SourceThumbnails
                     pixels[destination + 1] = ExtendedRgbReader.DisplayCode(green);
                     pixels[destination + 2] = ExtendedRgbReader.DisplayCode(red);
                 }
-                else if (frame.PixelFormat is VideoPixelFormat.V210 or VideoPixelFormat.V210Legal)
+                else if (frame.PixelFormat is VideoPixelFormat.Rgb10 or VideoPixelFormat.Rgb12)
                 {
                     PackedRgbReader.Read(frame, sourceX, sourceY, out var red, out var green, out var blue, out var scale);
                     // Rounds to the nearest 8-bit code; with scale 1023, an input of 512 becomes

@@ -39,7 +39,7 @@ internal static class WebsiteCaptureActions
      // always covers whole pixel pairs; height only needs to be at least 1 row.
      var x=(int)(action.X*frame.Width)&~1;var y=(int)(action.Y*frame.Height);
      var width=Math.Max(2,((int)(action.Width*frame.Width))&~1);var height=Math.Max(1,(int)(action.Height*frame.Height));
-     pane.OutputSource.SetAnalysisRegion(new(new(x,y,width,height){Shape=action.Value=="ellipse"?AnalysisRegionShape.Ellipse:AnalysisRegionShape.Rectangle},frame.Width,frame.Height,AnalysisRegionDisplayMode.Active));
+     pane.OutputSource.SetAnalysisRegion(new(new(x,y,width,height){Shape=action.Value=="ellipse"?AnalysisRegionShape.Ellipse:AnalysisRegionShape.Rectangle},frame.Width,frame.Height,AnalysisRegionDisplayMode.Highlight));
     }break;
    case "lut-side-by-side":
     var preview=(VideoPreviewView)view;if(!preview.CanCompareLut)throw new InvalidOperationException("The installed LUT did not become active.");

@@ -24,7 +24,7 @@ internal static class WebsiteCaptureCallouts
             if (frame is null || frame.CodeRange != VideoCodeRange.Limited || frame.ColorSpace != VideoColorSpace.Rec709)
                 throw new InvalidOperationException("Reading examples require known limited-range Rec.709 samples.");
             var reader = new PixelBufferReader(PixelBufferReader.FromVideoFormat(frame.PixelFormat), frame.Width, frame.Height,
-                new PixelPlane(frame.Pixels, frame.RowBytes, 0), frame.ColorSpace, PixelBufferRange.Limited);
+                new PixelPlane(frame.Pixels, frame.RowBytes, 0), frame.ColorSpace, PixelBufferRange.VideoLimited);
             if (!reader.IsYuv) throw new InvalidOperationException("Reading evidence requires the native YCbCr source.");
             var region = callout.SourceRegion;
             // Region coordinates are fractions of the frame; the left and top edges truncate while

@@ -42,7 +42,7 @@ internal sealed class WebsiteCaptureFixtureProvider : IVideoInputProvider
         public event Action<VideoFrame>? FrameArrived;
         public event Action<AudioPacket>? AudioArrived;
         public event Action<VideoInputStatus>? StatusChanged;
-        public Source(VideoInputDescriptor descriptor) { Descriptor = descriptor; Status = new(VideoInputState.Available, "Generated example stopped"); }
+        public Source(VideoInputDescriptor descriptor) { Descriptor = descriptor; Status = new(VideoInputState.Stopped, "Generated example stopped"); }
 
         public Task StartAsync(CancellationToken cancellationToken = default)
         {
@@ -63,7 +63,7 @@ internal sealed class WebsiteCaptureFixtureProvider : IVideoInputProvider
         private async Task Run(CancellationToken token)
         {
             using VideoFrame original = TestPatternInputProvider.CreatePreview("scene-practice-neutral", 1920, 1080);
-            using VideoFrame converted = VideoFrameConverter.Convert(original, VideoPixelFormat.Bgra8888);
+            using VideoFrame converted = VideoFrameConverter.Convert(original, VideoPixelFormat.Bgra8);
             // The pattern is built once and copied into every frame.
             byte[] background = converted.Pixels.ToArray();
             var clock = System.Diagnostics.Stopwatch.StartNew();
@@ -77,15 +77,15 @@ internal sealed class WebsiteCaptureFixtureProvider : IVideoInputProvider
                 bool dropout = Descriptor.DeviceId == "reception" && sequence >= 90 && sequence < 180;
                 // Status only changes on the transition, so StatusChanged is raised once per edge
                 // and not on every frame.
-                if ((Status.State == VideoInputState.Interrupted) != dropout)
-                    SetStatus(dropout ? VideoInputState.Interrupted : VideoInputState.Running);
+                if ((Status.State == VideoInputState.NoSignal) != dropout)
+                    SetStatus(dropout ? VideoInputState.NoSignal : VideoInputState.Running);
                 VideoAncillaryData metadata = Metadata(sequence);
                 // A stride of 7680 is 1920 pixels times 4 bytes of BGRA.
-                VideoFrame? frame = VideoFrame.Rent(background.Length, 1920, 1080, 7680, VideoPixelFormat.Bgra8888,
+                VideoFrame? frame = VideoFrame.Rent(background.Length, 1920, 1080, 7680, VideoPixelFormat.Bgra8,
                     sequence, ts, !dropout, VideoColorSpace.Rec709,
-                    VideoTransferFunction.PerceptualQuantizer, 1.0,
+                    VideoTransferFunction.Pq, 1.0,
                     metadata, 30.0, ts,
-                    VideoAlphaMode.Straight, VideoCodeRange.FullRange,
+                    VideoAlphaMode.Straight, VideoCodeRange.Full,
                     false);
                 try
                 {
@@ -158,13 +158,13 @@ internal sealed class WebsiteCaptureFixtureProvider : IVideoInputProvider
             byte[] caption = sequence % 30 != 0 ? [] :
                 [0x88, 0x01, 0x98, 0x20, 0x00, 0x00, 0x01, 0x1F, 0x00,
                  .. Encoding.ASCII.GetBytes(sequence % 90 < 45 ? "Welcome to the production briefing." : "Please take your seats.")];
-            VideoTimecode[] time = [new VideoTimecode(VideoTimecodeSource.Atc1, 1, 0,
+            VideoTimecode[] time = [new VideoTimecode(VideoTimecodeSource.Rp188Vitc1, 1, 0,
                 (byte)(sequence / 30 % 60), (byte)(sequence % 30), VideoTimecodeFlags.None, null, 30, null, null)];
             VideoTallyStatus tally = new(sequence % 90 < 45 ? VideoTallyFlags.Preview : VideoTallyFlags.Program, "Generated example");
             // The first payload byte flips between 0 and 1 every 45 frames.
-            VideoAncillaryPacket[] packets = [new VideoAncillaryPacket(VideoAncillaryPacketKind.Klv, new byte[] { (byte)(sequence / 45 % 2), 0x42 },
-                "Generated example · changing test payload", (byte)0x51, (byte)1, 12, null, VideoAncillaryDataSpace.Vanc)];
-            return new(time, tally, caption.Length == 0 ? [] : [new VideoCaptionData(VideoCaptionFormat.Cea708OrCea608RawBypass, caption, 1, "en", null, null)], packets, null);
+            VideoAncillaryPacket[] packets = [new VideoAncillaryPacket(VideoAncillaryPacketKind.KlvMetadata, new byte[] { (byte)(sequence / 45 % 2), 0x42 },
+                "Generated example · changing test payload", (byte)0x51, (byte)1, 12, null, VideoAncillaryDataSpace.VerticalAncillary)];
+            return new(time, tally, caption.Length == 0 ? [] : [new VideoCaptionData(VideoCaptionFormat.Cea708, caption, 1, "en", null, null)], packets, null);
         }
         public async Task StopAsync(CancellationToken cancellationToken = default)
         {
@@ -173,7 +173,7 @@ internal sealed class WebsiteCaptureFixtureProvider : IVideoInputProvider
             // Cancellation is the normal way the loop ends, so its exception is ignored.
             try { await worker.ConfigureAwait(false); } catch (OperationCanceledException) { }
             worker = null; stop.Dispose(); stop = null;
-            SetStatus(VideoInputState.Available);
+            SetStatus(VideoInputState.Stopped);
         }
         public async ValueTask DisposeAsync() => await StopAsync().ConfigureAwait(false);
     }

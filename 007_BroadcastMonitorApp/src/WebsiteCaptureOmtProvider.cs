@@ -61,7 +61,7 @@ internal sealed class WebsiteCaptureOmtProvider : IVideoInputProvider, IAsyncDis
     /// </summary>
     private async Task SendAsync() {
         using VideoFrame pattern = TestPatternInputProvider.CreatePreview("bars-hd", 1920, 1080);
-        using VideoFrame frame = VideoFrameConverter.Convert(pattern, VideoPixelFormat.Bgra);
+        using VideoFrame frame = VideoFrameConverter.Convert(pattern, VideoPixelFormat.Bgra8);
         // Converted once up front; every tick resends the same bars, so no per-frame conversion.
         byte[] pixels = frame.Pixels.ToArray();
         float[] audio = new float[1600 * 2];

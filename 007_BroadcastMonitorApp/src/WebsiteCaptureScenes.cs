@@ -139,7 +139,7 @@ internal static class WebsiteCaptureScenes
         }
         if (recipe.Scene is "lut-edit" or "lut-after")
         {
-            var builder = new LutBuilderWindow(sessions, ProductEdition.Pro, null); builder.Viewer.RestoreConfiguration("test:scene-practice-neutral", null); builder.Viewer.SetInputs(catalog.Inputs, null, false);
+            var builder = new LutBuilderWindow(sessions, ProductEdition.Professional, null); builder.Viewer.RestoreConfiguration("test:scene-practice-neutral", null); builder.Viewer.SetInputs(catalog.Inputs, null, false);
             return builder;
         }
         if (recipe.Scene is "lut-fit" or "lut-fit-result")
@@ -305,7 +305,7 @@ internal static class WebsiteCaptureScenes
         {
             // Exactly one input from the "sony" provider must be in the catalog.
             var input = catalog.Inputs.Single(input => input.ProviderId == "sony");
-            var pane = new ScopePane(sessions, BuiltInScopes.All, "video", ProductEdition.Pro, LutPaneMode.None);
+            var pane = new ScopePane(sessions, BuiltInScopes.All, "video", ProductEdition.Professional, LutPaneMode.None);
             pane.RestoreConfiguration(input.Id, new Dictionary<string, string> { ["paneCameraControls"] = "primary", ["paneCameraControlsDock"] = nameof(Dock.Right), ["paneCameraControlsOrientation"] = nameof(Orientation.Vertical) }); pane.SetInputs(catalog.Inputs);
             return new CaptureSceneWindow(pane) { Title = "Sony camera controls", Content = pane, Width = 1600, Height = 960 };
         }
@@ -320,7 +320,7 @@ internal static class WebsiteCaptureScenes
         if (recipe.Scene == "speech-setup") return new AiSetupWindow(new(), _ => { }, new FixtureCredentials(), new AiModelCatalog(new(new NoNetwork())), new FixtureAccounts());
         if (recipe.Scene == "ai-review")
         {
-            var waveform = new ScopePane(sessions, BuiltInScopes.All, "waveform", ProductEdition.Pro, LutPaneMode.None) { Width = 1200, Height = 700 };
+            var waveform = new ScopePane(sessions, BuiltInScopes.All, "waveform", ProductEdition.Professional, LutPaneMode.None) { Width = 1200, Height = 700 };
             waveform.RestoreConfiguration("test:scene-practice-neutral", []); waveform.SetInputs(catalog.Inputs);
             // This preview window exists only to obtain a presented waveform and frame for the
             // attachment. It is closed before the chat window is returned.
@@ -339,7 +339,7 @@ internal static class WebsiteCaptureScenes
         if (recipe.Scene == "conversion-result")
         {
             await new WebsiteCaptureMediaProvider(RunOutput(directory)).EnsureAsync("converted", token);
-            var pane = new ScopePane(sessions, BuiltInScopes.All, "video", ProductEdition.Pro, LutPaneMode.None); pane.RestoreConfiguration("fixture-file:converted", []); pane.SetInputs(catalog.Inputs);
+            var pane = new ScopePane(sessions, BuiltInScopes.All, "video", ProductEdition.Professional, LutPaneMode.None); pane.RestoreConfiguration("fixture-file:converted", []); pane.SetInputs(catalog.Inputs);
             return new CaptureSceneWindow(pane) { Content = pane, Width = 1600, Height = 960, Title = "Converted file verification" };
         }
         throw new InvalidOperationException($"Scene adapter not implemented: {recipe.Scene}");
@@ -394,7 +394,7 @@ internal static class WebsiteCaptureScenes
             // The result scene accepts only a 1920x1080 file of at least 18 seconds. Any other
             // probe result stops the capture.
             if (finalized.Video.Width != 1920 || finalized.Video.Height != 1080 || finalized.Duration < 18) throw new InvalidOperationException("Completed documentation recording has unexpected dimensions or duration.");
-            var playback = new ScopePane(sessions, BuiltInScopes.All, "video", ProductEdition.Pro, LutPaneMode.None);
+            var playback = new ScopePane(sessions, BuiltInScopes.All, "video", ProductEdition.Professional, LutPaneMode.None);
             playback.RestoreConfiguration("fixture-file:recorded", []); playback.SetInputs(catalog.Inputs);
             // The result scene depends on a running-recorder window kept from earlier in this
             // process. A recording file alone is not enough, because the live recorder pane is
@@ -414,7 +414,7 @@ internal static class WebsiteCaptureScenes
             Grid.SetColumn(playback, 1); outputGrid.Children.Add(playback);
             return new CaptureSceneWindow(recording.Pane, playback) { Content = outputGrid, Width = 1900, Height = 1000, Title = "Finalized recording and playback" };
         }
-        var recorderPane = new ScopePane(sessions, BuiltInScopes.All, "recorder", ProductEdition.Pro, LutPaneMode.None);
+        var recorderPane = new ScopePane(sessions, BuiltInScopes.All, "recorder", ProductEdition.Professional, LutPaneMode.None);
         // FFV1 in Matroska with no audio and no scaling, written to the shared destination that
         // the result scene later probes.
         recorderPane.RestoreConfiguration("fixture-file:history", new() { ["videoCodec"] = "ffv1", ["container"] = "matroska", ["audioCodec"] = "None", ["filename"] = destination, ["scale"] = "False" });

@@ -34,7 +34,7 @@ internal sealed class AudioDeviceInputSource : IVideoInputSource, IAudioInputSou
             return Task.CompletedTask;
         }
 
-        SetStatus(VideoInputState.Opening, "Opening audio device");
+        SetStatus(VideoInputState.Starting, "Opening audio device");
         try
         {
             // Drops the "audio-" prefix, so "audio-X" opens device "X". An id shorter than the
@@ -52,7 +52,7 @@ internal sealed class AudioDeviceInputSource : IVideoInputSource, IAudioInputSou
             // retry.
             capture?.Dispose();
             capture = null;
-            SetStatus(VideoInputState.Failed, ex.Message);
+            SetStatus(VideoInputState.Faulted, ex.Message);
             throw;
         }
     }

@@ -10,8 +10,8 @@ internal sealed record FileVideoFormatInfo(
     VideoColorSpace ColorSpace,
     VideoTransferFunction Transfer,
     string Codec = null,
-    VideoCodeRange CodeRange = VideoCodeRange.Unspecified,
-    VideoColorSpace YuvColorSpace = VideoColorSpace.Unspecified)
+    VideoCodeRange CodeRange = VideoCodeRange.Unknown,
+    VideoColorSpace YuvColorSpace = VideoColorSpace.Unknown)
 {
     /// <summary>
     /// Chroma is shared by pixel pairs, so only even widths qualify. The matrix must match the
@@ -20,7 +20,7 @@ internal sealed record FileVideoFormatInfo(
     internal bool CanDecodeNativeYuv(int width) => width > 0 && (width & 1) == 0 &&
         !HasAlpha && BitDepth == 10 &&
         PixelFormat is "yuv422p10le" or "yuv420p10le" &&
-        YuvColorSpace != VideoColorSpace.Unspecified && ColorSpace == YuvColorSpace;
+        YuvColorSpace != VideoColorSpace.Unknown && ColorSpace == YuvColorSpace;
 }
 
 internal static class FileVideoFormatProbe
@@ -144,37 +144,37 @@ internal static class FileVideoFormatProbe
             // Primaries are used when known. Otherwise the colour-space (matrix) name stands in
             // for the chromaticity.
             string chromaticity = primaries is null or "unknown" or "unspecified" ? color : primaries;
-            var chromaColor = chromaticity switch { "bt709" => VideoColorSpace.Bt709,
-                "bt2020" or "bt2020nc" or "bt2020c" => VideoColorSpace.Bt2020,
-                "bt470bg" or "smpte170m" => VideoColorSpace.Bt601,
+            var chromaColor = chromaticity switch { "bt709" => VideoColorSpace.Rec709,
+                "bt2020" or "bt2020nc" or "bt2020c" => VideoColorSpace.Rec2020,
+                "bt470bg" or "smpte170m" => VideoColorSpace.Rec601,
                 "smpte432" => VideoColorSpace.DisplayP3,
-                _ => VideoColorSpace.Unspecified };
+                _ => VideoColorSpace.Unknown };
             var transferFunction = transfer switch { "smpte2084" => VideoTransferFunction.Pq,
                 "arib-std-b67" => VideoTransferFunction.Hlg,
                 "iec61966-2-1" => VideoTransferFunction.Srgb,
-                "smpte170m" or "smpte240m" or "bt2020-10" or "bt2020-12" or "bt709" => VideoTransferFunction.Bt1886,
-                _ => VideoTransferFunction.Unspecified };
+                "smpte170m" or "smpte240m" or "bt2020-10" or "bt2020-12" or "bt709" => VideoTransferFunction.Sdr,
+                _ => VideoTransferFunction.Unknown };
             VideoColorSpace yuvColor;
             string codec = stream.TryGetProperty("codec_name", out var cn) ? cn.GetString() : null;
             var range = stream.TryGetProperty("color_range", out var rangeElement)
                 ? rangeElement.GetString() switch { "tv" => VideoCodeRange.Limited,
                     "pc" => VideoCodeRange.Full,
-                    _ => VideoCodeRange.Unspecified } : VideoCodeRange.Unspecified;
+                    _ => VideoCodeRange.Unknown } : VideoCodeRange.Unknown;
             // This is the YUV matrix, taken only from color_space and never from the primaries. It
             // is what CanDecodeNativeYuv compares against ColorSpace.
             switch (color)
             {
                 case "bt709":
-                    yuvColor = VideoColorSpace.Bt709;
+                    yuvColor = VideoColorSpace.Rec709;
                     break;
                 case "bt2020nc":
-                    yuvColor = VideoColorSpace.Bt2020;
+                    yuvColor = VideoColorSpace.Rec2020;
                     break;
                 case "smpte170m" or "bt470bg":
-                    yuvColor = VideoColorSpace.Bt601;
+                    yuvColor = VideoColorSpace.Rec601;
                     break;
                 default:
-                    yuvColor = VideoColorSpace.Unspecified;
+                    yuvColor = VideoColorSpace.Unknown;
                     break;
             }
             return new FileVideoFormatInfo(format, hasAlpha, depth, chromaColor, transferFunction,

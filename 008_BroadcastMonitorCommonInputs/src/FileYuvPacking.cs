@@ -12,7 +12,7 @@ internal static class FileYuvPacking
         // The planar input is Y at w*h*2 bytes plus U and V at w*h/2*2 bytes each, 4*w*h in all.
         // Each row needs 16 bytes per started 6-pixel group, so 1920 pixels need 320*16 = 5120
         // bytes.
-        if ((width & 1) != 0 || frame.PixelFormat != VideoPixelFormat.Yuv422P10 ||
+        if ((width & 1) != 0 || frame.PixelFormat != VideoPixelFormat.V210 ||
             planar.Length < checked(width * height * 4) || frame.RowBytes < (width + 5) / 6 * 16)
             throw new ArgumentException("Invalid planar 10-bit 4:2:2 raster.");
         fixed (byte* sourceBase = planar)

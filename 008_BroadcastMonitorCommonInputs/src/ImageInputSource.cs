@@ -60,7 +60,7 @@ internal sealed class ImageInputSource(VideoInputDescriptor descriptor, string l
          // The embedded colour profile is tried only when PNG metadata gave no transfer function,
          // and for PNGs only when an iCCP chunk is present.
          EmbeddedImageColor.Pixels? embedded =
-            signal.Transfer == VideoTransferFunction.Unspecified && (!signal.IsPng || signal.HasIcc)
+            signal.Transfer == VideoTransferFunction.Unknown && (!signal.IsPng || signal.HasIcc)
                ? EmbeddedImageColor.TryConvert(file, out embeddedIccApplied)
                : null;
          using Mat image = new();
@@ -85,7 +85,7 @@ internal sealed class ImageInputSource(VideoInputDescriptor descriptor, string l
          // The failure text shows when a profile was present but the conversion produced nothing.
          string displayedStatus =
             embedded is not null ? "Displaying image · Embedded ICC → Display P3"
-            : !embeddedIccApplied && (!signal.HasIcc || signal.Transfer != VideoTransferFunction.Unspecified)
+            : !embeddedIccApplied && (!signal.HasIcc || signal.Transfer != VideoTransferFunction.Unknown)
                ? "Displaying image"
                : "Displaying image · Embedded ICC could not be applied";
          long sequence = 0;
@@ -127,7 +127,7 @@ internal sealed class ImageInputSource(VideoInputDescriptor descriptor, string l
          // Errors raised after cancellation are ignored, so a stop never reports a failure.
          if (!cancellationToken.IsCancellationRequested)
          {
-            this.SetStatus(VideoInputState.Failed, error.Message);
+            this.SetStatus(VideoInputState.Faulted, error.Message);
          }
       }
    }
@@ -162,7 +162,7 @@ internal sealed class ImageInputSource(VideoInputDescriptor descriptor, string l
 
       ImageInputSource.NormalizeUnsigned16(pixels);
       return VideoFrame.FromOwnedPixels(pixels, width, height, stride,
-                                        VideoPixelFormat.Bgra64,
+                                        VideoPixelFormat.Bgra16,
                                         sequence, timestamp, true, tag.Color, tag.Transfer, 1, null,
                                         30, null, VideoAlphaMode.Straight, tag.Range);
    }
@@ -189,8 +189,8 @@ internal sealed class ImageInputSource(VideoInputDescriptor descriptor, string l
          return default;
       }
 
-      PngSignal result = new(true, false, VideoColorSpace.Unspecified, VideoTransferFunction.Unspecified,
-                             VideoCodeRange.Unspecified);
+      PngSignal result = new(true, false, VideoColorSpace.Unknown, VideoTransferFunction.Unknown,
+                             VideoCodeRange.Unknown);
       bool sRgb = false;
       bool cicp = false;
       ReadOnlySpan<byte> remaining = file[8..];
@@ -213,7 +213,7 @@ internal sealed class ImageInputSource(VideoInputDescriptor descriptor, string l
             return sRgb && !cicp && !result.HasIcc
                       ? result with
                       {
-                         Color = VideoColorSpace.Bt709, Transfer = VideoTransferFunction.Srgb,
+                         Color = VideoColorSpace.Rec709, Transfer = VideoTransferFunction.Srgb,
                          Range = VideoCodeRange.Full
                       }
                       : result;
@@ -234,21 +234,21 @@ internal sealed class ImageInputSource(VideoInputDescriptor descriptor, string l
             {
                VideoColorSpace color = remaining[8] switch
                {
-                  1 => VideoColorSpace.Bt709,
-                  9 => VideoColorSpace.Bt2020,
+                  1 => VideoColorSpace.Rec709,
+                  9 => VideoColorSpace.Rec2020,
                   12 => VideoColorSpace.DisplayP3,
-                  _ => VideoColorSpace.Unspecified
+                  _ => VideoColorSpace.Unknown
                };
                VideoTransferFunction transfer = remaining[9] switch
                {
                   13 => VideoTransferFunction.Srgb,
                   16 => VideoTransferFunction.Pq,
                   18 => VideoTransferFunction.Hlg,
-                  _ => VideoTransferFunction.Unspecified
+                  _ => VideoTransferFunction.Unknown
                };
                // Both primaries and transfer must be recognised; otherwise the chunk leaves the
                // result unchanged.
-               if (color != VideoColorSpace.Unspecified && transfer != VideoTransferFunction.Unspecified)
+               if (color != VideoColorSpace.Unknown && transfer != VideoTransferFunction.Unknown)
                {
                   result = result with { Color = color, Transfer = transfer, Range = remaining[11] == 1 ? VideoCodeRange.Full : VideoCodeRange.Limited };
                }

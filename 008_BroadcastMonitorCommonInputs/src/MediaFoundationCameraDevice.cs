@@ -269,7 +269,7 @@ internal sealed partial class MediaFoundationCamera :
         BroadcastMonitor.Core.VideoPixelFormat source = layout switch
         {
             SampleLayout.Uyvy => BroadcastMonitor.Core.VideoPixelFormat.Uyvy8,
-            SampleLayout.V210 => BroadcastMonitor.Core.VideoPixelFormat.V210_10,
+            SampleLayout.V210 => BroadcastMonitor.Core.VideoPixelFormat.V210,
             _ => BroadcastMonitor.Core.VideoPixelFormat.Bgra8
         };
         // HDYC is UYVY with BT.709 colour, so it is tagged that way; other formats keep the
@@ -278,7 +278,7 @@ internal sealed partial class MediaFoundationCamera :
             checked(rowBytes * height), width, height, rowBytes, source, sequence,
             Stopwatch.GetElapsedTime(started), true,
             NativeFormat.FourCC == VideoWriter.FourCC("HDYC") ?
-            BroadcastMonitor.Core.VideoColorSpace.Bt709 : default,
+            BroadcastMonitor.Core.VideoColorSpace.Rec709 : default,
             default, PixelAspectRatio, null, NativeFormat.FramesPerSecond);
         try
         {
@@ -325,10 +325,10 @@ internal sealed partial class MediaFoundationCamera :
                 checked(rowBytes * height), width, height, rowBytes,
                 layout == SampleLayout.Uyvy
                     ? BroadcastMonitor.Core.VideoPixelFormat.Uyvy8
-                    : BroadcastMonitor.Core.VideoPixelFormat.V210_10,
+                    : BroadcastMonitor.Core.VideoPixelFormat.V210,
                 0, TimeSpan.Zero, true,
                 NativeFormat.FourCC == VideoWriter.FourCC("HDYC") ?
-                    BroadcastMonitor.Core.VideoColorSpace.Bt709 : default);
+                    BroadcastMonitor.Core.VideoColorSpace.Rec709 : default);
             for (int row = 0; row < height; row++)
             {
                 new ReadOnlySpan<byte>(data + (nint)pitch * row, rowBytes).CopyTo(

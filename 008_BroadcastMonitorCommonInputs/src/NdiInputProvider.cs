@@ -171,7 +171,7 @@ internal sealed class NdiInputSource(
             // An exception during a requested stop is not reported as an error, so stopping stays
             // quiet.
             if (!cancellationToken.IsCancellationRequested)
-                SetStatus(VideoInputState.Error, ex.Message);
+                SetStatus(VideoInputState.Faulted, ex.Message);
         }
         finally
         {
@@ -262,7 +262,7 @@ internal sealed class NdiInputSource(
         // The destination is tightly packed at rowBytes per row, whatever LineStride the source
         // used, so padding is dropped in the copy.
         var frame = VideoFrame.Rent(outputBytes, source.Width, source.Height, rowBytes,
-            VideoPixelFormat.Bgra32, sequence, timestamp, isPresentationTimestamp: true,
+            VideoPixelFormat.Bgra8, sequence, timestamp, isPresentationTimestamp: true,
             colorSpace: VideoColorSpace.Unknown, transferFunction: VideoTransferFunction.Unknown,
             pixelAspectRatio, ancillary,
             source.FrameRateDenominator > 0 ? (double)source.FrameRateNumerator / source.FrameRateDenominator : 0,
@@ -300,7 +300,7 @@ internal sealed class NdiInputSource(
                 ? (byte)0
                 : (byte)Math.Min(rate - 1, raw.Ticks % 10_000_000L * rate / 10_000_000L);
             timecodes.Add(new VideoTimecode(
-                VideoTimecodeSource.NdiUtc,
+                VideoTimecodeSource.Ndi,
                 (byte)raw.Hours,
                 (byte)raw.Minutes,
                 (byte)raw.Seconds,

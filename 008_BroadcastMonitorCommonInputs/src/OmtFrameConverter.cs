@@ -32,13 +32,13 @@ internal static class OmtFrameConverter
             throw new InvalidDataException("OMT supplied invalid video storage or stride.");
         var matrix = source.ColorSpace switch
         {
-            OMTColorSpace.BT601 => VideoColorSpace.Bt601,
-            OMTColorSpace.BT709 => VideoColorSpace.Bt709,
-            OMTColorSpace.Undefined => source.Height < 720 ? VideoColorSpace.Bt601 : VideoColorSpace.Bt709,
+            OMTColorSpace.BT601 => VideoColorSpace.Rec601,
+            OMTColorSpace.BT709 => VideoColorSpace.Rec709,
+            OMTColorSpace.Undefined => source.Height < 720 ? VideoColorSpace.Rec601 : VideoColorSpace.Rec709,
             _ => throw new NotSupportedException("Unsupported OMT color matrix.")
         };
         bool wide = ten || alpha;
-        var format = wide ? VideoPixelFormat.Uyvp16 : codec == OMTCodec.BGRA ? VideoPixelFormat.Bgra : VideoPixelFormat.Uyvy;
+        var format = wide ? VideoPixelFormat.BgraFloat : codec == OMTCodec.BGRA ? VideoPixelFormat.Bgra8 : VideoPixelFormat.Uyvy8;
         // Wide output stores four 32-bit floats (B, G, R, A) per pixel, so each row is 16 bytes
         // per pixel.
         int outputBytes = wide ? checked(source.Width * 16) : rowBytes;
@@ -52,7 +52,7 @@ internal static class OmtFrameConverter
             ancillaryData: ancillary,
             sourceFrameRate: source.FrameRateN > 0 && source.FrameRateD > 0 ? (double)source.FrameRateN / source.FrameRateD : 0,
             sourceTimestamp: source.Timestamp >= 0 ? TimeSpan.FromTicks(source.Timestamp) : null, alphaMode: alphaMode,
-            codeRange: format == VideoPixelFormat.Uyvy ? VideoCodeRange.Studio : VideoCodeRange.Full);
+            codeRange: format == VideoPixelFormat.Uyvy8 ? VideoCodeRange.Limited : VideoCodeRange.Full);
         try
         {
             for (int y = 0; y < source.Height; y++)
@@ -61,12 +61,12 @@ internal static class OmtFrameConverter
                 var output = frame.WritablePixels.Slice(y * outputBytes, outputBytes);
                 // 8-bit UYVY and BGRA rows are copied directly. Opaque BGRA has its alpha byte
                 // forced, because the source bytes there are not defined as alpha.
-                if (!wide) { input.CopyTo(output); if (format == VideoPixelFormat.Bgra && alphaMode == VideoAlphaMode.Opaque) BgraPixelOperations.SetOpaqueAlpha(output); continue; }
+                if (!wide) { input.CopyTo(output); if (format == VideoPixelFormat.Bgra8 && alphaMode == VideoAlphaMode.Opaque) BgraPixelOperations.SetOpaqueAlpha(output); continue; }
                 var yRow16 = codec is OMTCodec.P216 or OMTCodec.PA16 ? new ReadOnlySpan<ushort>((void*)(source.Data + y * source.Stride), source.Width) : default;
                 var cbcr = codec is OMTCodec.P216 or OMTCodec.PA16
                     ? new ReadOnlySpan<ushort>((void*)(source.Data + yBytes + y * source.Stride), source.Width) : default;
                 var floats = MemoryMarshal.Cast<byte, float>(output);
-                double kr = matrix == VideoColorSpace.Bt601 ? .299 : .2126, kb = matrix == VideoColorSpace.Bt601 ? .114 : .0722;
+                double kr = matrix == VideoColorSpace.Rec601 ? .299 : .2126, kb = matrix == VideoColorSpace.Rec601 ? .114 : .0722;
                 for (int x = 0; x < source.Width; x++)
                 {
                     int pair = x & ~1;

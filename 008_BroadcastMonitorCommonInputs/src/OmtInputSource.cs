@@ -86,7 +86,7 @@ sealed class OmtInputSource(VideoInputDescriptor descriptor, string address, Fun
                     {
                         Descriptor = Descriptor with { Modes = [observed] };
                     }
-                    SetStatus(VideoInputState.Active, $"OMT · {copied.Width} × {copied.Height}");
+                    SetStatus(VideoInputState.Running, $"OMT · {copied.Width} × {copied.Height}");
                     Action<VideoFrame>? arrived = FrameArrived;
                     // Each copied frame is owned by the handler; when nobody listens it is
                     // disposed here.
@@ -94,7 +94,7 @@ sealed class OmtInputSource(VideoInputDescriptor descriptor, string address, Fun
                 }
                 else if (Stopwatch.GetElapsedTime(lastVideo) > TimeSpan.FromSeconds(3))
                 {
-                    SetStatus(VideoInputState.StalledNoSignal, "No OMT video; waiting for the sender to resume. Audio reception continues.");
+                    SetStatus(VideoInputState.NoSignal, "No OMT video; waiting for the sender to resume. Audio reception continues.");
                 }
             }
         }
@@ -103,7 +103,7 @@ sealed class OmtInputSource(VideoInputDescriptor descriptor, string address, Fun
             // Errors caused by stopping are not reported as failures; the worker ends either way.
             if (!cancellationToken.IsCancellationRequested)
             {
-                SetStatus(VideoInputState.Failed, "OMT receive failed: " + ex.Message);
+                SetStatus(VideoInputState.Faulted, "OMT receive failed: " + ex.Message);
             }
         }
     }

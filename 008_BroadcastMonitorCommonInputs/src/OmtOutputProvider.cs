@@ -45,15 +45,15 @@ public sealed class OmtOutputProvider(Func<bool>? allowed = null) : IVideoOutput
     /// </summary>
     internal static bool CanSendNative(VideoFrame? frame, VideoMode mode) => frame is not null && frame.HasSignal && frame.SourceLut is null &&
         frame.PixelAspectRatio == 1 && frame.ColorSpace is VideoColorSpace.Rec601 or VideoColorSpace.Rec709 &&
-        frame.TransferFunction is VideoTransferFunction.Unspecified or VideoTransferFunction.Rec709 &&
-        frame.CodeRange is VideoCodeRange.Legal or VideoCodeRange.Full && frame.PixelFormat is VideoPixelFormat.Uyvy422 or VideoPixelFormat.V210 &&
+        frame.TransferFunction is VideoTransferFunction.Unknown or VideoTransferFunction.Sdr &&
+        frame.CodeRange is VideoCodeRange.Limited or VideoCodeRange.Full && frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210 &&
         frame.Width == mode.Width && frame.Height == mode.Height && mode.ScanType == VideoScanType.Progressive &&
         frame.RowBytes >= checked((frame.PixelFormat == VideoPixelFormat.V210 ? (frame.Width + 5) / 6 * 16 : frame.Width * 2)) &&
         (long)frame.RowBytes * frame.Height <= frame.Length;
 
     internal static void ValidateDirectSignal(VideoFrame frame)
     {
-        if (frame is { HasSignal: true } && frame.TransferFunction is VideoTransferFunction.Pq or VideoTransferFunction.Hlg || frame is { HasSignal: true } && frame.ColorSpace is VideoColorSpace.Rec2020 or VideoColorSpace.Rec2100)
+        if (frame is { HasSignal: true } && frame.TransferFunction is VideoTransferFunction.Pq or VideoTransferFunction.Hlg || frame is { HasSignal: true } && frame.ColorSpace is VideoColorSpace.Rec2020 or VideoColorSpace.DisplayP3)
         {
             throw new NotSupportedException("OMT cannot signal HDR or wide-gamut direct inputs. Choose an SDR Rec.601/709 source, or output a rendered scope/workspace view. OMT has no standardized PQ/HLG/Rec.2020 signaling in this SDK.");
         }
@@ -140,7 +140,7 @@ public sealed class OmtOutputProvider(Func<bool>? allowed = null) : IVideoOutput
                 throw new ArgumentException("OMT native output requires matching SDR Rec.601/709 UYVY or v210. HDR signaling is not supported.");
             }
             OMTColorSpace color = frame.ColorSpace == VideoColorSpace.Rec601 ? OMTColorSpace.BT601 : OMTColorSpace.BT709;
-            if (frame.PixelFormat == VideoPixelFormat.Uyvy422)
+            if (frame.PixelFormat == VideoPixelFormat.Uyvy8)
             {
                 ReadOnlySpan<byte> pixels = frame.Pixels;
                 fixed (byte* data = &pixels.GetPinnableReference())

@@ -122,11 +122,11 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
         // Applying unchanged settings is a retry, and it does something only when the camera has
         // failed.
         bool retry = next == cameraSettings;
-        if (retry && Status.State != VideoInputState.Failed) return;
+        if (retry && Status.State != VideoInputState.Faulted) return;
         CameraCaptureSettings previous = cameraSettings;
         // The camera is restarted only when it was running or has failed. Otherwise the settings
         // are only saved.
-        bool restart = worker is not null || Status.State == VideoInputState.Failed;
+        bool restart = worker is not null || Status.State == VideoInputState.Faulted;
         await StopAsync().ConfigureAwait(false);
         cameraSettings = next;
         if (!restart)
@@ -279,7 +279,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
             if (worker is not null)
                 return;
 
-            SetStatus(VideoInputState.Connecting, "Opening source…");
+            SetStatus(VideoInputState.Starting, "Opening source…");
             stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             CancellationToken captureToken = stop.Token;
             CameraCaptureSettings settings = cameraSettings;
@@ -333,7 +333,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
                         capture.Set(VideoCaptureProperties.PosFrames, 0);
                     else
                     {
-                        SetStatus(VideoInputState.Degraded, "Waiting for video");
+                        SetStatus(VideoInputState.Connected, "Waiting for video");
                         await Task.Delay(25, cancellationToken).ConfigureAwait(false);
                     }
                     continue;
@@ -347,7 +347,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
                 convertMeasurement.Complete();
                 pixelAspectRatio = ReadPixelAspectRatio(capture, pixelAspectRatio);
                 VideoFrame frame = CopyFrame(bgra, ++sequence, Stopwatch.GetElapsedTime(started), pixelAspectRatio, framesPerSecond);
-                SetStatus(VideoInputState.Receiving, "Receiving video");
+                SetStatus(VideoInputState.Running, "Receiving video");
                 if (FrameArrived is { } frameArrived)
                     frameArrived(frame);
                 else
@@ -367,7 +367,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
         catch (Exception ex)
         {
             ready.TrySetResult(ex);
-            if (!cancellationToken.IsCancellationRequested) SetStatus(VideoInputState.Failed, ex.Message);
+            if (!cancellationToken.IsCancellationRequested) SetStatus(VideoInputState.Faulted, ex.Message);
         }
         finally
         {
@@ -480,7 +480,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
             : fallback;
     }
 
-    internal static unsafe VideoFrame CopyFrame(Mat source, long sequence, TimeSpan timestamp, double pixelAspectRatio, double framesPerSecond, TimeSpan? synchronizationTimestamp = null, VideoColorSpace colorSpace = VideoColorSpace.Unspecified, VideoTransferFunction transferFunction = VideoTransferFunction.Unspecified, VideoCodeRange codeRange = VideoCodeRange.Unknown)
+    internal static unsafe VideoFrame CopyFrame(Mat source, long sequence, TimeSpan timestamp, double pixelAspectRatio, double framesPerSecond, TimeSpan? synchronizationTimestamp = null, VideoColorSpace colorSpace = VideoColorSpace.Unknown, VideoTransferFunction transferFunction = VideoTransferFunction.Unknown, VideoCodeRange codeRange = VideoCodeRange.Unknown)
     {
         int width = source.Width, height = source.Height;
         // Output is tightly packed BGRA, so the stride is width × 4. For 1920×1080, the stride is
@@ -488,7 +488,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
         // copied one by one.
         int stride = checked(width * 4);
         int byteCount = checked(stride * height);
-        var frame = VideoFrame.Rent(byteCount, width, height, stride, VideoPixelFormat.Bgra32, sequence, timestamp, true, colorSpace, transferFunction, pixelAspectRatio, null, framesPerSecond, synchronizationTimestamp, VideoAlphaMode.Opaque, codeRange);
+        var frame = VideoFrame.Rent(byteCount, width, height, stride, VideoPixelFormat.Bgra8, sequence, timestamp, true, colorSpace, transferFunction, pixelAspectRatio, null, framesPerSecond, synchronizationTimestamp, VideoAlphaMode.Opaque, codeRange);
         for (int y = 0; y < height; y++)
         {
             var row = new ReadOnlySpan<byte>((void*)(source.Data + y * source.Step()), stride);
@@ -619,7 +619,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
                     origin = Stopwatch.GetTimestamp();
                     deliveredSeconds = duration;
                 }
-                SetStatus(VideoInputState.Receiving, $"Receiving audio · {reader.SampleRate} Hz · {reader.Channels} channels");
+                SetStatus(VideoInputState.Running, $"Receiving audio · {reader.SampleRate} Hz · {reader.Channels} channels");
                 ready.TrySetResult(null);
             }
         }
@@ -627,7 +627,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
         catch (Exception ex)
         {
             ready.TrySetResult(ex);
-            if (!cancellationToken.IsCancellationRequested) SetStatus(VideoInputState.Failed, ex.Message);
+            if (!cancellationToken.IsCancellationRequested) SetStatus(VideoInputState.Faulted, ex.Message);
         }
         finally { ready.TrySetResult(new OperationCanceledException("Audio playback stopped.")); }
     }
@@ -709,7 +709,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
                 CameraFailureStage stage = CameraFailureStage.Open;
                 try
                 {
-                    SetStatus(VideoInputState.Connecting, $"Opening camera with {name}…");
+                    SetStatus(VideoInputState.Starting, $"Opening camera with {name}…");
                     if (!AvailableCameraMethods.Contains(method))
                         throw new InvalidOperationException("This capture method is no longer available for this device.");
                     using CameraReadLifetime lifetime = new(method == CameraCaptureMethod.DirectShow ? cameraIdentity ?? $"ordinal:{cameraIndex}" : null);
@@ -720,7 +720,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
                     capture.Configure(request);
                     stage = CameraFailureStage.Frames;
                     Volatile.Read(ref diagnosticObservation)?.Configured(capture.Delivered);
-                    SetStatus(VideoInputState.Degraded, $"Opened with {name}; waiting for usable frames…");
+                    SetStatus(VideoInputState.Connected, $"Opened with {name}; waiting for usable frames…");
                     if (audio is null && !string.IsNullOrEmpty(audioDeviceId))
                     {
                         // Failing to open the audio device leaves the video running silent.
@@ -772,7 +772,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
                         }
                         if (!available || frame is null && bgra.Empty())
                         {
-                            SetStatus(VideoInputState.Degraded, $"Opened with {name}; waiting for usable frames…");
+                            SetStatus(VideoInputState.Connected, $"Opened with {name}; waiting for usable frames…");
                             try { await Task.Delay(25, readToken).ConfigureAwait(false); }
                             catch (OperationCanceledException) when (!token.IsCancellationRequested && startup.IsCancellationRequested)
                             { throw new TimeoutException(FormattableString.Invariant($"No matching frames received within {FirstCameraFrameTimeout.TotalSeconds:0.###} seconds.")); }
@@ -807,7 +807,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
                         sequence++;
                         try
                         {
-                            SetStatus(VideoInputState.Receiving, $"Receiving video · {name}");
+                            SetStatus(VideoInputState.Running, $"Receiving video · {name}");
                             if (FrameArrived is { } frameArrived)
                             {
                                 frameArrived(frame);
@@ -837,7 +837,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
                 lastError = new InvalidOperationException(string.Join(" ", failures), lastError);
             var error = CameraSourceGuidance.DescribeFailure(Descriptor.DisplayName, lastError ?? new InvalidOperationException("No capture method is available."), lastRequest);
             ready.TrySetResult(error);
-            SetStatus(VideoInputState.Failed, error.Message);
+            SetStatus(VideoInputState.Faulted, error.Message);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
         finally
@@ -978,7 +978,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
         // Retries with status messages run only outside diagnostics; a probe gets one direct open
         // attempt.
         if (diagnosticObservation is null)
-            return new DirectShowVideoCapture(await CameraOpenRetry.OpenAsync(OpenDirectShowCamera, capture => capture.IsOpened(), message => SetStatus(VideoInputState.Connecting, "DirectShow · " + message), token).ConfigureAwait(false));
+            return new DirectShowVideoCapture(await CameraOpenRetry.OpenAsync(OpenDirectShowCamera, capture => capture.IsOpened(), message => SetStatus(VideoInputState.Starting, "DirectShow · " + message), token).ConfigureAwait(false));
         VideoCapture directShow = OpenDirectShowCamera();
         if (directShow.IsOpened()) return new DirectShowVideoCapture(directShow);
         directShow.Dispose();
@@ -1024,7 +1024,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
             methods = [method];
         }
         CameraCaptureSettings original = cameraSettings;
-        bool restart = worker is not null || Status.State == VideoInputState.Failed;
+        bool restart = worker is not null || Status.State == VideoInputState.Faulted;
         CameraFormatCandidate[][] perMethod = methods.Select(backend =>
             DiagnosticCandidates(backend, Formats(backend).Find(options?.PreferredFormats?.GetValueOrDefault(CameraCaptureSettings.Key(backend))) ?? original.Format(backend)).ToArray()).ToArray();
         // Candidates are interleaved across methods, so the first candidates cover each method.
@@ -1118,7 +1118,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
 
         // A running session picks up the new mode through the queued seek, which makes it start a
         // new decode session. A full restart is needed only when the worker has ended or failed.
-        bool restart = worker?.IsCompleted == true || Status.State == VideoInputState.Failed;
+        bool restart = worker?.IsCompleted == true || Status.State == VideoInputState.Faulted;
         using (playbackSync.EnterScope())
         {
             if (mode == FileDecoderMode && !restart)
@@ -1231,7 +1231,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
                     {
                         wasPlaying = false;
                         clockPaused = true;
-                        SetStatus(VideoInputState.Receiving, $"Paused · {FileDecoderMode}: {Volatile.Read(ref fileDecoderDescription)}");
+                        SetStatus(VideoInputState.Running, $"Paused · {FileDecoderMode}: {Volatile.Read(ref fileDecoderDescription)}");
                         await Task.Delay(5, cancellationToken).ConfigureAwait(false);
                         continue;
                     }
@@ -1346,7 +1346,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
                             traceDelivered = 0;
                         }
                     }
-                    SetStatus(VideoInputState.Receiving, $"{(playing ? "Receiving video" : "Paused")} · {FileDecoderMode}: {Volatile.Read(ref fileDecoderDescription)}");
+                    SetStatus(VideoInputState.Running, $"{(playing ? "Receiving video" : "Paused")} · {FileDecoderMode}: {Volatile.Read(ref fileDecoderDescription)}");
                     ready.TrySetResult(null);
                     // If playout falls more than 100 ms behind the clock, the clock is re-based
                     // rather than racing to catch up with a burst of frames.
@@ -1360,7 +1360,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
         {
             ready.TrySetResult(ex);
             if (!cancellationToken.IsCancellationRequested)
-                SetStatus(VideoInputState.Failed, ex.Message);
+                SetStatus(VideoInputState.Faulted, ex.Message);
         }
         finally { Volatile.Write(ref activeFileBuffer, null); ready.TrySetResult(new OperationCanceledException("File playback stopped before delivering a frame.")); }
     }
@@ -1533,7 +1533,7 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
                     Interlocked.Increment(ref fileSequence);
                     // The timestamp follows the decode sequence, while the synchronization time is
                     // the file position.
-                    VideoFrame? converted = reader is not null ? null : ConvertOpaqueFileFrame(native, sequence, TimeSpan.FromSeconds(sequence / fps), ReadPixelAspectRatio(capture), fps, TimeSpan.FromSeconds(target / fps), format?.ColorSpace ?? VideoColorSpace.Unspecified, format?.Transfer ?? VideoTransferFunction.Unspecified);
+                    VideoFrame? converted = reader is not null ? null : ConvertOpaqueFileFrame(native, sequence, TimeSpan.FromSeconds(sequence / fps), ReadPixelAspectRatio(capture), fps, TimeSpan.FromSeconds(target / fps), format?.ColorSpace ?? VideoColorSpace.Unknown, format?.Transfer ?? VideoTransferFunction.Unknown);
                     try
                     {
                         convertMeasurement.Complete();
@@ -1632,10 +1632,10 @@ internal sealed partial class OpenCvInputSource : IVideoInputSource, IAudioInput
 
         FfmpegFileVideoReader OpenExternalReader(TimeSpan start, CancellationToken token) => new(
             ffmpeg!, location!, fileWidth, fileHeight, fps, fileAspect, start, token,
-            nativeRgb ? VideoPixelFormat.Rgb48 : nativeYuv ? VideoPixelFormat.P010 : format?.BitDepth is > 8 and <= 16 ? VideoPixelFormat.Bgra64 : VideoPixelFormat.Bgra32,
+            nativeRgb ? VideoPixelFormat.Gbrp16 : nativeYuv ? VideoPixelFormat.V210 : format?.BitDepth is > 8 and <= 16 ? VideoPixelFormat.Bgra16 : VideoPixelFormat.Bgra8,
             format?.HasAlpha == false ? VideoAlphaMode.Opaque : VideoAlphaMode.Straight,
-            nativeYuv ? format!.YuvColorSpace : format?.ColorSpace ?? VideoColorSpace.Unspecified,
-            format?.Transfer ?? VideoTransferFunction.Unspecified,
+            nativeYuv ? format!.YuvColorSpace : format?.ColorSpace ?? VideoColorSpace.Unknown,
+            format?.Transfer ?? VideoTransferFunction.Unknown,
             format?.HasAlpha == true ? format.Codec == "vp9" ? "libvpx-vp9" : format.Codec == "vp8" ? "libvpx" : null : null,
             nativeYuv | nativeRgb ? format!.CodeRange : VideoCodeRange.Unknown,
             fileDecodeOptions.Threads ?? FfmpegFileVideoReader.DecodeThreadsFor(format),

@@ -198,9 +198,9 @@ sealed class AtemConnection : IAtemConnection
             long programId = 10010 + index * 10;
             var previewId = programId + 1;
             // A route is only reported when that id exists as a mix-effect output input.
-            if (inputsBuilder.Any(input => input.Id == programId && input.PortType == SwitcherPortType.MixEffectBlockOutput))
+            if (inputsBuilder.Any(input => input.Id == programId && input.PortType == SwitcherPortType.MixEffectOutput))
                 routesBuilder.Add(new(programId, program));
-            if (inputsBuilder.Any(input => input.Id == previewId && input.PortType == SwitcherPortType.MixEffectBlockOutput))
+            if (inputsBuilder.Any(input => input.Id == previewId && input.PortType == SwitcherPortType.MixEffectOutput))
                 routesBuilder.Add(new(previewId, preview));
         }
         // Per-call HRESULTs above are discarded, so a failed getter leaves its out value at its

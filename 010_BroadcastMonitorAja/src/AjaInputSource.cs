@@ -80,7 +80,7 @@ internal sealed class AjaInputSource(IAjaApi api, AjaPort port, VideoInputDescri
                     // Heights up to 576 are treated as standard definition and tagged Rec.601,
                     // larger rasters Rec.709; the rented frame is released after the handlers
                     // return, so handlers must copy what they keep.
-                    using var captured = VideoFrame.Rent((int)bytes, mode.Width, mode.Height, frame.Mode.RowBytes, VideoPixelFormat.Pixvid10Bit422,
+                    using var captured = VideoFrame.Rent((int)bytes, mode.Width, mode.Height, frame.Mode.RowBytes, VideoPixelFormat.V210,
                         ++_sequence, timer.Elapsed, true, mode.Height <= 576 ? VideoColorSpace.Rec601 : VideoColorSpace.Rec709, VideoTransferFunction.Sdr,
                         averageFrameRate: mode.FramesPerSecond);
                     video.AsSpan(0, captured.Length).CopyTo(captured.WritablePixels);
@@ -98,7 +98,7 @@ internal sealed class AjaInputSource(IAjaApi api, AjaPort port, VideoInputDescri
                 }
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { break; }
-            catch (Exception exception) { SetStatus(VideoInputState.Error, $"AJA: {exception.GetBaseException().Message} · retrying"); }
+            catch (Exception exception) { SetStatus(VideoInputState.Faulted, $"AJA: {exception.GetBaseException().Message} · retrying"); }
             finally { if (handle != 0) _api.Close(handle); }
             // The one-second wait also runs after an exception, so a persistent error retries once
             // per second rather than in a tight loop.

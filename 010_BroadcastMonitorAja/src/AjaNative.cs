@@ -35,7 +35,7 @@ internal struct AjaMode
     /// Scan 0 is progressive, 2 bottom field first, and every other value top field first.
     /// </summary>
     public readonly VideoMode ToVideoMode() => new(Id.ToString(System.Globalization.CultureInfo.InvariantCulture), Name, Width, Height, Duration,
-        Scale, Scan == 0 ? VideoScanType.Progressive : Scan == 2 ? VideoScanType.InterlacedBottomFieldFirst : VideoScanType.InterlacedTopFieldFirst);
+        Scale, Scan == 0 ? VideoScanType.Progressive : Scan == 2 ? VideoScanType.Interlaced : VideoScanType.Interlaced);
 }
 
 internal sealed class AjaNative : IAjaApi

@@ -85,7 +85,7 @@ internal sealed partial class DeckLinkInputSource :
             try { if (restart) await StartAsync().ConfigureAwait(false); }
             catch (Exception rollbackEx)
             {
-                SetStatus(VideoInputState.Error, "The previous capture settings could not be restored.");
+                SetStatus(VideoInputState.Faulted, "The previous capture settings could not be restored.");
                 throw new AggregateException("Changing and restoring the capture settings failed.", ex, rollbackEx);
             }
             // The rollback succeeded, so the original start failure is rethrown to the caller
@@ -184,7 +184,7 @@ internal sealed partial class DeckLinkInputSource :
             using var scope = sync.EnterScope();
             ObjectDisposedException.ThrowIf(disposed, this);
             if (running) return;
-            SetStatus(VideoInputState.Negotiating, "Starting capture…");
+            SetStatus(VideoInputState.Starting, "Starting capture…");
             // In "auto" the preferred mode is chosen from the descriptor. A named mode must be
             // present in Descriptor.Modes, otherwise First throws.
             var mode = configuredMode == "auto"
@@ -218,7 +218,7 @@ internal sealed partial class DeckLinkInputSource :
                 // Setting the recovery timestamp to now delays the first no-signal recovery
                 // attempt by at least three seconds after start.
                 Volatile.Write(ref lastRecoveryAttempt, Stopwatch.GetTimestamp());
-                SetStatus(VideoInputState.Active, $"Capturing {mode.DisplayName} · {(format == _BMDPixelFormat.bmdFormat10BitYUV ? "10-bit" : "8-bit")} · " +
+                SetStatus(VideoInputState.Running, $"Capturing {mode.DisplayName} · {(format == _BMDPixelFormat.bmdFormat10BitYUV ? "10-bit" : "8-bit")} · " +
                     (formatDetection ? "format detection on" : configuredMode == "auto" ? "fixed mode, format detection unavailable" : "fixed mode") +
                     (audioChannels > 0
                         ? $" · audio {captureSettings.AudioBits}-bit/{audioChannels} ch"
@@ -453,12 +453,12 @@ internal sealed partial class DeckLinkInputSource :
         // Every timecode source the frame carries is collected, in a fixed order. Missing sources
         // are skipped silently.
         ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeLTC, VideoTimecodeSource.Ltc, timecodes);
-        ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeVITC, VideoTimecodeSource.VerticalInterval, timecodes);
-        ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeVITCField2, VideoTimecodeSource.VerticalIntervalField2, timecodes);
-        ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeRP188LTC, VideoTimecodeSource.RP188Ltc, timecodes);
-        ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeRP188VITC1, VideoTimecodeSource.RP188Vitc1, timecodes);
-        ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeRP188VITC2, VideoTimecodeSource.RP188Vitc2, timecodes);
-        ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeRP188HighFrameRate, VideoTimecodeSource.RP188HighFrameRate, timecodes);
+        ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeVITC, VideoTimecodeSource.Vitc, timecodes);
+        ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeVITCField2, VideoTimecodeSource.VitcField2, timecodes);
+        ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeRP188LTC, VideoTimecodeSource.Rp188Ltc, timecodes);
+        ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeRP188VITC1, VideoTimecodeSource.Rp188Vitc1, timecodes);
+        ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeRP188VITC2, VideoTimecodeSource.Rp188Vitc2, timecodes);
+        ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeRP188HighFrameRate, VideoTimecodeSource.Rp188HighFrameRate, timecodes);
         ReadTimecode(frame, _BMDTimecodeFormat.bmdTimecodeSerial, VideoTimecodeSource.Serial, timecodes);
 
         var captions = new List<VideoCaptionData>();
@@ -501,7 +501,7 @@ internal sealed partial class DeckLinkInputSource :
             if ((sourceFlags & _BMDTimecodeFlags.bmdTimecodeColorFrame) != 0)
                 flags |= VideoTimecodeFlags.ColorFrame;
             if ((sourceFlags & _BMDTimecodeFlags.bmdTimecodeEmbedRecordingTrigger) != 0)
-                flags |= VideoTimecodeFlags.EmbedRecordingTrigger;
+                flags |= VideoTimecodeFlags.RecordingTriggerPresent;
             if ((sourceFlags & _BMDTimecodeFlags.bmdTimecodeRecordingTriggered) != 0)
                 flags |= VideoTimecodeFlags.RecordingTriggered;
             uint? userBits = null;
@@ -556,8 +556,8 @@ internal sealed partial class DeckLinkInputSource :
                     VideoAncillaryDataSpace dataSpace;
                     switch (packet.GetDataSpace())
                     {
-                        case _BMDAncillaryDataSpace.bmdAncillaryDataSpaceVANC: dataSpace = VideoAncillaryDataSpace.Vertical; break;
-                        case _BMDAncillaryDataSpace.bmdAncillaryDataSpaceHANC: dataSpace = VideoAncillaryDataSpace.Horizontal; break;
+                        case _BMDAncillaryDataSpace.bmdAncillaryDataSpaceVANC: dataSpace = VideoAncillaryDataSpace.VerticalAncillary; break;
+                        case _BMDAncillaryDataSpace.bmdAncillaryDataSpaceHANC: dataSpace = VideoAncillaryDataSpace.HorizontalAncillary; break;
                         default: dataSpace = VideoAncillaryDataSpace.Unknown; break;
                     }
                     destination.Add(new VideoAncillaryPacket(kind, buffer, description, did, sdid,
@@ -587,31 +587,31 @@ internal sealed partial class DeckLinkInputSource :
     private static (VideoAncillaryPacketKind Kind, string Description, VideoCaptionFormat? CaptionFormat)
         ClassifyAncillaryPacket(byte did, byte sdid) => did switch
     {
-        0x51 when sdid == 0x52 => (VideoAncillaryPacketKind.EmbeddedTally,
+        0x51 when sdid == 0x52 => (VideoAncillaryPacketKind.VendorSpecific,
             "Blackmagic Embedded Tally Control", null),
-        0x51 when sdid == 0x53 => (VideoAncillaryPacketKind.Camera,
+        0x51 when sdid == 0x53 => (VideoAncillaryPacketKind.CameraMetadata,
             "Blackmagic SDI Camera Control", null),
         0x60 when sdid == 0x60 => (VideoAncillaryPacketKind.Timecode,
             "SMPTE ST 12-2 ATC", null),
         0x60 when sdid == 0x61 => (VideoAncillaryPacketKind.Timecode,
             "SMPTE ST 12-3 high-frame-rate timecode", null),
         0x61 when sdid == 0x01 => (VideoAncillaryPacketKind.Caption,
-            "SMPTE ST 334-2 CDP", VideoCaptionFormat.SmpteCdp),
+            "SMPTE ST 334-2 CDP", VideoCaptionFormat.CaptionDistributionPacket),
         0x61 when sdid == 0x02 => (VideoAncillaryPacketKind.Caption,
             "SMPTE ST 334-1 CEA-608", VideoCaptionFormat.Cea608),
-        0x41 when sdid == 0x01 => (VideoAncillaryPacketKind.VideoFormat,
+        0x41 when sdid == 0x01 => (VideoAncillaryPacketKind.PayloadIdentifier,
             "SMPTE ST 352", null),
-        0x41 when sdid == 0x05 => (VideoAncillaryPacketKind.ActiveFormatDescriptor,
+        0x41 when sdid == 0x05 => (VideoAncillaryPacketKind.ActiveFormatDescription,
             "SMPTE ST 2016-3 AFD", null),
-        0x41 when sdid == 0x06 => (VideoAncillaryPacketKind.Bar,
+        0x41 when sdid == 0x06 => (VideoAncillaryPacketKind.BarData,
             "SMPTE ST 2016-3 bar data", null),
-        0x41 when sdid == 0x07 => (VideoAncillaryPacketKind.SpliceInformation,
+        0x41 when sdid == 0x07 => (VideoAncillaryPacketKind.Scte104,
             "SCTE 104", null),
-        0x44 when sdid == 0x04 => (VideoAncillaryPacketKind.Klv,
+        0x44 when sdid == 0x04 => (VideoAncillaryPacketKind.KlvMetadata,
             "SMPTE ST 336 KLV", null),
-        0x44 when sdid == 0x14 => (VideoAncillaryPacketKind.Klv,
+        0x44 when sdid == 0x14 => (VideoAncillaryPacketKind.KlvMetadata,
             "SMPTE ST 336 KLV", null),
-        0x45 when sdid is >= 0x01 and <= 0x09 => (VideoAncillaryPacketKind.HdrMetadata,
+        0x45 when sdid is >= 0x01 and <= 0x09 => (VideoAncillaryPacketKind.AudioMetadata,
             "SMPTE ST 2020", null),
         _ => (VideoAncillaryPacketKind.Unknown, "SMPTE ST 291-1", null)
     };
@@ -635,7 +635,7 @@ internal sealed partial class DeckLinkInputSource :
         }
         catch (Exception ex)
         {
-            SetStatus(VideoInputState.Error, $"Input format detection failed: {ex.Message} (HRESULT 0x{ex.HResult:X8})");
+            SetStatus(VideoInputState.Faulted, $"Input format detection failed: {ex.Message} (HRESULT 0x{ex.HResult:X8})");
         }
         finally { ReleaseCallbackObject(newDisplayMode); }
     }
@@ -740,7 +740,7 @@ internal sealed partial class DeckLinkInputSource :
                 try { RestartForMode(mode, requestedFormat, recovery); }
                 catch (Exception ex)
                 {
-                    SetStatus(VideoInputState.Error, $"Capture restart failed: {ex.Message} (HRESULT 0x{ex.HResult:X8})");
+                    SetStatus(VideoInputState.Faulted, $"Capture restart failed: {ex.Message} (HRESULT 0x{ex.HResult:X8})");
                 }
                 // Requests that arrive while a restart runs bump the version, so the loop repeats
                 // with the newest targets. Intermediate targets may be skipped.
@@ -781,12 +781,12 @@ internal sealed partial class DeckLinkInputSource :
             // Resetting the timer after a restart means a continuing no-signal condition needs
             // another full two seconds before recovery is tried again.
             Volatile.Write(ref noSignalSince, 0);
-            SetStatus(VideoInputState.Active,
+            SetStatus(VideoInputState.Running,
                 $"{(recovery ? "Signal recovery" : "Input format changed")}; capture restarted · {format} · detected 0x{Volatile.Read(in lastDetectedFlags):X}");
         }
         catch (Exception ex) when (IsDeckLinkFailure(ex) || ex is InvalidOperationException)
         {
-            SetStatus(VideoInputState.Error, $"Capture restart failed: {ex.Message} (HRESULT 0x{ex.HResult:X8})");
+            SetStatus(VideoInputState.Faulted, $"Capture restart failed: {ex.Message} (HRESULT 0x{ex.HResult:X8})");
         }
     }
 
@@ -878,7 +878,7 @@ internal sealed partial class DeckLinkInputSource :
     {
         // Frame drops are reported once per start. StartAsync clears the flag again.
         if (Interlocked.Exchange(ref frameDropReported, 1) == 0)
-            SetStatus(VideoInputState.Error, message);
+            SetStatus(VideoInputState.Faulted, message);
     }
 
     private void SetStatus(VideoInputState state, string message)
@@ -964,10 +964,10 @@ internal sealed partial class DeckLinkInputSource :
             Height = frame.GetHeight(),
             PixelFormat = frame.GetPixelFormat() switch
             {
-                _BMDPixelFormat.bmdFormat10BitYUV => VideoPixelFormat.Yuv422_10Bit,
-                _BMDPixelFormat.bmdFormat8BitYUV => VideoPixelFormat.Yuv422_8Bit,
+                _BMDPixelFormat.bmdFormat10BitYUV => VideoPixelFormat.V210,
+                _BMDPixelFormat.bmdFormat8BitYUV => VideoPixelFormat.Uyvy8,
                 _BMDPixelFormat.bmdFormat8BitBGRA => VideoPixelFormat.Bgra8,
-                _BMDPixelFormat.bmdFormat10BitRGB => VideoPixelFormat.Rgbx10,
+                _BMDPixelFormat.bmdFormat10BitRGB => VideoPixelFormat.Rgb10,
                 _BMDPixelFormat.bmdFormat12BitRGBLE => VideoPixelFormat.Rgb12,
                 _ => null
             },

@@ -164,7 +164,7 @@ public sealed class DeckLinkOutputProvider : IVideoOutputProvider
     /// go out as V210 untouched; anything else needs the BGRA path.
     /// </summary>
     internal static bool CanSendV210(VideoFrame frame, VideoMode mode) =>
-        frame is { HasSignal: true, PixelFormat: VideoPixelFormat.Yuv422_10Bit, ColorSpace: VideoColorSpace.Rec709, TransferFunction: VideoTransferFunction.Rec709, PixelAspectRatio: 1d, SourceLut: null } &&
+        frame is { HasSignal: true, PixelFormat: VideoPixelFormat.V210, ColorSpace: VideoColorSpace.Rec709, TransferFunction: VideoTransferFunction.Sdr, PixelAspectRatio: 1d, SourceLut: null } &&
         mode.ScanType == VideoScanType.Progressive && frame.Width == mode.Width && frame.Height == mode.Height && frame.RowBytes >= V210ActiveRowBytes(frame.Width) &&
         (long)frame.RowBytes * frame.Height <= frame.Length;
     /// <summary>

@@ -162,11 +162,11 @@ internal sealed class ReconnectingDeckLinkSource : IVideoInputSource, IAudioInpu
             // With no source open (an earlier attempt failed), every tick retries without waiting
             // for the timeout.
             if (!running || disposed || source is not null && clock.GetElapsedTime(Volatile.Read(ref lastCallback)) < TimeSpan.FromSeconds(6)) return;
-            SetStatus(new VideoInputStatus(VideoInputState.Reconnecting, $"Reconnecting '{Descriptor.DisplayName}'…"));
+            SetStatus(new VideoInputStatus(VideoInputState.Starting, $"Reconnecting '{Descriptor.DisplayName}'…"));
             await CloseAsync().ConfigureAwait(false);
             try { await OpenAsync(cancellationToken).ConfigureAwait(false); }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { throw; }
-            catch (Exception ex) { SetStatus(new VideoInputStatus(VideoInputState.Reconnecting, $"Waiting for '{Descriptor.DisplayName}' to reconnect: " + ex.GetBaseException().Message)); }
+            catch (Exception ex) { SetStatus(new VideoInputStatus(VideoInputState.Starting, $"Waiting for '{Descriptor.DisplayName}' to reconnect: " + ex.GetBaseException().Message)); }
         }
         finally { gate.Release(); }
     }

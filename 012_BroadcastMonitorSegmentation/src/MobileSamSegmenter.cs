@@ -155,7 +155,7 @@ public sealed class MobileSamSegmenter : IObjectSegmenter, IAsyncDisposable
         cancellationToken.ThrowIfCancellationRequested();
         if (!embeddings.TryGetValue(image.Identity, out var embedding))
         {
-            using var leased = image.Acquire(VideoPixelFormat.Rgba8);
+            using var leased = image.Acquire(VideoPixelFormat.Bgra8);
             var encoderInput = PrepareInput(leased, cancellationToken);
             var scope = OperationPerformanceCollector.Shared.IsEnabled
                 ? OperationPerformanceCollector.Shared.Begin(new("Object selection encoder", Provider, image.Width, image.Height, "Float32", ModelProfile)) : default;
