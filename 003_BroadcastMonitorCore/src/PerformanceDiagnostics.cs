@@ -14,9 +14,9 @@ bool EnergySaver
 public readonly record struct PerformanceWorkload(
 string Operation,
 string Backend,
-int Width,
-int Height,
-string Format,
+int Width = 0,
+int Height = 0,
+string Format = "",
 string Mode = "",
 int TargetWidth = 0,
 int TargetHeight = 0,

@@ -273,7 +273,7 @@ public sealed class VideoFrame : IDisposable
         frame.CopyAnalysisFrom(source);
         return frame;
     }
-    public static VideoFrame Rent(int length, int width, int height, int rowBytes, VideoPixelFormat format, long sequence, TimeSpan timestamp, bool hasSignal = true, VideoColorSpace colorSpace = VideoColorSpace.Unknown, VideoTransferFunction transferFunction = VideoTransferFunction.Unknown, double pixelAspectRatio = 1, VideoAncillaryData? ancillaryData = null, double framesPerSecond = 0, TimeSpan? synchronizationTimestamp = null, VideoAlphaMode alphaMode = VideoAlphaMode.Opaque, VideoCodeRange codeRange = VideoCodeRange.Unknown, bool codeRangeIsOverride = false)
+    public static VideoFrame Rent(int length, int width, int height, int rowBytes, VideoPixelFormat format, long sequence = 0, TimeSpan timestamp = default, bool hasSignal = true, VideoColorSpace colorSpace = VideoColorSpace.Unknown, VideoTransferFunction transferFunction = VideoTransferFunction.Unknown, double pixelAspectRatio = 1, VideoAncillaryData? ancillaryData = null, double framesPerSecond = 0, TimeSpan? synchronizationTimestamp = null, VideoAlphaMode alphaMode = VideoAlphaMode.Opaque, VideoCodeRange codeRange = VideoCodeRange.Unknown, bool codeRangeIsOverride = false)
         => Rent(ArrayPool<byte>.Shared, length, width, height, rowBytes, format, sequence, timestamp, hasSignal, colorSpace, transferFunction,
             pixelAspectRatio, ancillaryData, framesPerSecond, synchronizationTimestamp, alphaMode, codeRange, codeRangeIsOverride);
     internal static VideoFrame Rent(ArrayPool<byte> pixelPool, int length, int width, int height, int rowBytes,

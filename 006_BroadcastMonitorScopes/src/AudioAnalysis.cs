@@ -61,8 +61,8 @@ public sealed class AudioMeterAnalysis
     {
         using OperationPerformanceCollector.Sample performance = OperationPerformanceCollector.Shared.IsEnabled
             ? OperationPerformanceCollector.Shared.Begin(new(
-                Algorithm: "Audio meters", Tier: "CPU", Frames: frameCount, Channels: packet.Channels,
-                Precision: packet.IsPcm32 ? "Pcm32" : "Float64", Quality: profile.ToString(),
+                Operation: "Audio meters", Backend: "CPU", Width: frameCount, Height: packet.Channels,
+                Format: packet.IsPcm32 ? "Pcm32" : "Float64", Mode: profile.ToString(),
                 SampleRate: packet.SampleRate))
             : default;
         ArgumentOutOfRangeException.ThrowIfNegative(frameOffset);
@@ -193,7 +193,7 @@ public sealed class AudioMeterAnalysis
     {
         using OperationPerformanceCollector.Sample performance = OperationPerformanceCollector.Shared.IsEnabled
             ? OperationPerformanceCollector.Shared.Begin(new(
-                Algorithm: "Audio phase trace", Tier: "CPU", Frames: frameCount, Channels: channels, Precision: "Float64"))
+                Operation: "Audio phase trace", Backend: "CPU", Width: frameCount, Height: channels, Format: "Float64"))
             : default;
         // Out-of-range channel indexes give an empty trace and NaN correlation, not an exception.
         if (left < 0 || right < 0 || left >= channels || right >= channels)
@@ -237,8 +237,8 @@ internal sealed class AudioLoudnessAnalysis
     {
         using OperationPerformanceCollector.Sample performance = OperationPerformanceCollector.Shared.IsEnabled
             ? OperationPerformanceCollector.Shared.Begin(new(
-                Algorithm: "Audio loudness", Tier: "CPU", Frames: frameCount, Channels: channels,
-                Precision: "Float64", SampleRate: rate))
+                Operation: "Audio loudness", Backend: "CPU", Width: frameCount, Height: channels,
+                Format: "Float64", SampleRate: rate))
             : default;
         // Changing rate or channels resets filters, windows and gated blocks. This happens before
         // the index check, so invalid indexes still clear state.

@@ -36,7 +36,7 @@ internal sealed class AudioPhaseTrace
         // operation is completed as a no-op.
         var operation = OperationPerformanceCollector.Shared.IsEnabled
             ? OperationPerformanceCollector.Shared.Begin(new PerformanceWorkload("Audio phase CPU raster", "CPU",
-                Width: width, Height: height, PixelFormat: "BGRA", Variant: xy ? "XY" : "Phase"))
+                Width: width, Height: height, Format: "BGRA", Mode: xy ? "XY" : "Phase"))
             : default;
         try
         {

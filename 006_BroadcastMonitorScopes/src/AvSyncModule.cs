@@ -318,7 +318,7 @@ internal sealed class AvSyncView : Grid, IScopeView, IScopeFrameSource, ISeparat
                     analysis.Reset();
                     revision = sessionRevision;
                 }
-                var frames = current.Frames.Drain(ref lost);
+                var frames = current.Frames.Drain(out lost);
                 bool frozen = current.Source.IsAnalysisPaused;
                 try
                 {

@@ -369,7 +369,7 @@ internal sealed class ChannelPlotView : RealtimeScopeView, IScopeControls
                 Vector256<int> reds = default, greens = default, blues = default;
                 if (floatRgb)
                 {
-                    PackedRgbSimd.ReadFloatCodes(rowPixels, groupStart, ref reds, ref greens, ref blues);
+                    PackedRgbSimd.ReadFloatCodes(rowPixels, groupStart, out reds, out greens, out blues);
                 }
                 else
                 {

@@ -550,9 +550,9 @@ namespace BroadcastMonitor.Scopes
                         {
                             Vector256<int> r = default, g = default, b = default;
                             if (frame.PixelFormat == VideoPixelFormat.BgraFloat)
-                                PackedRgbSimd.ReadFloatCodes(source, batchX, ref r, ref g, ref b);
+                                PackedRgbSimd.ReadFloatCodes(source, batchX, out r, out g, out b);
                             else
-                                PackedRgbSimd.ReadBgra16Codes(source, batchX, ref r, ref g, ref b);
+                                PackedRgbSimd.ReadBgra16Codes(source, batchX, out r, out g, out b);
                             // Walks the set bits of the lane mask from lowest to highest; lanes &=
                             // lanes-1 clears the bit just handled.
                             while (lanes != 0)

@@ -200,7 +200,7 @@ sealed partial class ComparisonScopeView : RealtimeScopeView, IComparisonScope
         using var display = AcquireComparisonSelectionFrame();
         // A frozen or selected frame is cropped with ignoreLut set; otherwise the live source
         // frame is used.
-        return display != null ? current.CropForAnalysis(display, ignoreLut: true) : base.AcquireSourceFrame(current);
+        return display != null ? current.CropForAnalysis(display, afterLut: false) : base.AcquireSourceFrame(current);
     }
 
     VideoFrame? AcquireSecondFrame(VideoFrame? first = null)
@@ -215,10 +215,10 @@ sealed partial class ComparisonScopeView : RealtimeScopeView, IComparisonScope
         // When both inputs share one source and the first is not frozen, the second is the first
         // frame with another reference, so both sides show the same instant instead of two
         // separate reads.
-        return display != null ? secondSource!.CropForAnalysis(display, ignoreLut: true)
+        return display != null ? secondSource!.CropForAnalysis(display, afterLut: false)
             : first != null && secondSource != null && frozenFirst == null && ReferenceEquals(firstSource, secondSource)
             ? first.Acquire()
-            : secondSource?.AcquireForAnalysis(ignoreLut: true);
+            : secondSource?.AcquireForAnalysis(afterLut: false);
     }
 
     void UpdateDisplayButton()

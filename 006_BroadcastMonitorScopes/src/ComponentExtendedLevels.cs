@@ -42,9 +42,9 @@ static class ComponentExtendedLevels
 
         Vector256<int> red = default, green = default, blue = default;
         if (format == VideoPixelFormat.BgraFloat)
-            PackedRgbSimd.ReadFloatCodes(row, x, ref red, ref green, ref blue);
+            PackedRgbSimd.ReadFloatCodes(row, x, out red, out green, out blue);
         else
-            PackedRgbSimd.ReadBgra16Codes(row, x, ref red, ref green, ref blue);
+            PackedRgbSimd.ReadBgra16Codes(row, x, out red, out green, out blue);
         if (channel == PlotChannel.Luma) return Luma(red, green, blue);
         if (IsChroma(channel)) return calculator.ExtendedChromaLevels(channel, red, green, blue);
         var minimum = Avx2.Min(red, Avx2.Min(green, blue));

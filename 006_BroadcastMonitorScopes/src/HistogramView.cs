@@ -946,8 +946,8 @@ internal sealed class HistogramView : RealtimeScopeView, IChannelInspection, ISc
                     if (start <= frame.Width - 8 && !BitOperations.IsPow2(lanes))
                     {
                         if (yCrCb) ScopeSampleVectors.ReadExtendedYCrCb(row, start, frame.PixelFormat, out firstLevels, out secondLevels, out thirdLevels);
-                        else if (isFloat) PackedRgbSimd.ReadFloatNominal(row, start, ref firstLevels, ref secondLevels, ref thirdLevels);
-                        else PackedRgbSimd.ReadBgra16Nominal(row, start, ref firstLevels, ref secondLevels, ref thirdLevels);
+                        else if (isFloat) PackedRgbSimd.ReadFloatNominal(row, start, out firstLevels, out secondLevels, out thirdLevels);
+                        else PackedRgbSimd.ReadBgra16Nominal(row, start, out firstLevels, out secondLevels, out thirdLevels);
                         for (; lanes != 0; lanes &= lanes - 1)
                         {
                             int lane = BitOperations.TrailingZeroCount(lanes);

@@ -18,12 +18,12 @@ internal static class HsvHistogramSimd
         Vector256<float> red = default, green = default, blue = default;
         if (format == VideoPixelFormat.BgraFloat)
         {
-            PackedRgbSimd.ReadFloatChannels(row, x, ref red, ref green, ref blue);
+            PackedRgbSimd.ReadFloatChannels(row, x, out red, out green, out blue);
         }
         else
         {
             Vector256<int> r = default, g = default, b = default;
-            PackedRgbSimd.ReadBgra16Codes(row, x, ref r, ref g, ref b);
+            PackedRgbSimd.ReadBgra16Codes(row, x, out r, out g, out b);
             // 16-bit codes are scaled so 32768 reads as 1.0.
             Vector256<float> scale = Vector256.Create(1f / 32768);
             red = Avx.ConvertToVector256Single(r) * scale;

@@ -25,7 +25,7 @@ internal static class PictureDetail
                 for (; i <= count - 8; i += 8)
                 {
                     Vector256<int> r = default, g = default, b = default;
-                    PackedRgbSimd.Read(pixels, i, VideoPixelFormat.Bgra8, ref r, ref g, ref b);
+                    PackedRgbSimd.Read(pixels, i, VideoPixelFormat.Bgra8, out r, out g, out b);
                     Vector256<int> y = PictureNativeSimd.Luma(r, g, b);
                     for (int x = 0; x < 8; x++) luma[i + x] = (byte)Vector256.GetElement(y, x);
                 }

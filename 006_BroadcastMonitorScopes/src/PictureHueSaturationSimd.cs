@@ -33,7 +33,7 @@ internal static class PictureHueSaturationSimd
                     out r, out g, out b);
             else
                 PackedRgbSimd.Read(row, x, frame.PixelFormat,
-                    ref r, ref g, ref b);
+                    out r, out g, out b);
             // For YCbCr input, the reader's g and b lanes carry Cb and Cr, as Convert expects.
             Convert(r.GetLower(), g.GetLower(), b.GetLower(), yuv, scale, kr, kb,
                 out var redLow, out var greenLow, out var blueLow);

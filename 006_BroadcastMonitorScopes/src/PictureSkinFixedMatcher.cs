@@ -98,7 +98,7 @@ internal readonly struct PictureSkinFixedMatcher
         else
         {
             Vector256<int> red = default, green = default, blue = default;
-            PackedRgbSimd.Read(row, x, format, ref red, ref green, ref blue);
+            PackedRgbSimd.Read(row, x, format, out red, out green, out blue);
             int input = normalizeRgb;
             red = Multiply(red, input);
             green = Multiply(green, input);

@@ -22,7 +22,7 @@ internal static class PictureSkinSimd
             return matcher.MatchMask(y, cb, cr);
         }
         Vector256<int> redv = default, greenv = default, bluev = default;
-        PackedRgbSimd.Read(row, x, frame.PixelFormat, ref redv, ref greenv, ref bluev);
+        PackedRgbSimd.Read(row, x, frame.PixelFormat, out redv, out greenv, out bluev);
         var red = Avx.ConvertToVector256Single(redv) / Vector256.Create((float)sampleScale);
         var green = Avx.ConvertToVector256Single(greenv) / Vector256.Create((float)sampleScale);
         var blue = Avx.ConvertToVector256Single(bluev) / Vector256.Create((float)sampleScale);

@@ -309,9 +309,9 @@ internal sealed class QuadBalanceView : RealtimeScopeView, IScopeControls
         {
             Vector256<int> red = default, green = default, blue = default;
             if (frame.PixelFormat == VideoPixelFormat.BgraFloat)
-                PackedRgbSimd.ReadFloatCodes(row, x, ref red, ref green, ref blue);
+                PackedRgbSimd.ReadFloatCodes(row, x, out red, out green, out blue);
             else
-                PackedRgbSimd.ReadBgra16Codes(row, x, ref red, ref green, ref blue);
+                PackedRgbSimd.ReadBgra16Codes(row, x, out red, out green, out blue);
             // Visits each set lane bit from lowest to highest. lanes &= lanes − 1 clears the bit
             // just handled.
             while (lanes != 0)

@@ -10,7 +10,7 @@ namespace BroadcastMonitor.Scopes;
 /// </summary>
 internal static class RecorderStereoMix {
   internal static AudioPacket Mix(AudioPacket packet) {
-    using var measured = OperationPerformanceCollector.Shared.Begin(new("Recorder audio downmix", "CPU", packet.FrameCount, packet.Channels, packet.IsPcm32 ? "Pcm32" : "Float64", Rate: packet.SampleRate));
+    using var measured = OperationPerformanceCollector.Shared.Begin(new("Recorder audio downmix", "CPU", packet.FrameCount, packet.Channels, packet.IsPcm32 ? "Pcm32" : "Float64", SampleRate: packet.SampleRate));
     if (packet.Channels <= 2 || packet.ChannelMask == 0) return packet;
     var output = new double[packet.FrameCount * 2];
     double left = 0, right = 0;

@@ -66,7 +66,7 @@ internal readonly record struct ScopeSampleVectors(
                 ReadExtendedYCrCb(row, x, format, out y, out cr, out cb);
             else
             {
-                PackedRgbSimd.Read(row, x, format, ref r, ref g, ref b);
+                PackedRgbSimd.Read(row, x, format, out r, out g, out b);
                 ScopeCalculations.Chroma(r, g, b, scale, out y, out cr, out cb);
             }
             // Colour-difference values from Chroma are on a fixed 32768 scale here regardless of
@@ -77,17 +77,17 @@ internal readonly record struct ScopeSampleVectors(
         if (kind == 2 && ExtendedRgbReader.SupportsInterleaved(format))
         {
             if (format is VideoPixelFormat.Bgra16)
-                PackedRgbSimd.ReadBgra16Nominal(row, x, ref r, ref g, ref b);
+                PackedRgbSimd.ReadBgra16Nominal(row, x, out r, out g, out b);
             else
-                PackedRgbSimd.ReadFloatNominal(row, x, ref r, ref g, ref b);
+                PackedRgbSimd.ReadFloatNominal(row, x, out r, out g, out b);
             return new(r, g, b, default, default, default, scale);
         }
         if (ExtendedRgbReader.SupportsInterleaved(format))
         {
             if (format is VideoPixelFormat.BgraFloat)
-                PackedRgbSimd.ReadFloatCodes(row, x, ref r, ref g, ref b);
+                PackedRgbSimd.ReadFloatCodes(row, x, out r, out g, out b);
             else
-                PackedRgbSimd.ReadBgra16Codes(row, x, ref r, ref g, ref b);
+                PackedRgbSimd.ReadBgra16Codes(row, x, out r, out g, out b);
             if (kind == 3) return ColorizedExtendedLuma(r, g, b, brightness);
         }
         else if (format is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
@@ -97,7 +97,7 @@ internal readonly record struct ScopeSampleVectors(
             // use the native planes as read.
             if (kind > 1) transform.ConvertYuvBatch(y, cb, cr, out r, out g, out b, false);
         }
-        else PackedRgbSimd.Read(row, x, format, ref r, ref g, ref b);
+        else PackedRgbSimd.Read(row, x, format, out r, out g, out b);
         int hsvScale = scale;
         if (!ExtendedRgbReader.SupportsInterleaved(format) &&
             format != VideoPixelFormat.Uyvy8 &&
@@ -200,8 +200,8 @@ internal readonly record struct ScopeSampleVectors(
     {
         Vector256<int> r = default, g = default, b = default;
         if (format is VideoPixelFormat.BgraFloat)
-            PackedRgbSimd.ReadFloatCodes(row, x, ref r, ref g, ref b);
-        else PackedRgbSimd.ReadBgra16Codes(row, x, ref r, ref g, ref b);
+            PackedRgbSimd.ReadFloatCodes(row, x, out r, out g, out b);
+        else PackedRgbSimd.ReadBgra16Codes(row, x, out r, out g, out b);
         ScopeCalculations.Chroma(r, g, b, 32768,
             out y, out cr, out cb);
     }

@@ -125,7 +125,7 @@ public sealed class SignalComplianceMonitor
                     ResetForPlaybackRestart(observedState.RestartVersion);
 
                 bool interrupted = false;
-                var frames = videoFrames?.Drain(ref interrupted)
+                var frames = videoFrames?.Drain(out interrupted)
                     ?? Array.Empty<TimedVideoFrame>();
                 try
                 {

@@ -176,11 +176,11 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
             Vector256<int> blues = default(Vector256<int>);
             if (frame.PixelFormat == VideoPixelFormat.BgraFloat)
             {
-                PackedRgbSimd.ReadFloatCodes(source, x, ref reds, ref greens, ref blues);
+                PackedRgbSimd.ReadFloatCodes(source, x, out reds, out greens, out blues);
             }
             else
             {
-                PackedRgbSimd.ReadBgra16Codes(source, x, ref reds, ref greens, ref blues);
+                PackedRgbSimd.ReadBgra16Codes(source, x, out reds, out greens, out blues);
             }
 
             // Same lowest-set-bit walk over the eight lanes: only lanes whose bit is set in lanes
@@ -512,7 +512,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                         // the scalar loop starting at start.
                         while (start <= frame.Width - 8)
                         {
-                            PackedRgbSimd.Read(source, start, frame.PixelFormat, ref simdRed, ref simdGreen, ref simdBlue);
+                            PackedRgbSimd.Read(source, start, frame.PixelFormat, out simdRed, out simdGreen, out simdBlue);
                             ScopeColorSimd.RgbChroma(simdRed, simdGreen, simdBlue, pass.rw, pass.gw, pass.bw, out var u, out var v);
                             for (int lane = 0; lane < 8; lane++)
                             {
@@ -559,7 +559,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                             }
                             else
                             {
-                                PackedRgbReader.Read(frame, x, row.y, ref packedRed, ref packedGreen, ref packedBlue, ref packedAlpha);
+                                PackedRgbReader.Read(frame, x, row.y, out packedRed, out packedGreen, out packedBlue, out packedAlpha);
                                 pass.AddRgbLevels(x, row.y, packedRed, packedGreen, packedBlue, ref state);
                             }
                         }

@@ -529,7 +529,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
                     // Bumping the request counter drops any selection still loading, so it cannot
                     // overwrite the restored LUT.
                     Interlocked.Increment(ref lutRequest);
-                    source!.SetLut(remembered.Effective, LutFrameProcessor.Apply, arbiter: true);
+                    source!.SetLut(remembered.Effective, LutFrameProcessor.Apply, deferPixels: true);
                     SetLutStatus("");
                 }
                 else if (!(bool)value) ApplyLutSelectionAsync(null, false);

@@ -281,13 +281,13 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView,
             {
                 var latestState = autoSelectPlayback?.PlaybackState;
                 var seek = local ? null : latestState;
-                bool sameTarget = seek?.Source == request.Playback
+                bool sameTarget = seek?.SeekTarget == request.Playback
                     && seek.SeekVersion == request.TransportVersion;
                 // A result is current only while this request is still the attempt, the presented
                 // frame sequence is unchanged and, for transport pauses, the seek target and
                 // version are the same.
                 return !disposed && pausedAccessoryAttempt == request
-                    && PresentedMetadata?.SequenceNumber == request.FrameSequence
+                    && PresentedMetadata?.Sequence == request.FrameSequence
                     && (local || sameTarget)
                     // VideoRenderer may already advance Position while playback
                     // remains intentionally paused, so do not reject the same

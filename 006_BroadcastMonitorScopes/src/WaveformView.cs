@@ -379,7 +379,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
                             blue = (packed & byteMask).AsInt32();
                         }
                         else
-                            PackedRgbSimd.Read(row, x, VideoPixelFormat.Bgra8, ref red, ref green, ref blue);
+                            PackedRgbSimd.Read(row, x, VideoPixelFormat.Bgra8, out red, out green, out blue);
                         // The weights sum to 65536, and the added 255 is half of 510, so the
                         // divide rounds to nearest. White gives (255·65536 + 255) / 510 = 32768,
                         // which matches the 32768 code scale used elsewhere.

@@ -350,7 +350,7 @@ internal sealed partial class LutCurveEditor : FrameworkElement
         {
             // Insert sets selected, through the ref, to the new point's index in the returned
             // curve.
-            var inserted = curve.Insert(input, ref selected);
+            var inserted = curve.Insert(input, out selected);
             Start(DragPart.Point, PlotPoint(inserted.Points[selected].X, inserted.Points[selected].Y));
             Update(inserted);
             return true;

@@ -31,7 +31,7 @@ sealed class OutputSession
     internal bool ReusesSourceImages => Volatile.Read(ref reuseSourceImages) != 0;
     private void RecordError(string message)
     {
-        DiagnosticLog.Write("Output", message, severity: "Error");
+        DiagnosticLog.Write("Output", message, level: "Error");
         lock (errorSync) Error = Error == null ? message : Error + "\n" + message;
     }
     internal bool SharesOutputRasters => source.SharesOutputRasters;

@@ -262,7 +262,7 @@ internal sealed class NdiInputSource(
         // The destination is tightly packed at rowBytes per row, whatever LineStride the source
         // used, so padding is dropped in the copy.
         var frame = VideoFrame.Rent(outputBytes, source.Width, source.Height, rowBytes,
-            VideoPixelFormat.Bgra8, sequence, timestamp, isPresentationTimestamp: true,
+            VideoPixelFormat.Bgra8, sequence, timestamp, hasSignal: true,
             colorSpace: VideoColorSpace.Unknown, transferFunction: VideoTransferFunction.Unknown,
             pixelAspectRatio, ancillary,
             source.FrameRateDenominator > 0 ? (double)source.FrameRateNumerator / source.FrameRateDenominator : 0,
@@ -305,9 +305,9 @@ internal sealed class NdiInputSource(
                 (byte)raw.Minutes,
                 (byte)raw.Seconds,
                 frame,
-                rawFrames: rate == 0 ? null : rate,
-                referenceTicks: source.Timecode,
-                referenceTicksPerSecond: TimeSpan.TicksPerSecond));
+                NominalFrameRate: rate == 0 ? null : rate,
+                RawValue: source.Timecode,
+                RawTimeScale: TimeSpan.TicksPerSecond));
         }
 
         List<VideoAncillaryPacket> packets = [];
@@ -323,7 +323,7 @@ internal sealed class NdiInputSource(
                     did: null,
                     sdid: null,
                     lineNumber: null,
-                    horizontalOffset: null,
+                    dataStreamIndex: null,
                     VideoAncillaryDataSpace.Unknown));
         }
 

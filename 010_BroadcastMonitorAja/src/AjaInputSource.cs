@@ -82,7 +82,7 @@ internal sealed class AjaInputSource(IAjaApi api, AjaPort port, VideoInputDescri
                     // return, so handlers must copy what they keep.
                     using var captured = VideoFrame.Rent((int)bytes, mode.Width, mode.Height, frame.Mode.RowBytes, VideoPixelFormat.V210,
                         ++_sequence, timer.Elapsed, true, mode.Height <= 576 ? VideoColorSpace.Rec601 : VideoColorSpace.Rec709, VideoTransferFunction.Sdr,
-                        averageFrameRate: mode.FramesPerSecond);
+                        framesPerSecond: mode.FramesPerSecond);
                     video.AsSpan(0, captured.Length).CopyTo(captured.WritablePixels);
                     SetStatus(VideoInputState.Running, $"AJA · {mode.DisplayName} · 10-bit YUV · dropped {frame.Dropped}");
                     FrameArrived?.Invoke(captured);
