@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Runtime.CompilerServices;
+using System.Runtime.Intrinsics;
 
 namespace BroadcastMonitor.Core;
 
@@ -103,6 +104,18 @@ public static class ExtendedRgbReader
         red = PlotLevel(unclampedRed);
         green = PlotLevel(unclampedGreen);
         blue = PlotLevel(unclampedBlue);
+    }
+
+    /// <summary>Levels of the sixteen interleaved pixels from x; false for other formats or a row too short.</summary>
+    public static bool TryReadSixteenInts(ReadOnlySpan<byte> row, int x, VideoPixelFormat format,
+        out Vector512<int> red, out Vector512<int> green, out Vector512<int> blue)
+    {
+        red = green = blue = default;
+        if (!SupportsInterleaved(format) || (x + 16L) * (format == VideoPixelFormat.Bgra16 ? 8 : 16) > row.Length) return false;
+        Span<int> r = stackalloc int[16], g = stackalloc int[16], b = stackalloc int[16];
+        for (int i = 0; i < 16; i++) ReadLevels(row, x + i, format, out r[i], out g[i], out b[i]);
+        red = Vector512.Create<int>(r); green = Vector512.Create<int>(g); blue = Vector512.Create<int>(b);
+        return true;
     }
 
     /// <summary>

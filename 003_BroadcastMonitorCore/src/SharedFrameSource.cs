@@ -132,6 +132,24 @@ public sealed class SharedFrameSource : IDisposable
         AnalysisRegionChanged?.Invoke();
     }
 
+    /// <summary>Changes how the current region is shown; an ellipse stays a highlight.</summary>
+    public void SetAnalysisRegionDisplay(AnalysisRegionDisplayMode mode)
+    {
+        if (AnalysisRegion is { } region && (mode == AnalysisRegionDisplayMode.Highlight || region.Bounds.Shape != AnalysisRegionShape.Ellipse))
+            SetAnalysisRegion(region with { DisplayMode = mode });
+    }
+
+    /// <summary>Changes the shape of the current region; an ellipse is shown as a highlight.</summary>
+    public void SetAnalysisRegionShape(AnalysisRegionShape shape)
+    {
+        if (AnalysisRegion is { } region)
+            SetAnalysisRegion(region with { Bounds = region.Bounds with { Shape = shape },
+                DisplayMode = shape == AnalysisRegionShape.Ellipse ? AnalysisRegionDisplayMode.Highlight : region.DisplayMode });
+    }
+
+    /// <summary>Whether a picture with signal is available for viewing.</summary>
+    public bool HasVideo { get { using var frame = AcquireForViewing(); return frame?.HasSignal == true; } }
+
     public VideoFrame? AcquireForAnalysis(bool afterLut = true)
     {
         using var frame = afterLut ? AcquireForRendering() : AcquireForViewing();

@@ -276,6 +276,15 @@ public sealed class VideoFrame : IDisposable
     public static VideoFrame Rent(int length, int width, int height, int rowBytes, VideoPixelFormat format, long sequence = 0, TimeSpan timestamp = default, bool hasSignal = true, VideoColorSpace colorSpace = VideoColorSpace.Unknown, VideoTransferFunction transferFunction = VideoTransferFunction.Unknown, double pixelAspectRatio = 1, VideoAncillaryData? ancillaryData = null, double framesPerSecond = 0, TimeSpan? synchronizationTimestamp = null, VideoAlphaMode alphaMode = VideoAlphaMode.Opaque, VideoCodeRange codeRange = VideoCodeRange.Unknown, bool codeRangeIsOverride = false)
         => Rent(ArrayPool<byte>.Shared, length, width, height, rowBytes, format, sequence, timestamp, hasSignal, colorSpace, transferFunction,
             pixelAspectRatio, ancillaryData, framesPerSecond, synchronizationTimestamp, alphaMode, codeRange, codeRangeIsOverride);
+    /// <summary>Wraps pixels the caller hands over; the frame keeps that array and never returns it to a pool.</summary>
+    public static VideoFrame FromOwnedPixels(byte[] pixels, int width, int height, int rowBytes, VideoPixelFormat format, long sequence = 0, TimeSpan timestamp = default, bool hasSignal = true, VideoColorSpace colorSpace = VideoColorSpace.Unknown, VideoTransferFunction transferFunction = VideoTransferFunction.Unknown, double pixelAspectRatio = 1, VideoAncillaryData? ancillaryData = null, double framesPerSecond = 0, TimeSpan? synchronizationTimestamp = null, VideoAlphaMode alphaMode = VideoAlphaMode.Opaque, VideoCodeRange codeRange = VideoCodeRange.Unknown)
+        => Rent(new OwnedPixels(pixels), pixels.Length, width, height, rowBytes, format, sequence, timestamp, hasSignal, colorSpace, transferFunction,
+            pixelAspectRatio, ancillaryData, framesPerSecond, synchronizationTimestamp, alphaMode, codeRange);
+    private sealed class OwnedPixels(byte[] pixels) : ArrayPool<byte>
+    {
+        public override byte[] Rent(int minimumLength) => pixels;
+        public override void Return(byte[] array, bool clearArray = false) { }
+    }
     internal static VideoFrame Rent(ArrayPool<byte> pixelPool, int length, int width, int height, int rowBytes,
         VideoPixelFormat format, long sequence, TimeSpan timestamp, bool hasSignal = true,
         VideoColorSpace colorSpace = VideoColorSpace.Unknown, VideoTransferFunction transferFunction = VideoTransferFunction.Unknown,

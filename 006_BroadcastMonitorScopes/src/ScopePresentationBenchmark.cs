@@ -252,7 +252,7 @@ internal static class ScopePresentationBenchmark
         {
             var settings = new Dictionary<string, string> { ["format"] = format };
             if (includeEvaluators) settings["pattern"] = "scene-conference";
-            await source.ApplySettingsAsync(settings);
+            await ((IVideoInputConfiguration)source).ApplySettingsAsync(settings);
             foreach (var view in views) probes.Add(new(view, receipts));
             window.Show(); DisplayTopology.Position(window, display); window.UpdateLayout();
             await source.StartAsync(lifetime.Token);

@@ -281,7 +281,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView,
             {
                 var latestState = autoSelectPlayback?.PlaybackState;
                 var seek = local ? null : latestState;
-                bool sameTarget = seek?.SeekTarget == request.Playback
+                bool sameTarget = seek?.Source == request.Playback
                     && seek.SeekVersion == request.TransportVersion;
                 // A result is current only while this request is still the attempt, the presented
                 // frame sequence is unchanged and, for transport pauses, the seek target and

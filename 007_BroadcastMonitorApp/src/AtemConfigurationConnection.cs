@@ -1,9 +1,9 @@
 using Atem = BroadcastMonitor.Atem;
-using Core = BroadcastMonitor.Core.Switching;
 using Diagnostics = System.Diagnostics;
 using Net = System.Net;
 
 namespace BroadcastMonitor.App;
+using Core = BroadcastMonitor.Core.Switching;
 
 /// <summary>One ATEM session for the configuration UI.</summary>
 internal sealed class AtemConfigurationConnection : IAsyncDisposable

@@ -255,7 +255,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         if (OutputSource is not { HasVideo: true } outputSource ||
             !await SourceReferenceWindow.ShowAsync(
                 Window.GetWindow(this),
-                route?.Descriptor.Label ?? ModuleId,
+                route?.Descriptor.DisplayName ?? ModuleId,
                 SourceReferenceCapture.ForOutput(outputSource, ModuleId)))
         {
             return;
@@ -318,7 +318,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         ((UIElement)ReviewShotButton.Content!).Opacity = .7;
         try
         {
-            await using var capture = await CaptureForAiAsync(InputId ?? "input", route?.Descriptor.Label ?? ModuleId);
+            await using var capture = await CaptureForAiAsync(InputId ?? "input", route?.Descriptor.DisplayName ?? ModuleId);
             // The review pane is created once and reused; closing only hides it, so a later review
             // reuses the same instance.
             shotReview ??= new AiShotReviewPane { CloseRequested = (_, _) => { ShotReviewHost.Visibility = Visibility.Collapsed; ShotReviewHost.Content = null; } };
@@ -362,7 +362,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         try
         {
             if (!limiter.TryAcquire()) throw new AiException("The AI request rate limit was reached. Wait a minute, then try again.");
-            await using var capture = await CaptureForAiAsync(InputId ?? "input", route?.Descriptor.Label ?? ModuleId);
+            await using var capture = await CaptureForAiAsync(InputId ?? "input", route?.Descriptor.DisplayName ?? ModuleId);
             using HttpClient client = new() { Timeout = TimeSpan.FromSeconds(settings.RequestTimeoutSeconds) };
             var answer = await new AiClient(client, new AiCredentialStore()).CompleteAsync(settings, $"Answer the scope operator's question directly in English. Do not invent unseen signal values. Active scope: {ModuleId}.", AiShotReview.Question($"Answer directly: {AskAiText.Text}", capture), capture.PngBase64);
             limiter.Commit();

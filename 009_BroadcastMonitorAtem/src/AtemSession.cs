@@ -1,6 +1,6 @@
-using Core=BroadcastMonitor.Core.Switching;
 using System.Collections.Concurrent;using System.Runtime.InteropServices;using System.Threading.Channels;
 namespace BroadcastMonitor.Atem;
+using Core=BroadcastMonitor.Core.Switching;
 /// <summary>
 /// All SDK calls and state reads run on one background worker thread; callers only queue commands
 /// and await their tasks, so native calls never overlap.

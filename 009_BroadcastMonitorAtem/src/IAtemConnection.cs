@@ -1,5 +1,5 @@
-using Core=BroadcastMonitor.Core.Switching;
 namespace BroadcastMonitor.Atem;
+using Core=BroadcastMonitor.Core.Switching;
 /// <summary>
 /// All members are called only from the session's worker thread.
 /// </summary>
