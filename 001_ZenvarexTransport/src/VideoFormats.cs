@@ -16,12 +16,8 @@ public sealed record VideoFormatInfo(uint Id, string Name, VideoColorModel Color
 
 public static class VideoFormats
 {
-    public const uint Bgra8 = (uint)VideoFormatId.Bgra8, V210 = (uint)VideoFormatId.V210;
-    /// <summary>
-    /// Codes (FourCC) of formats a receiver may list but no transport layout carries; Get rejects
-    /// them, so a track declaring one is incompatible.
-    /// </summary>
-    public const uint Bgrx8 = 0x58524742, Nv12 = 0x3231564E, Ayuv8 = 0x56555941, V308 = 0x38303376;
+    public const uint Bgra8 = (uint)VideoFormatId.Bgra8, Uyvy8 = (uint)VideoFormatId.Uyvy8, V210 = (uint)VideoFormatId.V210,
+        R210 = (uint)VideoFormatId.R210, BgraFloat = (uint)VideoFormatId.BgraFloat, Bgra16 = (uint)VideoFormatId.Bgra16;
 
     public static IReadOnlyList<VideoFormatInfo> Layouts { get; } = Array.AsReadOnly(new VideoFormatInfo[]
     {

@@ -23,7 +23,7 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
     private static byte Encode709(double linear) => (byte)Math.Clamp((int)Math.Round((linear < 0.018 ? 4.5*linear : 1.099*Math.Pow(linear,.45)-.099)*255),0,255);
     internal static ReceiverCapabilities Capabilities { get; } = new()
     {
-        PixelFormats = [Zenvarex.Transport.VideoFormats.V210, Zenvarex.Transport.VideoFormats.Nv12, Zenvarex.Transport.VideoFormats.Ayuv8, Zenvarex.Transport.VideoFormats.Bgra8, Zenvarex.Transport.VideoFormats.Bgrx8, Zenvarex.Transport.VideoFormats.V308],
+        PixelFormats = [Zenvarex.Transport.VideoFormats.Bgra8, Zenvarex.Transport.VideoFormats.Uyvy8, Zenvarex.Transport.VideoFormats.V210, Zenvarex.Transport.VideoFormats.R210, Zenvarex.Transport.VideoFormats.BgraFloat, Zenvarex.Transport.VideoFormats.Bgra16],
         Requirements = new VideoRequirements { AllowPrecisionLoss = false, AllowClipping = false },
         AllowVideoConversion = true,
         CanConvertVideo = static format => Zenvarex.Transport.VideoFormats.Get(format).ColorModel == Zenvarex.Transport.VideoColorModel.YCbCr && format.Transfer is not ("srgb" or "linear"),
@@ -37,7 +37,7 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
     {
         if (track.Kind == TrackKind.Audio) return new(CompatibilityStatus.Compatible, "Supported directly.");
         var video = track.Video!;
-        if (video.PixelFormat is Zenvarex.Transport.VideoFormats.Nv12 or Zenvarex.Transport.VideoFormats.Ayuv8)
+        if (video.PixelFormat is Zenvarex.Transport.VideoFormats.Uyvy8 or Zenvarex.Transport.VideoFormats.V210)
         {
             // Each known primaries value has exactly one matrix it may be paired with. Unknown
             // primaries give null, which never matches a non-null matrix, so the track is
@@ -47,10 +47,10 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
         }
         // Only V210 has a remap path for sRGB or linear transfers, so these transfers are rejected
         // for every other pixel format.
-        if (video.PixelFormat != Zenvarex.Transport.VideoFormats.V210 && video.Transfer is "srgb" or "linear") return new(CompatibilityStatus.Incompatible, "Native high-precision transfer conversion is not supported for sRGB/linear samples.");
+        if (video.PixelFormat != Zenvarex.Transport.VideoFormats.Bgra8 && video.Transfer is "srgb" or "linear") return new(CompatibilityStatus.Incompatible, "Native high-precision transfer conversion is not supported for sRGB/linear samples.");
         // The same transfers on V210 are accepted as compatible with conversion, because CopyVideo rewrites
         // the samples.
-        if (video.PixelFormat == Zenvarex.Transport.VideoFormats.V210 && video.Transfer is "srgb" or "linear") return new(CompatibilityStatus.CompatibleWithConversion, "sRGB/linear RGB samples are converted to Rec.709; alpha and its interpretation are retained.");
+        if (video.PixelFormat == Zenvarex.Transport.VideoFormats.Bgra8 && video.Transfer is "srgb" or "linear") return new(CompatibilityStatus.CompatibleWithConversion, "sRGB/linear RGB samples are converted to Rec.709; alpha and its interpretation are retained.");
         return new(CompatibilityStatus.Compatible, "Supported directly; native samples and alpha interpretation are retained.");
     }
     public string Id => "zenvarex";
@@ -121,24 +121,24 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
         if (packet.Payload.Length != format.PayloadBytes) throw new ArgumentException("Raster length differs from its descriptor.");
         var pixelFormat = format.PixelFormat switch
         {
-            Zenvarex.Transport.VideoFormats.Bgra8 => VideoPixelFormat.Bgra8,
-            Zenvarex.Transport.VideoFormats.Bgrx8 => VideoPixelFormat.Bgrx8,
-            Zenvarex.Transport.VideoFormats.Nv12 => VideoPixelFormat.Nv12,
-            Zenvarex.Transport.VideoFormats.Ayuv8 => VideoPixelFormat.Ayuv8,
-            Zenvarex.Transport.VideoFormats.V308 => VideoPixelFormat.V308,
+            Zenvarex.Transport.VideoFormats.R210 => VideoPixelFormat.Rgb10,
+            Zenvarex.Transport.VideoFormats.BgraFloat => VideoPixelFormat.BgraFloat,
+            Zenvarex.Transport.VideoFormats.Uyvy8 => VideoPixelFormat.Uyvy8,
             Zenvarex.Transport.VideoFormats.V210 => VideoPixelFormat.V210,
+            Zenvarex.Transport.VideoFormats.Bgra16 => VideoPixelFormat.Bgra16,
+            Zenvarex.Transport.VideoFormats.Bgra8 => VideoPixelFormat.Bgra8,
             _ => throw new NotSupportedException("Unsupported ZENVAREX video pixel format.")
         };
-        var primaries = format.Primaries switch { "rec709" => VideoColorSpace.Rec709, "rec2020" => VideoColorSpace.Rec2020, "rec601_525" or "rec601_625" => VideoColorSpace.Rec601, _ => VideoColorSpace.UnknownRgb };
+        var primaries = format.Primaries switch { "rec709" => VideoColorSpace.Rec709, "rec2020" => VideoColorSpace.Rec2020, "rec601_525" or "rec601_625" => VideoColorSpace.Rec601, _ => VideoColorSpace.Unknown };
         // sRGB and linear are labelled Rec709 because the V210 path below rewrites those samples
         // into Rec.709. Other formats never reach that path, since EvaluateTrack rejects them.
-        var transfer = format.Transfer switch { "rec709" or "srgb" or "linear" => VideoTransferFunction.Rec709, "pq" => VideoTransferFunction.Pq, "hlg" => VideoTransferFunction.Hlg, _ => VideoTransferFunction.Unknown };
+        var transfer = format.Transfer switch { "rec709" or "srgb" or "linear" => VideoTransferFunction.Sdr, "pq" => VideoTransferFunction.Pq, "hlg" => VideoTransferFunction.Hlg, _ => VideoTransferFunction.Unknown };
         var frame = VideoFrame.Rent(packet.Payload.Length, format.Width, format.Height, format.Stride, pixelFormat, (long)packet.Sequence,
             Zenvarex.Transport.TransportClock.ToTimeSpan(packet.TimestampQpc), true, primaries, transfer, (double)format.PixelAspectNumerator/format.PixelAspectDenominator, metadata,
             (double)format.RateNumerator/format.RateDenominator, Zenvarex.Transport.TransportClock.ToTimeSpan(packet.TimestampQpc), (VideoAlphaMode)format.Alpha);
         packet.Payload.CopyTo(frame.WritablePixels);
         // All other formats and transfers are returned with their samples untouched.
-        if (pixelFormat != VideoPixelFormat.V210 || format.Transfer is not ("srgb" or "linear")) return frame;
+        if (pixelFormat != VideoPixelFormat.Bgra8 || format.Transfer is not ("srgb" or "linear")) return frame;
         // Normalize the samples instead of labelling one transfer with another encoding.
         var transfer709 = format.Transfer == "srgb" ? SrgbTo709 : format.Transfer == "linear" ? LinearTo709 : null;
         if (transfer709 == null) return frame;
@@ -181,7 +181,7 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
         public event Action<AudioPacket>? AudioArrived;
         public event Action<VideoInputStatus>? StatusChanged;
         public async Task StartAsync(CancellationToken cancellationToken = default)
-        { await lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false); try { ObjectDisposedException.ThrowIf(disposed,this); if(worker!=null)return; stop=new(); SetStatus(VideoInputState.Connecting,"Connecting to ZENVAREX Transport…"); worker=Task.Run(()=>ReceiveAsync(stop.Token)); } finally { lifecycle.Release(); } }
+        { await lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false); try { ObjectDisposedException.ThrowIf(disposed,this); if(worker!=null)return; stop=new(); SetStatus(VideoInputState.Starting,"Connecting to ZENVAREX Transport…"); worker=Task.Run(()=>ReceiveAsync(stop.Token)); } finally { lifecycle.Release(); } }
         private async Task ReceiveAsync(CancellationToken token)
         {
             while (!token.IsCancellationRequested)
@@ -191,7 +191,7 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
                     // The source is looked up again on every attempt, so a source that disappears
                     // and returns with the same ID is picked up again.
                     var source=Zenvarex.Transport.TransportDiscovery.GetSources().FirstOrDefault(source=>source.SourceId==selection.SourceId&&source.IsAvailable);
-                    if(source==null){SetStatus(VideoInputState.WaitingForSignal,"ZENVAREX Transport source stopped; waiting for it to return.");await Task.Delay(1000,token).ConfigureAwait(false);continue;}
+                    if(source==null){SetStatus(VideoInputState.NoSignal,"ZENVAREX Transport source stopped; waiting for it to return.");await Task.Delay(1000,token).ConfigureAwait(false);continue;}
                     // Only the track IDs present in the selection are subscribed. An audio-only
                     // selection subscribes one track.
                     var ids=new[]{selection.VideoId,selection.AudioId}.Where(id=>id.HasValue).Select(id=>id!.Value).ToArray();
@@ -208,12 +208,12 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
                         // Pending packets are read and discarded while there is no signal, so
                         // stale frames are not delivered when the signal returns.
                         if(state is Zenvarex.Transport.SourceState.Faulted or Zenvarex.Transport.SourceState.Stopped or Zenvarex.Transport.SourceState.Paused)
-                        { foreach(var id in ids)connection.ReadAvailable(id); SetStatus(VideoInputState.WaitingForSignal,"ZENVAREX Transport source has no signal."); }
+                        { foreach(var id in ids)connection.ReadAvailable(id); SetStatus(VideoInputState.NoSignal,"ZENVAREX Transport source has no signal."); }
                         else foreach(var track in connection.Tracks){var tstate=track.State;
                             // Audio-track loss changes status only when there is no video.
                             // Otherwise video status takes precedence.
                             if(tstate is Zenvarex.Transport.SourceState.Faulted or Zenvarex.Transport.SourceState.Stopped or Zenvarex.Transport.SourceState.Paused)
-                            { connection.ReadAvailable(track.TrackId);if(track.Kind==TrackKind.Video||selection.VideoId==null)SetStatus(VideoInputState.WaitingForSignal,"ZENVAREX Transport track has no signal."); continue; }
+                            { connection.ReadAvailable(track.TrackId);if(track.Kind==TrackKind.Video||selection.VideoId==null)SetStatus(VideoInputState.NoSignal,"ZENVAREX Transport track has no signal."); continue; }
                             foreach(var packet in connection.ReadAvailable(track.TrackId))
                             if(track.Kind==TrackKind.Video)
                             {
@@ -221,9 +221,9 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
                                 // Descriptor JSON is rebuilt only when the generation changes, and
                                 // the same metadata object is shared by every frame in that
                                 // generation.
-                                if (packet.GenerationId!=generation){generation=packet.GenerationId;metadata=new(null,null,null,[new VideoAncillaryPacket(VideoAncillaryPacketKind.UnknownPackets,JsonSerializer.SerializeToUtf8Bytes(track with{Video=format}),"ZENVAREX Transport descriptor JSON")],null);}
+                                if (packet.GenerationId!=generation){generation=packet.GenerationId;metadata=new(null,null,null,[new VideoAncillaryPacket(VideoAncillaryPacketKind.VendorSpecific,JsonSerializer.SerializeToUtf8Bytes(track with{Video=format}),"ZENVAREX Transport descriptor JSON")],null);}
                                 var frame=CopyVideo(packet,format,metadata);
-                                SetStatus(VideoInputState.Receiving,"Receiving ZENVAREX Transport video; native precision and alpha retained");
+                                SetStatus(VideoInputState.Running,"Receiving ZENVAREX Transport video; native precision and alpha retained");
                                 // Without subscribers the rented frame is released here; otherwise
                                 // disposing it falls to the handlers.
                                 if(FrameArrived==null)frame.Dispose();else FrameArrived(frame);
@@ -231,18 +231,18 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
                             else
                             {
                                 AudioArrived?.Invoke(CopyAudio(packet,track.Audio!));
-                                if(selection.VideoId==null)SetStatus(VideoInputState.Receiving,"Receiving ZENVAREX Transport audio");
+                                if(selection.VideoId==null)SetStatus(VideoInputState.Running,"Receiving ZENVAREX Transport audio");
                             }
                         }
                         // Polling interval between reads. Cancellation here ends the loop through
                         // the OperationCanceledException filter.
                         await Task.Delay(10,token).ConfigureAwait(false);
                     }
-                    if(!token.IsCancellationRequested)SetStatus(VideoInputState.WaitingForSignal,"ZENVAREX Transport disconnected; waiting to reconnect.");
+                    if(!token.IsCancellationRequested)SetStatus(VideoInputState.NoSignal,"ZENVAREX Transport disconnected; waiting to reconnect.");
                 }
                 }
                 catch(OperationCanceledException)when(token.IsCancellationRequested){break;}
-                catch(Exception ex){if(!token.IsCancellationRequested)SetStatus(VideoInputState.WaitingForSignal,$"ZENVAREX Transport: {ex.Message}");}
+                catch(Exception ex){if(!token.IsCancellationRequested)SetStatus(VideoInputState.NoSignal,$"ZENVAREX Transport: {ex.Message}");}
                 // One-second back-off before reconnecting after a disconnect or an error.
                 try {await Task.Delay(1000,token).ConfigureAwait(false);}catch(OperationCanceledException){break;}
             }

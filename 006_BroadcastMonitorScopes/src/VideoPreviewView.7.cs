@@ -287,7 +287,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView,
                 // frame sequence is unchanged and, for transport pauses, the seek target and
                 // version are the same.
                 return !disposed && pausedAccessoryAttempt == request
-                    && PresentedMetadata?.SequenceNumber == request.FrameSequence
+                    && PresentedMetadata?.Sequence == request.FrameSequence
                     && (local || sameTarget)
                     // VideoRenderer may already advance Position while playback
                     // remains intentionally paused, so do not reject the same

@@ -26,17 +26,17 @@ public class ZenvarexProviderTests
         var (width, format, received) = await arrived.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal((4, VideoPixelFormat.Bgra8), (width, format));
         Assert.Equal(pixels, received);
-        Assert.Equal(VideoInputState.Receiving, receiver.Status.State);
+        Assert.Equal(VideoInputState.Running, receiver.Status.State);
     }
 
     [Fact]
-    public async Task InputProviderTakesUyvyThroughConversionAndRefusesFloatRgb()
+    public async Task InputProviderTakesUyvyAndRefusesArgb()
     {
         var uyvy = TransportTests.Video(VideoFormat.Uyvy(4, 2));
-        var floating = TransportTests.Video(VideoFormat.BgraFloat(4, 2));
+        var argb = TransportTests.Video(VideoFormat.Packed((uint)VideoFormatId.Argb8, 4, 2));
         Guid first = Guid.NewGuid(), second = Guid.NewGuid();
         await using var yuvSource = TransportTests.Publish(first, uyvy);
-        await using var floatSource = TransportTests.Publish(second, floating);
+        await using var argbSource = TransportTests.Publish(second, argb);
         var inputs = await new ZenvarexInputProvider().DiscoverAsync();
         Assert.True(inputs.Single(input => input.DeviceId.StartsWith($"{first:N}/")).IsCompatible);
         Assert.False(inputs.Single(input => input.DeviceId.StartsWith($"{second:N}/")).IsCompatible);
