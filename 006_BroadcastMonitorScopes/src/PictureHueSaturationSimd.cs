@@ -16,7 +16,7 @@ internal static class PictureHueSaturationSimd
         // scalar path.
         if (!Avx2.IsSupported || ExtendedRgbReader.Supports(frame.PixelFormat))
             return 0;
-        var yuv = frame.PixelFormat is VideoPixelFormat.Uyvy or VideoPixelFormat.V210;
+        var yuv = frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         // A V210 group holds 6 pixels, so the loop steps 6 at a time and stores those pixels one
         // by one.
         var batch = frame.PixelFormat == VideoPixelFormat.V210 ? 6 : 8;
@@ -33,7 +33,7 @@ internal static class PictureHueSaturationSimd
                     out r, out g, out b);
             else
                 PackedRgbSimd.Read(row, x, frame.PixelFormat,
-                    ref r, ref g, ref b);
+                    out r, out g, out b);
             // For YCbCr input, the reader's g and b lanes carry Cb and Cr, as Convert expects.
             Convert(r.GetLower(), g.GetLower(), b.GetLower(), yuv, scale, kr, kb,
                 out var redLow, out var greenLow, out var blueLow);

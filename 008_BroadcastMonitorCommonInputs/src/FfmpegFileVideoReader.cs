@@ -13,7 +13,7 @@ internal sealed class FfmpegFileVideoReader : IDisposable
 {
     private readonly Process process;
     private readonly Stream output;
-    private readonly int width, height, readBytes, rowBytes;
+    private readonly int width, height, readBytes, rowBytes, length;
     private readonly double framesPerSecond, pixelAspectRatio;
     private readonly VideoPixelFormat format;
     private readonly VideoAlphaMode alphaMode;
@@ -38,14 +38,16 @@ internal sealed class FfmpegFileVideoReader : IDisposable
         // other format is read straight into the frame.
         (string pixel, int bytesPerPixel) = format switch
         {
-            VideoPixelFormat.Bgra64 => ("bgra64le", 8),
-            VideoPixelFormat.Rgb48 => ("rgb48le", 6),
-            VideoPixelFormat.P010 => ("yuv422p10le", 4),
+            VideoPixelFormat.Bgra16 => ("bgra64le", 8),
+            VideoPixelFormat.Gbrp16 => ("gbrp16le", 6),
+            VideoPixelFormat.V210 => ("yuv422p10le", 4),
             _ => ("bgra", 4)
         };
         readBytes = checked(width * height * bytesPerPixel);
-        rowBytes = format == VideoPixelFormat.P010 ? (width + 5) / 6 * 16 : width * bytesPerPixel;
-        if (format == VideoPixelFormat.P010) planar = new byte[readBytes];
+        // Planar 16-bit RGB keeps three planes (G, B, R) of width × 2 bytes per row.
+        rowBytes = format switch { VideoPixelFormat.V210 => (width + 5) / 6 * 16, VideoPixelFormat.Gbrp16 => width * 2, _ => width * bytesPerPixel };
+        length = format == VideoPixelFormat.Gbrp16 ? readBytes : checked(rowBytes * height);
+        if (format == VideoPixelFormat.V210) planar = new byte[readBytes];
         var startInfo = new ProcessStartInfo(ffmpeg) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         List<string> arguments = ["-hide_banner", "-nostdin", "-v", "error", "-threads", threads.ToString(CultureInfo.InvariantCulture)];
         if (decoder is not null) arguments.AddRange(["-c:v", decoder]);
@@ -74,8 +76,7 @@ internal sealed class FfmpegFileVideoReader : IDisposable
     /// </summary>
     internal async Task<VideoFrame?> ReadAsync(long sequence, TimeSpan position)
     {
-        int length = checked(rowBytes * height);
-        var frame = pixelPool is not null && format == VideoPixelFormat.Rgb48
+        var frame = pixelPool is not null && format == VideoPixelFormat.Gbrp16
             ? VideoFrame.Rent(pixelPool, length, width, height, rowBytes, format, sequence, TimeSpan.FromSeconds(sequence / framesPerSecond), true,
                 colorSpace, transfer, pixelAspectRatio, null, framesPerSecond, position, alphaMode, codeRange)
             : VideoFrame.Rent(length, width, height, rowBytes, format, sequence, TimeSpan.FromSeconds(sequence / framesPerSecond), true,
@@ -86,7 +87,7 @@ internal sealed class FfmpegFileVideoReader : IDisposable
             int read = await Task.Run(() => output.ReadAtLeast(planar is not null ? planar.AsSpan() : frame.WritablePixels[..readBytes], readBytes, throwOnEndOfStream: false)).ConfigureAwait(false);
             if (read < readBytes) { frame.Dispose(); return null; }
             if (planar is not null) FileYuvPacking.Pack422(planar, frame);
-            else if (format == VideoPixelFormat.Bgra64) ImageInputSource.NormalizeUnsigned16(frame.WritablePixels[..readBytes], normalizationWorkers);
+            else if (format == VideoPixelFormat.Bgra16) ImageInputSource.NormalizeUnsigned16(frame.WritablePixels[..readBytes], normalizationWorkers);
             return frame;
         }
         catch { frame.Dispose(); throw; }

@@ -45,7 +45,7 @@ internal sealed class FfmpegReceiveInputSource(VideoInputDescriptor descriptor, 
             string executable = FfmpegRuntime.FindExecutable(ffmpeg)
                 ?? throw new InvalidOperationException("FFmpeg is required to receive this stream. Choose an FFmpeg installation in FFmpeg setup.");
             stop = new CancellationTokenSource();
-            SetStatus(VideoInputState.Connecting, "Starting FFmpeg receiver…");
+            SetStatus(VideoInputState.Starting, "Starting FFmpeg receiver…");
             worker = Task.Run(() => ReceiveLoop(executable, stop.Token), CancellationToken.None);
         }
         finally { lifecycle.Release(); }
@@ -74,7 +74,7 @@ internal sealed class FfmpegReceiveInputSource(VideoInputDescriptor descriptor, 
                 using var process = Process.Start(start) ?? throw new IOException("FFmpeg did not start.");
                 using var kill = token.Register(() => { try { process.Kill(true); } catch (InvalidOperationException) { } });
                 var errors = FfmpegFileAudioReader.DrainDiagnosticsAsync(process.StandardError, line => diagnostics = line, token);
-                SetStatus(VideoInputState.Connecting, "Waiting for the stream…");
+                SetStatus(VideoInputState.Starting, "Waiting for the stream…");
                 Stream output = process.StandardOutput.BaseStream;
                 byte[] header = new byte[6];
                 // Each picture is a BMP whose file size is stored after its two-byte signature.
@@ -91,17 +91,17 @@ internal sealed class FfmpegReceiveInputSource(VideoInputDescriptor descriptor, 
                     using Mat bgra = new();
                     OpenCvInputSource.ConvertToBgra(decoded, bgra);
                     var frame = OpenCvInputSource.CopyFrame(bgra, ++sequence, Stopwatch.GetElapsedTime(started), 1, 0);
-                    SetStatus(VideoInputState.Receiving, $"Receiving video · {frame.Width} × {frame.Height}");
+                    SetStatus(VideoInputState.Running, $"Receiving video · {frame.Width} × {frame.Height}");
                     if (FrameArrived is { } arrived) arrived(frame); else frame.Dispose();
                 }
                 await process.WaitForExitAsync(token).ConfigureAwait(false);
                 await errors.ConfigureAwait(false);
-                SetStatus(VideoInputState.Degraded, "The stream ended. " + diagnostics + " Waiting for it to resume…");
+                SetStatus(VideoInputState.Connected, "The stream ended. " + diagnostics + " Waiting for it to resume…");
             }
             catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
             catch (Exception error) when (error is IOException or InvalidDataException or InvalidOperationException or System.ComponentModel.Win32Exception)
             {
-                SetStatus(VideoInputState.Degraded, error.Message + " " + diagnostics + " Retrying…");
+                SetStatus(VideoInputState.Connected, error.Message + " " + diagnostics + " Retrying…");
             }
             try { await Task.Delay(1000, token).ConfigureAwait(false); }
             catch (OperationCanceledException) { return; }

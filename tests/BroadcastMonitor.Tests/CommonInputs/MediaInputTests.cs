@@ -109,11 +109,11 @@ public sealed class MediaInputTests : IDisposable
     }
 
     [Fact]
-    public async Task MissingFileFailsTheSource()
+    public async Task MissingFileFaultsTheSource()
     {
         await using var source = await OpenAsync(new MediaInputProvider(), Path.Combine(folder, "gone.mp4"));
         var failed = Completion<string>();
-        source.StatusChanged += status => { if (status.State == VideoInputState.Failed) failed.TrySetResult(status.Message); };
+        source.StatusChanged += status => { if (status.State == VideoInputState.Faulted) failed.TrySetResult(status.Message); };
 
         await source.StartAsync();
 

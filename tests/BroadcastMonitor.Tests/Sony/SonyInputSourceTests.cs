@@ -99,12 +99,12 @@ public class SonyInputSourceTests
     }
 
     [Fact]
-    public async Task RefusedConnectionFailsTheSource()
+    public async Task RefusedConnectionFaultsTheSource()
     {
         var camera = new FakeCamera { OpenFailure = new SonyConnectionRejectedException("Authentication failed.") };
         await using var source = await OpenAsync(camera);
         var failed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        source.StatusChanged += status => { if (status.State == VideoInputState.Failed) failed.TrySetResult(status.Message); };
+        source.StatusChanged += status => { if (status.State == VideoInputState.Faulted) failed.TrySetResult(status.Message); };
 
         await source.StartAsync();
 
