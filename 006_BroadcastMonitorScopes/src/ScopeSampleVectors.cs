@@ -60,13 +60,13 @@ internal readonly record struct ScopeSampleVectors(
         // Native YUV formats skip this early path so their decoded Y, Cb and Cr are used directly
         // further down rather than being recomputed from RGB.
         if (kind == 1 &&
-            format is not (VideoPixelFormat.Nv12 or VideoPixelFormat.Uyvy422))
+            format is not (VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210))
         {
             if (ExtendedRgbReader.SupportsInterleaved(format))
                 ReadExtendedYCrCb(row, x, format, out y, out cr, out cb);
             else
             {
-                PackedRgbSimd.Read(row, x, format, ref r, ref g, ref b);
+                PackedRgbSimd.Read(row, x, format, out r, out g, out b);
                 ScopeCalculations.Chroma(r, g, b, scale, out y, out cr, out cb);
             }
             // Colour-difference values from Chroma are on a fixed 32768 scale here regardless of
@@ -76,32 +76,32 @@ internal readonly record struct ScopeSampleVectors(
         }
         if (kind == 2 && ExtendedRgbReader.SupportsInterleaved(format))
         {
-            if (format is VideoPixelFormat.Bgra64)
-                PackedRgbSimd.ReadBgra16Nominal(row, x, ref r, ref g, ref b);
+            if (format is VideoPixelFormat.Bgra16)
+                PackedRgbSimd.ReadBgra16Nominal(row, x, out r, out g, out b);
             else
-                PackedRgbSimd.ReadFloatNominal(row, x, ref r, ref g, ref b);
+                PackedRgbSimd.ReadFloatNominal(row, x, out r, out g, out b);
             return new(r, g, b, default, default, default, scale);
         }
         if (ExtendedRgbReader.SupportsInterleaved(format))
         {
-            if (format is VideoPixelFormat.FloatRgba)
-                PackedRgbSimd.ReadFloatCodes(row, x, ref r, ref g, ref b);
+            if (format is VideoPixelFormat.BgraFloat)
+                PackedRgbSimd.ReadFloatCodes(row, x, out r, out g, out b);
             else
-                PackedRgbSimd.ReadBgra16Codes(row, x, ref r, ref g, ref b);
+                PackedRgbSimd.ReadBgra16Codes(row, x, out r, out g, out b);
             if (kind == 3) return ColorizedExtendedLuma(r, g, b, brightness);
         }
-        else if (format is VideoPixelFormat.Nv12 or VideoPixelFormat.Uyvy422)
+        else if (format is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210)
         {
             NativeYuvSimd.Read(row, x, format, out y, out cb, out cr);
             // RGB is only needed for kinds beyond the YCrCb parade; luma and parade kinds 0 and 1
             // use the native planes as read.
             if (kind > 1) transform.ConvertYuvBatch(y, cb, cr, out r, out g, out b, false);
         }
-        else PackedRgbSimd.Read(row, x, format, ref r, ref g, ref b);
+        else PackedRgbSimd.Read(row, x, format, out r, out g, out b);
         int hsvScale = scale;
         if (!ExtendedRgbReader.SupportsInterleaved(format) &&
-            format != VideoPixelFormat.Nv12 &&
-            format != VideoPixelFormat.Uyvy422 &&
+            format != VideoPixelFormat.Uyvy8 &&
+            format != VideoPixelFormat.V210 &&
             kind is 0 or 3)
         {
             // Rec. 709 luma weights scaled so they sum to 65536; dividing by 2*scale with scale
@@ -199,9 +199,9 @@ internal readonly record struct ScopeSampleVectors(
         out Vector256<int> y, out Vector256<int> cr, out Vector256<int> cb)
     {
         Vector256<int> r = default, g = default, b = default;
-        if (format is VideoPixelFormat.FloatRgba)
-            PackedRgbSimd.ReadFloatCodes(row, x, ref r, ref g, ref b);
-        else PackedRgbSimd.ReadBgra16Codes(row, x, ref r, ref g, ref b);
+        if (format is VideoPixelFormat.BgraFloat)
+            PackedRgbSimd.ReadFloatCodes(row, x, out r, out g, out b);
+        else PackedRgbSimd.ReadBgra16Codes(row, x, out r, out g, out b);
         ScopeCalculations.Chroma(r, g, b, 32768,
             out y, out cr, out cb);
     }

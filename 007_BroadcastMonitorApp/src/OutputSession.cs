@@ -31,7 +31,7 @@ sealed class OutputSession
     internal bool ReusesSourceImages => Volatile.Read(ref reuseSourceImages) != 0;
     private void RecordError(string message)
     {
-        DiagnosticLog.Write("Output", message, severity: "Error");
+        DiagnosticLog.Write("Output", message, level: "Error");
         lock (errorSync) Error = Error == null ? message : Error + "\n" + message;
     }
     internal bool SharesOutputRasters => source.SharesOutputRasters;
@@ -58,12 +58,12 @@ sealed class OutputSession
         (Volatile.Read(ref activeOutput) as IVideoOutputSubscriptions)?.ActiveVideoSubscriptions ?? 0;
     internal string VideoSourceState => source.VideoRoute?.Status.State switch
     {
-        VideoInputState.Connecting => "connecting",
-        VideoInputState.Live => "live",
+        VideoInputState.Starting => "connecting",
+        VideoInputState.Running => "live",
         VideoInputState.Buffering => "buffering",
         VideoInputState.NoSignal => "no-signal",
         VideoInputState.Faulted => "faulted",
-        VideoInputState.Offline => "offline",
+        VideoInputState.Stopped => "offline",
         _ => "composite"
     };
     internal long SentFrames => Interlocked.Read(ref sentFrames);

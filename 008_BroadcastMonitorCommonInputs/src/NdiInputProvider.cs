@@ -171,7 +171,7 @@ internal sealed class NdiInputSource(
             // An exception during a requested stop is not reported as an error, so stopping stays
             // quiet.
             if (!cancellationToken.IsCancellationRequested)
-                SetStatus(VideoInputState.Error, ex.Message);
+                SetStatus(VideoInputState.Faulted, ex.Message);
         }
         finally
         {
@@ -254,7 +254,7 @@ internal sealed class NdiInputSource(
         // Converts picture aspect to pixel aspect. For example, 16:9 at 1920x1080 gives 1.777… *
         // 1080 / 1920 = 1.0. A missing, non-finite or non-positive value falls back to square
         // pixels.
-        var pixelAspectRatio = source.PictureAspectRatio is double aspect && double.IsFinite(aspect) &&
+        var pixelAspectRatio = source.PictureAspectRatio is float aspect && double.IsFinite(aspect) &&
                                aspect > 0
             ? aspect * source.Height / source.Width
             : 1d;
@@ -262,7 +262,7 @@ internal sealed class NdiInputSource(
         // The destination is tightly packed at rowBytes per row, whatever LineStride the source
         // used, so padding is dropped in the copy.
         var frame = VideoFrame.Rent(outputBytes, source.Width, source.Height, rowBytes,
-            VideoPixelFormat.Bgra32, sequence, timestamp, isPresentationTimestamp: true,
+            VideoPixelFormat.Bgra8, sequence, timestamp, hasSignal: true,
             colorSpace: VideoColorSpace.Unknown, transferFunction: VideoTransferFunction.Unknown,
             pixelAspectRatio, ancillary,
             source.FrameRateDenominator > 0 ? (double)source.FrameRateNumerator / source.FrameRateDenominator : 0,
@@ -300,14 +300,14 @@ internal sealed class NdiInputSource(
                 ? (byte)0
                 : (byte)Math.Min(rate - 1, raw.Ticks % 10_000_000L * rate / 10_000_000L);
             timecodes.Add(new VideoTimecode(
-                VideoTimecodeSource.NdiUtc,
+                VideoTimecodeSource.Ndi,
                 (byte)raw.Hours,
                 (byte)raw.Minutes,
                 (byte)raw.Seconds,
                 frame,
-                rawFrames: rate == 0 ? null : rate,
-                referenceTicks: source.Timecode,
-                referenceTicksPerSecond: TimeSpan.TicksPerSecond));
+                NominalFrameRate: rate == 0 ? null : rate,
+                RawValue: source.Timecode,
+                RawTimeScale: TimeSpan.TicksPerSecond));
         }
 
         List<VideoAncillaryPacket> packets = [];
@@ -323,7 +323,7 @@ internal sealed class NdiInputSource(
                     did: null,
                     sdid: null,
                     lineNumber: null,
-                    horizontalOffset: null,
+                    dataStreamIndex: null,
                     VideoAncillaryDataSpace.Unknown));
         }
 

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;using System.Runtime.InteropServices;using System.Threading.Channels;
 namespace BroadcastMonitor.Atem;
-// Inside the namespace, so the alias is found before the namespace BroadcastMonitor.Core.
 using Core=BroadcastMonitor.Core.Switching;
 /// <summary>
 /// All SDK calls and state reads run on one background worker thread; callers only queue commands
