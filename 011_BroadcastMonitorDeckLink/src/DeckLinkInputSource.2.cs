@@ -33,7 +33,7 @@ internal sealed partial class DeckLinkInputSource
                 // and may publish its own no-signal frame.
                 Volatile.Write(ref noSignalSince, 0);
                 Volatile.Write(ref noSignalFramePublished, 0);
-                if (Status.State == VideoInputState.NoSignal) SetStatus(VideoInputState.Active, $"Signal restored on {Descriptor.DisplayName}");
+                if (Status.State == VideoInputState.NoSignal) SetStatus(VideoInputState.Running, $"Signal restored on {Descriptor.DisplayName}");
             }
             if (CopyFrame(videoFrame, hasSignal) is not { } frame) return;
             var listeners = FrameArrived;
@@ -42,7 +42,7 @@ internal sealed partial class DeckLinkInputSource
         }
         catch (Exception ex)
         {
-            SetStatus(VideoInputState.Error, $"Frame capture failed: {ex.Message} (HRESULT 0x{ex.HResult:X8})");
+            SetStatus(VideoInputState.Faulted, $"Frame capture failed: {ex.Message} (HRESULT 0x{ex.HResult:X8})");
         }
         finally
         {
