@@ -41,7 +41,7 @@ public class DeckLinkTests
         {
             Assert.NotNull(picture);
             Assert.Equal((12, 2, VideoPixelFormat.V210, true), (picture.Width, picture.Height, picture.PixelFormat, picture.HasSignal));
-            Assert.Equal(new FakeFrame().Pixels, picture.Pixels[..64].ToArray());
+            Assert.Equal(Enumerable.Range(0, 64).Select(i => (byte)(i * 3)), picture.Pixels[..64].ToArray());
             Assert.Equal((VideoColorSpace.Rec709, 59.94, TimeSpan.FromSeconds(2)), (picture.ColorSpace, Math.Round(picture.FramesPerSecond, 2), picture.SynchronizationTimestamp));
             var ancillary = picture.AncillaryData!;
             var timecode = Assert.Single(ancillary.Timecodes);
