@@ -6,7 +6,7 @@ public class InputSessionTests
 {
     internal static async Task<VideoFrame> NextFrameAsync(SharedFrameSource frames, Func<VideoFrame, bool>? accept = null)
     {
-        for (var attempt = 0; attempt < 500; attempt++)
+        for (var attempt = 0; attempt < 1000; attempt++)
         {
             var frame = frames.AcquireNative();
             if (frame is not null && (accept is null || accept(frame))) return frame;

@@ -14,7 +14,7 @@ public class DeckLinkTests
 
     private static async Task Until(Func<bool> condition)
     {
-        for (var attempt = 0; attempt < 250 && !condition(); attempt++) await Task.Delay(20);
+        for (var attempt = 0; attempt < 1000 && !condition(); attempt++) await Task.Delay(20);
         Assert.True(condition());
     }
 

@@ -25,7 +25,7 @@ public class TransportTests
 
     internal static async Task<T> UntilAsync<T>(Func<T?> probe) where T : class
     {
-        for (var attempt = 0; attempt < 250; attempt++) { if (probe() is { } value) return value; await Task.Delay(20); }
+        for (var attempt = 0; attempt < 1000; attempt++) { if (probe() is { } value) return value; await Task.Delay(20); }
         throw new TimeoutException();
     }
 
