@@ -221,7 +221,7 @@ internal sealed class ChannelInspectionMode : IWaveformMode
 			VideoChannelView.Blue => RgbChannels.Blue,
 			_ => RgbChannels.None
 		};
-		components = [RgbChannels.Red, RgbChannels.Green, RgbChannels.Blue]
+		components = new[] { RgbChannels.Red, RgbChannels.Green, RgbChannels.Blue }
 			.Where(component => this.channels.HasFlag(component)).ToArray();
 		TraceColors = components.Length == 0 ? [.. Enumerable.Repeat(
 			ScopeTraceColor.PureWhite, LaneCount)] : [.. components.Select(component => monochrome ? ScopeTraceColor.PureWhite :

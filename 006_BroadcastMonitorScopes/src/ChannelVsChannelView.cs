@@ -656,7 +656,7 @@ namespace BroadcastMonitor.Scopes
             // The overlays go on last so that trace widening and persistence never smear the grid
             // or the hue backdrop.
             ApplyWhiteTrace(pixels, size, size);
-            if (!WhiteTrace) traceWidth.Expand(pixels, size, size, color: true);
+            if (!WhiteTrace) traceWidth.Expand(pixels, size, size);
             persistence.Apply(pixels, size, size, frame, PersistenceEpoch);
             ApplyHueBackground(pixels, size, xc, yc, lx, ly);
             DrawReferences(pixels, size, xc, yc, lx, ly);
@@ -851,7 +851,7 @@ namespace BroadcastMonitor.Scopes
                             : xc is PlotChannel.Cr or PlotChannel.Cb ? p.X + .5 : p.X, lx)), 1 - ToPlot(yc, yc == PlotChannel.H ? p.Y / 360
                             : yc is PlotChannel.Cr or PlotChannel.Cb ? p.Y + .5 : p.Y, ly)),
                         p => new Point(ToAxisUnit(xc, FromPlot(xc, p.X, lx)), ToAxisUnit(yc, FromPlot(yc, 1 - p.Y, ly))),
-                        gridlines: true, origin: true)
+                        true, true)
                     };
             }
         }

@@ -155,7 +155,7 @@ internal sealed class ChromaticityScopeView : RealtimeScopeView, IScopeControls
         // When the GPU path is available, the background and references are drawn first and the
         // trace is composited later by the analysis pipeline; CPU persistence is reset so it does
         // not carry stale state if the CPU path resumes.
-        if (GpuDensityAvailable && GpuTraceProcessor.SupportsDensity(frame) && GpuTraceProcessor.SupportsDensityTarget(size, size))
+        if (GpuDensityAvailable && GpuTraceProcessor.SupportsDensity(frame) && GpuTraceProcessor.SupportsDensityTarget(size, size, false))
         {
             if (colorBackground) CompositeColorBackground(size, zoom, panX, panY);
             DrawReferences(size, gamut, zoom, panX, panY);
@@ -514,7 +514,7 @@ internal sealed class ChromaticityScopeView : RealtimeScopeView, IScopeControls
 
     IEnumerable<ScopeControl> IScopeControls.GetControls() =>
     [
-        ScopeControl.Choice("gamut", "Gamut", gamutSelector, option => option.Value.ToString(), option => option.Name),
+        ScopeControl.Choice<ChromaticityGamutOption>("gamut", "Gamut", gamutSelector, option => option.Value.ToString(), option => option.Name),
         ScopeControl.Toggle("color-trace", "Color trace", toggles["colorTrace"]),
         ScopeControl.Toggle("color-background", "Color background", toggles["colorBackground"]),
         ScopeControl.Toggle("grid", "xy grid", toggles["grid"]),
@@ -543,8 +543,8 @@ internal sealed class ChromaticityScopeView : RealtimeScopeView, IScopeControls
         [new ReferencePlane("chromaticity", "CIE xy", "x", "y", 0, .8, 0, .9,
             p => new(.08 + ((p.X / .8 - .5 - horizontalPan) * magnification.Value + .5) * .84,
                 .95 - ((p.Y / .9 - .5 - verticalPan) * magnification.Value + .5) * .9),
-            p => new((((p.X - .08) / .84 - .5) / magnification.Value * .8 + (.5 + horizontalPan) * .8,
-                (((.95 - p.Y) / .9 - .5) / magnification.Value * .9 + (.5 + verticalPan) * .9))))];
+            p => new(((p.X - .08) / .84 - .5) / magnification.Value * .8 + (.5 + horizontalPan) * .8,
+                (((.95 - p.Y) / .9 - .5) / magnification.Value * .9 + (.5 + verticalPan) * .9)))];
 
     protected override bool SupportsColorInspection => true;
     protected override bool SupportsRegionInspection => true;

@@ -10,7 +10,7 @@ using BroadcastMonitor.Core;
 internal static class ExtendedInspectionRgbReader
 {
     internal static void Read(VideoFrame frame, ReadOnlySpan<byte> row,
-        double[] red, double[] green, double[] blue, bool simd, bool useSignalRange)
+        double[] red, double[] green, double[] blue, bool simd, bool useSignalRange = false)
     {
         // Limited remap applies only when the caller asks for signal range and the frame declares
         // limited range.

@@ -201,7 +201,7 @@ internal sealed class GpuAudioHistoryProcessor : IDisposable
             context.PSSetConstantBuffer(0, constants);
             // Six vertices draw two triangles per segment between adjacent columns, one instance
             // per segment per trace.
-            context.DrawInstanced(6, (uint)((columns - 1) * (channelCount + 3)));
+            context.DrawInstanced(6, (uint)((columns - 1) * (channelCount + 3)), 0, 0);
         }
         finally
         {
@@ -213,7 +213,7 @@ internal sealed class GpuAudioHistoryProcessor : IDisposable
             context.VSSetConstantBuffer(1, null!);
             context.PSSetConstantBuffer(0, null!);
             context.OMSetBlendState(null);
-            context.OMSetRenderTargets(null!);
+            context.UnsetRenderTargets();
             context.RSSetState(null);
         }
     }

@@ -215,13 +215,13 @@ internal sealed class GpuBitmapPresenter : PhysicalDrawingSurface
             // The overlay is uploaded as 4 bytes per pixel, so the row pitch is width * 4. For
             // example, a 1920-wide overlay has a 7680-byte pitch, which matches the B8G8R8A8
             // source texture.
-            context.UpdateSubresource<byte>(overlay.Pixels.Span, sourceTexture!, 0, settings.Width * 4);
+            context.UpdateSubresource<byte>(overlay.Pixels.Span, sourceTexture!, 0, (uint)(settings.Width * 4));
             // Inspection output replaces every other mode. Clearing these flags stops OnDraw from
             // choosing a different shader or input.
             pictureActive = comparisonActive = comparisonPictureActive = traceActive = densityActive = false;
             pictureProcessor?.ReleaseOutput();
             comparisonPictureProcessor?.ReleaseOutput();
-            inspectionColors = overlay.InspectionColors;
+            inspectionColors = overlay.InspectionColors ?? default;
             sourceDisplayAspectRatio = overlay.DisplayAspectRatio;
             SetAlphaMode(ScopeAlphaMode.Opaque);
             inspectionActive = hasFrame = needsDraw = true;
@@ -420,7 +420,7 @@ internal sealed class GpuBitmapPresenter : PhysicalDrawingSurface
         // Side-by-side layout can come with a plain scope frame. A grade split cannot, so it is
         // always reset here.
         gradeSideBySide = frame.PictureSideBySide;
-        inspectionColors = frame.InspectionColors;
+        inspectionColors = frame.InspectionColors ?? default;
         pictureActive = inspectionActive = comparisonPictureActive = false;
         comparisonPictureProcessor?.ReleaseOutput();
         graphsActive = traceActive = densityActive = comparisonActive = false;
@@ -439,7 +439,7 @@ internal sealed class GpuBitmapPresenter : PhysicalDrawingSurface
         {
             // The pixels are uploaded even when a trace is drawn, because sourceView is passed to
             // the trace processors as an overlay input when there is no comparison trace.
-            context.UpdateSubresource<byte>(frame.Pixels.Span, sourceTexture!, 0, frame.Width * 4);
+            context.UpdateSubresource<byte>(frame.Pixels.Span, sourceTexture!, 0, (uint)(frame.Width * 4));
             queueProbe?.Upload((long)frame.RowBytes * frame.Height);
             graphCompositor?.ResetHistory();
         }

@@ -77,8 +77,8 @@ internal sealed class GpuLutProcessor : IDisposable
 
     private void Initialize()
     {
-        uploads = new GpuTexturePool(device!, createRenderTarget: false, createUnorderedAccess: false);
-        outputs = new GpuTexturePool(device!, createRenderTarget: true, createUnorderedAccess: true);
+        uploads = new GpuTexturePool(device!, false, false);
+        outputs = new GpuTexturePool(device!, true, true);
         // The base shader is compiled eagerly from the output folder, while the 12- and 16-bit
         // variants are compiled on first use in Dispatch.
         shader = device!.CreateComputeShader(ScopeShaderPreparation.Get(Path.Combine(AppContext.BaseDirectory, "Shaders", "LutProcess.hlsl"), "CSMain", "cs_5_0").Span);

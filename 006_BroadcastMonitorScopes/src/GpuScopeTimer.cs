@@ -52,7 +52,7 @@ sealed class GpuScopeTimer : IDisposable
     /// Starts one GPU interval; rejects a second frame while queries are pending.
     /// </summary>
     public bool Begin(
-        ScopeRenderTiming sample,
+        ScopeRenderTiming sample = default,
         OperationPerformanceCollector.Sample observation = default,
         OperationPerformanceCollector.Sample cpuObservation = default)
     {
@@ -74,7 +74,7 @@ sealed class GpuScopeTimer : IDisposable
     /// <summary>
     /// Closes timestamps after the frame's draw submission.
     /// </summary>
-    public void End(double cpuSeconds)
+    public void End(double cpuSeconds = 0)
     {
         context.End(end);
         context.End(disjoint);

@@ -76,7 +76,7 @@ internal sealed class GpuTemporalHistoryProcessor : IDisposable
         // re-uploaded. A null background uploads a zeroed square once so the texture is defined.
         if (!ReferenceEquals(uploadedBackground, settings.Background))
         {
-            context.UpdateSubresource(settings.Background ?? new byte[size * size * 4], background!, 0, size * 4);
+            context.UpdateSubresource(settings.Background ?? new byte[size * size * 4], background!, 0, (uint)(size * 4));
             uploadedBackground = settings.Background;
         }
         // Layers whose slice has left the window are freed before new ones are added. Slices are
@@ -145,7 +145,7 @@ internal sealed class GpuTemporalHistoryProcessor : IDisposable
                 context.VSSetShaderResource(2, layer.View);
                 // Histogram bars use 18 vertices per instance and point samples use 6, one
                 // instance per stored sample.
-                context.DrawInstanced(settings.Histogram ? 18u : 6u, (uint)layer.Count);
+                context.DrawInstanced(settings.Histogram ? 18u : 6u, (uint)layer.Count, 0, 0);
             }
             context.VSSetShaderResource(2, null);
             context.OMSetBlendState(null);

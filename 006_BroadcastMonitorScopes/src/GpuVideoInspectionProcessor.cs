@@ -110,8 +110,8 @@ internal sealed class GpuVideoInspectionProcessor:IDisposable
     public GpuVideoInspectionProcessor(ID3D11Device device,ID3D11DeviceContext context)
     {
         this.device=device;this.context=context;
-        uploads=new(device,dynamic:false);
-        outputs=new(device,shared:true);
+        uploads=new(device,false);
+        outputs=new(device,true);
         // Any failure disposes whatever was already created before rethrowing, so a half-built
         // instance leaves no GPU objects behind.
         try

@@ -59,7 +59,7 @@ internal static class HsvHue
     }
 
     public static double FromSignal(double luma, double cb, double cr,
-        VideoColorSpace colorSpace = VideoColorSpace.Bt709)
+        VideoColorSpace colorSpace = VideoColorSpace.Rec709)
     {
         (double lumaRed, double lumaBlue, double red, double blue) = VectorscopeReference.Matrix(colorSpace);
         // Recovers red and blue from colour differences, then green from the luma equation.

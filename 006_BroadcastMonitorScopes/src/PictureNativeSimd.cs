@@ -33,7 +33,7 @@ internal static class PictureNativeSimd
         VideoChannelView channel, int targetLower, int targetUpper)
     {
         int scale = Math.Max(1, frame.SampleScale);
-        bool yuv = frame.PixelFormat is VideoPixelFormat.Y216 or VideoPixelFormat.I420_10;
+        bool yuv = frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         var (black, range, _, _) = VideoInspectionAnalysis.Range(scale, yuv, frame.CodeRange);
         var colors = new uint[scale + 1];
         for (int luma = 0; luma <= scale; luma++)
