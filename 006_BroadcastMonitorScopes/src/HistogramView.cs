@@ -165,7 +165,7 @@ internal sealed class HistogramView : RealtimeScopeView, IChannelInspection, ISc
                 channelInspection.Range, channelInspection.Channels, channelInspection.Luminance);
     }
 
-    public override IReadOnlyDictionary<string, string> CaptureSettings() => CaptureGraphNavigation(new()
+    public override IReadOnlyDictionary<string, string> CaptureSettings() => CaptureGraphNavigation(new Dictionary<string, string>()
     {
         ["mode"] = mode.Id,
         ["layout"] = layout.ToString(),

@@ -136,7 +136,7 @@ public static class LutFrameProcessor
 							source, input, x, source.PixelFormat,
 							out var red, out var green, out var blue);
 						var result10 = Vector3.Clamp(
-							lut.Sample(new((float)red, (float)green, (float)blue) / transform.Scale),
+							lut.Sample(new Vector3((float)red, (float)green, (float)blue) / transform.Scale),
 							Vector3.Zero, Vector3.One) * scale;
 						// Rounds half up to integer code values; the clamp above keeps them within
 						// 0..scale so the shifts do not spill into neighbouring fields.

@@ -16,11 +16,10 @@ internal static class ProfiledMobileSam {
         // Keep the image encoder on TensorRT RTX and run the prompt decoder on the CPU.
         using var encoder = InferenceDevices.Options(
             device with { Backend = "TensorRT RTX" },
-            requireSelectedExecutionProvider: false,
             modelPath: Path.Combine(directory, "mobile_sam_image_encoder.onnx"));
         // Neither options object requires its execution provider, so a missing provider does not
         // stop the load; both are disposed when loading finishes.
-        using var decoder = InferenceDevices.Options(InferenceDevice.Cpu, requireSelectedExecutionProvider: false);
+        using var decoder = InferenceDevices.Options(InferenceDevice.Cpu);
         return await MobileSamSegmenter.LoadWithSessionOptionsAsync(
             directory,
             encoder,

@@ -242,7 +242,7 @@ internal abstract class RealtimeScopeView : Grid, IScopeColorInspection, IScopeC
             {
                 if (IncludesSample(x, y)
                     && YuvComplianceBatch.Violates(
-                        VideoInspectionAnalysis.Read(frame, row, x, allowMonochrome: false)))
+                        VideoInspectionAnalysis.Read(frame, row, x)))
                 {
                     MarkSample(x, y);
                 }

@@ -182,7 +182,7 @@ public sealed class ScopeOutputCapture : IDisposable
                     var width = (int)desc.Width;
                     var height = (int)desc.Height;
                     frame = ScopeFrame.Rent(width, height, (double)width / height, submittedRevision,
-                        TimeSpan.Zero, true, VideoColorSpace.Rec709, transfer: VideoTransferFunction.Srgb);
+                        TimeSpan.Zero, true, VideoColorSpace.Rec709, transferFunction: VideoTransferFunction.Srgb);
                     frame.SetAlphaMode(submittedAlphaMode);
                     // Rows are copied one at a time when the driver pads RowPitch; for example a
                     // 1918-wide texture may report a pitch of 7680 instead of 7672 bytes.
@@ -254,7 +254,7 @@ public sealed class ScopeOutputCapture : IDisposable
     {
         var frame = ScopeFrame.Rent(bitmap.PixelWidth, bitmap.PixelHeight,
             (double)bitmap.PixelWidth / bitmap.PixelHeight, 0, TimeSpan.Zero, true,
-            VideoColorSpace.Rec709, transfer: VideoTransferFunction.Srgb);
+            VideoColorSpace.Rec709, transferFunction: VideoTransferFunction.Srgb);
         // If pixel copy fails the rented frame is returned before rethrowing, so it is never
         // leaked.
         try { bitmap.CopyPixels(frame.WritableBuffer, frame.RowBytes, 0); return frame; }
@@ -296,7 +296,7 @@ public sealed class ScopeOutputCapture : IDisposable
             var drawing = new DrawingVisual();
             using (var dc = drawing.RenderOpen())
             {
-                realtime.DrawReferenceOverlay(dc, target, persistentOnly: false);
+                realtime.DrawReferenceOverlay(dc, target);
                 if (realtime is VideoPreviewView output && output.OutputCaptionOverlay?.Visibility == Visibility.Visible &&
                     output.OutputCaptionOverlay.ActualWidth > 0 && output.OutputCaptionOverlay.ActualHeight > 0)
                 {

@@ -18,7 +18,7 @@ internal static class ScopeText
     /// <summary>Height scales with font size; width follows the measured string.</summary>
     public static int Height(int scale) => (int)Math.Ceiling(FontSize * Math.Max(1, scale));
 
-    public static (int Width, int Height) Measure(string text, int scale)
+    public static (int Width, int Height) Measure(string text, int scale = 1)
     {
         var mask = GetMask(text, Math.Max(1, scale));
         return (mask.Width, mask.Height);
@@ -26,7 +26,7 @@ internal static class ScopeText
 
     /// <summary>Draws anti-aliased text through the scope compositor's blend.</summary>
     public static void Draw(byte[] pixels, int width, int height, int x, int y,
-                            string text, int scale, bool transparent = false, int intensity = 100)
+                            string text, int scale = 1, bool transparent = false, int intensity = 100)
     {
         if (string.IsNullOrEmpty(text)) return;
         scale = Math.Max(1, scale);

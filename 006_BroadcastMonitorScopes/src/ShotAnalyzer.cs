@@ -44,7 +44,7 @@ internal sealed class ShotAnalyzer : IDisposable
         Func<VideoFrame, Regions>? readLiveSubject = null,
         Func<VideoFrame, bool, ShotPoseReading>? readPose = null) =>
         (this.readSubject, this.readLiveSubject, this.readPose) =
-            (readSubject ?? (frame => PicturePausedSapiens.TryReadNativeCached(frame)),
+            (readSubject ?? (frame => PicturePausedSapiens.TryReadNativeCached(frame, CancellationToken.None)!),
              readLiveSubject ?? PicturePausedSapiens.TryReadLive,
              readPose ?? ShotPoseInference.TryRead);
 
