@@ -250,6 +250,14 @@ public sealed class AncillarySnapshotView : Grid, IScopeView, IScopeControls
         RefreshHistory();
     }
 
+    /// <summary>
+    /// The Caption Data scope is this view with its packet filter starting on captions.
+    /// </summary>
+    public AncillarySnapshotView(bool captions) : this()
+    {
+        if (captions) filter.SelectedItem = VideoAncillaryPacketKind.Caption;
+    }
+
     private static Snapshot Capture(VideoMetadataSample sample, Snapshot? previous)
     {
         var gate = OperationPerformanceCollector.Shared.IsEnabled

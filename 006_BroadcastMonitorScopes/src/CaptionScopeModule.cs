@@ -19,7 +19,7 @@ public sealed class CaptionScopeModule : IScopeModule
         {
             throw new InvalidOperationException("Caption Data requires Professional edition.");
         }
-        return new AncillaryScopeView(true);
+        return new AncillarySnapshotView(true);
     }
 
     public override string ToString() => DisplayName;

@@ -340,6 +340,73 @@ internal sealed class VideoInspectionKernel
     }
 
     /// <summary>
+    /// Fills the row's Light (luminance) or Outside (target-gamut flag) for the first width pixels.
+    /// Light is display nits, or scene light when the HLG plot lookup applies the display gamma
+    /// itself. Pixels outside either mask get neither.
+    /// </summary>
+    internal unsafe void Analyze(VideoInspectionRow row, int width, bool light, double rgbTolerance,
+        VideoSampleMask? frameMask, Func<int, int, bool>? scopeMask, int y, bool sceneLight)
+    {
+        int x = 0;
+        if (light && simd && frameMask is null && scopeMask is null)
+        {
+            fixed (double* lookup = table)
+                for (; x <= width - 4; x += 4)
+                {
+                    var luminance = System.Runtime.Intrinsics.Vector256.Create(kr) * Linear(System.Runtime.Intrinsics.Vector256.LoadUnsafe(ref row.Red[0], (nuint)x), lookup)
+                        + System.Runtime.Intrinsics.Vector256.Create(1 - kr - kb) * Linear(System.Runtime.Intrinsics.Vector256.LoadUnsafe(ref row.Green[0], (nuint)x), lookup)
+                        + System.Runtime.Intrinsics.Vector256.Create(kb) * Linear(System.Runtime.Intrinsics.Vector256.LoadUnsafe(ref row.Blue[0], (nuint)x), lookup);
+                    System.Runtime.Intrinsics.Vector256.StoreUnsafe(luminance, ref row.Light[0], (nuint)x);
+                    for (int lane = x; lane < x + 4; lane++) row.Light[lane] = Display(row.Light[lane], sceneLight);
+                }
+        }
+        for (; x < width; x++)
+        {
+            if (frameMask is not null && !frameMask.Includes(x, y) || scopeMask is not null && !scopeMask(x, y))
+            {
+                row.Light[x] = 0;
+                row.Outside[x] = 0;
+                continue;
+            }
+            double red = VideoInspectionAnalysis.Linear(row.Red[x], table);
+            double green = VideoInspectionAnalysis.Linear(row.Green[x], table);
+            double blue = VideoInspectionAnalysis.Linear(row.Blue[x], table);
+            if (light)
+            {
+                row.Light[x] = Display(kr * red + (1 - kr - kb) * green + kb * blue, sceneLight);
+                continue;
+            }
+            row.Outside[x] = (byte)(OutsideTarget(row.Red[x], row.Green[x], row.Blue[x], red, green, blue, rgbTolerance) ? 1 : 0);
+        }
+    }
+
+    private double Display(double luminance, bool sceneLight) => sceneLight ? luminance : transfer switch
+    {
+        VideoTransferFunction.Pq => luminance * 10000,
+        VideoTransferFunction.Hlg => peak * Math.Pow(luminance, gamma),
+        _ => double.NaN
+    };
+
+    /// <summary>
+    /// Same test as VideoInspectionAnalysis.OutsideGamut, with the target triangle set up once.
+    /// </summary>
+    private bool OutsideTarget(double encodedRed, double encodedGreen, double encodedBlue,
+        double red, double green, double blue, double rgbTolerance)
+    {
+        double minimum = Math.Min(encodedRed, Math.Min(encodedGreen, encodedBlue));
+        double maximum = Math.Max(encodedRed, Math.Max(encodedGreen, encodedBlue));
+        if (minimum < -rgbTolerance - 1e-9 || maximum > 1 + rgbTolerance + 1e-9) return true;
+        if (red + green + blue < 1e-12) return false;
+        double x = matrix[0] * red + matrix[1] * green + matrix[2] * blue;
+        double y = matrix[3] * red + matrix[4] * green + matrix[5] * blue;
+        double sum = x + y + matrix[6] * red + matrix[7] * green + matrix[8] * blue;
+        (x, y) = sum > 1e-12 ? (x / sum, y / sum) : (0.3127, 0.3290);
+        double first = (ax * (x - px) + ay * (y - py)) / denominator;
+        double second = (bx * (x - px) + by * (y - py)) / denominator;
+        return first < -1e-5 || second < -1e-5 || first + second > 1 + 1e-5;
+    }
+
+    /// <summary>
     /// Looks up linear light by interpolating between neighbouring entries of a 65536-entry table.
     /// The input is clamped to [0,1] first, so an index is never negative or past the end.
     /// </summary>

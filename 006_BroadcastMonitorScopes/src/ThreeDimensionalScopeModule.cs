@@ -279,3 +279,41 @@ public sealed class ThreeDimensionalWaveformModule : IScopeModule
     }
     public override string ToString() => DisplayName;
 }
+public sealed class ThreeDimensionalPictureModule : IScopeModule
+{
+    public string Id => "3d-picture";
+    public string DisplayName => "3D Picture";
+    public string Description =>
+        "Picture history over a rolling 15-second window";
+    public IScopeView CreateView(
+        ProductEdition edition = ProductEdition.Professional)
+    {
+        if (!EditionPolicy.AllowsScope(edition, Id))
+        {
+            throw new InvalidOperationException(
+                "3D Picture requires Professional edition.");
+        }
+        return new ThreeDimensionalWaveformView(
+            edition, TemporalScopeKind.Picture);
+    }
+    public override string ToString() => DisplayName;
+}
+public sealed class ThreeDimensionalHistogramModule : IScopeModule
+{
+    public string Id => "3d-histogram";
+    public string DisplayName => "3D Histogram";
+    public string Description =>
+        "Histogram waterfall over a rolling 15-second window";
+    public IScopeView CreateView(
+        ProductEdition edition = ProductEdition.Professional)
+    {
+        if (!EditionPolicy.AllowsScope(edition, Id))
+        {
+            throw new InvalidOperationException(
+                "3D Histogram requires Professional edition.");
+        }
+        return new ThreeDimensionalWaveformView(
+            edition, TemporalScopeKind.Histogram);
+    }
+    public override string ToString() => DisplayName;
+}

@@ -50,6 +50,77 @@ internal sealed partial class VideoInspectionView : RealtimeScopeView, IScopeCon
     /// </summary>
     private static readonly double[] LineGuideLevels = [-0.25, 0, 0.25, 0.5, 0.75, 1, 1.25];
 
+    public VideoInspectionView(VideoInspectionDisplay display)
+    {
+        this.display = display;
+        options = new StackPanel();
+        gridIntensity = new ScopeGridIntensity();
+        gridIntensity.Changed += InvalidateRender;
+        inspectionRow = new VideoInspectionRow();
+        // One scratch row per preview worker, since a row holds per-pixel state.
+        linePreviewRows = [.. Enumerable.Range(0, ScopeParallel.MaxDegree).Select(_ => new VideoInspectionRow())];
+        hdrDensity = new HdrDensityRenderer();
+        transferSelector = new ComboBox { ItemsSource = new[] { "Source", "PQ", "HLG" }, SelectedIndex = 0, Width = 110 };
+        hlgPeakSelector = new ComboBox { ItemsSource = new[] { "1000 nits", "2000 nits", "4000 nits" }, SelectedIndex = 0, Width = 110 };
+        gamutSelector = new ComboBox { ItemsSource = new[] { "Rec.709", "Display P3", "Rec.2020", "Source" }, SelectedIndex = 0, Width = 110 };
+        lineSelector = new ComboBox { ItemsSource = new[] { "Native components", "RGB (normalized)" }, SelectedIndex = 0, Width = 150 };
+        rgbLegal = new CheckBox { Content = "Require legal-range RGB codes" };
+        measureAfterLut = new CheckBox { Content = "Measure after source LUT" };
+        limitBox = new TextBox { Text = "1000", Width = 70 };
+        toleranceBox = new TextBox { Text = "1", Width = 70 };
+        xBox = new TextBox { Text = "0", Width = 70 };
+        yBox = new TextBox { Text = "0", Width = 70 };
+        transferSelector.SelectionChanged += OnTransferSelectorChanged;
+        hlgPeakSelector.SelectionChanged += OnHlgPeakSelectorChanged;
+        gamutSelector.SelectionChanged += OnGamutSelectorChanged;
+        lineSelector.SelectionChanged += OnLineSelectorChanged;
+        rgbLegal.Checked += OnLegalRgbRequested;
+        rgbLegal.Unchecked += OnLegalRgbCleared;
+        measureAfterLut.Checked += OnAfterLutChecked;
+        measureAfterLut.Unchecked += OnAfterLutCleared;
+        limitBox.TextChanged += OnLimitTextChanged;
+        limitBox.LostKeyboardFocus += OnLimitFocusLost;
+        toleranceBox.TextChanged += OnRgbToleranceChanged;
+        toleranceBox.LostKeyboardFocus += OnToleranceFocusLost;
+        xBox.TextChanged += OnColumnChanged;
+        yBox.TextChanged += OnLineChanged;
+        switch (display)
+        {
+            case VideoInspectionDisplay.Hdr:
+                options.Children.Add(ScopeOptionsLayout.Section("HDR luminance",
+                    ScopeOptionsLayout.Row("Transfer", transferSelector),
+                    ScopeOptionsLayout.Row("HLG display peak", hlgPeakSelector),
+                    ScopeOptionsLayout.Row("Limit (nits)", limitBox)));
+                break;
+            case VideoInspectionDisplay.Violations:
+                options.Children.Add(ScopeOptionsLayout.Section("Video level / gamut",
+                    ScopeOptionsLayout.Row("Target gamut", gamutSelector), rgbLegal,
+                    ScopeOptionsLayout.Row("RGB tolerance (%)", toleranceBox)));
+                break;
+            default:
+                options.Children.Add(ScopeOptionsLayout.Section("Line",
+                    ScopeOptionsLayout.Row("Source column", xBox),
+                    ScopeOptionsLayout.Row("Source line", yBox)));
+                // The point inspector reads the selected pixel; the splitter resizes the preview
+                // strip above the line plot.
+                pixelInformation = new PixelInformationPane();
+                pixelInformation.SampleSizeChanged += RefreshPointInspectorReadout;
+                pixelInformation.Pane.HorizontalAlignment = HorizontalAlignment.Right;
+                pixelInformation.Pane.VerticalAlignment = VerticalAlignment.Bottom;
+                Children.Add(pixelInformation.Pane);
+                lineSplitter = new Thumb { Height = 6, VerticalAlignment = VerticalAlignment.Top, Cursor = Cursors.SizeNS, Opacity = 0.6 };
+                lineSplitter.DragDelta += OnLineSplitterDragged;
+                Children.Add(lineSplitter);
+                OutputSurface.SizeChanged += OnLineViewportChanged;
+                OutputSurface.MouseLeftButtonDown += SelectPixel;
+                break;
+        }
+        options.Children.Add(ScopeOptionsLayout.Section("Measurement", measureAfterLut));
+        if (display != VideoInspectionDisplay.Violations)
+            options.Children.Add(ScopeOptionsLayout.Section("Grid", gridIntensity.Control));
+        EnableGraphNavigation();
+    }
+
     IEnumerable<ScopeControl> IScopeControls.GetControls()
     {
         foreach (ScopeControl control in PictureNavigationControls()) yield return control;
@@ -569,6 +640,76 @@ internal sealed partial class VideoInspectionView : RealtimeScopeView, IScopeCon
         DrawHdrGuides(frame, pixels, width, height, selected, transfer,
             hlgPlot is null ? maximumNits : hlgState.Maximum, over, rails, samples);
     }
+    /// <summary>
+    /// Preview strip with the selected line and column marked, and below it the selected line's
+    /// three components plotted across the picture width on the -25..125% axis.
+    /// </summary>
+    private void RenderLine(VideoFrame frame, byte[] pixels, int width, int height, Settings selected)
+    {
+        int line = Math.Clamp(selected.Y, 0, frame.Height - 1), column = Math.Clamp(selected.X, 0, frame.Width - 1);
+        var preview = LinePreviewBounds(width, height, frame.Width * frame.PixelAspectRatio / frame.Height, selected.PreviewFraction);
+        int workers = linePreviewRows.Length;
+        Parallel.For(0, workers, ScopeParallel.Options, worker =>
+        {
+            var row = linePreviewRows[worker];
+            for (int y = preview.Height * worker / workers; y < preview.Height * (worker + 1) / workers; y++)
+            {
+                int sourceY = y * frame.Height / preview.Height;
+                row.Read(frame, frame.Pixels.Slice(sourceY * frame.RowBytes, frame.RowBytes), UseSimd);
+                for (int x = 0; x < preview.Width; x++)
+                {
+                    var sample = row.Sample(x * frame.Width / preview.Width);
+                    Raster.Blend(pixels, width, height, preview.X + x, y, Byte(sample.Blue), Byte(sample.Green), Byte(sample.Red), 255);
+                }
+            }
+        });
+        int markY = line * preview.Height / frame.Height, markX = preview.X + column * preview.Width / frame.Width;
+        Raster.Line(pixels, width, height, preview.X, markY, preview.X + preview.Width - 1, markY, 0, 220, 255, 200);
+        Raster.Line(pixels, width, height, markX, 0, markX, preview.Height - 1, 0, 220, 255, 120);
+
+        // The plot matches ReferencePlanes: 6%..98% of the width, from 48 px below the preview to
+        // 22 px above the bottom.
+        int left = (int)(width * .06), right = (int)(width * .98), top = preview.Height + 48, bottom = height - 22;
+        if (bottom <= top) return;
+        int Row(double level) => bottom - (int)Math.Round((Math.Clamp(level, -.25, 1.25) + .25) / 1.5 * (bottom - top));
+        int Column(int x) => left + x * (right - left) / Math.Max(1, frame.Width - 1);
+        foreach (double guide in LineGuideLevels)
+        {
+            gridIntensity.GridLine(pixels, width, height, left, Row(guide), right, Row(guide));
+            gridIntensity.Text(pixels, width, height, 2, Row(guide) - 5, FormattableString.Invariant($"{guide * 100:0}%"));
+        }
+        gridIntensity.GridLine(pixels, width, height, Column(column), top, Column(column), bottom);
+        inspectionRow.Read(frame, frame.Pixels.Slice(line * frame.RowBytes, frame.RowBytes), UseSimd);
+        bool yuv = inspectionRow.Yuv && !selected.RgbLine;
+        // Native YUV is drawn as Y′ white, Cb blue and Cr red; RGB components in their own colours.
+        (byte B, byte G, byte R)[] colors = yuv
+            ? [(230, 230, 230), (255, 120, 60), (60, 60, 255)]
+            : [(60, 60, 255), (60, 230, 60), (255, 120, 60)];
+        double Level(NativeVideoSample sample, int component) => selected.RgbLine
+            ? component == 0 ? sample.Red : component == 1 ? sample.Green : sample.Blue
+            : (component == 0 ? sample.First : component == 1 ? sample.Second : sample.Third) / (double)sample.Scale;
+        for (int component = 0; component < 3; component++)
+        {
+            var (b, g, r) = colors[component];
+            int previousX = Column(0), previousY = Row(Level(inspectionRow.Sample(0), component));
+            for (int x = 1; x < frame.Width; x++)
+            {
+                int plotX = Column(x), plotY = Row(Level(inspectionRow.Sample(x), component));
+                Raster.Line(pixels, width, height, previousX, previousY, plotX, plotY, b, g, r, 200);
+                (previousX, previousY) = (plotX, plotY);
+            }
+        }
+        var selectedSample = inspectionRow.Sample(column);
+        string names = yuv ? "Y′/Cb/Cr" : "R/G/B";
+        Raster.Text(pixels, width, height, left, preview.Height + 8, FormattableString.Invariant(
+            $"Line {line} · {frame.PixelFormat} · {(selected.RgbLine ? "RGB normalized" : "native codes")} · {(selected.AfterLut ? "after" : "before")} source LUT"));
+        Raster.Text(pixels, width, height, left, preview.Height + 24, selected.RgbLine
+            ? FormattableString.Invariant($"X {column} · R {selectedSample.Red * 100:0.00}% G {selectedSample.Green * 100:0.00}% B {selectedSample.Blue * 100:0.00}%")
+            : FormattableString.Invariant($"X {column} · {names} {selectedSample.First} / {selectedSample.Second} / {selectedSample.Third} of {selectedSample.Scale}"));
+
+        static byte Byte(double value) => (byte)Math.Round(Math.Clamp(value, 0, 1) * 255);
+    }
+
     private void DrawHdrGuides(VideoFrame frame, byte[] pixels, int width, int height,
         Settings selected, VideoTransferFunction transfer, double maximum,
         long over, long rails, long samples, bool transparent = false)
