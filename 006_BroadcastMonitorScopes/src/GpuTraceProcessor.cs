@@ -603,7 +603,7 @@ internal sealed class GpuTraceProcessor : IDisposable
         beamGeometry?.Dispose(); scalarPixel?.Dispose(); scalarComposite?.Dispose(); preparedVertex?.Dispose();
         preparedPixel?.Dispose(); preparedScalarPixel?.Dispose();
         discardPixel?.Dispose(); discardScalarPixel?.Dispose();
-        phasePointsView?.Dispose(); phasePoints?.Dispose(); phaseVertex?.Dispose();
+        phasePointsView?.Dispose(); phasePoints?.Dispose(); phaseVertex?.Dispose(); phaseConstants?.Dispose();
         audioColorsView?.Dispose(); audioColors?.Dispose();
         phaseHistoryPixel?.Dispose(); phasePresentPixel?.Dispose();
         tracePresentPixel?.Dispose(); persistenceConstants?.Dispose();
@@ -613,6 +613,402 @@ internal sealed class GpuTraceProcessor : IDisposable
         linearView?.Dispose(); linear?.Dispose(); constants?.Dispose(); additive?.Dispose(); rasterizer?.Dispose();
         accumulate?.Dispose(); reduce?.Dispose();
         traceVertex?.Dispose(); screenVertex?.Dispose(); tracePixel?.Dispose(); compositePixel?.Dispose();
+    }
+
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<VideoTransferFunction, float[]> LinearTables = new();
+    private ID3D11Buffer? phaseConstants;
+
+    /// <summary>
+    /// Draws the frame's trace for the settings into a targetWidth x targetHeight output, over the
+    /// guides in overlay when given (ScopeTrace.hlsl holds the slot contract).
+    /// </summary>
+    internal void Process(VideoFrame frame, GpuTraceSettings settings, int targetWidth, int targetHeight,
+        ID3D11ShaderResourceView? overlay = null)
+    {
+        Prepare(settings);
+        // History and volume views replace the trace pipeline, with the priority of OutputView.
+        temporalHistoryActive = settings.TemporalHistory != null;
+        pictureHistoryActive = !temporalHistoryActive && settings.PictureHistory != null;
+        volumeActive = !temporalHistoryActive && !pictureHistoryActive && settings.Volume != null;
+        if (temporalHistoryActive) { temporalHistoryProcessor!.Process(settings.TemporalHistory!, targetWidth, overlay); return; }
+        if (pictureHistoryActive) { pictureHistoryProcessor!.Process(settings.PictureHistory!, targetWidth, overlay!); return; }
+        if (volumeActive) { volumeProcessor!.Process(frame, settings, targetWidth, overlay); return; }
+        bool scalar = !computeDensity && supportsScalarTarget && ScalarVectorDensity && SupportsScalarTrace(settings);
+        var waveMode = WaveTarget(frame, settings);
+        EnsureTargets(targetWidth, targetHeight, computeDensity && settings.Histogram, scalar, waveMode);
+        waveMode = waveTargetMode;
+        UploadLinearTable(frame.TransferFunction);
+        int stepX = settings.FullResolution ? 1 : Math.Max(1, (frame.Width + targetWidth - 1) / targetWidth);
+        int stepY = settings.FullResolution ? 1 : Math.Max(1, (frame.Height + targetHeight - 1) / targetHeight);
+        int columns = (frame.Width + stepX - 1) / stepX, rows = (frame.Height + stepY - 1) / stepY;
+        int kind = settings.QuadBalance ? 5 : settings.ChromaticityGamut >= 0 ? 4 : settings.ChannelPlot ? 3
+            : settings.Histogram ? 2 : settings.Vector ? 1 : 0;
+        WriteConstants(frame, settings, kind, stepX, stepY);
+        using var source = uploads.Rent(frame, context);
+        using var mask = settings.Mask is { } sampleMask ? (maskBinding ??= new(device, context)).Bind(frame, sampleMask) : (FrameResourceLease<GpuSampleMask>?)null;
+        BindContrast(settings.TraceContrast);
+        BindVectorLayout(settings, targetWidth, targetHeight);
+        context.VSSetConstantBuffer(0, constants);
+        context.GSSetConstantBuffer(0, constants);
+        context.PSSetConstantBuffer(0, constants);
+        context.CSSetConstantBuffer(0, constants);
+        context.VSSetShaderResource(0, source.View);
+        context.VSSetShaderResource(1, linearView);
+        context.CSSetShaderResource(0, source.View);
+        context.CSSetShaderResource(1, linearView);
+        context.RSSetViewport(0, 0, width, height);
+        context.RSSetState(rasterizer);
+        context.OMSetDepthStencilState(null);
+        context.IASetInputLayout(null);
+        var timer = BeginStage(0, computeDensity ? "Accumulate" : "Beams", frame, settings);
+        try
+        {
+            ID3D11ShaderResourceView traceEnergy;
+            if (computeDensity)
+            {
+                // Counts per cell (slice 0) and colour sums (1..3), then the peak count.
+                context.ClearUnorderedAccessView(binsUav!, new Int4(0));
+                context.ClearUnorderedAccessView(peakUav!, new Int4(0));
+                context.CSSetShader(accumulate);
+                context.CSSetUnorderedAccessView(0, binsUav);
+                context.Dispatch((uint)((columns + 15) / 16), (uint)((rows + 15) / 16), 1);
+                context.CSSetUnorderedAccessView(0, null);
+                context.CSSetShader(reduce);
+                context.CSSetShaderResource(8, binsView);
+                context.CSSetUnorderedAccessView(1, peakUav);
+                context.Dispatch((uint)((width + 15) / 16), (uint)((settings.Histogram ? 1 : height) + 15) / 16, 1);
+                context.CSSetUnorderedAccessView(1, null);
+                context.CSSetShaderResource(8, null);
+                context.CSSetShader(null);
+                context.PSSetShaderResource(8, binsView);
+                context.PSSetShaderResource(10, peakView);
+                traceEnergy = binsView!;
+            }
+            else
+            {
+                DrawBeams(frame, settings, waveMode, scalar, columns, rows, stepX, kind);
+                traceEnergy = densityView!;
+                if (settings.Persistence > 0 && !scalar && waveMode == GpuWaveformRaster.Reference)
+                    traceEnergy = Persist(frame, settings);
+                else ResetTraceHistory();
+            }
+            // The composite reads the energy at output pixels; the guides in t2 are under it.
+            context.OMSetBlendState(null);
+            context.OMSetRenderTargets(outputTarget!, null);
+            context.VSSetShader(screenVertex);
+            context.GSSetShader(null);
+            context.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
+            context.PSSetShaderResource(2, overlay);
+            if (!computeDensity)
+            {
+                context.PSSetShaderResource(scalar ? 4u : waveMode is GpuWaveformRaster.MonoMrt or GpuWaveformRaster.PairMrt ? 5u : 3u, traceEnergy);
+                context.PSSetShaderResource(6, waveAuxiliaryView);
+            }
+            context.PSSetShader(scalar ? scalarComposite : waveMode switch
+            {
+                GpuWaveformRaster.MonoMrt => waveMonoComposite,
+                GpuWaveformRaster.PairMrt => wavePairComposite,
+                GpuWaveformRaster.MonoMask => waveMaskedComposite,
+                _ => compositePixel
+            });
+            context.Draw(3, 0);
+        }
+        finally
+        {
+            timer?.End(true);
+            for (uint slot = 0; slot <= 10; slot++) { context.PSSetShaderResource(slot, null); context.VSSetShaderResource(slot, null); }
+            context.CSSetShaderResource(0, null);
+            context.CSSetShaderResource(1, null);
+            context.OMSetRenderTargets((ID3D11RenderTargetView?)null);
+            maskBinding?.Unbind();
+            UnbindVectorLayout();
+        }
+    }
+
+    /// <summary>
+    /// Adds one beam spot per sampled pixel into the density target with additive blending.
+    /// </summary>
+    private void DrawBeams(VideoFrame frame, GpuTraceSettings settings, GpuWaveformRaster waveMode, bool scalar,
+        int columns, int rows, int stepX, int kind)
+    {
+        var cleared = new Color4(0, 0, 0, 0);
+        context.ClearRenderTargetView(densityTarget!, cleared);
+        if (waveTargets.Length == 2) context.ClearRenderTargetView(waveAuxiliaryTarget!, cleared);
+        context.OMSetBlendState(waveMode == GpuWaveformRaster.MonoMask ? waveMaskedBlend : additive);
+        if (waveTargets.Length == 2) context.OMSetRenderTargets(waveTargets, null);
+        else context.OMSetRenderTargets(densityTarget!, null);
+        uint samples = checked((uint)((long)columns * rows));
+        if (settings.QuadBalance)
+        {
+            context.VSSetShader(quadVertex);
+            context.GSSetShader(quadGeometry);
+            context.GSSetConstantBuffer(0, constants);
+            context.PSSetShader(tracePixel);
+            context.IASetPrimitiveTopology(PrimitiveTopology.PointList);
+            context.Draw(samples, 0);
+            context.GSSetShader(null);
+            return;
+        }
+        context.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
+        if (waveMode is GpuWaveformRaster.MonoMrt or GpuWaveformRaster.PairMrt)
+        {
+            context.VSSetShader(traceVertex);
+            context.PSSetShader(waveMode == GpuWaveformRaster.MonoMrt ? waveMonoPixel : wavePairPixel);
+            context.DrawInstanced(6, samples, 0, 0);
+            return;
+        }
+        context.PSSetShader(BeamGeometry switch
+        {
+            GpuBeamGeometry.Prepared => scalar ? preparedScalarPixel : preparedPixel,
+            GpuBeamGeometry.DiscardZero => scalar ? discardScalarPixel : discardPixel,
+            _ => scalar ? scalarPixel : tracePixel
+        });
+        context.VSSetShader(traceVertex);
+        if (TryDrawWaveformTiles(frame, settings, columns, rows, stepX, kind)) return;
+        switch (BeamGeometry)
+        {
+            case GpuBeamGeometry.Strip:
+                context.VSSetShader(stripVertex);
+                context.IASetPrimitiveTopology(PrimitiveTopology.TriangleStrip);
+                context.DrawInstanced(4, samples, 0, 0);
+                break;
+            case GpuBeamGeometry.Geometry:
+                context.VSSetShader(pointVertex);
+                context.GSSetShader(beamGeometry);
+                context.GSSetConstantBuffer(0, constants);
+                context.IASetPrimitiveTopology(PrimitiveTopology.PointList);
+                context.Draw(samples, 0);
+                context.GSSetShader(null);
+                break;
+            case GpuBeamGeometry.Prepared:
+                context.VSSetShader(preparedVertex);
+                context.DrawInstanced(6, samples, 0, 0);
+                break;
+            default:
+                context.DrawInstanced(6, samples, 0, 0);
+                break;
+        }
+    }
+
+    /// <summary>
+    /// Keeps the stronger of the new energy and the faded history in the next history buffer,
+    /// which the composite then reads. A new epoch, format or setting restarts the history.
+    /// </summary>
+    private ID3D11ShaderResourceView Persist(VideoFrame frame, GpuTraceSettings settings)
+    {
+        EnsureTraceHistory();
+        var format = (frame.Width, frame.Height, frame.PixelFormat, frame.ColorSpace, frame.TransferFunction);
+        var kept = settings with { Persistence = 0, HistoryEpoch = 0, Intensity = 0, TraceContrast = 0 };
+        long now = System.Diagnostics.Stopwatch.GetTimestamp();
+        bool restart = traceHistoryIdentity != settings.HistoryEpoch || historyFormat != format || historySettings != kept;
+        float retention = restart || traceHistoryAt == 0 ? 0 : PhasePersistence.Retention(settings.Persistence,
+            System.Diagnostics.Stopwatch.GetElapsedTime(traceHistoryAt, now).TotalSeconds);
+        context.UpdateSubresource(stackalloc float[4] { retention, 0, 0, 0 }, persistenceConstants!);
+        int next = 1 - traceHistoryIndex;
+        context.OMSetBlendState(null);
+        context.OMSetRenderTargets(traceHistoryTargets[next]!, null);
+        context.VSSetShader(screenVertex);
+        context.GSSetShader(null);
+        context.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
+        context.PSSetShader(tracePresentPixel);
+        context.PSSetConstantBuffer(1, persistenceConstants);
+        context.PSSetShaderResource(3, densityView);
+        context.PSSetShaderResource(7, traceHistoryViews[traceHistoryIndex]);
+        context.Draw(3, 0);
+        context.PSSetShaderResource(7, null);
+        context.PSSetShaderResource(3, null);
+        traceHistoryIndex = next;
+        traceHistoryIdentity = settings.HistoryEpoch;
+        traceHistoryAt = now;
+        historyFormat = format;
+        historySettings = kept;
+        return traceHistoryViews[next]!;
+    }
+
+    private void UploadLinearTable(VideoTransferFunction transfer)
+    {
+        // 4096 x 16 entries, entry n for code n / 65535, shared per transfer function.
+        var table = LinearTables.GetOrAdd(transfer, static key =>
+            [.. VideoInspectionAnalysis.LightTable(key).Take(4096 * 16).Select(value => (float)value)]);
+        if (ReferenceEquals(uploadedLinearTable, table)) return;
+        context.UpdateSubresource<float>(table, linear!, 0, 4096 * sizeof(float));
+        uploadedLinearTable = table;
+        LinearTableUploads++;
+    }
+
+    private void WriteConstants(VideoFrame frame, GpuTraceSettings settings, int kind, int stepX, int stepY)
+    {
+        Span<int> data = stackalloc int[56];
+        static int F(double value) => BitConverter.SingleToInt32Bits((float)value);
+        int flags = (settings.LinearLight ? 1 : 0) | (settings.Colored ? 2 : 0) | (settings.Logarithmic ? 4 : 0)
+            | (settings.Brightness ? 8 : 0) | (settings.WhiteTrace ? 16 : 0) | (settings.HueSaturation ? 32 : 0)
+            | (settings.OpponentChroma ? 64 : 0) | (settings.ChannelLogX ? 128 : 0) | (settings.ChannelLogY ? 256 : 0)
+            | (settings.QuadChannelColors ? 512 : 0) | (settings.QuadRotate45 ? 1024 : 0) | (settings.Density ? 2048 : 0);
+        var (kr, kb) = VideoInspectionAnalysis.Weights(frame.ColorSpace);
+        var gamut = settings.ChromaticityGamut >= 0 ? (ChromaticityGamut)settings.ChromaticityGamut
+            : ChromaticityReference.Resolve(ChromaticityGamut.Source, frame.ColorSpace);
+        var xyz = ChromaticityReference.Matrix(gamut);
+        var highlight = settings.Highlight;
+        int[] values =
+        [
+            frame.Width, frame.Height, VideoPixelLayoutInfo.GpuFormat(frame), kind,
+            width, height, stepX, stepY,
+            settings.XChannel, settings.YChannel, settings.SplitTones ? 1 : 0, settings.VectorTraceColor,
+            flags, settings.ChromaticityGamut, settings.OutlineRadius, settings.Persistence,
+            F(settings.Magnification), F(settings.HorizontalPan), F(settings.VerticalPan), F(settings.TraceWidth),
+            F(settings.Intensity / 100.0), F(settings.ShadowSplit / 100.0), F(settings.HighlightSplit / 100.0), 0,
+            F(settings.CanvasWidth), F(settings.CanvasOffsetX), F(settings.CanvasScale), 0,
+            highlight?.X ?? 0, highlight?.Y ?? 0, highlight?.Width ?? 0, highlight?.Height ?? 0,
+            F(kr), F(kb), F(2 * (1 - kr)), F(2 * (1 - kb)),
+            F(xyz[0]), F(xyz[1]), F(xyz[2]), 0, F(xyz[3]), F(xyz[4]), F(xyz[5]), 0, F(xyz[6]), F(xyz[7]), F(xyz[8]), 0,
+        ];
+        values.CopyTo(data);
+        context.UpdateSubresource<int>(data, constants!);
+    }
+
+    /// <summary>
+    /// Draws the audio phase (goniometer or X/Y) or the channel waveforms into target, keeping a
+    /// faded history of earlier traces (ScopeTrace.hlsl PhaseVS, PhaseHistoryPS, PhasePresentPS).
+    /// </summary>
+    internal void ProcessPhase(AudioPhasePoint[] points, int targetWidth, int targetHeight,
+        float centerX, float centerY, float halfWidth, float halfHeight, double gain,
+        ID3D11RenderTargetView? target, int intensity, bool xy, double retention, bool changed,
+        bool waveform, double[][]? waveformSamples, ulong selectedChannels, double lineWidth,
+        bool whiteTrace, bool uniformWaveformTrace, int contrast)
+    {
+        if (target is null) return;
+        phaseVertex ??= device.CreateVertexShader(ScopeShaderPreparation.Trace("PhaseVS", "vs_5_0").Span);
+        phaseHistoryPixel ??= device.CreatePixelShader(ScopeShaderPreparation.Trace("PhaseHistoryPS", "ps_5_0").Span);
+        phasePresentPixel ??= device.CreatePixelShader(ScopeShaderPreparation.Trace("PhasePresentPS", "ps_5_0").Span);
+        phaseConstants ??= device.CreateBuffer(new BufferDescription(64, BindFlags.ConstantBuffer), (nint)0);
+        if (phaseHistory[0] == null || phaseHistory[0]!.Description.Width != (uint)targetWidth ||
+            phaseHistory[0]!.Description.Height != (uint)targetHeight)
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                phaseHistoryViews[i]?.Dispose(); phaseHistoryTargets[i]?.Dispose(); phaseHistory[i]?.Dispose();
+                phaseHistory[i] = device.CreateTexture2D(new Texture2DDescription
+                {
+                    Width = (uint)targetWidth, Height = (uint)targetHeight, MipLevels = 1, ArraySize = 1,
+                    Format = Format.R16G16B16A16_Float, SampleDescription = new SampleDescription(1, 0),
+                    BindFlags = BindFlags.RenderTarget | BindFlags.ShaderResource,
+                });
+                phaseHistoryTargets[i] = device.CreateRenderTargetView(phaseHistory[i]);
+                phaseHistoryViews[i] = device.CreateShaderResourceView(phaseHistory[i]);
+            }
+            phaseHistoryValid = false;
+        }
+        // Line width or mode changes restart the history, so old traces do not linger in another
+        // geometry.
+        if (phaseHistoryWidth != lineWidth || phaseHistoryWaveform != waveform || phaseSelectedChannels != selectedChannels)
+            phaseHistoryValid = false;
+        phaseHistoryWidth = lineWidth; phaseHistoryWaveform = waveform; phaseSelectedChannels = selectedChannels;
+        int channels = waveform ? waveformSamples?.Length ?? 0 : 1;
+        int count = waveform ? channels == 0 ? 0 : waveformSamples!.Max(samples => samples.Length) : points.Length;
+        if (changed && count >= 2 && channels > 0) UploadPhasePoints(points, waveform ? waveformSamples : null, channels, count);
+        Span<int> data = stackalloc int[16];
+        static int F(double value) => BitConverter.SingleToInt32Bits((float)value);
+        int[] values =
+        [
+            F(centerX), F(centerY), F(halfWidth), F(halfHeight),
+            F(gain), F(intensity / 100.0), F(lineWidth), F(Math.Clamp(contrast, 0, 100) / 100.0),
+            count, channels, (xy ? 1 : 0) | (waveform ? 2 : 0) | (whiteTrace ? 4 : 0) | (uniformWaveformTrace ? 8 : 0), 0,
+            (int)(uint)selectedChannels, (int)(uint)(selectedChannels >> 32), targetWidth, targetHeight,
+        ];
+        values.CopyTo(data);
+        context.UpdateSubresource<int>(data, phaseConstants);
+        context.UpdateSubresource(stackalloc float[4] { phaseHistoryValid ? (float)retention : 0, 0, 0, 0 }, persistenceConstants!);
+        int next = 1 - phaseHistoryIndex;
+        try
+        {
+            context.RSSetViewport(0, 0, targetWidth, targetHeight);
+            context.RSSetState(rasterizer);
+            context.OMSetDepthStencilState(null);
+            context.IASetInputLayout(null);
+            context.GSSetShader(null);
+            context.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
+            context.VSSetConstantBuffer(2, phaseConstants);
+            context.PSSetConstantBuffer(2, phaseConstants);
+            context.PSSetConstantBuffer(1, persistenceConstants);
+            // The faded previous history, then the new segments added on top.
+            context.OMSetRenderTargets(phaseHistoryTargets[next]!, null);
+            context.OMSetBlendState(null);
+            context.VSSetShader(screenVertex);
+            context.PSSetShader(phaseHistoryPixel);
+            context.PSSetShaderResource(13, phaseHistoryValid ? phaseHistoryViews[phaseHistoryIndex] : null);
+            context.Draw(3, 0);
+            context.PSSetShaderResource(13, null);
+            if (changed && count >= 2 && channels > 0)
+            {
+                context.OMSetBlendState(additive);
+                context.VSSetShader(phaseVertex);
+                context.PSSetShader(tracePixel);
+                context.VSSetShaderResource(11, phasePointsView);
+                context.VSSetShaderResource(12, audioColorsView);
+                context.DrawInstanced(6, checked((uint)((count - 1) * channels)), 0, 0);
+                context.VSSetShaderResource(11, null);
+                context.VSSetShaderResource(12, null);
+            }
+            context.OMSetBlendState(null);
+            context.OMSetRenderTargets(target, null);
+            context.VSSetShader(screenVertex);
+            context.PSSetShader(phasePresentPixel);
+            context.PSSetShaderResource(13, phaseHistoryViews[next]);
+            context.Draw(3, 0);
+        }
+        finally
+        {
+            context.PSSetShaderResource(13, null);
+            context.OMSetRenderTargets((ID3D11RenderTargetView?)null);
+        }
+        phaseHistoryIndex = next;
+        phaseHistoryValid = true;
+    }
+
+    private void UploadPhasePoints(AudioPhasePoint[] points, double[][]? waveform, int channels, int count)
+    {
+        if (phasePoints == null || phasePointsWidth < count || phasePointsHeight < channels)
+        {
+            phasePointsView?.Dispose(); phasePoints?.Dispose();
+            phasePointsWidth = Math.Max(count, phasePointsWidth);
+            phasePointsHeight = Math.Max(channels, phasePointsHeight);
+            phasePoints = device.CreateTexture2D(new Texture2DDescription
+            {
+                Width = (uint)phasePointsWidth, Height = (uint)phasePointsHeight, MipLevels = 1, ArraySize = 1,
+                Format = Format.R32G32_Float, SampleDescription = new SampleDescription(1, 0),
+                BindFlags = BindFlags.ShaderResource,
+            });
+            phasePointsView = device.CreateShaderResourceView(phasePoints);
+        }
+        if (phaseUpload.Length != phasePointsWidth * phasePointsHeight) phaseUpload = new Vector2[phasePointsWidth * phasePointsHeight];
+        for (int channel = 0; channel < channels; channel++)
+            for (int index = 0; index < count; index++)
+            {
+                // Shorter channels repeat their last sample, so their trace ends flat.
+                phaseUpload[channel * phasePointsWidth + index] = waveform is null
+                    ? new((float)points[index].X, (float)points[index].Y)
+                    : new((float)waveform[channel][Math.Min(index, waveform[channel].Length - 1)], 0);
+            }
+        context.UpdateSubresource<Vector2>(phaseUpload, phasePoints, 0, (uint)(phasePointsWidth * 8));
+        if (audioColors == null || phaseHistoryChannels != channels)
+        {
+            audioColorsView?.Dispose(); audioColors?.Dispose();
+            var colors = new Vector4[Math.Max(1, channels)];
+            for (int channel = 0; channel < colors.Length; channel++)
+            {
+                var color = AudioChannelColors.Color(channel);
+                colors[channel] = new(color.R / 255f, color.G / 255f, color.B / 255f, 1);
+            }
+            audioColors = device.CreateTexture2D(new Texture2DDescription
+            {
+                Width = (uint)colors.Length, Height = 1, MipLevels = 1, ArraySize = 1,
+                Format = Format.R32G32B32A32_Float, SampleDescription = new SampleDescription(1, 0),
+                BindFlags = BindFlags.ShaderResource,
+            });
+            context.UpdateSubresource<Vector4>(colors, audioColors, 0, (uint)(colors.Length * 16));
+            audioColorsView = device.CreateShaderResourceView(audioColors);
+            phaseHistoryChannels = channels;
+        }
     }
 
     private void BindVectorLayout(GpuTraceSettings settings, int targetWidth, int targetHeight)
