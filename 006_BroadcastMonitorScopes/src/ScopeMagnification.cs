@@ -20,6 +20,17 @@ internal sealed class ScopeMagnification
     public event Action Changed;
     public string Setting => Value.ToString(CultureInfo.InvariantCulture);
 
+    public ScopeMagnification()
+    {
+        slider = new Slider { Minimum = .75, Maximum = 5, Value = 1, TickFrequency = .25, IsSnapToTickEnabled = true,
+            ToolTip = "Local inspection zoom around the graph centre; graticules stay calibrated" };
+        readout = new TextBlock { Text = "1×", VerticalAlignment = VerticalAlignment.Center };
+        Control = ScopeOptionsLayout.SliderRow("Magnification", slider, readout);
+        // The row's first child is its text label.
+        label = (TextBlock)Control.Children[0];
+        slider.ValueChanged += OnSliderValueChanged;
+    }
+
     internal ScopeControl AutomationControl() =>
         ScopeControl.Number("magnification", "Magnification", slider, "×");
 

@@ -149,19 +149,10 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         int[] columns = PackedRgbColumns(frame.Width, plotWidth);
         // Work is split into groups of 16 plot columns. Their source ranges are disjoint, so each
         // group writes to its own density columns.
-        Parallel.For(0, (plotWidth + 15) / 16, ScopeParallel.Options, group =>
-        {
-            int start = group * 16, stop = Math.Min(plotWidth, start + 16);
-            int first = start * frame.Width / plotWidth, last = stop * frame.Width / plotWidth;
-            for (int y = 0; y < frame.Height; y++)
-                for (int x = first; x < last; x++)
-                {
-                    ComponentReader.LumaNative(frame, x, y, out int level, out int maximum);
-                    ComponentReader.RgbNative(frame, x, y, out int red, out int green, out int blue, out _);
-                    AccumulateLuminance(columns[x], width, maximum, true, brightness,
-                        level, red, green, blue, false);
-                }
-        });
+        var binner = new ModeTileBinner { plotWidth = plotWidth, frame = frame, batch = batch, mode = mode,
+            hsvLevels = hsvLevels, rgbCapture = rgbCapture, columns = columns, view = this, transform = transform,
+            kind = kind, brightness = brightness, width = width, extendedColor = extendedColor, layout = layout };
+        Parallel.For(0, (plotWidth + 15) / 16, ScopeParallel.Options, binner.BinTile);
     }
 
     private ValueStatistics[]? FillPlanarRgbDensity(VideoFrame frame, IWaveformMode mode, ParadeLayout layout,
@@ -186,21 +177,10 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         bool measure = kind is not 2 && NeedsValueIndicators(frame) &&
             (long)frame.Width * frame.Height <= int.MaxValue;
         RgbCodeReduction[]? reductions = measure ? new RgbCodeReduction[groups] : null;
-        Parallel.For(0, groups, ScopeParallel.Options, group =>
-        {
-            int start = group * blockSize, stop = Math.Min(plotWidth, start + blockSize);
-            int last = stop * frame.Width / plotWidth, first = start * frame.Width / plotWidth;
-            RgbCodeReduction result = default;
-            for (int y = 0; y < frame.Height; y++)
-            {
-                ReadOnlySpan<byte> row = frame.Pixels.Slice(y * frame.RowBytes, frame.RowBytes);
-                BuildIndicatorPlaneRow(row, frame.PixelFormat, columns, first, last,
-                    start, step: 1, rows, null, scale, plane, false, null, 0,
-                    reductions is not null, ref result, kind is 6 ? transform : null);
-                Array.Clear(plotLineBuffer, 0, plotWidth * (kind == 2 ? 6 : 3));
-            }
-            if (reductions is not null) reductions[group] = result;
-        });
+        var binner = new PlanarTileBinner { frame = frame, plotWidth = plotWidth, plane = plane, capture = capture,
+            measure = measure, reductions = reductions, kind = kind, transform = transform, columns = columns,
+            rows = rows, width = width, view = this, layout = layout, mode = mode, scale = scale };
+        Parallel.For(0, groups, ScopeParallel.Options, binner.BinTile);
         if (!measure) return null;
         RgbCodeReduction codes = default;
         foreach (RgbCodeReduction result in reductions!)
@@ -330,7 +310,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         // PackedRgbColumns resets it.
         if (!native && packedRgbSampleColumns.Length == 0)
         {
-            packedRgbSampleColumns = new uint[mask.WordsPerRow];
+            packedRgbSampleColumns = new uint[(frame.Width + 31) >> 5];
             for (int plot = 0; plot < plotWidth; plot++)
             {
                 int first = plot * frame.Width / plotWidth;
@@ -346,49 +326,22 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             : Math.Max(1, (frame.Height + height - 1) / height);
         // In the horizontal layout each channel takes its own third of the width; otherwise all
         // three share offset 0.
-        int greenOffset = layout == ParadeLayout.Horizontal ? width / 3 : 0;
-        int blueOffset = layout == ParadeLayout.Horizontal ? 2 * width / 3 : 0;
+        int greenOffset = layout == ParadeLayout.Tiled ? width / 3 : 0;
+        int blueOffset = layout == ParadeLayout.Tiled ? 2 * width / 3 : 0;
         int[] redDensity = density[0], greenDensity = density[1], blueDensity = density[2];
         var highlight = waveformHighlightBounds;
         bool isFloat = frame.PixelFormat == VideoPixelFormat.BgraFloat;
         ReadOnlyMemory<byte> memory = frame.PixelMemory;
+        var binner = new ParadeRowBinner { frame = frame, plotWidth = plotWidth, stepY = stepY, memory = memory, mask = mask,
+            sampledColumns = sampledColumns, yCrCb = yCrCb, isFloat = isFloat, @partial = partial, columns = columns,
+            rows = rows, width = width, greenOffset = greenOffset, blueOffset = blueOffset, redDensity = redDensity,
+            greenDensity = greenDensity, blueDensity = blueDensity, highlight = highlight, view = this };
         if (!measure)
         {
-            Parallel.For(0, groups, ScopeParallel.Options, group => {
-            int start = group * blockSize;
-            int stop = Math.Min(plotWidth, start + blockSize);
-            int last = stop * frame.Width / plotWidth;
-            int first = start * frame.Width / plotWidth;
-            RgbCodeReduction unused = default;
-            ReadOnlySpan<byte> span = memory.Span;
-            if (yCrCb)
-            {
-                BuildIndicatorPlaneRow(span, frame.PixelFormat, columns, first, last, start, stepY, rows, sampledColumns, 32768, 0, true, null, 0, false, ref unused);
-            }
-            else
-            {
-                BuildIndicatorPlaneRow(span, frame.PixelFormat, columns, first, last, start, stepY, rows, sampledColumns, 65535, checked(frame.RowBytes * frame.Height), false, null, 0, false, ref unused);
-            }
-            }); return null;
+            Parallel.For(0, groups, ScopeParallel.Options, binner.Process<byte>);
+            return null;
         }
-
-        Parallel.For(0, groups, ScopeParallel.Options, group => {
-            RgbCodeReduction result = default;
-            int start = group * blockSize;
-            int stop = Math.Min(plotWidth, start + blockSize);
-            int last = stop * frame.Width / plotWidth;
-            int first = start * frame.Width / plotWidth;
-            ReadOnlySpan<byte> span = memory.Span;
-            if (yCrCb)
-            {
-                BuildIndicatorPlaneRow(span, frame.PixelFormat, columns, first, last, start, stepY, rows, sampledColumns, 32768, 0, true, null, 0, true, ref result);
-            }
-            else
-            {
-                BuildIndicatorPlaneRow(span, frame.PixelFormat, columns, first, last, start, stepY, rows, sampledColumns, 65535, checked(frame.RowBytes * frame.Height), false, null, 0, true, ref result);
-            }
-            partial![group] = result;
-        });
+        Parallel.For(0, groups, ScopeParallel.Options, binner.Process<RgbCodeReduction>);
         RgbCodeReduction total = default;
         foreach (RgbCodeReduction result in partial!)
         {
@@ -408,7 +361,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         if (ComparisonCategoryPass)
             return;
         var effective = background;
-        if (effective == WaveformBackground.Off || !frame.HasSignal ||
+        if (effective == WaveformBackground.Black || !frame.HasSignal ||
             comparisonRender && !comparisonDecorations)
             return;
         bool luma = effective is WaveformBackground.LumaVideo or WaveformBackground.LumaVideoDimmed;
@@ -426,7 +379,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             pixels.AsSpan(0, bytes).CopyTo(backgroundTrace);
             trace = backgroundTrace;
         }
-        int lanes = selectedLayout == ParadeLayout.Horizontal ? selectedMode.LaneCount : 1;
+        int lanes = selectedLayout == ParadeLayout.Tiled ? selectedMode.LaneCount : 1;
         int canvasWidth = AnalysisWidth(frame);
         int left = AnalysisLeft(frame);
         Parallel.For(0, height, ScopeParallel.Options, y =>
@@ -590,7 +543,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             {
                     WaveformSample sample = samples[index];
                     double plotX = (x + 0.5) / frame.Width;
-                    if (selectedLayout == ParadeLayout.Horizontal)
+                    if (selectedLayout == ParadeLayout.Tiled)
                         plotX = ((selected is HueWidthWaveformMode ? 1 - sample.Lane : sample.Lane) + plotX) / selected.LaneCount;
                     // Rows are computed on a 10001-row grid and divided by 10000, giving a
                     // position from 0 to 1.
@@ -607,7 +560,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
     private static bool SupportsLogScale(IWaveformMode selected) =>
         selected.Id is not ("hue" or "hue-color" or "hue-width");
 
-    public override double DisplayAspectRatio => background != WaveformBackground.Off
+    public override double DisplayAspectRatio => background != WaveformBackground.Black
         ? Volatile.Read(ref sourceAspectRatio) : base.DisplayAspectRatio;
 
     /// <summary>

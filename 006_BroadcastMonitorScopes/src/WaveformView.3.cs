@@ -142,14 +142,14 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             SetAnalysisTrace(
                 buffer, frame, new(false, ChannelValueCalculator.NeedsLinear(component.Channel),
                 false, logarithmic, false, native, InspectionMagnification, intensity,
-                useGpuDensity: !canUseGpu,
-                persistencePercent: persistence.Percent,
-                persistenceEpoch: PersistenceEpoch, analysisWidth: AnalysisWidth(frame),
-                traceWidth: WhiteTrace ? 1 : traceWidth.Value, pan: renderVerticalPan,
-                outlineRadius: background == WaveformBackground.NegativePercentOne ? 0 : outlineRadius,
-                componentChannel: (int)component.Channel,
-                compositionLeft: comparisonRender ? comparisonCanvas.Left(frame.Width) - (AnalysisWidth(frame) - frame.Width) / 2 : 0,
-                analysisScale: AnalysisScale));
+                Density: !canUseGpu,
+                Persistence: persistence.Percent,
+                HistoryEpoch: PersistenceEpoch, CanvasWidth: AnalysisWidth(frame),
+                TraceWidth: WhiteTrace ? 1 : traceWidth.Value, VerticalPan: renderVerticalPan,
+                OutlineRadius: background == WaveformBackground.Black ? 0 : outlineRadius,
+                XChannel: (int)component.Channel,
+                CanvasOffsetX: comparisonRender ? comparisonCanvas.Left(frame.Width) - (AnalysisWidth(frame) - frame.Width) / 2 : 0,
+                CanvasScale: AnalysisScale));
             persistence.Reset();
             DrawValueIndicators(frame, selectedMode, selectedLayout, width, height, logarithmic);
             return buffer;
@@ -162,13 +162,13 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             if (displayedGrid) DrawGrid(frame, selectedMode, selectedLayout, width, height, logarithmic);
             SetAnalysisTrace(
                 buffer, frame, new(false, selectedMode is LuminanceWaveformMode or ColorizedLuminanceWaveformMode, selectedMode.UsesWeightedColor, logarithmic,
-                useLumaBrightness, native, InspectionMagnification, intensity, useGpuDensity: !canUseGpu,
-                persistencePercent: persistence.Percent,
-                persistenceEpoch: PersistenceEpoch, analysisWidth: AnalysisWidth(frame),
-                traceWidth: WhiteTrace ? 1 : traceWidth.Value, pan: renderVerticalPan,
-                outlineRadius: background == WaveformBackground.NegativePercentOne ? 0 : outlineRadius,
-                compositionLeft: comparisonRender ? comparisonCanvas.Left(frame.Width) - (AnalysisWidth(frame) - frame.Width) / 2 : 0,
-                analysisScale: AnalysisScale));
+                useLumaBrightness, native, InspectionMagnification, intensity, Density: !canUseGpu,
+                Persistence: persistence.Percent,
+                HistoryEpoch: PersistenceEpoch, CanvasWidth: AnalysisWidth(frame),
+                TraceWidth: WhiteTrace ? 1 : traceWidth.Value, VerticalPan: renderVerticalPan,
+                OutlineRadius: background == WaveformBackground.Black ? 0 : outlineRadius,
+                CanvasOffsetX: comparisonRender ? comparisonCanvas.Left(frame.Width) - (AnalysisWidth(frame) - frame.Width) / 2 : 0,
+                CanvasScale: AnalysisScale));
             persistence.Reset();
             DrawValueIndicators(frame, selectedMode, selectedLayout, width, height, logarithmic);
             return buffer;
@@ -289,12 +289,11 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             else if (persistence.Percent > 0)
             {
                 var background = HuePersistenceBackground(height);
-                persistence.Apply(pixels, width, height, frame, PersistenceEpoch, (_, y) =>
-                    (background[y * 3], background[y * 3 + 1], background[y * 3 + 2]));
+                persistence.Apply(pixels, width, height, frame, PersistenceEpoch, (_, y) => background[y]);
             }
             else persistence.Reset();
             ApplyVideoBackground(frame, width, height, selectedMode, selectedLayout, true);
-            if (displayedGrid) DrawGrid(frame, selectedMode, tiled ? ParadeLayout.Tiled : ParadeLayout.Horizontal, width, height, false);
+            if (displayedGrid) DrawGrid(frame, selectedMode, tiled ? ParadeLayout.Tiled : ParadeLayout.Tiled, width, height, false);
             DrawValueIndicators(frame, selectedMode, selectedLayout, width, height, logarithmic);
             return buffer;
         }
@@ -339,24 +338,28 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
 
         Parallel.For(0, height, ScopeParallel.Options, y =>
         {
-            for (var plot = 0; plot < plotWidth; plot++)
+            for (var plot = 0; plot < width; plot++)
             {
-                var index = y * plotWidth + plot;
-                var total = 0;
-                // The total is the maximum over every density plane, including any count-only
-                // plane beyond the trace colours. Only the first tracePlaneCount planes are drawn.
-                for (var plane = 0; plane < density.Length; plane++)
-                    total = Math.Max(total, sampleGain == 256 ? displayedDensity[plane][index]
-                        : DensityRaster.GainForSize(displayedDensity[plane][index], sampleGain));
+                var index = y * width + plot;
+                // Colour-weighted modes keep colour sums in the trace planes and hit counts in the
+                // last plane; the other modes count hits in every trace plane.
+                var total = selectedMode.UsesWeightedColor ? displayedDensity[^1][index] : 0;
+                int blue = 0, green = 0, red = 0;
                 for (var plane = 0; plane < tracePlaneCount; plane++)
                 {
-                    var level = sampleGain == 256 ? displayedDensity[plane][index]
-                        : DensityRaster.GainForSize(displayedDensity[plane][index], sampleGain);
-                    // A white hue or saturation trace with a level but no total is forced to full
-                    // brightness, so it is never drawn dark.
-                    var trace = whiteHsvTrace && level > 0 && total == 0 ? 255 : level;
-                    Composite(pixels, rowLookup.GetRow(trace, total) * width + plot, colors[plane], intensity);
+                    var hits = selectedMode.UsesWeightedColor ? total : displayedDensity[plane][index];
+                    var level = DensityRaster.PhosphorStrength(hits, selectedMode.DensityScale, sampleGain, intensity, TraceContrastPercent);
+                    if (level == 0) continue;
+                    // A white hue or saturation trace lights every primary fully, so they add to
+                    // white; the colorized modes scale each primary by its mean weight.
+                    var trace = !selectedMode.UsesWeightedColor || whiteHsvTrace ? level
+                        : level * Math.Min(255, displayedDensity[plane][index] / Math.Max(1, total)) / 255;
+                    // Trace() lists each colour's bytes blue first, the BGRA pixel order.
+                    blue += colors[plane].Item2 * trace / 255;
+                    green += colors[plane].Item3 * trace / 255;
+                    red += colors[plane].Item4 * trace / 255;
                 }
+                Composite(pixels, index, blue, green, red);
             }
         });
 
@@ -388,6 +391,15 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         DrawValueIndicators(frame, selectedMode, selectedLayout, width, height, logarithmic, measuredIndicators);
         Profile("indicators");
         return buffer;
+
+        // Reports the time since the previous stage (or the start) when stage profiling is on.
+        void Profile(string stage)
+        {
+            if (CpuStageProfile is not { } report) return;
+            var now = Stopwatch.GetTimestamp();
+            report(stage, Stopwatch.GetElapsedTime(profileStart, now).TotalMilliseconds);
+            profileStart = now;
+        }
     }
 
     /// <summary>

@@ -43,7 +43,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         };
         // modeKind 2 is the fallback for any mode not listed above, which is the RGB parade. Its
         // dedicated tiled kernel is used only when columns do not outnumber source samples.
-        if (modeKind == 2 && YuvRgbKernel != YuvWaveformKernel.Unsigned && plotWidth <= frame.Width)
+        if (modeKind == 2 && YuvRgbKernel != YuvWaveformKernel.Legacy && plotWidth <= frame.Width)
         {
             FillTiledYuvRgb(frame, selectedLayout, width, plotWidth, scale, black, center, yMultiplier, rCrMultiplier, gCbMultiplier, gCrMultiplier, bCbMultiplier);
             return;
@@ -428,7 +428,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         if (nativeLuma && frame.SampleMask == null && includes == null)
             return MeasurePackedLuma(frame, pixelFormat);
 
-        if (optimizeBgra && BgraLumaMethod != BgraLumaBenchmarkMethod.SourceOrder && kind == IndicatorLevel.Luma && pixelFormat == VideoPixelFormat.Bgra8 && frame.SampleMask == null && includes == null && frame.Width <= 32768)
+        if (optimizeBgra && BgraLumaMethod != BgraLumaKernel.Reference && kind == IndicatorLevel.Luma && pixelFormat == VideoPixelFormat.Bgra8 && frame.SampleMask == null && includes == null && frame.Width <= 32768)
             return MeasureBgraLumaCandidate(frame, BgraLumaMethod);
 
         var calculator = component is null ? null : ComponentWaveformMode.Prepare(frame);

@@ -109,9 +109,9 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             // In parade layout each lane gets an equal slice of the width. Example: width 300 with
             // 3 lanes gives columns 0..99, 100..199 and 200..299. In other layouts every lane
             // spans the full width, and their readouts stack three rows apart.
-            var start = selectedLayout == ParadeLayout.Parade ? column * width / values.Length : 0;
-            var end = selectedLayout == ParadeLayout.Parade ? (column + 1) * width / values.Length - 1 : width - 1;
-            var readoutRow = selectedLayout == ParadeLayout.Parade ? 0 : column * 3;
+            var start = selectedLayout == ParadeLayout.Tiled ? column * width / values.Length : 0;
+            var end = selectedLayout == ParadeLayout.Tiled ? (column + 1) * width / values.Length - 1 : width - 1;
+            var readoutRow = selectedLayout == ParadeLayout.Tiled ? 0 : column * 3;
             void Draw(double value, bool enabled, string name, byte red, byte green, byte blue, int style)
             {
                 if (!enabled || end < start) return;
@@ -128,7 +128,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
                         // and style 2 a solid line. This is how MIN, MAX and AVG differ beyond
                         // colour.
                         if (style == 2 || (x - start) % 10 < (style == 0 ? 3 : 6))
-                            Raster.Blend(pixels, width, height, x, y, red, green, blue, 255);
+                            Raster.Blend(pixels, width, height, x, y, blue, green, red, 255);
                     }
 
                 var colorAsDegrees = selectedMode is HueWaveformMode ||
@@ -154,7 +154,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
                         Raster.Blend(pixels, width, height, x, dy, 0, 0, 0, 220);
                 // The marker line uses its value's own color so MIN (orange),
                 // MAX (blue), and average (cyan) readouts remain distinguishable.
-                Raster.Line(pixels, width, height, leftX - 3, row, leftX - 3, row + Raster.TextHeight(1), red, green, blue);
+                Raster.Line(pixels, width, height, leftX - 3, row, leftX - 3, row + Raster.TextHeight(1), blue, green, red, 255);
                 Raster.Text(pixels, width, height, leftX, row, label);
             }
             Draw(values[lane].Minimum, showMinimum, "MIN", 255, 190, 70, 0);
@@ -200,7 +200,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         // inspection range. At least one of guides or ruler must also be on. default (BitDepth 0)
         // means nothing is drawn.
         if (!gridEnabled || gridIntensity.Percent <= 0 || comparisonRender ||
-            InspectionRange != 0 || !referenceGuides && rightRuler == WaveformRuler.None) return default;
+            InspectionRange != 0 || !referenceGuides && rightRuler == WaveformRuler.Off) return default;
         return WaveformReferenceLevels.Resolve(frame, selectedMode, referenceRange);
     }
 
@@ -345,7 +345,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         for (var i = 0; i < selected.Count; i++)
         {
             var color = selected[i];
-            if (!rebuild && traceColors[i].Color == color) continue;
+            if (!rebuild && traceColors[i].color == color) continue;
             var values = Trace(color);
             traceColors[i] = (color, values.Red, values.Green, values.Blue);
         }
@@ -380,74 +380,31 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             var firstColumn = tile * 16;
             var lastExclusive = Math.Min(plotWidth, firstColumn + 16);
             var sample = 0;
-            var redStats = new VectorRgbIndicators();
-            var greenStats = new VectorRgbIndicators();
-            var blueStats = new VectorRgbIndicators();
-            var totals = new RgbCodeSum();
-
+            Span<WaveformSample> samples = stackalloc WaveformSample[4];
             for (var y = 0; y < frame.Height; y++)
             {
-                var row = frame.Pixels.Slice(y * frame.RowBytes, frame.RowBytes);
                 for (var x = 0; x < frame.Width; x++, sample++)
                 {
                     if (mask is not null && !mask.Includes(x, y)) continue;
                     var column = columns[x];
                     if (column < firstColumn || column >= lastExclusive) continue;
-                    transform.ReadRgb(frame, row, x, frame.PixelFormat, out var r, out var g, out var b);
-                    r = Math.Clamp(r, 0, scale);
-                    g = Math.Clamp(g, 0, scale);
-                    b = Math.Clamp(b, 0, scale);
-                    if (monochrome)
+                    // Level and trace colour come from the mode's samples: colorized traces keep
+                    // their weights, plain hue and saturation traces stay white.
+                    var count = mode.ReadSamples(frame, x, y, samples);
+                    var level = Math.Clamp((int)((long)samples[0].Level * scale / Math.Max(1, samples[0].Scale)), 0, scale);
+                    if (recorded is not null) recorded[sample] = (ushort)level;
+                    lumaSums?[tile].Add(level);
+                    var index = rowLookup.GetRow(samples[0].Level, samples[0].Scale) * width + column;
+                    var selected = InHighlight(waveformHighlightBounds, x, y);
+                    if (count >= 4)
+                        AccumulateWaveformColor(index, samples[0].Weight, samples[1].Weight, samples[2].Weight, selected, monochrome, true);
+                    else
                     {
-                        int luma = recorded is null
-                            ? transform.EncodedLuma(r, g, b)
-                            : (6966 * r + 23436 * g + 2366 * b + 14336) >> 15;
-                        if (recordedCapture.OneSamplePerLevel) recorded![sample] = (ushort)luma;
-                        else if (recorded is not null) recorded[Math.Clamp((int)((long)luma * scale / transform.Scale), 0, scale)]++;
-                        lumaSums?[tile].Add(luma);
-                        continue;
+                        density[0][index]++;
+                        if (selected) highlightWaveformDensity[0][index]++;
                     }
-                    var kinds = ScopeSampleVectors.AlphaKinds(mode, brightness);
-                    var alpha = ScopeSampleVectors.RgbAlphaPercent(kinds[0], r, g, b);
-                    // Density cells are laid out as level * 256 + alpha. The level is rescaled
-                    // from the transform's scale to 32768.
-                    density[0][(int)((long)r * scale / transform.Scale) * 256 + alpha]++;
-                    if (ScopeSampleVectors.UsesLowerLumaDelta(mode, brightness))
-                    {
-                        var luma = transform.EncodedLuma(r, g, b);
-                        density[0][luma * 256]++;
-                        lumaSums?[tile].Add(luma);
-                    }
-                    for (var lane = 1; lane < 4; lane++)
-                    {
-                        var value = lane == 1 ? g : lane == 2 ? b : transform.EncodedLuma(r, g, b);
-                        density[lane][(int)((long)value * scale / transform.Scale) * 256 + alpha]++;
-                    }
-                    if ((int)x << 5 < (firstColumn << 5) || ((int)x << 5) >= (lastExclusive << 5)) continue;
-                    var wordMask = 1 << (int)(x & 31);
-                    var selected = Avx2.CompareEqual(
-                        Vector256.Create(sample & ~31),
-                        ScopeSampleVectors.Base.KernelLane(sample, RgbLaneBits, ~31, 1))
-                        & Vector256.Create(wordMask);
-                    if (selected == default) continue;
-                    if (kind == ScopeSampleVectors.Luma)
-                    {
-                        totals.Add(Vector256.Create(transform.EncodedLuma(r, g, b)), selected);
-                        continue;
-                    }
-                    var values = ScopeSampleVectors.LevelVector(ref redStats, ref greenStats, ref blueStats,
-                        RgbWaveformMode.TraceLane.Red, frame.PixelFormat, row,
-                        x, y, kind, brightness, ref totals, selected);
-                    redStats.AddSelected(values[0], selected);
-                    greenStats.AddSelected(values[1], selected);
-                    blueStats.AddSelected(values[2], selected);
                 }
             }
-            redStats.Flush(ref totals.Red);
-            greenStats.Flush(ref totals.Green);
-            blueStats.Flush(ref totals.Blue);
-            if (!monochrome) density[ScopeSampleVectors.Index(kind)][0] += totals.Pixels;
-            if (kind == ScopeSampleVectors.Luma) lumaSums![tile] = totals;
         });
         if (lumaSums is not null)
         {
@@ -560,107 +517,12 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         var blueDensity = density[2];
         var tiled = layout == ParadeLayout.Tiled;
         // Each worker owns 16 contiguous plot columns.
-        Parallel.For(0, (plotWidth + 15) / 16, ScopeParallel.Options, tile =>
-        {
-            void Tail(int sample, int first, int endExclusive)
-            {
-                var x = sample >> 1;
-                var cell = v210 ? YuvWaveformKernels.V210Cell(rows[x]) : rows[x];
-                if (v210 && tile is 1 or 2 && (sample & 2) == 0)
-                {
-                    YuvWaveformKernels.ProcessV210LumaExact(frame, x, cell, yMultiplier, densities: density[0]);
-                    return;
-                }
-                var luma = v210
-                    ? ((uint)YuvWaveformKernels.V210PackedCode(frame.Pixels, sample) - 64 << 15) / yMultiplier
-                    : YuvWaveformKernels.Code10(
-                        ScopeSampleVectors.Base.ReadUInt16LittleEndian(
-                            frame.Pixels.Slice(x * YuvWaveformKernels.Uyvy422BytesPerPair + 2, 2)), false) - 64 << 15;
-                var lumaDensity = density[0];
-                lumaDensity[cell]++;
-                if (tiled)
-                {
-                    var chickenX = sample & 1;
-                    var lumaY = Math.Clamp((int)((long)(luma + black) * 319 / scale), 0, 319);
-                    lumaDensity[(300 + (lumaY + 150) % 320) * 320 + chickenX * 160 + cell / 320]++;
-                }
-                var alternate = sample + (v210 ? first : 0) & 1;
-                var blue = v210
-                    ? ((uint)YuvWaveformKernels.V210PackedCode(frame.Pixels, sample + 1) - center) * bCbMultiplier
-                    : alternate == 0
-                    ? (YuvWaveformKernels.Code10(
-                        ScopeSampleVectors.Base.ReadUInt16LittleEndian(
-                            frame.Pixels.Slice(x * YuvWaveformKernels.Uyvy422BytesPerPair, 2)), true) - center) * bCbMultiplier
-                    : 0;
-                var red = v210
-                    ? ((uint)YuvWaveformKernels.V210PackedCode(frame.Pixels, sample + 2) - center) * rCrMultiplier
-                    : alternate == 1
-                    ? (YuvWaveformKernels.Code10(
-                        ScopeSampleVectors.Base.ReadUInt16LittleEndian(
-                            frame.Pixels.Slice(x * YuvWaveformKernels.Uyvy422BytesPerPair, 2)), true) - center) * rCrMultiplier
-                    : 0;
-                if (alternate >= 0)
-                {
-                    if (red > blue)
-                    {
-                        var low = luma + (uint)blue * 16;
-                        redDensity[cell + (int)low / 32768]++;
-                        blueDensity[cell + (int)((uint)luma / 32768)]++;
-                    }
-                    else
-                    {
-                        var low = luma + (uint)red * 16;
-                        blueDensity[cell + (int)low / 32768]++;
-                        redDensity[cell + (int)((uint)luma / 32768)]++;
-                    }
-                }
-                var green = (uint)luma - ((uint)(red * gCrMultiplier + blue * gCbMultiplier) >> 15);
-                greenDensity[cell + (int)((green + 4) / 8)]++;
-            }
-            var columnsEnd = Math.Min(plotWidth, (tile + 1) * 16);
-            for (var column = tile * 16; column < columnsEnd; column++)
-            {
-                var first = columns[column];
-                var end = first + 1;
-                while (end < columns.Length && columns[end] == column) end++;
-                // V210 sample counts round the pixel span out to whole pairs, at three samples per
-                // pixel. UYVY counts four bytes per pixel, twice.
-                var sampleCount = v210
-                    ? (((end + 1) & ~1) - (first & ~1)) * 3
-                    : 2 * 4 * (end - first);
-                // Whole batches go through the kernels. The remaining samples go through Tail one
-                // at a time.
-                var batched = sampleCount / batch * batch;
-                var sampleBase = v210 ? (first & ~1) * 3 : first * 4;
-                for (var actualStart = 0; actualStart < batched; actualStart += batch)
-                {
-                    var start = sampleBase + actualStart;
-                    var cell = v210
-                        ? YuvWaveformKernels.V210PairCell(rows[first + actualStart / 3],
-                            rows[first + actualStart / 3 + 1])
-                        : YuvWaveformKernels.Uyvy422BatchCell(rows[first + actualStart / 4],
-                            rows[first + actualStart / 4 + 1]);
-                    // V210 batches starting on an odd sample fall back to the scalar Tail.
-                    if (v210 && (start & 1) != 0) Tail(start, first, end);
-                    else if (v210 && tile is 1 or 2 && (start & 2) == 0)
-                        YuvWaveformKernels.ProcessV210LumaExact(frame, first + actualStart / 3, cell, yMultiplier,
-                            densities: density[0]);
-                    else if (v210)
-                        YuvWaveformKernels.ProcessV210(frame, first + actualStart / 3,
-                            cell, yMultiplier, center, rCrMultiplier, gCbMultiplier,
-                            gCrMultiplier, bCbMultiplier, density, 0);
-                    else if (batch == 2)
-                        YuvWaveformKernels.ProcessUyvy422(frame, first + actualStart / 4, cell, yMultiplier,
-                            center, rCrMultiplier, gCbMultiplier, gCrMultiplier, bCbMultiplier,
-                            density[0], density[1], density[2], density[3]);
-                    else
-                        YuvWaveformKernels.ProcessUyvy422Eight(frame, first + actualStart / 4,
-                            y => rows[y], yMultiplier, center, rCrMultiplier, gCbMultiplier, gCrMultiplier,
-                            bCbMultiplier, black, density);
-                }
-                for (var sample = sampleBase + batched; sample < sampleBase + sampleCount; sample++) Tail(sample, first, end);
-            }
-        });
+        var binner = new YuvParadeTileBinner { frame = frame, plotWidth = plotWidth, batch = batch, simd = simd,
+            black = black, yMultiplier = yMultiplier, center = center, rCrMultiplier = rCrMultiplier,
+            gCbMultiplier = gCbMultiplier, gCrMultiplier = gCrMultiplier, bCbMultiplier = bCbMultiplier, v210 = v210,
+            scale = scale, columns = columns, rows = rows, width = width, tiled = tiled,
+            redDensity = redDensity, greenDensity = greenDensity, blueDensity = blueDensity };
+        Parallel.For(0, (plotWidth + 15) / 16, ScopeParallel.Options, binner.BinTile);
     }
 
     private struct RgbVectorSum

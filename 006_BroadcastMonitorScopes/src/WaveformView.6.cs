@@ -56,6 +56,8 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         private long sum;
         internal void Add(int code)
         { code = Math.Clamp(code, 0, 32768); maximum = Math.Max(maximum, code); inverseMinimum = Math.Max(inverseMinimum, 32768 - code); sum += code; }
+        internal void AddVector(System.Runtime.Intrinsics.Vector512<int> codes)
+        { for (int lane = 0; lane < System.Runtime.Intrinsics.Vector512<int>.Count; lane++) Add(codes[lane]); }
         internal void Merge(RgbCodeSum other)
         { maximum = Math.Max(maximum, other.maximum); inverseMinimum = Math.Max(inverseMinimum, other.inverseMinimum); sum += other.sum; }
         internal void AddNominalTotals(int minimum, int maximum, int sum)

@@ -568,7 +568,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
       internal void AddCode(int code, int lane, int column) {
         // In stacked layout each lane gets its own strip of width / LaneCount columns. For
         // example, with 3 lanes and width 600, lane 2 starts at column 400.
-        int position = this.layout == ParadeLayout.Stacked ? lane * this.width / this.mode.LaneCount + column : column;
+        int position = this.layout == ParadeLayout.Tiled ? lane * this.width / this.mode.LaneCount + column : column;
         // The code is clamped to 0..scale before the row lookup, and the column is capped at the
         // last plot column.
         this.view.density[lane][this.rows[Math.Clamp(code, 0, this.scale)] * this.width + Math.Min(position, this.width - 1)]++;

@@ -10,7 +10,7 @@ namespace BroadcastMonitor.Scopes;
 
 internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, IChannelInspection
 {
-    private sealed partial class ir
+    private sealed partial class ParadeRowBinner
     {
         internal void Process<T>(int tile) where T : struct
         {
@@ -99,11 +99,11 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
                     }
                     else if (isFloat)
                     {
-                        PackedRgbSimd.ReadFloatNominal(row, x0, ref red4, ref green4, ref blue4);
+                        PackedRgbSimd.ReadFloatNominal(row, x0, out red4, out green4, out blue4);
                     }
                     else
                     {
-                        PackedRgbSimd.ReadBgra16Nominal(row, x0, ref red4, ref green4, ref blue4);
+                        PackedRgbSimd.ReadBgra16Nominal(row, x0, out red4, out green4, out blue4);
                     }
 
                     if (reduce)
@@ -150,9 +150,9 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
 
             void Store()
             {
-                totals.Red.Add(redStats);
-                totals.Green.Add(greenStats);
-                totals.Blue.Add(blueStats);
+                redStats.Flush(ref totals.Red);
+                greenStats.Flush(ref totals.Green);
+                blueStats.Flush(ref totals.Blue);
             }
         }
 
@@ -169,9 +169,9 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             // must have the same layout.
             if (InHighlight(highlight, x, y))
             {
-                ene.highlightWaveformDensity[0][index]++;
-                ene.highlightWaveformDensity[1][greenIndex]++;
-                ene.highlightWaveformDensity[2][blueIndex]++;
+                view.highlightWaveformDensity[0][index]++;
+                view.highlightWaveformDensity[1][greenIndex]++;
+                view.highlightWaveformDensity[2][blueIndex]++;
             }
         }
     }

@@ -109,7 +109,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
                 // Hue, and lane 1 of hue-width, use a 0 to 360 degree range. U and V use −0.5 to
                 // 0.5. Everything else uses 0 to 100 percent.
                 var largerRange = selected is HueWaveformMode || selected is HueWidthWaveformMode && referenceLane == 1;
-                var chroma = selected is ComponentWaveformMode { Channel: PlotChannel.U or PlotChannel.V };
+                var chroma = selected is ComponentWaveformMode { Channel: PlotChannel.Cb or PlotChannel.Cr };
                 var zero = chroma ? -0.5 : 0;
                 var maximum = chroma ? 0.5 : largerRange ? 360.0 : 100.0;
                 // The logarithmic mapping applies only at range 0 and never to degree ranges or
@@ -434,7 +434,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         var trace = density[0];
         var highlight = waveformHighlightBounds;
         var highlighted = highlight is null ? null : highlightWaveformDensity[0];
-        var channel = mode is ComponentWaveformMode selected ? selected.Channel : PlotChannel.Y;
+        var channel = mode is ComponentWaveformMode selected ? selected.Channel : PlotChannel.Luma;
         var linear = ChannelValueCalculator.NeedsLinear(channel) ? ScopeCalculations.LinearCodeTable(frame.TransferFunction, 32768) : null;
         if (!indicators)
         {
