@@ -61,22 +61,22 @@ float3 Inspect(float3 color)
 
 float4 Opaque(float3 color) { return float4(Inspect(color), 1); }
 
-float4 PSMain(Screen input) : SV_Target { return Opaque(Main.Sample(Linear, input.Uv).rgb); }
+float4 PSMain(Screen input) : SV_Target { return Opaque(Main.SampleLevel(Linear, input.Uv, 0).rgb); }
 
-float4 PSOutput(Screen input) : SV_Target { return float4(Main.Sample(Linear, input.Uv).rgb, 1); }
+float4 PSOutput(Screen input) : SV_Target { return float4(Main.SampleLevel(Linear, input.Uv, 0).rgb, 1); }
 
 // Premultiplied content: returned as stored; GpuOutputCompositor blends it One/InverseSourceAlpha.
 float4 PSOutputOverlay(Screen input) : SV_Target
 {
-    float4 color = Main.Sample(Linear, input.Uv);
+    float4 color = Main.SampleLevel(Linear, input.Uv, 0);
     return float4(Inspect(color.rgb), color.a);
 }
 
 // GPU inspection plot (t0) under the guides the CPU drew transparently (t2, premultiplied).
 float4 PSInspection(Screen input) : SV_Target
 {
-    float4 guides = Guides.Sample(Linear, input.Uv);
-    float3 plot = Main.Sample(Linear, input.Uv).rgb;
+    float4 guides = Guides.SampleLevel(Linear, input.Uv, 0);
+    float3 plot = Main.SampleLevel(Linear, input.Uv, 0).rgb;
     return Opaque(guides.rgb + plot * (1 - guides.a));
 }
 
@@ -151,8 +151,8 @@ float4 Compare(int display, float2 uv)
     {
         bool left = uv.x < .5;
         float2 halfUv = float2(left ? uv.x * 2 : uv.x * 2 - 1, uv.y);
-        first = left ? Main.Sample(Linear, halfUv) : 0;
-        second = left ? 0 : Other.Sample(Linear, halfUv);
+        first = left ? Main.SampleLevel(Linear, halfUv, 0) : 0;
+        second = left ? 0 : Other.SampleLevel(Linear, halfUv, 0);
     }
     else if (display == 5)
     {
@@ -161,8 +161,8 @@ float4 Compare(int display, float2 uv)
     }
     else
     {
-        first = Main.Sample(Linear, uv);
-        second = Other.Sample(Linear, uv);
+        first = Main.SampleLevel(Linear, uv, 0);
+        second = Other.SampleLevel(Linear, uv, 0);
     }
     bool white = Colors.z != 0;
     float3 traces = display == 13 || display == 5 ? (white && any(first.rgb + second.rgb > 0) ? 1 : first.rgb + second.rgb)
@@ -170,7 +170,7 @@ float4 Compare(int display, float2 uv)
     if (display == 4) return Opaque(traces);
     float coverage = saturate(display == 11 ? first.a : display == 12 ? second.a : max(first.a, second.a));
     if (white) coverage = any(traces > 0) ? 1 : 0;
-    float3 guides = Guides.Sample(Linear, uv).rgb;
+    float3 guides = Guides.SampleLevel(Linear, uv, 0).rgb;
     return Opaque(guides * (1 - coverage) + traces);
 }
 
@@ -181,10 +181,10 @@ float4 ComparePictures(int display, float2 uv)
     {
         bool left = uv.x < .5;
         float2 halfUv = float2(left ? uv.x * 2 : uv.x * 2 - 1, uv.y);
-        return Opaque(left ? Main.Sample(Linear, halfUv).rgb : Other.Sample(Linear, halfUv).rgb);
+        return Opaque(left ? Main.SampleLevel(Linear, halfUv, 0).rgb : Other.SampleLevel(Linear, halfUv, 0).rgb);
     }
     if (display == 5) return Opaque(SplitPick(Main, Other, uv).rgb);
-    return Opaque(Combine(display, Main.Sample(Linear, uv).rgb, Other.Sample(Linear, uv).rgb, false));
+    return Opaque(Combine(display, Main.SampleLevel(Linear, uv, 0).rgb, Other.SampleLevel(Linear, uv, 0).rgb, false));
 }
 
 float4 PSComparisonMix(Screen input) : SV_Target { return Compare(0, input.Uv); }
@@ -228,7 +228,7 @@ float4 PSPictureGradeSplit(Screen input) : SV_Target
     {
         bool left = input.Uv.x < SplitA.x;
         float2 uv = float2(SplitA.y + (input.Uv.x - (left ? SplitA.y : SplitA.x)) * 2, input.Uv.y);
-        color = left ? Other.Sample(Linear, uv) : Main.Sample(Linear, uv);
+        color = left ? Other.SampleLevel(Linear, uv, 0) : Main.SampleLevel(Linear, uv, 0);
     }
     else
     {
@@ -240,7 +240,7 @@ float4 PSPictureGradeSplit(Screen input) : SV_Target
         float2 divider = round(SplitA.xy * size) / size;
         bool vertical = SplitA.z != 0 && ((pixel.x / size.x >= divider.x) != (SplitA.z < 0));
         bool horizontal = SplitA.w != 0 && ((pixel.y / size.y >= divider.y) != (SplitA.w < 0));
-        color = vertical == horizontal ? Other.Sample(Linear, input.Uv) : Main.Sample(Linear, input.Uv);
+        color = vertical == horizontal ? Other.SampleLevel(Linear, input.Uv, 0) : Main.SampleLevel(Linear, input.Uv, 0);
     }
     return SplitB.z != 0 ? float4(Inspect(color.rgb), color.a) : Opaque(color.rgb);
 }
