@@ -465,8 +465,8 @@ namespace BroadcastMonitor.Scopes
                     false, ChannelValueCalculator.NeedsLinear(xChannel) || ChannelValueCalculator.NeedsLinear(yChannel), colorTrace, false, false, native,
                     1, WhiteTrace ? 100 : traceIntensity, false, false, persistence.Percent,
                     PersistenceEpoch, 0, WhiteTrace ? 1 : traceWidth.Value, 0, 0, -1, 0, false, 0, false,
-                    33, 67, (int)xChannel, (int)yChannel, lx: lx, ly: ly,
-                    hueBackground: -1));
+                    33, 67, (int)xChannel, (int)yChannel, ChannelLogX: lx, ChannelLogY: ly,
+                    VectorTraceColor: -1));
                 // The GPU path keeps its own persistence, so the CPU history is reset to avoid
                 // showing stale frames once the view falls back to CPU.
                 persistence.Reset();
@@ -656,7 +656,7 @@ namespace BroadcastMonitor.Scopes
             // The overlays go on last so that trace widening and persistence never smear the grid
             // or the hue backdrop.
             ApplyWhiteTrace(pixels, size, size);
-            if (!WhiteTrace) traceWidth.Expand(pixels, size, size, color: true);
+            if (!WhiteTrace) traceWidth.Expand(pixels, size, size);
             persistence.Apply(pixels, size, size, frame, PersistenceEpoch);
             ApplyHueBackground(pixels, size, xc, yc, lx, ly);
             DrawReferences(pixels, size, xc, yc, lx, ly);
@@ -851,7 +851,7 @@ namespace BroadcastMonitor.Scopes
                             : xc is PlotChannel.Cr or PlotChannel.Cb ? p.X + .5 : p.X, lx)), 1 - ToPlot(yc, yc == PlotChannel.H ? p.Y / 360
                             : yc is PlotChannel.Cr or PlotChannel.Cb ? p.Y + .5 : p.Y, ly)),
                         p => new Point(ToAxisUnit(xc, FromPlot(xc, p.X, lx)), ToAxisUnit(yc, FromPlot(yc, 1 - p.Y, ly))),
-                        gridlines: true, origin: true)
+                        true, true)
                     };
             }
         }

@@ -50,8 +50,8 @@ internal static class OmtFrameConverter
             TimeSpan.FromTicks(Math.Max(0, source.Timestamp)), hasSignal: true, colorSpace: matrix,
             pixelAspectRatio: source.AspectRatio is > 0 and var ratio && float.IsFinite(ratio) ? (double)ratio * source.Height / source.Width : 1,
             ancillaryData: ancillary,
-            sourceFrameRate: source.FrameRateN > 0 && source.FrameRateD > 0 ? (double)source.FrameRateN / source.FrameRateD : 0,
-            sourceTimestamp: source.Timestamp >= 0 ? TimeSpan.FromTicks(source.Timestamp) : null, alphaMode: alphaMode,
+            framesPerSecond: source.FrameRateN > 0 && source.FrameRateD > 0 ? (double)source.FrameRateN / source.FrameRateD : 0,
+            synchronizationTimestamp: source.Timestamp >= 0 ? TimeSpan.FromTicks(source.Timestamp) : null, alphaMode: alphaMode,
             codeRange: format == VideoPixelFormat.Uyvy8 ? VideoCodeRange.Limited : VideoCodeRange.Full);
         try
         {
