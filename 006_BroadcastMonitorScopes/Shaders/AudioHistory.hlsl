@@ -38,9 +38,9 @@ float Age(float x)
     return x >= .25 ? (1 - x) * 40 : 30 + (pow(100, 1 - x / .25) - 1) / 99 * 270;
 }
 
-int Row(int sample) { return ((int)Ring.y + sample) % Capacity; }
-float Time(int sample) { return History.Load(int3(0, Row(sample), 0)); }
-float Level(int column, int sample) { return History.Load(int3(column, Row(sample), 0)); }
+int Row(int entry) { return ((int)Ring.y + entry) % Capacity; }
+float Time(int entry) { return History.Load(int3(0, Row(entry), 0)); }
+float Level(int column, int entry) { return History.Load(int3(column, Row(entry), 0)); }
 int HistoryColumn(int trace) { int channels = (int)Traces.x; return trace < channels ? trace + 2 : 66 + trace - channels; }
 
 [numthreads(64, 1, 1)]

@@ -128,9 +128,9 @@ float3 Combine(int display, float3 first, float3 second, bool white)
     if (display == 4) return SignedDifference(first, second);
     if (white) return any(first + second > 0) ? 1 : 0;
     if (display == 0) return floor((round(first * 255) + round(second * 255) + 1) / 2) / 255;
-    int base = display >= 8 && display <= 10 ? display - 7 : display;
+    int tint = display >= 8 && display <= 10 ? display - 7 : display;
     if (display >= 8 && display <= 10)
-        return float3(base == 3 ? first.r : second.r, base == 1 ? first.g : second.g, base == 2 ? first.b : second.b);
+        return float3(tint == 3 ? first.r : second.r, tint == 1 ? first.g : second.g, tint == 2 ? first.b : second.b);
     float a = max(first.r, max(first.g, first.b));
     float b = max(second.r, max(second.g, second.b));
     if (display == 6 || display == 7)
@@ -138,7 +138,7 @@ float3 Combine(int display, float3 first, float3 second, bool white)
         float3 color = Primary(display);
         return a * color + b * (1 - color);
     }
-    return float3(base == 3 ? a : b, base == 1 ? a : b, base == 2 ? a : b);
+    return float3(tint == 3 ? a : b, tint == 1 ? a : b, tint == 2 ? a : b);
 }
 
 // Comparison of two GPU trace outputs (trace colour, alpha = coverage) over the guide graph. The

@@ -30,7 +30,7 @@ cbuffer Lut : register(b0)
 float3 Entry(int3 index, int size) { return Table.Load(int3(index.x + size * index.y, index.z, 0)).rgb; }
 
 // CubeLut.Sample followed by the clamp every CPU path applies.
-float3 Sample(float3 rgb)
+float3 LutSample(float3 rgb)
 {
     int size = (int)Shape.w;
     float3 position = saturate((rgb - DomainMin.xyz) / (DomainMax.xyz - DomainMin.xyz)) * (size - 1);
@@ -43,7 +43,7 @@ float3 Sample(float3 rgb)
     return saturate(lerp(low, high, t.z));
 }
 
-uint3 Codes(float3 rgb, float scale) { return (uint3)floor(Sample(rgb / scale) * scale + 0.5f); }
+uint3 Codes(float3 rgb, float scale) { return (uint3)floor(LutSample(rgb / scale) * scale + 0.5f); }
 
 [numthreads(16, 16, 1)]
 void CSMain(uint3 id : SV_DispatchThreadID)
@@ -54,11 +54,11 @@ void CSMain(uint3 id : SV_DispatchThreadID)
     {
         float4 value;
         if (format == 9)
-            value = float4(Sample((float3)RawCodes(Source, 9, x, y, (int)Shape.y).rgb / 65535.0f), 1);
+            value = float4(LutSample((float3)RawCodes(Source, 9, x, y, (int)Shape.y).rgb / 65535.0f), 1);
         else
         {
             float4 input = RawFloats(Source, x, y);
-            value = float4(Sample(input.rgb), input.a);
+            value = float4(LutSample(input.rgb), input.a);
         }
         Result[int2(x * 4, y)] = asuint(value.b);
         Result[int2(x * 4 + 1, y)] = asuint(value.g);

@@ -1,10 +1,10 @@
 // TemporalHistory.hlsl - 3D waveform / histogram history (GpuTemporalHistoryProcessor.Process;
 // TemporalVS vs_5_0, TemporalPS ps_5_0). One DrawInstanced per slice: 6 vertices per stored
-// sample for waveform bins, 18 for histogram bars, one instance per sample.
+// stored for waveform bins, 18 for histogram bars, one instance per stored.
 //   t2  (vertex) StructuredBuffer<float4>: column (0..191), level (0..127), lane, and the colour
 //       0x00BBGGRR as raw float bits (red in the low byte; brightness already applied)
 //   b0  (vertex) 64 bytes: cos yaw, sin yaw, cos pitch, sin pitch | zoom, depth low, depth high,
-//       opacity | histogram, lanes, tiled, hue-width panels (ints) | sample count, target size
+//       opacity | histogram, lanes, tiled, hue-width panels (ints) | stored count, target size
 //       (float bits), 0, 0
 // The target is square (size x size). Blending is SourceAlpha / InverseSourceAlpha for one lane
 // and additive (SourceAlpha / One) for several, as the CPU blends or adds.
@@ -56,11 +56,11 @@ Trace TemporalVS(uint vertex : SV_VertexID, uint instance : SV_InstanceID)
     Trace output;
     if (Mode.x == 0)
     {
-        float4 sample = Samples[instance];
-        int lane = (int)sample.z;
-        float column = sample.x / 191;
+        float4 stored = Samples[instance];
+        int lane = (int)stored.z;
+        float column = stored.x / 191;
         if (Mode.z != 0) column = ((Mode.w != 0 ? 1 - lane : lane) + column * .94 + .03) / lanes;
-        float x = column - .5, y = sample.y / 127 - .5;
+        float x = column - .5, y = stored.y / 127 - .5;
         // Raster.Line end points are whole pixels; the segment covers their centres.
         float2 a = round(Project(x, y, View.y)) + .5, b = round(Project(x, y, View.z)) + .5;
         float2 direction = b - a;
@@ -70,7 +70,7 @@ Trace TemporalVS(uint vertex : SV_VertexID, uint instance : SV_InstanceID)
         float2 corner = Corner(vertex % 6);
         float2 pixel = lerp(a - along, b + along, corner.x) + across * (corner.y * 2 - 1);
         output.Position = Clip(pixel);
-        output.Color = float4(Unpack(sample.w), View.w);
+        output.Color = float4(Unpack(stored.w), View.w);
         return output;
     }
     // Bars are painted back to front: from the last cell when sin yaw is not negative.

@@ -115,7 +115,7 @@ bool Included(int x, int y)
     return MaskEnabled.x == 0 || (Mask.Load(int3(x >> 5, y, 0)) & (1u << (x & 31))) != 0;
 }
 
-struct Sample
+struct SourceValue
 {
     double3 Rgb;
     int3 Codes;   // red, green, blue codes, or Y', Cb, Cr
@@ -124,50 +124,50 @@ struct Sample
 };
 
 // VideoInspectionAnalysis.Read (with the signalled range for HDR, as ReadHdr does).
-Sample Read(int x, int y)
+SourceValue Read(int x, int y)
 {
     int format = Frame.z;
     bool signal = Frame.w != 0, limited = signal && Signal.z == 1;
-    Sample sample;
-    sample.Scale = FormatScale(format);
-    sample.Yuv = IsYuvFormat(format);
-    sample.Extended = format >= 5 && format <= 8;
-    sample.Codes = 0;
-    if (sample.Extended)
+    SourceValue read;
+    read.Scale = FormatScale(format);
+    read.Yuv = IsYuvFormat(format);
+    read.Extended = format >= 5 && format <= 8;
+    read.Codes = 0;
+    if (read.Extended)
     {
         float3 values = IsFloatFormat(format) ? RawFloats(Source, x, y).rgb
             : (float3)RawCodes(Source, format, x, y, Frame.y).rgb / 32768;
-        sample.Rgb = (double3)values;
-        if (limited) sample.Rgb = (sample.Rgb * 256 - 16) * Reciprocal(219);
-        return sample;
+        read.Rgb = (double3)values;
+        if (limited) read.Rgb = (read.Rgb * 256 - 16) * Reciprocal(219);
+        return read;
     }
-    sample.Codes = (int3)RawCodes(Source, format, x, y, Frame.y).rgb;
-    double3 codes = double3(Int(sample.Codes.x), Int(sample.Codes.y), Int(sample.Codes.z));
+    read.Codes = (int3)RawCodes(Source, format, x, y, Frame.y).rgb;
+    double3 codes = double3(Int(read.Codes.x), Int(read.Codes.y), Int(read.Codes.z));
     if (format == 9)
     {
-        sample.Rgb = codes * Reciprocal(65535);
-        if (limited) sample.Rgb = (sample.Rgb * 256 - 16) * Reciprocal(219);
-        return sample;
+        read.Rgb = codes * Reciprocal(65535);
+        if (limited) read.Rgb = (read.Rgb * 256 - 16) * Reciprocal(219);
+        return read;
     }
     // VideoInspectionAnalysis.Range: YUV with no signalled range is limited, RGB is full.
-    int multiplier = (sample.Scale + 1) / 256;
-    bool narrow = limited || (sample.Yuv && !(signal && Signal.z == 2));
+    int multiplier = (read.Scale + 1) / 256;
+    bool narrow = limited || (read.Yuv && !(signal && Signal.z == 2));
     double offset = narrow ? Int(16 * multiplier) : 0;
-    double range = Reciprocal(narrow ? Int(219 * multiplier) : Int(sample.Scale));
-    if (!sample.Yuv)
+    double range = Reciprocal(narrow ? Int(219 * multiplier) : Int(read.Scale));
+    if (!read.Yuv)
     {
-        sample.Rgb = (codes - offset) * range;
-        return sample;
+        read.Rgb = (codes - offset) * range;
+        return read;
     }
-    double chroma = Reciprocal(narrow ? Int(224 * multiplier) : Int(sample.Scale));
+    double chroma = Reciprocal(narrow ? Int(224 * multiplier) : Int(read.Scale));
     double luma = (codes.x - offset) * range;
     double cb = (codes.y - Int(128 * multiplier)) * chroma, cr = (codes.z - Int(128 * multiplier)) * chroma;
     // DecodeWeights: Display P3 video decodes with the Rec. 709 weights.
     double kr = Signal.w != 0 ? Int(2126) * Reciprocal(10000) : Weights.x;
     double kb = Signal.w != 0 ? Int(722) * Reciprocal(10000) : Weights.y;
     double red = luma + 2 * (1 - kr) * cr, blue = luma + 2 * (1 - kb) * cb;
-    sample.Rgb = double3(red, (luma - kr * red - kb * blue) * Reciprocal(1 - kr - kb), blue);
-    return sample;
+    read.Rgb = double3(red, (luma - kr * red - kb * blue) * Reciprocal(1 - kr - kb), blue);
+    return read;
 }
 
 // VideoInspectionAnalysis.Nits.
@@ -249,16 +249,16 @@ void Analyze(uint3 group : SV_GroupID, uint index : SV_GroupIndex)
     {
         int x = pixel % Frame.x, y = pixel / Frame.x;
         bool included = Included(x, y);
-        Sample sample = Read(x, y);
-        double minimum = min(sample.Rgb.x, min(sample.Rgb.y, sample.Rgb.z));
-        double maximum = max(sample.Rgb.x, max(sample.Rgb.y, sample.Rgb.z));
+        SourceValue read = Read(x, y);
+        double minimum = min(read.Rgb.x, min(read.Rgb.y, read.Rgb.z));
+        double maximum = max(read.Rgb.x, max(read.Rgb.y, read.Rgb.z));
         if (Frame.w != 0)
         {
             if (included)
             {
                 samples = 1;
                 low = minimum; high = maximum;
-                nits = Nits(sample.Rgb);
+                nits = Nits(read.Rgb);
                 first = nits > Limits.x ? 1 : 0;
                 second = maximum >= 1 ? 1 : 0;
                 int left = 55, right = Scope.x - 12, bottom = Scope.y - 42;
@@ -275,25 +275,25 @@ void Analyze(uint3 group : SV_GroupID, uint index : SV_GroupIndex)
             {
                 samples = 1;
                 low = minimum; high = maximum;
-                int m = sample.Scale;
+                int m = read.Scale;
                 bool illegal;
-                if (sample.Yuv)
+                if (read.Yuv)
                 {
                     int k = m == 1023 ? 4 : 1;
-                    illegal = sample.Codes.x < 16 * k || sample.Codes.x > 235 * k || sample.Codes.y < 16 * k
-                        || sample.Codes.y > 240 * k || sample.Codes.z < 16 * k || sample.Codes.z > 240 * k;
+                    illegal = read.Codes.x < 16 * k || read.Codes.x > 235 * k || read.Codes.y < 16 * k
+                        || read.Codes.y > 240 * k || read.Codes.z < 16 * k || read.Codes.z > 240 * k;
                 }
                 else if (Signal.y == 0) illegal = false;
-                else if (sample.Extended)
+                else if (read.Extended)
                     illegal = !(minimum >= 0.0004730224609375) || !(maximum < 0.0071868896484375);
                 else
                 {
                     int k = m == 65535 ? 256 : m == 4095 ? 16 : m == 1023 ? 4 : 1;
-                    illegal = min(sample.Codes.x, min(sample.Codes.y, sample.Codes.z)) < 16 * k
-                        || max(sample.Codes.x, max(sample.Codes.y, sample.Codes.z)) > 235 * k;
+                    illegal = min(read.Codes.x, min(read.Codes.y, read.Codes.z)) < 16 * k
+                        || max(read.Codes.x, max(read.Codes.y, read.Codes.z)) > 235 * k;
                 }
                 bool outside = minimum < -Limits.y - 1e-9 || maximum > 1 + Limits.y + 1e-9;
-                bool gamut = outside || OutsideGamut(sample.Rgb);
+                bool gamut = outside || OutsideGamut(read.Rgb);
                 first = illegal ? 1 : 0; second = outside ? 1 : 0; third = gamut ? 1 : 0;
                 flags = (illegal ? 1u : 0) | (outside ? 2u : 0) | (gamut ? 4u : 0);
             }
@@ -305,7 +305,7 @@ void Analyze(uint3 group : SV_GroupID, uint index : SV_GroupIndex)
             bool preview = top < bottom && left < right;
             if (flags != 0 || preview)
             {
-                float3 dim = floor(saturate((float3)sample.Rgb) * 70);
+                float3 dim = floor(saturate((float3)read.Rgb) * 70);
                 uint value = flags << 25 | (preview ? 1u << 24 | (uint)dim.r | (uint)dim.g << 8 | (uint)dim.b << 16 : 0);
                 for (int row = top; row < max(top + 1, bottom); row++)
                     for (int column = left; column < max(left + 1, right); column++)
