@@ -80,7 +80,7 @@ internal sealed class GpuPictureProcessor : IDisposable
         static int FloatBits(double value) => BitConverter.SingleToInt32Bits((float)value);
         var coefficients = frame.ColorSpace switch
         {
-            BroadcastMonitor.Core.VideoColorSpace.Rec709 => (Y: 516, V: -100, R: -208, B: 409),
+            BroadcastMonitor.Core.VideoColorSpace.Rec601 => (Y: 516, V: -100, R: -208, B: 409),
             BroadcastMonitor.Core.VideoColorSpace.Rec2020 => (Y: 548, V: -48, R: -166, B: 430),
             _ => (Y: 541, V: -55, R: -136, B: 459),
         };
