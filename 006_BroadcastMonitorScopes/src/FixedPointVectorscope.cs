@@ -20,6 +20,9 @@ internal readonly struct NativeFixedVectorscope
 
     internal static long[] FullSineTable => Sines.Value;
 
+    /// <summary>False for the default value, which was never given a geometry.</summary>
+    internal bool HasKernel => usable;
+
     private readonly bool opponent, usable;
     private readonly long horizontal, vertical, geometryFixed,
         opponentTolerance, horizontalTolerance24, verticalTolerance24;

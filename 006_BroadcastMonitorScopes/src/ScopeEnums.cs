@@ -190,6 +190,33 @@ internal enum PlanarVectorKernel
 	HsvFusedTight,
 	HsvDynamicTightSquare,
 	HsvAdaptiveSquareParallel,
+	HsvSimdPrepared,
+	HsvSimdTight,
+	HsvFusedReverse,
+	HsvFusedEstrin,
+	HsvFusedValue,
+	HsvFusedRuns,
+	HsvDynamicTee,
+	HsvDynamicInline,
+	HsvDynamicAppend,
+	HsvSimdMultiply,
+	HsvSimdFullMax,
+	HsvSimdInterval,
+	HsvSimdRatio,
+	HsvSimdDirectIndex,
+	HsvSimdCanonical,
+	HsvSimdMix,
+	HsvSimdConstant,
+	HsvSimdHorner,
+	HsvSimdBlocks,
+	HsvSimdLegacyFallback,
+	HsvSimdFallback,
+	Scalar64,
+	Load64,
+	Prefetch64,
+	Prefetch128,
+	HsvExactFast,
+	HsvRelative,
 }
 
 internal enum PlotChannel
@@ -258,7 +285,7 @@ internal enum ToneSweepCurve { Logarithmic, Linear, Cosine }
 
 internal enum ToneSweepRepeat { Once, Loop, PingPong }
 
-internal enum VectorCpuArithmetic { Auto, Fixed, Floating }
+internal enum VectorCpuArithmetic { Scalar, Integer128, Floating, Float32, Float64 }
 
 internal enum VectorscopeLayout { Circular, Rectangular, Semicircular, Sector }
 

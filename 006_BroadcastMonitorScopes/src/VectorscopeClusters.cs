@@ -91,6 +91,123 @@ internal static class VectorscopeClusters
         Math.Log(Math.Max(0.0001, VideoInspectionAnalysis.Decode(second, BroadcastMonitor.Core.VideoTransferFunction.Sdr))) -
         Math.Log(Math.Max(0.0001, VideoInspectionAnalysis.Decode(first, BroadcastMonitor.Core.VideoTransferFunction.Sdr)));
 
+    /// <summary>
+    /// Finds the main chroma clusters of a decimated frame: peaks of a 128 x 128 Cb/Cr histogram
+    /// at least 0.04 apart, each gathering the samples within 0.08 of it. Band (0 shadows, 1
+    /// midtones, 2 highlights, -1 all) limits the samples by luma; each cluster also reports its
+    /// centre per band and the sample points that can serve as a white-balance reference.
+    /// </summary>
+    internal static Result Analyze(BroadcastMonitor.Core.VideoFrame frame, int band, int shadowBoundary, int highlightBoundary)
+    {
+        bool hdr = frame.TransferFunction is BroadcastMonitor.Core.VideoTransferFunction.Pq or BroadcastMonitor.Core.VideoTransferFunction.Hlg;
+        if (!frame.HasSignal || frame.Width <= 0 || frame.Height <= 0) return new([], -1, hdr, frame.ColorSpace);
+        var (kr, kb, rCr, bCb) = VectorscopeReference.Matrix(frame.ColorSpace);
+        // About 64k samples whatever the frame size.
+        int step = Math.Max(1, (int)Math.Ceiling(Math.Sqrt((double)frame.Width * frame.Height / 65536)));
+        var samples = new List<Sample>();
+        var histogram = new int[Size * Size];
+        for (int y = step / 2; y < frame.Height; y += step)
+        {
+            var row = frame.Pixels.Slice(y * frame.RowBytes, frame.RowBytes);
+            NativeVideoSample? previous = null;
+            for (int x = step / 2; x < frame.Width; x += step)
+            {
+                if (frame.SampleMask is not null && !frame.SampleMask.Includes(x, y)) { previous = null; continue; }
+                var rgb = VideoInspectionAnalysis.Read(frame, row, x);
+                double luma, u, v;
+                if (rgb.Yuv)
+                {
+                    int m = rgb.Scale == 1023 ? 4 : 1;
+                    luma = (rgb.First - 16.0 * m) / (219.0 * m);
+                    u = (rgb.Second - 128.0 * m) / (224.0 * m);
+                    v = (rgb.Third - 128.0 * m) / (224.0 * m);
+                }
+                else
+                {
+                    luma = kr * rgb.Red + (1 - kr - kb) * rgb.Green + kb * rgb.Blue;
+                    u = (rgb.Blue - luma) / bCb;
+                    v = (rgb.Red - luma) / rCr;
+                }
+                bool gray = previous is { } left && GrayEvidence(left, rgb);
+                previous = rgb;
+                if (!double.IsFinite(u) || !double.IsFinite(v) || band >= 0 && VectorscopeView.TonalBand(luma * 100, shadowBoundary, highlightBoundary) != band) continue;
+                samples.Add(new(u, v, luma, rgb, Eligible(rgb, luma), gray, x, y));
+                histogram[Bin(v) * Size + Bin(u)]++;
+            }
+        }
+        // Peaks are bins at least as full as their eight neighbours, holding at least 0.5% of the
+        // samples, strongest first.
+        int minimum = Math.Max(4, samples.Count / 200);
+        var peaks = new List<(double U, double V, int Count)>();
+        for (int bv = 0; bv < Size; bv++)
+            for (int bu = 0; bu < Size; bu++)
+            {
+                int count = histogram[bv * Size + bu];
+                if (count < minimum) continue;
+                bool peak = true;
+                for (int dv = -1; dv <= 1 && peak; dv++)
+                    for (int du = -1; du <= 1 && peak; du++)
+                        if ((uint)(bu + du) < Size && (uint)(bv + dv) < Size && histogram[(bv + dv) * Size + bu + du] > count) peak = false;
+                if (peak) peaks.Add(((bu + 0.5) / Size - 0.5, (bv + 0.5) / Size - 0.5, count));
+            }
+        var centres = new List<(double U, double V)>();
+        foreach (var candidate in peaks.OrderByDescending(peak => peak.Count))
+            if (centres.Count < 8 && centres.All(centre => Distance(centre.U, centre.V, candidate.U, candidate.V) >= 0.04))
+                centres.Add((candidate.U, candidate.V));
+        var sums = new SampleSums[centres.Count];
+        var eligibleSums = new SampleSums[centres.Count];
+        var bands = new BandSums[centres.Count, 3];
+        var points = new List<BroadcastMonitor.Core.WhiteBalancePoint>[centres.Count];
+        for (int index = 0; index < points.Length; index++) points[index] = [];
+        var members = new int[samples.Count];
+        for (int index = 0; index < samples.Count; index++)
+        {
+            var sample = samples[index];
+            int nearest = -1;
+            double best = 0.08;
+            for (int c = 0; c < centres.Count; c++)
+            {
+                double distance = Distance(sample.U, sample.V, centres[c].U, centres[c].V);
+                if (distance < best) { best = distance; nearest = c; }
+            }
+            members[index] = nearest;
+            if (nearest < 0) continue;
+            sums[nearest].Add(sample);
+            int tone = VectorscopeView.TonalBand(sample.Y * 100, shadowBoundary, highlightBoundary);
+            bands[nearest, tone].Count++;
+            bands[nearest, tone].U += sample.U;
+            bands[nearest, tone].V += sample.V;
+            if (!sample.Eligible) continue;
+            eligibleSums[nearest].Add(sample);
+            if (points[nearest].Count < 256) points[nearest].Add(new(sample.X, sample.Row));
+        }
+        var clusters = new List<Cluster>();
+        for (int c = 0; c < centres.Count; c++)
+        {
+            var all = sums[c];
+            if (all.Count == 0) continue;
+            double meanU = all.U / all.Count, meanV = all.V / all.Count, spread = 0;
+            for (int index = 0; index < samples.Count; index++)
+                if (members[index] == c) spread += Math.Pow(Distance(samples[index].U, samples[index].V, meanU, meanV), 2);
+            var eligible = eligibleSums[c];
+            int counted = Math.Max(1, eligible.Count);
+            BandCenter[] centre = [.. Enumerable.Range(0, 3).Where(tone => bands[c, tone].Count > 0)
+                .Select(tone => new BandCenter(tone, bands[c, tone].U / bands[c, tone].Count, bands[c, tone].V / bands[c, tone].Count))];
+            clusters.Add(new Cluster(meanU, meanV, all.Y / all.Count, all.Count, eligible.Count, eligible.Gray,
+                eligible.U / counted, eligible.V / counted, eligible.Red / counted, eligible.Green / counted, eligible.Blue / counted,
+                Math.Sqrt(spread / all.Count), all.Red / all.Count, all.Green / all.Count, all.Blue / all.Count, centre)
+            {
+                WhiteBalanceReference = new(frame.Width, frame.Height, points[c], frame.Sequence, frame.Timestamp,
+                    eligible.U / counted, eligible.V / counted),
+            });
+        }
+        // The suggestion is the most neutral-looking cluster; none when every score is zero.
+        int suggested = -1;
+        for (int c = 0; c < clusters.Count; c++)
+            if (clusters[c].NeutralScore > 0 && (suggested < 0 || clusters[c].NeutralScore > clusters[suggested].NeutralScore)) suggested = c;
+        return new([.. clusters], suggested, hdr, frame.ColorSpace);
+    }
+
     internal sealed record BandCenter(int Band, double U, double V);
     internal sealed record Result(Cluster[] Clusters, int Suggested, bool Hdr, BroadcastMonitor.Core.VideoColorSpace ColorSpace = default);
     internal static string Guidance(Cluster cluster)

@@ -226,7 +226,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                     var outX = (long)xx.GetElement(lane);
                     var outY = (long)yy.GetElement(lane);
                     if ((invalid & (1 << lane)) != 0)
-                        ExactHsv(red, green, blue, x + lane, radius, magnification, out outX, out outY);
+                        ProjectHsvSampleDirect(red, green, blue, x + lane, radius, magnification, out outX, out outY);
                     layout.Add(density, centerFixed + outX, centerFixed - outY);
                 }
             }
@@ -259,7 +259,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                     // the grid.
                     if ((invalid & (1 << lane)) != 0)
                     {
-                        ExactHsv(red, green, blue, x + lane, radius, magnification, out outX, out outY);
+                        ProjectHsvSampleDirect(red, green, blue, x + lane, radius, magnification, out outX, out outY);
                     }
                     VectorscopeDensity.Add(density, size, centerFixed + outX, centerFixed - outY);
                 }
@@ -268,7 +268,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         // The remaining one to three pixels always use the exact projection.
         for (; x < width; x++)
         {
-            ExactHsv(red, green, blue, x, radius, magnification, out var outX, out var outY);
+            ProjectHsvSampleDirect(red, green, blue, x, radius, magnification, out var outX, out var outY);
             if (layout is not null)
                 layout.Add(density, centerFixed + outX, centerFixed - outY);
             else
@@ -391,7 +391,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                 {
                     // Every kernel in this branch passes raw as true, because the Fast kernel
                     // never reaches this call.
-                    var invalid = projection.TryProjectFourCall(r, g, b, out var xx, out var yy, raw: kernel != PlanarVectorKernel.HsvSimdFast, cheby: 0, chebyUnsigned: kernel == PlanarVectorKernel.HsvSimdChebyshev);
+                    var invalid = projection.TryProjectFourCall(r, g, b, out var xx, out var yy, estrin: kernel != PlanarVectorKernel.HsvSimdFast, reciprocal: 0, chebyshev: kernel == PlanarVectorKernel.HsvSimdChebyshev);
                     if (kernel is PlanarVectorKernel.HsvSimdUnrolled or PlanarVectorKernel.HsvSimdUnchecked or PlanarVectorKernel.HsvSimdChebyshev)
                     {
                         Write(0);

@@ -22,7 +22,7 @@ namespace BroadcastMonitor.Scopes;
 
 internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControls, IColorInspectorScope, IChannelInspection, IScopePaneOverlay, IScopeWhiteBalanceRequest
 {
-    private void AccumulatePlanarRow(VideoFrame frame, int y, long[] counts, int size, int center, int radius, double magnification, int uStep, int vStep, int rw, int gw, int bw, PlanarVectorKernel kernel, NativeFixedVectorscope? fixedProjection, NativeFixedHsv? hsvProjection, NativeHsvDensityLayout packedLayout)
+    private void AccumulatePlanarRow(VideoFrame frame, int y, long[] counts, int size, int center, int radius, double magnification, int uStep, int vStep, int rw, int gw, int bw, PlanarVectorKernel kernel, NativeFixedVectorscope fixedProjection, NativeFixedHsv? hsvProjection, NativeHsvDensityLayout packedLayout)
     {
         // Each sample takes two bytes, so a row needs at least Width*2 bytes. The three planes
         // follow each other, each RowBytes*Height long.
@@ -248,17 +248,19 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
             Margin = new Thickness(8),
             Visibility = Visibility.Collapsed,
         };
-        // Enabling re-renders, starts the refresh timer only if rendering succeeded, and drops
-        // stale clusters.
-        toggle.Checked += (_, _) => { clustersEnabled = RenderCurrent(); if (clustersEnabled) refresh.Start(); ResetClusters(); UpdateImplementationToolTip(); };
-        toggle.Unchecked += (_, _) => refresh.Stop();
-        SizeChanged += (_, _) => clusterSurface.InvalidateVisual();
+        // Toggling drops stale clusters and re-renders; the timer re-renders while analysis is
+        // deferred.
+        var handlers = new ClusterHandlers { owner = this, toggle = toggle };
+        toggle.Checked += handlers.OnToggleChecked;
+        toggle.Unchecked += handlers.OnToggleUnchecked;
+        SizeChanged += handlers.OnSizeChanged;
         refresh = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(200) };
-        refresh.Tick += (_, _) => PresentComparisonClusters();
-        Loaded += (_, _) => { UpdateImplementationToolTip(); if (clustersEnabled) refresh.Start(); };
-        Unloaded += (_, _) => refresh.Stop();
-        presenter.MouseMove += (_, e) => UpdateClusterHover(e.GetPosition(clusterSurface!));
-        presenter.MouseLeave += (_, _) => UpdateClusterHover();
+        handlers.refresh = refresh;
+        refresh.Tick += handlers.OnRefreshTick;
+        Loaded += handlers.OnLoaded;
+        Unloaded += handlers.OnUnloaded;
+        presenter.MouseMove += handlers.OnClusterMouseMove;
+        presenter.MouseLeave += handlers.OnPresenterMouseLeave;
         presenter.PreviewMouseLeftButtonDown += (_, e) =>
         {
             int index = ClusterAt(e.GetPosition(clusterSurface!));

@@ -170,7 +170,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         foreach (var (x, y) in new[] { (minX, minY), (maxX, maxY) })
             Raster.Line(pixels, width, height, (int)(x * width) - tick, (int)(y * height) - tick, (int)(x * width) + tick, (int)(y * height) + tick, 120, 240, 255, 255, false);
     }
-    internal PlanarVectorKernel? PlanarKernel { get; set; }
+    internal PlanarVectorKernel PlanarKernel { get; set; } = PlanarVectorKernel.Reference;
     internal int PlanarWorkers { get; set; }
     internal HsvWorkerProfile? HsvWorkProfile { get; set; }
     protected override bool SupportsColorInspection => true;
@@ -230,7 +230,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         {
             NativeVideoSample sample = VideoInspectionAnalysis.Read(frame, frame.Pixels.Slice(y * frame.RowBytes, frame.RowBytes), x, false);
 
-            var (kr, kb, cbScale, crScale) = VectorscopeReference.Matrix(frame.ColorSpace);
+            var (kr, kb, crScale, cbScale) = VectorscopeReference.Matrix(frame.ColorSpace);
             // Y'CbCr luma is decoded from limited range: 8-bit codes 16..235 and 10-bit codes
             // 64..940 map to 0..1, so code 126 gives (126-16)/219 ≈ 0.50. RGB samples are weighted
             // with Kr and Kb instead.

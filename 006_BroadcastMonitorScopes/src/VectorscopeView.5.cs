@@ -169,6 +169,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         int size2 = size * size;
         AnalysisTraceHighlight? highlight = null;
         var hsvKernelTier = 0;
+        DensityPass? densityPass = null;
         if (!gpuDensity)
         {
         if (frame.PixelFormat <= VideoPixelFormat.Gbrp16)
@@ -217,44 +218,24 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
             int hsvChunk = planarRows && hueSaturation ? kernel switch { PlanarVectorKernel.HsvDynamic1 or PlanarVectorKernel.HsvDynamicFused or PlanarVectorKernel.HsvDynamicPairs or PlanarVectorKernel.HsvDynamicLookup or PlanarVectorKernel.HsvDynamicNarrow or PlanarVectorKernel.HsvDynamicSquare or PlanarVectorKernel.HsvDynamicSquareLookup or PlanarVectorKernel.HsvDynamicSquareLegacy or PlanarVectorKernel.HsvDynamicSquareParallel or PlanarVectorKernel.HsvDynamic8 or PlanarVectorKernel.HsvDynamic8Square or PlanarVectorKernel.HsvDynamicTightSquare => 1, PlanarVectorKernel.HsvDynamic4 => 4, PlanarVectorKernel.HsvDynamic16 => 16, _ => 0 } : 0;
             var profile = HsvWorkProfile;
             profile?.Reset(workers);
-            Parallel.For(0, workers, PlanarWorkerOptions[requestedWorkers - 1], worker =>
+            // One pass holds the frame's projection constants; each worker fills its own plane.
+            var pass = new DensityPass
             {
-                // Rows are split as height*i/workers. The slices tile the frame with no gaps or
-                // overlap, and they differ in length by at most one.
-                int start = frame.Height * worker / workers, end = frame.Height * (worker + 1) / workers;
-                if (end == start) return;
-                if (reusableHsv)
-                {
-                    HsvDensityPlanes.Reusable(frame, density!, filteredDensity!, size, size, center, radius, magnification,
-                        kernel is PlanarVectorKernel.HsvRelative or PlanarVectorKernel.HsvFusedPacked or PlanarVectorKernel.HsvFusedPackedNarrow);
-                    // The reusable HSV path fills the shared planes itself and skips the
-                    // per-worker merge inputs.
-                    return;
-                }
-                var elapsed = profile is not null && kernel is PlanarVectorKernel.HsvDynamicSquare or
-                    PlanarVectorKernel.HsvDynamicSquareLegacy or PlanarVectorKernel.HsvDynamicSquareLookup or PlanarVectorKernel.HsvDynamicSquareParallel or PlanarVectorKernel.HsvDynamicTightSquare
-                    ? System.Diagnostics.Stopwatch.GetTimestamp() : 0;
-                if (tightHsv)
-                {
-                    if (cpuArithmetic == VectorCpuArithmetic.Float64)
-                        NativeHsvDensityRasterizer.AccumulateTightSquare(frame, workerDensity[worker], size, NativeHsvPlan.Create(radius, magnification, NativeHsvKernel.Dynamic), start, end);
-                    else
-                        NativeHsvDensityRasterizer32.AccumulateTightSquare(frame, workerDensity[worker], size, radius, magnification, start, end);
-                }
-                else if (planarRows)
-                    PlanarVectorDensity.AccumulateSquare(frame, workerDensity[worker], filteredDensity!, size, size, center, radius, magnification, kernel, start, end, packedLayout,
-                        PlanarVectorDensity.NearestSquareRows(Math.Max(1, size / 2) * Math.Max(1, size / 2), size, size, magnification));
-                else if (planarProjection.HasKernel)
-                    PlanarVectorDensity.AccumulateChromaSquare(frame, workerDensity[worker], size, planarProjection, center, start, end);
-                else if (hsvProjection is NativeHsvPlan plan)
-                    AccumulateHsvRows(frame, workerDensity[worker], size, plan, hsvChunk, start, end, ref nextHsvRow);
-                else if (kernel is PlanarVectorKernel.RelativeHalf or PlanarVectorKernel.ReferenceHalf or PlanarVectorKernel.SquareHalf) AccumulatePlanarHalfSquareDensity(frame, workerDensity[worker], size, stepX, stepY, center, radius, magnification / decimation, start, end);
-                else if (kernel is PlanarVectorKernel.RelativeSquare or PlanarVectorKernel.ReferenceSquare) AccumulatePlanarSquareDensity(frame, workerDensity[worker], size, stepX, stepY, center, radius, magnification / decimation, start, end);
-                else AccumulatePlanarDensity(frame, workerDensity[worker], size, stepX, stepY, center, yuvCenter, yuvStep, highlight, worker, start, end,
-                    kernel is PlanarVectorKernel.RelativeCompact or PlanarVectorKernel.ReferenceCompact or PlanarVectorKernel.ReferenceSquare or PlanarVectorKernel.ReferenceHalf or PlanarVectorKernel.RelativeSquareCompact or PlanarVectorKernel.SquareHalf or PlanarVectorKernel.RelativeHalf,
-                    kernel is PlanarVectorKernel.ReferenceLimited or PlanarVectorKernel.ReferenceCompactLimited or PlanarVectorKernel.ReferenceSquareLimited or PlanarVectorKernel.ReferenceCorrectLimited);
-                if (elapsed != 0) profile!.Ticks[worker] = Stopwatch.GetTimestamp() - elapsed;
-            });
+                owner = this, frame = frame, stepY = stepY, size = size, center = center, radius = radius,
+                magnification = magnification, rgbUStep = rgbUStep, rgbVStep = rgbVStep, rw = rw, gw = gw, bw = bw,
+                rgbScale = rgbScale, highlight = highlight!, scanProjectionMask = scanProjectionMask, nativeMask = nativeMask!,
+                stepX = stepX, extendedRgb = extendedRgb, classifyTones = classifyTones, kr = kr, kg = kg, kb = kb,
+                batchExtended = batchExtended, yuvCenter = yuvCenter, yuvStep = yuvStep, batchChromaPairs = batchChromaPairs,
+                rgbSource = rgbSource, baseStepX = baseStepX, colored = colored,
+            };
+            densityPass = pass;
+            var densityWorker = new DensityWorker
+            {
+                profile = profile!, packedLayout = packedLayout!, hsvChunk = hsvChunk, nextHsvRow = nextHsvRow,
+                planarKernel = kernel, planarProjection = planarProjection, hsvProjection = hsvProjection!,
+                planarRows = planarRows, workers = workers, pass = pass,
+            };
+            Parallel.For(0, workers, PlanarWorkerOptions[requestedWorkers - 1], densityWorker.Run);
             // Per-worker planes are summed into density after the parallel pass. The packed layout
             // has its own merge, since its planes are not in plain square order.
             if (packedLayout is not null) packedLayout.Merge(workerDensity, density!);
@@ -274,27 +255,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         highlight?.Filter(size, chromaScale, densityKernel);
         toneMap.Configure(sampleGain, traceIntensity, TraceContrastPercent);
         if (SourceTrace) PrepareSourceTrace(frame, size, size, false, chromaScale);
-        Parallel.For(0, size, ScopeParallel.Options, plotY =>
-        {
-            int color = FirstColorSample(divideAwayAlpha: false);
-            for (int plotX = 0; plotX < size; plotX++)
-            {
-                long density = filteredDensity![plotY * size + plotX];
-                // Empty density cells are skipped unless a source-colour trace covers the cell.
-                if (density <= 0 && !TraceSourceVisibility.Color(SourceTrace, sourceMask!, sourceMaskWords, size, plotX, plotY, out color)) continue;
-                const float TraceRed = 1f, TraceGreen = 0.82f, TraceBlue = 0.16f;
-                var (red, green, blue, alpha) = colored
-                    ? color >= 0
-                        ? TraceSourceVisibility.Fill(toneMap.Visibility(density), pixels[color], pixels[color + 1], pixels[color + 2], pixels[color + 3])
-                        : toneMap.Colored(density, TraceRed, TraceGreen, TraceBlue)
-                    : toneMap.Monochrome(density);
-                // Pixels are stored BGRA and premultiplied by alpha, with rounding by +0.5.
-                pixels[(plotY * size + plotX) * 4] = (byte)(blue * alpha + 0.5f);
-                pixels[(plotY * size + plotX) * 4 + 1] = (byte)(green * alpha + 0.5f);
-                pixels[(plotY * size + plotX) * 4 + 2] = (byte)(red * alpha + 0.5f);
-                pixels[(plotY * size + plotX) * 4 + 3] = (byte)(alpha * 255 + 0.5f);
-            }
-        });
+        if (densityPass is not null) Parallel.For(0, size, ScopeParallel.Options, densityPass.RenderRow);
         }
         else if (activeBand < 0) SetAnalysisTrace(plot, frame, new GpuTraceSettings(true, false, colored, false, false, nativeResolution,
             magnification, traceIntensity, !gpu, false, persistence.Percent,

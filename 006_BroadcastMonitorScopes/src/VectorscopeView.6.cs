@@ -79,7 +79,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         }
         layoutGpuOverlay.CopyTo(pixels, 0);
     }
-    private bool CustomLayout => vectorLayout != VectorscopeLayout.Rectangular || hueRotation != 0 || expandCenter || temporaryCenterExpansion;
+    private bool CustomLayout => vectorLayout != VectorscopeLayout.Circular || hueRotation != 0 || expandCenter || temporaryCenterExpansion;
     private VectorscopeLayoutTransform VectorDisplayTransform => DisplayTransformFor(layoutColorSpace);
     private VectorscopeLayoutTransform DisplayTransformFor(VideoColorSpace space)
     {
@@ -118,7 +118,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         hueRotationSlider.ToolTip = "Rotate circular hue directions or move the hue wrap point. In Semicircular or Sector, scroll over the graph to rotate hue by 5° per notch.";
         layoutSelector.SelectionChanged += (_, _) =>
         {
-            // A negative SelectedIndex, meaning no selection, falls back to Rectangular.
+            // A negative SelectedIndex, meaning no selection, falls back to Circular.
             vectorLayout = (VectorscopeLayout)Math.Max(0, layoutSelector.SelectedIndex);
             UpdateLayoutAvailability();
             UpdateMagnificationPresentation();
@@ -211,6 +211,14 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         // Packed 4:2:2 formats hold one chroma pair per two pixels, so the horizontal step is kept
         // a multiple of 2 in order that every sample lands on a pair boundary.
         int pairStep = paired ? 2 : 1, stepX = nativeResolution ? pairStep : Math.Max(pairStep, frame.Width / Math.Max(1, width)) / pairStep * pairStep, stepY = rowStep;
+        var layoutPass = new LayoutPass
+        {
+            owner = this, frame = frame, width = width, height = height, length = length, workers = workers, stepY = stepY,
+            simd = simd, kr = kr, kb = kb, rCr = rCr, bCb = bCb, paired = paired, transform = transform,
+            highlight = highlight!, stepX = stepX,
+        };
+        void Trace(int worker) => layoutPass.Accumulate(worker);
+        void Render(int y) => layoutPass.RenderRow(y);
         if (workers == 1) Trace(0);
         else { System.Threading.Tasks.Parallel.For(0, workers, ScopeParallel.Options, Trace); DensityPlaneMerge.Merge(layoutWorkers, layoutDensity); }
         highlight?.Merge();
@@ -222,6 +230,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         if (SourceTrace)
             PrepareSourceTrace(frame, width, height, true, 1);
         bool white = WhiteTrace;
+        (layoutPass.colored, layoutPass.white) = (colored, white);
         if (!LayoutReference && (colored || colorBackground || comparisonRender))
             PrepareLayoutPalette(width, height, frame.ColorSpace, transform);
         System.Threading.Tasks.Parallel.For(0, height, ScopeParallel.Options, Render);
@@ -337,7 +346,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         var guides = transform with { Magnification = signalGain ? 1.0 : transform.Magnification };
         if (reticuleEnabled)
         {
-            int reticule = 180;
+            byte reticule = 180;
             for (int ring = 1; ring <= 4; ring++)
             {
                 double magnitude = ring / 4.0;

@@ -104,7 +104,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
     private readonly ComboBox cpuArithmeticSelector =
         MonitorControls.Choice(VectorCpuArithmeticCatalog.OptionNames);
     private readonly DensityToneMap toneMap =
-        new(DensityToneMap.TraceCurve, TraceCurveSegments);
+        new();
 
     private int inspectionRange;
     private bool inspectionMonochrome;
@@ -250,7 +250,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         bool splitLanes = InspectionBand < 0 && splitTones;
         var coordinate = ScopeHoverCoordinates.Lane(position.X, 3, splitLanes);
         int lane = coordinate.Lane;
-        double local = coordinate.Local;
+        double local = coordinate.LaneX;
         var transform = DisplayTransformFor(frame.ColorSpace);
         // Custom layouts do not fill the pane, so a cursor outside the layout shape gets no
         // readout.
@@ -330,8 +330,8 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                         0.5 - p.Y * hsvScale),
                     p => new Point((p.X * lanes - lane - 0.5) / hsvScale,
                         (0.5 - p.Y) / hsvScale),
-                    hueSaturation: true,
-                    polarReference: () => new ReferencePlane($"vectorscope:hsv:{lane}",
+                    Horizontal: false, Vertical: false, Circle: true,
+                    PointCoordinates: () => new ReferencePlane($"vectorscope:hsv:{lane}",
                         "Hue / Saturation (HSV)", "degrees hue", "% saturation",
                         0, 360, 0, 100,
                         p => new Point((lane + 0.5 + Math.Sin(p.X * Math.PI / 180) * p.Y * hsvScale) / lanes,
@@ -467,9 +467,9 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                     // Then extends one sample at a time up to the row end, so a run can stop at
                     // any width, not just a multiple of four.
                     while (x + length < width &&
-                           ReadRgb(red, x + length) == (ushort)redPair &&
-                           ReadRgb(green, x + length) == (ushort)greenPair &&
-                           ReadRgb(blue, x + length) == (ushort)bluePair)
+                           ReadSample16(red, x + length) == (ushort)redPair &&
+                           ReadSample16(green, x + length) == (ushort)greenPair &&
+                           ReadSample16(blue, x + length) == (ushort)bluePair)
                     {
                         length++;
                     }
@@ -477,7 +477,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                     // sample in the run.
                     if (!hsv.TryProject((ushort)redPair, (ushort)greenPair, (ushort)bluePair, out long repeatedU, out long repeatedV))
                     {
-                        ScalarForPixel(red, green, blue, x, radius, magnification, out repeatedU, out repeatedV);
+                        ProjectHsvSample(red, green, blue, x, radius, magnification, out repeatedU, out repeatedV);
                     }
                     // Adds the run length as a single weighted hit instead of one hit per sample.
                     VectorscopeDensity.AddRepeated(density, size, origin + repeatedU, origin - repeatedV, length);
@@ -533,7 +533,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                     // Bit n of bad marks lane n as failed.
                     if ((bad & 1 << lane) != 0)
                     {
-                        ScalarForPixel(red, green, blue, x + lane, radius, magnification, out localU, out localV);
+                        ProjectHsvSample(red, green, blue, x + lane, radius, magnification, out localU, out localV);
                     }
                     VectorscopeDensity.Add(density, size, origin + localU, origin - localV);
                 }
@@ -543,14 +543,14 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         // projection.
         for (; x < width; x++)
         {
-            int r = ReadRgb(red, x);
-            int g = ReadRgb(green, x);
-            int b = ReadRgb(blue, x);
+            int r = ReadSample16(red, x);
+            int g = ReadSample16(green, x);
+            int b = ReadSample16(blue, x);
             long u;
             long v;
             if (!hsv.TryProject(r, g, b, out u, out v))
             {
-                ScalarForPixel(red, green, blue, x, radius, magnification, out u, out v);
+                ProjectHsvSample(red, green, blue, x, radius, magnification, out u, out v);
             }
             // V is subtracted because screen Y grows downward while the chroma axis grows upward.
             VectorscopeDensity.Add(density, size, origin + u, origin - v);
