@@ -130,7 +130,7 @@ internal static class VectorscopeClusters
                 }
                 bool gray = previous is { } left && GrayEvidence(left, rgb);
                 previous = rgb;
-                if (!double.IsFinite(u) || !double.IsFinite(v) || band >= 0 && VectorscopeView.TonalBand(luma * 100, shadowBoundary, highlightBoundary) != band) continue;
+                if (!double.IsFinite(u) || !double.IsFinite(v) || band >= 0 && Tone(luma * 100, shadowBoundary, highlightBoundary) != band) continue;
                 samples.Add(new(u, v, luma, rgb, Eligible(rgb, luma), gray, x, y));
                 histogram[Bin(v) * Size + Bin(u)]++;
             }
@@ -173,7 +173,7 @@ internal static class VectorscopeClusters
             members[index] = nearest;
             if (nearest < 0) continue;
             sums[nearest].Add(sample);
-            int tone = VectorscopeView.TonalBand(sample.Y * 100, shadowBoundary, highlightBoundary);
+            int tone = Tone(sample.Y * 100, shadowBoundary, highlightBoundary);
             bands[nearest, tone].Count++;
             bands[nearest, tone].U += sample.U;
             bands[nearest, tone].V += sample.V;
@@ -207,6 +207,9 @@ internal static class VectorscopeClusters
             if (clusters[c].NeutralScore > 0 && (suggested < 0 || clusters[c].NeutralScore > clusters[suggested].NeutralScore)) suggested = c;
         return new([.. clusters], suggested, hdr, frame.ColorSpace);
     }
+
+    /// <summary>Tonal band of a luma percentage, as VectorscopeView.TonalBand.</summary>
+    private static int Tone(double percent, int lower, int upper) => percent < lower ? 0 : percent < upper ? 1 : 2;
 
     internal sealed record BandCenter(int Band, double U, double V);
     internal sealed record Result(Cluster[] Clusters, int Suggested, bool Hdr, BroadcastMonitor.Core.VideoColorSpace ColorSpace = default);
