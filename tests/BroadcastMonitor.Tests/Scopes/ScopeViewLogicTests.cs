@@ -68,6 +68,32 @@ public class ScopeViewLogicTests
     }
 
     [Fact]
+    public void FixedPointHsvPlansLandWhereTheExactProjectionDoes()
+    {
+        // Every plan variant the vectorscope caches (quarter table, cached guard, reciprocal,
+        // wide multiply) must put a pixel's density in the same cell as the exact HSV projection.
+        const int radius = 275;
+        (int R, int G, int B)[] colors = [(65535, 0, 0), (65535, 65535, 0), (0, 40000, 65535), (52000, 30000, 9000), (30000, 30000, 30000)];
+        int accepted = 0;
+        foreach (var (quarter, cached, reciprocal, wide) in new[] { (false, false, false, false), (true, false, false, false),
+            (false, true, false, false), (true, true, false, false), (false, false, true, false), (false, false, false, true) })
+        {
+            var plan = new NativeFixedHsv(radius, 1.5, quarter, cached, reciprocal, wide);
+            foreach (var (r, g, b) in colors)
+            {
+                var (x, y) = VectorscopeHsv.Project(r / 65535.0, g / 65535.0, b / 65535.0);
+                // A declined pixel goes to the exact projection instead, so only accepted ones count.
+                if (!plan.TryProject(r, g, b, out long fixedX, out long fixedY)) continue;
+                accepted++;
+                Assert.Equal(Math.Round(x * 2 * radius * 1.5 * 65536), fixedX, 1.0);
+                Assert.Equal(Math.Round(y * 2 * radius * 1.5 * 65536), fixedY, 1.0);
+            }
+        }
+        Assert.True(accepted > colors.Length * 4);
+        Assert.False(new NativeFixedHsv(radius, double.PositiveInfinity, false, false, false).TryProject(65535, 0, 0, out _, out _));
+    }
+
+    [Fact]
     public void VectorscopeClustersSuggestTheNeutralPatch()
     {
         // Grey on the left half, orange top right, blue bottom right.
