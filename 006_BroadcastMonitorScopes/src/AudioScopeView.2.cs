@@ -16,8 +16,8 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
 {
     private readonly ScopeGridIntensity gridIntensity = new();
     private PictureViewport graphNavigation = PictureViewport.Fit;
-    private readonly AudioQualityCard qualityCard = new(measure: true);
-    private readonly AudioQualityCard levelCard = new(measure: true, loudness: true);
+    private readonly AudioQualityCard qualityCard = new();
+    private readonly AudioQualityCard levelCard = new(levels: true);
     private readonly StackPanel qualityCards = new() { Visibility = Visibility.Collapsed };
     private readonly CheckBox showQualityCard = new() { Content = "Audio quality cards", IsChecked = false, ToolTip = "Show audio quality assessment; off stops quality analysis in this scope" };
     private readonly ComboBox panelLayout = new() { MinWidth = 100, ToolTip = "Audio panels" };
@@ -29,10 +29,10 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
     private readonly ComboBox displayMode = new() { MinWidth = 98 };
     private readonly ToggleButton listen = new() { Content = ScopeToolbarIcons.CreateListenIcon(), MinWidth = 32 };
     private readonly StackPanel toolbarControls = new() { Orientation = Orientation.Horizontal };
-    private readonly LoudnessTargetOptions loudnessTargets = new(measure: true);
+    private readonly LoudnessTargetOptions loudnessTargets = new();
     private readonly ComboBox alignment = new() { MinWidth = 210 };
     private readonly ScopeMagnification magnification = new();
-    private readonly ScopeWheelShortcuts WheelShortcuts = new();
+    internal ScopeWheelShortcuts WheelShortcuts { get; } = new();
     private readonly TraceWidth traceWidth = new();
     private readonly TraceContrast traceContrast = new();
     private readonly Slider phaseIntensity = new() { Minimum = 0, Maximum = 300, Value = 100, Width = 120, TickFrequency = 10, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(5, 0, 3, 0) };
@@ -59,7 +59,7 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
     private AudioQualityReading[] qualityReadings = [];
     /// <summary>True when assessment analysis is currently running.</summary>
     public event Action<bool>? QualityAnalysisChanged;
-    private AudioSettings? appliedSettings;
+    private WorkerSettings? appliedSettings;
     private readonly HashSet<int> programOne = [0];
     private readonly HashSet<int> programTwo = [1];
     private readonly HashSet<int> phaseOne = [0];
@@ -99,8 +99,11 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
     private double[] historyPositions = [];
     private readonly Queue<HistorySample> history = [];
     private readonly AudioHistoryRmsAccumulator historyRms = new();
-    private readonly AudioChannelWaterfallBitmap channelWaterfallBitmap = new();
+    private AudioChannelWaterfallBitmap channelWaterfallBitmap = new();
     private int soloChannel = -1;
+    private Action<int>? phaseZoom;
+    private Dictionary<string, FrameworkElement> optionGroups = [];
+    private long publicationRevision;
 
     /// <summary>
     /// Builds the meter column, divider, scope area and quality-card column, then wires every
@@ -386,6 +389,41 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
         };
         // Turning hold on clears old peaks, so holds start from when it was switched on.
         hold.Checked += (_, _) => ResetPeakHolds();
+    }
+
+    /// <summary>
+    /// Shows only the option sections the selected display mode uses; meters, loudness, peak and
+    /// assessment options apply to every mode.
+    /// </summary>
+    private void UpdateOptionGroups()
+    {
+        bool phaseMode = !IsRta && !IsWaveform && !IsHistory && !IsSurround;
+        foreach (var (title, group) in optionGroups)
+            group.Visibility = title switch
+            {
+                "Trace" => !IsSurround,
+                "Phase" => phaseMode,
+                "RTA" or "Spectrum" => IsRta,
+                "Surround" => IsSurround,
+                _ => true
+            } ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private void DisplayModeSelectionChanged(object sender, SelectionChangedEventArgs args)
+    {
+        // Every mode has its own plot, so the option sections and reference planes follow it.
+        UpdateOptionGroups();
+        referenceLayer.RefreshVisual();
+    }
+
+    /// <summary>
+    /// The wheel keeps the phase magnification in phase mode; the graph modes zoom around the
+    /// pointer, one step per 10 %.
+    /// </summary>
+    private void ZoomWheel(int steps)
+    {
+        if (!IsHistory && !IsRta && !IsWaveform && !IsSurround) { phaseZoom?.Invoke(steps); return; }
+        ZoomGraph(Math.Pow(1.1, steps), Mouse.GetPosition(phase));
     }
 
 }

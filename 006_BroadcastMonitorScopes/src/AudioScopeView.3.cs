@@ -174,7 +174,7 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
                 dc.DrawImage(bitmap, new Rect(0, 0, width, height));
                 var point = phase.TranslatePoint(default, this);
                 dc.PushTransform(new TranslateTransform(point.X, point.Y));
-                DrawPhase(dc, phase.RenderSize, interactive: true);
+                DrawPhase(dc, phase.RenderSize, rasterOutput: true);
                 referenceLayer.DrawReferenceOverlay(dc, new Rect(phase.RenderSize), false);
                 dc.Pop();
             }
@@ -337,6 +337,8 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
         {
         double height = Math.Max(1, size.Height - MeterTop - MeterBottom);
         int displayed = DisplayedChannelCount;
+        // 0 dBFS sits at the meter top and −60 dBFS at its bottom; louder and quieter levels stay on the scale.
+        double Y(double db) => MeterTop + height * Math.Clamp(-db, 0, 60) / 60;
         EnsureMeterDrawings(size, displayed, height, Y);
         dc.DrawDrawing(meterBaseDrawing!);
         if (soloChannel >= 0 && soloChannel < displayed)

@@ -313,8 +313,8 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
             PreparePhase();
             phase.InvalidateVisual();
         };
-        matrixRows.SelectionChanged += (_, _) => RefreshSurround();
-        matrixColumns.SelectionChanged += (_, _) => RefreshSurround();
+        matrixRows.SelectionChanged += (_, _) => SurroundMatrixChanged();
+        matrixColumns.SelectionChanged += (_, _) => SurroundMatrixChanged();
         phase.MouseMove += (_, args) =>
         {
             var point = args.GetPosition(phase);

@@ -271,6 +271,26 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
             DrawHistoryTrack(sample => sample.Loudness.ShortTerm, HistoryShortTerm, 2.5, samples);
             DrawHistoryTrack(sample => sample.Loudness.Integrated, HistoryIntegrated, 2.5, samples);
             dc.Pop();
+
+            // A gap or a missing value breaks the line, so silence is never bridged.
+            void DrawHistoryTrack(Func<HistorySample, double> value, Brush brush, double width, HistorySample[] track)
+            {
+                StreamGeometry line = new();
+                using (StreamGeometryContext context = line.Open())
+                {
+                    bool open = false;
+                    for (int i = 0; i < track.Length; i++)
+                    {
+                        double db = value(track[i]);
+                        if (track[i].Gap || !double.IsFinite(db)) { open = false; continue; }
+                        Point point = new(plot.Left + historyPositions[i], plot.Top + Math.Clamp(db, -60, 0) * plot.Height / -60.0);
+                        if (open) context.LineTo(point, true, false);
+                        else { context.BeginFigure(point, false, false); open = true; }
+                    }
+                }
+                line.Freeze();
+                dc.DrawGeometry(null, new Pen(brush, width * traceWidth.LogicalValue), line);
+            }
         }
         if (stale) Text(dc, "NO AUDIO", plot.Right - 65, plot.Top + 8, 11);
     }
@@ -291,6 +311,25 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
         // though hover is tracked on hoverPlot.
         ScopeHoverStatus.SetText(this, hoverPlot.IsMouseOver && !stale
             ? FormatAudioHover(Mouse.GetPosition(phase), phase.RenderSize) : "");
+    }
+    /// <summary>
+    /// Reads the pointer through the current mode's reference plane, so the hover shows the same
+    /// units as the plot axes; RTA frequencies also name the nearest note.
+    /// </summary>
+    private string FormatAudioHover(Point position, Size size)
+    {
+        if (size.Width < 1 || size.Height < 1) return "";
+        Rect crop = RegionNavigation.Crop;
+        Point normalized = new(crop.X + position.X / size.Width * crop.Width, crop.Y + position.Y / size.Height * crop.Height);
+        foreach (ReferencePlane plane in AudioReferencePlanes())
+        {
+            Point value = plane.Unproject(normalized);
+            if (value.X < Math.Min(plane.XMinimum, plane.XMaximum) || value.X > Math.Max(plane.XMinimum, plane.XMaximum)
+                || value.Y < plane.YMinimum || value.Y > plane.YMaximum) continue;
+            string x = plane.XUnit == "Hz" ? $"{value.X:0} Hz {FormatFrequencyNote(value.X)}" : $"{value.X:0.##} {plane.XUnit}";
+            return string.Create(CultureInfo.InvariantCulture, $"Cursor · {x} · {value.Y:0.##} {plane.YUnit}");
+        }
+        return "";
     }
     internal static string FormatFrequencyNote(double frequency)
     {
@@ -410,11 +449,11 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
         if (size.Width < 100 || size.Height < 140)
             return Array.Empty<ReferencePlane>();
         if (IsWaveform)
-            return new[] { ScopeReferenceCoordinates.Plane("audio:waveform", "Audio waveform",
+            return new[] { ScopeReferenceCoordinates.Plane(size, "audio:waveform", "Audio waveform",
                 "ms", "amplitude", new WinRect(60, 40, size.Width - 90, size.Height - 80),
                 0d, ProgramRouteTop, -1d, 1d) };
         if (IsHistory)
-            return new[] { ScopeReferenceCoordinates.Plane("audio:history", "Level history",
+            return new[] { ScopeReferenceCoordinates.Plane(size, "audio:history", "Level history",
                 "seconds ago", "dBFS", HistoryPlot(size), 0d, 300d,
                 -60d, 0d, HistoryPosition, Age) };
         if (IsRta)
@@ -423,7 +462,7 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
             double max = Math.Min(20000, Math.Max(40, spectrumReading.SampleRate / 2));
             double height = Math.Max(85, size.Height * .46);
             var plot = new WinRect(43, 30, Math.Max(1, size.Width - 55), height - 30);
-            return new[] { ScopeReferenceCoordinates.Plane("audio:rta", "RTA", "Hz", "dBFS", plot,
+            return new[] { ScopeReferenceCoordinates.Plane(size, "audio:rta", "RTA", "Hz", "dBFS", plot,
                 ProgramRouteTop, max, -100d, 0,
                 f => Math.Log(Math.Max(.001, f) / ProgramRouteTop) / Math.Log(max / ProgramRouteTop),
                 x => ProgramRouteTop * Math.Pow(max / ProgramRouteTop, x), false) };
@@ -434,19 +473,39 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
             // the drawn circle.
             double height = Math.Max(55, Math.Min(150, size.Height * .30));
             double radius = Math.Max(RouteHeight, height * .4);
-            return new[] { ScopeReferenceCoordinates.Plane("audio:surround", "Surround balance",
+            return new[] { ScopeReferenceCoordinates.Plane(size, "audio:surround", "Surround balance",
                 "normalized", "normalized",
                 new WinRect(size.Width / 2 - radius, height / 2 + 32 - radius,
                     radius * 2, radius * 2), -1d, 1d, -1d, 1d, null, null, true) };
         }
         double diameter = Math.Max(1, Math.Min(size.Width - 48, size.Height - 108) / 2),
             channel = 1 / magnification.Value;
-        return new[] { ScopeReferenceCoordinates.Plane(phaseXy.IsChecked == true ?
+        return new[] { ScopeReferenceCoordinates.Plane(size, phaseXy.IsChecked == true ?
                 "audio:xy" : "audio:phase", phaseXy.IsChecked == true ? "Phase X/Y" : "Phase",
             "amplitude", "amplitude",
             new WinRect(size.Width / 2 - diameter, (size.Height - 22) / 2 - diameter,
                 diameter * 2, diameter * 2), -channel, channel, -channel, channel,
             null, null, true) };
+    }
+    /// <summary>
+    /// Reference planes over a plot rectangle of the overlay: values map linearly onto the plot,
+    /// or through an X position function giving 0…1 across it, and out to 0…1 of the overlay.
+    /// </summary>
+    private static class ScopeReferenceCoordinates
+    {
+        internal static ReferencePlane Plane(Size surface, string key, string label, string xUnit, string yUnit, Rect plot,
+            double xMinimum, double xMaximum, double yMinimum, double yMaximum,
+            Func<double, double>? xPosition = null, Func<double, double>? xValue = null, bool circle = false)
+        {
+            xPosition ??= x => (x - xMinimum) / (xMaximum - xMinimum);
+            xValue ??= fraction => xMinimum + fraction * (xMaximum - xMinimum);
+            return new ReferencePlane(key, label, xUnit, yUnit, xMinimum, xMaximum, yMinimum, yMaximum,
+                value => new Point((plot.X + xPosition(value.X) * plot.Width) / surface.Width,
+                    (plot.Bottom - (value.Y - yMinimum) / (yMaximum - yMinimum) * plot.Height) / surface.Height),
+                point => new Point(xValue((point.X * surface.Width - plot.X) / plot.Width),
+                    yMinimum + (plot.Bottom - point.Y * surface.Height) / plot.Height * (yMaximum - yMinimum)),
+                Circle: circle);
+        }
     }
     private void InitializeSoftwareRendering()
     {

@@ -14,7 +14,7 @@ namespace BroadcastMonitor.Scopes;
 public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScopeView, IScopeFrameSource, IScopeRegionInspection, IAudioPlaybackScope, IScopeReferences, IScopeControls
 {
     /// <summary>Describes the derived meter bitmap.</summary>
-    private readonly partial struct MeterDrawingKey : IEquatable<MeterDrawingKey>
+    private readonly partial record struct MeterDrawingKey : IEquatable<MeterDrawingKey>
     {
         /// <inheritdoc />
         public bool Equals(MeterDrawingKey other) => Width == other.Width
@@ -123,6 +123,12 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
         AudioQualityReading[] Quality,
         AudioSpectrumReading[] ChannelSpectra,
         AudioChannelWaterfallReading ChannelWaterfall);
+    /// <summary>
+    /// One level-history point: channel RMS in dBFS and loudness at a timestamp in seconds; a gap
+    /// marks time without audio, which breaks the traces.
+    /// </summary>
+    internal readonly record struct HistorySample(long Sequence, double Time, double[] Rms,
+        AudioLoudnessReading Loudness, bool Gap);
     /// <summary>Worker parameters captured from the view.</summary>
     private sealed record WorkerSettings(
         AudioMeterBallistics Ballistics,

@@ -15,7 +15,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
-using SpeechRuleTranscriber = BroadcastMonitor.Core.RuleTranscriber;
 
 namespace BroadcastMonitor.Scopes;
 
@@ -24,74 +23,35 @@ public sealed unsafe partial class AudioScopeView : Grid, IScopeColorInspection,
 {
     private ScopeColorInspection inspectionColors;
     private Grid colorPlotHost;
-    private readonly ScopeGridIntensity gridIntensity;
     private int scopeRegion;
     private int scopeRegions;
-    private PictureViewport graphNavigation;
-    private readonly AudioQualityCard qualityCard;
-    private readonly AudioQualityCard levelCard;
-    private readonly StackPanel qualityCards;
-    private readonly CheckBox showQualityCard;
     private volatile bool qualityEnabled;
-    private readonly ComboBox panelLayout;
     private readonly ScrollViewer meterHost;
     private readonly GridSplitter meterDivider;
-    private double meterFraction;
     private const double ChannelWidth = 42, MeterLeft = 40, ProgramRouteTop = 20, PhaseRouteTop = 40, RouteHeight = 15, MeterTop = 63, MeterBottom = 105;
     private readonly Surface meters, phase;
-    private readonly GpuPhaseSurface gpuPhase;
     private readonly bool allowsRta, allowsWaveform;
     private bool resizePresentationHeld, resizePresentationRefreshPending;
     private IDisposable? scheduleRegistration;
     private bool refreshingChannelCount;
     private int? pendingChannelCount;
     private string? inputId;
-    private readonly Dictionary<string, int> inputChannelCounts = [];
     private bool hasInputChannelCounts;
     private RenderTargetBitmap? outputBitmap;
-    private readonly ComboBox channelCount, ballistics, displayMode, fftSize, spectrumSignal, waterfallMode, matrixRows, matrixColumns;
-    private readonly CheckBox truePeakMeter;
-    private readonly ToggleButton listen;
-    private readonly StackPanel toolbarControls;
-    private readonly LoudnessTargetOptions loudnessTargets;
-    private readonly ComboBox alignment;
-    private readonly ScopeMagnification magnification;
-    private readonly TraceWidth traceWidth;
-    private readonly TraceContrast traceContrast;
-    private readonly Slider phaseIntensity;
-    private readonly TextBlock phaseIntensityReadout;
-    private readonly Slider phasePersistence;
-    private readonly TextBlock phasePersistenceReadout;
-    private readonly CheckBox phaseXy, hold;
-    private readonly ConcurrentQueue<int> clearHold;
-    private readonly StackPanel options;
-    private readonly CheckBox pianoNotes;
-    private readonly AudioWaterfallBitmap waterfall;
     private AudioChannelWaterfallReading channelWaterfallReading;
-    private readonly AudioPhaseTrace phaseTrace;
-    private readonly AudioWaveformTrace waveformTrace;
-    private double[][] waveformReading = [];
-    private AudioSpectrumReading secondSpectrumReading;
-    private AudioSurroundReading surroundReading;
     private Rect correlationBounds;
     private double correlationCell;
     private int correlationRowStart, correlationColumnStart;
     private DrawingGroup surroundDrawing = new();
-    private AudioSurroundReading drawnSurroundReading = new([], 0, 0, 0, false);
-    private AudioChannelLayout drawnSurroundLayout = AudioChannelLayout.Auto;
+    private AudioSurroundReading drawnSurroundReading = AudioSurroundReading.Empty;
+    private AudioChannelLayout? drawnSurroundLayout;
     private Size drawnSurroundSize;
     private int drawnSurroundRows, drawnSurroundColumns;
     private bool drawnSurroundStale;
-    private HistorySample[] historySamples = [];
-    private double[] historyPositions = [];
     private long historySequence, historyGeneration;
     internal long HistorySoftwareDraws;
-    private readonly Queue<HistorySample> history = [];
     private double lastHistoryTime;
-    private readonly AudioHistoryRmsAccumulator historyRms = new();
     private AudioMeterReading[] lastHistoryReadings = [];
-    private readonly AudioMonitorOutput monitorOutput;
-    private readonly Dictionary<TextCacheKey, Drawing> textCache = [];
     private MeterDrawingKey meterDrawingKey;
     private DrawingGroup? meterBaseDrawing, meterFullDrawing;
     private FrameworkElement? hoverPlot;
@@ -105,39 +65,26 @@ public sealed unsafe partial class AudioScopeView : Grid, IScopeColorInspection,
     private BackgroundBitmapRenderer<AudioWaveformTrace>? backgroundWaveform;
     private BackgroundBitmapRenderer<AudioWaterfallBitmap>? backgroundWaterfall;
     private BackgroundBitmapRenderer<AudioChannelWaterfallBitmap>? backgroundChannelWaterfall;
-    private AudioChannelWaterfallBitmap? channelWaterfallBitmap;
-    private int soloChannel;
     private bool externalSolo;
     private Window? soloWindow;
     private SourceState? state;
     private AudioScopeView? analysisSource;
     private SourceState? sharedSourceState;
-    private AudioMeterReading[] readings;
-    private AudioLoudnessReading loudnessReading;
-    private AudioPhaseReading phaseReading;
-    private AudioSpectrumReading spectrumReading;
-    private AudioSpectrumReading[] channelSpectrumReadings;
     private const double SpectrumTraceOpacity = 0.7;
     private int clearIntegrated;
-    private bool stale;
     private volatile bool displaySuspended;
     private bool outputEnabled;
     private volatile bool qualityActive;
-    private AudioQualityReading[] qualityReadings = [new AudioQualityReading(0, 0, null, null, null, false, false)];
-    private readonly HashSet<int> programOne = [], programTwo = [], phaseOne = [], phaseTwo = [];
     private long routingRevision, programRoutingRevision;
     private bool programCustomized;
-    private AudioChannelLayout channelLayout = AudioChannelLayout.Auto;
+    private AudioChannelLayout? channelLayout;
     private WorkerSettings workerSettings;
     private CancellationTokenSource? workerCancellation;
     private Task? workerTask;
     private WorkerSnapshot? sharedWorkerSnapshot;
     private long displayedSnapshotRevision;
-    private readonly Stopwatch meterPerformanceClock = Stopwatch.StartNew();
     private long renderedMeterFrames, measuredMeterFrames;
     private TimeSpan measuredMeterAt;
-    private string meterPerformance = "";
-    private Pen? gridPen;
 
     /// <summary>Captures the analysis and GPU frame counters.</summary>
     public AudioScopeStatistics CaptureStatistics()
@@ -301,7 +248,6 @@ public sealed unsafe partial class AudioScopeView : Grid, IScopeColorInspection,
     /// Index 1 selects the LKFS target; every other index uses LUFS.
     /// </summary>
     private double SelectedLoudnessTarget => alignment.SelectedIndex == 1 ? loudnessTargets.Lkfs : loudnessTargets.Lufs;
-    internal ScopeWheelShortcuts WheelShortcuts { get; }
 
     public bool TryShareAnalysis(IScopeView source)
     {

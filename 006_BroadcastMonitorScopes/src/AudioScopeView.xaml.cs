@@ -389,6 +389,24 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
 		else task.ContinueWith(_ => cancellation.Dispose(), CancellationToken.None,
 			TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
 	}
+	/// <summary>
+	/// Runs on the worker before each pass: a new FFT size or bass mode replaces the spectrum
+	/// analysers, and a new program route restarts program loudness, since both were measured
+	/// under the old settings.
+	/// </summary>
+	private static void ApplySettings(SourceState current, WorkerSettings settings)
+	{
+		if (current.Spectrum?.FftSize != settings.FftSize || current.Spectrum.EnhancedBass != settings.EnhancedBass)
+		{
+			current.Spectrum = new(true, settings.FftSize, settings.EnhancedBass, 30, true, null);
+			current.SecondSpectrum = new(true, settings.FftSize, settings.EnhancedBass, 30, true, null);
+			current.StereoSum = new(true, settings.FftSize, settings.EnhancedBass, 30, true, null);
+		}
+		if (current.ProgramRoutingRevision == settings.ProgramRoutingRevision)
+			return;
+		current.ProgramRoutingRevision = settings.ProgramRoutingRevision;
+		current.Loudness.Reset();
+	}
 	private void AudioWorker(AudioScopeView.SourceState current, CancellationToken cancellation, long monitorGeneration)
 	{
 		var trace = new AudioPhaseReading(Array.Empty<AudioPhasePoint>(), double.NaN);
@@ -414,7 +432,7 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
 				// Readings are cloned before their peak holds are cleared, because the array may
 				// already be in a published snapshot the UI is reading.
 				readingQueue.Clear(); currentReadings = (AudioMeterReading[])currentReadings.Clone();
-				for (int route = 0; route != current.Analysis.Count; ++route)
+				for (int route = 0; route != current.Analysis.Channels; ++route)
 				{
 					current.Analysis.ClearHold(route);
 					if ((uint)route < (uint)currentReadings.Length) currentReadings[route] = WithoutPeakHolds(currentReadings[route]);
@@ -463,7 +481,7 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
 						// Keep "All" selected and present a scroll-bar maximum
 						// relative to this input/device's exact channel
 						// count.
-						pendingChannelCountDiscovery = available; RefreshChannelCountItems(available);
+						UpdateAvailableChannels(current, available);
 					});
 				}
 				// Settings are read again after the channel-count check so the selection applied
@@ -482,7 +500,7 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
 					// exact operator route rather than silent mono UI state.
 					Volatile.Write(ref current.Layout, layout);
 					var discovered = layout;
-					_ = Dispatcher.InvokeAsync(() => ApplyDefaultRoute(discovered));
+					_ = Dispatcher.InvokeAsync(() => ApplyChannelLayout(current, discovered));
 						current.Loudness.Reset();
 					current.Spectrum.Reset();
 					current.SecondSpectrum.Reset();
@@ -572,7 +590,7 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
 						settings.SpectrumSignal is AudioSpectrumSignal.Stereo or AudioSpectrumSignal.MidSide)
 						current.SecondSpectrum.Process(routeMix, true,
 							settings.SpectrumSignal == AudioSpectrumSignal.Stereo
-								? AudioSpectrumSignal.WideSide : AudioSpectrumSignal.NarrowSide);
+								? AudioSpectrumSignal.Right : AudioSpectrumSignal.Side);
 					if (settings.SpectrumEnabled && settings.SpectrumSignal == AudioSpectrumSignal.Stereo)
 						current.StereoSum.Process(routeMix, true, AudioSpectrumSignal.Sum);
 				}

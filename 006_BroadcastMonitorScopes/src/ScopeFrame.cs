@@ -5,7 +5,7 @@ namespace BroadcastMonitor.Scopes;
 
 internal static class ScopeDrawingResources
 {
-    internal static System.Windows.Media.Pen FrozenPen(System.Windows.Media.Brush brush, double thickness)
+    internal static System.Windows.Media.Pen FrozenPen(System.Windows.Media.Brush brush, double thickness = 1)
     {
         var pen = new System.Windows.Media.Pen(brush, thickness);
         pen.Freeze();
