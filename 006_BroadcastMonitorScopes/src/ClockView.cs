@@ -53,7 +53,7 @@ public sealed class ClockView : Grid, IScopeView, IScopeFrameSource, IOptionalVi
         caption = new TextBlock { FontSize = 15, Foreground = Brushes.LightGray, HorizontalAlignment = HorizontalAlignment.Center };
         status = new TextBlock { FontSize = 12, Foreground = Brushes.LightGray, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 0) };
         Background = Brushes.Black;
-        WheelShortcuts.Configure(mode: modeSelector);
+        WheelShortcuts.Configure(modes: modeSelector);
         WheelShortcuts.Attach(this);
         Children.Add(new Viewbox { Child = new StackPanel { Children = { caption, digits, status } }, Margin = new Thickness(24), Stretch = Stretch.Uniform });
         var options = new StackPanel();

@@ -87,6 +87,115 @@ internal sealed class FacesDetectionEngine : IDisposable
     }
 
     /// <summary>
+    /// Runs YuNet on the frame scaled to fit its 640x384 grid, on the profiled device or the NPU
+    /// when chosen and otherwise through OpenCV, and keeps a small thumbnail as the scene for cut
+    /// detection. Faces come back in full-frame pixels.
+    /// </summary>
+    public FaceDetection[] Detect(VideoFrame source)
+    {
+        using VideoFrame frame = VideoFrameConverter.Convert(source, VideoPixelFormat.Bgra8);
+        double scale = Math.Min(640.0 / frame.Width, 384.0 / frame.Height);
+        var size = new Size(Math.Max(1, (int)Math.Round(frame.Width * scale)), Math.Max(1, (int)Math.Round(frame.Height * scale)));
+        ReadBgr(frame, size, small);
+        using (var thumbnail = new Mat())
+        {
+            Cv2.Resize(small, thumbnail, new Size(32, 18), 0, 0, InterpolationFlags.Area);
+            thumbnail.GetArray(out Vec3b[] pixels);
+            Scene = System.Runtime.InteropServices.MemoryMarshal.AsBytes(pixels.AsSpan()).ToArray();
+        }
+        double scaleX = frame.Width / (double)size.Width, scaleY = frame.Height / (double)size.Height;
+        if (useProfile && !profileChecked)
+        {
+            profileChecked = true;
+            profiledDevice = InferenceDevices.Selected(DetectorPath);
+        }
+        if ((useNpu || profiledDevice != null) && !npuDetectionFailed && NpuYuNet.Supports(size))
+        {
+            try
+            {
+                npuDetector ??= new NpuYuNet(DetectorPath, profiledDevice);
+                var found = npuDetector.Detect(small, scaleX, scaleY);
+                DetectionStatus = "YuNet · " + (profiledDevice?.Name ?? "Intel NPU");
+                return Order(found);
+            }
+            catch (Exception exception) when (exception is not OutOfMemoryException)
+            {
+                // A failing accelerator is not tried again; OpenCV on the CPU takes over.
+                npuDetectionFailed = true;
+                npuDetector?.Dispose();
+                npuDetector = null;
+            }
+        }
+        if (detector == null || inputSize != size)
+        {
+            detector?.Dispose();
+            bool gpu = useGpu == true;
+            detector = FaceDetectorYN.Create(DetectorPath, "", size, 0.85f, 0.3f, 500,
+                gpu ? OpenCvSharp.Dnn.Backend.CUDA : OpenCvSharp.Dnn.Backend.OPENCV,
+                gpu ? OpenCvSharp.Dnn.Target.CUDA : OpenCvSharp.Dnn.Target.CPU);
+            inputSize = size;
+            DetectionStatus = gpu ? "YuNet · CUDA" : "YuNet · CPU";
+        }
+        detector.Detect(small, results);
+        var faces = new List<FaceDetection>();
+        // Each row is x, y, width, height, five landmark pairs (eyes, nose tip, mouth corners)
+        // and the score, in detector pixels.
+        for (int row = 0; row < results.Rows; row++)
+        {
+            float Value(int column) => results.At<float>(row, column);
+            System.Windows.Point Landmark(int index) => new(Value(4 + index * 2) * scaleX, Value(5 + index * 2) * scaleY);
+            faces.Add(new FaceDetection(new System.Windows.Rect(Value(0) * scaleX, Value(1) * scaleY, Value(2) * scaleX, Value(3) * scaleY),
+                Landmark(0), Landmark(1), Landmark(3), Landmark(4), Value(14), Landmark(2)));
+        }
+        return Order(faces);
+    }
+
+    /// <summary>
+    /// Adds the SFace appearance embedding and the 478-point landmark mesh to each detection, on
+    /// the full-resolution picture. A model that cannot load leaves its part out from then on.
+    /// </summary>
+    public FaceDetection[] Enrich(VideoFrame source, FaceDetection[] detections)
+    {
+        if (detections.Length == 0) return detections;
+        using VideoFrame frame = VideoFrameConverter.Convert(source, VideoPixelFormat.Bgra8);
+        ReadBgr(frame, new Size(frame.Width, frame.Height), bgr);
+        var enriched = new FaceDetection[detections.Length];
+        for (int index = 0; index < detections.Length; index++)
+        {
+            var face = detections[index];
+            float[]? embedding = null;
+            FaceLandmarkGeometry? geometry = null;
+            if (!appearanceFailed)
+            {
+                try { embedding = (appearance ??= new FacesAppearance(useGpu, useNpu, useProfile)).Extract(bgr, face, 1, 1); }
+                catch (Exception exception) when (exception is not OutOfMemoryException) { appearanceFailed = true; appearance?.Dispose(); appearance = null; }
+            }
+            if (!landmarkerFailed)
+            {
+                try { geometry = (landmarker ??= new FacesLandmarker(useGpu, useNpu, useProfile)).Extract(bgr, face); }
+                catch (Exception exception) when (exception is not OutOfMemoryException) { landmarkerFailed = true; landmarker?.Dispose(); landmarker = null; }
+            }
+            enriched[index] = face with { Embedding = embedding, Geometry = geometry };
+        }
+        return enriched;
+    }
+
+    private static unsafe void ReadBgr(VideoFrame bgra, Size size, Mat destination)
+    {
+        fixed (byte* pixels = &bgra.Pixels.GetPinnableReference())
+        using (var source = Mat.FromPixelData(bgra.Height, bgra.Width, MatType.CV_8UC4, (IntPtr)pixels, bgra.RowBytes))
+        using (var resized = new Mat())
+        {
+            if (size.Width == bgra.Width && size.Height == bgra.Height) Cv2.CvtColor(source, destination, ColorConversionCodes.BGRA2BGR);
+            else
+            {
+                Cv2.Resize(source, resized, size, 0, 0, InterpolationFlags.Area);
+                Cv2.CvtColor(resized, destination, ColorConversionCodes.BGRA2BGR);
+            }
+        }
+    }
+
+    /// <summary>
     /// Drops faces under 24 pixels and keeps at most the 32 largest by area, largest first.
     /// </summary>
     private static FaceDetection[] Order(IEnumerable<FaceDetection> faces)

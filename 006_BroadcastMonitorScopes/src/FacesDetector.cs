@@ -83,9 +83,9 @@ internal sealed class FacesDetector(
                         engine = new FacesDetectionEngine(gpu, npu,
                             backend == InferenceBackend.Auto && !gpu);
                     }
-                    FaceDetection[] detections = engine.Detect(source);
+                    FaceDetection[] found = engine.Detect(source);
                     EvaluatorActivity.Current?.Built(false);
-                    return new FrameFaces(detections, engine.Scene,
+                    return new FrameFaces(found, engine.Scene,
                         engine.AppearanceStatus, engine.LandmarkStatus,
                         engine.DetectionStatus) { CreatedFor = consumer };
                 }

@@ -392,7 +392,7 @@ internal sealed class GpuTraceProcessor : IDisposable
     public static bool Supports(VideoFrame frame)
     {
         return GpuPictureProcessor.Supports(frame, new GpuPictureSettings(
-            VideoChannelView.Rgb, false, false, false, false, 100, 0, 65, 75, false, safeMarginPercent: 200));
+            VideoChannelView.Rgb, false, false, false, false, 100, 0, 65, 75, false, DetailStrength: 200));
     }
 
     /// <summary>

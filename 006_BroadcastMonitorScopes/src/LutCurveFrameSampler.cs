@@ -50,5 +50,33 @@ internal readonly ref struct LutCurveFrameSampler
     internal int SourceY(int y) => top + (int)((y + .5d) * sampleHeight / Height);
     internal System.ReadOnlySpan<byte> Row(int sourceY) => pixels.Slice(sourceY * frame.RowBytes, frame.RowBytes);
 
+    /// <summary>
+    /// Reads one pixel as the grade curves see it: the source RGB, through the camera base LUT at
+    /// the displayed frame's precision and the imported LUT, then the global grade. With
+    /// adjustments, the channel curves key on the colour after the luma curve.
+    /// </summary>
+    internal LutBuilderGrade.CurveInput Read(System.ReadOnlySpan<byte> row, int x)
+    {
+        Vector3 rgb;
+        if (transform is null)
+        {
+            ExtendedRgbReader.ReadNormalized(frame, row, x, frame.PixelFormat, out var red, out var green, out var blue, out _);
+            rgb = new(WithoutNaN((float)red), WithoutNaN((float)green), WithoutNaN((float)blue));
+        }
+        else
+        {
+            transform.ReadRgb(frame, row, x, frame.PixelFormat, out var red, out var green, out var blue);
+            rgb = new Vector3(red, green, blue) * normalize;
+        }
+        if (cameraBase is not null)
+        {
+            rgb = cameraBase.Sample(rgb);
+            if (baseOutputScale > 0) rgb = Vector3.Clamp(Vector3.Round(rgb * baseOutputScale) / baseOutputScale, Vector3.Zero, Vector3.One);
+        }
+        if (originalLut is not null) rgb = originalLut.Sample(rgb);
+        var input = global.Evaluate(rgb);
+        return adjustments is null ? input : input with { ChannelRgb = adjustments.ChannelInput(input) };
+    }
+
     private static float WithoutNaN(float value) => float.IsNaN(value) ? 0 : value;
 }

@@ -93,7 +93,7 @@ internal sealed class LutCurveHistogram
 	{
 		// Pixels without a visible hue (such as greys) are left out of the hue histogram but still
 		// counted everywhere else.
-		if (input.HasVisibleHue()) hue[Bin(input.Hue) % Intervals]++;
+		if (input.HasVisibleHue(0.05f)) hue[Bin(input.Hue) % Intervals]++;
 		luma[Bin(input.Luma)]++;
 		saturation[Bin(input.Saturation)]++;
 		// Channel histograms prefer the displayed colour when one is given and fall back to the
@@ -224,7 +224,7 @@ internal sealed class LutCurveHistogram
 		{
 			var mask = Mask ?? (AutoRegions is null
 				? Colors is null ? null : VideoSampleMask.FromColors(frame.Width, frame.Height, Colors)
-				: VideoSampleMask.FromColors(frame.Width, frame.Height, PictureAutoSelect.Colors(frame, AutoRegions, Categories)));
+				: VideoSampleMask.FromColors(frame.Width, frame.Height, PictureAutoSelect.Colors(frame, AutoRegions, Categories, false)));
 			return mask;
 		}
 	}

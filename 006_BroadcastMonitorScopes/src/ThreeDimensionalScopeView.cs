@@ -165,9 +165,9 @@ internal sealed partial class ThreeDimensionalScopeView : RealtimeScopeView, ISc
                             (Axis(origin, xAxis) + distance * Axis(direction, xAxis) + Offset(xAxis)) * Scale(xAxis),
                             (Axis(origin, yAxis) + distance * Axis(direction, yAxis) + Offset(yAxis)) * Scale(yAxis));
                     },
-                    depthPosition: Scale(depthAxis) * Offset(depthAxis),
-                    reprojectDepth: Plane,
-                    depthName: Name(depthAxis));
+                    DefaultDepth: Scale(depthAxis) * Offset(depthAxis),
+                    AtDepth: Plane,
+                    DepthUnit: Name(depthAxis));
                 result.Add(Plane(Scale(depthAxis) * Offset(depthAxis)));
             }
             return result;
