@@ -112,8 +112,8 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
             ConfigureAlignmentButton(button, tooltips[i]);
             button.Content = AlignmentButtonIcon(button, icons[i]);
             scopeActionToolbar.Children.Add(button);
-            button.Checked += (_, _) => ApplySplitButton(index, true);
-            button.Unchecked += (_, _) => ApplySplitButton(index, false);
+            button.Checked += (_, _) => ApplySplitToggle(button, index);
+            button.Unchecked += (_, _) => ApplySplitToggle(button, index);
         }
         // The buttons are set from the settings after the handlers are attached, so
         // ApplySplitButton also runs for any button that starts checked.
@@ -133,17 +133,17 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
             // A drag in pixels is turned into a fraction of the overlay and clamped to 0–1.
             // vectorX and splitX both write the same X, so either one moves both.
             splitSettings = splitSettings with { X = Math.Clamp(splitSettings.X + args.HorizontalChange / Math.Max(1, overlay.ActualWidth), 0, 1) };
-            UpdateSplitLayout?.Invoke(); Invalidate();
+            UpdateSplitLayout?.Invoke(); InvalidateRender();
         };
         vectorX.DragDelta += (_, args) =>
         {
             splitSettings = splitSettings with { X = Math.Clamp(splitSettings.X + args.HorizontalChange / Math.Max(1, overlay.ActualWidth), 0, 1) };
-            UpdateSplitLayout?.Invoke(); Invalidate();
+            UpdateSplitLayout?.Invoke(); InvalidateRender();
         };
         splitY.DragDelta += (_, args) =>
         {
             splitSettings = splitSettings with { Y = Math.Clamp(splitSettings.Y + args.VerticalChange / Math.Max(1, overlay.ActualHeight), 0, 1) };
-            UpdateSplitLayout?.Invoke(); Invalidate();
+            UpdateSplitLayout?.Invoke(); InvalidateRender();
         };
         UpdateSplitLayout = () =>
         {

@@ -36,12 +36,12 @@ sealed partial class ComparisonScopeView : RealtimeScopeView, IComparisonScope
         // An empty analysis area leaves nothing to extract, so presentation falls back.
         if (state.AnalysisArea.IsEmpty) return false;
 
-        using var firstSample = await Task.Run(() => state.Extract(frame, firstImage: true));
+        using var firstSample = await Task.Run(() => state.Extract(frame, first: true));
         using var secondSample = await Task.Run(() => state.Extract(second, false));
         return isCurrent()
             && SubmitComparisonPicture(firstSample, secondSample, target, state,
-                state.ScopeCanvas(frame, firstSample, firstImage: true),
-                state.ScopeCanvas(second, secondSample, firstImage: false));
+                state.ScopeCanvas(frame, firstSample, first: true),
+                state.ScopeCanvas(second, secondSample, first: false));
     }
 
     bool SubmitComparisonPicture(VideoFrame frame, VideoFrame? second, GpuBitmapPresenter target,
@@ -197,7 +197,7 @@ sealed partial class ComparisonScopeView : RealtimeScopeView, IComparisonScope
     protected override VideoFrame? AcquireSourceFrame(SharedFrameSource current)
     {
         using var freeze = freezeSync.EnterScope();
-        using var display = AcquireComparisonSelectionFrame();
+        using var display = AcquireComparisonSelectionFrame(false);
         // A frozen or selected frame is cropped with ignoreLut set; otherwise the live source
         // frame is used.
         return display != null ? current.CropForAnalysis(display, afterLut: false) : base.AcquireSourceFrame(current);
@@ -351,8 +351,8 @@ sealed partial class ComparisonScopeView : RealtimeScopeView, IComparisonScope
         try
         {
             // A saved Split is read as SideBySide; a missing, unknown or undefined value falls
-            // back to Alternating.
-            comparisonDisplay = settings.TryGetValue("comparisonDisplay", out var display) && Enum.TryParse<ComparisonDisplay>(display, out var mode) && Enum.IsDefined(mode) ? mode == ComparisonDisplay.Split ? ComparisonDisplay.SideBySide : mode : ComparisonDisplay.Alternating;
+            // back to Green / Magenta.
+            comparisonDisplay = settings.TryGetValue("comparisonDisplay", out var display) && Enum.TryParse<ComparisonDisplay>(display, out var mode) && Enum.IsDefined(mode) ? mode == ComparisonDisplay.Split ? ComparisonDisplay.SideBySide : mode : ComparisonDisplay.GreenMagenta;
             UpdateDisplayButton(); UpdateSplitLayout?.Invoke();
             pictureChannelSelector.SelectedItem = settings.TryGetValue("pictureChannel", out var pictureValue)
                 && Enum.TryParse<VideoChannelView>(pictureValue, out var selectedChannel)

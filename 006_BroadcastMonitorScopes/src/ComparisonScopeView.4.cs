@@ -79,15 +79,15 @@ internal sealed partial class ComparisonScopeView :
             : SampleAlignment(input, second, analysisAlignment, false);
         using VideoFrame? secondAnalysis = secondAnalysisSource;
         // Reconcile Match Color Channels with computed intensity-category colors
-        // when both source and Comparison dimming are requested. Split and Fit keep
+        // when both source and Comparison dimming are requested. Split and single sources keep
         // their fixed directional layouts.
         ComparisonDisplay renderDisplay = EffectiveDisplay;
         // Explicit layouts keep their own display. Any other display is forced to Mix when
         // category colouring also colours unselected samples.
         if (firstAnalysis.SampleColors is { Colorize: true,
             ColorizeUnselected: true } &&
-            renderDisplay is not (ComparisonDisplay.Split or ComparisonDisplay.Fit
-                or ComparisonDisplay.First or ComparisonDisplay.Second or ComparisonDisplay.Overlap))
+            renderDisplay is not (ComparisonDisplay.Split
+                or ComparisonDisplay.Source1 or ComparisonDisplay.Source2))
             renderDisplay = ComparisonDisplay.Mix;
         (int, int, int, int) nextGeometry = (
             firstAnalysis.Width, firstAnalysis.Height,
@@ -126,12 +126,12 @@ internal sealed partial class ComparisonScopeView :
                 using ScopeFrame left = ComparisonPicture.Render(
                     firstAnalysis, secondAnalysis,
                     firstCanvas, Math.Max(1, targetWidth / 2), targetHeight, secondCanvas,
-                    sourceInspection == SourceInspection.SecondOnly ? ComparisonDisplay.Second : ComparisonDisplay.First,
+                    sourceInspection == SourceInspection.SecondOnly ? ComparisonDisplay.Source2 : ComparisonDisplay.Source1,
                     pictureChannel, default(ComparisonSplit), HasComparisonAutoDisplay(firstAnalysis));
                 using ScopeFrame right = ComparisonPicture.Render(
                     firstAnalysis, secondAnalysis,
                     firstCanvas, Math.Max(1, targetWidth / 2), targetHeight, secondCanvas,
-                    sourceInspection == SourceInspection.FirstOnly ? ComparisonDisplay.First : ComparisonDisplay.Second,
+                    sourceInspection == SourceInspection.FirstOnly ? ComparisonDisplay.Source1 : ComparisonDisplay.Source2,
                     pictureChannel, default(ComparisonSplit), HasComparisonAutoDisplay(firstAnalysis));
                 return JoinSideBySide(left, right);
             }
@@ -370,7 +370,7 @@ internal sealed partial class ComparisonScopeView :
     /// Every lease is disposed even if earlier ones throw. All the failures are then reported
     /// together.
     /// </summary>
-    private static void ReleaseComparisonLeases(IEnumerable<IDisposable?> leases)
+    private static void ReleaseComparisonLeases(params IEnumerable<IDisposable?> leases)
     {
         List<Exception>? failures = null;
         foreach (IDisposable? lease in leases)

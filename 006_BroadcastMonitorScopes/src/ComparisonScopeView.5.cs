@@ -278,7 +278,7 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
 				// if the click falls outside any targeted mask, and otherwise keeps the mask.
 				if (targets.Any(slot => snapshots[slot].Mask is not null))
 				{
-					if (edits!.Any(edit => !snapshots[edit.TargetIndex].Mask?.Get(edit.Prompt.X, edit.Prompt.Y) ?? true))
+					if (edits!.Any(edit => !snapshots[edit.Slot].Mask?.Includes(edit.Prompt.X, edit.Prompt.Y) ?? true))
 					{
 						comparisonSelection.Clear(targets);
 						PublishComparisonSelection();
@@ -290,7 +290,7 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
 			finally { ReleaseComparisonLeases(snapshots); }
 		}
 		var operation = modifiers.HasFlag(ModifierKeys.Control) ? ObjectSelectionOperation.Add :
-			modifiers.HasFlag(ModifierKeys.Shift) ? ObjectSelectionOperation.Subtract : ObjectSelectionOperation.Replace;
+			modifiers.HasFlag(ModifierKeys.Shift) ? ObjectSelectionOperation.Remove : ObjectSelectionOperation.Replace;
 		edits = edits!.Select(edit => edit with { Prompt = edit.Prompt with { Operation = operation } }).ToArray();
 		// If a resume happens during the await, the epoch changes. The result is then stale and is
 		// not published.

@@ -16,8 +16,6 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Threading;
 using BroadcastMonitor.Core;
-using BroadcastMonitor.Core.Comparison;
-using BroadcastMonitor.Core.Configuration;
 
 namespace BroadcastMonitor.Scopes;
 
@@ -420,7 +418,7 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
             Data = Geometry.Parse("M 1,1 H 11 V 11 H 1 Z M 5,5 H 15 V 15 H 5 Z")
         };
         alignmentIcon.SetBinding(System.Windows.Shapes.Path.StrokeProperty,
-            new Binding(nameof(Foreground)) { Source = showAlignment });
+            new Binding(nameof(Control.Foreground)) { Source = showAlignment });
         showAlignment.Content = alignmentIcon;
         second.Children.Add(freezeSecond); second.Children.Add(showAlignment); second.Children.Add(secondSourceControls);
         toolbar.Children.Add(second);

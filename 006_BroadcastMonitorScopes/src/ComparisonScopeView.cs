@@ -239,6 +239,104 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
 	private double observationHz;
 	private readonly ContentControl firstSourceControls, secondSourceControls, scopeSettingsControls;
 
+	/// <summary>
+	/// Builds the source toolbar above the scope row, the paired scopes the comparison renders,
+	/// then the alignment pane with its face matching, object and region selection tools. Region
+	/// auto-selection follows the edition's object selection.
+	/// </summary>
+	public ComparisonScopeView(ProductEdition edition) {
+		freezeSync = new();
+		showAlignment = new() { IsChecked = true };
+		areaEnabled = new(); freezeBoth = new(); freezeFirst = new(); freezeSecond = new();
+		analyzeFullArea = new(); analyzeOverlap = new(); selectAlignmentFirst = new(); selectAlignmentSecond = new();
+		matchFaces = new(); selectObjects = new(); autoSelectTool = new();
+		sourceOutline = new() { Stroke = Brushes.White, StrokeThickness = 1.5, IsHitTestVisible = false };
+		areaOutline = new() { StrokeThickness = 1.5, StrokeDashArray = [4, 3], IsHitTestVisible = false };
+		areaHandles = new Rectangle[8];
+		splitControls = [.. Enumerable.Range(0, 6).Select(_ => new ToggleButton())];
+		scopeActionToolbar = new() { Orientation = Orientation.Vertical };
+		// The source preview shows blue-yellow with the sources swapped, so its button reads yellow first.
+		sourceModeToolbar = new(false, yellowFirst: true, includeSideBySide: true);
+		scopeModeToolbar = new(false, includeSideBySide: true);
+		firstWaveform = new(new LumaWaveformMode(), edition); secondWaveform = new(new LumaWaveformMode(), edition);
+		firstVector = new(); secondVector = new();
+		firstChannelPlot = new(); secondChannelPlot = new();
+		firstQuadBalance = new(); secondQuadBalance = new();
+		typeSelector = new() { MinWidth = 150, Margin = new(2) };
+		pictureChannelSelector = new() { ItemsSource = PictureChannels, DisplayMemberPath = nameof(PictureChannelOption.Name), SelectedIndex = 0, MinWidth = 90, Margin = new(2) };
+		selectors = new() { Orientation = Orientation.Horizontal };
+		selectors.Children.Add(typeSelector); selectors.Children.Add(firstWaveform.PrimarySelector); selectors.Children.Add(pictureChannelSelector);
+		options = new(); combinedWaveformOptions = new(); combinedVectorOptions = new();
+		combinedOptions = new() { Children = { combinedWaveformOptions, combinedVectorOptions } };
+		firstSourceControls = new(); secondSourceControls = new(); scopeSettingsControls = new();
+		comparisonRenderers = []; comparisonLiveSelection = [new(), new()];
+		objectTargets = new() { ItemsSource = new[] { "Both sources", "Source 1", "Source 2" }, SelectedIndex = 0 };
+		comparisonObjectMode = new() { ItemsSource = new[] { "Click to select", "Brush correction" }, SelectedIndex = 0 };
+		comparisonBrushRadius = new() { Minimum = 1, Maximum = 128, Value = 12 };
+		comparisonSelectionStatus = new() { Foreground = Brushes.WhiteSmoke, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new(3) };
+		comparisonObjectMasks = new() { IsHitTestVisible = false };
+		drawnComparisonMasks = new VideoSampleMask[2]; comparisonMaskBitmaps = new BitmapSource[2];
+		comparisonBrushPath = [];
+		subjectList = new() { MaxHeight = 320 };
+		subjectStatus = new() { FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new(3) };
+		subjectTimer = new(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(100) };
+		subjectMasks = new() { IsHitTestVisible = false };
+		subjectScopeHold = new();
+		autoSelectSource = new() { ItemsSource = new[] { "Reference: source 1", "Reference: source 2" }, SelectedIndex = 0, Margin = new(3) };
+		autoSelectColor = new() { Content = "Category colours", IsChecked = true, Margin = new(3) };
+		autoSelectFilter = new() { Content = "Analyze selection only", Margin = new(3) };
+		autoSelectStatus = new() { Foreground = Brushes.WhiteSmoke, FontSize = 11, TextWrapping = TextWrapping.Wrap, Margin = new(3) };
+		autoSelectClear = new() { Content = "Clear regions", Margin = new(3) };
+		autoSelectOverlay = new() { Stretch = Stretch.Fill, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+		autoSelectFlipped = []; autoPausedTransports = [];
+		alignment = ComparisonAlignment.Default;
+		splitSettings = new(.5, .5, false);
+		sourcePaneShare = .5;
+		comparisonDisplay = alignmentDisplay = ComparisonDisplay.GreenMagenta;
+		waveformOutputScale = vectorOutputScale = channelPlotOutputScale = quadBalanceOutputScale = "1";
+		comparisonAutoAllowed = EditionPolicy.AllowsObjectSelection(edition);
+		// Row 0 holds the source toolbar and row 1 the scope; InitializeAlignment inserts the source
+		// pane and its thumb between them, and the scope toolbar row goes in above the scope.
+		RowDefinitions.Add(new() { Height = GridLength.Auto });
+		RowDefinitions.Add(new() { Height = new(1, GridUnitType.Star) });
+		ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
+		ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+		foreach (UIElement child in Children) Grid.SetRow(child, 1);
+		var sourceToolbar = new Grid { Margin = new(0, 2, 0, 2), Children = { freezeFirst, freezeBoth, freezeSecond } };
+		Grid.SetColumnSpan(sourceToolbar, 2);
+		Children.Add(sourceToolbar);
+		waveformPan = new(presenter, CanPanWaveform, PanWaveform, ResetWaveformPan);
+		channelPlotPan = new(presenter, CanPanChannelPlot, PanChannelPlot, ResetChannelPlotPan);
+		InitializeAlignment();
+		InitializeSubjects();
+		InitializeObjectComparison();
+		InitializeAutoSelect();
+		freezeFirst.Checked += OnFreezeSourceChecked; freezeFirst.Unchecked += OnFreezeSourceUnchecked;
+		freezeSecond.Checked += OnFreezeSourceChecked; freezeSecond.Unchecked += OnFreezeSourceUnchecked;
+		pictureChannelSelector.SelectionChanged += OnPictureChannelChanged;
+		typeSelector.SelectionChanged += OnScopeTypeChanged;
+		scopeModeToolbar.ModeChanged += SetComparisonDisplay;
+		// The option panels of the first scopes are mirrored onto the second scopes whenever one of
+		// their controls changes.
+		foreach (FrameworkElement host in new[] { options, firstWaveform.PrimarySelector }) {
+			host.AddHandler(Selector.SelectionChangedEvent, new SelectionChangedEventHandler(OnSettingSelectionChanged));
+			host.AddHandler(ToggleButton.CheckedEvent, new RoutedEventHandler(OnSettingChecked));
+			host.AddHandler(ToggleButton.UncheckedEvent, new RoutedEventHandler(OnSettingUnchecked));
+			host.AddHandler(RangeBase.ValueChangedEvent, new RoutedPropertyChangedEventHandler<double>(OnSettingValueChanged));
+		}
+		WheelShortcuts.Zoom = ZoomScope;
+		WheelShortcuts.Intensity = AdjustIntensity;
+		WheelShortcuts.Width = AdjustTraceWidth;
+		WheelShortcuts.Persistence = AdjustPersistence;
+		WheelShortcuts.TouchPan = PanScope;
+		WheelShortcuts.IsEnabled = HandlesWheelShortcut;
+		InitializeComparisonRenderers();
+		InitializeSideBySidePointer();
+		UpdateDisplayButton();
+		sourceModeToolbar.SelectedMode = alignmentDisplay;
+		ConfigureReferences(edition);
+	}
+
 	private static VideoFrame SampleAlignment(
 		VideoFrame first, VideoFrame second, ComparisonAlignment state, bool primary
 	) => state.Extract(primary ? first : second, primary);

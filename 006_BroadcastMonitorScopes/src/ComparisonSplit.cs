@@ -7,7 +7,7 @@ using Vortice.DXGI;
 
 namespace BroadcastMonitor.Scopes;
 
-internal readonly record struct ComparisonSplit(double X = .5, double Y = .5, bool Vertical = true, bool Horizontal = false, bool SwapVertical = false, bool SwapHorizontal = false, bool FlipHorizontal = false, bool FlipVertical = false)
+internal record struct ComparisonSplit(double X = .5, double Y = .5, bool Vertical = true, bool Horizontal = false, bool SwapVertical = false, bool SwapHorizontal = false, bool FlipHorizontal = false, bool FlipVertical = false)
 {
     /// <summary>
     /// Each axis test is true when the point is at or past the split line, inverted by its swap
