@@ -39,6 +39,21 @@ internal sealed class PictureAutoSelectFreshness
         Sample(frame, scene);
     }
 
+    /// <summary>
+    /// A later frame of the same stream that still shows this scene: same geometry, format, colour
+    /// and playback restart, at most 250 ms newer, and no cut in the sampled picture.
+    /// </summary>
+    internal bool Matches(VideoFrame frame)
+    {
+        if (frame.Width != width || frame.Height != height || frame.DisplayAspectRatio != aspect
+            || frame.PixelFormat != format || frame.ColorSpace != color || frame.PlaybackRestartVersion != restart
+            || frame.Sequence < sequence || frame.Timestamp < timestamp || frame.Timestamp - timestamp > MaxAge)
+            return false;
+        Span<byte> current = stackalloc byte[SampleLength];
+        Sample(frame, current);
+        return !FacesDetectionEngine.IsSceneChange(scene, current);
+    }
+
     private static void Sample(VideoFrame frame, Span<byte> destination)
     {
         int offset = 0;

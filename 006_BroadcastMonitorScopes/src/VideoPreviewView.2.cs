@@ -230,7 +230,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         output.SetEnabled(true);
         // Starts after the newest block already buffered, so listening begins live instead of
         // replaying queued audio.
-        ulong cursor = source.Audio.ReadAfter(0).LastOrDefault()?.Sequence ?? 0;
+        long cursor = source.Audio.ReadAfter(0).LastOrDefault()?.Sequence ?? 0;
         _ = Task.Run(async () =>
         {
             while (!cancellation.IsCancellationRequested)
@@ -244,7 +244,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
                         cursor = block.Sequence;
                         // Each block is passed together with the current audioSource, so blocks
                         // read after the source changes can be dropped.
-                        output.PublishIfCurrent(audioSource, block);
+                        if (ReferenceEquals(audioSource, source)) output.ProcessListening(block.Packet);
                     }
                     // Polls every 2 ms while data arrives and every 4 ms when idle.
                     await Task.Delay(read ? 2 : 4, cancellation.Token);
@@ -369,8 +369,8 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         int count = model?.Profile.Labels.Length ?? PictureAutoSelect.Categories.Length;
         for (int i = 0; i < count; i++)
         {
-            string label = model?.Profile.Labels[i] ?? PictureAutoSelect.Categories[i].name;
-            uint rgb = model?.Palette[i] ?? PictureAutoSelect.Categories[i].rgb;
+            string label = model?.Profile.Labels[i] ?? PictureAutoSelect.Categories[i].Name;
+            uint rgb = model?.Palette[i] ?? PictureAutoSelect.Categories[i].Argb;
             var content = new StackPanel { Orientation = Orientation.Horizontal };
             content.Children.Add(new Border { Width = GradeGuideHitWidth, Height = GradeGuideHitWidth,
                 Margin = new Thickness(0, 0, 6, 0), Background = new SolidColorBrush(PictureAutoSelect.Tint(rgb)) });
@@ -506,6 +506,45 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         if (!steadyAutoSelectPlayback && autoRouteOwner == null) return;
         autoSelectionTimer.Start();
         UpdateAutoRouteAsync();
+    }
+
+    /// <summary>
+    /// Reads the newest source frame's regions off the UI thread. While routing is claimed they
+    /// are published as the source's auto selection; in steady playback they also become the
+    /// prepared overlay, with freshness so it can carry over to the following frames.
+    /// </summary>
+    private async void UpdateAutoRouteAsync()
+    {
+        var current = source; var options = autoSelect; var owner = autoRouteOwner; int revision = autoRouteRevision;
+        if (autoBusy || disposed || current == null || !options.Enabled || !AutoModelReady ||
+            (owner == null && !steadyAutoSelectPlayback)) return;
+        using var held = current.AcquireUnprocessed();
+        if (held?.HasSignal != true || held.IsAnalysisFrozen || held.Identity == autoLastIdentity) return;
+        autoBusy = true;
+        try
+        {
+            using var slot = await AutoColorSlots.EnterAsync();
+            using var input = held.AcquireAnalysisInput();
+            using var developed = current.AcquireCameraBaseOf(input) ?? input.Acquire();
+            var analysis = autoAnalysis;
+            long? seekVersion = autoSelectPlayback?.PlaybackState.SeekVersion;
+            bool steady = steadyAutoSelectPlayback;
+            var (regions, colors, freshness) = await Task.Run(() =>
+            {
+                var read = ReadAutoRegions(developed, options, analysis);
+                return (read, PictureAutoSelect.Colors(developed, read, options.Categories, options.Color, options.Model),
+                    steady ? new PictureAutoSelectFreshness(input, seekVersion) : null);
+            });
+            if (disposed || revision != autoRouteRevision || !ReferenceEquals(options, autoSelect)) return;
+            autoLastIdentity = held.Identity;
+            if (owner != null && colors != null)
+                current.TryPublishAutoSelection(owner, held, PictureAutoSelect.Mask(held, colors), colors);
+            if (!steady) return;
+            preparedAutoSelection = new(input.Identity, options, PictureAutoSelect.Overlay(regions, options.Categories, options.Model)!, regions, freshness);
+            PresentAutoSelectOverlay(true);
+        }
+        catch (Exception exception) when (exception is not OutOfMemoryException) { autoNote.Text = "Auto-Select failed • " + exception.Message; }
+        finally { autoBusy = false; }
     }
 
     private async void CheckAutoModelAsync()

@@ -38,7 +38,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 				preview.SeedOutputCaptions(captionSource, selectedCaptionChannel, captionContent, capturedAt);
 				// The crop always comes from the receiving preview's own viewport, so only the
 				// comparison mode and split travel between previews, never the framing.
-				preview.SetGradeComparison(comparison with { Crop = preview.PresentationViewport.Crop }, publish: false);
+				preview.SetGradeComparison(comparison with { Crop = preview.PresentationViewport.Crop });
 			}
 		});
 	}
@@ -62,7 +62,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 			}
 			preview.UpdateCaptionOverlay();
 			GradeComparison comparison = gradeComparison;
-			preview.SetGradeComparison(comparison with { Crop = preview.PresentationViewport.Crop }, publish: false);
+			preview.SetGradeComparison(comparison with { Crop = preview.PresentationViewport.Crop });
 		}
 		Inspection settings = inspection;
 		if (target is IPictureInspection pictureTarget)
@@ -126,7 +126,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 	private double PictureWidth =>
 		Math.Max(0, ActualWidth - (falseColorReference.Visibility == Visibility.Visible ? 64 : 0) - (PointInspectorEnabled ? InspectorPaneWidth : 0));
 
-	public VideoPreviewView() : this(ProductEdition.Syrono, autoStart: true)
+	public VideoPreviewView() : this(ProductEdition.Syrono, previewAudio: true)
 	{
 	}
 
@@ -455,10 +455,10 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 		}
 		Inspection pictureInspection = inspection;
 		VideoChannelView pictureChannel = pictureInspection.Channel ?? channel;
-		bool displayGrayscale = pictureInspection.Channels == RgbChannels.RedGreenBlue && (pictureInspection.Channel.HasValue ? pictureInspection.Monochrome : grayscale || pictureInspection.Monochrome);
+		bool displayGrayscale = pictureInspection.Channels == RgbChannels.None && (pictureInspection.Channel.HasValue ? pictureInspection.Monochrome : grayscale || pictureInspection.Monochrome);
 		bool zebras = zebrasEnabled;
 		bool plainPicture = !broadcastLimits && !transparent && !DisplayColor.NeedsDisplayP3Conversion(frame) && frame.SourceLut is null &&
-			pictureChannel == VideoChannelView.Composite && pictureInspection.Channels == RgbChannels.RedGreenBlue &&
+			pictureChannel == VideoChannelView.Rgb && pictureInspection.Channels == RgbChannels.None &&
 			pictureInspection.Tone == 0 && !pictureInspection.Invert && !displayGrayscale &&
 			(!zebras || !highZebra && !lowZebra && !bandZebra && !hueBand && !saturationZebra && !gamutZebra && !skinZebra) && !detail;
 		// Large plain V210 frames of 3840×2160 or more are declined on the GPU path unless the
@@ -514,7 +514,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 		int tone = pictureInspection.Tone;
 		bool invert = pictureInspection.Invert;
 		bool pictureMonochrome = pictureInspection.Monochrome &&
-			(PictureFalseColor.IsFalseColor(pictureChannel) || pictureChannel == VideoChannelView.HueSaturation || pictureInspection.Channels != RgbChannels.RedGreenBlue);
+			(PictureFalseColor.IsFalseColor(pictureChannel) || pictureChannel == VideoChannelView.HueSaturation || pictureInspection.Channels != RgbChannels.None);
 		RgbChannels pictureRgbChannels = pictureInspection.Channels;
 		bool showGamutZebra = zebras == true && gamutZebra;
 		PictureSkinZebra? skinGuide = zebras == true && skinZebra ? WithSkinGuide(skinRanges, guide) : null;

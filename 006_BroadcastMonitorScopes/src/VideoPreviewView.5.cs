@@ -21,7 +21,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 	protected override VideoPixelFormat? RequestedFormat =>
 		broadcastLimits || gradeComparison is { Before: true } or { UsesBoth: true } ? null :
 		autoSelect.Enabled || zebrasEnabled && (highZebra || lowZebra || bandZebra || hueBand || saturationZebra || gamutZebra || skinZebra) ? null :
-		EffectiveChannel is >= VideoChannelView.Luminance and <= VideoChannelView.Cr ? null :
+		EffectiveChannel is VideoChannelView.Luminance or VideoChannelView.Luma or VideoChannelView.Cb or VideoChannelView.Cr ? null :
 		!grayscale && !inspection.Monochrome || EffectiveChannel != VideoChannelView.Rgb ? VideoPixelFormat.Bgra8 : null;
 
 	protected override ScopeFrame Render(VideoFrame frame, int targetWidth, int targetHeight)
@@ -78,7 +78,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 		var gamutZebraEnabled = zebras && gamutZebra;
 		var skinMask = zebras && skinZebra ? skinRanges : null;
 		var skinGuideMode = this.skinGuideMode;
-		if(skinMask is not null && skinGuideMode != PictureSkinGuideMode.None && !PictureFalseColor.IsFalseColor(selected))
+		if(skinMask is not null && skinGuideMode != PictureSkinGuideMode.WholePicture && !PictureFalseColor.IsFalseColor(selected))
 		{
 			var guide = PictureSkinGuide.For(frame, skinGuideMode, SkinModel);
 			skinMask = WithSkinGuide(skinMask, guide);
@@ -437,68 +437,25 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 
 	private static void RenderYuv(VideoFrame frame, byte[] output, int width, int height, VideoChannelView selected, bool grayscale)
 	{
-		var transform = selected is >= VideoChannelView.Luminance and <= VideoChannelView.Luma or VideoChannelView.HueSaturation || selected == VideoChannelView.Rgb && grayscale
-			? LuminanceTransform.For(frame)
-			: null;
+		if (selected != VideoChannelView.Rgb || !grayscale)
+		{
+			using var converted = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8);
+			RenderBgra(converted, output, width, height, selected, grayscale);
+			return;
+		}
+		// Grayscale RGB shows the source Y′ itself, expanded from video levels to full range.
+		bool limited = frame.CodeRange != VideoCodeRange.Full;
 		Parallel.For(0, height, ScopeParallel.Options, y =>
 		{
 			var pixels = output.AsSpan();
 			var sourceY = y * frame.Height / height;
-			var row = width == frame.Width ? PictureAnalysisSimd.RenderYuv(frame, pixels.Slice(y * width * 4, width * 4), sourceY, selected, grayscale) : 0;
-			for(var x = row; x < width; x++)
+			for (var x = 0; x < width; x++)
 			{
-				var sourceX = x * frame.Width / width;
-				var color = frame.ColorAt(sourceX, sourceY);
-				var red = color.Red;
-				var green = color.Green;
-				var blue = color.Blue;
-				switch(selected)
-				{
-					case VideoChannelView.Rgb:
-						(red, green, blue) = PictureColorization.Original(red, green, blue, color.ColorSpace);
-						if(grayscale) red = green = blue = (byte)ComponentReader.Rec709Luma(red, green, blue);
-						break;
-					case VideoChannelView.Red:
-						if(grayscale) red = green = blue = ComponentReader.NormalizedRedDigital(color.Red, frame);
-						else red = 0;
-						break;
-					case VideoChannelView.Green:
-						if(grayscale) red = green = blue = ComponentReader.NormalizedGreenDigital(color.Green, frame);
-						else green = 0;
-						break;
-					case VideoChannelView.Blue:
-						if(grayscale) red = green = blue = ComponentReader.NormalizedBlueDigital(color.Blue, frame);
-						else blue = 0;
-						break;
-					case VideoChannelView.Luminance:
-						red = green = blue = ComponentReader.NormalizedRecoveredLuma(frame.ReadYuv444(sourceX, sourceY));
-						break;
-					case VideoChannelView.Luma:
-						red = green = blue = ComponentReader.NormalizedLuma(transform!.Apply(ComponentReader.ReadRec709Yuv444Broadcast(frame, sourceX, sourceY)).Luma);
-						break;
-					case VideoChannelView.HueSaturation:
-						var processedChroma = transform!.Apply(ComponentReader.ReadRec709Yuv444Broadcast(frame, sourceX, sourceY));
-						(red, green, blue) = PictureHueSaturation.FromRgb(Math.Clamp(processedChroma.RedOffset + ComponentReader.Rec709.BlackOffset, 0, 255), Math.Clamp(processedChroma.Luma, 0, 255), Math.Clamp(processedChroma.BlueOffset + ComponentReader.Rec709.BlackOffset, 0, 255), 255, frame.ColorSpace);
-						break;
-					case VideoChannelView.Cb:
-						var yuv = frame.ReadYuv444(sourceX, sourceY);
-						// The difference is rounded and bounded to -65536..65535 before
-						// offsetting, and the final value is clamped to a byte.
-						var quantized = Math.Clamp(ComponentReader.FullRangeOffset(Math.Clamp(Math.Round(yuv.Cb - yuv.Y), -65536, 65535), ComponentReader.Rec709, 1d / 1.856), 0, 255);
-						if(grayscale) red = green = blue = (byte)quantized;
-						else (red, green, blue) = VectorscopeTraceColor.FromFullRangeChroma(quantized, 128, 255, frame.ColorSpace);
-						break;
-					case VideoChannelView.Cr:
-						var broadcastYuv = frame.ReadYuv444(sourceX, sourceY);
-						var chromaRed = Math.Clamp(ComponentReader.FullRangeOffset(Math.Clamp(Math.Round(broadcastYuv.Cr - broadcastYuv.Y), -65536, 65535), ComponentReader.Rec709, 1d / 1.572), 0, 255);
-						if(grayscale) red = green = blue = (byte)chromaRed;
-						else (red, green, blue) = VectorscopeTraceColor.FromFullRangeChroma(128, chromaRed, 255, frame.ColorSpace);
-						break;
-				}
+				ComponentReader.LumaNative(frame, x * frame.Width / width, sourceY, out var luma, out var scale);
+				double black = limited ? 16 * (scale + 1) / 256d : 0, white = limited ? 235 * (scale + 1) / 256d : scale;
+				var value = (byte)Math.Clamp(Math.Round((luma - black) / (white - black) * 255), 0, 255);
 				var destination = (y * width + x) * 4;
-				pixels[destination] = red;
-				pixels[destination + 1] = green;
-				pixels[destination + 2] = blue;
+				pixels[destination] = pixels[destination + 1] = pixels[destination + 2] = value;
 				pixels[destination + 3] = 255;
 			}
 		});

@@ -29,7 +29,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         };
         faceZoomMotionTimer = new DispatcherTimer(DispatcherPriority.Render, Dispatcher) { Interval = TimeSpan.FromMilliseconds(16) };
         faceZoomMotionTimer.Tick += (_, _) => AdvanceFaceCamera();
-        Loaded += OnFaceZoomLoaded;
+        Loaded += RestartFaceZoom;
         Unloaded += (_, _) =>
         {
             // Unloading turns face zoom off immediately, so a reloaded view starts from the fixed
@@ -149,7 +149,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
                 // The detector is created lazily on the worker thread inside an analysis slot and
                 // released once neither zoom nor the overlay needs it.
                 faceZoomDetector ??= new FacesDetector(EvaluatorConsumer.Other);
-                return faceZoomDetector.Detect(frame, persistent: false);
+                return faceZoomDetector.Detect(frame, enrich: false);
             });
             if (!disposed && generation == faceZoomGeneration) UpdateFaceOverlay(faces, frame.Width, frame.Height);
             PictureViewport? desired = PictureViewport.FrameFaces(faces.Select(static face => face.Bounds), frame.Width, frame.Height, selectedFace);
@@ -355,10 +355,29 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
             };
             gradeSplitOverlay.Children.Add(thumb);
             return thumb;
+
+            // A line along the guide, centred in the thumb's hit area.
+            FrameworkElementFactory Stroke(double thickness, Brush brush)
+            {
+                FrameworkElementFactory line = new(typeof(Border));
+                line.SetValue(Border.BackgroundProperty, brush);
+                line.SetValue(vertical ? WidthProperty : HeightProperty, thickness);
+                line.SetValue(HorizontalAlignmentProperty, vertical ? HorizontalAlignment.Center : HorizontalAlignment.Stretch);
+                line.SetValue(VerticalAlignmentProperty, vertical ? VerticalAlignment.Stretch : VerticalAlignment.Center);
+                return line;
+            }
         }
 
         Grid.SetColumn(gradeSplitOverlay, Grid.GetColumn(presenter));
         Children.Add(gradeSplitOverlay);
+    }
+
+    /// <summary>Moves one split divider, kept inside the picture, without changing the mode.</summary>
+    private void MoveGradeSplit(bool vertical, double position)
+    {
+        GradeComparison state = gradeComparison;
+        double bounded = Math.Clamp(position, 0, 1);
+        SetGradeComparison(state with { Split = vertical ? state.Split with { X = bounded } : state.Split with { Y = bounded } }, true);
     }
 
     private void LayoutGradeSplitGuides()
@@ -467,7 +486,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         // edge reads the last pixel.
         int x = Math.Clamp((int)(point.X * frame.Width), 0, frame.Width - 1);
         int y = Math.Clamp((int)(point.Y * frame.Height), 0, frame.Height - 1);
-        ScopeHoverStatus.SetText(this, FormatHoverSample(PointInspectorSample.Read(frame, x, y)));
+        ScopeHoverStatus.SetText(this, FormatHoverSample(PointInspectorSample.Read(frame, x, y, inspectorSampleSize)));
     }
 
     /// <summary>Samples the picture location ahead of the creative LUT as the input of the given curve; null without a usable frame, or for a hue chart when the sample shows no visible hue.</summary>
@@ -481,10 +500,10 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         if (frame is not { HasSignal: true } || frame.HasDeferredPixels && !frame.PixelsMaterialized) return null;
         int x = Math.Clamp((int)(position.X * source!.Width), 0, source.Width - 1);
         int y = Math.Clamp((int)(position.Y * source.Height), 0, source.Height - 1);
-        LutCurveFrameSampler sampler = new(source, global, originalLut: originalLut, adjustments: adjustments);
+        LutCurveFrameSampler sampler = new(source, global, Math.Max(source.Width, source.Height), originalLut: originalLut, adjustments: adjustments);
         LutBuilderGrade.CurveInput value = sampler.Read(sampler.Row(y), x);
         // Hue curves need a visible hue; a grey sample gives null instead of an arbitrary hue.
-        return LutBuilderGrade.UsesHue(kind) ? value.HasVisibleHue() ? value.Hue : null : value.Key(kind);
+        return LutBuilderGrade.UsesHue(kind) ? value.HasVisibleHue(0.05f) ? value.Hue : null : value.Key(kind);
     }
 
     /// <summary>Formats a protected-picture point sample for the normal status line.</summary>

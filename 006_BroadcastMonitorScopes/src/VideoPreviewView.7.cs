@@ -99,6 +99,29 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView,
             await ApplyLutSelectionAsync(selected as CubeLut);
         };
     }
+    /// <summary>
+    /// Applies a library LUT, or its inverse when Invert is on, to the source. The inverse is built
+    /// off the UI thread; a newer request or another source drops the result.
+    /// </summary>
+    private async Task ApplyLutSelectionAsync(CubeLut? lut, bool? invert = null)
+    {
+        int request = Interlocked.Increment(ref lutRequest);
+        var source = lutSource;
+        if (source == null) return;
+        var original = lut?.OriginalLut ?? lut;
+        bool inverse = invert ?? lutInvert?.IsChecked == true;
+        try
+        {
+            var effective = original is null ? null : inverse ? await Task.Run(original.GetInverse) : original;
+            if (request != Volatile.Read(ref lutRequest) || lutSource != source) return;
+            source.SetLut(effective, LutFrameProcessor.Apply, deferPixels: true);
+            SetLutStatus("");
+        }
+        catch (Exception error) when (error is InvalidOperationException or ArgumentException or InvalidDataException)
+        {
+            SetLutStatus("Could not apply LUT: " + error.Message);
+        }
+    }
     private void SetLutStatus(string message)
     {
         lutStatus!.Text = message;
@@ -281,13 +304,13 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView,
             {
                 var latestState = autoSelectPlayback?.PlaybackState;
                 var seek = local ? null : latestState;
-                bool sameTarget = seek?.Source == request.Playback
-                    && seek.SeekVersion == request.TransportVersion;
+                bool sameTarget = autoSelectPlayback == request.Playback
+                    && seek?.SeekVersion == request.SeekVersion;
                 // A result is current only while this request is still the attempt, the presented
                 // frame sequence is unchanged and, for transport pauses, the seek target and
                 // version are the same.
                 return !disposed && pausedAccessoryAttempt == request
-                    && PresentedMetadata?.Sequence == request.FrameSequence
+                    && PresentedMetadata?.Sequence == held.Sequence
                     && (local || sameTarget)
                     // VideoRenderer may already advance Position while playback
                     // remains intentionally paused, so do not reject the same
@@ -298,91 +321,16 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView,
             var produced = await Task.Run(() =>
             {
                 cancellation.ThrowIfCancellationRequested();
-                var started = Stopwatch.GetTimestamp();
-                AutoSelectPresentation? presentation = null;
-                VideoSampleMask? tint = null;
-                VideoSampleColors? colors = null;
-                if ((needsExactTint ||
-                    (sapiens && baseline?.Color?.Density == AutoSelectRegions.DetailedColorSampleDensity)) &&
-                    !AutoSelectRegions.HasCalibratedFaceDynamicRange(input.Pixels))
-                    tint = developed.ComputeAutoSelectTint(
-                        AutoSelectOptions.FaceIdleTintThreshold,
-                        AutoSelectPresentation.FaceIdleTintTemporalMargin,
-                        cancellation);
-                // When no tint was computed, check that the developed frame was not replaced while
-                // the model was being loaded.
-                if (tint is null) developed.ThrowIfDataVersionChanged();
+                // Sapiens2 reads the held frame guided by the MediaPipe labels; otherwise the
+                // accessories around detected faces are classified again at a larger size.
+                var regions = baseline ?? ReadAutoRegions(developed, options, null);
+                if (sapiens) regions = PicturePausedSapiens.TryRead(developed, regions, cancellation) ?? regions;
+                else if (refine) regions = PictureExposedSkin.RefinePausedAccessories(developed, regions, cancellation);
                 cancellation.ThrowIfCancellationRequested();
-                if ((refine || sapiens) && AutoSegmentationRefiner.TryCreate(
-                        options.Model!.Directory, options.DurationMilliseconds, cancellation) is { } refiner)
-                using (refiner)
-                {
-                    AutoSelection? result;
-                    bool captureColors = false;
-                    if (refine)
-                    {
-                        result = refiner.Refine(input, baseline ?? default, options.Categories);
-                        var regions = result?.Regions ?? baseline;
-                        if (regions != null && tint is null &&
-                            AutoSelectRegions.CanCaptureColors(
-                                regions.Color, regions.Color != null && result == null)) colors =
-                            developed.ComputeAutoSelectColors(regions.Density);
-                    }
-                    else
-                    {
-                        AutoBoundsChannel distributed;
-                        if (!options.Heads && (options.AccessoryMode != AccessoryModeSetting.Hide ||
-                                (options.Categories & AutoSelectRegions.SubjectBit) != 0)
-                            && AutoSelectSegmentation.Distribute(input, options.Model!,
-                                options.Categories, out distributed)) result = new AutoSelection
-                        {
-                            Identity = input.Identity,
-                            Regions = new AutoSelectRegions
-                            {
-                                Faces = distributed.Faces,
-                                Subjects = distributed.Category[AutoSelectRegions.SubjectIndex],
-                                Heads = default,
-                                Bipeds = distributed.Category[AutoSelectRegions.BipedIndex],
-                                Accessories = distributed.Category[AutoSelectRegions.AccessoryIndex],
-                                Age = AutoSelectRegions.AgeFromFrame(input, distributed.Faces, cancellation),
-                            },
-                        }; else
-                        {
-                            result = refiner.Analyze(input, options.Model!, options.Categories, true);
-                            captureColors = result is { Regions: var regions } &&
-                                AutoSelectRegions.CanCaptureColors(regions.Color, true);
-                        }
-                        if (captureColors || (result?.Regions.Color == null && AutoSelectRegions.CanCaptureColors(
-                                (AutoSelectRegions.SubjectBit | AutoSelectRegions.BipedBit |
-                                 AutoSelectRegions.FaceBit) & options.Categories,
-                                AutoSelectOptions.FaceIdleTintThreshold)))
-                            colors = developed.ComputeAutoSelectColors(
-                                AutoSelectRegions.DetailedColorSampleDensity, out _, cancellation);
-                    }
-                    var latencyMs = Stopwatch.GetElapsedTime(started).TotalMilliseconds;
-                    // The presentation's render callback checks currency again, so a layout that
-                    // arrives late cannot draw over a newer frame.
-                    if (result?.IsEmpty == false) presentation = new AutoSelectPresentation(result, data =>
-                        !StillCurrent() || !RenderAutoSelectLayoutData(data, false));
-                    PausedAccessoryDiagnostics.Request(input.Identity, provisional: false,
-                        colored: colors != null, latencyMs);
-                }
-                // A tint is always produced: the operator's threshold is used when the exact idle
-                // tint was not already computed.
-                if (tint == null)
-                {
-                    developed.ThrowIfDataVersionChanged();
-                    tint = developed.ComputeAutoSelectTint(
-                        options.Threshold, AutoSelectPresentation.FaceIdleTintTemporalMargin, cancellation);
-                }
-                if (colors == null && AutoSelectRegions.CanCaptureColors(
-                    (AutoSelectRegions.SubjectBit | AutoSelectRegions.BipedBit |
-                     AutoSelectRegions.FaceBit) & options.Categories,
-                    AutoSelectOptions.FaceIdleTintThreshold))
-                {
-                    colors = developed.ComputeAutoSelectColors(
-                        AutoSelectRegions.DetailedColorSampleDensity, out _, cancellation);
-                }
+                VideoSampleColors? colors = PictureAutoSelect.Colors(developed, regions, options.Categories, options.Color, options.Model);
+                VideoSampleMask? tint = colors is null ? null : PictureAutoSelect.Mask(developed, colors);
+                AutoSelectPresentation? presentation = regions.Labels.Length == 0 ? null : new AutoSelectPresentation(input.Identity, options,
+                    PictureAutoSelect.Overlay(regions, options.Categories, options.Model)!, regions);
                 return (presentation, tint, colors);
             }, cancellation);
             // Without a presentation there is nothing to show or publish. Tint and colors alone

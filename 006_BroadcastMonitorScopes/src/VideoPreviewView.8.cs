@@ -252,7 +252,7 @@ internal async Task<bool> SelectObjectAsync(MediaPoint pointer, ModifierKeys mod
     }
     int epoch = objectEpoch;
     // Alt removes from the selection, Control adds to it, and no modifier replaces it.
-    ObjectSelectionOperation operation = modifiers.HasFlag(ModifierKeys.Alt) ? ObjectSelectionOperation.Remove : modifiers.HasFlag(ModifierKeys.Control) ? ObjectSelectionOperation.Include : ObjectSelectionOperation.Replace;
+    ObjectSelectionOperation operation = modifiers.HasFlag(ModifierKeys.Alt) ? ObjectSelectionOperation.Remove : modifiers.HasFlag(ModifierKeys.Control) ? ObjectSelectionOperation.Add : ObjectSelectionOperation.Replace;
     Task<bool> selection;
     // While paused, the prompt applies to the frozen frame. When live, it applies to the frame now
     // on screen.
@@ -328,10 +328,10 @@ private void RefreshObjectSelection()
     objectResume.IsEnabled = source?.HasAnalysisSnapshot == true; objectClear.IsEnabled = owned; objectUndo.IsEnabled = owned && objectController.UndoCount > 0;
     string state = owned ? objectController.Status switch
     {
-        ObjectSelectionStatus.Preparing => "Frozen • selecting…",
+        ObjectSelectionStatus.Processing => "Frozen • selecting…",
         ObjectSelectionStatus.Failed => "Frozen • selection failed: " + objectController.Error,
         ObjectSelectionStatus.Empty => "Frozen • empty selection • no samples",
-        ObjectSelectionStatus.Prepared => "Frozen • object selected",
+        ObjectSelectionStatus.Ready => "Frozen • object selected",
         _ => "Frozen • no selection restriction",
     } : paused ? "Frozen by another pane • Resume returns this input to live" : "Live • click an object to freeze and select";
     // When the mask is owned but analysis keeps running, the text says "Live • fixed mask" instead
@@ -452,7 +452,7 @@ internal void SetShotEvaluator(ShotEvaluatorView? evaluator)
     Children.Add(shotOverlay);
 }
 private AutoSelectExperiment? SkinModel => EditionPolicy.AllowsScope(edition, "faces") ? AutoSelectExperiment.Active : null;
-private bool UsesSkinGuide => zebrasEnabled && skinZebra && skinGuideMode != PictureSkinGuideMode.None && !PictureFalseColor.IsFalseColor(inspection.Channel ?? channel);
+private bool UsesSkinGuide => zebrasEnabled && skinZebra && skinGuideMode != PictureSkinGuideMode.WholePicture && !PictureFalseColor.IsFalseColor(inspection.Channel ?? channel);
 private StackPanel InitializeSkinZebra()
 {
     var panel = ZebraOptions(skinZebraToggle, null, null);
@@ -460,19 +460,13 @@ private StackPanel InitializeSkinZebra()
     panel.Children.Add(skinGuideSelector);
     panel.Children.Add(skinGuideNote);
     panel.Children.Add(skinModelSetup);
-    skinModelSetup.Click += (_, _) =>
-    {
-        AutoSelectExperiment? model = AutoSelectExperiment.Active;
-        if (model is not null)
-            AutoSelectModelExperiment.Show(Window.GetWindow(this), model);
-        else
-            _ = PictureExposedSkin.EnsureSetupAsync(Window.GetWindow(this));
-    };
+    // The shared Auto-Select model setup serves the skin guide too.
+    skinModelSetup.Click += (_, _) => OpenAutoSelectModelSetup?.Invoke();
     AutomationProperties.SetName(skinGuideSelector, "Skin tone match area");
-    skinGuideSelector.ItemsSource = new[] { PictureSkinGuideMode.FaceGuided, PictureSkinGuideMode.ExposedSkin };
+    skinGuideSelector.ItemsSource = Enum.GetValues<PictureSkinGuideMode>();
     skinGuideSelector.SelectionChanged += (_, _) => SetSkinGuideMode(skinGuideSelector.SelectedItem is PictureSkinGuideMode mode ? mode : PictureSkinGuideMode.ExposedSkin);
     AutomationProperties.SetName(skinDisplaySelector, "Skin tones display mode");
-    skinDisplaySelector.SelectionChanged += (_, _) => { if (!loadingSettings) SetHighlightMode(skinDisplaySelector.SelectedItem is PictureHighlightMode mode ? mode : PictureHighlightMode.ClippingOnly); };
+    skinDisplaySelector.SelectionChanged += (_, _) => { if (!loadingSettings) SetHighlightMode(skinDisplaySelector.SelectedItem is PictureSkinDisplay mode ? mode : PictureSkinDisplay.Zebras); };
     skinZebraToggle.Checked += (_, _) => SetSkinZebra(true);
     skinZebraToggle.Unchecked += (_, _) => SetSkinZebra(false);
     PictureSkinZebra defaults = PictureSkinZebra.Default;
@@ -489,10 +483,62 @@ private StackPanel InitializeSkinZebra()
         Text = "Defaults match Faces guides. Saturation compensates brightness to 50 IRE; luminosity uses encoded Y′. Hue minimum above maximum wraps through 0° (red); for example, 350°–20°.",
         FontSize = GradeGuideHitWidth, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(20, 3, 0, 0)
     });
-    Loaded += (_, _) => CheckSkinModelAsync();
+    Loaded += (_, _) => { PictureExposedSkin.ModelChanged += OnSkinModelChanged; CheckSkinModelAsync(); };
     Unloaded += (_, _) => PictureExposedSkin.ModelChanged -= OnSkinModelChanged;
     return panel;
+
+    // Two sliders per range, kept under their setting names; a range that cannot wrap passes its
+    // bounds in order.
+    void SkinRangeControls(string lowKey, string highKey, double minimum, double maximum, double low, double high,
+        string label, string unit, Action<double, double> apply, bool wraps)
+    {
+        panel.Children.Add(new TextBlock { Text = label, Margin = new Thickness(20, 6, 0, 0) });
+        Slider Add(string key, double value, string bound)
+        {
+            var slider = new Slider { Minimum = minimum, Maximum = maximum, Value = value, TickFrequency = 1, IsSnapToTickEnabled = true,
+                VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(5, 0, 5, 0) };
+            AutomationProperties.SetName(slider, label + " " + bound);
+            var readout = ZebraReadout($"{bound} {value:0}{unit}");
+            slider.ValueChanged += (_, _) => readout.Text = $"{bound} {slider.Value:0}{unit}";
+            skinSliders[key] = slider;
+            panel.Children.Add(ZebraThreshold(slider, readout));
+            return slider;
+        }
+        Slider lower = Add(lowKey, low, "Min"), upper = Add(highKey, high, "Max");
+        void Changed() => apply(wraps ? lower.Value : Math.Min(lower.Value, upper.Value), wraps ? upper.Value : Math.Max(lower.Value, upper.Value));
+        lower.ValueChanged += (_, _) => Changed();
+        upper.ValueChanged += (_, _) => Changed();
+    }
 }
+private void SetSkinHue(double low, double high) => SetSkinRanges(skinRanges with { HueLow = low, HueHigh = high });
+private void SetSkinSaturation(double low, double high) => SetSkinRanges(skinRanges with { SaturationLow = low, SaturationHigh = high });
+private void SetSkinLuminosity(double low, double high) => SetSkinRanges(skinRanges with { LuminosityLow = low, LuminosityHigh = high });
+private void SetSkinLuminosityGate(bool enabled) => SetSkinRanges(skinRanges with { LuminosityEnabled = enabled });
+private void SetHighlightMode(PictureSkinDisplay display) => SetSkinRanges(skinRanges with { Display = display });
+private void SetSkinRanges(PictureSkinZebra next)
+{
+    skinRanges = next;
+    UpdateSkinRangeSummary();
+    InvalidateRender();
+}
+private void SetSkinZebra(bool enabled)
+{
+    skinZebra = enabled;
+    CheckSkinModelAsync();
+    InvalidateRender();
+}
+/// <summary>The Free edition matches skin tones over the whole picture only.</summary>
+private void SetSkinGuideMode(PictureSkinGuideMode mode)
+{
+    skinGuideMode = edition == ProductEdition.Free ? PictureSkinGuideMode.WholePicture : mode;
+    UpdateSkinModelNote();
+    CheckSkinModelAsync();
+    InvalidateRender();
+}
+private void UpdateSkinRangeSummary() => skinZebraToggle.ToolTip = string.Create(System.Globalization.CultureInfo.InvariantCulture,
+    $"Hue {skinRanges.HueLow:0}°–{skinRanges.HueHigh:0}° · saturation {skinRanges.SaturationLow:0}–{skinRanges.SaturationHigh:0}%")
+    + (skinRanges.LuminosityEnabled ? string.Create(System.Globalization.CultureInfo.InvariantCulture,
+        $" · luminosity {skinRanges.LuminosityLow:0}–{skinRanges.LuminosityHigh:0} IRE") : "");
 private void UpdateSkinModelNote()
 {
     AutoSelectExperiment? model = SkinModel;

@@ -9,39 +9,10 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
     #region Auto-Select State
     private sealed partial record AutoSelectOptions
     {
-        public AutoSelectExperiment Model
-        {
-            get => gsh;
-            init => gsh = value;
-        }
-
-        public bool PausedSapiens
-        {
-            get => gsi;
-            init => gsi = value;
-        }
-
         /// <summary>
         /// True only when Color is on and Filter is off.
         /// </summary>
         internal bool ColorOnly => Color && !Filter;
-
-        /// <summary>
-        /// The out parameters follow this fixed order, so positional deconstruction at call sites
-        /// depends on it.
-        /// </summary>
-        public void Deconstruct(out bool Enabled, out ulong Categories, out bool Filter, out bool Color, out bool RefineEdges, out bool SubjectDetail, out bool Stabilize, out AutoSelectExperiment Model, out bool PausedSapiens)
-        {
-            Enabled = this.Enabled;
-            Categories = this.Categories;
-            Filter = this.Filter;
-            Color = this.Color;
-            RefineEdges = this.RefineEdges;
-            SubjectDetail = this.SubjectDetail;
-            Stabilize = this.Stabilize;
-            Model = this.Model;
-            PausedSapiens = this.PausedSapiens;
-        }
     }
 
     private sealed record AutoSelectAnalysis(AutoSelectOptions Options, PictureRegionHistory History, PictureSubjectTracker Tracker);

@@ -256,6 +256,213 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 	private StackPanel? analysisRegionControls;
 	private bool temporaryPicturePan;
 
+	private bool loadingSettings;
+
+	/// <summary>
+	/// Builds the picture's toolbar, options and overlays in one column over the presented
+	/// picture, then puts the false-colour reference strip to its left and the pixel inspector to
+	/// its right. The edition decides which overlays and tools are offered; previewAudio adds the
+	/// listen toggle for the picture's own audio.
+	/// </summary>
+	public VideoPreviewView(ProductEdition edition, bool previewAudio)
+	{
+		loadingSettings = true;
+		this.edition = edition;
+		bool fullPicture = EditionPolicy.AllowsFullPicture(edition);
+		availableChannels = ChannelOptions.Where(option => EditionPolicy.AllowsPictureChannel(edition, option.Value.ToString())).ToArray();
+		channel = VideoChannelView.Rgb;
+		displayAspectRatio = 16d / 9;
+		inspection = new();
+		autoSelect = new(false, 3UL << 2, false, false, false, false, false);
+		gradeComparison = new(false, new ComparisonSplit(.5, .5, false), new Rect(0, 0, 1, 1));
+		skinRanges = PictureSkinZebra.Default;
+		(highThreshold, lowThreshold, bandLower, bandUpper) = (100, 0, 65, 75);
+		(hueStart, hueEnd, saturationThreshold) = (20, 80, 5);
+		(lumaTargetLower, lumaTargetUpper) = (40, 60);
+		(detailStrength, detailThreshold, peakingColor) = (200, 2, PeakingColors[0]);
+		objectOwner = new();
+		objectStroke = [];
+		faceCamera = new();
+		autoCategoryToggles = [];
+		autoModelSelections = [];
+		skinSliders = [];
+		pictureToolButtons = [];
+		pictureToolGroup = "picture-tools-" + Guid.NewGuid().ToString("N");
+		captionTranscriptionOptions = new();
+		captionDecoder = new();
+		speechCaptionDisplay = new();
+		falseColorReference = new();
+		options = new();
+		toolbarControls = new() { Orientation = Orientation.Horizontal };
+		listen = new() { Content = ScopeToolbarIcons.CreateListenIcon(), MinWidth = 32 };
+		channelSelector = new() { ItemsSource = availableChannels, SelectedIndex = 0, MinWidth = 120, ToolTip = "Picture channel" };
+		AutomationProperties.SetName(channelSelector, "Picture channel");
+		grayscaleToggle = new() { Content = "Grayscale" };
+		transparentToggle = new() { Content = "Show transparency", ToolTip = "Composite the picture over a checkerboard using its alpha." };
+		broadcastLimitsToggle = new() { Content = "Limit to broadcast levels" };
+		timecodeToggle = new() { Content = "Show timecode" };
+		timecodeText = new() { Foreground = Brushes.White, FontFamily = new FontFamily("Consolas") };
+		timecodeOverlay = new() { Child = timecodeText, Background = new SolidColorBrush(Color.FromArgb(190, 0, 0, 0)),
+			HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom,
+			Visibility = Visibility.Collapsed, IsHitTestVisible = false };
+		alignmentGridSelector = new() { ItemsSource = AlignmentGrids, SelectedIndex = 0 };
+		spiralPositionSelector = new() { ItemsSource = SpiralPositions, SelectedIndex = 3 };
+		falseColorDetailToggle = new() { Content = "Preserve detail in false colours" };
+		lumaTargetLowerInput = new() { Text = "40", Width = 48 };
+		lumaTargetUpperInput = new() { Text = "60", Width = 48 };
+		zebrasToggle = new() { Content = "Enable zebras" };
+		highZebraToggle = new() { Content = "High zebras" };
+		lowZebraToggle = new() { Content = "Low zebras" };
+		bandZebraToggle = new() { Content = "Exposure band" };
+		hueBandToggle = new() { Content = "Hue band" };
+		saturationZebraToggle = new() { Content = "Low saturation" };
+		gamutZebraToggle = new() { Content = "Out of gamut" };
+		skinZebraToggle = new() { Content = "Skin tones" };
+		skinLuminosityToggle = new() { Content = "Limit luminosity", Margin = new Thickness(20, 6, 0, 0) };
+		highZebraSlider = ZebraSlider(highThreshold);
+		lowZebraSlider = ZebraSlider(lowThreshold);
+		bandLowerSlider = ZebraSlider(bandLower);
+		bandUpperSlider = ZebraSlider(bandUpper);
+		hueStartSlider = HueSlider(hueStart);
+		hueEndSlider = HueSlider(hueEnd);
+		saturationZebraSlider = new() { Minimum = 0, Maximum = 100, Value = saturationThreshold, TickFrequency = 1, IsSnapToTickEnabled = true,
+			VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(5, 0, 5, 0), ToolTip = "HSV saturation below this percentage is marked." };
+		skinGuideSelector = new() { Margin = new Thickness(20, 3, 0, 3) };
+		skinDisplaySelector = new() { ItemsSource = Enum.GetValues<PictureSkinDisplay>(), SelectedIndex = 0, Margin = new Thickness(20, 3, 0, 3) };
+		skinGuideNote = new() { TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(20, 3, 0, 3) };
+		skinModelSetup = new() { Content = "Set up model…", Margin = new Thickness(20, 3, 0, 3), HorizontalAlignment = HorizontalAlignment.Left };
+		detailToggle = new() { Content = "Focus aid" };
+		focusModeSelector = new() { ItemsSource = new[] { "Enhancement", "Peaking" }, SelectedIndex = 0 };
+		peakingColorSelector = new() { ItemsSource = new[] { "Red", "Green", "Blue", "Yellow", "Cyan", "Magenta", "White" }, SelectedIndex = 0 };
+		detailStrengthSlider = new() { Minimum = 0, Maximum = 400, Value = detailStrength, TickFrequency = 1, IsSnapToTickEnabled = true, VerticalAlignment = VerticalAlignment.Center };
+		detailThresholdSlider = new() { Minimum = 0, Maximum = 64, Value = detailThreshold, TickFrequency = 1, IsSnapToTickEnabled = true, VerticalAlignment = VerticalAlignment.Center };
+		captionToggle = new() { Content = "Show captions" };
+		captionChannelSelector = new() { MinWidth = 140 };
+		captionText = new() { Foreground = Brushes.White, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
+		autoToggle = new() { Content = "Auto-Select" };
+		autoFilter = new() { Content = "Analyze selected samples only" };
+		autoColor = new() { Content = "Category colours" };
+		autoRefineEdges = new() { Content = "Refine edges" };
+		autoSubjectDetail = new() { Content = "Subject detail" };
+		autoStabilize = new() { Content = "Stabilize" };
+		autoCategories = new();
+		autoNote = new() { TextWrapping = TextWrapping.Wrap, FontSize = 11 };
+		autoModelSetup = new() { HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 3, 0, 3) };
+		pictureWhiteBalanceButton = new() { Content = "Auto WB", Visibility = Visibility.Collapsed, ToolTip = "Pick a neutral patch for camera white balance" };
+		pictureWhiteBalancePrompt = new() { Foreground = Brushes.White, Background = new SolidColorBrush(Color.FromArgb(200, 0, 0, 0)),
+			Padding = new Thickness(8), TextWrapping = TextWrapping.Wrap, HorizontalAlignment = HorizontalAlignment.Center,
+			VerticalAlignment = VerticalAlignment.Top, Visibility = Visibility.Collapsed, IsHitTestVisible = false };
+		scopeHighlight = new();
+		objectStatus = new() { TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(3) };
+		objectBadgeText = new() { Foreground = Brushes.White, Margin = new Thickness(6, 3, 6, 3) };
+		objectOverlayToggle = new() { Content = "Show object selection overlay", IsChecked = true, Margin = new Thickness(3) };
+
+		// The picture's own toggles and sliders write the fields the renderers read.
+		void Toggle(CheckBox toggle, Action<bool> apply)
+		{
+			toggle.Checked += (_, _) => { apply(true); InvalidateRender(); };
+			toggle.Unchecked += (_, _) => { apply(false); InvalidateRender(); };
+		}
+		TextBlock Readout(Slider slider, Func<double, string> format, Action<int> apply)
+		{
+			var readout = ZebraReadout(format(slider.Value));
+			slider.ValueChanged += (_, _) => { readout.Text = format(slider.Value); apply((int)Math.Round(slider.Value)); InvalidateRender(); };
+			return readout;
+		}
+		Toggle(grayscaleToggle, value => grayscale = value);
+		Toggle(transparentToggle, value => transparent = value);
+		Toggle(broadcastLimitsToggle, value => broadcastLimits = value);
+		Toggle(zebrasToggle, value => zebrasEnabled = value);
+		Toggle(highZebraToggle, value => highZebra = value);
+		Toggle(lowZebraToggle, value => lowZebra = value);
+		Toggle(bandZebraToggle, value => bandZebra = value);
+		Toggle(hueBandToggle, value => hueBand = value);
+		Toggle(saturationZebraToggle, value => saturationZebra = value);
+		Toggle(gamutZebraToggle, value => gamutZebra = value);
+		Toggle(detailToggle, value => detail = value);
+		Toggle(falseColorDetailToggle, _ => UpdateFalseColorDetail());
+		timecodeToggle.Checked += (_, _) => UpdateTimecodeOverlay();
+		timecodeToggle.Unchecked += (_, _) => UpdateTimecodeOverlay();
+		focusModeSelector.SelectionChanged += (_, _) => { focusPeaking = focusModeSelector.SelectedIndex == 1; InvalidateRender(); };
+		peakingColorSelector.SelectionChanged += (_, _) => { peakingColor = PeakingColors[Math.Max(0, peakingColorSelector.SelectedIndex)]; InvalidateRender(); };
+		channelSelector.SelectionChanged += (_, _) =>
+		{
+			channel = (channelSelector.SelectedItem as ChannelOption)?.Value ?? VideoChannelView.Rgb;
+			falseColorReference.SetPalette(channel, falseColorPreserveDetail, lumaTargetLower, lumaTargetUpper);
+			falseColorReference.Visibility = PictureFalseColor.IsFalseColor(channel) ? Visibility.Visible : Visibility.Collapsed;
+			InvalidateRender();
+		};
+		// Luma target bounds are whole IRE from 0 to 100, applied in order when a box loses focus.
+		foreach (var input in new[] { lumaTargetLowerInput, lumaTargetUpperInput })
+			input.LostFocus += (_, _) =>
+			{
+				int lower = int.TryParse(lumaTargetLowerInput.Text, out var low) ? Math.Clamp(low, 0, 100) : lumaTargetLower;
+				int upper = int.TryParse(lumaTargetUpperInput.Text, out var high) ? Math.Clamp(high, 0, 100) : lumaTargetUpper;
+				(lumaTargetLower, lumaTargetUpper) = (Math.Min(lower, upper), Math.Max(lower, upper));
+				lumaTargetLowerInput.Text = lumaTargetLower.ToString(System.Globalization.CultureInfo.InvariantCulture);
+				lumaTargetUpperInput.Text = lumaTargetUpper.ToString(System.Globalization.CultureInfo.InvariantCulture);
+				falseColorReference.SetPalette(channel, falseColorPreserveDetail, lumaTargetLower, lumaTargetUpper);
+				InvalidateRender();
+			};
+
+		var display = ScopeOptionsLayout.Section("Display", grayscaleToggle, transparentToggle, broadcastLimitsToggle);
+		if (fullPicture) display.Children.Add(timecodeToggle);
+		display.Children.Add(falseColorDetailToggle);
+		display.Children.Add(ScopeOptionsLayout.Row("Luma target", new StackPanel { Orientation = Orientation.Horizontal,
+			Children = { lumaTargetLowerInput, new TextBlock { Text = " – ", VerticalAlignment = VerticalAlignment.Center }, lumaTargetUpperInput } }));
+		InitializeAlignmentGrid(display);
+		options.Children.Add(display);
+		var zebras = ScopeOptionsLayout.Section("Zebras", zebrasToggle);
+		ScopeSettingsGroup.SetHasFlyout(zebras, true);
+		zebras.Children.Add(ZebraOptions(highZebraToggle, highZebraSlider, Readout(highZebraSlider, value => $"{value:0} IRE", value => highThreshold = value)));
+		if (fullPicture)
+		{
+			zebras.Children.Add(ZebraOptions(lowZebraToggle, lowZebraSlider, Readout(lowZebraSlider, value => $"{value:0} IRE", value => lowThreshold = value)));
+			zebras.Children.Add(ZebraOptions(bandZebraToggle, bandLowerSlider, Readout(bandLowerSlider, value => $"from {value:0} IRE", value => bandLower = value)));
+			zebras.Children.Add(ZebraThreshold(bandUpperSlider, Readout(bandUpperSlider, value => $"to {value:0} IRE", value => bandUpper = value)));
+			zebras.Children.Add(ZebraOptions(hueBandToggle, hueStartSlider, Readout(hueStartSlider, value => $"from {value:0}°", value => hueStart = value)));
+			zebras.Children.Add(ZebraThreshold(hueEndSlider, Readout(hueEndSlider, value => $"to {value:0}°", value => hueEnd = value)));
+			zebras.Children.Add(ZebraOptions(saturationZebraToggle, saturationZebraSlider, Readout(saturationZebraSlider, value => $"below {value:0}%", value => saturationThreshold = value)));
+			zebras.Children.Add(ZebraOptions(gamutZebraToggle));
+			zebras.Children.Add(InitializeSkinZebra());
+			skinGuideSelector.SelectedIndex = (int)PictureSkinGuideMode.WholePicture;
+		}
+		options.Children.Add(zebras);
+		if (fullPicture)
+		{
+			var focus = ScopeOptionsLayout.Section("Focus", detailToggle, ScopeOptionsLayout.Row("Mode", focusModeSelector), ScopeOptionsLayout.Row("Peaking", peakingColorSelector),
+				ScopeOptionsLayout.SliderRow("Strength", detailStrengthSlider, Readout(detailStrengthSlider, value => $"{value:0}%", value => detailStrength = value)),
+				ScopeOptionsLayout.SliderRow("Threshold", detailThresholdSlider, Readout(detailThresholdSlider, value => $"{value:0}/255", value => detailThreshold = value)));
+			options.Children.Add(focus);
+			CompactOptionsSection(focus, "Focus", detailToggle);
+		}
+		CompactOptionsSection(zebras, "Zebras", zebrasToggle);
+
+		Children.Add(timecodeOverlay);
+		if (previewAudio) InitializeListening();
+		else toolbarControls.Children.Add(channelSelector);
+		InitializePictureTools();
+		InitializeAnalysisRegion();
+		InitializeObjectSelection();
+		InitializeLutOptions();
+		InitializeCaptionOverlay();
+		InitializeAutoSelect();
+		InitializeFacesOverlay();
+		InitializeFaceZoom();
+		InitializePictureWhiteBalance();
+		InitializeScopeHighlight(fullPicture);
+		// Everything so far shares one column; the false-colour strip goes in a new first column,
+		// so the picture and its overlays move to column 1, and the inspector takes column 2.
+		ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+		ColumnDefinitions.Insert(0, new ColumnDefinition { Width = GridLength.Auto });
+		foreach (UIElement child in Children) Grid.SetColumn(child, Grid.GetColumn(child) + 1);
+		Children.Add(falseColorReference);
+		InitializeInspectorPane();
+		SizeChanged += (_, _) => UpdateTimecodeOverlay();
+		SetPictureTool(PictureTool.Pan);
+		loadingSettings = false;
+	}
+
 	IEnumerable<ScopeControl> IScopeControls.GetControls()
 	{
 		var controls = new List<ScopeControl>();

@@ -60,7 +60,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
             // Older settings stored only a face-guided flag; it maps to Face or Off, and Free
             // never gets Face.
             skinGuideSelector.SelectedIndex = edition != ProductEdition.Free && oldGuide
-                ? (int)PictureSkinGuideMode.Face : (int)PictureSkinGuideMode.Off;
+                ? (int)PictureSkinGuideMode.FaceGuided : (int)PictureSkinGuideMode.WholePicture;
         }
         if (settings.TryGetValue("skinDisplayMode", out var displayText) &&
             Enum.TryParse(displayText, out PictureSkinDisplay display) &&
@@ -114,7 +114,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         {
             return TryPresentGpu(frame, target);
         }
-        PictureSkinGuideMode mode = guided ? skinGuideMode : PictureSkinGuideMode.Off;
+        PictureSkinGuideMode mode = guided ? skinGuideMode : PictureSkinGuideMode.WholePicture;
         AutoSelectExperiment model = SkinModel;
         // Only a limited number of analysis renders run at once; the slot is held until
         // presentation finishes.
@@ -191,7 +191,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         analysisRegionDisplaySelector.SelectionChanged += delegate
         {
             source?.SetAnalysisRegionDisplay((AnalysisRegionDisplayMode)analysisRegionDisplaySelector.SelectedItem);
-            AdvanceRenderedFrame();
+            InvalidateRender();
         };
         analysisRegionControls.Children.Add(analysisRegionDisplaySelector);
         analysisRegionControls.Children.Add(new TextBlock
@@ -206,10 +206,25 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         analysisRegionShapeSelector.SelectionChanged += delegate
         {
             source?.SetAnalysisRegionShape((AnalysisRegionShape)analysisRegionShapeSelector.SelectedItem);
-            AdvanceRenderedFrame();
+            InvalidateRender();
         };
         analysisRegionControls.Children.Add(analysisRegionShapeSelector);
         options.Children.Add(ScopeOptionsLayout.Section("Tools", alignmentPanel));
+
+        // One button per tool in the tools row; the buttons share a group, so choosing one makes
+        // it the active tool.
+        void AddPictureTool(PictureTool tool, string name, string icon, string tooltip)
+        {
+            var image = new Image { Width = 18, Height = 18 };
+            image.SetResourceReference(Image.SourceProperty, icon);
+            var button = new System.Windows.Controls.RadioButton { GroupName = pictureToolGroup, Content = image, Width = 32, Height = 32,
+                Padding = new Thickness(6), Margin = new Thickness(2), ToolTip = string.IsNullOrEmpty(tooltip) ? null : tooltip };
+            button.SetResourceReference(StyleProperty, "ToolbarToggleButtonStyle");
+            AutomationProperties.SetName(button, name);
+            button.Click += (_, _) => SetPictureTool(tool);
+            pictureToolButtons[tool] = button;
+            tools.Children.Add(button);
+        }
     }
 
     public void CyclePictureTool()
