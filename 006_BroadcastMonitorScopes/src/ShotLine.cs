@@ -3,4 +3,4 @@ using System.Windows;
 namespace BroadcastMonitor.Scopes;
 
 /// <summary>A line from one marker to its target, with its drawing options.</summary>
-internal readonly record struct ShotLine(Point Start, Point End, bool Arrow = false, bool Trail = false, bool SmoothMotion = false);
+internal record struct ShotLine(Point Start, Point End, bool Arrow = false, bool Trail = false, bool SmoothMotion = false);
