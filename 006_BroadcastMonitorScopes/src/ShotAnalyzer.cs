@@ -8,6 +8,7 @@ using OpenCvSharp;
 using static BroadcastMonitor.Scopes.PictureExposedSkin;
 using Point = System.Windows.Point;
 using Rect = System.Windows.Rect;
+using Size = OpenCvSharp.Size;
 
 namespace BroadcastMonitor.Scopes;
 
@@ -74,6 +75,147 @@ internal sealed class ShotAnalyzer : IDisposable
         CameraRegion = null;
         SceneChanged = false;
         UsedSubjectSegmentation = false;
+    }
+
+    /// <summary>
+    /// One pass over a frame: live frames feed the temporal state on every call (≤10 Hz) and get a
+    /// full evaluation at most once a second, in between the last results with a fresh Steadiness;
+    /// frozen or paused frames get static measurements only. Null when a frozen or paused frame
+    /// was already evaluated with the same options and models, so its snapshot stays in place.
+    /// </summary>
+    internal ShotResult[]? Analyze(VideoFrame frame, ShotStyle style, bool autoGraphics,
+        IReadOnlyList<Rect> manualExclusions, bool autoCamera, Rect? cameraRegion, bool paused)
+    {
+        bool frozen = frame.IsAnalysisFrozen || paused;
+        long identity = frame.AnalysisFrameIdentity is 0 ? frame.Identity : frame.AnalysisFrameIdentity;
+        object? model = PicturePausedSapiens.ConfigurationIdentity, pose = ShotPoseInference.ConfigurationIdentity;
+        if (frozen && previouslyFrozen && latestResults is not null && identity == frozenIdentity &&
+            frame.AnalysisRevision == analysisRevision && style == frozenStyle && autoGraphics == frozenAutoGraphics &&
+            autoCamera == frozenAutoCamera && cameraRegion == frozenCamera && manualExclusions.SequenceEqual(frozenManual) &&
+            ReferenceEquals(model, modelConfiguration) && ReferenceEquals(pose, poseConfiguration))
+            return null;
+        // Going between live and frozen/paused drops the live evidence and evaluates at once.
+        if (frozen != previouslyFrozen) { temporal.Reset(); focusHistory.Clear(); focusSamples.Clear(); latestResults = null; }
+        (previouslyFrozen, frozenIdentity, analysisRevision, frozenStyle, frozenAutoGraphics, frozenAutoCamera, frozenCamera,
+            frozenManual, modelConfiguration, poseConfiguration) = (frozen, frozen ? identity : -1, frame.AnalysisRevision, style,
+            autoGraphics, autoCamera, cameraRegion, [.. manualExclusions], model, pose);
+        int width = frame.Width, height = frame.Height;
+        int smallWidth = Math.Min(640, width), smallHeight = Math.Max(1, (int)Math.Round((double)height * smallWidth / width));
+        using var bgra = VideoFrameConverter.Convert(frame, VideoPixelFormat.Bgra8);
+        using var nativeGray = new Mat();
+        using var smallBgra = new Mat();
+        using var smallBgr = new Mat();
+        using var smallGray = new Mat();
+        var now = TimeSpan.FromMilliseconds(Environment.TickCount64);
+        bool full = frozen || latestResults is null || now >= nextEvaluation;
+        Read(bgra, full ? nativeGray : null, smallBgra, new Size(smallWidth, smallHeight));
+        Cv2.CvtColor(smallBgra, smallBgr, ColorConversionCodes.BGRA2BGR);
+        Cv2.CvtColor(smallBgra, smallGray, ColorConversionCodes.BGRA2GRAY);
+        SceneChanged = false;
+        if (!frozen)
+        {
+            temporal.Observe(smallGray, smallBgr, frame.Timestamp, frame.Sequence, width, height, GraphicsMask);
+            // A cut starts a new shot: its focus history is dropped and it is evaluated at once.
+            if (temporal.SceneChanged) { SceneChanged = full = true; focusHistory.Clear(); focusSamples.Clear(); }
+        }
+        if (!full)
+        {
+            FullEvaluation = false;
+            var reading = temporal.MotionReading();
+            var carried = (ShotResult[])latestResults!.Clone();
+            carried[ShotChecks.SteadinessIndex] = ShotLocations.WithMotion(ShotChecks.Steadiness(reading.Shake, style), reading);
+            return carried;
+        }
+        FullEvaluation = true;
+        nextEvaluation = now + TimeSpan.FromSeconds(1);
+        var excluded = (autoGraphics ? ShotGraphicsDetection.Detect(smallBgra) : [])
+            .Concat(manualExclusions.Select(rectangle => ShotGraphicsMask.Rectangle(rectangle))).ToList();
+        var mask = new ShotGraphicsMask(excluded);
+        var faces = detector.Detect(frame).Where(face => mask.AllowsFace(face, width, height)).ToArray();
+        if (!frozen && detector.ShotChanged) { SceneChanged = true; focusHistory.Clear(); focusSamples.Clear(); }
+        CameraRegion = cameraRegion ?? (autoCamera ? ShotCameraRegion.Detect(smallBgra, faces, width, height) : null);
+        // Outside the camera picture counts as graphics for every measurement below.
+        if (CameraRegion is { } camera)
+        {
+            mask = new ShotGraphicsMask([.. excluded, .. ShotCameraRegion.Outside(camera)]);
+            faces = faces.Where(face => mask.AllowsFace(face, width, height)).ToArray();
+        }
+        // The temporal comparison only holds over one included area.
+        if (!mask.SamePixels(GraphicsMask)) temporal.Reset();
+        GraphicsMask = mask;
+        ShotSubjectSegmentation? subject = null;
+        if ((frozen ? readSubject(frame) : readLiveSubject(frame)) is { Error: null } regions)
+            try { subject = new ShotSubjectSegmentation(regions, width, height); } catch (ArgumentException) { }
+        UsedSubjectSegmentation = subject is not null;
+        var quality = ShotQualityChecks.Measure(nativeGray, smallGray, faces, width, height, mask, subject!);
+        var (subjectSeparation, separationMasks) = subject?.Separation(frame, faces, mask) ?? (null, []);
+        if (subject is not null) quality = quality with { Separation = subjectSeparation };
+        Func<int, int, bool> include = (x, y) => mask.Includes(x, y, width, height);
+        var measurements = faces.Select(face => FacesAnalysis.Measure(frame, face, true, include)).ToArray();
+        var targets = style is ShotStyle.Wide or ShotStyle.Creative
+            ? new FacesTargets(10, 90, 10, 45, 10, 55)
+            : new FacesTargets(20, 80, 10, 45, 10, 55);
+        var guidance = FacesAnalysis.QuickGuidance(measurements.OfType<FaceMeasurements>().ToArray(), targets,
+            FacesAnalysis.MeasureScene(frame, include));
+        var roll = MeasureRoll(smallGray, mask, frame, out var rollLines);
+        // Noise is read on native luma sampled without averaging, so the residual keeps its
+        // per-pixel size; only the camera picture is read when there is one.
+        var noiseRegion = CameraRegion ?? new Rect(0, 0, 1, 1);
+        var roi = new OpenCvSharp.Rect((int)(noiseRegion.X * width), (int)(noiseRegion.Y * height),
+            Math.Max(3, (int)(noiseRegion.Width * width)), Math.Max(3, (int)(noiseRegion.Height * height)));
+        roi = roi.Intersect(new OpenCvSharp.Rect(0, 0, width, height));
+        int noiseWidth = Math.Min(640, roi.Width), noiseHeight = Math.Max(3, roi.Height * noiseWidth / Math.Max(1, roi.Width));
+        using var noiseMat = new Mat();
+        using (var crop = new Mat(nativeGray, roi))
+            Cv2.Resize(crop, noiseMat, new Size(noiseWidth, noiseHeight), 0, 0, InterpolationFlags.Nearest);
+        var noiseLuma = new byte[noiseWidth * noiseHeight];
+        noiseMat.GetArray(out byte[] read);
+        read.CopyTo(noiseLuma, 0);
+        var noiseIncluded = new byte[noiseLuma.Length];
+        for (int y = 0; y < noiseHeight; y++)
+            for (int x = 0; x < noiseWidth; x++)
+                noiseIncluded[y * noiseWidth + x] = mask.Includes(roi.X + (x + 0.5) * roi.Width / noiseWidth,
+                    roi.Y + (y + 0.5) * roi.Height / noiseHeight, width, height) ? (byte)255 : (byte)0;
+        // Focus hunting: the softest face's detail peaks above 80 and falls under 40% of that peak
+        // within the last five evaluations, the same swing FocusChanges marks per patch.
+        if (!frozen && quality.Focus is { } focus)
+        {
+            focusHistory.Enqueue(focus);
+            while (focusHistory.Count > 5) focusHistory.Dequeue();
+        }
+        bool hunting = focusHistory.Count >= 3 && focusHistory.Max() > 80 && focusHistory.Min() < focusHistory.Max() * 0.4;
+        var context = new ShotContext(frame, faces, guidance, roll, ShotChecks.EstimateNoise(noiseLuma, noiseWidth, noiseHeight, noiseIncluded),
+            style, quality, frozen ? temporal.MotionReading() : temporal.Reading(), hunting, CameraRegion)
+        {
+            RollLines = rollLines,
+            Mask = mask,
+            NoiseRegion = noiseRegion,
+            Subject = subject!,
+            Skin = subject?.MeasureSkin(frame, mask, style)!,
+            SubjectSeparation = separationMasks,
+            Pose = readPose(frame, frozen),
+            Frozen = frozen,
+        };
+        var evidence = ShotSpatialEvidence.Measure(context, nativeGray, smallGray, measurements, noiseLuma, noiseIncluded, noiseWidth, noiseHeight);
+        if (!frozen)
+        {
+            focusSamples.Enqueue([.. evidence.FocusScores]);
+            while (focusSamples.Count > 5) focusSamples.Dequeue();
+        }
+        context = context with { Evidence = evidence, FocusChanges = ShotSpatialEvidence.FocusChanges(focusSamples) };
+        latestResults = ShotChecks.All.Select(check => check.Evaluate(context)).ToArray();
+        return (ShotResult[])latestResults.Clone();
+    }
+
+    // Converts the BGRA picture to native-size gray (when asked) and a small BGRA copy.
+    private static unsafe void Read(VideoFrame bgra, Mat? nativeGray, Mat small, Size size)
+    {
+        fixed (byte* pixels = &bgra.Pixels.GetPinnableReference())
+        using (var source = Mat.FromPixelData(bgra.Height, bgra.Width, MatType.CV_8UC4, (IntPtr)pixels, bgra.RowBytes))
+        {
+            if (nativeGray is not null) Cv2.CvtColor(source, nativeGray, ColorConversionCodes.BGRA2GRAY);
+            Cv2.Resize(source, small, size, 0, 0, InterpolationFlags.Area);
+        }
     }
 
     /// <summary>Camera roll in degrees from straight scene lines outside the
