@@ -190,7 +190,8 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         AutomationProperties.SetName(analysisRegionDisplaySelector, "Area of Interest display");
         analysisRegionDisplaySelector.SelectionChanged += delegate
         {
-            source?.SetAnalysisRegionDisplay((AnalysisRegionDisplayMode)analysisRegionDisplaySelector.SelectedItem);
+            analysisRegionDisplayMode = (AnalysisRegionDisplayMode)analysisRegionDisplaySelector.SelectedItem;
+            source?.SetAnalysisRegionDisplay(analysisRegionDisplayMode);
             InvalidateRender();
         };
         analysisRegionControls.Children.Add(analysisRegionDisplaySelector);
@@ -205,7 +206,8 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         AutomationProperties.SetName(analysisRegionShapeSelector, "Area of Interest shape");
         analysisRegionShapeSelector.SelectionChanged += delegate
         {
-            source?.SetAnalysisRegionShape((AnalysisRegionShape)analysisRegionShapeSelector.SelectedItem);
+            analysisRegionShape = (AnalysisRegionShape)analysisRegionShapeSelector.SelectedItem;
+            source?.SetAnalysisRegionShape(analysisRegionShape);
             InvalidateRender();
         };
         analysisRegionControls.Children.Add(analysisRegionShapeSelector);
