@@ -550,7 +550,7 @@ public partial class AddSourceDialog : Window
                 }
                 // Bitmap conversion runs off the UI thread; the version and tokens are checked
                 // again afterwards because settings may have changed during the await.
-                var bitmap = await Task.Run(() => NetworkTestPreview.CreateBitmap(frame));
+                var bitmap = await Task.Run(() => AiCapture.SourceImage(frame));
                 if (version != networkTestVersion || cancellationToken.IsCancellationRequested || lifetime.IsCancellationRequested)
                     return;
                 NetworkTestImage.Source = bitmap;

@@ -81,3 +81,19 @@ internal sealed record AiCapture(
         return bitmap;
     }
 }
+
+/// <summary>A scope or reference frame attached to a conversation after its first capture.</summary>
+internal sealed record AiScopeAttachment(
+    string Label,
+    BitmapSource Image,
+    string Metadata,
+    IReadOnlyList<(string Label, BitmapSource Image)>? Sources);
+
+/// <summary>The scope questions offered in the Ask AI question list.</summary>
+internal static class ScopeAi
+{
+    internal const string PrepareForCaptureQuestion =
+        "What should I check or adjust before I capture a reference frame of this source?";
+    internal const string SuggestedQuestion =
+        "What do these scopes show about exposure, color balance and legal range?";
+}

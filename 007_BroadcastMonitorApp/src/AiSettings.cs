@@ -14,6 +14,10 @@ internal sealed class AiSettings
     public string OpenRouterModel { get; set; } = "google/gemini-2.5-flash";
     public string OllamaModel { get; set; } = "gemma3:4b";
     public string OllamaAddress { get; set; } = "http://localhost:11434";
+    public bool Enabled { get; set; } = true;
+    public int MaxRequestsPerMinute { get; set; } = 6;
+    public int RequestTimeoutSeconds { get; set; } = 60;
+    public bool RequireConfirmationForScreenshots { get; set; } = true;
 
     /// <summary>
     /// Only the local Ollama provider runs without an API key.

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Xml.Linq;
@@ -24,7 +26,7 @@ internal sealed class AiSpeechService : ICloudSpeechService
     private Task? catalogRefreshTask;
     private readonly Dictionary<string, string> diskAttempts = [];
 
-    public AiSpeechService(IAiCredentialStore credentials, HttpClient client, ISpeechAccountStore? speechAccounts = null, Func<Uri, string, CancellationToken, Task<System.Net.WebSockets.WebSocket>>? realtimeConnect = null, SpeechVoiceCatalogCache? voiceCatalogCache = null) { credentialStore = credentials; httpClient = client; connectRealtime = realtimeConnect; catalogCache = voiceCatalogCache; accounts = speechAccounts ?? new SpeechAccountStore(); }
+    public AiSpeechService(IAiCredentialStore credentials, HttpClient client, ISpeechAccountStore? speechAccounts = null, Func<Uri, string, CancellationToken, Task<System.Net.WebSockets.WebSocket>>? realtimeConnect = null, SpeechVoiceCatalogCache? catalogCache = null) { credentialStore = credentials; httpClient = client; connectRealtime = realtimeConnect; this.catalogCache = catalogCache; accounts = speechAccounts ?? new SpeechAccountStore(); }
 
     private async Task RefreshGrokAsync(CancellationToken token)
     {

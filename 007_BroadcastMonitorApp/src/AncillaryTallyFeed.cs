@@ -1,7 +1,5 @@
 using BroadcastMonitor.Core;
-using BroadcastMonitor.Core.Scopes;
 using BroadcastMonitor.Core.Switching;
-using BroadcastMonitor.Scope;
 
 namespace BroadcastMonitor.App;
 
@@ -101,11 +99,7 @@ internal sealed class AncillaryTallyFeed : IAsyncDisposable
                         // route that is no longer wanted.
                         if (Volatile.Read(ref disposed) != 0 || DesiredSource() != desired) { await ReleaseAsync().ConfigureAwait(false); continue; }
                         active = desired;
-                        metadata = new VideoMetadataSubscription(route, new VideoTimecodeCounter(), video =>
-                        {
-                            lastPacket = DateTimeOffset.UtcNow;
-                            service.UpdateAncillary(desired, EmbeddedTallyCodec.FromVideoMetadata(video));
-                        });
+                        metadata = route.Frames.SubscribeMetadata();
                     }
                     catch (Exception ex)
                     {
@@ -113,6 +107,13 @@ internal sealed class AncillaryTallyFeed : IAsyncDisposable
                         await ReleaseAsync().ConfigureAwait(false);
                         continue;
                     }
+                }
+                // The newest metadata sample since the last tick carries the current tally; a frame
+                // without a tally packet clears it.
+                if (active != null && metadata?.Drain(out _) is [.., var video])
+                {
+                    lastPacket = DateTimeOffset.UtcNow;
+                    service.UpdateAncillary(active, BlackmagicEmbeddedTally.TryDecode(video.AncillaryData, out var tally) ? tally : null);
                 }
                 // Stale tally is cleared once per silence: resetting lastPacket stops repeated
                 // clears until a new packet arrives. With the default of 2 seconds and 500 ms

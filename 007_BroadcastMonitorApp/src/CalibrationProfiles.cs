@@ -49,12 +49,12 @@ internal sealed class CalibrationProfiles
         if (hasNpu)
         {
             string directory = Path.Combine(AppContext.BaseDirectory, "Models");
-            Add(CalibrationWorkload.Face, Path.Combine(directory, "face_detection_yunet_2023mar.onnx"),
+            Add(CalibrationWorkload.Faces, Path.Combine(directory, "face_detection_yunet_2023mar.onnx"),
                 Path.Combine(directory, "face_landmarker_Nx3x256x256.onnx"), Path.Combine(directory, "face_recognition_sface_2021dec.onnx"));
             if (WhisperNpuWorker.RuntimeAvailable)
             {
                 string encoder = WhisperModels.NpuEncoderPath(WhisperModels.Small);
-                Add(CalibrationWorkload.AsrSmall, WhisperModels.PathFor(WhisperModels.Small), encoder, Path.ChangeExtension(encoder, ".bin"));
+                Add(CalibrationWorkload.WhisperSmall, WhisperModels.PathFor(WhisperModels.Small), encoder, Path.ChangeExtension(encoder, ".bin"));
             }
         }
         Volatile.Write(ref candidates, found.ToArray());

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net;
@@ -350,6 +351,7 @@ internal sealed class ExternalControlHost : IAsyncDisposable
         try
         {
             var (status, png) = await thumbnail(new ExternalControlRequest(
+                Command: source ? "thumbnail.source" : "thumbnail.scope",
                 PaneId: query["paneId"].FirstOrDefault(),
                 PaneCaption: query["paneCaption"].FirstOrDefault(),
                 Selected: query.ContainsKey("selected"),

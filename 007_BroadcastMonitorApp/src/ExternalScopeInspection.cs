@@ -72,7 +72,7 @@ internal sealed class ExternalInspectionHold
 internal static class ExternalScopeInspection
 {
     static readonly VideoChannelView[] InspectableChannels =
-        Enum.GetValues<VideoChannelView>().Where(value => value <= VideoChannelView.Fill).ToArray();
+        Enum.GetValues<VideoChannelView>().Where(value => value <= VideoChannelView.Cr).ToArray();
 
     internal static ExternalInspectionCapabilities Capabilities(object? view, ProductEdition edition)
     {
@@ -133,9 +133,9 @@ internal static class ExternalScopeInspection
         }
         (view as IScopeColorInspection)?.SetScopeColors(options.Monochrome, options.Invert, options.WhiteTrace);
         (view as IScopeRegionInspection)?.SetScopeRegion(options.Region);
-        // Channel views receive Luma as Fill plus a luma flag.
+        // Channel views receive Luma with the luminance flag.
         bool luma = channel == VideoChannelView.Luma;
         (view as IChannelInspection)?.SetChannelInspection(
-            luma ? VideoChannelView.Fill : channel, options.Monochrome, options.Tone, options.Channels, luma);
+            channel, options.Monochrome, options.Tone, options.Channels, luma);
     }
 }

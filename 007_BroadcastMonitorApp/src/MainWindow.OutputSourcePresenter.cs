@@ -68,7 +68,7 @@ internal sealed class OutputSourcePresenter : IDisposable
         this.service = service; this.source = source; this.allowed = allowed; this.route = route;
         this.presented = presented ?? (() => true);
         this.reportError = reportError;
-        this.display = display ?? (() => OutputSourceDisplayMode.Hidden);
+        this.display = display ?? (() => OutputSourceDisplayMode.DontShowSource);
         this.protection = protection;
         // The protection reason is polled every 200 ms because nothing signals when it changes;
         // Refresh runs only when the reason differs from the one last applied.

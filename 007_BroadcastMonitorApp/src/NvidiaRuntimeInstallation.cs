@@ -1,3 +1,6 @@
+using System.IO;
+using System.IO.Compression;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
 using BroadcastMonitor.Scopes;

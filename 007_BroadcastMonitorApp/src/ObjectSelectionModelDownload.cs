@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using System.Collections.Concurrent;
 
 namespace BroadcastMonitor.App;

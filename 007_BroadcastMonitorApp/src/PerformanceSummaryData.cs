@@ -83,9 +83,7 @@ internal static class PerformanceSummaryData
     {
         if (summary is null)
             return null;
-        var workload = summary.Workload;
-        workload.Mode = summary.Workload.Mode ?? "";
-        return summary with { Workload = workload };
+        return summary with { Workload = summary.Workload with { Mode = summary.Workload.Mode ?? "" } };
     }
 
     private static bool Valid(BroadcastMonitor.Core.PerformanceSummary? summary)

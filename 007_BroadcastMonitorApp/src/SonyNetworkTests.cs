@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using System.Net;
 using System.Net.NetworkInformation;

@@ -94,7 +94,7 @@ internal static class SourceSupportDetails
         }
         // Redaction runs once over the whole assembled text, so the error text and the format test
         // report are covered as well as the header lines.
-        return ErrorReporting.RedactDiagnostics(text.ToString().TrimEnd());
+        return RollingDiagnosticLog.Redact(text.ToString().TrimEnd());
     }
 
     internal static string FormatReport(InputFormatDiagnosticReport report)

@@ -1,3 +1,4 @@
+using System.IO;
 using BroadcastMonitor.Scopes;
 using System.Security.Cryptography;
 using System.Text;

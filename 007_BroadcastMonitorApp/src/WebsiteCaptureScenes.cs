@@ -1,3 +1,5 @@
+using System.IO;
+using System.Net.Http;
 using BroadcastMonitor.Core;
 using BroadcastMonitor.Scopes;
 using System.Linq;
