@@ -1,4 +1,5 @@
 using System.Reflection;
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("BroadcastMonitor.Tests")]
 
 namespace BroadcastMonitor.App;
 

@@ -77,7 +77,7 @@ internal sealed partial class AutoSelectModelWindow : Window
     {
         // Unlicensed editions open nothing. Other editions are sent to AiModelsWindow rather than
         // to this window.
-        if (owner is null || AppLicensing.Edition == ApplicationEdition.Unlicensed) return;
+        if (owner is null || AppLicensing.Edition == ProductEdition.Free) return;
         AiModelsWindow.ShowFor(owner);
     }
 
@@ -232,7 +232,7 @@ internal sealed partial class AutoSelectModelWindow : Window
     {
         // Only one operation runs at a time across all download and install buttons, because every
         // one of them shares the operation field, the progress bar and the status line.
-        if (operation is not null || AppLicensing.Edition == ApplicationEdition.Unlicensed) return;
+        if (operation is not null || AppLicensing.Edition == ProductEdition.Free) return;
         using var cancellation = new CancellationTokenSource();
         operation = cancellation;
         close.Content = "Cancel";

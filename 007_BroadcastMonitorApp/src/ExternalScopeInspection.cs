@@ -77,9 +77,9 @@ internal static class ExternalScopeInspection
     internal static ExternalInspectionCapabilities Capabilities(object? view, ProductEdition edition)
     {
         bool picture = view is IPictureInspection;
-        // A preview view in ZoomPlus picture tool does not offer monochrome or invert through the
+        // A preview view in the Pan (zoom) picture tool does not offer monochrome or invert through the
         // picture path.
-        bool preview = picture && view is not VideoPreviewView { ActivePictureTool: PictureTool.ZoomPlus };
+        bool preview = picture && view is not VideoPreviewView { ActivePictureTool: PictureTool.Pan };
         var channel = view as IChannelInspection;
         var color = view as IScopeColorInspection;
         var region = view as IScopeRegionInspection;

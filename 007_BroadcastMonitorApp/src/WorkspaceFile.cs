@@ -27,6 +27,8 @@ internal static class WorkspaceFile
     /// </summary>
     internal const long MaxLutTextBytes = 128L * 1024 * 1024;
     internal const int MaxSourceLuts = 64;
+    private static readonly string[] WindowStates =
+        [nameof(WindowState.Normal), nameof(WindowState.Minimized), nameof(WindowState.Maximized), "0", "1", "2"];
 
     internal static void Validate(WorkspaceDocument workspace)
     {
@@ -41,10 +43,10 @@ internal static class WorkspaceFile
         if (workspace.Scopes.Any(scope => scope is null) ||
             (workspace.MediaSources?.Any(source => source is null) ?? false))
                 throw new InvalidDataException("The workspace contains an invalid scope or media source.");
-        // Enum.TryParse also accepts numeric strings such as "7", so IsDefined is what rejects
-        // values outside WindowState.
-        if (!Enum.TryParse<WindowState>(workspace.WindowState, true, out var parsedWindowState) ||
-            !Enum.IsDefined(parsedWindowState))
+        // A WindowState name in any case, or its number; "7" is outside WindowState. Checked by
+        // name so saving and loading need no WPF runtime.
+        if (workspace.WindowState?.Trim() is not { } windowState ||
+            !WindowStates.Contains(windowState, StringComparer.OrdinalIgnoreCase))
             throw new InvalidDataException("The workspace contains an invalid window state.");
         if (workspace.MediaSources?.Any(source => !Enum.IsDefined(source.DecoderMode)) == true)
             throw new InvalidDataException("Invalid file decoder mode in workspace.");
