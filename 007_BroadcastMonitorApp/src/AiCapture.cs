@@ -28,6 +28,7 @@ internal sealed record AiCapture(
     internal DateTimeOffset CapturedAt { get; init; } = DateTimeOffset.Now;
     internal long? FrameSequence { get; init; }
     internal TimeSpan? SourceTimestamp { get; init; }
+    internal string Summary => $"{SourceLabel} · {FrameIndicator}";
 
     /// <summary>
     /// Falls back to the native frame's timestamp and sequence when no explicit values were given;
