@@ -267,7 +267,7 @@ internal sealed partial class AutoSelectModelWindow : Window
             }
             status.Text = "Checking MediaPipe inference…";
             progress.IsIndeterminate = true;
-            message = await PictureExposedSkin.PrepareAsync(usableOnly: true)
+            message = await PictureExposedSkin.PrepareAsync(retry: true)
                 ?? "MediaPipe is ready on " + PictureExposedSkin.BackendStatus + ". You can close setup and return to Picture.";
             PictureExposedSkin.NotifyModelChanged();
         }

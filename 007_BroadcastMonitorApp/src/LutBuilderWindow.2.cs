@@ -110,7 +110,7 @@ internal sealed partial class LutBuilderWindow : Window
         // A null destination means the export goes to the library, and the library's name for it
         // is returned. Otherwise the .cube text is written to the given path.
         if (destination is null)
-            return LutLibrary.Save(lut, libraryName).Name;
+            return LutLibrary.Add(CubeLut.Parse(lut.CubeText, libraryName)).Name;
         File.WriteAllText(destination, lut.CubeText);
         return Path.GetFileName(destination);
     }
@@ -296,7 +296,7 @@ internal sealed partial class LutBuilderWindow : Window
 
     private bool WaveformChangedByLut(ScopePane waveform, byte[] originalWaveform, bool showsOriginal) =>
         presentation.Lut is not null && !showsOriginal &&
-        !SampleScope(waveform).AsSpan().SequenceEqual(originalWaveform);
+        !CaptureVisual(waveform).AsSpan().SequenceEqual(originalWaveform);
 
     private string DescribeBarsChange(byte[] original) =>
         $" Original {Convert.ToHexString(original)}; current {Convert.ToHexString(SampleBars())}.";
@@ -309,18 +309,18 @@ internal sealed partial class LutBuilderWindow : Window
         sample is { Length: 32 } && sample.Zip(croppedPair).All(pair => Math.Abs(pair.First - pair.Second) <= 3);
 
     private static bool ChannelCurveLifted(LutCurveEditor channelGraph) =>
-        CurveValueAt(channelGraph, 0.1) > 0.3 && CurveValueAt(channelGraph, 0d) == 0f;
+        LiveHistogram(channelGraph, 0.1) > 0.3 && LiveHistogram(channelGraph, 0d) == 0f;
 
     private static bool HighlightMaskMarksTop(VideoPreviewView picture)
     {
         BitmapSource? mask = picture.CurveHighlightMask;
-        return mask is not null && MaskValueAt(mask, 0.9375) > 240 && MaskValueAt(mask, 0.8125) == 0;
+        return mask is not null && LiveAlpha(mask, 0.9375) > 240 && LiveAlpha(mask, 0.8125) == 0;
     }
 
     private static bool GraphHasMidPoint(LutCurveEditor graph) =>
-        CurveValueAt(graph, 1d / 3d) > 0.6 && CurveValueAt(graph, 0.25) == 0f &&
-        CurveValueAt(graph, 0d) > 0.6 && CurveValueAt(graph, 0d) == CurveValueAt(graph, 1d);
+        LiveHistogram(graph, 1d / 3d) > 0.6 && LiveHistogram(graph, 0.25) == 0f &&
+        LiveHistogram(graph, 0d) > 0.6 && LiveHistogram(graph, 0d) == LiveHistogram(graph, 1d);
 
     private static bool GraphLiftedFromBlack(LutCurveEditor graph) =>
-        CurveValueAt(graph, 1d / 3d) > 0.9 && CurveValueAt(graph, 0d) == 0f;
+        LiveHistogram(graph, 1d / 3d) > 0.9 && LiveHistogram(graph, 0d) == 0f;
 }

@@ -58,20 +58,20 @@ internal sealed partial class LutBuilderWindow : Window, IComponentConnector
         }
     }
 
-    private bool TestGraphLifted() => Mark(graph, 0d) > 0.6;
+    private bool TestGraphLifted() => LiveHistogram(graph, 0d) > 0.6;
 
     private bool TestSaturationCurveShaped() =>
-        Mark(saturationGraph, 0.4) > 0.75 && Mark(saturationGraph, 1d) == 0;
+        LiveHistogram(saturationGraph, 0.4) > 0.75 && LiveHistogram(saturationGraph, 1d) == 0;
 
     private bool TestLumaHistogramCurveShaped() =>
-        Mark(lumaHistogramGraph, 0d) > 0.5 && Mark(lumaHistogramGraph, 1d) == 0;
+        LiveHistogram(lumaHistogramGraph, 0d) > 0.5 && LiveHistogram(lumaHistogramGraph, 1d) == 0;
 
     private bool TestCurveHighlight()
     {
         BitmapSource? mask = picture.CurveHighlightMask;
         // The mask must be fully lit at one sample and empty at the other, so a blank mask and a
         // mask lit everywhere both fail.
-        return mask is not null && SampleMask(mask, 0.44) > 240 && SampleMask(mask, 0.31) == 0;
+        return mask is not null && LiveAlpha(mask, 0.44) > 240 && LiveAlpha(mask, 0.31) == 0;
     }
 
     private void TestOpenEmptyPicker(LutBuilderExportDialog options)
@@ -268,7 +268,7 @@ internal sealed partial class LutBuilderWindow : Window, IComponentConnector
 
     private bool TestPreviewQuadrants(params bool[] originals)
     {
-        byte[] actual = TestQuadrants();
+        byte[] actual = SampleQuadrants();
         if (actual.Length != 16)
         {
             return false;
@@ -331,7 +331,7 @@ internal sealed partial class LutBuilderWindow : Window, IComponentConnector
 
     private bool TestOriginalPicture()
     {
-        byte[] current = TestPixels();
+        byte[] current = SampleQuadrants();
         // A tolerance of 2 per byte allows for rounding in the render path while still spotting
         // any applied grade.
         return current.Length == original.Length && current

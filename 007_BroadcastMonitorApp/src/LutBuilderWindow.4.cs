@@ -35,7 +35,7 @@ namespace BroadcastMonitor.App
                 int generation = curveHistogramGeneration; measuringCurveHistogram = true;
                 try
                 {
-                    LutCurveHistogram histogram = await Task.Run(() => LutCurveHistogram.Measure(original, originalLut, global, selection));
+                    LutCurveHistogram histogram = await Task.Run(() => MeasureCurveHistogram(original, global, selection, originalLut, requested));
                     // The await lets the grade, global settings or generation change; a stale
                     // histogram is dropped rather than cached under a key it no longer matches.
                     if (closing || generation != curveHistogramGeneration || EffectiveGlobal != global || !ReferenceEquals(requested, grade)) return;
@@ -58,7 +58,7 @@ namespace BroadcastMonitor.App
             BeginEdit();
             Edit(grade.WithGlobal(grade.Global with { Gamma = .8, Saturation = .85 }), true);
             EndEdit();
-            await BakePreviewAsync();
+            await QueuePreviewBakeAsync();
             // Documentation must show the sample grade itself, so a bake that was superseded or
             // skipped stops the run.
             if (!ReferenceEquals(bakedGrade, grade)) throw new InvalidOperationException("Documentation grade preview did not finish baking.");
@@ -69,7 +69,7 @@ namespace BroadcastMonitor.App
             while (scopes.Any(scope => scope.LastDrawnSequence < need) || !ScopeVisualSnapshot.IsReady((FrameworkElement)Content)) await Task.Delay(50, token);
         }
 
-        async Task CloseAfterDocumentationAsync()
+        internal async Task CloseAfterDocumentationAsync()
         {
             closing = true;
             IsEnabled = false;

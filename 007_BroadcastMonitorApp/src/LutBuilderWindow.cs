@@ -14,8 +14,8 @@ internal sealed partial class LutBuilderWindow : Window
     private void BuildTabs()
     {
         DockPanel globalTools = new() { Margin = new(12, 5, 4, 6) };
-        UniformGrid globals = new() { Columns = 2 };
-        UniformGrid wheels = new() { Rows = 1, MinHeight = 110 };
+        globals = new() { Columns = 2 };
+        wheels = new() { Rows = 1, MinHeight = 110 };
         ScrollViewer globalScroll = new()
         {
             Content = globalTools,
@@ -43,8 +43,9 @@ internal sealed partial class LutBuilderWindow : Window
         MakeGlobal("Saturation", 0, 2, grade => grade.Saturation, (grade, value) => grade with { Saturation = value });
         // The Global reset keeps the original LUT and the bypass state and returns every other
         // setting to identity.
-        AddTab("Global", globalScroll, () => Edit(LutBuilderGrade.Identity with { OriginalLut = grade.OriginalLut, Bypassed = grade.Bypassed }), () => grade.Global.HasValue, value => Edit(grade with { Global = value ? LutGlobalGrade.Identity : null }));
-        AddTab("Channel", channelTabs, () => Edit(grade with { Channel = null }), () => grade.Channel.HasValue, value => Edit(grade with { Channel = value ? new(LutCurveKind.RedVsRed, LutSplineCurve.Identity, LutSplineCurve.Identity, LutSplineCurve.Identity) : null }));
+        AddTab("Global", globalScroll, () => Edit(new LutBuilderGrade().WithOriginalLut(grade.OriginalLut)), () => grade.GlobalEnabled, value => Edit(grade.WithGlobalEnabled(value)));
+        AddTab("Channel", channelTabs, () => Edit(ChannelKinds.Aggregate(grade, (next, kind) => next.WithCurve(kind, new LutAdjustmentCurve(false)))),
+            () => ChannelKinds.All(grade.IsCurveEnabled), value => Edit(ChannelKinds.Aggregate(grade, (next, kind) => next.WithCurveEnabled(kind, value))));
         // Switching channel sub-tabs re-measures the global panel.
         channelTabs.SelectionChanged += (_, e) => { if (e.AddedItems.Count > 0) globalTools.InvalidateMeasure(); };
         foreach ((LutCurveKind kind, string title, string output) in CurveTabs.Concat(ChannelKinds.Select(kind => (kind, kind.ToString().ToLowerInvariant(), "luma"))))
@@ -74,12 +75,13 @@ internal sealed partial class LutBuilderWindow : Window
             panel.Children.Add(CurveSliderColumn("Range", range, .25, value => "±" + value.ToString("F2"), "Vertical zoom for this curve. Double-click to reset the zoom."));
             panel.Children.Add(graph);
             AddTab(LutBuilderGrade.UsesChannel(kind) ? title : title + " vs " + output, panel,
-                () => Edit(grade.WithCurve(kind, LutAdjustmentCurve.Identity)),
-                () => grade.Curve(kind) != LutAdjustmentCurve.Identity,
-                value => Edit(grade.WithCurve(kind, value ? LutAdjustmentCurve.S : LutAdjustmentCurve.Identity)),
+                () => Edit(grade.WithCurve(kind, new LutAdjustmentCurve(LutBuilderGrade.UsesHue(kind)))),
+                () => grade.IsCurveEnabled(kind),
+                value => Edit(grade.WithCurveEnabled(kind, value)),
                 graph, LutBuilderGrade.UsesChannel(kind) ? channelTabs : tabs);
-            // On refresh, the graph gets its range and sample values back from the sliders.
-            refreshControls.Add(() => { graph.Initial = range.Value; if (sample is not null) graph.PreviewSample = sample.Value; });
+            // On refresh, the graph shows the grade's curve and gets its range and sample values
+            // back from the sliders.
+            refreshControls.Add(() => { graph.SetCurve(grade.Curve(kind)); graph.SetRange(range.Value); if (sample is not null) graph.SetPreviewSample(sample.Value); });
         }
 
         // The Channel tab is added second, right after Global, but is moved to sit third, after
@@ -289,8 +291,9 @@ internal sealed partial class LutBuilderWindow : Window
             exportButton.IsEnabled = false;
             status.Text = "Saving " + model.OutputName + "…";
         }) { Owner = this };
+        choices.SendToCameras += () => UploadExport(choices, ready, requested);
         if (choices.ShowDialog() != true) return;
-        CubeLut baseLut = choices.AcceptedBaseLut;
+        CubeLut? baseLut = choices.AcceptedBaseLut;
         string? libraryName = choices.LibraryName, destination = null;
         if (!choices.SaveToLibrary)
         {
@@ -311,16 +314,7 @@ internal sealed partial class LutBuilderWindow : Window
         {
             // Baking and writing run off the UI thread. The lambda captures only locals, not
             // window fields.
-            string output = await Task.Run(() =>
-            {
-                LutBuilderGrade captured = requested;
-                CubeLut cube = ready ?? captured.Bake();
-                if (destination is null)
-                    return LutLibrary.Import(libraryName!,
-                        captured.ComposeWith(cube, baseLut));
-                cube.WriteExportGrade(destination, baseLut, captured.ExportLutGrade());
-                return destination;
-            });
+            string output = await Task.Run(() => WriteExport(ready, requested, baseLut, destination, libraryName!));
             // The window may have closed during the await, so its status is left alone.
             if (closing) return;
             status.Text = destination is null ? "Saved " + output + " to the LUT library" : "Saved " + output;

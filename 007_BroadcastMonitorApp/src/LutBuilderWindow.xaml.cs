@@ -78,7 +78,7 @@ internal sealed partial class LutBuilderWindow : Window
         ActiveCurveEditor?.SetHistogram(default);
         UpdateCurveHistogramScheduling();
     }
-    private async void BakePreview(object? sender, EventArgs e) => await BakePreviewAsync();
+    private async void BakePreview(object? sender, EventArgs e) => await QueuePreviewBakeAsync();
     private void Edit_Click(object? sender, EventArgs e) => SuspendPanes();
 
     private static Button ActionButton(string caption, Action action)
@@ -102,7 +102,7 @@ internal sealed partial class LutBuilderWindow : Window
         // a close go through.
         if (allowClose) return;
         e.Cancel = true;
-        _ = CloseAsync();
+        _ = CloseAfterDocumentationAsync();
     }
 
     /// <summary>
@@ -150,73 +150,8 @@ internal sealed partial class LutBuilderWindow : Window
         ActiveCurveEditor?.SetHistogram(default);
     }
 
-    private async void RefreshCurveHistogram()
-    {
-        // Each refresh takes a new generation, so a result that finishes after a newer request, or
-        // after ClearCurveHistogram, fails the check after the await and is dropped.
-        int generation = ++curveHistogramGeneration;
-        // The grade, source and active request are captured before the background step, so later
-        // edits during the await don't mix into this computation.
-        LutBuilderGrade graded = grade;
-        SharedFrameSource? source = presentation;
-        LutCurveHistogramRequest? activeRequest = ActiveCurveEditor?.Request;
-        if (source is null || activeRequest is null || closing)
-        {
-            ClearCurveHistogram();
-            return;
-        }
-        // An active Picture area takes precedence over the grade's saved area of interest. Only a
-        // rectangle-kind area of interest narrows the histogram; other kinds leave the region
-        // null.
-        RawPictureRegion? region = activePictureArea ??
-            (graded.AreaOfInterest is { Kind: LutAreaOfInterestKind.Rectangle } roi
-                ? roi.Rectangle
-                : null);
-        LutAreaMask? activeMask = selectedAreaMask;
-        LutCurveHistogramOptions options = new(region, activeMask, CurveLumaMode);
-        // Requests are gathered for every displayed curve editor, not only the active one. The
-        // full result is kept in curveHistogram, and only the active editor's slice is pushed to
-        // it.
-        LutCurveHistogramRequest[] requests = curveTabs
-            .Where(tab => tab.Tag is LutCurveEditor editor && editor.IsDisplayed)
-            .Select(tab => tab.Tag as LutCurveEditor)
-            .Where(editor => editor != null)
-            .Select(editor => editor!.Request)
-            .ToArray();
-
-        try
-        {
-            // The closing flag is read again on the worker thread, so a window that began closing
-            // after the request was queued returns an empty histogram instead of taking a
-            // snapshot.
-            LutCurveHistogram result = await Task.Run(() => closing switch
-            {
-                var closingState when closingState => new LutCurveHistogram([], default),
-                _ => LutCurveHistogramCalculator.Compute(source.Snapshot(), requests, options)
-            });
-
-            // Results are discarded if a newer refresh started, the window is closing or the frame
-            // source was disposed meanwhile, so a stale or late histogram never reaches an editor.
-            if (generation != curveHistogramGeneration || closing || source.Disposed)
-                return;
-
-            var activeEditor = ActiveCurveEditor;
-            if (activeEditor is not null)
-            {
-                curveHistogram = result;
-                activeEditor.SetHistogram(result.HistogramFor(activeEditor.Request));
-            }
-        }
-        catch (Exception ex) when (ex is ObjectDisposedException or
-            InvalidOperationException or OutOfMemoryException or
-            ArgumentException)
-        {
-            // A failure only clears the display when this is still the latest request, so an old
-            // failure cannot wipe a newer histogram.
-            if (generation == curveHistogramGeneration)
-                ClearCurveHistogram();
-        }
-    }
+    /// <summary>The active editor's histogram is measured through MeasureCurveHistogramAsync.</summary>
+    private void RefreshCurveHistogram() => MeasureCurveHistogramAsync();
 
     private StackPanel BuildLookActions(double height)
     {
@@ -224,29 +159,18 @@ internal sealed partial class LutBuilderWindow : Window
         Button removeOriginal = new()
         { Content = "Remove Original LUT", Height = height, Margin = new Thickness(0, 0, 6, 0),
           Visibility = Visibility.Collapsed };
-        removeOriginal.Click += async (_, _) => await RemoveOriginalLutAsync();
-        // The refresh callback shows Remove Original LUT in every cube mode except FitGrade.
-        refreshControls.Add(() => removeOriginal.Visibility = grade.CubeMode is LutCubeMode.FitGrade
-            ? Visibility.Collapsed : Visibility.Visible);
+        removeOriginal.Click += RemoveOriginalLut;
+        // The refresh callback shows Remove Original LUT only while an original LUT is kept.
+        refreshControls.Add(() => RefreshRemoveOriginal(removeOriginal));
         buttons.Children.Add(removeOriginal);
-        IconButton(buttons, height, "Edit or Fit a .cube LUT…", "tool-magic-wand-filled-small",
-            "Keep an original 3D LUT and edit on top, or fit it to the grade controls",
-            async () => await OpenCubeAsync());
-        IconButton(buttons, height, "Look Catalog…", "adjust-colors-filled-small",
-            "Look Catalog: save and recall editable grades",
-            () =>
-            {
-                Library library = LutLookLibrary.Open(this);
-                // The base is included by default whenever a camera base LUT is present.
-                bool includeBase = grade.CubeBase is not null;
-                if (LutLookLibrary.Save(this, library, "Builder", GetCurrentLook(), cube?.Title, includeBase) is { } look)
-                    ShowLookStatus(look.Name, "Saved look");
-                return Task.CompletedTask;
-            });
-        IconButton(buttons, height, "Open Look File…", "folder-open-small",
-            "Open editable grade settings from a .bmlook file", LoadLookAsync);
-        IconButton(buttons, height, "Save Look File…", "save-small",
-            "Save editable grade settings to a .bmlook file", SaveLookAsync);
+        AddLookButton(buttons, height, "Edit or Fit a .cube LUT…", "tool-magic-wand-filled-small",
+            "Keep an original 3D LUT and edit on top, or fit it to the grade controls", LoadOriginalLut);
+        AddLookButton(buttons, height, "Look Catalog…", "adjust-colors-filled-small",
+            "Look Catalog: save and recall editable grades", OpenLookCatalog);
+        AddLookButton(buttons, height, "Open Look File…", "folder-open-small",
+            "Open editable grade settings from a .bmlook file", OpenFullLook);
+        AddLookButton(buttons, height, "Save Look File…", "save-small",
+            "Save editable grade settings to a .bmlook file", SaveFullLook);
         buttons.Children.Add(exportButton);
         exportButton.Height = height;
         return buttons;

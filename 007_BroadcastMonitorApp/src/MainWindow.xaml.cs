@@ -49,6 +49,7 @@ internal sealed partial class LutCurveEditor : FrameworkElement
     double? pictureInput;
     int selected = -1;
     DragPart drag;
+    System.Windows.Vector dragOffset;
 
     internal LutCurveEditor(LutCurveKind kind, string input, string output, LutAdjustmentCurve initial)
     {

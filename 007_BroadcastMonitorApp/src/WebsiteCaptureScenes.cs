@@ -76,7 +76,7 @@ internal static class WebsiteCaptureScenes
             }
             else if (scene is CaptureSceneWindow captureScene) { await captureScene.DisposePanesAsync(); scene.Close(); }
             else if (scene is MainWindow main) { await main.DisposeDocumentationPanesAsync(); main.Close(); }
-            else if (scene is LutBuilderWindow lut) await lut.CloseAsync();
+            else if (scene is LutBuilderWindow lut) await lut.CloseAfterDocumentationAsync();
             else
             {
                 scene.Close();
