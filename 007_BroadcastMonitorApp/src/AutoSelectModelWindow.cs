@@ -728,4 +728,46 @@ internal sealed partial class AutoSelectModelWindow : Window
         Closed += (_, _) => timer.Stop();
         RefreshPose();
     }
+
+    /// <summary>
+    /// Imports a profile (with model.onnx beside it) or uses the selected installed one with the
+    /// chosen category meanings, starts it, makes it the active Auto-Select model and remembers the
+    /// choice. MediaPipe (no profile) returns to the standard model.
+    /// </summary>
+    private async Task ChangeExperimentAsync(string? manifest)
+    {
+        if (operation is not null || AppLicensing.Edition == ProductEdition.Free) return;
+        using var cancellation = new CancellationTokenSource();
+        operation = cancellation;
+        experimentPanel.IsEnabled = false;
+        progress.Visibility = Visibility.Visible;
+        progress.IsIndeterminate = true;
+        status.Text = manifest is null ? "Starting the selected model…" : "Importing and checking the model…";
+        AutoSelectExperiment? started = null;
+        try
+        {
+            var profile = manifest is not null
+                ? await experimentLibrary.ImportAsync(manifest, cancellation.Token)
+                : (installedModels.SelectedItem as ModelChoice)?.Profile is { } selected ? ReadMappings(selected) : null;
+            if (profile is not null)
+            {
+                profile.Validate();
+                started = await experimentLibrary.PrepareAsync(profile, cancellation.Token);
+            }
+            experimentLibrary.SaveChoice(profile);
+            AutoSelectExperiment.Activate(started);
+            started = null;
+            status.Text = profile is null ? "Auto-Select uses the standard MediaPipe model." : profile.Name + " is in use for Auto-Select.";
+            RefreshModels(profile?.Sha256);
+        }
+        catch (OperationCanceledException) { status.Text = "Model change cancelled."; }
+        catch (Exception exception) { status.Text = "Could not use this model. " + exception.Message; }
+        finally
+        {
+            started?.Dispose();
+            operation = null;
+            progress.Visibility = Visibility.Collapsed;
+            experimentPanel.IsEnabled = true;
+        }
+    }
 }
