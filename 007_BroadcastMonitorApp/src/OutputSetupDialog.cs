@@ -1,0 +1,126 @@
+using System.IO;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using BroadcastMonitor.Core;
+using BroadcastMonitor.Scopes;
+
+namespace BroadcastMonitor.App;
+
+/// <summary>
+/// Edits the outputs in OutputConfiguration: where each goes (NDI, OMT or ZENVAREX), its name,
+/// format, what it shows (a workspace, a scope pane or an input), its audio, and an optional LUT.
+/// Save writes the configuration and returns true.
+/// </summary>
+internal sealed class OutputSetupDialog : Window
+{
+    private static readonly (string Id, string Name)[] Destinations = [("ndi:sender", "NDI"), ("omt:sender", "OMT"), ("zenvarex:sender", "ZENVAREX")];
+    private static readonly string[] Formats =
+        ["1920x1080:30000/1001", "1920x1080:25/1", "1920x1080:30/1", "1920x1080:50/1", "1920x1080:60000/1001", "1280x720:50/1", "1280x720:60000/1001", "3840x2160:30000/1001", "3840x2160:25/1"];
+
+    internal OutputSetupDialog(Window workspace, OutputConfiguration configuration)
+    {
+        Owner ??= workspace.IsVisible ? workspace : null;
+        Title = "Outputs";
+        Width = 640;
+        Height = 620;
+        ShowInTaskbar = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        SetResourceReference(BackgroundProperty, "WindowBrush");
+        SetResourceReference(ForegroundProperty, "TextBrush");
+        SourceInitialized += (_, _) => WindowTheme.ApplyDarkTitleBar(this);
+
+        var outputs = new ListBox { DisplayMemberPath = nameof(OutputConfiguration.DestinationName), Height = 120, ToolTip = "The configured outputs." };
+        var destination = new ComboBox { ItemsSource = Destinations.Select(item => item.Name).ToArray(), ToolTip = "Where the output is sent." };
+        var name = new TextBox { ToolTip = "The name receivers see for this output." };
+        var format = new ComboBox { ItemsSource = Formats, IsEditable = true, ToolTip = "Width × height and frame rate, such as 1920x1080:30000/1001." };
+        var workspaceIndex = new TextBox { ToolTip = "The workspace tab shown, counted from 1, when no scope pane or input is chosen." };
+        var pane = new TextBox { ToolTip = "Show only this scope pane (its id), or leave empty." };
+        var video = new TextBox { ToolTip = "Send this input's picture directly (its id), or leave empty." };
+        var audio = new TextBox { ToolTip = "The input whose audio goes with the output, or empty for none." };
+        var lut = new ComboBox { ToolTip = "A LUT from the library applied to the output picture, or none." };
+        lut.Items.Add("None");
+        foreach (var cube in LutLibrary.Loaded) lut.Items.Add(cube);
+        var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+        var editor = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
+        foreach (var (label, control) in new (string, FrameworkElement)[] { ("Destination", destination), ("Name", name), ("Format", format), ("Workspace", workspaceIndex), ("Scope pane", pane), ("Video input", video), ("Audio input", audio), ("LUT", lut) })
+            ConfigurationLayout.Field(editor, label, control);
+        OutputConfiguration? shown = null;
+
+        void Show(OutputConfiguration? item)
+        {
+            shown = null;
+            editor.IsEnabled = item is not null;
+            if (item is null) return;
+            destination.SelectedIndex = Math.Max(0, Array.FindIndex(Destinations, entry => entry.Id == item.DestinationId));
+            name.Text = item.SourceName;
+            format.Text = item.FormatId;
+            workspaceIndex.Text = (item.WorkspaceIndex + 1).ToString();
+            (pane.Text, video.Text, audio.Text) = (item.ScopePaneId, item.VideoInputId, item.AudioInputId);
+            lut.SelectedItem = LutLibrary.Loaded.FirstOrDefault(cube => cube.Name == item.LutName && cube.CubeText == item.LutCubeText) ?? (object)"None";
+            shown = item;
+        }
+
+        /// <summary>Writes the editor into the shown output; a bad value leaves it unchanged.</summary>
+        bool Apply()
+        {
+            if (shown is null) return true;
+            if (!int.TryParse(workspaceIndex.Text, out var index) || index < 1) { status.Text = "Enter a workspace number from 1."; return false; }
+            var parts = format.Text.Trim().Split(':', 'x', '/');
+            if (parts.Length != 4 || !parts.All(part => int.TryParse(part, out var value) && value > 0)) { status.Text = "Enter a format such as 1920x1080:30000/1001."; return false; }
+            if (name.Text.Trim().Length is 0 or > 64) { status.Text = "Enter an output name of 1–64 characters."; return false; }
+            shown.DestinationId = Destinations[destination.SelectedIndex].Id;
+            shown.DestinationName = Destinations[destination.SelectedIndex].Name + " · " + name.Text.Trim();
+            (shown.NdiName, shown.OmtName, shown.ZenvarexName) = (name.Text.Trim(), name.Text.Trim(), name.Text.Trim());
+            shown.FormatId = format.Text.Trim();
+            shown.WorkspaceIndex = index - 1;
+            (shown.ScopePaneId, shown.VideoInputId, shown.AudioInputId) = (pane.Text.Trim(), video.Text.Trim(), audio.Text.Trim());
+            (shown.LutName, shown.LutCubeText) = lut.SelectedItem is CubeLut cube ? (cube.Name, cube.CubeText) : ("", "");
+            status.Text = "";
+            return true;
+        }
+
+        void Refresh(OutputConfiguration? select)
+        {
+            outputs.ItemsSource = null;
+            outputs.ItemsSource = configuration.Outputs;
+            outputs.SelectedItem = select;
+            Show(select);
+        }
+
+        outputs.SelectionChanged += (_, _) => { if (!ReferenceEquals(outputs.SelectedItem, shown) && Apply()) Show(outputs.SelectedItem as OutputConfiguration); };
+        var add = new Button { Content = "Add output", Margin = new Thickness(0, 6, 6, 0), Padding = new Thickness(8, 2, 8, 2), ToolTip = "Add an NDI output of the first workspace." };
+        add.Click += (_, _) =>
+        {
+            if (!Apply()) return;
+            var added = new OutputConfiguration { DestinationName = "NDI · " + AppIdentity.ProductName, WorkspaceIndex = 0 };
+            configuration.Outputs.Add(added);
+            Refresh(added);
+        };
+        var remove = new Button { Content = "Remove", Margin = new Thickness(0, 6, 0, 0), Padding = new Thickness(8, 2, 8, 2), ToolTip = "Remove the selected output." };
+        remove.Click += (_, _) =>
+        {
+            if (outputs.SelectedItem is not OutputConfiguration item) return;
+            configuration.Outputs.Remove(item);
+            Refresh(configuration.Outputs.FirstOrDefault());
+        };
+        var save = new Button { Content = "Save", MinWidth = 90, Margin = new Thickness(4), IsDefault = true, ToolTip = "Save the outputs." };
+        save.Click += (_, _) =>
+        {
+            if (!Apply()) return;
+            try { configuration.Save(); DialogResult = true; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { status.Text = ex.Message; }
+        };
+        var cancel = new Button { Content = "Cancel", MinWidth = 80, Margin = new Thickness(4), IsCancel = true };
+
+        var content = new StackPanel { Margin = new Thickness(20) };
+        content.Children.Add(outputs);
+        content.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, Children = { add, remove } });
+        content.Children.Add(editor);
+        content.Children.Add(status);
+        content.Children.Add(new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 12, 0, 0), Children = { save, cancel } });
+        Content = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        Refresh(configuration.Outputs.FirstOrDefault());
+        DialogHelp.Install(this, nameof(OutputSetupDialog));
+    }
+}
