@@ -101,6 +101,10 @@ internal sealed class AiChatWindow : Window
         if (window.ShowDialog() == true && !closed) AppendScopeAttachment!(window.Result!);
     }
 
+    /// <summary>The pane's Ask AI opens a conversation with the stored keys and the shared HTTP client.</summary>
+    public AiChatWindow(AiCapture capture, Func<AiSettings> readSettings, Action openSetup)
+        : this(capture, openSetup, readSettings, new AiCredentialStore(), new AiChatClient(AiChatClient.SharedHttp)) { }
+
     public AiChatWindow(AiCapture capture, Action openSetup, Func<AiSettings> readSettings,
         IAiCredentialStore credentials, AiChatClient client)
     {
