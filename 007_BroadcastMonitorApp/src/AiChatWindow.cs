@@ -101,9 +101,9 @@ internal sealed class AiChatWindow : Window
         if (window.ShowDialog() == true && !closed) AppendScopeAttachment!(window.Result!);
     }
 
-    /// <summary>The pane's Ask AI opens a conversation with the stored keys and the shared HTTP client.</summary>
-    public AiChatWindow(AiCapture capture, Func<AiSettings> readSettings, Action openSetup)
-        : this(capture, openSetup, readSettings, new AiCredentialStore(), new AiChatClient(AiChatClient.SharedHttp)) { }
+    /// <summary>Ask AI opens a conversation with the stored keys (or the given store) and the shared HTTP client.</summary>
+    public AiChatWindow(AiCapture capture, Func<AiSettings> readSettings, Action openSetup, IAiCredentialStore? credentials = null)
+        : this(capture, openSetup, readSettings, credentials ?? new AiCredentialStore(), new AiChatClient(AiChatClient.SharedHttp)) { }
 
     public AiChatWindow(AiCapture capture, Action openSetup, Func<AiSettings> readSettings,
         IAiCredentialStore credentials, AiChatClient client)

@@ -37,7 +37,7 @@ internal sealed class WebsiteCaptureOmtProvider : IVideoInputProvider, IAsyncDis
                 // here rather than sending at the wrong cadence.
                 VideoMode mode = output.Modes.Single(static mode => mode.Width == 1920 && mode.Height == 1080 &&
                     mode.TimeScale == 30 && mode.FrameDuration == 1);
-                sender = provider.Open(output, mode, name, withAudio: true);
+                sender = provider.Open(output, mode, name, audio: true);
                 sending = Task.Run(SendAsync);
             }
             VideoInputDescriptor? found = null;
