@@ -28,6 +28,7 @@ internal sealed record AiCapture(
     internal DateTimeOffset CapturedAt { get; init; } = DateTimeOffset.Now;
     internal long? FrameSequence { get; init; }
     internal TimeSpan? SourceTimestamp { get; init; }
+    internal string Summary => $"{SourceLabel} · {FrameIndicator}";
 
     /// <summary>
     /// Falls back to the native frame's timestamp and sequence when no explicit values were given;
@@ -80,4 +81,20 @@ internal sealed record AiCapture(
         }
         return bitmap;
     }
+}
+
+/// <summary>A scope or reference frame attached to a conversation after its first capture.</summary>
+internal sealed record AiScopeAttachment(
+    string Label,
+    BitmapSource Image,
+    string Metadata,
+    IReadOnlyList<(string Label, BitmapSource Image)>? Sources);
+
+/// <summary>The scope questions offered in the Ask AI question list.</summary>
+internal static class ScopeAi
+{
+    internal const string PrepareForCaptureQuestion =
+        "What should I check or adjust before I capture a reference frame of this source?";
+    internal const string SuggestedQuestion =
+        "What do these scopes show about exposure, color balance and legal range?";
 }

@@ -1,3 +1,7 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
 using System.Net.Http;
 using System.Text;
 using System.Windows.Controls.Primitives;
@@ -96,6 +100,10 @@ internal sealed class AiChatWindow : Window
         // only appended if the conversation survived.
         if (window.ShowDialog() == true && !closed) AppendScopeAttachment!(window.Result!);
     }
+
+    /// <summary>Ask AI opens a conversation with the stored keys (or the given store) and the shared HTTP client.</summary>
+    public AiChatWindow(AiCapture capture, Func<AiSettings> readSettings, Action openSetup, IAiCredentialStore? credentials = null)
+        : this(capture, openSetup, readSettings, credentials ?? new AiCredentialStore(), new AiChatClient(AiChatClient.SharedHttp)) { }
 
     public AiChatWindow(AiCapture capture, Action openSetup, Func<AiSettings> readSettings,
         IAiCredentialStore credentials, AiChatClient client)

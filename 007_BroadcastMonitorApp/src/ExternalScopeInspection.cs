@@ -72,14 +72,14 @@ internal sealed class ExternalInspectionHold
 internal static class ExternalScopeInspection
 {
     static readonly VideoChannelView[] InspectableChannels =
-        Enum.GetValues<VideoChannelView>().Where(value => value <= VideoChannelView.Fill).ToArray();
+        Enum.GetValues<VideoChannelView>().Where(value => value <= VideoChannelView.Cr).ToArray();
 
     internal static ExternalInspectionCapabilities Capabilities(object? view, ProductEdition edition)
     {
         bool picture = view is IPictureInspection;
-        // A preview view in ZoomPlus picture tool does not offer monochrome or invert through the
+        // A preview view in the Pan (zoom) picture tool does not offer monochrome or invert through the
         // picture path.
-        bool preview = picture && view is not VideoPreviewView { ActivePictureTool: PictureTool.ZoomPlus };
+        bool preview = picture && view is not VideoPreviewView { ActivePictureTool: PictureTool.Pan };
         var channel = view as IChannelInspection;
         var color = view as IScopeColorInspection;
         var region = view as IScopeRegionInspection;
@@ -133,9 +133,9 @@ internal static class ExternalScopeInspection
         }
         (view as IScopeColorInspection)?.SetScopeColors(options.Monochrome, options.Invert, options.WhiteTrace);
         (view as IScopeRegionInspection)?.SetScopeRegion(options.Region);
-        // Channel views receive Luma as Fill plus a luma flag.
+        // Channel views receive Luma with the luminance flag.
         bool luma = channel == VideoChannelView.Luma;
         (view as IChannelInspection)?.SetChannelInspection(
-            luma ? VideoChannelView.Fill : channel, options.Monochrome, options.Tone, options.Channels, luma);
+            channel, options.Monochrome, options.Tone, options.Channels, luma);
     }
 }

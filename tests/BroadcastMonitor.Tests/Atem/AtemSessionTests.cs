@@ -51,12 +51,13 @@ public class AtemSessionTests
         session.StateChanged += (_, change) => { lock (changes) changes.Add(change); };
 
         await session.SetAuxSourceAsync(8001, 2);
+        // Subscribers get the newest state (older queued ones are coalesced), so each change is awaited before the next command.
+        await Until(() => { lock (changes) return changes.Any(change => change.Previous.AuxOutputs.FirstOrDefault()?.SourceId == 1 && change.Current.AuxOutputs[0].SourceId == 2); });
         await session.CutAsync(0);
         await session.SelectOutputSourceAsync(new(session.State.ConnectionId, 8001, 2, 1));
 
         Assert.Equal(["aux 8001 2", "cut 0", "aux 8001 1"], switcher.Calls);
         Assert.Equal(1, session.State.AuxOutputs[0].SourceId);
-        await Until(() => { lock (changes) return changes.Any(change => change.Previous.AuxOutputs.FirstOrDefault()?.SourceId == 1 && change.Current.AuxOutputs[0].SourceId == 2); });
     }
 
     [Fact]
