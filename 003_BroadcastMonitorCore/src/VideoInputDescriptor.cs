@@ -50,8 +50,13 @@ public sealed record VideoInputDescriptor(
     /// </summary>
     public string CompatibilityReason { get; init; } = "";
 
+    /// <summary>Other identities the same source is found by (stable hardware, route); null when the provider has none.</summary>
+    public VideoInputIdentity? Identity { get; init; }
+
     /// <summary>
     /// The visible device name.
     /// </summary>
     public override string ToString() => DisplayName;
 }
+
+public sealed record VideoInputIdentity(string? Stable, string? Route);

@@ -1,4 +1,5 @@
 using System.Net.Http;
+using BroadcastMonitor.Core;
 using System.Text;
 using System.Windows;
 using System.Windows.Automation;
@@ -20,7 +21,10 @@ internal sealed class AiShotReviewPane: DockPanel, IDisposable{
     private readonly ProgressBar busy;
     private CancellationTokenSource? pending;
     private bool disposed;
-    internal AiShotReviewPane(Action close,Action? requestAgain=null){
+    /// <summary>Raised by the close button; the pane built without a close action reports closing only here.</summary>
+    internal EventHandler? CloseRequested { get; init; }
+    internal AiShotReviewPane():this(null){}
+    internal AiShotReviewPane(Action? close,Action? requestAgain=null){
         status=new TextBlock{TextWrapping=TextWrapping.Wrap,Margin=new Thickness(0,4,0,6),Visibility=Visibility.Collapsed};
         response=new ContentControl{HorizontalContentAlignment=HorizontalAlignment.Stretch,VerticalContentAlignment=VerticalAlignment.Stretch};
         cancel=new Button{Content="Cancel",IsEnabled=false};
@@ -40,7 +44,7 @@ internal sealed class AiShotReviewPane: DockPanel, IDisposable{
         cancel.Click+=(_,_)=>pending?.Cancel();
         // The request is canceled before the caller's close action runs, so no stream keeps going
         // after the pane is gone.
-        closeButton.Click+=(_,_)=>{pending?.Cancel();close();};
+        closeButton.Click+=(_,_)=>{pending?.Cancel();close?.Invoke();CloseRequested?.Invoke(this,EventArgs.Empty);};
     }
     internal async Task ReviewAsync(Func<Task<AiCapture?>> captureImage,AiSettings settings,IAiCredentialStore credentials,AiChatClient client,Func<bool> authorized){
         // Only one review runs at a time. A non-null pending means busy, so a second call, or any
@@ -124,6 +128,9 @@ internal sealed class AiShotReviewPane: DockPanel, IDisposable{
         catch(Exception){if(!disposed)status.Text="Unable to review this image. Check AI setup and try again.";}
         finally{timer.Stop();present();if(!disposed&&!authorized()){response.Content=null;status.Text="AI shot review requires Professional edition.";status.Visibility=Visibility.Visible;}else if(!disposed&&!complete&&received.Length>0){status.Text+=" Partial response preserved (incomplete).";status.Visibility=Visibility.Visible;}pending=null;busy.IsIndeterminate=false;busy.Visibility=Visibility.Collapsed;if(!disposed){cancel.IsEnabled=false;askAgain.IsEnabled=requestAgain!=null;}}
     }
+    /// <summary>Reviews an image already captured, with the app's stored keys and shared HTTP client.</summary>
+    internal void Show(AiCapture? capture,AiSettings settings,BroadcastMonitor.Scopes.IScopeView view)=>
+        _=ReviewAsync(()=>Task.FromResult(capture),settings,new AiCredentialStore(),new AiChatClient(AiChatClient.SharedHttp),()=>EditionPolicy.AllowsAiFeedback(AppLicensing.Edition));
     /// <summary>
     /// Dispose cancels any running review. That review's finally block still runs, and its disposed
     /// checks skip UI updates other than clearing pending and hiding the progress bar.

@@ -1,14 +1,10 @@
 using BroadcastMonitor.CommonInputs;
-using BroadcastMonitor.CommonInputs.FrameEncoding;
 using BroadcastMonitor.Core;
 using BroadcastMonitor.Scopes;
-using BroadcastMonitor.Scopes.Wpf;
-using BroadcastMonitor.Sony.FR7;
 using System.Windows.Threading;
 using BroadcastMonitor.Aja;
 using BroadcastMonitor.Atem;
 using BroadcastMonitor.Segmentation;
-using BroadcastMonitor.Transport.Diagnostics;
 using ErrorReporting;
 using System.Diagnostics;
 using System.Collections.Generic;
@@ -17,7 +13,6 @@ using System.Linq;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Windows;
-using Windows.Win32.Devices.DeviceAndDriverInstallation;
 
 namespace BroadcastMonitor.App;
 

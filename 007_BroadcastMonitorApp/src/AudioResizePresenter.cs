@@ -12,6 +12,7 @@ internal sealed partial class AudioResizePresenter : Decorator
     /// </summary>
     private Transform? originalTransform;
     private ScaleTransform? resizeTransform;
+    private Size heldSize;
 
     internal bool IsResizing => resizeTransform is not null;
 

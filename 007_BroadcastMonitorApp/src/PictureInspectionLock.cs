@@ -13,6 +13,9 @@ internal sealed partial class PictureInspectionLock
 
     private int pressedAt;
     private int firstPressedAt;
+    private Key pendingKey, firstTapKey;
+
+    public Key LockedKey { get; private set; }
 
     public void Press(Key key, int timestamp, bool eligible)
     {

@@ -62,9 +62,9 @@ public partial class ScopePane : UserControl, IAsyncDisposable
             Issues = [],
             Coverage = "Wall clock mode has no input signal to check."
         };
-        string status = snapshot.Status switch { SignalComplianceStatus.Pass => "PASS", SignalComplianceStatus.Failed => "FAIL (latched)", SignalComplianceStatus.Unknown => "UNKNOWN", SignalComplianceStatus.NotApplicable => "N/A", _ => "WAITING" };
-        ComplianceLight.Fill = snapshot.Status switch { SignalComplianceStatus.Pass => Brushes.MediumSeaGreen, SignalComplianceStatus.Failed => Brushes.IndianRed, SignalComplianceStatus.NotApplicable => (Brush)FindResource("MutedTextBrush"), _ => Brushes.Goldenrod };
-        ComplianceGlyph.Text = snapshot.Status switch { SignalComplianceStatus.Pass => "✓", SignalComplianceStatus.Failed => "!", SignalComplianceStatus.NotApplicable => "–", _ => "?" };
+        string status = snapshot.Status switch { SignalComplianceStatus.Pass => "PASS", SignalComplianceStatus.Fail => "FAIL (latched)", SignalComplianceStatus.Unknown => "UNKNOWN", SignalComplianceStatus.NotApplicable => "N/A", _ => "WAITING" };
+        ComplianceLight.Fill = snapshot.Status switch { SignalComplianceStatus.Pass => Brushes.MediumSeaGreen, SignalComplianceStatus.Fail => Brushes.IndianRed, SignalComplianceStatus.NotApplicable => (Brush)FindResource("MutedTextBrush"), _ => Brushes.Goldenrod };
+        ComplianceGlyph.Text = snapshot.Status switch { SignalComplianceStatus.Pass => "✓", SignalComplianceStatus.Fail => "!", SignalComplianceStatus.NotApplicable => "–", _ => "?" };
         string tip = "Signal compliance: " + status + " · Hover or hold V to flag violations · Click for ranges and worst excursions · Shift+Click to reset";
         ComplianceButton.ToolTip = tip; AutomationProperties.SetName(ComplianceButton, tip);
         complianceWindow?.Present(snapshot);
@@ -150,7 +150,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         menu.Items.Add(rename);
         AddOutputSourceCommand(menu);
         // Replacing, snapping and detaching are offered only in the full pane mode.
-        if (lutPaneMode == LutPaneMode.Full)
+        if (lutPaneMode == LutPaneMode.None)
         {
             var replaceScope = new MenuItem { Header = "Replace scope", IsEnabled = !disposed };
             foreach (var module in BuiltInScopes.Selectable.Where(module =>
@@ -172,7 +172,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         copy.Click += CopyScope_Click;
         menu.Items.Add(copy);
         var saveImage = new MenuItem { Header = "Save/Copy Image", IsEnabled = !disposed && !savingImage && OutputAvailable };
-        saveImage.Click += SaveImage_Click;
+        saveImage.Click += SaveImageButton_Click;
         menu.Items.Add(saveImage);
         if (EditionPolicy.AllowsReferenceFrames(edition) && ReferenceFramesWindow.Applicable(ModuleId)) AddCaptureReferenceCommand(menu);
         menu.Items.Add(new Separator());
@@ -230,7 +230,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
             var gpuOptions = ScopeGpuSelection.Options().ToList();
             // A saved adapter that is no longer present stays selectable under a placeholder
             // label, so the stored value is shown rather than silently replaced.
-            if (!gpuOptions.Any(option => option.Key == gpu))
+            if (!gpuOptions.Any(option => option.Id == gpu))
                 gpuOptions.Add(new ScopeGpuOption(gpu, "Unavailable GPU (Automatic fallback)"));
             gpuSelector.ItemsSource = gpuOptions;
             gpuSelector.SelectedValue = gpu;

@@ -70,7 +70,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
             (input, selection, token) => selectOutputSource?.Invoke(input, selection, token) ?? Task.CompletedTask,
             () => tallyAllowed?.Invoke() == true && InputSelector.SelectedItem is VideoInputDescriptor ||
                 selectOutputSource is null,
-            input => SaveInputDefaults?.Invoke(InputRoute.Basic(input)),
+            error => PaneStatus.Text = error,
             GetOutputSourceDisplay,
             input => outputRoutingProtection?.Invoke(input) ?? "");
     }
@@ -263,7 +263,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         // is cleared and the named channel is shown alone.
         if (channel is VideoChannelView.Red or VideoChannelView.Green or VideoChannelView.Blue &&
             channels is not (RgbChannels.Red or RgbChannels.Green or RgbChannels.Blue))
-            channel = VideoChannelView.Composite;
+            channel = VideoChannelView.Rgb;
         else channels = 0;
         (view as IScopeColorInspection)?.SetScopeColors((modifiers & ModifierKeys.Shift) != 0,
             (modifiers & ModifierKeys.Control) != 0,

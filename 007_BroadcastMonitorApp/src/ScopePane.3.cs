@@ -25,7 +25,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
             // or selection while enumerating could alter the sequence.
             foreach (var binding in ZenvarexSelectors().Where(item => (item.Selector.SelectedItem as VideoInputDescriptor)?.Id == id).ToArray())
             {
-                var role = binding.Role; var selector = binding.Selector;
+                var role = binding.Slot; var selector = binding.Selector;
                 var expired = (VideoInputDescriptor)selector.SelectedItem!;
                 rememberedZenvarex[role] = new RememberedZenvarex(expired.Id, expired.DisplayName, true);
                 // Prefers the named bars pattern, then any input from the "test" provider. This is
@@ -77,7 +77,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         var restored = false;
         foreach (var binding in ZenvarexSelectors().ToArray())
         {
-            var role = binding.Role; var selector = binding.Selector;
+            var role = binding.Slot; var selector = binding.Selector;
             if (!rememberedZenvarex.TryGetValue(role, out var remembered) || remembered.Id != input.Id) continue;
             restored = true;
             if (!remembered.Waiting || !input.IsCompatible) continue;

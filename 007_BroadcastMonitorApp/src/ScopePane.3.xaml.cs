@@ -367,10 +367,9 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         UpdateLayout();
         return new ScopeLayoutItem(
             bounds,
+            GetChromeSize,
             new Size(MinWidth, MinHeight),
-            ContentSize,
-            ContentAspectRatio,
-            GetChromeSize);
+            ContentAspectRatio);
     }
     internal IScopeView OutputView => view;
 

@@ -116,7 +116,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
             selectingInput = true;
             try
             {
-                Input_Changed(null, null);
+                InputSelector_SelectionChanged(null, null!);
             }
             finally
             {
@@ -286,7 +286,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         selectingInput = true;
         try
         {
-            Input_Changed(null, null);
+            InputSelector_SelectionChanged(null, null!);
         }
         finally
         {

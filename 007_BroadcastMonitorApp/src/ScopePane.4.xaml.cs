@@ -8,18 +8,10 @@ using System.Timers;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
-using BroadcastMonitor.Cinema;
 using BroadcastMonitor.Atem;
-using BroadcastMonitor.Audio;
-using BroadcastMonitor.Clock;
-using BroadcastMonitor.Cropped;
-using BroadcastMonitor.Audio.Metering;
 using Microsoft.Win32;
 using BroadcastMonitor.Core;
 using BroadcastMonitor.Core.Switching;
-using BroadcastMonitor.Captions;
-using BroadcastMonitor.DataServices;
-using BroadcastMonitor.Diagnostics;
 using BroadcastMonitor.Scopes;
 using BroadcastMonitor.Sony;
 
@@ -302,14 +294,14 @@ public partial class ScopePane : UserControl, IAsyncDisposable
     private void RefreshPauseSources()
     {
         pauseControl?.SetSourceActions((route ?? lutScopeRoute)?.Playback,
-            lutPaneMode == LutScopeMode.Preview && SharedPauseInputId != null);
+            lutPaneMode == LutPaneMode.None && SharedPauseInputId != null);
         // These modules expose no frame source to pause, so the source list is cleared instead of
         // being filled from routes.
         if (ModuleId is "tone-generator" or "text-to-speech" or "audio" or "clock" or "diagnostics" or "ancillary" or "captions" or "recorder")
         { pauseControl?.SetSources([]); return; }
         // Slot 0 is the primary picture: preview frames or the LUT presentation. Slot 1 is the
         // comparison source, and it is filled only while that source is available.
-        pauseControl?.SetSources([viewUnavailable ? null : lutPaneMode == LutScopeMode.Preview ? route?.Frames : lutPresentation,
+        pauseControl?.SetSources([viewUnavailable ? null : lutPaneMode == LutPaneMode.None ? route?.Frames : lutPresentation,
             view is IComparisonScope && !secondUnavailable ? secondRoute?.Frames : null]);
     }
 

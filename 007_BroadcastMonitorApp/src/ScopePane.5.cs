@@ -23,7 +23,7 @@ public partial class ScopePane
         if (!CanReview()) return;
         if (shotReview is null)
         {
-            shotReview = new AiShotReviewPane(() => BindAsync(null), () => ReadSettingsButton_Click(this, new RoutedEventArgs()));
+            shotReview = new AiShotReviewPane(() => { ShotReviewHost.Visibility = Visibility.Collapsed; ShotReviewHost.Content = null; }, () => ReviewShotButton_Click(this, new RoutedEventArgs()));
         }
         ShotReviewHost.Content = shotReview;
         ShotReviewHost.Visibility = Visibility.Visible;
@@ -36,20 +36,8 @@ public partial class ScopePane
         try
         {
             await shotReview.ReviewAsync(
-                async () =>
-                {
-                    var frame = await PaneLatestFrameRetriever.GetFrameAsync(InputSelector, CancellationToken.None).ConfigureAwait(true)
-                        ?? throw new InvalidOperationException("No current frame is available.");
-                    var readout = view is WaveformView waveform ? waveform.AiReadout() :
-                        ((VectorscopeView)view).AiReadout();
-                    // A placeholder readout means the statistics have not arrived yet. Failing
-                    // here stops the review from sending an empty graph.
-                    if (string.IsNullOrWhiteSpace(readout) || readout == AiAssistance.NotReadyMessage)
-                        throw new InvalidOperationException("Frame statistics are not ready yet.");
-                    return new AiCapture(ModuleId + ".png", "image/png", PngData(frame),
-                        $"Current {ModuleTitle} graph from {sourceLabel}\n{readout}");
-                },
-                ReadAiSettings().Copy(), new(), new(AiChatClient.SharedHttp), CanReview).ConfigureAwait(true);
+                () => CaptureForAiAsync(sourceId, sourceLabel, false),
+                ReadAiSettings!(), new AiCredentialStore(), new(AiChatClient.SharedHttp), CanReview).ConfigureAwait(true);
         }
         finally
         {

@@ -89,7 +89,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         using var timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         // The presented-frame lease is held until the finally below so its metadata and pixels
         // stay valid while the source reference renders on a worker thread.
-        ScopeSnapshot.FrameLease? first = ScopeSnapshot.AcquirePresentedFrame(view);
+        VideoFrame? first = ScopeSnapshot.AcquirePresentedFrame(view);
         try
         {
             var sample = ScopeSnapshot.GetPresentedMetadata(view);
@@ -123,7 +123,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
             // completed task with no image and no native frame keeps the later WhenAll and Result
             // reads uniform.
             var referenceAsync = includeSourceReference && first?.HasSignal == true
-                ? Task.Run(() => ScopeSnapshot.RenderSourceReference(first), timeoutCts.Token)
+                ? Task.Run<(BitmapSource? Image, ReferenceFrame? Native)>(() => (AiCapture.SourceImage(first), ReferenceFrame.Capture(first, sourceLabel, ModuleId, capturedSettings)), timeoutCts.Token)
                 : Task.FromResult<(BitmapSource? Image, ReferenceFrame? Native)>((null, null));
             // Both tasks must finish before the lease is released in the finally, since the
             // reference render reads from it.
@@ -198,13 +198,13 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         {
             // With no scope image the byte array is empty, and the image format is then left off
             // the clipboard data.
-            var model = image is null ? Array.Empty<byte>() : EncodePng(image);
+            var model = image is null ? Array.Empty<byte>() : ScopeImageExport.EncodePng(image);
             return (title, string.Join(Environment.NewLine, sections), model);
         });
         return await Dispatcher.InvokeAsync(() =>
         {
             var data = new DataObject(); data.SetText(payload.Item2);
-            if (payload.Item3.Length > 0) data.SetImage(OpenPng(payload.Item3));
+            if (payload.Item3.Length > 0) data.SetImage(ScopeImageExport.OpenPng(payload.Item3));
             return data;
         });
     }

@@ -448,26 +448,6 @@ public partial class ScopePane : UserControl, IAsyncDisposable
                 "Couldn't copy the scope", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
-    internal async Task<System.Windows.DataObject> CreateClipboardDataAsync()
-    {
-        var report = new ReportContent();
-        // Uses local time, so the copy shows when it was taken in the user's time zone.
-        report.Add("Broadcast Monitor copy", new { Version = ProductVersion.Current, CopiedLocal = DateTimeOffset.Now });
-        report.Add("Scope type", view.GetType().Name);
-        var rendered = await view.RenderPresentationClipboardDataAsync(report);
-        report.Add("Scope presentation render", new { rendered.ScopeType, rendered.Width, rendered.Height, ModuleCount = rendered.Modules.Count, ScopeKind = rendered.Kind.ToString() });
-        report.Add("Input facts", new { route?.Descriptor.ProviderId, route?.Descriptor.ProviderKind, route?.Descriptor.DisplayName, status = route?.Status.State, selectedInput = route?.Descriptor.Id, route?.Descriptor.Label, RetryAfter = route?.Status.RetryAfter, DescriptorPoll = route?.Status.DescriptorPoll, PollInterval = route?.Status.PollInterval, LastSuccess = route?.Status.LastSuccess, LastAttempt = route?.Status.LastAttempt });
-        if (secondRoute is not null)
-            AppendFrameSummary(secondRoute, "Input 2", report.Add);
-        if (view is ISeparateAudioScope separateAudioScope)
-            AppendFrameSummary(separateAudioScope.AudioRoute, "Audio source", report.Add);
-        if (view is BroadcastMonitor.Scopes.IComparisonScope comparison)
-            report.Add("Comparison mode", comparison.Mode.ToString());
-        var facts = report.Data;
-        return ScopeClipboardContract.CreateDataObject(view, facts,
-            view is IVisibleScopeTextProvider text ? text.CopyText(facts) : GetDisplayedScopeText(),
-            route, secondRoute, ScopeClipboardContract.JsonPreview(facts), rendered);
-    }
     static void AppendFrameSummary(InputRoute input, string label, Action<string, object?> add, VideoMetadataSample? presented = null)
     {
         // A null input adds nothing, although the parameter is declared non-nullable.

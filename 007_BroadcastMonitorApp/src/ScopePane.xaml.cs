@@ -78,9 +78,9 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         ["histogram.ire-green-percent"] = "70",
         ["histogram.ire-blue-percent"] = "40",
         ["histogram.ire-yellow-percent"] = "90",
-        ["audio.monitoring"] = BroadcastMonitor.Scopes.AudioMonitoringMode.Manual.ToString(),
+        ["audio.monitoring"] = "Manual",
         ["audio.panel-width"] = "280",
-        ["audio.stream-order"] = BroadcastMonitor.Scopes.AudioStreamOrder.StereoLeftRight.ToString(),
+        ["audio.stream-order"] = "StereoLeftRight",
         ["audio.volume"] = "100",
     };
     private bool statusPaneVisible;
@@ -93,13 +93,13 @@ public partial class ScopePane : UserControl, IAsyncDisposable
     private SharedFrameSource? lutParent;
     private InputRoute? lutScopeRoute;
     private bool savingImage;
-    private readonly PictureInspectionLock pictureInspectionLock = new("picture");
+    private readonly PictureInspectionLock pictureInspectionLock = new();
     private readonly ComparisonSourceInspectionKeys comparisonInspectionKeys = new();
     private bool picturePanHeld;
     private bool vectorCenterHeld;
     private bool fullScreen;
-    private readonly ScopeInspectionModifiers inspectionModifiers = new("picture");
-    private readonly ExternalInspectionHold externalInspection = new("picture");
+    private readonly ScopeInspectionModifiers inspectionModifiers = new();
+    private readonly ExternalInspectionHold externalInspection = new();
     private Window? pictureInspectionWindow;
     private SourceTallyService? sourceTally;
     private Func<bool>? tallyAllowed;
@@ -315,10 +315,10 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         }
         reviewingShot = true;
         ReviewShotButton.IsEnabled = false;
-        ((UIElement)ReviewShotButton.Content!).Opacity = .7;
+        ReviewShotButton.Opacity = .7;
         try
         {
-            await using var capture = await CaptureForAiAsync(InputId ?? "input", route?.Descriptor.DisplayName ?? ModuleId);
+            var capture = await CaptureForAiAsync(InputId ?? "input", route?.Descriptor.DisplayName ?? ModuleId);
             // The review pane is created once and reused; closing only hides it, so a later review
             // reuses the same instance.
             shotReview ??= new AiShotReviewPane { CloseRequested = (_, _) => { ShotReviewHost.Visibility = Visibility.Collapsed; ShotReviewHost.Content = null; } };
@@ -328,7 +328,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         }
         catch (Exception ex)
         {
-            DiagnosticLog.Record(DiagnosticsOptions.FromEnvironment().Current, AppIdentity.ProductName, "AI", $"shot review capture failed: {ex.Message}");
+            DiagnosticLog.Write("AI", $"shot review capture failed: {ex.Message}");
             MessageBox.Show($"No picture has been received from this source to review.\n\n{ex.Message}", AppIdentity.ProductName, MessageBoxButton.OK, MessageBoxImage.Information);
         }
         finally
@@ -336,7 +336,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
             // The finally block restores the button state even when the capture throws, so the
             // review can be retried.
             reviewingShot = false;
-            ((UIElement)ReviewShotButton.Content!).Opacity = 1;
+            ReviewShotButton.Opacity = 1;
             UpdateShotReviewButton();
         }
     }
@@ -355,64 +355,30 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         }
         capturingAi = true;
         AskAiButton.IsEnabled = false;
-        ((UIElement)AskAiButton.Content!).Opacity = .7;
+        AskAiButton.Opacity = .7;
         // A new limiter is built per click from the settings, so the count does not carry across
         // clicks. The slot is only committed after a successful answer.
         AiRateLimiter limiter = new(() => DateTime.UtcNow, settings.MaxRequestsPerMinute);
         try
         {
             if (!limiter.TryAcquire()) throw new AiException("The AI request rate limit was reached. Wait a minute, then try again.");
-            await using var capture = await CaptureForAiAsync(InputId ?? "input", route?.Descriptor.DisplayName ?? ModuleId);
+            var capture = await CaptureForAiAsync(InputId ?? "input", route?.Descriptor.DisplayName ?? ModuleId);
             using HttpClient client = new() { Timeout = TimeSpan.FromSeconds(settings.RequestTimeoutSeconds) };
-            var answer = await new AiClient(client, new AiCredentialStore()).CompleteAsync(settings, $"Answer the scope operator's question directly in English. Do not invent unseen signal values. Active scope: {ModuleId}.", AiShotReview.Question($"Answer directly: {AskAiText.Text}", capture), capture.PngBase64);
+            var answer = await new AiClient(client, new AiCredentialStore()).CompleteAsync(settings, $"Answer the scope operator's question directly in English. Do not invent unseen signal values. Active scope: {ModuleId}.", AiShotReview.Question($"Answer directly: {ScopeAi.SuggestedQuestion}", capture!), capture!);
             limiter.Commit();
             MessageBox.Show(answer, AppIdentity.ProductName, MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
-            DiagnosticLog.Record(DiagnosticsOptions.FromEnvironment().Current, AppIdentity.ProductName, "AI", $"assistant request failed: {ex.Message}");
+            DiagnosticLog.Write("AI", $"assistant request failed: {ex.Message}");
             MessageBox.Show($"Ask AI could not answer using this source image.\n\n{ex.Message}", AppIdentity.ProductName, MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
         {
             capturingAi = false;
-            ((UIElement)AskAiButton.Content!).Opacity = 1;
+            AskAiButton.Opacity = 1;
             UpdateShotReviewButton();
         }
-    }
-
-    private async Task<AiCapture> CaptureForAiAsync(string sourceId, string sourceLabel, bool includeSourceReference = true)
-    {
-        byte[]? activeReference = null;
-        var activeSource = SourceReferenceStore.Active;
-        // A failure to capture the stored reference is only logged; the AI capture still proceeds
-        // without a reference image.
-        if (includeSourceReference)
-        {
-            var referenceSource = SourceReferenceStore.Source(
-                route?.Descriptor.ProviderId,
-                route?.Descriptor.DeviceId,
-                route?.Descriptor.Id,
-                route?.Descriptor.Identity?.Stable,
-                route?.Descriptor.Identity?.Route);
-            if (referenceSource != null)
-            {
-                try { activeReference = await SourceReferenceStore.CaptureAsync(referenceSource, OutputSource); }
-                catch (Exception ex)
-                {
-                    DiagnosticLog.Record(DiagnosticsOptions.FromEnvironment().Current, AppIdentity.ProductName, "AI", $"source reference unavailable: {ex.Message}");
-                }
-            }
-        }
-        var reference = BuildReferenceContext(activeSource, activeReference);
-        return await view.CaptureForAiAsync(
-            OutputSource,
-            await AiSnapshot.CaptureAsync(ProcessingPreviewSource, AiLimits.MaxImagePayloadBytes, reference,
-                                          BuildDisplayContextForSource(OutputSource, reference?.PngBase64, DisplayConfiguration),
-                                          BuildVectorV2(), OutputSource.Size),
-            activeSource is { } comparison ? new AiComparisonSource("reference", comparison.DisplayLabel) : null,
-            AiSnapshot.PerspectiveFor(OutputSource.ColorSpace),
-            sourceId, sourceLabel);
     }
 
     private void EndExampleListening(VideoInputDescriptor? next)

@@ -132,8 +132,8 @@ internal sealed class ScopeTransportPopup
         owner.LocationChanged += OwnerChanged;
         owner.StateChanged += OwnerChanged;
         owner.PreviewKeyDown += Escape;
-        panel.Child = new FileTransportControl(descriptor.DisplayName, route, withVolumeAndLoop: false,
-            condensed: false, compactRows: true);
+        panel.Child = new FileTransportControl(descriptor.DisplayName, route, showRemove: false,
+            compact: false, showSourceName: true);
         popup.PlacementTarget = anchor;
         popup.IsOpen = true;
     }
