@@ -19,7 +19,7 @@ public partial class ScopePane
             // was when the click happened.
             var module = scopeModule;
             var capturedEdition = edition;
-            using var exporter = new ScopeImageExport(view, () => ScopeCatalog.Create(module, capturedEdition), OutputSource, OutputSecondSource, OutputAudioSource);
+            using var exporter = new ScopeImageExport(view, () => module.CreateView(capturedEdition), OutputSource, OutputSecondSource, OutputAudioSource);
             var dialog = new SaveScopeImageDialog { Owner = Window.GetWindow(this) };
             // Each modal dialog can outlast the pane, so disposed is checked again after every
             // one.

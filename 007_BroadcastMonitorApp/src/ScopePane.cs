@@ -74,19 +74,26 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         AutomationProperties.SetName(selector, "Audio output");
         options.Children.Add(new TextBlock { Text = "Audio output", Margin = new Thickness(0, 2, 0, 0) });
         options.Children.Add(selector);
-        selector.SelectionChanged += (_, _) => audio.SelectAudioOutput((string)selector.SelectedValue);
+        selector.SelectionChanged += (_, _) => audio.AudioOutputDevice = (string)selector.SelectedValue;
         OptionsPopup.Opened += (_, _) =>
         {
-            var outputs = audio.AudioOutputs ?? [];
+            var outputs = AudioOutputs();
             // The items source is reset only when the comparison fails. The two values are of
             // different kinds, so in practice the list is reloaded on each popup open.
-            if (!string.Equals(selector.ItemsSource as string, audio.AudioOutputDeviceId, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(selector.ItemsSource as string, audio.AudioOutputDevice, StringComparison.OrdinalIgnoreCase))
                 selector.ItemsSource = outputs;
             // Re-select the current device only when it differs, avoiding a needless
             // SelectionChanged and a redundant SelectAudioOutput call.
-            if (!string.Equals((string?)selector.SelectedValue, audio.AudioOutputDeviceId, StringComparison.OrdinalIgnoreCase))
-                selector.SelectedValue = audio.AudioOutputDeviceId;
+            if (!string.Equals((string?)selector.SelectedValue, audio.AudioOutputDevice, StringComparison.OrdinalIgnoreCase))
+                selector.SelectedValue = audio.AudioOutputDevice;
         };
+    }
+    /// <summary>The system default output, then every active playback endpoint by its Windows id.</summary>
+    static AudioOutputOption[] AudioOutputs()
+    {
+        using var devices = new NAudio.CoreAudioApi.MMDeviceEnumerator();
+        return [new("", "System default"), .. devices.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active)
+            .Select(device => new AudioOutputOption(device.ID, device.FriendlyName))];
     }
     void UpdateAutoWhiteBalance(InputRoute? input)
     {

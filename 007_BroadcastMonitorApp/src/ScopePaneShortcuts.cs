@@ -78,3 +78,6 @@ internal static class ScopePaneShortcuts
         return true;
     }
 }
+
+/// <summary>A tool tip shown only in its own popup, never mirrored into a pane's footer hint.</summary>
+internal sealed class PopupOnlyToolTip : System.Windows.Controls.ToolTip;
