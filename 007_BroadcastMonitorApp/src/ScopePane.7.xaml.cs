@@ -64,7 +64,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
                     return;
                 }
             }
-            var chat = new AiChatWindow(capture, OpenAiSetup ?? (() => { }), ReadAiSettings!, new AiCredentialStore(), new AiChatClient(AiChatClient.SharedHttp)) { Owner = Window.GetWindow(this), AppLicensingEdition = () => AppLicensing.Edition, ReadReferenceFrames = ReferenceFramesWindow.LoadFramesForSources };
+            var chat = new AiChatWindow(capture, ReadAiSettings, OpenAiSetup) { Owner = Window.GetWindow(this), AppLicensingEdition = () => AppLicensing.Edition, ReadReferenceFrames = ReferenceFramesWindow.LoadFramesForSources };
             chat.Show();
         }
         catch (OperationCanceledException)
