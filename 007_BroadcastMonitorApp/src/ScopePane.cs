@@ -74,19 +74,26 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         AutomationProperties.SetName(selector, "Audio output");
         options.Children.Add(new TextBlock { Text = "Audio output", Margin = new Thickness(0, 2, 0, 0) });
         options.Children.Add(selector);
-        selector.SelectionChanged += (_, _) => audio.SelectAudioOutput((string)selector.SelectedValue);
+        selector.SelectionChanged += (_, _) => audio.AudioOutputDevice = (string)selector.SelectedValue;
         OptionsPopup.Opened += (_, _) =>
         {
-            var outputs = audio.AudioOutputs ?? [];
+            var outputs = AudioOutputs();
             // The items source is reset only when the comparison fails. The two values are of
             // different kinds, so in practice the list is reloaded on each popup open.
-            if (!string.Equals(selector.ItemsSource as string, audio.AudioOutputDeviceId, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(selector.ItemsSource as string, audio.AudioOutputDevice, StringComparison.OrdinalIgnoreCase))
                 selector.ItemsSource = outputs;
             // Re-select the current device only when it differs, avoiding a needless
             // SelectionChanged and a redundant SelectAudioOutput call.
-            if (!string.Equals((string?)selector.SelectedValue, audio.AudioOutputDeviceId, StringComparison.OrdinalIgnoreCase))
-                selector.SelectedValue = audio.AudioOutputDeviceId;
+            if (!string.Equals((string?)selector.SelectedValue, audio.AudioOutputDevice, StringComparison.OrdinalIgnoreCase))
+                selector.SelectedValue = audio.AudioOutputDevice;
         };
+    }
+    /// <summary>The system default output, then every active playback endpoint by its Windows id.</summary>
+    static AudioOutputOption[] AudioOutputs()
+    {
+        using var devices = new NAudio.CoreAudioApi.MMDeviceEnumerator();
+        return [new("", "System default"), .. devices.EnumerateAudioEndPoints(NAudio.CoreAudioApi.DataFlow.Render, NAudio.CoreAudioApi.DeviceState.Active)
+            .Select(device => new AudioOutputOption(device.ID, device.FriendlyName))];
     }
     void UpdateAutoWhiteBalance(InputRoute? input)
     {
@@ -447,26 +454,6 @@ public partial class ScopePane : UserControl, IAsyncDisposable
                 "The scope could not be copied.\n\n" + ex.Message,
                 "Couldn't copy the scope", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
-    }
-    internal async Task<System.Windows.DataObject> CreateClipboardDataAsync()
-    {
-        var report = new ReportContent();
-        // Uses local time, so the copy shows when it was taken in the user's time zone.
-        report.Add("Broadcast Monitor copy", new { Version = ProductVersion.Current, CopiedLocal = DateTimeOffset.Now });
-        report.Add("Scope type", view.GetType().Name);
-        var rendered = await view.RenderPresentationClipboardDataAsync(report);
-        report.Add("Scope presentation render", new { rendered.ScopeType, rendered.Width, rendered.Height, ModuleCount = rendered.Modules.Count, ScopeKind = rendered.Kind.ToString() });
-        report.Add("Input facts", new { route?.Descriptor.ProviderId, route?.Descriptor.ProviderKind, route?.Descriptor.DisplayName, status = route?.Status.State, selectedInput = route?.Descriptor.Id, route?.Descriptor.Label, RetryAfter = route?.Status.RetryAfter, DescriptorPoll = route?.Status.DescriptorPoll, PollInterval = route?.Status.PollInterval, LastSuccess = route?.Status.LastSuccess, LastAttempt = route?.Status.LastAttempt });
-        if (secondRoute is not null)
-            AppendFrameSummary(secondRoute, "Input 2", report.Add);
-        if (view is ISeparateAudioScope separateAudioScope)
-            AppendFrameSummary(separateAudioScope.AudioRoute, "Audio source", report.Add);
-        if (view is BroadcastMonitor.Scopes.IComparisonScope comparison)
-            report.Add("Comparison mode", comparison.Mode.ToString());
-        var facts = report.Data;
-        return ScopeClipboardContract.CreateDataObject(view, facts,
-            view is IVisibleScopeTextProvider text ? text.CopyText(facts) : GetDisplayedScopeText(),
-            route, secondRoute, ScopeClipboardContract.JsonPreview(facts), rendered);
     }
     static void AppendFrameSummary(InputRoute input, string label, Action<string, object?> add, VideoMetadataSample? presented = null)
     {
