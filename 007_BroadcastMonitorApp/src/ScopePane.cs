@@ -116,22 +116,11 @@ public partial class ScopePane : UserControl, IAsyncDisposable
             ? null
             : async reference =>
             {
-                var result = await next!.CameraControl!.ExecuteMainMenuOperationAsync(
-                    CameraMainMenuOperation.Construct(
-                        CameraMainMenuExtension.WhiteBalanceAutoAdjustment,
-                        [
-                            new(reference.HorizontalOffset, reference.VerticalOffset,
-                                reference.Width, reference.Height),
-                        ]));
-                // A rejected operation becomes an exception carrying the camera's diagnostic, or
-                // the formatted receiver status when one exists, so the scope can report why.
-                if (!result.Accepted)
-                    throw new InvalidOperationException(
-                        result.Diagnostic ??
-                        (result.ReceiverStatus is null
-                            ? "The camera rejected White Balance."
-                            : "The camera rejected White Balance ("
-                              + CameraMainMenuOperation.FormatReceiverStatus(result.ReceiverStatus.Value) + ")."));
+                // Core's trial steers the camera's temperature and tint until the picked reference
+                // measures neutral; the sampler refuses a stale or changing reference.
+                var sampler = new CameraWhiteBalanceSampler(next!.Frames, reference, () => ReferenceEquals(autoWhiteBalanceRoute, next));
+                sampler.Arm();
+                await new CameraWhiteBalanceTrial(next.CameraControl!, sampler.MeasureAsync).RunAsync(null, CancellationToken.None);
             });
     }
     void InitializeCameraToolbar()
