@@ -15,7 +15,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
 {
     internal Func<InputRoute, Task>? SaveInputDefaults { get; set; }
 
-    internal void SetOutputRoutingProtection(Func<string, string>? protection)
+    internal void SetOutputRoutingProtection(Func<string, string?>? protection)
     {
         outputRoutingProtection = protection;
         outputSourcePresenter?.Refresh();
@@ -72,7 +72,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
                 selectOutputSource is null,
             error => PaneStatus.Text = error,
             GetOutputSourceDisplay,
-            input => outputRoutingProtection?.Invoke(input) ?? "");
+            input => outputRoutingProtection?.Invoke(input));
     }
 
     internal void SetOutputSourceRouting(Func<string, SwitcherOutputSelection, CancellationToken, Task> select)

@@ -106,7 +106,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
     private PaneTallyBorder? paneTallyBorder;
     private OutputSourcePresenter? outputSourcePresenter;
     private Func<string, SwitcherOutputSelection, CancellationToken, Task>? selectOutputSource;
-    private Func<string, string>? outputRoutingProtection;
+    private Func<string, string?>? outputRoutingProtection;
     private const string OutputDisplaySetting = "paneOutputSourceDisplay";
     private OutputSourceDisplayMode? outputSourceDisplay;
     private string? customTitle;

@@ -1,0 +1,287 @@
+using System.ComponentModel;
+using System.IO;
+using System.Windows;
+using System.Windows.Threading;
+using BroadcastMonitor.CommonInputs;
+using BroadcastMonitor.Core;
+using BroadcastMonitor.Core.Switching;
+using BroadcastMonitor.Scopes;
+
+namespace BroadcastMonitor.App;
+
+/// <summary>
+/// The workspace window and the program's composition: it builds the input catalog from every
+/// provider, the shared input sessions over it, the workspace of scope panes, the outputs, the
+/// switcher tally, the control API and the updater, and opens the program's other windows.
+/// </summary>
+public partial class MainWindow
+{
+    private readonly bool isolated;
+    /// <summary>A documentation workspace: given catalog and sessions, nothing read from or saved to the user's files.</summary>
+    private readonly bool documentation;
+    private readonly string dataDirectory;
+    private readonly ProgramProviders? providers;
+    private readonly InputCatalog catalog;
+    private readonly InputSessionCoordinator sessions;
+    private readonly SonyCredentialStore sonyCredentials = new();
+    private readonly SourceTallyService tally = new();
+    private readonly SourceThumbnails thumbnails = new();
+    private readonly ColorInspectorTargets colorTargets = new();
+    private readonly TaskCompletionSource firstRender = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly TaskCompletionSource workspaceReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    private readonly DispatcherTimer statusTimer = new() { Interval = TimeSpan.FromSeconds(1) };
+    private readonly HardwareProfiles hardwareProfiles;
+    private AppSettings settings = new();
+    private AppUpdateService? updates;
+    private AtemConfigurationConnection? atem;
+    private AncillaryTallyFeed? ancillaryTally;
+    private LicenseWindow? licenseWindow;
+    private bool closingStarted, closingDone;
+    private int thumbnailRefresh;
+
+    /// <summary>The program's workspace window; an isolated (test-harness) one reads and saves no user files.</summary>
+    public MainWindow(bool isolated)
+    {
+        this.isolated = isolated;
+        dataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BroadcastMonitor");
+        InitializeComponent();
+        if (!isolated)
+        {
+            try { settings = AppSettings.Load(AppSettings.FilePath); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException or ArgumentException)
+            { StatusText.Text = "App settings could not be read; defaults are used. " + ex.Message; }
+        }
+        providers = new ProgramProviders(() => AppLicensing.Edition, settings.SonyCameras, sonyCredentials.Load,
+            ProgramProviders.OptionalAdapters);
+        var media = providers.Media;
+        media.LoopFilesByDefault = settings.LoopFilesByDefault;
+        media.FfmpegExecutable = settings.FfmpegExecutable;
+        media.RestoreCameraFormats(settings.CameraFormats);
+        media.CameraFormatChanged += (id, format) => Dispatcher.BeginInvoke(() => { settings.CameraFormats[id] = format; SaveSettings(); });
+        // Recent files and streams come back only where the edition still allows them.
+        settings.RestoreRecentMediaSources(media, source => AppLicensing.CanUseLocation(source.Location, source.ReceiveRtmp));
+        catalog = new InputCatalog(providers.Inputs);
+        SourceDefaultsFile defaults = new();
+        if (!isolated)
+        {
+            try { defaults = SourceDefaultsFile.Load(SourceDefaultsFile.FilePath); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidDataException)
+            { StatusText.Text = "Saved input defaults could not be read. " + ex.Message; }
+        }
+        sessions = new InputSessionCoordinator(catalog, source => new SourceTranscription(source), null,
+            defaults.Inputs.ToDictionary(pair => pair.Key, pair => (IReadOnlyDictionary<string, string>)pair.Value));
+        sourceDefaults = defaults;
+        providers.Cropped.Catalog = catalog;
+        providers.Cropped.Sessions = sessions;
+        hardwareProfiles = CreateHardwareProfiles(Path.Combine(dataDirectory, "HardwareProfile.json"));
+        // Models open on their profiled devices from the first load on, so the profile is read
+        // before App loads the object-selection model.
+        CalibrationPreparation = Task.Run(PrepareCalibrationAsync);
+        Initialize();
+    }
+
+    /// <summary>A documentation workspace over the capture run's own catalog and sessions; its files stay in <paramref name="directory"/>.</summary>
+    internal MainWindow(InputCatalog catalog, InputSessionCoordinator sessions, string directory)
+    {
+        documentation = isolated = true;
+        dataDirectory = directory;
+        this.catalog = catalog;
+        this.sessions = sessions;
+        InitializeComponent();
+        hardwareProfiles = CreateHardwareProfiles(Path.Combine(directory, "HardwareProfile.json"));
+        Initialize();
+        workspaceReady.TrySetResult();
+        IsWorkspaceReady = true;
+    }
+
+    /// <summary>Completes when the window has rendered its first frame.</summary>
+    internal Task FirstRender => firstRender.Task;
+
+    /// <summary>Completes when the hardware profile is installed and new backend calibrations have run.</summary>
+    internal Task CalibrationPreparation { get; } = Task.CompletedTask;
+
+    /// <summary>True once the saved workspace is restored and its sources are listed.</summary>
+    internal bool IsWorkspaceReady { get; private set; }
+
+    private void Initialize()
+    {
+        SourceInitialized += (_, _) => WindowTheme.ApplyDarkTitleBar(this);
+        ContentRendered += (_, _) => firstRender.TrySetResult();
+        Closing += Window_Closing;
+        catalog.Changed += () => Dispatcher.BeginInvoke(RefreshInputs);
+        tally.Changed += (_, _) => Dispatcher.BeginInvoke(() => { foreach (var pane in panes) pane.SetSourceTally(tally, TallyAllowed); });
+        BuildScopesMenu();
+        ModelSetup.Open = owner => AiModelsWindow.ShowFor(owner);
+        FfmpegSetupWindow.ExecutableApplied += executable => { if (providers is not null) providers.Media.FfmpegExecutable = executable; };
+        if (providers is not null)
+        {
+            ReferenceFramesWindow.CollectionChanged += ReferenceFramesChanged;
+            ReferenceFramesChanged();
+            if (providers.OptionalFailures.Count > 0)
+                StatusText.Text = "Optional inputs not loaded: " + string.Join("; ", providers.OptionalFailures);
+        }
+        statusTimer.Tick += (_, _) => RefreshStatus();
+        statusTimer.Start();
+        RefreshWorkspaceTabs();
+        if (!documentation) Loaded += async (_, _) => await StartAsync();
+    }
+
+    /// <summary>Lists the sources, restores the workspace, then starts tally, control and thumbnails.</summary>
+    private async Task StartAsync()
+    {
+        StartupTiming.Mark("Input discovery starting");
+        await catalog.RefreshAsync();
+        StartupTiming.Mark("Input discovery finished");
+        await RestoreStartupWorkspaceAsync();
+        IsWorkspaceReady = true;
+        workspaceReady.TrySetResult();
+        StartupTiming.Mark("Workspace restored");
+        atem = new AtemConfigurationConnection(() => EditionPolicy.AllowsAtem(AppLicensing.Edition));
+        atem.Changed += (_, _) => tally.Update(atem.State.Switcher);
+        try { await atem.StartAsync(settings.Atem); }
+        catch (Exception ex) { StatusText.Text = "The switcher did not connect: " + ex.Message; }
+        ancillaryTally = new AncillaryTallyFeed(tally, TallyAllowed, AcquireAncillaryTallyAsync);
+        outputConfiguration = LoadOutputConfiguration();
+        if (!isolated) await StartExternalControlAsync(ExternalControlToken.Load(), showErrors: false);
+    }
+
+    private bool TallyAllowed() => EditionPolicy.AllowsAtem(AppLicensing.Edition);
+
+    private async Task<InputRoute> AcquireAncillaryTallyAsync(string inputId, CancellationToken token)
+    {
+        var input = catalog.Inputs.FirstOrDefault(candidate => candidate.Id == inputId)
+            ?? throw new InvalidOperationException($"The ancillary tally source {inputId} is not available.");
+        return await sessions.AcquireAsync(input, token);
+    }
+
+    private static HardwareProfiles CreateHardwareProfiles(string path) => new(path, InferenceDevices.Discover, null, null,
+        InstalledModels, null);
+
+    /// <summary>The local models the program ships or downloads, under the program's Models folder.</summary>
+    private static IReadOnlyList<HardwareProfileModel> InstalledModels()
+    {
+        var models = Path.Combine(AppContext.BaseDirectory, "Models");
+        string At(string file) => Path.Combine(models, file);
+        return
+        [
+            new("YuNet face detection", At("face_detection_yunet_2023mar.onnx"), HardwareModelKind.YuNet, [At("face_detection_yunet_2023mar.onnx")]),
+            new("Face landmarks", At("face_landmarker_Nx3x256x256.onnx"), HardwareModelKind.Landmarks, [At("face_landmarker_Nx3x256x256.onnx")]),
+            new("SFace recognition", At("face_recognition_sface_2021dec.onnx"), HardwareModelKind.SFace, [At("face_recognition_sface_2021dec.onnx")])
+        ];
+    }
+
+    private async Task PrepareCalibrationAsync()
+    {
+        try
+        {
+            hardwareProfiles.Scan(null);
+            // Backends that were never measured on this hardware are measured once, each in its
+            // own --backend-calibration worker; a failed run is skipped until the assets change.
+            var calibration = new CalibrationProfiles(Path.Combine(dataDirectory, "Calibration.json"));
+            calibration.Scan();
+            foreach (var candidate in calibration.Candidates.Where(candidate => calibration.Find(candidate) is null && !calibration.IsSkipped(candidate)))
+            {
+                try { calibration.Remember(candidate, await CalibrationProfiles.MeasureAsync(candidate.Workload, new Progress<string>(), CancellationToken.None)); }
+                catch (IOException ex)
+                {
+                    DiagnosticLog.Write("Calibration", $"Calibration of {candidate.Workload} failed", ex);
+                    calibration.Skip([candidate]);
+                }
+            }
+        }
+        catch (Exception ex) { DiagnosticLog.Write("Calibration", "Calibration preparation failed", ex); }
+    }
+
+    /// <summary>Starts the update check; the Help menu offers the update once it is downloaded.</summary>
+    internal void StartUpdates()
+    {
+        if (updates is not null || isolated) return;
+        updates = new AppUpdateService(new VelopackUpdateBackend());
+        updates.Changed += () => Dispatcher.BeginInvoke(() =>
+        {
+            UpdateItem.IsEnabled = updates.State == AppUpdateState.Ready;
+            UpdateItem.Header = updates.State == AppUpdateState.Ready ? $"Install update {updates.Version}…" : "Install _update…";
+            if (updates.State == AppUpdateState.Failed) StatusText.Text = "Update check failed: " + updates.Error;
+        });
+        _ = updates.CheckAsync();
+    }
+
+    /// <summary>A djpmonitor://register link completes the licence registration in the licence window.</summary>
+    internal void ReceiveLaunchUrl(string value)
+    {
+        if (string.IsNullOrWhiteSpace(value) || !Uri.TryCreate(value, UriKind.Absolute, out var uri) || !LaunchUrl.IsRegistration(uri)) return;
+        ShowLicenseWindow().ReceiveCallback(uri);
+    }
+
+    private LicenseWindow ShowLicenseWindow()
+    {
+        if (licenseWindow is null)
+        {
+            licenseWindow = new LicenseWindow { Owner = this };
+            licenseWindow.Closed += (_, _) => { licenseWindow = null; AfterEditionChange(); };
+        }
+        licenseWindow.Show();
+        licenseWindow.Activate();
+        return licenseWindow;
+    }
+
+    /// <summary>After a licence change: windows and panes follow the edition the check resolved.</summary>
+    private void AfterEditionChange()
+    {
+        ReferenceFramesWindow.UpdateEditionAccess();
+        _ = atem?.RevalidateAsync();
+        _ = catalog.RefreshAsync();
+        BuildScopesMenu();
+    }
+
+    private void ReferenceFramesChanged()
+    {
+        providers?.References.SetFrames(ReferenceFramesWindow.LoadedFrames);
+        _ = catalog.RefreshProviderAsync("reference");
+    }
+
+    private void RefreshStatus()
+    {
+        var visible = VisiblePanes().ToArray();
+        PerformanceStatus.Text = string.Join("  ·  ", visible.Take(6).Select(pane => $"{pane.CaptionForControl} {pane.PerformanceText}"))
+            + (outputs.Count > 0 ? $"  ·  {outputs.Count} output(s) running" : "");
+        // Open sources are sampled for the source menus every few seconds, one refresh at a time.
+        if (Interlocked.Exchange(ref thumbnailRefresh, 1) == 0)
+            _ = thumbnails.RefreshOpenAsync(sessions).ContinueWith(_ => Volatile.Write(ref thumbnailRefresh, 0), TaskScheduler.Default);
+    }
+
+    private void SaveSettings()
+    {
+        if (isolated) return;
+        try { settings.Save(AppSettings.FilePath); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { StatusText.Text = "Could not save app settings: " + ex.Message; }
+    }
+
+    private async void Window_Closing(object? sender, CancelEventArgs e)
+    {
+        if (closingDone) return;
+        e.Cancel = true;
+        if (closingStarted) return;
+        closingStarted = true;
+        try
+        {
+            if (!isolated) await SaveStartupWorkspaceAsync();
+            await StopOutputsAsync();
+            if (controlHost is not null) await controlHost.DisposeAsync();
+            updates?.Stop();
+            if (licenseWindow is not null) await licenseWindow.StopAsync();
+            if (ancillaryTally is not null) await ancillaryTally.DisposeAsync();
+            if (atem is not null) await atem.DisposeAsync();
+            ReferenceFramesWindow.CollectionChanged -= ReferenceFramesChanged;
+            statusTimer.Stop();
+            if (!documentation)
+            {
+                await DisposePanesAsync([.. panes]);
+                await sessions.DisposeAsync();
+            }
+        }
+        catch (Exception ex) { DiagnosticLog.Write("Session", "Closing the workspace", ex); }
+        closingDone = true;
+        await Dispatcher.InvokeAsync(Close);
+    }
+}
