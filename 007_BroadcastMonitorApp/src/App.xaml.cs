@@ -161,6 +161,13 @@ public partial class App : Application
             return;
         }
         StartupTiming.Mark("Single instance ready");
+        // Crash capture: an exception nothing handled is kept as a pending report, offered at the
+        // next start, and the process still ends as a failure.
+        if (!diagnosticSessionIsolated)
+        {
+            DispatcherUnhandledException += (_, args) => CaptureCrash(args.Exception);
+            AppDomain.CurrentDomain.UnhandledException += (_, args) => CaptureCrash(args.ExceptionObject as Exception);
+        }
 
         if (!diagnosticSessionIsolated)
             SupportDiagnostics.Start();
@@ -398,6 +405,18 @@ public partial class App : Application
         }
     }
 
+    private static void CaptureCrash(Exception? exception)
+    {
+        if (exception is null) return;
+        try
+        {
+            CrashStore.Save(new CrashReport(Guid.NewGuid().ToString("N"), DateTimeOffset.Now, ProductVersion.Current,
+                exception.GetBaseException().Message, exception.ToString()));
+            DiagnosticLog.Write("Session", "Unhandled exception", exception);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+    }
+
     private void ReceiveLaunchUrl(string value)
     {
         // Before MainWindow is assigned, links are queued, and blank values are dropped. Once the
@@ -522,6 +541,7 @@ public partial class App : Application
         LutFrameProcessor.Shutdown();
         SignalPathTrace.Stop();
         AppProtocol.Stop();
+        AppLicensing.StopAsync().GetAwaiter().GetResult();
         DiagnosticLog.Write("Session", $"Exited with code {e.ApplicationExitCode}");
         // The log is stopped after the exit entry is written, so that the exit code reaches the
         // log before it is flushed and closed.

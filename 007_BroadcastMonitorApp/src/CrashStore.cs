@@ -9,6 +9,7 @@ internal static class CrashStore
         Environment.SpecialFolder.LocalApplicationData), "BroadcastMonitor", "Crashes", "pending-crash.json"));
 
     internal static ErrorReporting.CrashReport? ReadPending() => Store.ReadPending();
+    internal static void Save(ErrorReporting.CrashReport report) => Store.Save(report);
     internal static void Keep(ErrorReporting.CrashReport report) => Store.Keep(report);
     internal static void Delete(ErrorReporting.CrashReport report) => Store.Delete(report);
 }

@@ -282,6 +282,8 @@ public partial class MainWindow
         }
         catch (Exception ex) { DiagnosticLog.Write("Session", "Closing the workspace", ex); }
         closingDone = true;
-        await Dispatcher.InvokeAsync(Close);
+        // A test mode ends the program with its own exit code.
+        if (testExitCode is { } code) Application.Current.Shutdown(code);
+        else await Dispatcher.InvokeAsync(Close);
     }
 }
