@@ -37,7 +37,7 @@ public partial class MainWindow
     private AncillaryTallyFeed? ancillaryTally;
     private LicenseWindow? licenseWindow;
     private bool closingStarted, closingDone;
-    private int thumbnailRefresh;
+    private int thumbnailRefresh, statusTicks;
 
     /// <summary>The program's workspace window; an isolated (test-harness) one reads and saves no user files.</summary>
     public MainWindow(bool isolated)
@@ -108,13 +108,13 @@ public partial class MainWindow
         SourceInitialized += (_, _) => WindowTheme.ApplyDarkTitleBar(this);
         ContentRendered += (_, _) => firstRender.TrySetResult();
         Closing += Window_Closing;
-        catalog.Changed += () => Dispatcher.BeginInvoke(RefreshInputs);
-        tally.Changed += (_, _) => Dispatcher.BeginInvoke(() => { foreach (var pane in panes) pane.SetSourceTally(tally, TallyAllowed); });
+        catalog.Changed += CatalogChanged;
         BuildScopesMenu();
+        ScopesMenu.SubmenuOpened += (_, _) => RefreshScopesMenu();
         ModelSetup.Open = owner => AiModelsWindow.ShowFor(owner);
-        FfmpegSetupWindow.ExecutableApplied += executable => { if (providers is not null) providers.Media.FfmpegExecutable = executable; };
         if (providers is not null)
         {
+            FfmpegSetupWindow.ExecutableApplied += executable => providers.Media.FfmpegExecutable = executable;
             ReferenceFramesWindow.CollectionChanged += ReferenceFramesChanged;
             ReferenceFramesChanged();
             if (providers.OptionalFailures.Count > 0)
@@ -126,13 +126,23 @@ public partial class MainWindow
         if (!documentation) Loaded += async (_, _) => await StartAsync();
     }
 
+    private void CatalogChanged() => Dispatcher.BeginInvoke(RefreshInputs);
+
     /// <summary>Lists the sources, restores the workspace, then starts tally, control and thumbnails.</summary>
     private async Task StartAsync()
     {
-        StartupTiming.Mark("Input discovery starting");
-        await catalog.RefreshAsync();
-        StartupTiming.Mark("Input discovery finished");
-        await RestoreStartupWorkspaceAsync();
+        try
+        {
+            StartupTiming.Mark("Input discovery starting");
+            await catalog.RefreshAsync();
+            StartupTiming.Mark("Input discovery finished");
+            await RestoreStartupWorkspaceAsync();
+        }
+        catch (Exception ex)
+        {
+            DiagnosticLog.Write("Workspace", "Restoring the workspace", ex);
+            StatusText.Text = "The workspace could not be restored: " + ex.Message;
+        }
         IsWorkspaceReady = true;
         workspaceReady.TrySetResult();
         StartupTiming.Mark("Workspace restored");
@@ -245,8 +255,8 @@ public partial class MainWindow
         var visible = VisiblePanes().ToArray();
         PerformanceStatus.Text = string.Join("  ·  ", visible.Take(6).Select(pane => $"{pane.CaptionForControl} {pane.PerformanceText}"))
             + (outputs.Count > 0 ? $"  ·  {outputs.Count} output(s) running" : "");
-        // Open sources are sampled for the source menus every few seconds, one refresh at a time.
-        if (Interlocked.Exchange(ref thumbnailRefresh, 1) == 0)
+        // Open sources are sampled for the source menus every five seconds, one refresh at a time.
+        if (++statusTicks % 5 == 0 && Interlocked.Exchange(ref thumbnailRefresh, 1) == 0)
             _ = thumbnails.RefreshOpenAsync(sessions).ContinueWith(_ => Volatile.Write(ref thumbnailRefresh, 0), TaskScheduler.Default);
     }
 
@@ -273,6 +283,7 @@ public partial class MainWindow
             if (ancillaryTally is not null) await ancillaryTally.DisposeAsync();
             if (atem is not null) await atem.DisposeAsync();
             ReferenceFramesWindow.CollectionChanged -= ReferenceFramesChanged;
+            catalog.Changed -= CatalogChanged;
             statusTimer.Stop();
             if (!documentation)
             {

@@ -52,9 +52,9 @@ public partial class MainWindow
         Rect? bounds, string? paneId = null)
     {
         var edition = AppLicensing.Edition;
-        if (!EditionPolicy.AllowsScope(edition, moduleId) && !documentation)
+        if (!EditionPolicy.AllowsScope(edition, moduleId))
             throw new InvalidOperationException($"The {AppLicensing.EditionDisplayName} edition does not include this scope.");
-        var pane = new ScopePane(sessions, BuiltInScopes.All, moduleId, documentation ? ProductEdition.Professional : edition, LutPaneMode.None)
+        var pane = new ScopePane(sessions, BuiltInScopes.All, moduleId, edition, LutPaneMode.None)
         {
             OutputPaneId = paneId ?? Guid.NewGuid().ToString("N")
         };
@@ -80,6 +80,7 @@ public partial class MainWindow
         ShowWorkspacePane(pane);
         _ = pane.PrepareDisplayAsync(ScopeShaderPreparation.PrepareForScopeAsync(moduleId));
         RefreshToneGenerators();
+        SynchronizeOutputs();
         return pane;
     }
 
@@ -99,7 +100,7 @@ public partial class MainWindow
             atem?.SelectOutputSourceAsync(selection, token) ?? throw new InvalidOperationException("Connect the switcher first."));
         pane.SetOutputRoutingProtection(OutputRoutingReason);
         pane.ValidateInputRoute = ValidateOutputRoute;
-        pane.SaveInputDefaults = SaveInputDefaultsAsync;
+        if (!isolated) pane.SaveInputDefaults = SaveInputDefaultsAsync;
         pane.ReadAiSettings = () => settings.Ai;
         pane.OpenAiSetup = () => AppSettingsWindow.AiSetupWindowForSettings(this, settings);
         pane.ResolveShotEvaluator = ResolveShotEvaluator;
@@ -201,13 +202,14 @@ public partial class MainWindow
     private async Task RemovePaneAsync(ScopePane pane)
     {
         if (!panes.Remove(pane)) return;
-        if (fullScreen?.Pane == pane) ToggleFullScreen(pane);
+        if (fullScreen?.Pane == pane) fullScreen.Value.Window.Close();
         paneWorkspace.Remove(pane);
         maximizedFrom.Remove(pane);
         if (detachedWindows.Remove(pane, out var window)) { window.Content = null; window.Close(); }
         Workspace.Children.Remove(pane);
         RefreshMinimizedPanes();
         RefreshToneGenerators();
+        SynchronizeOutputs();
         await pane.DisposeAsync();
     }
 
@@ -250,6 +252,7 @@ public partial class MainWindow
         pane.IsMinimized = true;
         ShowWorkspacePane(pane);
         RefreshMinimizedPanes();
+        SynchronizeOutputs();
     }
 
     /// <summary>Minimized panes of the current tab wait as buttons in the status bar.</summary>
@@ -259,7 +262,7 @@ public partial class MainWindow
         foreach (var pane in panes.Where(pane => pane.IsMinimized && paneWorkspace.GetValueOrDefault(pane) == selectedWorkspace))
         {
             var restore = new Button { Content = pane.CaptionForControl, Margin = new Thickness(2, 1, 2, 1), ToolTip = "Restore this scope" };
-            restore.Click += (_, _) => { pane.IsMinimized = false; ShowWorkspacePane(pane); pane.BringToFront(); RefreshMinimizedPanes(); };
+            restore.Click += (_, _) => { pane.IsMinimized = false; ShowWorkspacePane(pane); pane.BringToFront(); RefreshMinimizedPanes(); SynchronizeOutputs(); };
             MinimizedPanes.Children.Add(restore);
         }
     }
@@ -299,7 +302,7 @@ public partial class MainWindow
         window.SetResourceReference(StyleProperty, typeof(Window));
         window.SourceInitialized += (_, _) => WindowTheme.ApplyDarkTitleBar(window);
         // Closing the pane's window returns the pane to the workspace rather than losing it.
-        window.Closing += (_, _) => { if (detachedWindows.Remove(pane)) { window.Content = null; Attach(pane, selectedWorkspace, null); } };
+        window.Closing += (_, _) => { if (!closingStarted && detachedWindows.Remove(pane)) { window.Content = null; Attach(pane, selectedWorkspace, null); } };
         detachedWindows[pane] = window;
         KeepDetachedWindowVisible(window);
         window.Show();
@@ -320,13 +323,8 @@ public partial class MainWindow
     {
         if (fullScreen is { } current)
         {
-            fullScreen = null;
-            current.Pane.SetFullScreen(false, current.Layout);
-            current.Layout.Restore();
-            current.Window.Content = null;
+            // Closing the screen returns its pane; asking again for the same pane only leaves full screen.
             current.Window.Close();
-            if (detachedWindows.TryGetValue(current.Pane, out var owner)) owner.Content = current.Pane;
-            else Workspace.Children.Add(current.Pane);
             if (current.Pane == pane) return;
         }
         var host = Window.GetWindow(pane) ?? this;
@@ -339,12 +337,25 @@ public partial class MainWindow
             Left = host.Left, Top = host.Top, Width = host.ActualWidth, Height = host.ActualHeight, Owner = this, Title = pane.CaptionForControl
         };
         screen.Loaded += (_, _) => screen.WindowState = WindowState.Maximized;
-        screen.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { ToggleFullScreen(pane); e.Handled = true; } };
-        fullScreen = (pane, screen, layout);
-        // The pane's own size is released so it fills the screen, and kept for its return.
-        var width = pane.Width; var height = pane.Height;
+        screen.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { screen.Close(); e.Handled = true; } };
+        // The pane's own size is released so it fills the screen, and given back on its return.
+        var (width, height) = (pane.Width, pane.Height);
         pane.Width = pane.Height = double.NaN;
-        screen.Closed += (_, _) => { if (double.IsNaN(pane.Width) && !pane.IsDetached) { pane.Width = width; pane.Height = height; } };
+        screen.Closed += (_, _) =>
+        {
+            if (fullScreen?.Window != screen) return;
+            fullScreen = null;
+            pane.SetFullScreen(false, layout);
+            layout.Restore();
+            screen.Content = null;
+            if (detachedWindows.TryGetValue(pane, out var owner)) owner.Content = pane;
+            else if (panes.Contains(pane))
+            {
+                (pane.Width, pane.Height) = (width, height);
+                Workspace.Children.Add(pane);
+            }
+        };
+        fullScreen = (pane, screen, layout);
         screen.Content = pane;
         pane.SetFullScreen(true, layout);
         screen.Show();
@@ -387,12 +398,18 @@ public partial class MainWindow
         foreach (var pane in panes) pane.SetMinimalUi(minimalUi);
     }
 
+    private void RefreshScopesMenu()
+    {
+        foreach (var item in ScopesMenu.Items.OfType<MenuItem>())
+            item.IsEnabled = EditionPolicy.AllowsScope(AppLicensing.Edition, (string)item.Tag);
+    }
+
     private void BuildScopesMenu()
     {
         ScopesMenu.Items.Clear();
         foreach (var module in BuiltInScopes.Selectable)
         {
-            var item = new MenuItem { Header = module.DisplayName, ToolTip = module.Description, IsEnabled = EditionPolicy.AllowsScope(AppLicensing.Edition, module.Id) };
+            var item = new MenuItem { Header = module.DisplayName, ToolTip = module.Description, Tag = module.Id, IsEnabled = EditionPolicy.AllowsScope(AppLicensing.Edition, module.Id) };
             item.Click += (_, _) => AddPane(module.Id, VisiblePanes().FirstOrDefault()?.InputId, null, selectedWorkspace, null);
             ScopesMenu.Items.Add(item);
         }
@@ -528,11 +545,17 @@ public partial class MainWindow
         var defaults = sourceDefaults.Merge(document);
         var previous = panes.ToArray();
         foreach (var pane in previous) { panes.Remove(pane); paneWorkspace.Remove(pane); Workspace.Children.Remove(pane); }
-        foreach (var window in detachedWindows.Values.ToArray()) { window.Content = null; window.Close(); }
+        var windows = detachedWindows.Values.ToArray();
         detachedWindows.Clear();
+        foreach (var window in windows) { window.Content = null; window.Close(); }
         maximizedFrom.Clear();
         await DisposePanesAsync(previous);
-        if (document.ReferenceCollectionPath is not null) ReferenceFramesWindow.RestoreCollection(document.ReferenceCollectionPath);
+        if (document.ReferenceCollectionPath is not null)
+        {
+            try { ReferenceFramesWindow.RestoreCollection(document.ReferenceCollectionPath); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException)
+            { StatusText.Text = "The workspace's reference frames could not be read: " + ex.Message; }
+        }
         if (providers is not null)
         {
             foreach (var source in document.MediaSources ?? [])
