@@ -146,6 +146,8 @@ public partial class MainWindow
         IsWorkspaceReady = true;
         workspaceReady.TrySetResult();
         StartupTiming.Mark("Workspace restored");
+        // The other scope displays are prepared in the background, so a scope added later opens at once.
+        _ = ScopeShaderPreparation.PrepareAsync();
         atem = new AtemConfigurationConnection(() => EditionPolicy.AllowsAtem(AppLicensing.Edition));
         atem.Changed += (_, _) => tally.Update(atem.State.Switcher);
         try { await atem.StartAsync(settings.Atem); }
@@ -235,9 +237,11 @@ public partial class MainWindow
         return licenseWindow;
     }
 
-    /// <summary>After a licence change: windows and panes follow the edition the check resolved.</summary>
-    private void AfterEditionChange()
+    /// <summary>After the licence window: the licence is checked again and the windows follow the edition it resolves.</summary>
+    private async void AfterEditionChange()
     {
+        try { await AppLicensing.RefreshAsync(); }
+        catch (Exception ex) { StatusText.Text = AppLicensing.FriendlyError(ex); }
         ReferenceFramesWindow.UpdateEditionAccess();
         _ = atem?.RevalidateAsync();
         _ = catalog.RefreshAsync();

@@ -146,6 +146,7 @@ public partial class MainWindow
         pane.PrimaryRouteChanged += _ => { foreach (var video in panes.Where(other => other.ModuleId == "video")) video.RefreshShotGuides(); };
         pane.TitleChanged += _ => RefreshToneGenerators();
         // Outputs compose the workspace as laid out, so they follow a moved or resized pane.
+        pane.MoveStarted += moving => moving.BringToFront();
         pane.BoundsChanged += _ => SynchronizeOutputs();
         pane.MoveCompleted += (_, _) => SynchronizeOutputs();
     }

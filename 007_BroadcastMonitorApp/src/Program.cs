@@ -20,7 +20,8 @@ internal static class Program
         if (calibration >= 0) return BackendCalibrationWorker.Run(calibration + 1 < args.Length ? args[calibration + 1] : "");
         var profile = Array.IndexOf(args, "--hardware-profile");
         if (profile >= 0 && profile + 1 < args.Length) return HardwareProfiles.RunWorker(args[profile + 1]);
-        VelopackApp.Build().Run();
+        // Uninstalling removes the djpmonitor:// link registration the program made for this user.
+        VelopackApp.Build().OnBeforeUninstallFastCallback(_ => AppProtocol.Unregister()).Run();
         var app = new App();
         app.InitializeComponent();
         return app.Run();
