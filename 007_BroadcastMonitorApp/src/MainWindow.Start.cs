@@ -187,6 +187,7 @@ public partial class MainWindow
         try
         {
             hardwareProfiles.Scan(null);
+            if (isolated) return;
             // Backends that were never measured on this hardware are measured once, each in its
             // own --backend-calibration worker; a failed run is skipped until the assets change.
             var calibration = new CalibrationProfiles(Path.Combine(dataDirectory, "Calibration.json"));
