@@ -289,6 +289,11 @@ public sealed class MobileSamSegmenter : IObjectSegmenter, IAsyncDisposable
         // Second is clamped so the last column or row never reads past the source.
         return new(lower, Math.Min(lower + 1, source - 1), fraction, 1 - fraction);
     }
+    /// <summary>
+    /// A model fault already captured while draining pending work, which exit then tolerates on
+    /// disposal; this segmenter's work never leaves one pending, so it stays null.
+    /// </summary>
+    public Exception? ReusabilityDrainPendingException { get; }
     public async ValueTask DisposeAsync()
     {
         // Only the first call disposes, and repeated calls return at once.
