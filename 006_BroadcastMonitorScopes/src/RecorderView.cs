@@ -94,6 +94,13 @@ internal sealed class RecorderView : IScopeView, IScopeFrameSource, IDisposable
         }
     }
 
+    /// <summary>Stops a documentation recording as the Stop button does and waits until the file is saved or the recorder faults.</summary>
+    internal async Task FinishDocumentationRecordingAsync()
+    {
+        if (ExecuteRecorderControl("stop") is var result && result != "ok") throw new InvalidOperationException(result);
+        while (state is not ("saved" or "faulted")) await Task.Delay(50);
+    }
+
     /// <summary>Lists the encoders and containers of the configured ffmpeg again.</summary>
     internal async Task RefreshFfmpegAsync(bool refresh = true)
     {

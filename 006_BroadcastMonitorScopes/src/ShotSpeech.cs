@@ -8,12 +8,14 @@ using System.Windows.Controls;
 namespace BroadcastMonitor.Scopes;
 
 /// <summary>
-/// Spoken shot advice settings: on or off, and the voice entries (voice id, speed, audio output);
-/// saved as JSON in the evaluator's settings.
+/// Spoken shot advice settings: on or off, the words spoken before each announcement (such as the
+/// camera name), and the voice entries (voice id, speed, audio output); saved as JSON in the
+/// evaluator's settings.
 /// </summary>
 internal sealed class ShotSpeechSettings
 {
     public bool Enabled { get; set; }
+    public string Prefix { get; set; } = "";
     public Dictionary<string, string> Voice { get; set; } = [];
 
     internal string Serialize() => JsonSerializer.Serialize(this);
@@ -133,7 +135,7 @@ internal sealed class ShotSpeechController : IDisposable
             && (!spoken.TryGetValue(item.Key, out var last) || seconds - last >= RepeatSeconds)).Select(item => item.Key)];
         if (due.Length == 0 || !ShotSpeechCoordinator.TryBegin(this)) return;
         foreach (var condition in due) spoken[condition] = seconds;
-        _ = SpeakAsync(string.Join(". ", due));
+        _ = SpeakAsync(string.Join(". ", string.IsNullOrWhiteSpace(Settings.Prefix) ? due : [Settings.Prefix, .. due]));
     }
 
     private async Task SpeakAsync(string text)
@@ -221,6 +223,7 @@ internal sealed class ShotSpeechOptions : StackPanel, IDisposable
     private ShotSpeechSettings Capture() => new()
     {
         Enabled = enabled.Visibility == Visibility.Visible ? enabled.IsChecked == true : settings.Enabled,
+        Prefix = settings.Prefix,
         Voice = new Dictionary<string, string>(settings.Voice)
         {
             ["voice"] = (voices.SelectedItem as SpeechVoice)?.Id ?? "",

@@ -74,6 +74,7 @@ internal static class WebsiteCaptureRunner
             outputPrepared = true;
             Directory.CreateDirectory(Path.Combine(output, "clean"));
             Directory.CreateDirectory(Path.Combine(output, "annotated"));
+            Directory.CreateDirectory(Path.Combine(output, "fixtures"));
             var edition = AppLicensing.Edition;
             using var moduleCatalog = new WebsiteCaptureServices(output);
             if (selected.Any(recipe => recipe.Actions.Any(action => action.Kind == "object-select")))
@@ -182,8 +183,6 @@ internal static class WebsiteCaptureRunner
                             {
                                 var identity = WebsiteCaptureTransforms.Identity();
                                 correctionFixtures[plan.Samples[pane.Sample].InputId] = identity;
-                                // This relies on the fixtures folder already existing. Only the
-                                // loop above creates it.
                                 await File.WriteAllTextAsync(Path.Combine(output, "fixtures", identity.Name + ".cube"), identity.CubeText, timeout.Token);
                             }
                             // Corrections are attached before the panes are created, so the first

@@ -91,7 +91,7 @@ internal static class WebsiteCaptureScenes
     /// caller that stops early leaves later branches collapsed.
     /// </summary>
     internal static IEnumerable<TreeViewItem> ExpandedItems(ItemsControl parent) { foreach (var item in parent.Items.OfType<TreeViewItem>()) { item.IsExpanded = true; yield return item; foreach (var nested in ExpandedItems(item)) yield return nested; } }
-    private static string RetainedNotes()
+    internal static string RetainedNotes()
     {
         // The notes are an embedded resource, and the null-forgiving operator assumes it is
         // present in this assembly.
@@ -323,7 +323,7 @@ internal static class WebsiteCaptureScenes
         if (recipe.Scene == "ai-review")
         {
             var waveform = new ScopePane(sessions, BuiltInScopes.All, "waveform", ProductEdition.Professional, LutPaneMode.None) { Width = 1200, Height = 700 };
-            waveform.RestoreConfiguration("test:scene-practice-neutral", []); waveform.SetInputs(catalog.Inputs);
+            waveform.RestoreConfiguration("test:scene-practice-neutral", new Dictionary<string, string>()); waveform.SetInputs(catalog.Inputs);
             // This preview window exists only to obtain a presented waveform and frame for the
             // attachment. It is closed before the chat window is returned.
             var preview = new CaptureSceneWindow(waveform) { Content = waveform, Width = 1250, Height = 760, ShowActivated = false, IsHitTestVisible = false };
@@ -341,7 +341,7 @@ internal static class WebsiteCaptureScenes
         if (recipe.Scene == "conversion-result")
         {
             await new WebsiteCaptureMediaProvider(RunOutput(directory)).EnsureAsync("converted", token);
-            var pane = new ScopePane(sessions, BuiltInScopes.All, "video", ProductEdition.Professional, LutPaneMode.None); pane.RestoreConfiguration("fixture-file:converted", []); pane.SetInputs(catalog.Inputs);
+            var pane = new ScopePane(sessions, BuiltInScopes.All, "video", ProductEdition.Professional, LutPaneMode.None); pane.RestoreConfiguration("fixture-file:converted", new Dictionary<string, string>()); pane.SetInputs(catalog.Inputs);
             return new CaptureSceneWindow(pane) { Content = pane, Width = 1600, Height = 960, Title = "Converted file verification" };
         }
         throw new InvalidOperationException($"Scene adapter not implemented: {recipe.Scene}");
@@ -397,7 +397,7 @@ internal static class WebsiteCaptureScenes
             // probe result stops the capture.
             if (finalized.Video.Width != 1920 || finalized.Video.Height != 1080 || finalized.Duration < 18) throw new InvalidOperationException("Completed documentation recording has unexpected dimensions or duration.");
             var playback = new ScopePane(sessions, BuiltInScopes.All, "video", ProductEdition.Professional, LutPaneMode.None);
-            playback.RestoreConfiguration("fixture-file:recorded", []); playback.SetInputs(catalog.Inputs);
+            playback.RestoreConfiguration("fixture-file:recorded", new Dictionary<string, string>()); playback.SetInputs(catalog.Inputs);
             // The result scene depends on a running-recorder window kept from earlier in this
             // process. A recording file alone is not enough, because the live recorder pane is
             // moved into the new layout.
@@ -419,7 +419,7 @@ internal static class WebsiteCaptureScenes
         var recorderPane = new ScopePane(sessions, BuiltInScopes.All, "recorder", ProductEdition.Professional, LutPaneMode.None);
         // FFV1 in Matroska with no audio and no scaling, written to the shared destination that
         // the result scene later probes.
-        recorderPane.RestoreConfiguration("fixture-file:history", new() { ["videoCodec"] = "ffv1", ["container"] = "matroska", ["audioCodec"] = "None", ["filename"] = destination, ["scale"] = "False" });
+        recorderPane.RestoreConfiguration("fixture-file:history", new Dictionary<string, string> { ["videoCodec"] = "ffv1", ["container"] = "matroska", ["audioCodec"] = "None", ["filename"] = destination, ["scale"] = "False" });
         recorderPane.SetInputs(catalog.Inputs);
         var recorder = (RecorderView)recorderPane.OutputView;
         return new CaptureSceneWindow(recorderPane) { Content = recorderPane, Width = 1700, Height = 760, Title = "Recorder documentation", Tag = new RecordingScene(recorderPane, recorder, destination, new()) };

@@ -1,0 +1,65 @@
+using System.Text.RegularExpressions;
+using BroadcastMonitor.App;
+using BroadcastMonitor.Core;
+using BroadcastMonitor.Scopes;
+
+namespace BroadcastMonitor.Tests.App;
+
+/// <summary>The website capture's bundled plan and notes, and the run's refusals before it writes anything.</summary>
+public sealed class WebsiteCaptureTests : IDisposable
+{
+    private readonly string directory = Directory.CreateTempSubdirectory("bm-capture-").FullName;
+
+    public void Dispose() => Directory.Delete(directory, true);
+
+    private static string Resource(string name)
+    {
+        using var stream = typeof(WebsiteCaptureRunner).Assembly.GetManifestResourceStream(name);
+        Assert.NotNull(stream);
+        return new StreamReader(stream).ReadToEnd();
+    }
+
+    [Fact]
+    public async Task BundledPlanNamesOnlyScenesScopesAndSamplesTheCaptureHas()
+    {
+        var plan = WebsiteCapturePlan.Parse(Resource("WebsiteCaptureRecipes.json"));
+        var source = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(source.FullName, "007_BroadcastMonitorApp"))) source = source.Parent!;
+        var scenesCode = File.ReadAllText(Path.Combine(source.FullName, "007_BroadcastMonitorApp", "src", "WebsiteCaptureScenes.cs"));
+        foreach (var scene in plan.Recipes.Select(recipe => recipe.Scene).OfType<string>())
+            Assert.Contains($"\"{scene}\"", scenesCode);
+        var scopes = BuiltInScopes.All.Select(module => module.Id).ToHashSet();
+        Assert.All(plan.Recipes.SelectMany(recipe => recipe.Panes), pane => Assert.Contains(pane.Scope!, scopes));
+
+        List<VideoInputDescriptor> inputs = [];
+        foreach (var provider in new IVideoInputProvider[] { new TestPatternInputProvider(), new WebsiteCaptureFixtureProvider(), new WebsiteCaptureMediaProvider(directory) })
+            inputs.AddRange(await provider.DiscoverAsync());
+        foreach (var sample in plan.Samples.Values.Select(sample => sample.InputId!))
+            Assert.True(inputs.Any(input => input.Id == sample) || Regex.IsMatch(sample, "^(crop:website-[a-d]|tone-generator:website-tone)$"), sample);
+    }
+
+    [Fact]
+    public void RetainedNotesFeedTheUpdateAndReleaseHistoryScenes()
+    {
+        var notes = Resource("WebsiteRetainedNotes.md");
+        var update = UpdateReleaseNotes.Between("0.9.22", "0.9.23", notes);
+        Assert.Null(update.Notice);
+        Assert.Equal("0.9.23", Assert.Single(update.Releases).Version);
+        Assert.Equal(["0.9.23", "0.9.22", "0.9.21"], UpdateReleaseNotes.Between("0.9.20", "0.9.23", notes).Releases.Select(release => release.Version));
+    }
+
+    [Fact]
+    public async Task RunRefusesUnknownOptionsUnknownIdsAndUsedFoldersWithoutWriting()
+    {
+        var fresh = Path.Combine(directory, "fresh");
+        Assert.Equal(1, await WebsiteCaptureRunner.RunAsync([WebsiteCaptureRunner.Argument, fresh, "--capture-id", "scopes-overview,no-such-capture"]));
+        Assert.Equal(1, await WebsiteCaptureRunner.RunAsync([WebsiteCaptureRunner.Argument, fresh, "--overwrite"]));
+        Assert.False(Directory.Exists(fresh));
+
+        var used = Directory.CreateDirectory(Path.Combine(directory, "used")).FullName;
+        File.WriteAllText(Path.Combine(used, "keep.txt"), "earlier run");
+        Assert.Equal(1, await WebsiteCaptureRunner.RunAsync([WebsiteCaptureRunner.Argument, used]));
+        Assert.Equal(["keep.txt"], Directory.EnumerateFileSystemEntries(used).Select(Path.GetFileName));
+        Assert.False(WebsiteCaptureRunner.IsRunning);
+    }
+}
