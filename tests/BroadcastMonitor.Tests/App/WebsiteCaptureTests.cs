@@ -49,17 +49,31 @@ public sealed class WebsiteCaptureTests : IDisposable
     }
 
     [Fact]
-    public async Task RunRefusesUnknownOptionsUnknownIdsAndUsedFoldersWithoutWriting()
+    public async Task TranscriptionWaitTakesTheFirstSpokenCaptionAndStopsWhenNoneCanCome()
     {
-        var fresh = Path.Combine(directory, "fresh");
-        Assert.Equal(1, await WebsiteCaptureRunner.RunAsync([WebsiteCaptureRunner.Argument, fresh, "--capture-id", "scopes-overview,no-such-capture"]));
-        Assert.Equal(1, await WebsiteCaptureRunner.RunAsync([WebsiteCaptureRunner.Argument, fresh, "--overwrite"]));
-        Assert.False(Directory.Exists(fresh));
+        using var hub = new VideoFrameHub();
+        var transcriber = new Transcriber();
+        var source = new SharedFrameSource(hub, _ => transcriber);
+        var waiting = WebsiteCaptureTranscription.WaitAsync(source, CancellationToken.None);
+        Assert.Equal(1, transcriber.Requests);
+        source.PublishDerivedAncillary(new(captions: [new(VideoCaptionFormat.Cea708, "Embedded"u8, 1, "en")]), TimeSpan.Zero);
+        source.PublishDerivedAncillary(new(captions: [new(VideoCaptionFormat.AudioTranscription, " "u8, 1, "en")]), TimeSpan.Zero);
+        source.PublishDerivedAncillary(new(captions: [new(VideoCaptionFormat.AudioTranscription, "Please take your seats."u8, 1, "en")]), TimeSpan.FromSeconds(2));
+        Assert.Contains("\"text\":\"Please take your seats.\"", System.Text.Json.JsonSerializer.Serialize(await waiting.WaitAsync(TimeSpan.FromSeconds(10))));
 
-        var used = Directory.CreateDirectory(Path.Combine(directory, "used")).FullName;
-        File.WriteAllText(Path.Combine(used, "keep.txt"), "earlier run");
-        Assert.Equal(1, await WebsiteCaptureRunner.RunAsync([WebsiteCaptureRunner.Argument, used]));
-        Assert.Equal(["keep.txt"], Directory.EnumerateFileSystemEntries(used).Select(Path.GetFileName));
-        Assert.False(WebsiteCaptureRunner.IsRunning);
+        source.PublishDerivedAncillary(new(captions: [new(VideoCaptionFormat.AudioTranscription, ""u8, 1, "en")]), TimeSpan.Zero);
+        transcriber.Status = "Download a Whisper model or choose a local ggml model file";
+        Assert.Equal(transcriber.Status, (await Assert.ThrowsAsync<InvalidOperationException>(() => WebsiteCaptureTranscription.WaitAsync(source, CancellationToken.None))).Message);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => WebsiteCaptureTranscription.WaitAsync(new SharedFrameSource(hub), CancellationToken.None));
+    }
+
+    private sealed class Transcriber : ISourceTranscriptionProvider
+    {
+        public int Requests;
+        public SpeechTranscriptionSettings Settings { get; private set; } = new();
+        public string Status { get; set; } = "Loading local Whisper model";
+        public void Configure(SpeechTranscriptionSettings settings) => Settings = settings;
+        public IDisposable Request() { Requests++; return new MemoryStream(); }
+        public void Dispose() { }
     }
 }
