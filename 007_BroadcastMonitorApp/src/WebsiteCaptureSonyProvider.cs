@@ -17,17 +17,15 @@ internal sealed class WebsiteCaptureSonyProvider : IVideoInputProvider, IAsyncDi
     public string DisplayName => "Sony camera";
 
     /// <summary>
-    /// Reads the saved cameras without changing the settings file. Live view is sent to the local
-    /// address on the route to the camera; no stored credentials are read, so the camera must
-    /// accept the connection without them.
+    /// Reads the saved camera and its stored connection settings as the workspace does, without
+    /// changing either; a camera without saved settings fails when its source opens.
     /// </summary>
     internal void Prepare()
     {
         var wanted = Environment.GetEnvironmentVariable(CameraVariable)?.Trim() ?? "";
         var saved = AppSettings.Load(AppSettings.FilePath).SonyCameras.FirstOrDefault(item => item.Id == wanted || item.Address == wanted)
             ?? throw new InvalidOperationException($"{CameraVariable} names no saved Sony camera: {wanted}");
-        var connection = new SonyConnectionSettings(null, null, null, SonyConnectionSettings.LocalAddressFor(saved.Address));
-        camera = new SonyInputProvider([saved], _ => connection);
+        camera = new SonyInputProvider([saved], new SonyCredentialStore().Load);
     }
 
     public Task<IReadOnlyList<VideoInputDescriptor>> DiscoverAsync(CancellationToken cancellationToken = default) =>
