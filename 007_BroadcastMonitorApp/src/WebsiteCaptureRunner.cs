@@ -122,6 +122,7 @@ internal static class WebsiteCaptureRunner
                 source => captureTranscript ? new SourceTranscription(source) : null, null, null);
             correctedRuntime.Catalog = catalog;
             correctedRuntime.Sessions = sessions;
+            WebsiteCaptureDpi.Initialize();
             var canvas = new Canvas { Width = plan.Width, Height = plan.Height, Background = (Brush)Application.Current.FindResource("WindowBrush"), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false, ClipToBounds = true };
             window = new Window { Title = "Broadcast Monitor · Website capture", Content = canvas, Width = plan.Width + 32, Height = plan.Height + 64, WindowStartupLocation = WindowStartupLocation.CenterScreen, ShowActivated = false, UseLayoutRounding = true };
             Application.Current.MainWindow = window;
