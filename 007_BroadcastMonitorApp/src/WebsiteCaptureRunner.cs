@@ -74,6 +74,7 @@ internal static class WebsiteCaptureRunner
             outputPrepared = true;
             Directory.CreateDirectory(Path.Combine(output, "clean"));
             Directory.CreateDirectory(Path.Combine(output, "annotated"));
+            Directory.CreateDirectory(Path.Combine(output, "fixtures"));
             var edition = AppLicensing.Edition;
             using var moduleCatalog = new WebsiteCaptureServices(output);
             if (selected.Any(recipe => recipe.Actions.Any(action => action.Kind == "object-select")))
@@ -121,6 +122,7 @@ internal static class WebsiteCaptureRunner
                 source => captureTranscript ? new SourceTranscription(source) : null, null, null);
             correctedRuntime.Catalog = catalog;
             correctedRuntime.Sessions = sessions;
+            WebsiteCaptureDpi.Initialize();
             var canvas = new Canvas { Width = plan.Width, Height = plan.Height, Background = (Brush)Application.Current.FindResource("WindowBrush"), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false, ClipToBounds = true };
             window = new Window { Title = "Broadcast Monitor · Website capture", Content = canvas, Width = plan.Width + 32, Height = plan.Height + 64, WindowStartupLocation = WindowStartupLocation.CenterScreen, ShowActivated = false, UseLayoutRounding = true };
             Application.Current.MainWindow = window;
@@ -182,8 +184,6 @@ internal static class WebsiteCaptureRunner
                             {
                                 var identity = WebsiteCaptureTransforms.Identity();
                                 correctionFixtures[plan.Samples[pane.Sample].InputId] = identity;
-                                // This relies on the fixtures folder already existing. Only the
-                                // loop above creates it.
                                 await File.WriteAllTextAsync(Path.Combine(output, "fixtures", identity.Name + ".cube"), identity.CubeText, timeout.Token);
                             }
                             // Corrections are attached before the panes are created, so the first
