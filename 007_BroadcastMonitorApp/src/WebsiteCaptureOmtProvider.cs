@@ -10,7 +10,7 @@ namespace BroadcastMonitor.App;
 internal sealed class WebsiteCaptureOmtProvider : IVideoInputProvider, IAsyncDisposable {
     private readonly SemaphoreSlim startup = new(1, 1);
     private readonly CancellationTokenSource stop = new();
-    private readonly OmtInputProvider receiver = new(static () => true);
+    private readonly OmtInputProvider receiver = new(static () => EditionPolicy.AllowsOmt(AppLicensing.Edition));
     /// <summary>
     /// A fresh random suffix per instance lets discovery tell this sender apart from other
     /// loopbacks; the slice keeps the first 20 characters, including 7 of the suffix.
@@ -31,7 +31,7 @@ internal sealed class WebsiteCaptureOmtProvider : IVideoInputProvider, IAsyncDis
         await startup.WaitAsync(cancellationToken);
         try {
             if (sender is null) {
-                OmtOutputProvider provider = new(static () => true);
+                OmtOutputProvider provider = new(static () => EditionPolicy.AllowsOmt(AppLicensing.Edition));
                 VideoOutputDescriptor output = provider.Discover().Single();
                 // Single throws unless exactly one 1080p30 mode exists, so a missing mode fails
                 // here rather than sending at the wrong cadence.

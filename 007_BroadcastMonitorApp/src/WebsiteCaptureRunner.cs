@@ -97,9 +97,9 @@ internal static class WebsiteCaptureRunner
                 sonyRuntime.Prepare();
             var mediaRuntime = new WebsiteCaptureMediaProvider(output);
             await using var omtRuntime = new WebsiteCaptureOmtProvider();
-            var documentationFixtures = new ReferenceFrameInputProvider(() => true);
+            var documentationFixtures = new ReferenceFrameInputProvider(() => EditionPolicy.AllowsReferenceFrames(AppLicensing.Edition));
             WebsiteCaptureScenes.ReferenceFixtures = documentationFixtures;
-            var correctedRuntime = new CroppedInputProvider(() => true);
+            var correctedRuntime = new CroppedInputProvider(() => EditionPolicy.AllowsCroppedSources(AppLicensing.Edition));
             var toneRuntime = new ToneGeneratorInputProvider();
             var catalog = new InputCatalog([new CapturePatternProvider(), new WebsiteCaptureFixtureProvider(),
                 mediaRuntime, omtRuntime, toneRuntime, correctedRuntime, documentationFixtures, sonyRuntime]);

@@ -141,7 +141,7 @@ internal static class WebsiteCaptureScenes
         }
         if (recipe.Scene is "lut-edit" or "lut-after")
         {
-            var builder = new LutBuilderWindow(sessions, ProductEdition.Professional, null); builder.Viewer.RestoreConfiguration("test:scene-practice-neutral", null); builder.Viewer.SetInputs(catalog.Inputs, null, false);
+            var builder = new LutBuilderWindow(sessions, AppLicensing.Edition, null); builder.Viewer.RestoreConfiguration("test:scene-practice-neutral", null); builder.Viewer.SetInputs(catalog.Inputs, null, false);
             return builder;
         }
         if (recipe.Scene is "lut-fit" or "lut-fit-result")
@@ -307,7 +307,7 @@ internal static class WebsiteCaptureScenes
         {
             // Exactly one input from the "sony" provider must be in the catalog.
             var input = catalog.Inputs.Single(input => input.ProviderId == "sony");
-            var pane = new ScopePane(sessions, BuiltInScopes.All, "video", ProductEdition.Professional, LutPaneMode.None);
+            var pane = new ScopePane(sessions, BuiltInScopes.All, "video", AppLicensing.Edition, LutPaneMode.None);
             pane.RestoreConfiguration(input.Id, new Dictionary<string, string> { ["paneCameraControls"] = "primary", ["paneCameraControlsDock"] = nameof(Dock.Right), ["paneCameraControlsOrientation"] = nameof(Orientation.Vertical) }); pane.SetInputs(catalog.Inputs);
             return new CaptureSceneWindow(pane) { Title = "Sony camera controls", Content = pane, Width = 1600, Height = 960 };
         }
@@ -322,7 +322,7 @@ internal static class WebsiteCaptureScenes
         if (recipe.Scene == "speech-setup") return new AiSetupWindow(new(), _ => { }, new FixtureCredentials(), new AiModelCatalog(new(new NoNetwork())), new FixtureAccounts());
         if (recipe.Scene == "ai-review")
         {
-            var waveform = new ScopePane(sessions, BuiltInScopes.All, "waveform", ProductEdition.Professional, LutPaneMode.None) { Width = 1200, Height = 700 };
+            var waveform = new ScopePane(sessions, BuiltInScopes.All, "waveform", AppLicensing.Edition, LutPaneMode.None) { Width = 1200, Height = 700 };
             waveform.RestoreConfiguration("test:scene-practice-neutral", new Dictionary<string, string>()); waveform.SetInputs(catalog.Inputs);
             // This preview window exists only to obtain a presented waveform and frame for the
             // attachment. It is closed before the chat window is returned.
@@ -341,7 +341,7 @@ internal static class WebsiteCaptureScenes
         if (recipe.Scene == "conversion-result")
         {
             await new WebsiteCaptureMediaProvider(RunOutput(directory)).EnsureAsync("converted", token);
-            var pane = new ScopePane(sessions, BuiltInScopes.All, "video", ProductEdition.Professional, LutPaneMode.None); pane.RestoreConfiguration("fixture-file:converted", new Dictionary<string, string>()); pane.SetInputs(catalog.Inputs);
+            var pane = new ScopePane(sessions, BuiltInScopes.All, "video", AppLicensing.Edition, LutPaneMode.None); pane.RestoreConfiguration("fixture-file:converted", new Dictionary<string, string>()); pane.SetInputs(catalog.Inputs);
             return new CaptureSceneWindow(pane) { Content = pane, Width = 1600, Height = 960, Title = "Converted file verification" };
         }
         throw new InvalidOperationException($"Scene adapter not implemented: {recipe.Scene}");
@@ -396,7 +396,7 @@ internal static class WebsiteCaptureScenes
             // The result scene accepts only a 1920x1080 file of at least 18 seconds. Any other
             // probe result stops the capture.
             if (finalized.Video.Width != 1920 || finalized.Video.Height != 1080 || finalized.Duration < 18) throw new InvalidOperationException("Completed documentation recording has unexpected dimensions or duration.");
-            var playback = new ScopePane(sessions, BuiltInScopes.All, "video", ProductEdition.Professional, LutPaneMode.None);
+            var playback = new ScopePane(sessions, BuiltInScopes.All, "video", AppLicensing.Edition, LutPaneMode.None);
             playback.RestoreConfiguration("fixture-file:recorded", new Dictionary<string, string>()); playback.SetInputs(catalog.Inputs);
             // The result scene depends on a running-recorder window kept from earlier in this
             // process. A recording file alone is not enough, because the live recorder pane is
@@ -416,7 +416,7 @@ internal static class WebsiteCaptureScenes
             Grid.SetColumn(playback, 1); outputGrid.Children.Add(playback);
             return new CaptureSceneWindow(recording.Pane, playback) { Content = outputGrid, Width = 1900, Height = 1000, Title = "Finalized recording and playback" };
         }
-        var recorderPane = new ScopePane(sessions, BuiltInScopes.All, "recorder", ProductEdition.Professional, LutPaneMode.None);
+        var recorderPane = new ScopePane(sessions, BuiltInScopes.All, "recorder", AppLicensing.Edition, LutPaneMode.None);
         // FFV1 in Matroska with no audio and no scaling, written to the shared destination that
         // the result scene later probes.
         recorderPane.RestoreConfiguration("fixture-file:history", new Dictionary<string, string> { ["videoCodec"] = "ffv1", ["container"] = "matroska", ["audioCodec"] = "None", ["filename"] = destination, ["scale"] = "False" });
