@@ -9,7 +9,7 @@ public sealed class ExternalInspectionHoldTests
     private static readonly ExternalInspectionOptions Red = new(VideoChannelView.Red);
 
     [Fact]
-    public void A_held_inspection_belongs_to_its_session_until_released()
+    public void AHeldInspectionBelongsToItsSessionUntilReleased()
     {
         var hold = new ExternalInspectionHold();
         var owner = new ExternalInspectionSession();
@@ -27,7 +27,7 @@ public sealed class ExternalInspectionHoldTests
     }
 
     [Fact]
-    public void Repeating_a_hold_is_idempotent_only_with_equal_options()
+    public void RepeatingAHoldIsIdempotentOnlyWithEqualOptions()
     {
         var hold = new ExternalInspectionHold();
         var session = new ExternalInspectionSession();
@@ -42,7 +42,7 @@ public sealed class ExternalInspectionHoldTests
     }
 
     [Fact]
-    public void A_closed_session_or_an_empty_hold_id_cannot_take_a_hold()
+    public void AClosedSessionOrAnEmptyHoldIdCannotTakeAHold()
     {
         var hold = new ExternalInspectionHold();
         var closed = new ExternalInspectionSession();
