@@ -260,7 +260,7 @@ internal sealed class GpuBitmapPresenter : PhysicalDrawingSurface
         var settings = new GpuPictureSettings(channel, false, false, false, false,
             100, 0, 65, 75, false, 200, 2, true,
             (!ComparisonRaster.SourceChannels(display) && display is not (ComparisonDisplay.SideBySide or ComparisonDisplay.Split
-                or ComparisonDisplay.Source1 or ComparisonDisplay.Source2 or ComparisonDisplay.Mix))
+                or ComparisonDisplay.Source1 or ComparisonDisplay.Source2 or ComparisonDisplay.Mix or ComparisonDisplay.Difference))
             || channel == VideoChannelView.Luma,
             canvas, width, height);
         // Picture processing needs feature level 11_0. It can be turned off with the environment
