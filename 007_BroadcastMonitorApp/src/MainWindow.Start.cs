@@ -131,6 +131,7 @@ public partial class MainWindow
     /// <summary>Lists the sources, restores the workspace, then starts tally, control and thumbnails.</summary>
     private async Task StartAsync()
     {
+        outputConfiguration = LoadOutputConfiguration();
         try
         {
             StartupTiming.Mark("Input discovery starting");
@@ -153,7 +154,6 @@ public partial class MainWindow
         try { await atem.StartAsync(settings.Atem); }
         catch (Exception ex) { StatusText.Text = "The switcher did not connect: " + ex.Message; }
         ancillaryTally = new AncillaryTallyFeed(tally, TallyAllowed, AcquireAncillaryTallyAsync);
-        outputConfiguration = LoadOutputConfiguration();
         if (!isolated) await StartExternalControlAsync(ExternalControlToken.Load(), showErrors: false);
     }
 
