@@ -77,7 +77,7 @@ public partial class MainWindow
             ? ZenvarexOutputProvider.Describe(entry.DestinationId, entry.ZenvarexName)
             : provider.Discover().FirstOrDefault(candidate => candidate.Id == entry.DestinationId)
               ?? throw new InvalidOperationException($"The output {entry.DestinationName} is not available on this computer.");
-        var mode = destination.Modes.FirstOrDefault(candidate => candidate.Id == entry.FormatId)
+        var mode = OutputConfiguration.Mode(destination.Modes, entry.FormatId)
             ?? throw new InvalidOperationException($"The output {entry.DestinationName} does not support {entry.FormatId}.");
         InputRoute? video = null, audio = null;
         try
@@ -180,7 +180,7 @@ public partial class MainWindow
         var configure = new MenuItem { Header = "Configure outputs…", IsEnabled = AppLicensing.CanOutput && providers is not null };
         configure.Click += (_, _) =>
         {
-            if (new OutputSetupDialog(this, outputConfiguration).ShowDialog() == true) StatusText.Text = "Outputs saved.";
+            if (new OutputSetupDialog(this, outputConfiguration, providers!.OutputCards()).ShowDialog() == true) StatusText.Text = "Outputs saved.";
         };
         OutputsMenu.Items.Add(configure);
         if (outputConfiguration.Outputs.Count > 0) OutputsMenu.Items.Add(new Separator());

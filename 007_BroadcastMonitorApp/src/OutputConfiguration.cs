@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using BroadcastMonitor.Core;
 namespace BroadcastMonitor.App
 {
 internal sealed class OutputConfiguration {
@@ -27,6 +28,17 @@ internal sealed class OutputConfiguration {
     /// falls back to the NDI name.
     /// </summary>
     internal string SourceName => DestinationId.StartsWith("zenvarex:", StringComparison.Ordinal)?ZenvarexName:DestinationId.StartsWith("omt:", StringComparison.Ordinal)?OmtName:NdiName;
+    /// <summary>
+    /// True when the setup dialog's destination id is this output's own; a ZENVAREX output keeps
+    /// its lasting identity under "zenvarex:sender", so receivers find it again.
+    /// </summary>
+    internal bool IsDestination(string id)=>DestinationId==id||id=="zenvarex:sender"&&DestinationId.StartsWith("zenvarex:", StringComparison.Ordinal);
+    /// <summary>
+    /// The destination's mode for a format: the mode of that id, else (a card given WxH:N/D) the
+    /// mode of that size and rate, progressive first.
+    /// </summary>
+    internal static VideoMode? Mode(IReadOnlyList<VideoMode> modes,string formatId)=>modes.FirstOrDefault(mode=>mode.Id==formatId)??modes.OrderBy(mode=>mode.ScanType!=VideoScanType.Progressive).FirstOrDefault(mode=>Format(mode)==formatId);
+    internal static string Format(VideoMode mode)=>$"{mode.Width}x{mode.Height}:{mode.TimeScale}/{mode.FrameDuration}";
     internal static string FilePath=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BroadcastMonitor","Output.json");
     internal string? StoragePath { get; set; }
     internal static OutputConfiguration Load(string? path=null) {

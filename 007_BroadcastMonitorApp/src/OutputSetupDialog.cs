@@ -8,18 +8,20 @@ using BroadcastMonitor.Scopes;
 namespace BroadcastMonitor.App;
 
 /// <summary>
-/// Edits the outputs in OutputConfiguration: where each goes (NDI, OMT or ZENVAREX), its name,
-/// format, what it shows (a workspace, a scope pane or an input), its audio, and an optional LUT.
+/// Edits the outputs in OutputConfiguration: where each goes (NDI, OMT, ZENVAREX or a discovered
+/// AJA or DeckLink output), its name, format (a card's own modes), what it shows (a workspace, a
+/// scope pane or an input), its audio, and an optional LUT.
 /// Save writes the configuration and returns true.
 /// </summary>
 internal sealed class OutputSetupDialog : Window
 {
-    private static readonly (string Id, string Name)[] Destinations = [("ndi:sender", "NDI"), ("omt:sender", "OMT"), ("zenvarex:sender", "ZENVAREX")];
+    private static readonly VideoOutputDescriptor[] Destinations = [new("ndi", "sender", "NDI", []), new("omt", "sender", "OMT", []), new("zenvarex", "sender", "ZENVAREX", [])];
     private static readonly string[] Formats =
         ["1920x1080:30000/1001", "1920x1080:25/1", "1920x1080:30/1", "1920x1080:50/1", "1920x1080:60000/1001", "1280x720:50/1", "1280x720:60000/1001", "3840x2160:30000/1001", "3840x2160:25/1"];
 
-    internal OutputSetupDialog(Window workspace, OutputConfiguration configuration)
+    internal OutputSetupDialog(Window workspace, OutputConfiguration configuration, IReadOnlyList<VideoOutputDescriptor>? cards = null)
     {
+        VideoOutputDescriptor[] destinations = [.. Destinations, .. cards ?? []];
         Owner ??= workspace.IsVisible ? workspace : null;
         Title = "Outputs";
         Width = 640;
@@ -31,9 +33,9 @@ internal sealed class OutputSetupDialog : Window
         SourceInitialized += (_, _) => WindowTheme.ApplyDarkTitleBar(this);
 
         var outputs = new ListBox { DisplayMemberPath = nameof(OutputConfiguration.DestinationName), Height = 120, ToolTip = "The configured outputs." };
-        var destination = new ComboBox { ItemsSource = Destinations.Select(item => item.Name).ToArray(), ToolTip = "Where the output is sent." };
+        var destination = new ComboBox { ItemsSource = destinations.Select(item => item.DisplayName).ToArray(), ToolTip = "Where the output is sent." };
         var name = new TextBox { ToolTip = "The name receivers see for this output." };
-        var format = new ComboBox { ItemsSource = Formats, IsEditable = true, ToolTip = "Width × height and frame rate, such as 1920x1080:30000/1001." };
+        var format = new ComboBox { ItemsSource = Formats, IsEditable = true, ToolTip = "Width × height and frame rate, such as 1920x1080:30000/1001, or a card's mode." };
         var workspaceIndex = new TextBox { ToolTip = "The workspace tab shown, counted from 1, when no scope pane or input is chosen." };
         var pane = new TextBox { ToolTip = "Show only this scope pane (its id), or leave empty." };
         var video = new TextBox { ToolTip = "Send this input's picture directly (its id), or leave empty." };
@@ -47,14 +49,28 @@ internal sealed class OutputSetupDialog : Window
             ConfigurationLayout.Field(editor, label, control);
         OutputConfiguration? shown = null;
 
+        /// <summary>A card lists its own modes; a network output takes a typed WxH:N/D format.</summary>
+        void ShowFormats(string formatId)
+        {
+            var modes = destination.SelectedIndex < 0 ? [] : destinations[destination.SelectedIndex].Modes;
+            (format.IsEditable, format.DisplayMemberPath, format.ItemsSource) = modes.Count == 0 ? (true, "", Formats) : (false, nameof(VideoMode.DisplayName), (System.Collections.IEnumerable)modes);
+            if (modes.Count == 0) format.Text = formatId;
+            else format.SelectedItem = OutputConfiguration.Mode(modes, formatId) ?? modes[0];
+        }
+        destination.SelectionChanged += (_, _) =>
+        {
+            if (shown is not null) ShowFormats(format.SelectedItem is VideoMode mode ? OutputConfiguration.Format(mode) : format.Text.Trim());
+        };
+
         void Show(OutputConfiguration? item)
         {
             shown = null;
             editor.IsEnabled = item is not null;
             if (item is null) return;
-            destination.SelectedIndex = Math.Max(0, Array.FindIndex(Destinations, entry => entry.Id == item.DestinationId));
+            // A card that is not found now keeps the output's destination and format.
+            destination.SelectedIndex = Array.FindIndex(destinations, entry => item.IsDestination(entry.Id));
             name.Text = item.SourceName;
-            format.Text = item.FormatId;
+            ShowFormats(item.FormatId);
             workspaceIndex.Text = (item.WorkspaceIndex + 1).ToString();
             (pane.Text, video.Text, audio.Text) = (item.ScopePaneId, item.VideoInputId, item.AudioInputId);
             lut.SelectedItem = LutLibrary.Loaded.FirstOrDefault(cube => cube.Name == item.LutName && cube.CubeText == item.LutCubeText) ?? (object)"None";
@@ -66,13 +82,17 @@ internal sealed class OutputSetupDialog : Window
         {
             if (shown is null) return true;
             if (!int.TryParse(workspaceIndex.Text, out var index) || index < 1) { status.Text = "Enter a workspace number from 1."; return false; }
+            var chosen = destination.SelectedIndex < 0 ? null : destinations[destination.SelectedIndex];
             var parts = format.Text.Trim().Split(':', 'x', '/');
-            if (parts.Length != 4 || !parts.All(part => int.TryParse(part, out var value) && value > 0)) { status.Text = "Enter a format such as 1920x1080:30000/1001."; return false; }
+            if (chosen is not null && format.SelectedItem is not VideoMode && (parts.Length != 4 || !parts.All(part => int.TryParse(part, out var value) && value > 0))) { status.Text = "Enter a format such as 1920x1080:30000/1001."; return false; }
             if (name.Text.Trim().Length is 0 or > 64) { status.Text = "Enter an output name of 1–64 characters."; return false; }
-            shown.DestinationId = Destinations[destination.SelectedIndex].Id;
-            shown.DestinationName = Destinations[destination.SelectedIndex].Name + " · " + name.Text.Trim();
+            if (chosen is not null)
+            {
+                shown.DestinationId = shown.IsDestination(chosen.Id) ? shown.DestinationId : chosen.Id;
+                shown.DestinationName = chosen.DisplayName + " · " + name.Text.Trim();
+                shown.FormatId = format.SelectedItem is VideoMode mode ? mode.Id : format.Text.Trim();
+            }
             (shown.NdiName, shown.OmtName, shown.ZenvarexName) = (name.Text.Trim(), name.Text.Trim(), name.Text.Trim());
-            shown.FormatId = format.Text.Trim();
             shown.WorkspaceIndex = index - 1;
             (shown.ScopePaneId, shown.VideoInputId, shown.AudioInputId) = (pane.Text.Trim(), video.Text.Trim(), audio.Text.Trim());
             (shown.LutName, shown.LutCubeText) = lut.SelectedItem is CubeLut cube ? (cube.Name, cube.CubeText) : ("", "");

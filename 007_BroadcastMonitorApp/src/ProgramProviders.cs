@@ -73,4 +73,15 @@ internal sealed class ProgramProviders
             "decklink" => new BroadcastMonitor.DeckLink.DeckLinkOutputProvider(),
             _ => throw new ArgumentException($"Unknown output destination {destinationId}.")
         };
+
+    /// <summary>The AJA and DeckLink outputs found now, as their providers describe them; a card without its runtime lists none.</summary>
+    internal IReadOnlyList<VideoOutputDescriptor> OutputCards() => [.. new[] { "aja:", "decklink:" }.SelectMany(kind =>
+    {
+        try { return OutputFor(kind, () => []).Discover(); }
+        catch (Exception ex)
+        {
+            DiagnosticLog.Write("Output", "Listing " + kind + " outputs", ex);
+            return [];
+        }
+    })];
 }

@@ -41,5 +41,21 @@ public sealed class ProgramProvidersTests
         Assert.Equal(["BroadcastMonitor.Missing.dll is not installed"], providers.OptionalFailures);
         Assert.Equal(["aja", "decklink"], providers.Inputs.TakeLast(2).Select(provider => provider.Id));
         Assert.Throws<ArgumentException>(() => providers.OutputFor("sdi:1", () => []));
+        // Without the AJA bridge and Desktop Video the output dialog lists no cards.
+        Assert.Empty(providers.OutputCards());
+    }
+
+    [Fact]
+    public void AReopenedOutputKeepsItsDestinationAndACardSendsItsOwnModeOfTheFormat()
+    {
+        var zenvarex = new OutputConfiguration { DestinationId = "zenvarex:" + Guid.NewGuid().ToString("N") };
+        Assert.True(zenvarex.IsDestination("zenvarex:sender"));
+        Assert.False(zenvarex.IsDestination("ndi:sender"));
+
+        VideoMode interlaced = new("1214854457", "HD 1080i 59.94", 1920, 1080, 1001, 30000, VideoScanType.Interlaced),
+            progressive = new("1215312441", "HD 1080p 29.97", 1920, 1080, 1001, 30000);
+        Assert.Same(interlaced, OutputConfiguration.Mode([interlaced, progressive], "1214854457"));
+        Assert.Same(progressive, OutputConfiguration.Mode([interlaced, progressive], "1920x1080:30000/1001"));
+        Assert.Null(OutputConfiguration.Mode([interlaced, progressive], "3840x2160:30000/1001"));
     }
 }
