@@ -8,8 +8,9 @@ namespace BroadcastMonitor.App;
 
 /// <summary>
 /// Settings of one routed source: its configuration choices (applied to every scope using the
-/// source), the device's own property pages, the output source display for switcher tally, and
-/// saving the choices as the source's defaults.
+/// source), the device's own property pages, its switcher tally (the switcher input or output it
+/// is, the border and DeckLink ancillary tally) and output source display, and saving the choices
+/// as the source's defaults.
 /// </summary>
 internal sealed class SourceConfigurationDialog : Window
 {
@@ -41,13 +42,16 @@ internal sealed class SourceConfigurationDialog : Window
             choices[setting.Id] = selector;
             content.Children.Add(selector);
         }
-        if (tally is not null && tallyAllowed?.Invoke() == true && readDisplay is not null && setDisplay is not null &&
-            SourceTallySettings.Supports(route.Descriptor))
+        if (tally is not null && tallyAllowed?.Invoke() == true && SourceTallySettings.Supports(route.Descriptor))
         {
-            content.Children.Add(new TextBlock { Text = "Output source display", Margin = new Thickness(0, 8, 0, 2) });
-            var display = new ComboBox { ItemsSource = Enum.GetValues<OutputSourceDisplayMode>(), SelectedItem = readDisplay(), ToolTip = "How this pane shows and selects the source routed to its switcher output" };
-            display.SelectionChanged += (_, _) => { if (display.SelectedItem is OutputSourceDisplayMode mode) setDisplay(mode); };
-            content.Children.Add(display);
+            AddTally(content, tally, route.Descriptor.Id);
+            if (readDisplay is not null && setDisplay is not null)
+            {
+                content.Children.Add(new TextBlock { Text = "Output source display", Margin = new Thickness(0, 8, 0, 2) });
+                var display = new ComboBox { ItemsSource = Enum.GetValues<OutputSourceDisplayMode>(), SelectedItem = readDisplay(), ToolTip = "How this pane shows and selects the source routed to its switcher output" };
+                display.SelectionChanged += (_, _) => { if (display.SelectedItem is OutputSourceDisplayMode mode) setDisplay(mode); };
+                content.Children.Add(display);
+            }
         }
         var buttons = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 16, 0, 0) };
         if (route.HasPropertyPages)
@@ -68,6 +72,41 @@ internal sealed class SourceConfigurationDialog : Window
         content.Children.Add(buttons);
         Content = content;
         DialogHelp.Install(this, nameof(SourceConfigurationDialog));
+    }
+
+    /// <summary>The switcher input or output the source is, its border and ancillary tally, each assigned as it changes.</summary>
+    private void AddTally(Panel content, SourceTallyService tally, string id)
+    {
+        var current = tally.Get(id);
+        var assignments = tally.Choices(current);
+        var source = new ComboBox
+        {
+            ItemsSource = assignments, DisplayMemberPath = nameof(SwitcherAssignmentChoice.Name), IsEditable = true,
+            SelectedItem = assignments.FirstOrDefault(choice => choice.Kind == current.Kind && choice.Id == current.Id),
+            ToolTip = "The switcher input or output this source is, or an input number"
+        };
+        var border = new CheckBox { Content = "Show the tally border", IsChecked = current.ShowBorder, Margin = new Thickness(0, 6, 0, 0) };
+        var ancillary = new CheckBox
+        {
+            Content = "Ancillary tally from this source", IsChecked = current.UseAncillaryTally, Margin = new Thickness(0, 6, 0, 0),
+            Visibility = id.StartsWith("decklink:", StringComparison.Ordinal) ? Visibility.Visible : Visibility.Collapsed,
+            ToolTip = "Read the tally embedded in this DeckLink signal while no switcher is connected"
+        };
+        void Assign()
+        {
+            try
+            {
+                status.Text = tally.Assign(id, source.SelectedItem is SwitcherAssignmentChoice choice ? choice.Name : source.Text,
+                    border.IsChecked == true, ancillary.IsChecked == true) ? "" : "Choose a switcher input or output, or type an input number.";
+            }
+            catch (Exception ex) when (ex is ArgumentException or InvalidOperationException) { status.Text = ex.Message; }
+        }
+        source.SelectionChanged += (_, _) => Assign();
+        source.LostKeyboardFocus += (_, _) => Assign();
+        border.Click += (_, _) => Assign();
+        ancillary.Click += (_, _) => Assign();
+        content.Children.Add(new TextBlock { Text = "Switcher tally", Margin = new Thickness(0, 8, 0, 2) });
+        foreach (var control in new Control[] { source, border, ancillary }) content.Children.Add(control);
     }
 
     private void AddButton(Panel buttons, string label, string tip, Func<Task> action)

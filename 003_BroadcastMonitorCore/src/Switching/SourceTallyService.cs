@@ -136,6 +136,19 @@ public sealed class SourceTallyService
         return false;
     }
 
+    /// <summary>
+    /// Assigns a source as its configuration dialog offers it: a choice from Choices or typed text
+    /// (read as TryRead reads it), the border and ancillary tally; the source's output display is
+    /// kept. False when the text names no choice.
+    /// </summary>
+    public bool Assign(string sourceId, string? text, bool showBorder, bool useAncillaryTally)
+    {
+        var current = Get(sourceId);
+        if (!TryRead(text, Choices(current), showBorder, out var value)) return false;
+        Set(sourceId, value! with { UseAncillaryTally = useAncillaryTally, OutputDisplay = current.OutputDisplay });
+        return true;
+    }
+
     public SourceTallyStatus Resolve(string? sourceId)
     {
         SwitcherState? current;

@@ -55,6 +55,22 @@ public class CaptionTallyEditionTests
     }
 
     [Fact]
+    public void ASourceAssignedAsItsDialogOffersLightsItsTallyAndKeepsItsOutputDisplay()
+    {
+        var tally = new SourceTallyService();
+        tally.Restore(new Dictionary<string, SourceTallySettings> { ["decklink:a"] = new(OutputDisplay: OutputSourceDisplayMode.ShowSource) });
+
+        Assert.True(tally.Assign("decklink:a", "Input 2", showBorder: true, useAncillaryTally: true));
+        tally.UpdateAncillary("decklink:a", new EmbeddedTallyData([VideoTallyFlags.None, VideoTallyFlags.Program]));
+
+        Assert.Equal(new SourceTallyStatus(true, true, false), tally.Resolve("decklink:a"));
+        Assert.Equal(OutputSourceDisplayMode.ShowSource, tally.Get("decklink:a").OutputDisplay);
+        // Text that names no choice leaves the assignment as it was.
+        Assert.False(tally.Assign("decklink:a", "Camera", true, false));
+        Assert.Equal(2, tally.Get("decklink:a").Id);
+    }
+
+    [Fact]
     public void EditionGatesFreeAndPaid()
     {
         Assert.Equal(ProductEdition.Free, EditionPolicy.Resolve(false, "anything", allEditions: true));
