@@ -280,7 +280,8 @@ public partial class MainWindow
         closingStarted = true;
         try
         {
-            if (!isolated) await SaveStartupWorkspaceAsync();
+            // Before the restore has finished, the saved workspace is still the user's.
+            if (!isolated && IsWorkspaceReady) await SaveStartupWorkspaceAsync();
             await StopOutputsAsync();
             if (controlHost is not null) await controlHost.DisposeAsync();
             updates?.Stop();

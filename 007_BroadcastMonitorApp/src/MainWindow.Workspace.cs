@@ -279,7 +279,8 @@ public partial class MainWindow
             Attach(pane, selectedWorkspace, new Rect(ScopeArrangement.Margin, ScopeArrangement.Margin, window.ActualWidth, window.ActualHeight));
             return;
         }
-        var size = new Size(pane.ActualWidth, pane.ActualHeight);
+        // The size the pane was given: one restored detached has not been laid out yet.
+        var size = new Size(pane.Width, pane.Height);
         var origin = PointToScreen(new Point(0, 0));
         maximizedFrom.Remove(pane);
         pane.SetMaximized(false);
@@ -502,7 +503,8 @@ public partial class MainWindow
     /// <summary>The workspace as a .bmworkspace document, with the fields a loaded file had kept.</summary>
     private WorkspaceDocument CaptureDocument()
     {
-        var window = WindowState == WindowState.Normal ? new Size(ActualWidth, ActualHeight) : RestoreBounds.Size;
+        // The size the panes are laid out in, maximized too, so their bounds restore in proportion.
+        var window = new Size(ActualWidth, ActualHeight);
         return new WorkspaceDocument
         {
             Workspaces = [.. workspaceNames],
@@ -536,7 +538,8 @@ public partial class MainWindow
                 pair => new CameraBaseLutWorkspace { Name = pair.Value.Lut!.Name, CubeText = pair.Value.Lut.CubeText, Rec709Output = pair.Value.Rec709Output }),
             SourceSignalOverrides = new(sessions.SourceSignalOverrides),
             SourceTallyAssignments = new(tally.Assignments),
-            RetainedJson = loadedDocument?.RetainedJson
+            RetainedJson = loadedDocument?.RetainedJson,
+            RestoredPaneIds = loadedDocument?.RestoredPaneIds ?? []
         };
     }
 
@@ -603,6 +606,7 @@ public partial class MainWindow
                 .Fit(area, new Size(320, 120));
             var workspace = scope.IsDetached ? selectedWorkspace : Math.Clamp(scope.WorkspaceIndex, 0, workspaceNames.Count - 1);
             var pane = AddPane(scope.ScopeId, scope.InputId, scope.Settings, workspace, bounds, scope.OutputPaneId);
+            document.RestoredPaneIds.Add(pane.OutputPaneId!);
             if (scope.IsDetached) TogglePlacement(pane);
             else if (scope.IsMinimized) Minimize(pane);
         }

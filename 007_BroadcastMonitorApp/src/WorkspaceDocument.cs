@@ -34,6 +34,8 @@ internal sealed class WorkspaceDocument
     public JsonObject? Sources { get; set; }
     /// <summary>The migrated text the document was loaded from, merged under the next save.</summary>
     [JsonIgnore] public string? RetainedJson { get; set; }
+    /// <summary>The panes the restore of this document added; the next save leaves out those removed since.</summary>
+    [JsonIgnore] public HashSet<string> RestoredPaneIds { get; set; } = [];
 }
 
 /// <summary>One scope pane: its module, input, settings and place on a workspace (-1 when detached).</summary>

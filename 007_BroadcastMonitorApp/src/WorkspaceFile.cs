@@ -158,14 +158,15 @@ internal static class WorkspaceFile
 
     /// <summary>
     /// With retained JSON, the saved output merges the loaded file with the current state, so
-    /// fields this model does not know about survive a round trip.
+    /// fields this model does not know about survive a round trip; of the loaded panes, only those
+    /// the restore added and the user removed since are left out.
     /// </summary>
     internal static string SerializePreserving(WorkspaceDocument document)
     {
         if (document.RetainedJson is not null)
             return SharedWorkspaceJson.Merge(SharedWorkspaceJson.Migrate(document.RetainedJson),
                     SharedWorkspaceJson.Migrate(JsonSerializer.Serialize(document, Options)),
-                    document.Scopes.Select(p => p.OutputPaneId).ToHashSet())
+                    document.RestoredPaneIds)
                 .ToJsonString();
         return SharedWorkspaceJson.Migrate(JsonSerializer.Serialize(document, Options)).ToJsonString();
     }

@@ -71,6 +71,24 @@ public sealed class AppFilesTests : IDisposable
     }
 
     [Fact]
+    public async Task APaneRemovedAfterTheRestoreIsNotSavedAgain()
+    {
+        var path = Path.Combine(directory, "Show.bmworkspace");
+        var workspace = Workspace();
+        workspace.Scopes = [.. new[] { "p1", "p2", "p3" }.Select(id => new WorkspaceScope { OutputPaneId = id, ScopeId = "waveform", WorkspaceIndex = 1 })];
+        await WorkspaceFile.SaveAsync(path, workspace);
+        var loaded = await WorkspaceFile.LoadAsync(path);
+
+        // The restore added p1 and p2 (p3 was left out, as a scope this edition lacks is), then p2 was removed.
+        await WorkspaceFile.SaveAsync(path, new WorkspaceDocument
+        {
+            Workspaces = loaded.Workspaces, WorkspaceIds = loaded.WorkspaceIds, Scopes = [loaded.Scopes[0]],
+            RetainedJson = loaded.RetainedJson, RestoredPaneIds = ["p1", "p2"]
+        });
+        Assert.Equal(["p1", "p3"], (await WorkspaceFile.LoadAsync(path)).Scopes.Select(scope => scope.OutputPaneId));
+    }
+
+    [Fact]
     public void CrashReportIsKeptOrDeletedOnlyWhileItIsStillThePendingOne()
     {
         var store = new CrashReportStore(Path.Combine(directory, "Crashes", "pending-crash.json"));
