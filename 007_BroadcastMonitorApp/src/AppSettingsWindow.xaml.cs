@@ -106,7 +106,7 @@ internal sealed partial class AppSettingsWindow : Window
         }
         if (EditionPolicy.AllowsScope(AppLicensing.Edition, "text-to-speech"))
         {
-            AddSetup("", "AI setup…", "Configure linked accounts for AI speech and supported AI shot reviews.").Click += (_, _) => AiSetupWindowForSettings(this, settings);
+            AddSetup("", "AI setup…", "Configure linked accounts for AI speech and supported AI shot reviews.").Click += (_, _) => AiSetupWindowForSettings(this, settings, settingsPath);
         }
 
         SaveButton.Click += (_, _) =>
@@ -115,6 +115,7 @@ internal sealed partial class AppSettingsWindow : Window
             // state with the caller's settings; if saving fails, the original stays untouched.
             AppSettings updated = new()
             {
+                Atem = settings.Atem,
                 ObjectSelection = settings.ObjectSelection.Copy(),
                 Ai = settings.Ai.Copy(),
                 CameraFormats = new Dictionary<string, string>(settings.CameraFormats),
@@ -191,11 +192,11 @@ internal sealed partial class AppSettingsWindow : Window
         panel.Children.Add(new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(indent, 4, 0, 18) });
     }
 
-    internal static void AiSetupWindowForSettings(Window owner, AppSettings settings)
+    internal static void AiSetupWindowForSettings(Window owner, AppSettings settings, string settingsPath)
     {
         if (!EditionPolicy.AllowsScope(AppLicensing.Edition, "text-to-speech"))
             return;
-        // The callback saves straight to the default settings file, apart from this dialog's Save.
+        // The callback saves straight to the settings file, apart from this dialog's Save.
         // If that save throws, the previous AI settings are put back before the error is rethrown,
         // so memory and disk stay in agreement.
         new AiSetupWindow(settings.Ai, updated =>
@@ -204,7 +205,7 @@ internal sealed partial class AppSettingsWindow : Window
             try
             {
                 settings.Ai = updated;
-                settings.Save(AppSettings.FilePath);
+                settings.Save(settingsPath);
             }
             catch
             {

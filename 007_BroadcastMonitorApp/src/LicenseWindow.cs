@@ -143,8 +143,10 @@ sealed class LicenseWindow : Window
         if (closing.IsCancellationRequested || AppLicensing.Client?.AcceptCallback(uri) != true) return;
         Activate();
         message.Text = "Registration callback received. Checking approval…";
-        // A callback restarts polling only when a link is pending and nothing else is running.
-        // Otherwise the loop that is already polling picks up the approval.
+        // The client accepts only the callback of its pending link, so a window opened after the
+        // one that started the link polls for it too. Polling restarts only when nothing else is
+        // running; otherwise the loop that is already polling picks up the approval.
+        pendingLink = true;
         if (operation.IsCompleted && pendingLink) Run(() => PollAsync(5));
     }
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using BroadcastMonitor.Core;
 
@@ -43,7 +44,7 @@ public partial class MainWindow
 
     private void AppSettings_Click(object sender, RoutedEventArgs e)
     {
-        var window = new AppSettingsWindow(settings) { Owner = this };
+        var window = new AppSettingsWindow(settings, SettingsPath) { Owner = this };
         if (window.ShowDialog() != true || window.Settings is not { } updated) return;
         // The cameras list is shared with the Sony provider, so the same list stays in use.
         updated.SonyCameras = settings.SonyCameras;
@@ -61,6 +62,9 @@ public partial class MainWindow
             pane.ReadAiSettings = () => settings.Ai;
         }
     }
+
+    /// <summary>The app settings file the settings windows write; an isolated session keeps its own, as it does its outputs.</summary>
+    private string SettingsPath => isolated ? Path.Combine(dataDirectory, "AppSettings.isolated.json") : AppSettings.FilePath;
 
     private void AiModels_Click(object sender, RoutedEventArgs e) => AiModelsWindow.ShowFor(this);
 

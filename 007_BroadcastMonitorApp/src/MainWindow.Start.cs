@@ -55,7 +55,7 @@ public partial class MainWindow
             ProgramProviders.OptionalAdapters);
         var media = providers.Media;
         media.LoopFilesByDefault = settings.LoopFilesByDefault;
-        media.FfmpegExecutable = settings.FfmpegExecutable;
+        FfmpegRuntime.PreferredExecutable = media.FfmpegExecutable = settings.FfmpegExecutable;
         media.RestoreCameraFormats(settings.CameraFormats);
         media.CameraFormatChanged += (id, format) => Dispatcher.BeginInvoke(() => { settings.CameraFormats[id] = format; SaveSettings(); });
         // Recent files and streams come back only where the edition still allows them.
@@ -112,9 +112,15 @@ public partial class MainWindow
         BuildScopesMenu();
         ScopesMenu.SubmenuOpened += (_, _) => RefreshScopesMenu();
         ModelSetup.Open = owner => AiModelsWindow.ShowFor(owner);
+        // The recorder runs the FFmpeg chosen in FFmpeg setup, else the one found on the PATH.
+        RecorderEncoding.FindExecutable = () => FfmpegRuntime.PreferredExecutable;
         if (providers is not null)
         {
-            FfmpegSetupWindow.ExecutableApplied += executable => providers.Media.FfmpegExecutable = executable;
+            FfmpegSetupWindow.ExecutableApplied += executable =>
+            {
+                providers.Media.FfmpegExecutable = settings.FfmpegExecutable = executable;
+                SaveSettings();
+            };
             ReferenceFramesWindow.CollectionChanged += ReferenceFramesChanged;
             ReferenceFramesChanged();
             if (providers.OptionalFailures.Count > 0)

@@ -102,7 +102,7 @@ public partial class MainWindow
         pane.ValidateInputRoute = ValidateOutputRoute;
         if (!isolated) pane.SaveInputDefaults = SaveInputDefaultsAsync;
         pane.ReadAiSettings = () => settings.Ai;
-        pane.OpenAiSetup = () => AppSettingsWindow.AiSetupWindowForSettings(this, settings);
+        pane.OpenAiSetup = () => AppSettingsWindow.AiSetupWindowForSettings(this, settings, SettingsPath);
         pane.ResolveShotEvaluator = ResolveShotEvaluator;
         pane.CanMoveWithinWorkspace = () => !pane.IsDetached && fullScreen?.Pane != pane;
         pane.SetSourceThumbnails(() => [.. sessions.OpenInputs.Select(input => input.Id)], () => settings.RecentSourceIds,
