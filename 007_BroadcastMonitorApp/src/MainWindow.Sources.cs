@@ -12,6 +12,8 @@ namespace BroadcastMonitor.App;
 /// <summary>Adding and removing sources: network streams, files, Sony cameras and cropped sources, and their thumbnails.</summary>
 public partial class MainWindow
 {
+    private Task discovery = Task.CompletedTask;
+
     private bool HasThumbnail(VideoInputDescriptor input) =>
         thumbnails.HasLive(input.Id) || input.ProviderId == "test" ||
         input.ProviderId == "reference" && ReferenceFrame(input) is { ThumbnailPng.Length: > 0 } ||
@@ -260,4 +262,14 @@ public partial class MainWindow
     }
 
     private void RefreshSources_Click(object sender, RoutedEventArgs e) => _ = catalog.RefreshAsync();
+
+    /// <summary>Looks again for the sources that come and go by themselves: OMT and NDI senders, DeckLink devices and ZENVAREX publishers.</summary>
+    private async Task RefreshDiscoveredSourcesAsync()
+    {
+        foreach (var provider in providers?.Inputs.Where(provider => provider.Id is "omt" or "ndi" or "decklink" or "zenvarex") ?? [])
+        {
+            try { await catalog.RefreshProviderAsync(provider.Id); }
+            catch (Exception ex) { DiagnosticLog.Write("Discovery", $"Provider {provider.Id} failed", ex); }
+        }
+    }
 }

@@ -269,6 +269,8 @@ public partial class MainWindow
         // Open sources are sampled for the source menus every five seconds, one refresh at a time.
         if (++statusTicks % 5 == 0 && Interlocked.Exchange(ref thumbnailRefresh, 1) == 0)
             _ = thumbnails.RefreshOpenAsync(sessions).ContinueWith(_ => Volatile.Write(ref thumbnailRefresh, 0), TaskScheduler.Default);
+        // Sources that come and go by themselves are looked for as often, once the workspace is restored.
+        if (statusTicks % 5 == 0 && IsWorkspaceReady && discovery.IsCompleted) discovery = Task.Run(RefreshDiscoveredSourcesAsync);
     }
 
     private void SaveSettings()

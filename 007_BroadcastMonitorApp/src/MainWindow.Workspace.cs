@@ -170,7 +170,14 @@ public partial class MainWindow
 
     private void RefreshInputs()
     {
-        foreach (var pane in panes) pane.SetInputs(catalog.Inputs);
+        foreach (var pane in panes)
+        {
+            pane.SetInputs(catalog.Inputs);
+            // A ZENVAREX source that is gone leaves its slots waiting on test bars; one that is back takes them again.
+            foreach (var id in pane.RoutedInputIds.Where(id => id.StartsWith("zenvarex:", StringComparison.Ordinal) && catalog.Inputs.All(input => input.Id != id)).ToArray())
+                pane.ExpireZenvarexInput(id);
+            foreach (var input in catalog.Inputs.Where(input => input.ProviderId == "zenvarex")) pane.RestoreZenvarexInput(input);
+        }
     }
 
     private void ShowWorkspacePane(ScopePane pane)

@@ -85,6 +85,7 @@ public partial class ScopePane
             scopeTransport.Attach(selector, readRoute);
             selector.UseForAllRequested += source => SelectInputForAllRequested?.Invoke(this, source.Id);
             selector.AddFileRequested += () => FileSourceRequested?.Invoke(selector);
+            selector.CanAddFiles = EditionPolicy.AllowsVideoFiles(edition);
         }
 
         pauseControl.Attach(FreezeButton);

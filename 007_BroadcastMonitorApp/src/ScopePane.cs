@@ -370,12 +370,12 @@ public partial class ScopePane : UserControl, IAsyncDisposable
             floatingCameraControls = floating;
             floating.Closed += (_, _) =>
             {
-                // Only a user-closed current window resets to hidden with the "Auto" dock; windows
-                // closed during a rebuild were already unlinked.
+                // Only a user-closed current window resets to hidden with the default "Bottom" dock;
+                // windows closed during a rebuild were already unlinked.
                 if (ReferenceEquals(floatingCameraControls, floating))
                 {
                     floatingCameraControls = null;
-                    cameraControlsDock = "Auto";
+                    cameraControlsDock = "Bottom";
                     cameraControlsSource = "";
                     UpdateCameraControls(route);
                 }

@@ -36,7 +36,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
     private bool exampleStartedListening;
     private InputRoute? autoWhiteBalanceRoute;
     private string cameraControlsSource = "Route selected";
-    private string cameraControlsDock = "top";
+    private string cameraControlsDock = "Top";
     private string? displayedCameraDock;
     private string cameraControlsOrientation = "horizontal";
     private string? displayedCameraOrientation;
