@@ -55,7 +55,7 @@ public partial class MainWindow
             ProgramProviders.OptionalAdapters);
         var media = providers.Media;
         media.LoopFilesByDefault = settings.LoopFilesByDefault;
-        media.FfmpegExecutable = settings.FfmpegExecutable;
+        FfmpegRuntime.PreferredExecutable = media.FfmpegExecutable = settings.FfmpegExecutable;
         media.RestoreCameraFormats(settings.CameraFormats);
         media.CameraFormatChanged += (id, format) => Dispatcher.BeginInvoke(() => { settings.CameraFormats[id] = format; SaveSettings(); });
         // Recent files and streams come back only where the edition still allows them.
@@ -112,9 +112,15 @@ public partial class MainWindow
         BuildScopesMenu();
         ScopesMenu.SubmenuOpened += (_, _) => RefreshScopesMenu();
         ModelSetup.Open = owner => AiModelsWindow.ShowFor(owner);
+        // The recorder runs the FFmpeg chosen in FFmpeg setup, else the one found on the PATH.
+        RecorderEncoding.FindExecutable = () => FfmpegRuntime.PreferredExecutable;
         if (providers is not null)
         {
-            FfmpegSetupWindow.ExecutableApplied += executable => providers.Media.FfmpegExecutable = executable;
+            FfmpegSetupWindow.ExecutableApplied += executable =>
+            {
+                providers.Media.FfmpegExecutable = settings.FfmpegExecutable = executable;
+                SaveSettings();
+            };
             ReferenceFramesWindow.CollectionChanged += ReferenceFramesChanged;
             ReferenceFramesChanged();
             if (providers.OptionalFailures.Count > 0)
@@ -263,6 +269,8 @@ public partial class MainWindow
         // Open sources are sampled for the source menus every five seconds, one refresh at a time.
         if (++statusTicks % 5 == 0 && Interlocked.Exchange(ref thumbnailRefresh, 1) == 0)
             _ = thumbnails.RefreshOpenAsync(sessions).ContinueWith(_ => Volatile.Write(ref thumbnailRefresh, 0), TaskScheduler.Default);
+        // Sources that come and go by themselves are looked for as often, once the workspace is restored.
+        if (statusTicks % 5 == 0 && IsWorkspaceReady && discovery.IsCompleted) discovery = Task.Run(RefreshDiscoveredSourcesAsync);
     }
 
     private void SaveSettings()
@@ -280,7 +288,8 @@ public partial class MainWindow
         closingStarted = true;
         try
         {
-            if (!isolated) await SaveStartupWorkspaceAsync();
+            // Before the restore has finished, the saved workspace is still the user's.
+            if (!isolated && IsWorkspaceReady) await SaveStartupWorkspaceAsync();
             await StopOutputsAsync();
             if (controlHost is not null) await controlHost.DisposeAsync();
             updates?.Stop();
