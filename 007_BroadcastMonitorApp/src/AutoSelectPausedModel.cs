@@ -82,7 +82,7 @@ internal static class AutoSelectPausedModel
                 folder, prefer, token), WriteNotices, progress, cancellation);
     }
 
-    private static void WriteNotices(string folder)
+    internal static void WriteNotices(string folder)
     {
         using var source = typeof(AutoSelectPausedModel).Assembly.GetManifestResourceStream(
             "Sapiens2-LICENSE.md");

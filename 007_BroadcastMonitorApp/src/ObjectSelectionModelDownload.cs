@@ -37,7 +37,7 @@ internal static class ObjectSelectionModelDownload
             throw new InvalidDataException("The downloaded models do not match the supported download profile.");
     }
 
-    private static void Notices(string folder)
+    internal static void Notices(string folder)
     {
         // The staging folder is fresh, so File.Copy never hits an existing file. A missing bundled
         // licence makes the install fail.

@@ -5,7 +5,7 @@ using ErrorReporting;
 
 namespace BroadcastMonitor.Tests.App;
 
-/// <summary>The program's local files: workspaces, crash reports, release notes, launch links and the unlicensed edition.</summary>
+/// <summary>The program's local files: workspaces, crash reports, release notes, launch links, model installs and the unlicensed edition.</summary>
 public sealed class AppFilesTests : IDisposable
 {
     private const string Cube = "TITLE \"Warm\"\nLUT_3D_SIZE 2\n0 0 0\n1 0 0\n0 1 0\n1 1 0\n0 0 1\n1 0 1\n0 1 1\n1 1 1\n";
@@ -150,6 +150,29 @@ public sealed class AppFilesTests : IDisposable
         Assert.Equal("DJPMONITOR://register/?code=1", LaunchUrl.FromArguments(["--smoke-test", "https://register", "DJPMONITOR://register/?code=1"]));
         foreach (var link in new[] { "djpmonitor://register/other", "djpmonitor://user@register", "djpmonitor://register:80", "djpmonitor://register#x", "djpmonitor://settings", "register" })
             Assert.Equal("", LaunchUrl.FromArguments([link]));
+    }
+
+    [Fact]
+    public async Task ModelInstallsPublishTheModelWithTheNoticesShippedBesideTheProgram()
+    {
+        var http = new HttpClient(new ModelFiles());
+        var folder = await ObjectSelectionModelDownload.InstallAsync(directory, "profile", [new("encoder.onnx", "https://models.invalid/encoder.onnx", 3)],
+            http, (_, _) => Task.CompletedTask, ObjectSelectionModelDownload.Notices, null, CancellationToken.None);
+        Assert.Equal(["MODEL-SOURCE.txt", "MobileSAM-LICENSE.txt", "TinyViT-LICENSE.txt", "encoder.onnx"],
+            Directory.GetFiles(folder).Select(Path.GetFileName).Order(StringComparer.Ordinal));
+        Assert.Contains("Apache", File.ReadAllText(Path.Combine(folder, "MobileSAM-LICENSE.txt")));
+
+        var sapiens = Directory.CreateDirectory(Path.Combine(directory, "sapiens")).FullName;
+        AutoSelectPausedModel.WriteNotices(sapiens);
+        Assert.Contains(AutoSelectPausedModel.LicensePage, File.ReadAllText(Path.Combine(sapiens, "Sapiens2-LICENSE.md")));
+        Assert.True(File.Exists(Path.Combine(sapiens, "MODEL-SOURCE.txt")));
+    }
+
+    /// <summary>Answers every download with three bytes of the declared length.</summary>
+    private sealed class ModelFiles : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent([1, 2, 3]) });
     }
 
     [Fact]
