@@ -112,6 +112,7 @@ public partial class MainWindow
         BuildScopesMenu();
         ScopesMenu.SubmenuOpened += (_, _) => RefreshScopesMenu();
         ModelSetup.Open = owner => AiModelsWindow.ShowFor(owner);
+        AiModelsWindow.ObjectSelectionApplied += applied => settings.ObjectSelection = applied.Copy();
         if (providers is not null)
         {
             FfmpegSetupWindow.ExecutableApplied += executable => providers.Media.FfmpegExecutable = executable;

@@ -91,13 +91,12 @@ internal sealed class ObjectSelectionSettingsPanel : Controls.StackPanel
         };
         download.Click += (_, _) =>
         {
-            // The model setup dialog writes to the settings file, so the file is read again
-            // afterwards and its enabled flag and folder are copied into the controls.
-            ModelSetup.Open?.Invoke(Window.GetWindow(this));
-            var current = AppSettings.Load(AppSettings.FilePath);
-            Enabled.IsChecked = current.ObjectSelection.Enabled;
-            Directory.Text = current.ObjectSelection.ModelDirectory;
-            Status.Text = "Model settings updated in AI models.";
+            // The download window hands back the verified model folder; it is copied into the
+            // controls, and Apply saves and loads it.
+            var setup = new ObjectSelectionModelWindow { Owner = Window.GetWindow(this) };
+            if (setup.ShowDialog() != true || setup.ModelDirectory is not { } folder) return;
+            Enabled.IsChecked = true;
+            Directory.Text = folder;
         };
 
         UpdateEnabled();
