@@ -320,8 +320,8 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         {
             var capture = await CaptureForAiAsync(InputId ?? "input", route?.Descriptor.DisplayName ?? ModuleId);
             // The review pane is created once and reused; closing only hides it, so a later review
-            // reuses the same instance.
-            shotReview ??= new AiShotReviewPane { CloseRequested = (_, _) => { ShotReviewHost.Visibility = Visibility.Collapsed; ShotReviewHost.Content = null; } };
+            // reuses the same instance. Ask Again captures the current shot through this handler.
+            shotReview ??= new AiShotReviewPane(null, () => ReviewShot_Click(this, new RoutedEventArgs())) { CloseRequested = (_, _) => { ShotReviewHost.Visibility = Visibility.Collapsed; ShotReviewHost.Content = null; } };
             shotReview.Show(capture, ReadAiSettings!(), view);
             ShotReviewHost.Content = shotReview;
             ShotReviewHost.Visibility = Visibility.Visible;
