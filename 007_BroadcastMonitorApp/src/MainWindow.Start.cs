@@ -114,6 +114,7 @@ public partial class MainWindow
         ModelSetup.Open = owner => AiModelsWindow.ShowFor(owner);
         // The recorder runs the FFmpeg chosen in FFmpeg setup, else the one found on the PATH.
         RecorderEncoding.FindExecutable = () => FfmpegRuntime.PreferredExecutable;
+        AiModelsWindow.ObjectSelectionApplied += applied => settings.ObjectSelection = applied.Copy();
         if (providers is not null)
         {
             FfmpegSetupWindow.ExecutableApplied += executable =>
