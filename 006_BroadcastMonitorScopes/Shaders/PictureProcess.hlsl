@@ -18,10 +18,10 @@
 // peaking, the RGB channel mask, PictureToneInspection, the Display P3 to sRGB conversion
 // (DisplayColor), monochrome, invert and PictureTransparency's checkerboard. Scaling is nearest
 // source pixel, x * width / output width, as RenderBgra does.
-// The zebra overlays: PictureOverlays, which the CPU path calls, is not in the repository. Here
-// every zebra draws PictureZebraPattern's moving diagonal stripes (16-pixel period, half on,
-// shifted by the phase) over the pixels it flags: high (white), low (blue), band (yellow), hue band
-// (cyan), saturation (magenta), gamut (red) and the skin zebra (orange).
+// The zebra overlays mirror PictureOverlays.Render: every zebra draws PictureZebraPattern's moving
+// diagonal stripes (16-pixel period, half on, shifted by the phase) over the pixels it flags, in
+// its colour: high (red), low (blue), band (green), hue band (yellow), saturation below the
+// threshold (cyan), gamut (magenta) and the skin zebra (orange); a later one in that list wins.
 // What the constants do not carry, the shader takes as Rec. 709: the YUV matrix comes from the
 // c, d, e, f coefficients GpuPictureProcessor sends, while luminance and skin weights are Rec. 709.
 //
@@ -390,14 +390,14 @@ void CSMain(uint3 id : SV_DispatchThreadID)
     int luma = pixel.Luma * 100;
     bool stripe = Stripe(source.x, source.y);
     int3 zebra = -1;
-    if ((flags & 1) != 0 && luma >= V[3].x) zebra = 255;
-    else if ((flags & 2) != 0 && luma <= V[3].y) zebra = int3(0, 128, 255);
-    else if ((flags & 4) != 0 && luma >= V[3].z && luma <= V[3].w) zebra = int3(255, 255, 0);
+    if (skin && SkinMatches(pixel, source.x, source.y)) zebra = int3(255, 140, 0);
+    else if (V[7].w != 0 && (any(pixel.Display < -0.5) || any(pixel.Display > 255.5))) zebra = int3(255, 0, 255);
+    else if ((flags & 16) != 0 && hs.y * 100 < V[7].z * 255) zebra = int3(0, 255, 255);
     else if ((flags & 8) != 0 && hs.y > 0 && (V[7].x <= V[7].y
-        ? hs.x * 360 >= V[7].x && hs.x * 360 <= V[7].y : hs.x * 360 >= V[7].x || hs.x * 360 <= V[7].y)) zebra = int3(0, 255, 255);
-    else if ((flags & 16) != 0 && hs.y * 100 >= V[7].z * 255) zebra = int3(255, 0, 255);
-    else if (V[7].w != 0 && (any(pixel.Display < -0.5) || any(pixel.Display > 255.5))) zebra = int3(255, 0, 0);
-    else if (skin && SkinMatches(pixel, source.x, source.y)) zebra = int3(255, 160, 0);
+        ? hs.x * 360 >= V[7].x && hs.x * 360 <= V[7].y : hs.x * 360 >= V[7].x || hs.x * 360 <= V[7].y)) zebra = int3(255, 230, 0);
+    else if ((flags & 1) != 0 && luma >= V[3].x) zebra = int3(255, 0, 0);
+    else if ((flags & 2) != 0 && luma <= V[3].y) zebra = int3(0, 64, 255);
+    else if ((flags & 4) != 0 && luma >= V[3].z && luma <= V[3].w) zebra = int3(0, 220, 0);
     if (zebra.x >= 0 && stripe) rgb = zebra;
     if ((flags & 128) != 0) rgb = Rec709Luma(rgb);
     if ((flags & 64) != 0) rgb = 255 - rgb;

@@ -2,10 +2,8 @@
 // ScopeShaderPreparation.Trace; also ScreenVS for GpuVolumeProcessor, GpuPictureHistoryProcessor
 // and GpuTemporalHistoryProcessor).
 //
-// GpuTraceProcessor creates the shaders, targets and small constant buffers, but the methods that
-// bind and draw them (Process, ProcessPhase) are not in the repository. This file therefore fixes
-// the contract those methods are to follow, keeping every slot, size and format the class already
-// creates:
+// GpuTraceProcessor creates the shaders, targets and small constant buffers, and Process and
+// ProcessPhase bind and draw them by this contract:
 //   b0  224 bytes, the Trace buffer below (GpuTraceProcessor.constants)
 //   b1  16 bytes: persistence retention (0..1), 0, 0, 0 (persistenceConstants)
 //   b2  64 bytes: the Phase buffer below (audio phase / waveform)
@@ -32,9 +30,10 @@
 // Scope geometry mirrors the CPU renderers: WaveformView.ZoomedPlotRow (level rows with zoom,
 // pan and the log curve), the vectorscope's 0.43 radius and magnification
 // (VectorscopeView.PrepareSourceTrace), ChromaticityReference.Project and Pixel, QuadBalanceView
-// ProjectInto and Orient (four panes, quadrant colours), ChannelValueCalculator.Value for the
-// channel plot and histogram channels, and TemporalScopeAnalysis.PopulationLevel for logarithmic
-// histogram counts. Brightness follows TraceToneCurve.Map with the trace contrast; untinted
+// ProjectInto and Orient (four panes, quadrant colours), ChannelPlotProjection and
+// ChannelPlotView.PlotColor for the Color Balance Plot, ChannelValueCalculator.Value and
+// ChannelVsChannelView.ToPlot for the channel axes and histogram channels, and
+// TemporalScopeAnalysis.PopulationLevel for logarithmic histogram counts. Brightness follows TraceToneCurve.Map with the trace contrast; untinted
 // traces use the CPU trace colour (225, 245, 225), white traces white.
 
 #include "VideoPixels.hlsli"
@@ -59,8 +58,9 @@ RWTexture2D<uint> PeakWrite : register(u1);
 
 cbuffer Trace : register(b0)
 {
-    int4 Frame;       // source width, height, GpuFormat, kind: 0 waveform, 1 vectorscope, 2 histogram,
-                      // 3 channel plot (X against Y channel), 4 chromaticity, 5 quad balance
+    int4 Frame;       // source width, height, GpuFormat, kind (GpuTraceProcessor.PlotKind): 0 waveform,
+                      // 1 vectorscope, 2 histogram, 3 channel vs channel (X against Y channel),
+                      // 4 chromaticity, 5 quad balance, 6 colour balance plot (G/B over G/R)
     int4 Target;      // target width, height, sample step x, sample step y
     int4 Channels;    // X channel, Y channel (PlotChannel, -1 none), split tones, vector trace colour
     int4 Options;     // flags (below), chromaticity gamut, outline radius, persistence
@@ -127,6 +127,8 @@ struct SourceSample
 {
     float3 Rgb;      // normalized R'G'B'
     float Luma;      // Y' 0..1
+    float Level;     // Y' as the luma waveform and histogram plot it (LumaWaveformMode): Y'CbCr codes
+                     // over their scale (v210 black 64 / 1023), else Luma
     float2 Chroma;   // Cb, Cr about 0 (-0.5..0.5)
     int3 Codes;      // native codes
     int Scale;
@@ -153,6 +155,7 @@ SourceSample ReadSource(int x, int y)
     }
     if (s.Yuv)
     {
+        s.Level = (float)s.Codes.x / s.Scale;
         float m = format == 2 ? 4 : 1;
         s.Luma = (s.Codes.x - 16 * m) / (219 * m);
         s.Chroma = (float2(s.Codes.y, s.Codes.z) - 128 * m) / (224 * m);
@@ -161,7 +164,7 @@ SourceSample ReadSource(int x, int y)
         s.Codes = (int3)round(saturate(s.Rgb) * s.Scale);
         return s;
     }
-    s.Luma = kr * s.Rgb.r + (1 - kr - kb) * s.Rgb.g + kb * s.Rgb.b;
+    s.Luma = s.Level = kr * s.Rgb.r + (1 - kr - kb) * s.Rgb.g + kb * s.Rgb.b;
     s.Chroma = float2((s.Rgb.b - s.Luma) / Weights.w, (s.Rgb.r - s.Luma) / Weights.z);
     if (s.Rgb.r == s.Rgb.g && s.Rgb.g == s.Rgb.b) s.Chroma = 0;
     return s;
@@ -223,7 +226,34 @@ float Level(SourceSample s)
 {
     if (Channels.x >= 0) return ChannelValue(Channels.x, s);
     if (HasFlag(1)) return ChannelValue(0, s);
-    return s.Luma;
+    return s.Level;
+}
+
+// ChannelVsChannelView.ToPlot: excursion channels (Minimum .. Chroma) span -0.25..1.25; the log is
+// mirrored below zero.
+float AxisPlot(int channel, float value, bool logarithmic)
+{
+    if (channel >= 9 && channel <= 12) value = (value + .25) / 1.5;
+    return logarithmic ? sign(value) * log10(1 + 9 * abs(value)) : value;
+}
+
+// ChannelPlotProjection.Project: G against B on the upper diamond, G against R on the lower.
+float2 BalancePosition(SourceSample s, bool upper)
+{
+    float green = s.Rgb.g, other = upper ? s.Rgb.b : s.Rgb.r, rise = (green + other) * .2;
+    return float2(((other - green) * .3 - View.y) * View.x + .5, ((upper ? -rise : rise) - View.z) * View.x + .5);
+}
+
+// ChannelPlotView.PlotColor: the hue a colour balance position stands for, at full brightness.
+float3 BalanceColor(float2 pixel)
+{
+    float2 plane = (pixel - Target.xy * .5) / View.x + Target.xy * (.5 + View.yz);
+    bool upper = plane.y < Target.y * .5;
+    float difference = (plane.x - Target.x * .5) / (Target.x * .3);
+    float sum = 1 + (upper ? -1 : 1) * (plane.y - Target.y * (upper ? .3 : .7)) / (Target.y * .2);
+    float2 pair = float2(sum - difference, sum + difference) * .5;
+    pair = saturate(pair / max(1e-6, max(pair.x, pair.y)));
+    return upper ? float3(pair.y, pair.x, 0) : float3(0, pair.x, pair.y);
 }
 
 // Position of a sample in the target as fractions (x right, y down); outside 0..1 is not drawn.
@@ -243,9 +273,8 @@ float2 PlotPosition(SourceSample s, int x)
     }
     if (kind == 3)
     {
-        float vx = ChannelValue(Channels.x, s), vy = ChannelValue(Channels.y, s);
-        if (HasFlag(128)) vx = log10(1 + 9 * saturate(vx));
-        if (HasFlag(256)) vy = log10(1 + 9 * saturate(vy));
+        float vx = AxisPlot(Channels.x, ChannelValue(Channels.x, s), HasFlag(128));
+        float vy = AxisPlot(Channels.y, ChannelValue(Channels.y, s), HasFlag(256));
         return float2((vx - .5 - View.y) * View.x + .5, 1 - ((vy - .5 - View.z) * View.x + .5));
     }
     if (kind == 4)
@@ -473,8 +502,8 @@ float4 DensityPS(Screen input) : SV_Target
         uint count = Bins.Load(int4(pixel, 0, 0));
         float fraction = count / peak;
         level = count == 0 ? 0 : ToneMap(HasFlag(4) ? log10(1 + 99 * fraction) / 2 : sqrt(fraction) * Tone.x, TraceContrast.x);
-        color = HasFlag(16) || count == 0 ? 1 : HasFlag(2)
-            ? float3(Bins.Load(int4(pixel, 1, 0)), Bins.Load(int4(pixel, 2, 0)), Bins.Load(int4(pixel, 3, 0))) / (255.0 * count) : TraceColor;
+        color = HasFlag(16) || count == 0 ? 1 : !HasFlag(2) ? TraceColor : Frame.w == 6 ? BalanceColor(pixel)
+            : float3(Bins.Load(int4(pixel, 1, 0)), Bins.Load(int4(pixel, 2, 0)), Bins.Load(int4(pixel, 3, 0))) / (255.0 * count);
     }
     return OverGuides(color, level, input.Position.xy);
 }
@@ -525,6 +554,12 @@ void AccumulateCS(uint3 id : SV_DispatchThreadID)
     if (Frame.w == 2)
     {
         Deposit(float2(saturate(Level(s)), 0), color);
+        return;
+    }
+    if (Frame.w == 6)
+    {
+        Deposit(BalancePosition(s, true), color);
+        Deposit(BalancePosition(s, false), color);
         return;
     }
     Deposit(PlotPosition(s, pixel.x), color);

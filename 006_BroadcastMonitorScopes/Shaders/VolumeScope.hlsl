@@ -5,7 +5,7 @@
 // frame: text and guides, alpha where drawn).
 //
 // GpuVolumeProcessor creates these shaders, the two constant buffers, the mesh, the light table
-// and the targets, but its Process method is not in the repository; this file fixes the contract:
+// and the targets, and its Process method binds and draws them by this contract:
 //   b0  208 bytes, Reader below (readerConstants)
 //   b1  144 bytes, Camera below (volumeConstants)
 //   b3 / t15  the sample mask (GpuSampleMaskBinding)

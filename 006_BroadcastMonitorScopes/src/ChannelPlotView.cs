@@ -247,7 +247,8 @@ internal sealed class ChannelPlotView : RealtimeScopeView, IScopeControls
                 0,
                 panY,
                 -1,
-                panX));
+                panX,
+                ChannelPlot: true));
             // The GPU applies persistence through its own epoch, so the CPU-side history is reset
             // so that it cannot blend stale frames if rendering falls back to the CPU.
             persistence.Reset();

@@ -619,6 +619,14 @@ internal sealed class GpuTraceProcessor : IDisposable
     private ID3D11Buffer? phaseConstants;
 
     /// <summary>
+    /// The plot ScopeTrace.hlsl draws for the settings (its Trace.Frame.w): ChannelPlot is the Color
+    /// Balance Plot (6), an X and a Y channel plot one against the other (3).
+    /// </summary>
+    internal static int PlotKind(GpuTraceSettings settings) => settings.QuadBalance ? 5 : settings.ChromaticityGamut >= 0 ? 4
+        : settings.ChannelPlot ? 6 : settings.XChannel >= 0 && settings.YChannel >= 0 ? 3
+        : settings.Histogram ? 2 : settings.Vector ? 1 : 0;
+
+    /// <summary>
     /// Draws the frame's trace for the settings into a targetWidth x targetHeight output, over the
     /// guides in overlay when given (ScopeTrace.hlsl holds the slot contract).
     /// </summary>
@@ -641,8 +649,7 @@ internal sealed class GpuTraceProcessor : IDisposable
         int stepX = settings.FullResolution ? 1 : Math.Max(1, (frame.Width + targetWidth - 1) / targetWidth);
         int stepY = settings.FullResolution ? 1 : Math.Max(1, (frame.Height + targetHeight - 1) / targetHeight);
         int columns = (frame.Width + stepX - 1) / stepX, rows = (frame.Height + stepY - 1) / stepY;
-        int kind = settings.QuadBalance ? 5 : settings.ChromaticityGamut >= 0 ? 4 : settings.ChannelPlot ? 3
-            : settings.Histogram ? 2 : settings.Vector ? 1 : 0;
+        int kind = PlotKind(settings);
         WriteConstants(frame, settings, kind, stepX, stepY);
         using var source = uploads.Rent(frame, context);
         using var mask = settings.Mask is { } sampleMask ? (maskBinding ??= new(device, context)).Bind(frame, sampleMask) : (FrameResourceLease<GpuSampleMask>?)null;

@@ -3,9 +3,10 @@ using BroadcastMonitor.Core;
 namespace BroadcastMonitor.Scopes;
 
 /// <summary>
-/// A 3D Picture history mode. Lanes 0, 1 and 2 carry blue, green and red as 0–255 weights, the
-/// plane order TemporalScopeAnalysis.Picture stores and draws: "rgb" keeps the colours, "luma"
-/// and "luminance" show Y′ or linear Y as grey.
+/// A 3D Picture history mode. Lanes 0, 1 and 2 carry red, green and blue as 0–255 weights, the
+/// plane order TemporalScopeAnalysis.Picture stores and both drawers read (DrawPictureFace,
+/// GpuPictureHistoryProcessor): "rgb" keeps the colours, "luma" and "luminance" show Y′ or linear
+/// Y as grey.
 /// </summary>
 internal sealed class PictureHistoryMode(string id, string displayName) : IWaveformMode
 {
@@ -14,7 +15,7 @@ internal sealed class PictureHistoryMode(string id, string displayName) : IWavef
     public VideoPixelFormat? RequiredFormat => null;
     public int LaneCount => 3;
     public IReadOnlyList<ScopeTraceColor> TraceColors { get; } =
-        [ScopeTraceColor.Blue, ScopeTraceColor.Green, ScopeTraceColor.Red];
+        [ScopeTraceColor.Red, ScopeTraceColor.Green, ScopeTraceColor.Blue];
     public override string ToString() => DisplayName;
 
     public int ReadSamples(VideoFrame frame, int x, int y, Span<WaveformSample> destination)
@@ -34,9 +35,9 @@ internal sealed class PictureHistoryMode(string id, string displayName) : IWavef
                 ComponentReader.RgbNative(frame, x, y, out red, out green, out blue, out scale);
                 break;
         }
-        destination[0] = new(blue, scale, 0, Weight(blue, scale));
+        destination[0] = new(red, scale, 0, Weight(red, scale));
         destination[1] = new(green, scale, 1, Weight(green, scale));
-        destination[2] = new(red, scale, 2, Weight(red, scale));
+        destination[2] = new(blue, scale, 2, Weight(blue, scale));
         return 3;
     }
 

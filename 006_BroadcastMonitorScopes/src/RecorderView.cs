@@ -41,7 +41,8 @@ internal sealed class RecorderView : IScopeView, IScopeFrameSource, IDisposable
         var refresh = new Button { Content = "Refresh FFmpeg", Margin = new Thickness(0, 6, 0, 0) };
         refresh.Click += async (_, _) => await RefreshFfmpegAsync();
         start.Click += (_, _) => ExecuteRecorderControl(recording is null ? "start" : "stop");
-        root.Children.Add(ScopeOptionsLayout.Section("Video", ScopeOptionsLayout.Row("Codec", videoCodec),
+        // The codec list is the pane's primary selector, shown in its toolbar.
+        root.Children.Add(ScopeOptionsLayout.Section("Video",
             ScopeOptionsLayout.Row("Rate control", mode), ScopeOptionsLayout.Row("Bitrate (kb/s)", bitRate),
             scale, ScopeOptionsLayout.Row("Width", outputWidth), ScopeOptionsLayout.Row("Height", outputHeight)));
         root.Children.Add(ScopeOptionsLayout.Section("Audio", ScopeOptionsLayout.Row("Codec", audioCodec)));

@@ -44,7 +44,7 @@ internal sealed class ToneGeneratorView : IScopeView, IScopeFrameSource, IOption
         save.Click += (_, _) => SavePreset();
         root.Children.Add(ScopeOptionsLayout.Row("Preset", presets));
         root.Children.Add(save);
-        root.Children.Add(ScopeOptionsLayout.Row("Signal", signal));
+        // The signal list is the pane's primary selector, shown in its toolbar.
         root.Children.Add(ScopeOptionsLayout.Row("Frequency (Hz)", baseHz));
         root.Children.Add(ScopeOptionsLayout.Row("Level (dBFS)", level));
         root.Children.Add(ScopeOptionsLayout.Section("Sweep", sweep, ScopeOptionsLayout.Row("To (Hz)", targetHz),

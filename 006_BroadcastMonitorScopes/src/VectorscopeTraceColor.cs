@@ -35,6 +35,17 @@ public static class VectorscopeTraceColor
         return FromChromaCore(cb, cr, center, scale, colorSpace);
     }
 
+    /// <summary>
+    /// A cell of the vectorscope's colour-wheel background: a trace colour tuple, which holds blue,
+    /// green, red in that order (see FromChromaCore), as B8G8R8 with blue in the low byte and 1 in
+    /// the top byte marking the cell as tinted.
+    /// </summary>
+    internal static uint WheelCell((byte, byte, byte) color)
+    {
+        var (blue, green, red) = color;
+        return (uint)(blue | green << 8 | red << 16) | 0x0100_0000;
+    }
+
     static (byte Red, byte Green, byte Blue) FromChromaCore(
         int cb,
         int cr,

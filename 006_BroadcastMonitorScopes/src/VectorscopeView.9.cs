@@ -283,8 +283,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                 for (int x = 0; x < size; x++)
                 {
                     if ((x - center) * (double)(x - center) + (y - center) * (double)(y - center) > reach * reach) continue;
-                    var (red, green, blue) = TraceColorAt(x, y, center, radius, magnification, space);
-                    field[y * size + x] = (uint)(blue | green << 8 | red << 16) | 0x0100_0000;
+                    field[y * size + x] = VectorscopeTraceColor.WheelCell(TraceColorAt(x, y, center, radius, magnification, space));
                 }
             });
             circularColorField = field;

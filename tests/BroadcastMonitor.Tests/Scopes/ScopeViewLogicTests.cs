@@ -1,11 +1,12 @@
+using System.Runtime.InteropServices;
 using System.Threading.Channels;
 using BroadcastMonitor.Core;
 using BroadcastMonitor.Scopes;
 
 namespace BroadcastMonitor.Tests.Scopes;
 
-// The logic the inspection, vectorscope and tone generator views hand their frames and settings
-// to, fed small frames built here.
+// The logic the inspection, vectorscope, 3D picture, picture and tone generator views hand their
+// frames and settings to, fed small frames built here.
 public class ScopeViewLogicTests
 {
     private static VideoFrame Bgra(int width, int height, Func<int, int, (byte R, byte G, byte B)> color,
@@ -134,5 +135,43 @@ public class ScopeViewLogicTests
         feed.Stop();
         provider.Read(buffer, 0, buffer.Length);
         Assert.False(channel.Reader.TryRead(out _));
+    }
+
+    [Fact]
+    public void ChannelIdentificationSpeaksTheBundledLeftAnnouncementOnTheLeftOnly()
+    {
+        var voices = ToneChannelAnnouncements.Load();
+        var provider = new ToneSignalProvider(new ToneSettings(ChannelIdentification: true), announcements: voices);
+        var buffer = new byte[voices.Left.Length * 8];
+        provider.Read(buffer, 0, buffer.Length);
+        var samples = MemoryMarshal.Cast<byte, float>(buffer).ToArray();
+        // The voice is scaled to a peak of 1, then to the −12 dBFS level.
+        Assert.InRange(samples.Where((_, index) => index % 2 == 0).Max(Math.Abs), 0.2, 0.26);
+        Assert.All(samples.Where((_, index) => index % 2 == 1), sample => Assert.Equal(0, sample));
+        Assert.NotEmpty(voices.Right);
+    }
+
+    [Fact]
+    public void ThreeDimensionalPicturePlanesHoldRedGreenBlueAsBothDrawersReadThem()
+    {
+        using var frame = Bgra(4, 4, (_, _) => (230, 20, 10), VideoColorSpace.Rec709, VideoTransferFunction.Sdr);
+        var image = TemporalScopeAnalysis.Picture(frame, new PictureHistoryMode("rgb", "RGB"));
+        Assert.Equal(new byte[] { 230, 20, 10, 1 }, new[] { image[0], image[24576], image[49152], image[73728] });
+    }
+
+    [Fact]
+    public void VectorscopeColourWheelTintsARedChromaRed()
+    {
+        // Rec. 709 red as 10-bit Cb, Cr; FromChroma's tuple is (blue, green, red).
+        uint cell = VectorscopeTraceColor.WheelCell(VectorscopeTraceColor.FromChroma(409, 960, 1023));
+        Assert.Equal((255u, 74u), (cell >> 16 & 255, cell & 255));
+    }
+
+    [Fact]
+    public void PictureFaceAreasAreRefusedToFreeAsToExpress()
+    {
+        Assert.False(FacesScopeModule.AllowsFaceAreas(ProductEdition.Free));
+        Assert.False(FacesScopeModule.AllowsFaceAreas(ProductEdition.Express));
+        Assert.True(FacesScopeModule.AllowsFaceAreas(ProductEdition.Professional));
     }
 }

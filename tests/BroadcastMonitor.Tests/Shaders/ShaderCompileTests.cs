@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
+using BroadcastMonitor.Scopes;
 
 namespace BroadcastMonitor.Tests.Shaders;
 
@@ -149,5 +150,24 @@ public class ShaderCompileTests
             }
         }
         Assert.True(failures.Count == 0, string.Join("\n", failures));
+    }
+
+    [Fact]
+    public void TracePlotKindFollowsTheScopeThatAsks()
+    {
+        // As a component waveform, ChannelVsChannelView and ChannelPlotView (Color Balance Plot) send them.
+        var waveform = new GpuTraceSettings(false, false, false, false, false, false, 1, 100, Density: true);
+        Assert.Equal(0, GpuTraceProcessor.PlotKind(waveform with { XChannel = 2 }));
+        Assert.Equal(3, GpuTraceProcessor.PlotKind(waveform with { XChannel = 2, YChannel = 3 }));
+        Assert.Equal(6, GpuTraceProcessor.PlotKind(waveform with { ChannelPlot = true }));
+    }
+
+    [Fact]
+    public void TraceLevelOfYCbCrIsTheCodeOverItsScaleAsOnTheCpu()
+    {
+        // LumaWaveformMode and the guides put v210 black (code 64) at 64 / 1023, not at 0.
+        var shader = File.ReadAllText(Path.Combine(ShaderDirectory(), "ScopeTrace.hlsl"));
+        Assert.Matches(@"if \(s\.Yuv\)\s*\{\s*s\.Level = \(float\)s\.Codes\.x / s\.Scale;", shader);
+        Assert.Matches(@"float Level\(SourceSample s\)\s*\{[^}]*return s\.Level;\s*\}", shader);
     }
 }
