@@ -15,7 +15,5 @@ public sealed class FacesScopeModule : IScopeModule
         EditionPolicy.AllowsScope(edition, Id)
             ? new FacesScopeView()
             : throw new InvalidOperationException("Faces requires Professional edition.");
-    /// <summary>Picture's "Show detected face areas" is a Faces feature, gated as this scope is.</summary>
-    internal static bool AllowsFaceAreas(ProductEdition edition) => EditionPolicy.AllowsScope(edition, "faces");
     public override string ToString() => DisplayName;
 }

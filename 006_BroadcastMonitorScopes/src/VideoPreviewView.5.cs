@@ -280,7 +280,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 
 	private void InitializeFacesOverlay()
 	{
-		if(!FacesScopeModule.AllowsFaceAreas(edition)) return;
+		if(edition is ProductEdition.Express or ProductEdition.Free) return;
 		facesToggle = new CheckBox { Content = "Show detected face areas" };
 		options.Children.Add(ScopeOptionsLayout.Section("Faces", facesToggle));
 		faceOverlay = new FacesSurface(this) { IsHitTestVisible = false };

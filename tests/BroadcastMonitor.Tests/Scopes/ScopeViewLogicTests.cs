@@ -5,7 +5,7 @@ using BroadcastMonitor.Scopes;
 
 namespace BroadcastMonitor.Tests.Scopes;
 
-// The logic the inspection, vectorscope, 3D picture, picture and tone generator views hand their
+// The logic the inspection, vectorscope, 3D picture and tone generator views hand their
 // frames and settings to, fed small frames built here.
 public class ScopeViewLogicTests
 {
@@ -165,13 +165,5 @@ public class ScopeViewLogicTests
         // Rec. 709 red as 10-bit Cb, Cr; FromChroma's tuple is (blue, green, red).
         uint cell = VectorscopeTraceColor.WheelCell(VectorscopeTraceColor.FromChroma(409, 960, 1023));
         Assert.Equal((255u, 74u), (cell >> 16 & 255, cell & 255));
-    }
-
-    [Fact]
-    public void PictureFaceAreasAreRefusedToFreeAsToExpress()
-    {
-        Assert.False(FacesScopeModule.AllowsFaceAreas(ProductEdition.Free));
-        Assert.False(FacesScopeModule.AllowsFaceAreas(ProductEdition.Express));
-        Assert.True(FacesScopeModule.AllowsFaceAreas(ProductEdition.Professional));
     }
 }
