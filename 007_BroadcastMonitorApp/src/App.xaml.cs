@@ -60,14 +60,17 @@ public partial class App : Application
 
     protected override async void OnStartup(StartupEventArgs e)
     {
-        // This check comes before any other startup work, so a capture run never touches settings,
-        // the single-instance handoff or licensing.
+        // This check comes before any other startup work, so a capture run never touches settings
+        // or the single-instance handoff; it runs as the licensed edition, once licensing's first
+        // check is done.
         if (e.Args.Contains("--website-screenshots"))
         {
             // A website-capture run can crash the renderer or close a windows;
             // never let that tear the process down mid-shutdown, which has left
             // the runner's shutdown wait hanging.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            AppLicensing.Start();
+            await AppLicensing.InitialCheck;
             Shutdown(await WebsiteCaptureRunner.RunAsync(e.Args));
             return;
         }

@@ -1,5 +1,5 @@
 // Stand-in for the online licensing service that TortaBex's LicensingClient calls at
-// AuthOptions.Endpoint (the TORTABEX_ENDPOINT environment variable). It is not that service: it
+// AuthOptions.Endpoint (a test hands it this address through the options). It is not that service: it
 // refuses every request, whatever the action, with a 403 and {"v":1,"error":"InstallationMissing"},
 // so no license is ever granted through it. Start it on this machine with
 // dotnet run --project stubs/LicenseServer -- --urls https://127.0.0.1:5443

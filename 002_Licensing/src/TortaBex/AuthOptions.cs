@@ -1,14 +1,14 @@
 namespace TortaBex;
 
 /// <summary>
-/// Settings of one licensed product. Endpoint is read from the TORTABEX_ENDPOINT environment
-/// variable; when it is unset the address names a host that never resolves, so the product stays
+/// Settings of one licensed product. Endpoint is a value in the code, not a setting: the real
+/// service's address is unknown, so it names a host that never resolves and the product stays
 /// unlicensed. Only keys listed in TrustedPublicKeys (key id to RSA public key PEM) verify a lease
 /// or an offline activation; none is trusted by default.
 /// </summary>
 public sealed record AuthOptions
 {
-    public Uri Endpoint { get; init; } = new(Environment.GetEnvironmentVariable("TORTABEX_ENDPOINT") ?? "https://licensing.invalid/");
+    public Uri Endpoint { get; init; } = new("https://licensing.invalid/");
     public string ProductKey { get; init; } = "";
     public string? EditionKey { get; init; }
     public Uri? CallbackUri { get; init; }
