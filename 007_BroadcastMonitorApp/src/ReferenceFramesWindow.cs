@@ -137,9 +137,12 @@ sealed class ReferenceFramesWindow : Window
   {
     RequireAccess();
     // A collection file must hold exactly one collection; Single throws on zero or several. A
-    // missing file gives an empty collection.
+    // missing file gives an empty collection. A collection loaded here is announced, so its frames
+    // are listed as inputs.
+    bool loading = collection is null;
     collection ??= File.Exists(CollectionPath) ? ReferenceFrameFile.Load(CollectionPath).Single() : new ReferenceFrameCollection();
     collectionSelected = true;
+    if (loading) { CollectionChanged?.Invoke(); }
   }
 
   internal static void RestoreCollection(string? path)

@@ -247,6 +247,9 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         var item = new MenuItem { Header = "Capture Reference", IsEnabled = OutputSource != null };
         item.Click += CaptureReference_Click;
         menu.Items.Add(item);
+        var referenceFrame = new MenuItem { Header = "Capture Reference Frame", IsEnabled = OutputSource != null };
+        referenceFrame.Click += ReferenceFramesButton_Click;
+        menu.Items.Add(referenceFrame);
     }
 
     private async void CaptureReference_Click(object? sender, RoutedEventArgs e)
