@@ -110,7 +110,7 @@ internal sealed partial class LutBuilderWindow : Window
         // A null destination means the export goes to the library, and the library's name for it
         // is returned. Otherwise the .cube text is written to the given path.
         if (destination is null)
-            return LutLibrary.Add(CubeLut.Parse(lut.CubeText, libraryName)).Name;
+            return LutLibrary.Save(lut, libraryName).Name;
         File.WriteAllText(destination, lut.CubeText);
         return Path.GetFileName(destination);
     }
@@ -309,7 +309,7 @@ internal sealed partial class LutBuilderWindow : Window
         sample is { Length: 32 } && sample.Zip(croppedPair).All(pair => Math.Abs(pair.First - pair.Second) <= 3);
 
     private static bool ChannelCurveLifted(LutCurveEditor channelGraph) =>
-        LiveHistogram(channelGraph, 0.1) > 0.3 && LiveHistogram(channelGraph, 0d) == 0f;
+        CurveValueAt(channelGraph, 0.1) > 0.3 && CurveValueAt(channelGraph, 0d) == 0f;
 
     private static bool HighlightMaskMarksTop(VideoPreviewView picture)
     {
@@ -318,9 +318,9 @@ internal sealed partial class LutBuilderWindow : Window
     }
 
     private static bool GraphHasMidPoint(LutCurveEditor graph) =>
-        LiveHistogram(graph, 1d / 3d) > 0.6 && LiveHistogram(graph, 0.25) == 0f &&
-        LiveHistogram(graph, 0d) > 0.6 && LiveHistogram(graph, 0d) == LiveHistogram(graph, 1d);
+        CurveValueAt(graph, 1d / 3d) > 0.6 && CurveValueAt(graph, 0.25) == 0f &&
+        CurveValueAt(graph, 0d) > 0.6 && CurveValueAt(graph, 0d) == CurveValueAt(graph, 1d);
 
     private static bool GraphLiftedFromBlack(LutCurveEditor graph) =>
-        LiveHistogram(graph, 1d / 3d) > 0.9 && LiveHistogram(graph, 0d) == 0f;
+        CurveValueAt(graph, 1d / 3d) > 0.9 && CurveValueAt(graph, 0d) == 0f;
 }

@@ -26,6 +26,8 @@ internal sealed partial class LutBuilderWindow : Window, IComponentConnector
         // grade this bake started with.
         LutBuilderGrade scheduled = grade;
         baking = true;
+        // A documentation view switch waits for this bake (SetDocumentationGradeAsync).
+        TaskCompletionSource state = statePromise = new(TaskCreationOptions.RunContinuationsAsynchronously);
         try
         {
             // The bake runs off the UI thread; everything after the await is back on the
@@ -49,6 +51,7 @@ internal sealed partial class LutBuilderWindow : Window, IComponentConnector
             // Clear the flag before requeueing so the follow-up request is not treated as a bake
             // still running.
             baking = false;
+            state.TrySetResult();
             // An edit made during the bake left its own request unserved; queue it again so the
             // preview catches up, even when the bake failed.
             if (!ReferenceEquals(grade, scheduled))
@@ -58,13 +61,13 @@ internal sealed partial class LutBuilderWindow : Window, IComponentConnector
         }
     }
 
-    private bool TestGraphLifted() => LiveHistogram(graph, 0d) > 0.6;
+    private bool TestGraphLifted() => CurveValueAt(graph, 0d) > 0.6;
 
     private bool TestSaturationCurveShaped() =>
-        LiveHistogram(saturationGraph, 0.4) > 0.75 && LiveHistogram(saturationGraph, 1d) == 0;
+        CurveValueAt(saturationGraph, 0.4) > 0.75 && CurveValueAt(saturationGraph, 1d) == 0;
 
     private bool TestLumaHistogramCurveShaped() =>
-        LiveHistogram(lumaHistogramGraph, 0d) > 0.5 && LiveHistogram(lumaHistogramGraph, 1d) == 0;
+        CurveValueAt(lumaHistogramGraph, 0d) > 0.5 && CurveValueAt(lumaHistogramGraph, 1d) == 0;
 
     private bool TestCurveHighlight()
     {

@@ -287,6 +287,7 @@ internal sealed partial class LutBuilderWindow : Window
         // exported. The baked cube is reused only if it matches that grade.
         LutBuilderGrade requested = grade;
         CubeLut? ready = requested == bakedGrade ? cube : null;
+        string previousStatus = status.Text;
         LutBuilderExportDialog choices = new(LutLibrary.Loaded, LutLibrary.Import, presentation?.CameraBaseLut?.Lut, model => {
             exportButton.IsEnabled = false;
             status.Text = "Saving " + model.OutputName + "…";
@@ -305,7 +306,8 @@ internal sealed partial class LutBuilderWindow : Window
                 AddExtension = true,
                 FileName = "Broadcast Monitor Grade.cube"
             };
-            if (dialog.ShowDialog(this) != true) return;
+            // A cancelled file dialog saves nothing, so Export and the status are given back.
+            if (dialog.ShowDialog(this) != true) { exportButton.IsEnabled = true; status.Text = previousStatus; return; }
             destination = dialog.FileName;
         }
 

@@ -252,6 +252,8 @@ internal sealed partial class LutBuilderWindow : Window
         return memory.Length == 0 ? -1 : memory.Span[(int)Math.Round(x * (memory.Length - 1))];
     }
 
+    internal static double CurveValueAt(LutCurveEditor editor, double x) => editor.Curve.Evaluate(x);
+
     internal static bool HasChromaticHistogram(byte[] samples)
     {
         // Samples are 4-byte pixels. A pixel counts as chromatic when neighbouring channels differ

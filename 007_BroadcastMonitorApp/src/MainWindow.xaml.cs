@@ -23,6 +23,7 @@ internal sealed partial class LutCurveEditor : FrameworkElement
 
     internal LutCurveKind Kind { get { return kind; } }
     internal ReadOnlyMemory<float> Histogram { get { return histogram; } }
+    internal LutAdjustmentCurve Curve { get { return curve; } }
 
     /// <summary>
     /// The output is clamped to ±range so the crosshair stays inside the plot vertically even when

@@ -1,5 +1,6 @@
 using System.Numerics;
 using BroadcastMonitor.Core;
+using BroadcastMonitor.Scopes;
 
 namespace BroadcastMonitor.Tests.Core;
 
@@ -64,6 +65,19 @@ public class LutAndReferenceFileTests
             Assert.Equal("waveform", loaded.Settings["scope"]);
             using var restored = loaded.CreateFrame();
             Assert.Equal((2, 2, VideoColorSpace.Rec709), (restored.Width, restored.Height, restored.ColorSpace));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public void LutSavedToTheLibraryIsListedAfterARestart()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        try
+        {
+            var saved = new LutLibraryStore(path).Save(CubeLut.Parse(Invert, "Look"));
+            var reloaded = Assert.Single(new LutLibraryStore(path).Loaded);
+            Assert.Equal(("Look", saved.CubeText), (reloaded.Name, reloaded.CubeText));
         }
         finally { File.Delete(path); }
     }
