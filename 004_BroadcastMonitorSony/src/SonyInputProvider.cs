@@ -39,6 +39,12 @@ public sealed class SonyInputProvider : IVideoInputProvider
         return Task.FromResult<IVideoInputSource>(new SonyInputSource(api, camera, connection, Describe(camera)));
     }
 
+    /// <summary>The cameras the native bridge finds on the network, to choose one to save.</summary>
+    public IReadOnlyList<SonyCameraInfo> Discover() => api.Discover();
+
+    /// <summary>The camera's fingerprint, pinned in its connection settings so a later open reaches the same camera.</summary>
+    public string Fingerprint(SonyCameraInfo camera) => api.Fingerprint(camera);
+
     private static VideoInputDescriptor Describe(SonyCameraInfo camera) =>
         new("sony", camera.Id, camera.DisplayName, []) { IsNetworkSource = true };
 }

@@ -140,17 +140,16 @@ public partial class MainWindow
 
     private void AddSonyCamera_Click(object sender, RoutedEventArgs e) => _ = AddSonyCameraAsync(VisiblePanes().FirstOrDefault(), false);
 
-    /// <summary>Saves a Sony camera with its sign-in and live-view address, then shows it where it was asked for.</summary>
+    /// <summary>Saves a Sony camera found on the network with its sign-in, live-view address and pinned fingerprint, then shows it where it was asked for.</summary>
     private async Task AddSonyCameraAsync(ScopePane? pane, bool second)
     {
         if (providers is null) return;
-        var address = new TextBox();
-        var model = new TextBox { Text = "Sony camera" };
+        var found = new ComboBox { DisplayMemberPath = nameof(SonyCameraInfo.DisplayName) };
         var user = new TextBox();
         var password = new PasswordBox();
-        var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+        var status = new TextBlock { Text = "Looking for Sony cameras…", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
         var content = new StackPanel { Margin = new Thickness(20) };
-        foreach (var (label, control) in new (string, FrameworkElement)[] { ("Camera IPv4 address", address), ("Name", model), ("User", user), ("Password", password) })
+        foreach (var (label, control) in new (string, FrameworkElement)[] { ("Camera", found), ("User", user), ("Password", password) })
             ConfigurationLayout.Field(content, label, control);
         var save = new Button { Content = "Save camera", IsDefault = true, MinWidth = 100, Margin = new Thickness(4) };
         content.Children.Add(status);
@@ -166,20 +165,34 @@ public partial class MainWindow
         };
         dialog.SetResourceReference(StyleProperty, typeof(Window));
         dialog.SourceInitialized += (_, _) => WindowTheme.ApplyDarkTitleBar(dialog);
-        SonyCameraInfo? camera = null;
-        save.Click += (_, _) =>
+        dialog.Loaded += async (_, _) =>
         {
             try
             {
-                var added = new SonyCameraInfo(address.Text.Trim(), model.Text.Trim(), address.Text.Trim());
-                var connection = new SonyConnectionSettings(user.Text.Trim(), password.Password, null, SonyConnectionSettings.LocalAddressFor(added.Address));
+                var cameras = await Task.Run(providers.Sony.Discover);
+                found.ItemsSource = cameras;
+                found.SelectedItem = cameras.FirstOrDefault();
+                status.Text = cameras.Count == 0 ? "No Sony camera was found on this computer's networks." : "";
+            }
+            catch (InvalidOperationException ex) { status.Text = ex.Message; }
+        };
+        SonyCameraInfo? camera = null;
+        save.Click += async (_, _) =>
+        {
+            if (found.SelectedItem is not SonyCameraInfo added) { status.Text = "Choose a camera found on the network."; return; }
+            save.IsEnabled = false;
+            try
+            {
+                var local = SonyConnectionSettings.LocalAddressFor(added.Address);
+                var connection = new SonyConnectionSettings(user.Text.Trim(), password.Password, await Task.Run(() => providers.Sony.Fingerprint(added)), local);
                 connection.Validate(added);
                 if (settings.SonyCameras.Count >= 128) throw new ArgumentException("At most 128 Sony cameras can be saved.");
                 sonyCredentials.Save(added, connection);
                 camera = added;
                 dialog.DialogResult = true;
             }
-            catch (Exception ex) when (ex is ArgumentException or InvalidDataException or System.ComponentModel.Win32Exception) { status.Text = ex.Message; }
+            catch (Exception ex) when (ex is ArgumentException or InvalidDataException or InvalidOperationException or System.ComponentModel.Win32Exception) { status.Text = ex.Message; }
+            finally { save.IsEnabled = true; }
         };
         if (dialog.ShowDialog() != true || camera is null) return;
         settings.SonyCameras.RemoveAll(saved => saved.Id == camera.Id);
