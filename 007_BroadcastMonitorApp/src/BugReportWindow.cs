@@ -2,7 +2,6 @@ using System.IO;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
-using BroadcastMonitor.Core;
 using ErrorReporting;
 
 namespace BroadcastMonitor.App;
@@ -25,14 +24,9 @@ internal sealed class BugReportWindow : Window
         SetResourceReference(ForegroundProperty, "TextBrush");
         SourceInitialized += (_, _) => WindowTheme.ApplyDarkTitleBar(this);
 
-        var body = new StringBuilder()
-            .AppendLine($"{AppIdentity.ProductName} {report.AppVersion} · report {report.Id} · {report.CapturedAt:u}")
-            .AppendLine(report.Summary).AppendLine().AppendLine(report.Details);
-        if (dailyDiagnostics)
-            body.AppendLine().AppendLine("Today's diagnostics:").AppendLine(SupportDiagnostics.ReadToday());
         var details = new TextBox
         {
-            Text = RollingDiagnosticLog.Redact(body.ToString()), IsReadOnly = true, TextWrapping = TextWrapping.Wrap,
+            Text = SupportDiagnostics.Report(report, dailyDiagnostics ? SupportDiagnostics.ReadToday() : null), IsReadOnly = true, TextWrapping = TextWrapping.Wrap,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto, FontFamily = new System.Windows.Media.FontFamily("Consolas, Menlo, monospace"),
             ToolTip = "The report as it will be copied or saved. Addresses, paths and credentials are removed."
         };

@@ -15,6 +15,19 @@ internal static class SupportDiagnostics
         DiagnosticLog.Write("Session", $"{AppIdentity.ProductName} {ProductVersion.Current} started on {Environment.OSVersion}, {Environment.ProcessorCount} processors");
     }
 
+    /// <summary>
+    /// A report as support reads it: its own text redacted as the log is, then today's log lines whole,
+    /// which were redacted when written.
+    /// </summary>
+    internal static string Report(ErrorReporting.CrashReport report, string? diagnostics)
+    {
+        var body = new System.Text.StringBuilder(RollingDiagnosticLog.Redact(new System.Text.StringBuilder()
+            .AppendLine($"{AppIdentity.ProductName} {report.AppVersion} · report {report.Id} · {report.CapturedAt:u}")
+            .AppendLine(report.Summary).AppendLine().AppendLine(report.Details).ToString()));
+        if (diagnostics is not null) body.AppendLine().AppendLine("Today's diagnostics:").AppendLine(diagnostics);
+        return body.ToString();
+    }
+
     /// <summary>Today's log lines (UTC day, as the log rolls), for a bug report that includes daily diagnostics.</summary>
     internal static string ReadToday()
     {

@@ -118,6 +118,18 @@ public sealed class AppFilesTests : IDisposable
     }
 
     [Fact]
+    public void AProblemReportKeepsTodaysLogWholePastTheRedactionCap()
+    {
+        // Log lines were redacted when written; only the report's own text is redacted again.
+        var log = string.Concat(Enumerable.Range(0, 400).Select(line => $"{{\"Category\":\"Render\",\"Message\":\"frame {line} presented\"}}\n"));
+        var body = SupportDiagnostics.Report(new CrashReport("1", DateTimeOffset.UnixEpoch, "1.0.0", "Problem report", "password=hunter2"), log);
+
+        Assert.True(log.Length > 8192);
+        Assert.EndsWith(log + Environment.NewLine, body);
+        Assert.DoesNotContain("hunter2", body);
+    }
+
+    [Fact]
     public void ReleaseNotesListTheSkippedVersionsNewestFirst()
     {
         var markdown = $"""
