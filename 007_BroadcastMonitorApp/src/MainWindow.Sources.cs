@@ -101,7 +101,7 @@ public partial class MainWindow
         await catalog.RefreshProviderAsync(providers.Media.Id);
         RefreshInputs();
         var inputId = "media:" + registration.Id;
-        if (dialog.UseForAllScopes) foreach (var other in VisiblePanes()) other.SelectInput(inputId);
+        if (dialog.UseForAllScopes) UseInAllCompatibleScopes(inputId);
         else if (dialog.StartPreview && pane is not null) pane.SelectCroppedInput(inputId, second);
     }
 

@@ -133,7 +133,7 @@ public partial class MainWindow
             "video" => "3d-picture", "histogram" => "3d-histogram", _ => "3d-waveform"
         });
         pane.ReplaceRequested += (old, moduleId) => _ = ReplacePaneAsync(old, moduleId);
-        pane.SelectInputForAllRequested += (_, inputId) => { foreach (var other in VisiblePanes()) other.SelectInput(inputId); };
+        pane.SelectInputForAllRequested += (_, inputId) => UseInAllCompatibleScopes(inputId);
         pane.PauseSharedSourceScopesRequested += (source, inputId, paused) =>
         {
             foreach (var other in panes.Where(other => other != source)) other.SetSharedSourceFrozen(inputId, paused);
@@ -178,6 +178,13 @@ public partial class MainWindow
                 pane.ExpireZenvarexInput(id);
             foreach (var input in catalog.Inputs.Where(input => input.ProviderId == "zenvarex")) pane.RestoreZenvarexInput(input);
         }
+    }
+
+    /// <summary>Shows an input in every visible pane whose scope can use it; an audio-only one goes to the audio selectors.</summary>
+    private void UseInAllCompatibleScopes(string inputId)
+    {
+        if (catalog.Inputs.FirstOrDefault(input => input.Id == inputId) is { } input)
+            foreach (var pane in VisiblePanes()) pane.SelectCompatibleInput(input);
     }
 
     private void ShowWorkspacePane(ScopePane pane)

@@ -257,7 +257,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
     internal Func<bool>? CanMoveWithinWorkspace { get; set; }
     internal event Action<ScopePane, bool>? MoveCompleted;
 
-    /// <summary>Asks the workspace to select the same source on every pane.</summary>
+    /// <summary>Asks the workspace to select the same source on every pane that can use it.</summary>
     public event Action<ScopePane, string>? SelectInputForAllRequested;
     internal event Action<ScopePane, string, bool>? PauseSharedSourceScopesRequested;
     internal event Action<string, bool>? CroppedSourceRequested;
