@@ -40,7 +40,15 @@ public partial class MainWindow
         new AtemConfigurationWindow(atem, settings.Atem, defaults => { settings.Atem = defaults; SaveSettings(); }) { Owner = this }.ShowDialog();
     }
 
-    private void PerformanceSummary_Click(object sender, RoutedEventArgs e) => new PerformanceSummaryWindow { Owner = this }.Show();
+    private void PerformanceSummary_Click(object sender, RoutedEventArgs e)
+    {
+        var summary = new PerformanceSummaryWindow { Owner = this };
+        // Calibration runs only where an Intel NPU and its models give it a workload.
+        if (CalibrationPreparation.IsCompleted && calibration is { Candidates.Length: > 0 } profiles)
+            summary.EnableCalibration(() => _ = ReviewCalibrationAsync(profiles, summary), CalibrationSummary(profiles));
+        summary.EnableHardwareProfile(() => ShowHardwareProfile(summary));
+        summary.Show();
+    }
 
     private void AppSettings_Click(object sender, RoutedEventArgs e)
     {

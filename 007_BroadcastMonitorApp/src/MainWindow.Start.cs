@@ -31,6 +31,7 @@ public partial class MainWindow
     private readonly TaskCompletionSource workspaceReady = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly DispatcherTimer statusTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly HardwareProfiles hardwareProfiles;
+    private CalibrationProfiles? calibration;
     private AppSettings settings = new();
     private AppUpdateService? updates;
     private AtemConfigurationConnection? atem;
@@ -197,19 +198,43 @@ public partial class MainWindow
             if (isolated) return;
             // Backends that were never measured on this hardware are measured once, each in its
             // own --backend-calibration worker; a failed run is skipped until the assets change.
-            var calibration = new CalibrationProfiles(Path.Combine(dataDirectory, "Calibration.json"));
-            calibration.Scan();
-            foreach (var candidate in calibration.Candidates.Where(candidate => calibration.Find(candidate) is null && !calibration.IsSkipped(candidate)))
-            {
-                try { calibration.Remember(candidate, await CalibrationProfiles.MeasureAsync(candidate.Workload, new Progress<string>(), CancellationToken.None)); }
-                catch (IOException ex)
-                {
-                    DiagnosticLog.Write("Calibration", $"Calibration of {candidate.Workload} failed", ex);
-                    calibration.Skip([candidate]);
-                }
-            }
+            var profiles = new CalibrationProfiles(Path.Combine(dataDirectory, "Calibration.json"));
+            profiles.Scan();
+            await CalibrateAsync(profiles, profiles.Candidates.Where(candidate => profiles.Find(candidate) is null && !profiles.IsSkipped(candidate)));
+            calibration = profiles;
         }
         catch (Exception ex) { DiagnosticLog.Write("Calibration", "Calibration preparation failed", ex); }
+    }
+
+    private static async Task CalibrateAsync(CalibrationProfiles profiles, IEnumerable<CalibrationProfiles.Candidate> candidates)
+    {
+        foreach (var candidate in candidates.ToArray())
+        {
+            try { profiles.Remember(candidate, await CalibrationProfiles.MeasureAsync(candidate.Workload, new Progress<string>(), CancellationToken.None)); }
+            catch (IOException ex)
+            {
+                DiagnosticLog.Write("Calibration", $"Calibration of {candidate.Workload} failed", ex);
+                profiles.Skip([candidate]);
+            }
+        }
+    }
+
+    /// <summary>Each calibrated workload's backend and timings, as the performance summary shows them.</summary>
+    private static string CalibrationSummary(CalibrationProfiles profiles) => string.Join(Environment.NewLine, profiles.Candidates.Select(candidate =>
+        $"{candidate.Workload} backend calibration: " + (profiles.Find(candidate) is { } result
+            ? $"{(result.UseNpu ? "Intel NPU" : "CPU")} (median CPU {Median(result.Cpu)}, Intel NPU {Median(result.Npu)}){(result.Reason is null ? "" : "; " + result.Reason)}"
+            : profiles.IsSkipped(candidate) ? "failed; not tried again until the models or drivers change" : "not measured yet")));
+
+    private static string Median(CalibrationTiming? timing) => timing is null ? "—" : $"{timing.MedianMs:0.#} ms";
+
+    /// <summary>Shows the calibration and, if asked, measures every workload again in its own worker.</summary>
+    private async Task ReviewCalibrationAsync(CalibrationProfiles profiles, PerformanceSummaryWindow summary)
+    {
+        if (MessageBox.Show(summary, CalibrationSummary(profiles) + "\n\nMeasure the backends again now? Each workload runs in its own worker for up to a few minutes.",
+            "Backend calibration", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
+        summary.SetCalibrationSummary("Measuring the backends…");
+        await CalibrateAsync(profiles, profiles.Candidates);
+        summary.SetCalibrationSummary(CalibrationSummary(profiles));
     }
 
     /// <summary>Starts the update check; the Help menu offers the update once it is downloaded.</summary>
