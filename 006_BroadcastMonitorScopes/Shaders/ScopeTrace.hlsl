@@ -253,7 +253,7 @@ float3 BalanceColor(float2 pixel)
     float sum = 1 + (upper ? -1 : 1) * (plane.y - Target.y * (upper ? .3 : .7)) / (Target.y * .2);
     float2 pair = float2(sum - difference, sum + difference) * .5;
     pair = saturate(pair / max(1e-6, max(pair.x, pair.y)));
-    return upper ? float3(pair.y, pair.x, 0) : float3(0, pair.x, pair.y);
+    return upper ? float3(0, pair.x, pair.y) : float3(pair.y, pair.x, 0);
 }
 
 // Position of a sample in the target as fractions (x right, y down); outside 0..1 is not drawn.

@@ -16,10 +16,13 @@ internal sealed class AiModelsWindow : Window
     /// <summary>Raised when Apply saves object-selection settings, so the main window's copy of the settings follows them.</summary>
     internal static event Action<ObjectSelectionSettings>? ObjectSelectionApplied;
 
+    /// <summary>The app settings file the window reads and Apply saves; the main window sets its session's own.</summary>
+    internal static string SettingsPath { get; set; } = AppSettings.FilePath;
+
     internal static void ShowFor(Window owner)
     {
         AppSettings settings;
-        try { settings = AppSettings.Load(AppSettings.FilePath); }
+        try { settings = AppSettings.Load(SettingsPath); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or InvalidDataException or ArgumentException)
         {
             MessageBox.Show(owner, "The saved app settings could not be read.\n" + ex.Message, "AI models", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -51,7 +54,7 @@ internal sealed class AiModelsWindow : Window
             try
             {
                 settings.ObjectSelection = await objectSelection.ReadValidatedAsync();
-                settings.Save(AppSettings.FilePath);
+                settings.Save(SettingsPath);
                 ObjectSelectionApplied?.Invoke(settings.ObjectSelection);
                 objectSelection.Status.Text = "Object selection settings saved.";
                 // A model given on the command line stays in use for this session.

@@ -113,6 +113,7 @@ public partial class MainWindow
         BuildScopesMenu();
         ScopesMenu.SubmenuOpened += (_, _) => RefreshScopesMenu();
         ModelSetup.Open = owner => AiModelsWindow.ShowFor(owner);
+        AiModelsWindow.SettingsPath = SettingsPath;
         // The recorder runs the FFmpeg chosen in FFmpeg setup, else the one found on the PATH.
         RecorderEncoding.FindExecutable = () => FfmpegRuntime.PreferredExecutable;
         AiModelsWindow.ObjectSelectionApplied += applied => settings.ObjectSelection = applied.Copy();
