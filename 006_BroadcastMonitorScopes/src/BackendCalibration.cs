@@ -16,10 +16,17 @@ internal static class BackendCalibration
         : backend == InferenceBackend.Auto && preferIntelNpu ? InferenceBackend.IntelNpu
         : backend;
 
-    /// <summary>True when an Intel NPU is present and the profiled device for the model is OpenVINO on that NPU.</summary>
+    /// <summary>The program's calibration verdict for a workload (and model), set once its profiles are prepared.</summary>
+    internal static Func<CalibrationWorkload, string?, bool>? Calibrated;
+
+    /// <summary>
+    /// True when an Intel NPU is present and calibration favours it for the workload, or the
+    /// profiled device for the model is OpenVINO on that NPU.
+    /// </summary>
     internal static bool UseIntelNpu(CalibrationWorkload workload, string? modelPath = null)
     {
         if (!HasIntelNpu()) return false;
+        if (Calibrated?.Invoke(workload, modelPath) == true) return true;
         var device = modelPath is null ? null : InferenceDevices.Selected(modelPath);
         return device is { Backend: "OpenVINO" } && device.HardwareId?.StartsWith("NPU:", StringComparison.Ordinal) == true;
     }

@@ -79,7 +79,8 @@ internal static class PictureFalseColor
             for (var x = rowStart; x < frame.Width; x++)
             {
                 ComponentReader.LumaNative(frame, x, y, out var luma, out var _);
-                words[x] = colors[luma];
+                // Float levels below black read as negative codes.
+                words[x] = colors[Math.Max(0, luma)];
             }
         });
     }

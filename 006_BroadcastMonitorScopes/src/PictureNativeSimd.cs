@@ -35,8 +35,10 @@ internal static class PictureNativeSimd
         int scale = Math.Max(1, frame.SampleScale);
         bool yuv = frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         var (black, range, _, _) = VideoInspectionAnalysis.Range(scale, yuv, frame.CodeRange);
-        var colors = new uint[scale + 1];
-        for (int luma = 0; luma <= scale; luma++)
+        // Bgra16 codes run past full scale to 65535, and float levels to 16 × full scale.
+        int codes = frame.PixelFormat switch { VideoPixelFormat.Bgra16 => ushort.MaxValue, VideoPixelFormat.BgraFloat => 16 * scale, _ => scale };
+        var colors = new uint[codes + 1];
+        for (int luma = 0; luma <= codes; luma++)
         {
             // Map returns blue first.
             var (blue, green, red) = PictureFalseColor.Map(luma, black, range, preserveDetail,

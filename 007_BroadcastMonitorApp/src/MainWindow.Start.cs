@@ -203,6 +203,7 @@ public partial class MainWindow
             profiles.Scan();
             await CalibrateAsync(profiles, profiles.Candidates.Where(candidate => profiles.Find(candidate) is null && !profiles.IsSkipped(candidate)));
             calibration = profiles;
+            BackendCalibration.Calibrated = profiles.UseIntelNpu;
         }
         catch (Exception ex) { DiagnosticLog.Write("Calibration", "Calibration preparation failed", ex); }
     }

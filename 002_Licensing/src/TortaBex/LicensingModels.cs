@@ -30,9 +30,9 @@ public sealed record InstallationInfo(string InstallationKey, string DeviceName,
 
 public sealed record InstallationList(int UsedInstallations, int MaxInstallations, InstallationInfo[] Installations);
 
-internal sealed record TokenResponse(string AccessToken, string InstallationKey, LicenseInfo License, DateTimeOffset LicenseTime, SignedLease? Lease);
+internal sealed record TokenResponse(string AccessToken, string InstallationKey, LicenseInfo License, DateTimeOffset ServerTime, SignedLease? OfflineLease);
 
-internal sealed record CheckResponse(LicenseInfo License, DateTimeOffset LicenseTime, SignedLease? Lease);
+internal sealed record CheckResponse(LicenseInfo License, DateTimeOffset ServerTime, SignedLease? OfflineLease);
 
 /// <summary>
 /// Payload and Signature are URL-safe base64 without padding; the signature covers the ASCII of

@@ -94,7 +94,7 @@ public class AtemSessionTests
         switcher.Callback.Notify(0x73656469, 0);
         await Until(() => !session.State.Connected);
         Assert.Equal("The switcher disconnected.", session.State.Error);
-        Assert.True(switcher.Disposed);
+        await Until(() => switcher.Disposed);
         await Assert.ThrowsAsync<InvalidOperationException>(() => session.CutAsync(0));
     }
 

@@ -90,19 +90,29 @@ public sealed class LicensingClientTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ApprovedLinkKeepsTheAccessToken()
+    public async Task ApprovedLinkInTheWireFormatKeepsTheAccessTokenAndLease()
     {
+        using var key = RSA.Create(2048);
+        var options = Options with { TrustedPublicKeys = new Dictionary<string, string> { ["k"] = key.ExportSubjectPublicKeyInfoPem() } };
         var now = DateTimeOffset.UtcNow;
-        using var client = Client(handler: new Reply(
-            $$"""{"v":1,"device_code":"{{new string('d', 64)}}","user_code":"ABCD-EFGH","verification_uri":"https://localhost/link","interval":5,"expires_in":600}""",
-            $$"""{"v":1,"access_token":"token","installation_key":"key","license":{"valid":false,"status":"revoked","next_check_at":"{{now:O}}","check_after_seconds":60},"license_time":"{{now:O}}"}"""));
+        var license = Authorized("subscription", null);
+        var installation = Guid.NewGuid().ToString("N");
+        Store.SetSavedCredential(new(installation, null, null, null, null, null));
+        var lease = Sign(key, "k", JsonSerializer.SerializeToUtf8Bytes(new LeasePayload(installation, now.ToUnixTimeSeconds(), now.ToUnixTimeSeconds() + 3600, license), JsonOptions.For<LeasePayload>()));
+        var link = $$"""{"v":1,"device_code":"{{new string('d', 64)}}","user_code":"ABCD-EFGH","verification_uri":"https://localhost/link","interval":5,"expires_in":600}""";
+        string Token(string time) => $$"""{"v":1,"access_token":"token","installation_key":"key","license":{{JsonSerializer.Serialize(license, JsonOptions.For<LicenseInfo>())}},"{{time}}":"{{now:O}}","offline_lease":{{JsonSerializer.Serialize(lease, JsonOptions.For<SignedLease>())}}}""";
+
+        using (var misnamed = Client(options, new Reply(link, Token("license_time"))))
+        {
+            await misnamed.StartLinkAsync();
+            Assert.Equal("ClockMovedBackward", (await Assert.ThrowsAsync<SoftwareAuthException>(() => misnamed.CheckLinkAsync())).Code);
+        }
+        using var client = Client(options, new Reply(link, Token("server_time")));
         await client.StartLinkAsync();
 
-        var license = await client.CheckLinkAsync();
-
-        Assert.Equal("revoked", license?.Status);
+        Assert.Equal(license, await client.CheckLinkAsync());
         Assert.True(client.IsLinked);
-        Assert.Equal("token", Store.GetSavedCredential().AccessToken);
+        Assert.Equal(("token", lease), (Store.GetSavedCredential().AccessToken, Store.GetSavedCredential().Lease));
     }
 
     [Fact]

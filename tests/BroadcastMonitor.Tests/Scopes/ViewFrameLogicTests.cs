@@ -66,4 +66,27 @@ public class ViewFrameLogicTests
         PictureOverlays.Render(frame, pixels, true, false, 95, 0, false, 0, 0, false, 0, 0, false, 0, false, null);
         Assert.Equal([255, 255, 255, 255, 0, 0, 0, 0], Enumerable.Range(0, 8).Select(x => (int)pixels[x * 4 + 2]));
     }
+
+    [Fact]
+    public void FalseColorTakesEveryCodeOfSixteenBitAndFloatFrames()
+    {
+        // Two pixels each: Bgra16 code 40000 (over full scale) and 0; float 1.5 and -0.5 (below black).
+        var sixteen = new byte[16];
+        var single = new byte[32];
+        for (int i = 0; i < 3; i++)
+        {
+            BitConverter.GetBytes((ushort)40000).CopyTo(sixteen, i * 2);
+            BitConverter.GetBytes(1.5f).CopyTo(single, i * 4);
+            BitConverter.GetBytes(-0.5f).CopyTo(single, 16 + i * 4);
+        }
+        foreach (var (bytes, format) in new[] { (sixteen, VideoPixelFormat.Bgra16), (single, VideoPixelFormat.BgraFloat) })
+        {
+            using var frame = VideoFrame.FromOwnedPixels(bytes, 2, 1, bytes.Length, format, codeRange: VideoCodeRange.Full);
+            var pixels = new byte[8];
+            PictureFalseColor.Render(frame, pixels);
+            // Over range is the red clip band; black and below take the palette's colour for code 0.
+            Assert.Equal(new byte[] { 0, 0, 255, 255 }, pixels[..4]);
+            Assert.Equal(PictureFalseColor.Map(0, 0, 32768), (pixels[4], pixels[5], pixels[6]));
+        }
+    }
 }
