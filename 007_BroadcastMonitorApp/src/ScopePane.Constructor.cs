@@ -89,6 +89,7 @@ public partial class ScopePane
         }
 
         pauseControl.Attach(FreezeButton);
+        if (view is IScopeSelectionPause selectionPause) pauseControl.SetSelectionPause(selectionPause);
         pauseControl.Changed += () =>
         {
             view.SetDisplaySuspended(startupDisplayPending || updatesSuspended && outputImageUsers == 0 || frozen);
@@ -97,6 +98,7 @@ public partial class ScopePane
         FreezeButton.Click += Freeze_Click;
         if (view is IScopeResumeRequest resumeRequest) resumeRequest.ResumeLiveRequested += ResumeLiveScope;
         if (view is IOptionalVideoSourceScope optionalSource) optionalSource.SourceRequirementChanged += SourceRequirement_Changed;
+        if (view is ShotEvaluatorView shotEvaluator) shotEvaluator.SpeechConfigurationCloseRequested += () => OptionsPopup.IsOpen = false;
         if (view is IAutoHeightScope autoHeight) autoHeight.PreferredHeightChanged += () => ResizeToContentHeight(autoHeight);
         if (view is IFfmpegSetupScope ffmpegScope)
         {

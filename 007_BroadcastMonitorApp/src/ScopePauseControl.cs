@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using BroadcastMonitor.Core;
+using BroadcastMonitor.Scopes;
 
 namespace BroadcastMonitor.App;
 
@@ -28,11 +29,15 @@ internal sealed class ScopePauseControl : IDisposable
     private IVideoPlayback? playback;
     private bool sharedPause;
     private IReadOnlyList<SharedFrameSource?> sources = [];
+    private IScopeSelectionPause? selectionPause;
 
     internal bool LocalPaused { get; private set; }
 
     /// <summary>Paused locally, or a source holds a frozen analysis selection.</summary>
     internal bool IsPaused => LocalPaused || sources.Any(source => source?.IsAnalysisPaused == true);
+
+    /// <summary>Paused, or held by the view's paused selection.</summary>
+    private bool Held => IsPaused || selectionPause?.SelectionPaused == true;
 
     internal event Action? Changed;
 
@@ -58,7 +63,22 @@ internal sealed class ScopePauseControl : IDisposable
             Refresh();
             return;
         }
-        SetLocalPaused(!LocalPaused);
+        if (!Held) { SetLocalPaused(true); return; }
+        // A held pane resumes: the local pause, a source's frozen analysis selection (whose owner
+        // releases its own side when the selection changes) and the view's paused selection.
+        SetLocalPaused(false);
+        foreach (var source in sources)
+            if (source?.IsAnalysisPaused == true) source.SetAnalysisSnapshot(null);
+        selectionPause?.ResumeSelection();
+        Refresh();
+    }
+
+    internal void SetSelectionPause(IScopeSelectionPause? view)
+    {
+        if (selectionPause is not null) selectionPause.SelectionPauseChanged -= HoldChanged;
+        selectionPause = view;
+        if (view is not null) view.SelectionPauseChanged += HoldChanged;
+        Refresh();
     }
 
     internal void SetSourceActions(IVideoPlayback? sourcePlayback, bool sharedSource)
@@ -70,8 +90,20 @@ internal sealed class ScopePauseControl : IDisposable
 
     internal void SetSources(IReadOnlyList<SharedFrameSource?> current)
     {
+        foreach (var source in sources)
+            if (source is not null) source.AnalysisSelectionChanged -= HoldChanged;
         sources = current;
+        foreach (var source in sources)
+            if (source is not null) source.AnalysisSelectionChanged += HoldChanged;
         Refresh();
+    }
+
+    private void HoldChanged()
+    {
+        // Selections change on the thread that publishes them.
+        if (button?.Dispatcher is not { } dispatcher) return;
+        if (dispatcher.CheckAccess()) Refresh();
+        else if (!dispatcher.HasShutdownStarted) dispatcher.BeginInvoke(new Action(Refresh));
     }
 
     internal void RefreshPlayback() => Refresh();
@@ -80,10 +112,11 @@ internal sealed class ScopePauseControl : IDisposable
     {
         if (button is null) return;
         button.Visibility = sources.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-        button.IsEnabled = LocalPaused || sources.Any(source => source is not null);
-        button.IsChecked = LocalPaused;
-        button.Content = LocalPaused ? "▶" : "❚❚";
-        button.ToolTip = (LocalPaused ? "Resume live scope (Ctrl+Space)" : "Pause scope (Ctrl+Space)") +
+        bool held = Held;
+        button.IsEnabled = held || sources.Any(source => source is not null);
+        button.IsChecked = held;
+        button.Content = held ? "▶" : "❚❚";
+        button.ToolTip = (held ? "Resume live scope (Ctrl+Space)" : "Pause scope (Ctrl+Space)") +
             (sharedPause ? " · Shift+click: all scopes of this source" : "") +
             (playback is null ? "" : playback.PlaybackState.IsPlaying ? " · Alt+click: pause the file" : " · Alt+click: play the file");
     }
@@ -93,6 +126,7 @@ internal sealed class ScopePauseControl : IDisposable
         Changed = null;
         button = null;
         playback = null;
-        sources = [];
+        SetSources([]);
+        SetSelectionPause(null);
     }
 }
