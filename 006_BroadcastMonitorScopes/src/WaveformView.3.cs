@@ -293,7 +293,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             }
             else persistence.Reset();
             ApplyVideoBackground(frame, width, height, selectedMode, selectedLayout, true);
-            if (displayedGrid) DrawGrid(frame, selectedMode, tiled ? ParadeLayout.Tiled : ParadeLayout.Tiled, width, height, false);
+            if (displayedGrid) DrawGrid(frame, selectedMode, tiled ? ParadeLayout.Tiled : ParadeLayout.Overlay, width, height, false);
             DrawValueIndicators(frame, selectedMode, selectedLayout, width, height, logarithmic);
             return buffer;
         }

@@ -71,6 +71,7 @@ public partial class App : Application
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             AppLicensing.Start();
             await AppLicensing.InitialCheck;
+            performanceCollection = new();
             Shutdown(await WebsiteCaptureRunner.RunAsync(e.Args));
             return;
         }
@@ -218,6 +219,11 @@ public partial class App : Application
             // Exit code 1 is used only when a model directory was passed on the command line. A
             // model that comes from saved settings downgrades to a warning.
             if (required) { Shutdown(1); return; }
+        }
+        if (!diagnosticSessionIsolated)
+        {
+            AutoSelectPausedModel.Restore();
+            ShotPoseModel.Restore();
         }
         StartupTiming.Mark("Optional model configuration resolved");
         base.OnStartup(e);

@@ -128,7 +128,7 @@ public partial class MainWindow
                 MessageBox.Show(this, $"Playing files is not included in the {AppLicensing.EditionDisplayName} edition.", "Add file");
                 return;
             }
-            try { first ??= "media:" + providers.Media.Register(path).Id; }
+            try { var id = "media:" + providers.Media.Register(path).Id; first ??= id; }
             catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
             { MessageBox.Show(this, ex.Message, "Add file", MessageBoxButton.OK, MessageBoxImage.Warning); }
         }

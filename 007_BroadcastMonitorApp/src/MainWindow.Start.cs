@@ -178,16 +178,23 @@ public partial class MainWindow
     private static HardwareProfiles CreateHardwareProfiles(string path) => new(path, InferenceDevices.Discover, null, null,
         InstalledModels, null);
 
-    /// <summary>The local models the program ships or downloads, under the program's Models folder.</summary>
+    /// <summary>The local models the program ships under its Models folder, and those it downloads.</summary>
     private static IReadOnlyList<HardwareProfileModel> InstalledModels()
     {
         var models = Path.Combine(AppContext.BaseDirectory, "Models");
         string At(string file) => Path.Combine(models, file);
+        var encoder = Path.Combine(ObjectSelectionModelDownload.DefaultRoot, ObjectSelectionModelDownload.Profile, "mobile_sam_image_encoder.onnx");
+        string Pose(string file) => Path.Combine(ShotPoseModel.Folder, file);
+        var sapiens = AutoSelectPausedModel.ProfileGraph;
         return
         [
             new("YuNet face detection", At("face_detection_yunet_2023mar.onnx"), HardwareModelKind.YuNet, [At("face_detection_yunet_2023mar.onnx")]),
             new("Face landmarks", At("face_landmarker_Nx3x256x256.onnx"), HardwareModelKind.Landmarks, [At("face_landmarker_Nx3x256x256.onnx")]),
-            new("SFace recognition", At("face_recognition_sface_2021dec.onnx"), HardwareModelKind.SFace, [At("face_recognition_sface_2021dec.onnx")])
+            new("SFace recognition", At("face_recognition_sface_2021dec.onnx"), HardwareModelKind.SFace, [At("face_recognition_sface_2021dec.onnx")]),
+            new("MobileSAM encoder", encoder, HardwareModelKind.MobileSam, [encoder]),
+            new("RTMPose Small", Pose(ShotPoseInference.PoseFile), HardwareModelKind.RtmPoseSmall, [Pose(ShotPoseInference.PoseFile)]),
+            new("YOLOX Tiny person detector", Pose(ShotPoseInference.DetectorFile), HardwareModelKind.ShotPersonDetector, [Pose(ShotPoseInference.DetectorFile)]),
+            new("Sapiens2", sapiens, HardwareModelKind.Sapiens2, [sapiens, Path.Combine(AutoSelectPausedModel.Folder, PicturePausedSapiens.WeightsFile)])
         ];
     }
 

@@ -299,6 +299,7 @@ public partial class MainWindow
         {
             await Task.Delay(TimeSpan.FromSeconds(5));
             if (session.SentFrames == 0) throw new InvalidOperationException(session.Error ?? "The output sent no frames.");
+            Directory.CreateDirectory(directory);
             await File.WriteAllBytesAsync(Path.Combine(directory, "output-smoke.png"), await session.CapturePreviewAsync());
             return new { mode = "output-smoke", trial = Trial(entry, session) };
         }

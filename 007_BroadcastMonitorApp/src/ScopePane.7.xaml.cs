@@ -17,6 +17,11 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         // failing either silently ignores the click.
         if (disposed || capturingAi || !EditionPolicy.AllowsAiFeedback(edition) || !EditionPolicy.AllowsAiFeedback(AppLicensing.Edition))
             return;
+        var settings = ReadAiSettings!();
+        if (!settings.Enabled || settings.RequireConfirmationForScreenshots && MessageBox.Show(
+                "This scope can send its current picture and instrument state to your configured AI provider. Continue?",
+                AppIdentity.ProductName, MessageBoxButton.OKCancel, MessageBoxImage.Warning) != MessageBoxResult.OK)
+            return;
         // Set before the first await so a second click during capture returns early instead of
         // starting a parallel capture.
         capturingAi = true;
@@ -169,6 +174,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         // An empty entry becomes a blank line between report groups once joined.
         void Section() => sections.Add(string.Empty);
         Add("Scope", ScopeTypeLabel.Text);
+        Add("Version", ProductVersion.Current);
         Add("Copied at", DateTimeOffset.Now.ToString("O"));
         Add("Computer", Environment.MachineName);
         Section();
@@ -186,10 +192,12 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         // The Section call after this runs even without a second source, so the report keeps the
         // same blank-line layout.
         if (secondRoute is not null) AppendFrameSummary(secondRoute, "Source 2", Add);
+        if (HasSeparateAudio && audioRoute is not null) AppendFrameSummary(audioRoute, "Audio source", Add);
         Section();
         foreach (var setting in ViewSettings) Add($"Setting {setting.Key}", setting.Value);
         Section();
         AppendVisibleText(view.Element, text);
+        sections.Add(text.ToString().TrimEnd());
         Section();
         var image = await modelCapture;
         if (image is not null) sections.Add($"Image resolution: {image.PixelWidth} × {image.PixelHeight}");

@@ -33,6 +33,11 @@ internal static class ShotPoseModel
         }
     }
 
+    internal static void Restore()
+    {
+        if (File.Exists(Preference) && Installed) ShotPoseInference.Configure(Folder);
+    }
+
     internal static void SetEnabled(bool enabled)
     {
         if (enabled && !Installed) throw new IOException("Install RTMPose Small before enabling it.");
