@@ -259,7 +259,7 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
 		sourceModeToolbar = new(false, yellowFirst: true, includeSideBySide: true);
 		scopeModeToolbar = new(false, includeSideBySide: true);
 		firstWaveform = new(new LumaWaveformMode(), edition); secondWaveform = new(new LumaWaveformMode(), edition);
-		firstVector = new(); secondVector = new();
+		firstVector = new(); secondVector = new(); firstVector.UseComparisonColors(); secondVector.UseComparisonColors();
 		firstChannelPlot = new(); secondChannelPlot = new();
 		firstQuadBalance = new(); secondQuadBalance = new();
 		typeSelector = new() { MinWidth = 150, Margin = new(2) };

@@ -52,7 +52,19 @@ internal sealed class RecorderView : IScopeView, IScopeFrameSource, IDisposable
         root.Children.Add(status);
         filename.Text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Recording.mkv");
         videoCodec.SelectionChanged += (_, _) => { if (videoCodec.SelectedItem is RecorderCodec codec) wantedVideo = codec.Id; };
-        container.SelectionChanged += (_, _) => { if (container.SelectedItem is RecorderContainer format) wantedContainer = format.Id; };
+        container.SelectionChanged += async (_, _) =>
+        {
+            if (container.SelectedItem is not RecorderContainer format) return;
+            wantedContainer = format.Id;
+            // The Destination takes the format's first extension, unless another format was chosen meanwhile.
+            if (RecorderEncoding.FindExecutable() is not { } executable) return;
+            try
+            {
+                var extensions = await RecorderEncoding.ExtensionsAsync(executable, format.Id, CancellationToken.None);
+                if (extensions.Length > 0 && wantedContainer == format.Id) filename.Text = Path.ChangeExtension(filename.Text, extensions[0]);
+            }
+            catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or IOException or OperationCanceledException) { }
+        };
         audioCodec.SelectionChanged += (_, _) => { if (audioCodec.SelectedItem is string codec) wantedAudio = codec; };
         filename.TextChanged += (_, _) => Show();
         root.Loaded += async (_, _) => { if (!discovered) await RefreshFfmpegAsync(false); };

@@ -325,7 +325,8 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView,
                 // accessories around detected faces are classified again at a larger size.
                 var regions = baseline ?? ReadAutoRegions(developed, options, null);
                 if (sapiens) regions = PicturePausedSapiens.TryRead(developed, regions, cancellation) ?? regions;
-                else if (refine) regions = PictureExposedSkin.RefinePausedAccessories(developed, regions, cancellation);
+                else if (refine) regions = options.Model?.RefineAccessories(developed, regions, cancellation)
+                    ?? PictureExposedSkin.RefinePausedAccessories(developed, regions, cancellation);
                 cancellation.ThrowIfCancellationRequested();
                 VideoSampleColors? colors = PictureAutoSelect.Colors(developed, regions, options.Categories, options.Color, options.Model);
                 VideoSampleMask? tint = colors is null ? null : PictureAutoSelect.Mask(developed, colors);

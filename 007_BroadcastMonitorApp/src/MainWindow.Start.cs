@@ -129,6 +129,10 @@ public partial class MainWindow
             if (providers.OptionalFailures.Count > 0)
                 StatusText.Text = "Optional inputs not loaded: " + string.Join("; ", providers.OptionalFailures);
         }
+        var shortcuts = new ScopeShortcutToolTip();
+        shortcuts.Refresh = () => shortcuts.Present("Broadcast Monitor", ScopeShortcutToolTip.ApplicationShortcuts(AppLicensing.Edition),
+            "Keys for one scope: hover over the i of its pane.");
+        ScopeShortcutToolTip.Attach(ShortcutsButton, shortcuts);
         statusTimer.Tick += (_, _) => RefreshStatus();
         statusTimer.Start();
         RefreshWorkspaceTabs();

@@ -469,6 +469,36 @@ public partial class MainWindow
         SelectWorkspace(workspaceNames.Count - 1);
     }
 
+    /// <summary>The app-wide keys of ScopeShortcutToolTip.ApplicationShortcuts that no pane handles; a key a pane has taken stays with it.</summary>
+    protected override void OnKeyDown(KeyEventArgs e)
+    {
+        base.OnKeyDown(e);
+        if (e.Handled || (Keyboard.Modifiers & ~ModifierKeys.Shift) != ModifierKeys.Control) return;
+        if (e.Key == Key.Tab)
+        {
+            var shown = VisiblePanes().ToList();
+            if (shown.Count == 0) return;
+            var at = shown.FindIndex(pane => pane.IsKeyboardFocusWithin);
+            var back = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+            FocusPane(shown[at < 0 ? (back ? shown.Count - 1 : 0) : (at + (back ? shown.Count - 1 : 1)) % shown.Count]);
+            e.Handled = true;
+            return;
+        }
+        if (Keyboard.Modifiers != ModifierKeys.Control || !EditionPolicy.AllowsWorkspaces(AppLicensing.Edition)) return;
+        var index = e.Key switch
+        {
+            Key.Left => (selectedWorkspace + workspaceNames.Count - 1) % workspaceNames.Count,
+            Key.Right => (selectedWorkspace + 1) % workspaceNames.Count,
+            >= Key.D1 and <= Key.D9 => e.Key - Key.D1,
+            Key.D0 => 9,
+            _ => -1
+        };
+        if (e.Key == Key.OemPlus) AddWorkspace_Click(this, e);
+        else if (index >= 0 && index < workspaceNames.Count) SelectWorkspace(index);
+        else return;
+        e.Handled = true;
+    }
+
     private void RenameWorkspace_Click(object sender, RoutedEventArgs e)
     {
         if (Prompt("Rename workspace tab", "Name", workspaceNames[selectedWorkspace]) is { Length: > 0 } name)
@@ -619,7 +649,8 @@ public partial class MainWindow
             var bounds = new PaneLayout(new Rect(scope.Left, scope.Top, Math.Max(1, scope.Width), Math.Max(1, scope.Height)), saved)
                 .Fit(area, new Size(320, 120));
             var workspace = scope.IsDetached ? selectedWorkspace : Math.Clamp(scope.WorkspaceIndex, 0, workspaceNames.Count - 1);
-            var pane = AddPane(scope.ScopeId, scope.InputId, scope.Settings, workspace, bounds, scope.OutputPaneId);
+            // A webcam saved under its old position-based id opens under its stable id.
+            var pane = AddPane(scope.ScopeId, providers?.Media.ResolveLegacyCameraId(scope.InputId) ?? scope.InputId, scope.Settings, workspace, bounds, scope.OutputPaneId);
             document.RestoredPaneIds.Add(pane.OutputPaneId!);
             if (scope.IsDetached) TogglePlacement(pane);
             else if (scope.IsMinimized) Minimize(pane);

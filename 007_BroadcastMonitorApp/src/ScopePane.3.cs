@@ -256,7 +256,10 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         {
             Interval = TimeSpan.FromMilliseconds(100)
         };
-        timer.Tick += (_, _) => { if (IsMouseOver) ShowPictureHoverHint(null); };
+        // Only a hint whose owning pane is this one shows here.
+        void ShowHovered() => ShowPictureHoverHint(TryGetPictureHoverHint(Mouse.DirectlyOver as DependencyObject,
+            out var owner, out var hint) && owner == this ? hint : null);
+        timer.Tick += (_, _) => { if (IsMouseOver) ShowHovered(); };
         MouseEnter += (_, _) => timer.Start();
         MouseLeave += (_, _) =>
         {
@@ -264,12 +267,12 @@ public partial class ScopePane : UserControl, IAsyncDisposable
             ShowPictureHoverHint(null);
         };
         Unloaded += (_, _) => timer.Stop();
-        PaneFooter.IsVisibleChanged += (_, e) => { if ((bool)e.NewValue) ShowPictureHoverHint(null); };
+        PaneFooter.IsVisibleChanged += (_, e) => { if ((bool)e.NewValue) ShowHovered(); };
         // The handler is registered with handledEventsToo so that child controls marking mouse
         // moves as handled still update the hint.
         AddHandler(
             Mouse.MouseMoveEvent,
-            new MouseEventHandler((_, _) => ShowPictureHoverHint(null)),
+            new MouseEventHandler((_, _) => ShowHovered()),
             handledEventsToo: true);
     }
 

@@ -92,6 +92,7 @@ public partial class ScopePane
         pauseControl.Changed += () =>
         {
             view.SetDisplaySuspended(startupDisplayPending || updatesSuspended && outputImageUsers == 0 || frozen);
+            (view as VideoPreviewView)?.SetLocalPicturePause(frozen);
             UpdatePowerRequest();
         };
         FreezeButton.Click += Freeze_Click;
@@ -130,7 +131,7 @@ public partial class ScopePane
         InitializePictureHoverHints();
 
         formatTimer = new DispatcherTimer(DispatcherPriority.Background, Dispatcher) { Interval = TimeSpan.FromMilliseconds(500) };
-        formatTimer.Tick += (_, _) => UpdateFormatReadout();
+        formatTimer.Tick += (_, _) => { UpdateFormatReadout(); UpdateCompliance(); };
         Loaded += (_, _) =>
         {
             AttachPictureInspectionWindow();
