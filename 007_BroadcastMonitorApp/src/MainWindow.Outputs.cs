@@ -33,6 +33,9 @@ public partial class MainWindow
         .Where(entry => entry.DestinationId.StartsWith("zenvarex:", StringComparison.Ordinal) && Guid.TryParse(entry.DestinationId[9..], out _))
         .Select(entry => (entry.DestinationId, entry.ZenvarexName));
 
+    /// <summary>The inputs an output can send directly, as the output setup lists them.</summary>
+    internal IReadOnlyList<VideoInputDescriptor> OutputInputs => catalog.Inputs;
+
     private OutputSession? RunningOutput(OutputConfiguration entry) => outputs.FirstOrDefault(pair => pair.Value == entry).Key;
 
     /// <summary>The panes an output entry composes: one pane, none for a direct input, else its workspace tab.</summary>
@@ -48,8 +51,8 @@ public partial class MainWindow
         return () =>
         {
             var shown = OutputPanes(entry);
-            return new(shown.FirstOrDefault()?.ActualWidth ?? 1, shown.FirstOrDefault()?.ActualHeight ?? 1, shown,
-                [.. shown.Select(pane => new OutputTile(pane.ModuleId, pane.InputId ?? "", 0, 0, pane.ActualWidth, pane.ActualHeight, 0))]);
+            var size = shown.Count > 0 ? PaneSize(shown[0]) : new Size(1, 1);
+            return new(size.Width, size.Height, shown, [.. shown.Select(pane => new OutputTile(pane.ModuleId, pane.InputId ?? "", 0, 0, PaneSize(pane).Width, PaneSize(pane).Height, 0))]);
         };
     }
 

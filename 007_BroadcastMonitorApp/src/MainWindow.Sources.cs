@@ -134,8 +134,9 @@ public partial class MainWindow
         }
         await catalog.RefreshProviderAsync(providers.Media.Id);
         RefreshInputs();
-        if (first is not null && selector.ItemsSource is IEnumerable<VideoInputDescriptor> inputs)
-            selector.SelectedItem = inputs.FirstOrDefault(input => input.Id == first);
+        // A selector that does not list the file (an audio-only one in the picture's) keeps its input.
+        if (first is not null && selector.ItemsSource is IEnumerable<VideoInputDescriptor> inputs && inputs.FirstOrDefault(input => input.Id == first) is { } added)
+            selector.SelectedItem = added;
     }
 
     private void AddSonyCamera_Click(object sender, RoutedEventArgs e) => _ = AddSonyCameraAsync(VisiblePanes().FirstOrDefault(), false);

@@ -252,9 +252,11 @@ public partial class MainWindow
         _ = updates.CheckAsync();
     }
 
-    /// <summary>A djpmonitor://register link completes the licence registration in the licence window.</summary>
+    /// <summary>Brings the window back; a djpmonitor://register link completes the licence registration in the licence window.</summary>
     internal void ReceiveLaunchUrl(string value)
     {
+        if (WindowState == WindowState.Minimized) SystemCommands.RestoreWindow(this);
+        Activate();
         if (string.IsNullOrWhiteSpace(value) || !Uri.TryCreate(value, UriKind.Absolute, out var uri) || !LaunchUrl.IsRegistration(uri)) return;
         ShowLicenseWindow().ReceiveCallback(uri);
     }

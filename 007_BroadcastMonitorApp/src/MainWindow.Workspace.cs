@@ -44,8 +44,12 @@ public partial class MainWindow
     {
         var shown = OutputScopes(workspaceIndex);
         return new(Workspace.ActualWidth, Workspace.ActualHeight, shown, [.. shown.Select(pane => new OutputTile(pane.ModuleId, pane.InputId ?? "",
-            Canvas.GetLeft(pane), Canvas.GetTop(pane), pane.ActualWidth, pane.ActualHeight, Panel.GetZIndex(pane)))]);
+            Canvas.GetLeft(pane), Canvas.GetTop(pane), PaneSize(pane).Width, PaneSize(pane).Height, Panel.GetZIndex(pane)))]);
     }
+
+    /// <summary>The size the window gave a pane: a pane on another tab or minimized is collapsed and measures 0×0.</summary>
+    private static Size PaneSize(ScopePane pane) =>
+        new(double.IsNaN(pane.Width) ? pane.ActualWidth : pane.Width, double.IsNaN(pane.Height) ? pane.ActualHeight : pane.Height);
 
     /// <summary>Creates a pane on a workspace tab, joins it to the window's services and places it.</summary>
     private ScopePane AddPane(string moduleId, string? inputId, IReadOnlyDictionary<string, string>? paneSettings, int workspaceIndex,
@@ -208,10 +212,13 @@ public partial class MainWindow
     private async Task ReplacePaneAsync(ScopePane old, string moduleId)
     {
         var bounds = new Rect(Canvas.GetLeft(old), Canvas.GetTop(old), old.ActualWidth, old.ActualHeight);
-        var workspace = paneWorkspace.GetValueOrDefault(old, selectedWorkspace);
+        // The new scope keeps the pane's identity; a detached pane's goes to the selected tab and stays detached.
+        var (detached, paneId) = (old.IsDetached, old.OutputPaneId);
+        var workspace = detached ? selectedWorkspace : paneWorkspace.GetValueOrDefault(old, selectedWorkspace);
         var inputId = old.InputId;
         await RemovePaneAsync(old);
-        AddPane(moduleId, inputId, null, Math.Max(0, workspace), bounds);
+        var pane = AddPane(moduleId, inputId, null, Math.Max(0, workspace), bounds, paneId);
+        if (detached) TogglePlacement(pane);
     }
 
     private async Task RemovePaneAsync(ScopePane pane)
@@ -354,6 +361,8 @@ public partial class MainWindow
         };
         screen.Loaded += (_, _) => screen.WindowState = WindowState.Maximized;
         screen.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) { screen.Close(); e.Handled = true; } };
+        // Holding F11 shows the scope full screen until the key is released.
+        screen.PreviewKeyUp += (_, e) => { if (e.Key == Key.F11) { screen.Close(); e.Handled = true; } };
         // The pane's own size is released so it fills the screen, and given back on its return.
         var (width, height) = (pane.Width, pane.Height);
         pane.Width = pane.Height = double.NaN;
@@ -484,6 +493,10 @@ public partial class MainWindow
         var removed = selectedWorkspace;
         foreach (var pane in panes.Where(pane => paneWorkspace.GetValueOrDefault(pane) == removed).ToArray()) await RemovePaneAsync(pane);
         foreach (var pane in paneWorkspace.Keys.ToArray()) if (paneWorkspace[pane] > removed) paneWorkspace[pane]--;
+        // Stopped outputs of the later tabs follow their tab down.
+        foreach (var entry in outputConfiguration.Outputs.Where(entry => entry.WorkspaceIndex > removed)) entry.WorkspaceIndex--;
+        try { outputConfiguration.Save(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { StatusText.Text = "The output configuration could not be saved: " + ex.Message; }
         workspaceNames.RemoveAt(removed);
         workspaceIds?.RemoveAt(removed);
         SelectWorkspace(Math.Max(0, removed - 1));
@@ -527,7 +540,7 @@ public partial class MainWindow
             Scopes = [.. panes.Select(pane =>
             {
                 var bounds = maximizedFrom.TryGetValue(pane, out var saved) ? saved
-                    : new Rect(Canvas.GetLeft(pane), Canvas.GetTop(pane), pane.ActualWidth, pane.ActualHeight);
+                    : new Rect(new Point(Canvas.GetLeft(pane), Canvas.GetTop(pane)), PaneSize(pane));
                 return new WorkspaceScope
                 {
                     OutputPaneId = pane.OutputPaneId, ScopeId = pane.ModuleId, InputId = pane.InputId,

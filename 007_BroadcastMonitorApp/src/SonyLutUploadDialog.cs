@@ -7,7 +7,7 @@ using BroadcastMonitor.Sony;
 namespace BroadcastMonitor.App;
 
 /// <summary>
-/// Sends the exported LUT to the Sony cameras that are open as sources: each camera that allows it
+/// Sends the exported LUT to the Sony cameras that are open as sources or saved: each camera that allows it
 /// gets the .cube uploaded and activated as a Base Look in the chosen User slot.
 /// </summary>
 internal sealed class SonyLutUploadDialog : Window
@@ -34,12 +34,15 @@ internal sealed class SonyLutUploadDialog : Window
         var find = new Button { Content = "Find cameras…", Margin = new Thickness(4), Padding = new Thickness(10, 3, 10, 3), Visibility = connections is null ? Visibility.Collapsed : Visibility.Visible, ToolTip = "Search the network for saved and new Sony cameras." };
         var close = new Button { Content = "Close", MinWidth = 80, Margin = new Thickness(4), IsCancel = true };
         var cameras = new List<Camera>();
+        var closing = new CancellationTokenSource();
+        Closed += (_, _) => closing.Cancel();
 
         void ShowCameras()
         {
             list.Children.Clear();
             cameras.Clear();
-            foreach (var descriptor in sessions.OpenInputs.Where(input => input.ProviderId == "sony"))
+            // The open cameras, then the saved ones, each once; a saved camera is reconnected before it is sent to.
+            foreach (var descriptor in sessions.OpenInputs.Where(input => input.ProviderId == "sony").Concat(connections?.Saved() ?? []).DistinctBy(input => input.Id))
             {
                 var camera = new Camera(descriptor, new CheckBox { Content = descriptor.DisplayName, IsChecked = true }, new TextBlock { Margin = new Thickness(24, 0, 0, 6), TextWrapping = TextWrapping.Wrap });
                 cameras.Add(camera);
@@ -65,6 +68,7 @@ internal sealed class SonyLutUploadDialog : Window
                     camera.State.Text = "Sending…";
                     try
                     {
+                        if (connections is not null && !sessions.OpenInputs.Any(input => input.Id == camera.Descriptor.Id)) await connections.Reconnect(camera.Descriptor, closing.Token);
                         await using var route = await sessions.AcquireAsync(camera.Descriptor);
                         camera.State.Text = route.CameraControl is not ISonyLutControl control ? "This source can't take a LUT."
                             : await control.ReadLutAvailabilityAsync() switch
