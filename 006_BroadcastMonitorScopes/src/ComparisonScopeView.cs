@@ -258,7 +258,7 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
 		// The source preview shows blue-yellow with the sources swapped, so its button reads yellow first.
 		sourceModeToolbar = new(false, yellowFirst: true, includeSideBySide: true);
 		scopeModeToolbar = new(false, includeSideBySide: true);
-		firstWaveform = new(new LumaWaveformMode(), edition); secondWaveform = new(new LumaWaveformMode(), edition);
+		firstWaveform = new(new LumaWaveformMode(), edition, false, true); secondWaveform = new(new LumaWaveformMode(), edition, false, true);
 		firstVector = new(); secondVector = new();
 		firstChannelPlot = new(); secondChannelPlot = new();
 		firstQuadBalance = new(); secondQuadBalance = new();

@@ -20,8 +20,8 @@ internal static class PictureOverlays
     {
         var transform = LuminanceTransform.For(frame);
         var matcher = skin?.CreateMatcher(frame);
-        bool limited = frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210
-            ? frame.CodeRange != VideoCodeRange.Full : frame.CodeRange == VideoCodeRange.Limited;
+        // As GpuPictureProcessor: packed formats carry video-range codes, the others use the full range.
+        bool limited = frame.PixelFormat is VideoPixelFormat.Uyvy8 or VideoPixelFormat.V210;
         Parallel.For(0, frame.Height, ScopeParallel.Options, y =>
         {
             ReadOnlySpan<byte> row = frame.Pixels.Slice(y * frame.RowBytes, frame.RowBytes);

@@ -40,7 +40,7 @@ internal sealed class RecorderView : IScopeView, IScopeFrameSource, IDisposable
         };
         var refresh = new Button { Content = "Refresh FFmpeg", Margin = new Thickness(0, 6, 0, 0) };
         refresh.Click += async (_, _) => await RefreshFfmpegAsync();
-        start.Click += (_, _) => ExecuteRecorderControl(recording is null ? "start" : "stop");
+        start.Click += (_, _) => { if (ExecuteRecorderControl(recording is null ? "start" : "stop") is var result && result != "ok") status.Text = result; };
         // The codec list is the pane's primary selector, shown in its toolbar.
         root.Children.Add(ScopeOptionsLayout.Section("Video",
             ScopeOptionsLayout.Row("Rate control", mode), ScopeOptionsLayout.Row("Bitrate (kb/s)", bitRate),
@@ -51,9 +51,9 @@ internal sealed class RecorderView : IScopeView, IScopeFrameSource, IDisposable
         root.Children.Add(start);
         root.Children.Add(status);
         filename.Text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Recording.mkv");
-        videoCodec.SelectionChanged += (_, _) => { if (videoCodec.SelectedItem is RecorderCodec codec) wantedVideo = codec.Id; };
-        container.SelectionChanged += (_, _) => { if (container.SelectedItem is RecorderContainer format) wantedContainer = format.Id; };
-        audioCodec.SelectionChanged += (_, _) => { if (audioCodec.SelectedItem is string codec) wantedAudio = codec; };
+        videoCodec.SelectionChanged += (_, _) => { if (videoCodec.SelectedItem is RecorderCodec codec) wantedVideo = codec.Id; Show(); };
+        container.SelectionChanged += (_, _) => { if (container.SelectedItem is RecorderContainer format) wantedContainer = format.Id; Show(); };
+        audioCodec.SelectionChanged += (_, _) => { if (audioCodec.SelectedItem is string codec) wantedAudio = codec; Show(); };
         filename.TextChanged += (_, _) => Show();
         root.Loaded += async (_, _) => { if (!discovered) await RefreshFfmpegAsync(false); };
         Show();

@@ -222,7 +222,7 @@ internal sealed class ShotSpeechOptions : StackPanel, IDisposable
 
     private ShotSpeechSettings Capture() => new()
     {
-        Enabled = enabled.Visibility == Visibility.Visible ? enabled.IsChecked == true : settings.Enabled,
+        Enabled = enabled.IsChecked == true,
         Prefix = settings.Prefix,
         Voice = new Dictionary<string, string>(settings.Voice)
         {

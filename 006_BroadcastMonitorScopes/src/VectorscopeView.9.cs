@@ -181,7 +181,14 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
 
     public void SetColorTargets(ColorInspectorTargets targets)
     {
+        inspectorTargets.Changed -= ColorTargets_Changed;
         inspectorTargets = targets;
+        inspectorTargets.Changed += ColorTargets_Changed;
+        ColorTargets_Changed();
+    }
+
+    private void ColorTargets_Changed()
+    {
         // The working target keeps its edits; it is matched against the new list by id.
         if (inspectorTargets.Items.FirstOrDefault(target => target.Id == inspectorSelectedId) is null)
             inspectorSelectedId = null;

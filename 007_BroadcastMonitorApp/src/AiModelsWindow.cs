@@ -43,7 +43,7 @@ internal sealed class AiModelsWindow : Window
         SetResourceReference(ForegroundProperty, "TextBrush");
         SourceInitialized += (_, _) => WindowTheme.ApplyDarkTitleBar(this);
 
-        var content = new StackPanel { Margin = new Thickness(20) };
+        var content = new StackPanel();
         var objectSelection = new ObjectSelectionSettingsPanel(settings.ObjectSelection, () => AppLicensing.Edition);
         content.Children.Add(objectSelection);
         var apply = new Button { Content = "Apply object selection settings", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0),
@@ -72,17 +72,8 @@ internal sealed class AiModelsWindow : Window
         content.Children.Add(apply);
         AddWhisper(content);
 
-        content.Children.Add(new TextBlock { Text = "Auto-Select, detailed regions and body framing", FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 20, 0, 6) });
-        content.Children.Add(new TextBlock { Text = "Download and choose the models that find subjects, detailed regions and body poses for Auto-Select and shot evaluation.", TextWrapping = TextWrapping.Wrap });
-        var autoSelect = new Button { Content = "Auto-Select models…", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0), Padding = new Thickness(10, 3, 10, 3),
-            ToolTip = "Download, check and choose the Auto-Select and body framing models." };
-        autoSelect.Click += (_, _) => new AutoSelectModelWindow(AutoSelectExperimentLibrary.User) { Owner = this }.ShowDialog();
-        content.Children.Add(autoSelect);
-
-        var close = new Button { Content = "Close", MinWidth = 90, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 20, 0, 0), IsCancel = true };
-        close.Click += (_, _) => Close();
-        content.Children.Add(close);
-        Content = new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        // The Auto-Select sections follow, with their status line and the window's Close (Cancel while a download runs).
+        Content = new AutoSelectModelWindow(AutoSelectExperimentLibrary.User).MoveInto(this, content);
         DialogHelp.Install(this, nameof(AiModelsWindow));
     }
 

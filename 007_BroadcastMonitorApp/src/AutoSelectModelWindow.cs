@@ -72,6 +72,8 @@ internal sealed partial class AutoSelectModelWindow : Window
     private readonly Button downloadPose = new() { Content = "Download RTMPose Small + person detector (39 MB)", Name = "ShotPoseDownload" };
     private readonly TextBlock poseStatus = Paragraph("");
     private bool refreshingPose;
+    // The window the sections are shown in: this one, or AI models once MoveInto hands them over.
+    private Window host;
 
     internal static void ShowFor(Window owner)
     {
@@ -88,6 +90,7 @@ internal sealed partial class AutoSelectModelWindow : Window
     internal AutoSelectModelWindow(AutoSelectExperimentLibrary experimentLibrary, bool configurationOnly = false)
     {
         this.experimentLibrary = experimentLibrary;
+        host = this;
         Title = configurationOnly ? "Playback model profiles" : "Auto-Select model";
         Width = 680;
         MinWidth = 540;
@@ -181,7 +184,7 @@ internal sealed partial class AutoSelectModelWindow : Window
                 Title = "Select the verified Auto-Select ONNX model",
                 Filter = "ONNX models (*.onnx)|*.onnx"
             };
-            if (dialog.ShowDialog(this) == true)
+            if (dialog.ShowDialog(host) == true)
                 await RunAsync(true, dialog.FileName);
         };
         check.Click += async (_, _) => await RunAsync(false, null);
@@ -219,6 +222,27 @@ internal sealed partial class AutoSelectModelWindow : Window
                 UpdateStatus("No model installed. Choose Download and install, or import a compatible file you already have.");
         };
         DialogHelp.Install(this, "AutoSelectModelWindow");
+    }
+
+    /// <summary>
+    /// Hands the sections, below host's own, to host, which stands in for this window from then
+    /// on: its loading and closing run this window's handlers, closing host closes this unshown
+    /// window, and a close put off by a running operation closes host.
+    /// </summary>
+    internal UIElement MoveInto(Window host, UIElement above)
+    {
+        this.host = host;
+        var root = (DockPanel)Content;
+        Content = null;
+        // One scroll area holds both, so the wheel scrolls host's sections as well as these.
+        var scroll = root.Children.OfType<ScrollViewer>().Single();
+        var sections = (UIElement)scroll.Content;
+        scroll.Content = null;
+        scroll.Content = new StackPanel { Children = { above, sections } };
+        host.Loaded += (_, _) => RaiseEvent(new RoutedEventArgs(LoadedEvent));
+        host.Closing += (_, args) => OnClosing(args);
+        host.Closed += (_, _) => Close();
+        return root;
     }
 
     private static TextBlock Paragraph(string text) => new()
@@ -297,7 +321,7 @@ internal sealed partial class AutoSelectModelWindow : Window
         }
         // A close requested while work was running was turned into a cancellation, so the window
         // closes itself only after the operation has fully unwound.
-        if (closeRequested) Close();
+        if (closeRequested) host.Close();
         else UpdateStatus(message);
     }
 
@@ -346,7 +370,7 @@ internal sealed partial class AutoSelectModelWindow : Window
                 Title = "Choose an Auto-Select profile with model.onnx beside it",
                 Filter = "Auto-Select profiles (*.json)|*.json"
             };
-            if (dialog.ShowDialog(this) == true)
+            if (dialog.ShowDialog(host) == true)
                 await ChangeExperimentAsync(dialog.FileName);
         };
     }
@@ -630,7 +654,7 @@ internal sealed partial class AutoSelectModelWindow : Window
             // enables the Sapiens2 check box once the model is installed.
             RefreshPausedModel();
         }
-        if (closeRequested) Close();
+        if (closeRequested) host.Close();
         else UpdateStatus(message);
     }
 
@@ -716,7 +740,7 @@ internal sealed partial class AutoSelectModelWindow : Window
                 RefreshPose();
                 // This closes from inside finally because this handler has no later step;
                 // operation is already cleared, so Closing lets the close go through.
-                if (closeRequested) Close();
+                if (closeRequested) host.Close();
             }
         };
         // The pose readiness text can change while the model loads, so it is polled twice a second

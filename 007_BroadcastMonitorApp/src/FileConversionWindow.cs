@@ -36,7 +36,7 @@ internal sealed class FileConversionWindow : Window
         ComboBox Choices(string tip, params string[] values) => new() { ItemsSource = values, SelectedIndex = 0, ToolTip = tip };
         var container = Choices("The output container.", "matroska", "mp4", "mov");
         var codec = Choices("The video encoder; copy keeps the video stream unchanged.", "copy", "libx264", "libx265", "prores_ks", "ffv1");
-        var pixelFormat = Choices("The output pixel format; source keeps it.", "source", "yuv420p", "yuv422p10le", "yuv444p10le");
+        var pixelFormat = Choices("The output pixel format; source keeps it, auto lets the encoder choose.", "source", "auto", "yuv420p", "yuv422p10le", "yuv444p10le");
         var audioCodec = Choices("The audio encoder for every kept track.", "copy", "aac", "pcm_s24le");
         var size = new TextBox { Text = "", ToolTip = "Width × height in even pixels, such as 1920x1080. Empty keeps the source size." };
         var rate = new TextBox { ToolTip = "A frame rate such as 25 or 30000/1001. Empty keeps the source rate." };
@@ -62,7 +62,7 @@ internal sealed class FileConversionWindow : Window
 
         var convert = new Button { Content = "Convert", MinWidth = 90, Margin = new Thickness(4), IsDefault = true, ToolTip = "Convert into the new file." };
         var cancel = new Button { Content = "Close", MinWidth = 80, Margin = new Thickness(4), IsCancel = true };
-        cancel.Click += (_, e) => { if (running is not null) { running.Cancel(); e.Handled = true; } };
+        cancel.Click += (_, e) => { if (running is not null) { running.Cancel(); e.Handled = true; } else Close(); };
         Closing += (_, e) => { if (running is not null) { running.Cancel(); e.Cancel = true; } };
         convert.Click += async (_, _) =>
         {
@@ -73,7 +73,9 @@ internal sealed class FileConversionWindow : Window
                 var settings = new FileConversionSettings(output.Text.Trim(), (string)container.SelectedItem, (string)codec.SelectedItem, (string)pixelFormat.SelectedItem,
                     size.Text.Trim().Length == 0 ? 0 : int.Parse(dimensions[0]), size.Text.Trim().Length == 0 ? 0 : int.Parse(dimensions[^1]),
                     rate.Text.Trim(), lut.SelectedItem as CubeLut, rec709.IsChecked == true,
-                    [.. audioTracks.Children.OfType<CheckBox>().Where(track => track.IsChecked == true).Select(track => new ConversionAudio((int)track.Tag, (string)audioCodec.SelectedItem))],
+                    [.. audioTracks.Children.OfType<WrapPanel>().Where(track => track.Children[0] is CheckBox { IsChecked: true }).Select(track => new ConversionAudio((int)((CheckBox)track.Children[0]).Tag,
+                        (string)audioCodec.SelectedItem, (string)((ComboBox)track.Children[1]).SelectedItem,
+                        [.. ((TextBox)track.Children[2]).Text.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(int.Parse)]))],
                     int.Parse(bitrate.Text.Trim()));
                 var executable = FfmpegRuntime.FindExecutable(FfmpegRuntime.PreferredExecutable) ?? throw new FileNotFoundException("FFmpeg was not found. Set it up in App settings.");
                 using var cancellation = new CancellationTokenSource();
@@ -131,7 +133,13 @@ internal sealed class FileConversionWindow : Window
             details.Text = $"{media.Format} · {TimeSpan.FromSeconds(media.Duration):hh\\:mm\\:ss} · {media.Video.Codec} {media.Video.Width} × {media.Video.Height} {media.Video.PixelFormat} · {media.Video.FrameRate} fps";
             audioTracks.Children.Clear();
             foreach (var track in media.Audio)
-                audioTracks.Children.Add(new CheckBox { Content = $"Audio {track.Index}: {track.Codec}, {track.Channels} channels {track.Layout} {track.Language}", IsChecked = true, Tag = track.Index });
+            {
+                // Changing the channels needs an audio encoder other than copy.
+                var mode = new ComboBox { ItemsSource = new[] { "Keep channels", "Select channels", "Stereo downmix" }, SelectedIndex = 0, Margin = new Thickness(8, 0, 0, 0), ToolTip = "Keep this track's channels, select some, or mix them down to stereo." };
+                var channels = new TextBox { Width = 90, Margin = new Thickness(8, 0, 0, 0), IsEnabled = false, ToolTip = "The channels kept, one-based and in output order, such as 1,2." };
+                mode.SelectionChanged += (_, _) => channels.IsEnabled = mode.SelectedIndex == 1;
+                audioTracks.Children.Add(new WrapPanel { Margin = new Thickness(0, 2, 0, 2), Children = { new CheckBox { Content = $"Audio {track.Index}: {track.Codec}, {track.Channels} channels {track.Layout} {track.Language}", IsChecked = true, Tag = track.Index, VerticalAlignment = VerticalAlignment.Center }, mode, channels } });
+            }
             status.Text = "";
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException or ArgumentException)

@@ -29,7 +29,7 @@ internal sealed class ScopeImageExport : IDisposable
         this.audio = audio;
         adapter = ScopeGpuSelection.GetAdapter(view.Element);
         settings = new Dictionary<string, string>(view.CaptureSettings());
-        state = view.CaptureOutputState();
+        state = ScopeSnapshot.CaptureImageState(view) ?? view.CaptureOutputState();
     }
 
     /// <summary>Waits for the first rendered image of the requested size; call on the UI thread.</summary>

@@ -129,6 +129,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
             // reference render reads from it.
             await Task.WhenAll(modelAsync, referenceAsync);
             var model = modelAsync.Result; if (referenceAsync.Result.Image is { } reference) images.Add(("Source 1 reference", reference));
+            if (includeSourceReference && SourceReferenceStore.Active is { Image: { } confirmed } active) images.Add(("Confirmed reference: " + active.Label, confirmed));
             if (disposed) return null;
             // A missing scope image is an error, but a missing source reference is not: the
             // capture then goes out with no extra images.

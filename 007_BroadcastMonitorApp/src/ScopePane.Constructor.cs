@@ -79,6 +79,7 @@ public partial class ScopePane
         SecondInputSelector.SelectionChanged += SecondInput_Changed;
         AudioInputSelector.SelectionChanged += AudioInput_Changed;
         InputSelector.PreviewMouseLeftButtonDown += Input_PreviewMouseLeftButtonDown;
+        InputSelector.CurrentSourceInvoked += source => { if (!disposed && !selectingInput && Keyboard.Modifiers.HasFlag(ModifierKeys.Shift)) SelectInputForAllRequested?.Invoke(this, source.Id); };
         foreach (var (selector, readRoute) in new (SourceSelector, Func<InputRoute?>)[]
                  { (InputSelector, () => route), (SecondInputSelector, () => secondRoute), (AudioInputSelector, () => audioRoute) })
         {
@@ -124,8 +125,8 @@ public partial class ScopePane
         PreviewKeyDown += Pane_CopyKeyDown;
         KeyDown += Pane_ShortcutKeyDown;
         PreviewKeyUp += Pane_InspectionKeyUp;
-        GotKeyboardFocus += (_, _) => { FocusChrome.Visibility = IsKeyboardFocused ? Visibility.Visible : Visibility.Collapsed; UpdatePictureInspection(); };
-        LostKeyboardFocus += (_, _) => { FocusChrome.Visibility = IsKeyboardFocused ? Visibility.Visible : Visibility.Collapsed; UpdatePictureInspection(); };
+        GotKeyboardFocus += (_, _) => { FocusChrome.Visibility = IsKeyboardFocused && !fullScreen ? Visibility.Visible : Visibility.Collapsed; UpdatePictureInspection(); };
+        LostKeyboardFocus += (_, _) => { FocusChrome.Visibility = IsKeyboardFocused && !fullScreen ? Visibility.Visible : Visibility.Collapsed; UpdatePictureInspection(); };
         PaneHeader.ContextMenu = CreateScopeContextMenu();
         InitializePictureHoverHints();
 

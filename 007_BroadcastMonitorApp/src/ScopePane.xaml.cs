@@ -255,21 +255,19 @@ public partial class ScopePane : UserControl, IAsyncDisposable
     private async void CaptureReference_Click(object? sender, RoutedEventArgs e)
     {
         // Nothing is stored unless there is a video output and the capture window confirms.
-        if (OutputSource is not { HasVideo: true } outputSource ||
-            !await SourceReferenceWindow.ShowAsync(
-                Window.GetWindow(this),
-                route?.Descriptor.DisplayName ?? ModuleId,
-                SourceReferenceCapture.ForOutput(outputSource, ModuleId)))
-        {
-            return;
-        }
+        if (OutputSource is not { HasVideo: true } outputSource) return;
+        var label = route?.Descriptor.DisplayName ?? ModuleId;
+        var capture = SourceReferenceCapture.ForOutput(outputSource, ModuleId);
+        if (!await SourceReferenceWindow.ShowAsync(Window.GetWindow(this), label, capture)) return;
         SourceReferenceStore.Set(
             route?.Descriptor.ProviderId,
             route?.Descriptor.DeviceId,
             route?.Descriptor.Id,
             route?.Descriptor.Identity?.Stable,
             route?.Descriptor.Identity?.Route,
-            SourceReferenceIntent.ForModule(ModuleId));
+            SourceReferenceIntent.ForModule(ModuleId),
+            label,
+            capture.Image);
     }
 
     internal Func<AiSettings>? ReadAiSettings

@@ -22,16 +22,16 @@ internal sealed record SourceReferenceCapture(BitmapSource? Image, string Module
     }
 }
 
-/// <summary>The reference source: the input a capture was confirmed for, by every identity it is known by.</summary>
-internal sealed record SourceReference(string? ProviderId, string? DeviceId, string? InputId, string? StableIdentity, string? RouteIdentity, SourceReferenceIntent Intent);
+/// <summary>The reference source: the input a capture was confirmed for, by every identity it is known by, with its label and confirmed picture.</summary>
+internal sealed record SourceReference(string? ProviderId, string? DeviceId, string? InputId, string? StableIdentity, string? RouteIdentity, SourceReferenceIntent Intent, string Label, BitmapSource? Image);
 
 internal static class SourceReferenceStore
 {
     /// <summary>The most recently confirmed reference, kept for the session.</summary>
     internal static SourceReference? Active { get; private set; }
 
-    internal static void Set(string? providerId, string? deviceId, string? inputId, string? stableIdentity, string? routeIdentity, SourceReferenceIntent intent) =>
-        Active = new(providerId, deviceId, inputId, stableIdentity, routeIdentity, intent);
+    internal static void Set(string? providerId, string? deviceId, string? inputId, string? stableIdentity, string? routeIdentity, SourceReferenceIntent intent, string label, BitmapSource? image) =>
+        Active = new(providerId, deviceId, inputId, stableIdentity, routeIdentity, intent, label, image);
 }
 
 /// <summary>Shows the captured picture and asks whether to keep this source as the reference.</summary>

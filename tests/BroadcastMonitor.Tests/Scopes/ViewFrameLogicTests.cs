@@ -7,14 +7,14 @@ namespace BroadcastMonitor.Tests.Scopes;
 // small frames built here.
 public class ViewFrameLogicTests
 {
-    private static VideoFrame Bgra(int width, int height, Func<int, int, byte> gray)
+    private static VideoFrame Bgra(int width, int height, Func<int, int, byte> gray, VideoCodeRange codeRange = VideoCodeRange.Full)
     {
         var pixels = new byte[width * height * 4];
         for (int y = 0; y < height; y++)
             for (int x = 0; x < width; x++)
                 pixels.AsSpan((y * width + x) * 4, 4).Fill(gray(x, y));
         return VideoFrame.FromOwnedPixels(pixels, width, height, width * 4, VideoPixelFormat.Bgra8,
-            colorSpace: VideoColorSpace.Rec709, transferFunction: VideoTransferFunction.Sdr, codeRange: VideoCodeRange.Full);
+            colorSpace: VideoColorSpace.Rec709, transferFunction: VideoTransferFunction.Sdr, codeRange: codeRange);
     }
 
     // Blue bytes of a 4×2 comparison: the first source holds its column, the second 100 + column.
@@ -58,10 +58,13 @@ public class ViewFrameLogicTests
         Assert.True(double.IsNaN(reading.Correlations[0][2]));
     }
 
-    [Fact]
-    public void HighZebraStripesOnlyPixelsAtOrAboveTheLevel()
+    // RGB is read over its full range whatever its tag, as the GPU does: 230 is 90 IRE, not 98.
+    [Theory]
+    [InlineData(VideoCodeRange.Full)]
+    [InlineData(VideoCodeRange.Limited)]
+    public void HighZebraStripesOnlyPixelsAtOrAboveTheLevel(VideoCodeRange codeRange)
     {
-        using var frame = Bgra(8, 1, (x, _) => x < 4 ? (byte)250 : (byte)100);
+        using var frame = Bgra(8, 1, (x, _) => x < 4 ? (byte)250 : (byte)230, codeRange);
         var pixels = new byte[8 * 4];
         PictureOverlays.Render(frame, pixels, true, false, 95, 0, false, 0, 0, false, 0, 0, false, 0, false, null);
         Assert.Equal([255, 255, 255, 255, 0, 0, 0, 0], Enumerable.Range(0, 8).Select(x => (int)pixels[x * 4 + 2]));
