@@ -40,7 +40,7 @@ internal sealed class RecorderView : IScopeView, IScopeFrameSource, IDisposable
         };
         var refresh = new Button { Content = "Refresh FFmpeg", Margin = new Thickness(0, 6, 0, 0) };
         refresh.Click += async (_, _) => await RefreshFfmpegAsync();
-        start.Click += (_, _) => ExecuteRecorderControl(recording is null ? "start" : "stop");
+        start.Click += (_, _) => { if (ExecuteRecorderControl(recording is null ? "start" : "stop") is var result && result != "ok") status.Text = result; };
         // The codec list is the pane's primary selector, shown in its toolbar.
         root.Children.Add(ScopeOptionsLayout.Section("Video",
             ScopeOptionsLayout.Row("Rate control", mode), ScopeOptionsLayout.Row("Bitrate (kb/s)", bitRate),
@@ -51,11 +51,12 @@ internal sealed class RecorderView : IScopeView, IScopeFrameSource, IDisposable
         root.Children.Add(start);
         root.Children.Add(status);
         filename.Text = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyVideos), "Recording.mkv");
-        videoCodec.SelectionChanged += (_, _) => { if (videoCodec.SelectedItem is RecorderCodec codec) wantedVideo = codec.Id; };
+        videoCodec.SelectionChanged += (_, _) => { if (videoCodec.SelectedItem is RecorderCodec codec) wantedVideo = codec.Id; Show(); };
         container.SelectionChanged += async (_, _) =>
         {
             if (container.SelectedItem is not RecorderContainer format) return;
             wantedContainer = format.Id;
+            Show();
             // The Destination takes the format's first extension, unless another format was chosen meanwhile.
             if (RecorderEncoding.FindExecutable() is not { } executable) return;
             try
@@ -65,7 +66,7 @@ internal sealed class RecorderView : IScopeView, IScopeFrameSource, IDisposable
             }
             catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or IOException or OperationCanceledException) { }
         };
-        audioCodec.SelectionChanged += (_, _) => { if (audioCodec.SelectedItem is string codec) wantedAudio = codec; };
+        audioCodec.SelectionChanged += (_, _) => { if (audioCodec.SelectedItem is string codec) wantedAudio = codec; Show(); };
         filename.TextChanged += (_, _) => Show();
         root.Loaded += async (_, _) => { if (!discovered) await RefreshFfmpegAsync(false); };
         Show();
