@@ -254,10 +254,11 @@ public sealed class VideoFrame : IDisposable
     internal static VideoFrame DeferLut(VideoFrame source, CubeLut lut, Func<VideoFrame> materialize, CameraBaseLutSettings? cameraBase = null)
     {
         // Sixteen-bit planar input becomes float BGRA. Formats the extended reader supports, Rgb12
-        // and Bgra8 keep their format. All other formats become Bgra16.
+        // and Bgra8 keep their format. All other formats become Rgb10, as the LUT writes them
+        // (LutFrameProcessor.RentResult).
         var format = source.PixelFormat is VideoPixelFormat.Gbrp16 ? VideoPixelFormat.BgraFloat
             : ExtendedRgbReader.Supports(source.PixelFormat) ? source.PixelFormat : source.PixelFormat is VideoPixelFormat.Rgb12 ? VideoPixelFormat.Rgb12
-            : source.PixelFormat is VideoPixelFormat.Bgra8 ? VideoPixelFormat.Bgra8 : VideoPixelFormat.Bgra16;
+            : source.PixelFormat is VideoPixelFormat.Bgra8 ? VideoPixelFormat.Bgra8 : VideoPixelFormat.Rgb10;
         var rowBytes = format is VideoPixelFormat.Bgra16 ? checked(source.Width * 8)
             : format is VideoPixelFormat.BgraFloat ? checked(source.Width * 16)
             : format is VideoPixelFormat.Rgb12 ? checked(source.Width * 36 + 7) / 8

@@ -98,7 +98,7 @@ float2 Point(int column, int trace, out bool valid)
     float power = Levels.Load(int3(column, trace, 0));
     valid = power > 0;
     float db = 10 * log10(max(power, 1e-12));
-    float y = Area.y + max(db, -120) * Area.w / -60;
+    float y = Area.y + clamp(db, -60, 0) * Area.w / -60;
     return float2(Area.x * Target.x + column, y * Target.y);
 }
 

@@ -218,9 +218,10 @@ float4 PSPictureComparisonSource2(Screen input) : SV_Target { return ComparePict
 float4 PSPictureComparisonSideBySide(Screen input) : SV_Target { return ComparePictures(13, input.Uv); }
 
 // Grade comparison (VideoPreviewView.JoinGradeComparison): t0 the graded picture, t1 the source.
-// Side by side puts the source crop on the left and the graded crop on the right; otherwise the
-// split (already mapped into the crop) picks the source on the first side. Premultiplied pictures
-// keep their alpha.
+// Side by side puts the source crop on the left and the graded crop on the right; without a split
+// (2) t0 alone is the joined pair, twice as wide, the source in its left half and the graded picture
+// in its right. Otherwise the split (already mapped into the crop) picks the source on the first
+// side. Premultiplied pictures keep their alpha.
 float4 PSPictureGradeSplit(Screen input) : SV_Target
 {
     float4 color;
@@ -228,7 +229,8 @@ float4 PSPictureGradeSplit(Screen input) : SV_Target
     {
         bool left = input.Uv.x < SplitA.x;
         float2 uv = float2(SplitA.y + (input.Uv.x - (left ? SplitA.y : SplitA.x)) * 2, input.Uv.y);
-        color = left ? Other.SampleLevel(Linear, uv, 0) : Main.SampleLevel(Linear, uv, 0);
+        color = SplitB.w == 2 ? Main.SampleLevel(Linear, float2((uv.x + (left ? 0 : 1)) * .5, uv.y), 0)
+            : left ? Other.SampleLevel(Linear, uv, 0) : Main.SampleLevel(Linear, uv, 0);
     }
     else
     {

@@ -22,8 +22,9 @@
 // diagonal stripes (16-pixel period, half on, shifted by the phase) over the pixels it flags, in
 // its colour: high (red), low (blue), band (green), hue band (yellow), saturation below the
 // threshold (cyan), gamut (magenta) and the skin zebra (orange); a later one in that list wins.
-// What the constants do not carry, the shader takes as Rec. 709: the YUV matrix comes from the
-// c, d, e, f coefficients GpuPictureProcessor sends, while luminance and skin weights are Rec. 709.
+// The YUV matrix comes from the c, d, e, f coefficients GpuPictureProcessor sends; luminance, the
+// hue/saturation view, the Cb/Cr view colours and Luma Target follow the frame's colour space
+// (flag bits 15..17, ColorSpace); skin weights are Rec. 709.
 //
 // CSComparison mirrors ComparisonPicture.Render for one source: the canvas places the frame
 // (sample at pixel centres of the canvas, Left/Top offsets, horizontal and vertical scale), samples
@@ -49,12 +50,14 @@ cbuffer Picture : register(b0) { int4 V[11]; };
 // V[10] canvas scale, vertical scale (float bits), alpha mode, guide slot.
 // Flags: 1 high, 2 low, 4 band, 8 hue band, 16 saturation zebra, 32 preserve false-colour detail,
 // 64 invert, 128 monochrome, bits 8..10 RGB channels, 2048 transparency, 4096 Display P3 source,
-// 8192 Display P3 conversion, 16384 broadcast limits.
+// 8192 Display P3 conversion, 16384 broadcast limits, bits 15..17 the frame's VideoColorSpace
+// (0 unknown, 1 Rec. 601, 2 Rec. 709, 3 Rec. 2020, 4 Display P3).
 #define Width V[0].x
 #define Height V[0].y
 #define Format V[0].z
 #define Channel V[0].w
 #define Flags V[1].y
+#define Space ((V[1].y >> 15) & 7)
 
 static const int Rgb = 0, Red = 1, Green = 2, Blue = 3, Alpha = 4, LumaView = 5, Hue = 6, Saturation = 7, Cb = 8,
     Cr = 9, FalseColor = 10, HueSaturationView = 11, FalseColorB = 12, FalseColorC = 13, LumaTarget = 14, Luminance = 15;
@@ -71,6 +74,7 @@ struct Pixel
 {
     int3 Codes;       // native R'G'B' (RGB formats) or Y'CbCr (YUV formats)
     float3 Display;   // 8-bit R'G'B' before clamping (the BGRA conversion of the frame)
+    float3 Signal;    // Display without the conversion's clamp of sub-black Y' (the gamut zebra)
     float Alpha;      // 0..1, 1 where the format has none or the frame is opaque
     int Luma, Black, Range, Scale;
     bool Yuv;
@@ -107,13 +111,17 @@ Pixel Decode(int x, int y)
         int m = format == 2 ? 4 : 1;
         float y8 = pixel.Codes.x / (float)m - 16, cb8 = pixel.Codes.y / (float)m - 128, cr8 = pixel.Codes.z / (float)m - 128;
         float luma = y8 * 255 / 219;
-        pixel.Display = float3(luma + cr8 * V[2].w / 256, luma + (cb8 * V[2].y + cr8 * V[2].z) / 256, luma + cb8 * V[2].x / 256);
+        float3 chroma = float3(cr8 * V[2].w, cb8 * V[2].y + cr8 * V[2].z, cb8 * V[2].x) / 256;
+        pixel.Signal = luma + chroma;
+        // DisplayConversion.WritePixel: max(0, Y' - black) before the chroma is added.
+        pixel.Display = max(0, luma) + chroma;
         pixel.Luma = pixel.Codes.x;
         pixel.Black = 16 * m;
         pixel.Range = 219 * m;
         return pixel;
     }
     pixel.Display = pixel.Scale == 255 ? (float3)pixel.Codes : round((float3)pixel.Codes * 255 / pixel.Scale);
+    pixel.Signal = pixel.Display;
     pixel.Luma = Rec709Luma(pixel.Codes);
     pixel.Black = 0;
     pixel.Range = pixel.Scale;
@@ -150,21 +158,23 @@ int3 HueColor(int hue)
     }
 }
 
-// VectorscopeTraceColor.FromFullRangeChroma at scale 255 (Rec. 709 weights), as R, G, B.
+// VectorscopeTraceColor.FromFullRangeChroma at scale 255 (the frame's weights), as R, G, B.
 int3 ChromaColor(int cb, int cr)
 {
     int u = cb - 128, v = cr - 128;
+    float4 weights = Space == 1 ? float4(91881, -22553, -46802, 116130) : Space == 3 ? float4(96639, -10784, -37444, 123299)
+        : float4(103206, -12275, -30677, 121609);
     float denominator = 255.0 * 65536;
-    return clamp(int3(128 + (int)round(v * 103206.0 * 255 / denominator),
-        128 + (int)round((u * -12275.0 + v * -30677.0) * 255 / denominator),
-        128 + (int)round(u * 121609.0 * 255 / denominator)), 0, 255);
+    return clamp(int3(128 + (int)round(v * weights.x * 255 / denominator),
+        128 + (int)round((u * weights.y + v * weights.z) * 255 / denominator),
+        128 + (int)round(u * weights.w * 255 / denominator)), 0, 255);
 }
 
-// PictureHueSaturation.FromRgb (Rec. 709): the chroma alone, rebuilt at luma 0.5.
+// PictureHueSaturation.FromRgb (PictureHueSaturation.Coefficients): the chroma alone, rebuilt at luma 0.5.
 int3 HueSaturationColor(int3 rgb)
 {
     if (rgb.r == rgb.g && rgb.g == rgb.b) return 128;
-    float kr = .2126, kb = .0722, kg = 1 - kr - kb;
+    float kr = Space == 1 ? .299 : Space == 3 ? .2627 : .2126, kb = Space == 1 ? .114 : Space == 3 ? .0593 : .0722, kg = 1 - kr - kb;
     float3 value = rgb / 255.0;
     float luma = kr * value.r + kg * value.g + kb * value.b;
     float cb = (value.b - luma) / (2 * (1 - kb)), cr = (value.r - luma) / (2 * (1 - kr));
@@ -193,7 +203,7 @@ int3 Exposure(int luma, int black, int range, bool preserve, int channel, int lo
         if (!below && scaled <= maximum) return y;
         int distance = below ? minimum - scaled : scaled - maximum, span = below ? minimum : 200 * range - maximum;
         int saturation = span <= 0 ? 255 : 51 + (int)((float)clamp(distance, 0, span) * 204 / span);
-        int weight = below ? 722 : 2126;
+        int weight = Space == 3 ? below ? 593 : 2627 : Space == 1 ? below ? 1140 : 2990 : below ? 722 : 2126;
         int unclipped = min(y * 10000 / weight, (255 - y) * 10000 / (10000 - weight)) * saturation / 255;
         int red = y - (unclipped * weight + 5000) / 10000, blue = y + (unclipped * (10000 - weight) + 5000) / 10000;
         return below ? int3(blue, red, red) : int3(red, red, blue);
@@ -221,9 +231,12 @@ int3 View(Pixel pixel, int channel, bool grayscale)
     int3 rgb = Bytes(pixel.Display);
     switch (channel)
     {
-        case Rgb: return grayscale ? Rec709Luma(rgb) : rgb;
-        case LumaView:
+        // RenderYuv: grayscale RGB of Y'CbCr is Y' expanded from video levels; the Luma view is
+        // the Rec. 709 luma of the converted picture (RenderBgra).
+        case Rgb:
+            if (!grayscale) return rgb;
             return pixel.Yuv ? clamp(((pixel.Luma - pixel.Black) * 255 + pixel.Range / 2) / pixel.Range, 0, 255) : Rec709Luma(rgb);
+        case LumaView: return Rec709Luma(rgb);
         case Red: return grayscale ? rgb.r : int3(rgb.r, 0, 0);
         case Green: return grayscale ? rgb.g : int3(0, rgb.g, 0);
         case Blue: return grayscale ? rgb.b : int3(0, 0, rgb.b);
@@ -252,7 +265,10 @@ int3 View(Pixel pixel, int channel, bool grayscale)
             int3 codes = pixel.Yuv ? (int3)round(saturate(pixel.Display / 255) * scale) : clamp(pixel.Codes, 0, scale);
             uint3 light = uint3(LinearTable.Load(int3(codes.r % 4096, codes.r / 4096, 0)),
                 LinearTable.Load(int3(codes.g % 4096, codes.g / 4096, 0)), LinearTable.Load(int3(codes.b % 4096, codes.b / 4096, 0)));
-            float level = floor((13933.0 * light.r + 46871.0 * light.g + 4732.0 * light.b + 32768) / 65536);
+            // VectorscopeReference.LumaWeights of the frame's colour space (LuminanceTransform).
+            float3 weights = Space == 1 ? float3(19595, 38470, 7471) : Space == 3 ? float3(17216, 44433, 3887)
+                : Space == 4 ? float3(15006, 45334, 5196) : float3(13933, 46871, 4732);
+            float level = floor((dot(weights, (float3)light) + 32768) / 65536);
             return (int)floor((level * 255 + scale / 2) / scale);
         }
         default: return rgb;
@@ -344,7 +360,8 @@ void CSMain(uint3 id : SV_DispatchThreadID)
     float alpha = 1;
     if (channel == FalseColor || channel == FalseColorB || channel == FalseColorC || channel == LumaTarget)
     {
-        rgb = Exposure(pixel.Luma, pixel.Black, pixel.Range, (flags & 32) != 0, channel, V[4].z, V[4].w);
+        // The CPU reads ExposureColorMapping's (R, G, B) as (blue, green, red) (PictureNativeSimd).
+        rgb = Exposure(pixel.Luma, pixel.Black, pixel.Range, (flags & 32) != 0, channel, V[4].z, V[4].w).bgr;
         if ((flags & 128) != 0) rgb = Rec709Luma(rgb);
         if ((flags & 64) != 0) rgb = 255 - rgb;
         if (transparent) rgb = Checkerboard(rgb, pixel.Alpha, source.x, source.y, premultiplied);
@@ -391,7 +408,7 @@ void CSMain(uint3 id : SV_DispatchThreadID)
     bool stripe = Stripe(source.x, source.y);
     int3 zebra = -1;
     if (skin && SkinMatches(pixel, source.x, source.y)) zebra = int3(255, 140, 0);
-    else if (V[7].w != 0 && (any(pixel.Display < -0.5) || any(pixel.Display > 255.5))) zebra = int3(255, 0, 255);
+    else if (V[7].w != 0 && (any(pixel.Signal < -0.5) || any(pixel.Signal > 255.5))) zebra = int3(255, 0, 255);
     else if ((flags & 16) != 0 && hs.y * 100 < V[7].z * 255) zebra = int3(0, 255, 255);
     else if ((flags & 8) != 0 && hs.y > 0 && (V[7].x <= V[7].y
         ? hs.x * 360 >= V[7].x && hs.x * 360 <= V[7].y : hs.x * 360 >= V[7].x || hs.x * 360 <= V[7].y)) zebra = int3(255, 230, 0);
@@ -409,7 +426,8 @@ void CSMain(uint3 id : SV_DispatchThreadID)
 int3 ComparisonRgb(Pixel pixel, int channel)
 {
     int3 rgb = Bytes(pixel.Display);
-    if (channel == LumaView) return clamp(((pixel.Luma - pixel.Black) * 255 + pixel.Range / 2) / pixel.Range, 0, 255);
+    // ComparisonPicture.Luma: the native luma code over its scale (v210 black 64 gives 16).
+    if (channel == LumaView) return clamp((pixel.Luma * 255 + pixel.Scale / 2) / pixel.Scale, 0, 255);
     if (channel == Hue || channel == Saturation)
     {
         int2 hs = HueSaturation(rgb);

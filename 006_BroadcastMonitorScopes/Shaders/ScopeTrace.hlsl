@@ -21,7 +21,7 @@
 //   t8  bins, Texture2DArray<uint> of 16 slices (slice 0 count, 1..3 red, green, blue sums)
 //   t9  vector layout palette (B8G8R8A8, one graph)
 //   t10 peak, 1 x 1 R32_UInt (largest slice-0 bin)
-//   t11 audio points, R32G32_Float: one row per channel, (left, right) or (sample, 0)
+//   t11 audio points, R32G32_Float: one row per channel, (side, mid) (AudioAnalysis) or (sample, 0)
 //   t12 audio channel colours, one texel per channel
 //   t13 audio phase history (R16G16B16A16_Float)
 //   u0  bins (RWTexture2DArray<uint>, cleared before AccumulateCS), u1 peak (cleared before PeakCS)
@@ -33,8 +33,10 @@
 // ProjectInto and Orient (four panes, quadrant colours), ChannelPlotProjection and
 // ChannelPlotView.PlotColor for the Color Balance Plot, ChannelValueCalculator.Value and
 // ChannelVsChannelView.ToPlot for the channel axes and histogram channels, and
-// TemporalScopeAnalysis.PopulationLevel for logarithmic histogram counts. Brightness follows TraceToneCurve.Map with the trace contrast; untinted
-// traces use the CPU trace colour (225, 245, 225), white traces white.
+// HistogramView.DrawHistogram for histogram bars, DensityRaster.PhosphorStrength for counted densities.
+// Brightness follows TraceToneCurve.Map with the trace contrast; untinted traces use the CPU trace
+// colour (225, 245, 225), white traces white; the vectorscope and the chromaticity scope colour
+// their traces as VectorscopeView and ChromaticityScopeView do (ScopeColor).
 
 #include "VideoPixels.hlsli"
 
@@ -116,6 +118,9 @@ Screen ScreenVS(uint id : SV_VertexID)
 
 bool HasFlag(int flag) { return (Options.x & flag) != 0; }
 
+// HistogramView's bin count: one per column, at most 2^bit depth (VideoFrame.BitDepth, 16 at most).
+int HistogramBins() { int scale = FormatScale(Frame.z); return min(Target.x, scale >= 32768 ? 65536 : scale + 1); }
+
 // TraceToneCurve.Map.
 float ToneMap(float strength, float contrast)
 {
@@ -180,7 +185,7 @@ float ChannelValue(int channel, SourceSample s)
     float low = min(c.r, min(c.g, c.b)), high = max(c.r, max(c.g, c.b));
     switch (channel)
     {
-        case 0: return 0.2126 * Linear(c.r) + 0.7152 * Linear(c.g) + 0.0722 * Linear(c.b);
+        case 0: return Weights.x * Linear(c.r) + (1 - Weights.x - Weights.y) * Linear(c.g) + Weights.y * Linear(c.b);
         case 1: return s.Luma;
         case 2: return c.r;
         case 3: return c.g;
@@ -256,20 +261,63 @@ float3 BalanceColor(float2 pixel)
     return upper ? float3(0, pair.x, pair.y) : float3(pair.y, pair.x, 0);
 }
 
+// HsvHue.FromBoundedRgb in degrees (0 without chroma).
+float HueDegrees(float3 c)
+{
+    float top = max(c.r, max(c.g, c.b)), delta = top - min(c.r, min(c.g, c.b));
+    if (delta == 0) return 0;
+    float hue = 60 * (top == c.r ? (c.g - c.b) / delta : top == c.g ? 2 + (c.b - c.r) / delta : 4 + (c.r - c.g) / delta);
+    return hue < 0 ? hue + 360 : hue;
+}
+
+// VectorscopeLayoutTransform.Project of a chroma pair into a custom layout's graph (b6: layout,
+// present, rotation bits, expanded | kr, kb, 2 (1 - kr), 2 (1 - kb) | radial expansion, hue focus,
+// 1 / ln(1 + expansion); magnification is View.x, and the hue is the chroma's own for Y'CbCr traces
+// outside the circular layout, as VectorscopeView.DisplayTransformFor sets ChromaHue).
+float2 LayoutProject(float2 chroma)
+{
+    float radius = 2 * length(chroma) * View.x;
+    if (LayoutA.w != 0) radius = log(1 + LayoutC.x * max(0, radius)) * LayoutC.z;
+    float angle = 90 - atan2(chroma.y, chroma.x) * 57.2957795;
+    if (!HasFlag(32) && !HasFlag(64) && LayoutA.x != 0)
+    {
+        float red = LayoutB.z * chroma.y, blue = LayoutB.w * chroma.x;
+        angle = HueDegrees(float3(red, -(LayoutB.x * red + LayoutB.y * blue) / (1 - LayoutB.x - LayoutB.y), blue));
+    }
+    angle += asfloat(LayoutA.z);
+    angle -= 360 * floor(angle / 360);
+    angle -= LayoutC.y * 57.2957795 * sin(radians(angle));
+    float theta = radians(angle);
+    if (LayoutA.x == 1) return float2(radius == 0 ? .5 : .07 + .86 * angle / 360, .9 - .8 * radius);
+    if (LayoutA.x == 2) return float2(.5 - .43 * radius * cos(theta / 2), .9 - .8 * radius * sin(theta / 2));
+    if (LayoutA.x == 3) return float2(.07 + .86 * radius * sin(theta / 4), .93 - .86 * radius * cos(theta / 4));
+    return float2(.5 + .43 * radius * sin(theta), .5 - .43 * radius * cos(theta));
+}
+
 // Position of a sample in the target as fractions (x right, y down); outside 0..1 is not drawn.
 float2 PlotPosition(SourceSample s, int x)
 {
     int kind = Frame.w;
     if (kind == 1)
     {
+        // VectorscopeOpponent.Project and VectorscopeHsv.Project (hue 0 up, clockwise).
         float2 chroma = s.Chroma;
-        if (HasFlag(64)) chroma = float2(s.Rgb.r - s.Rgb.g, (s.Rgb.r + s.Rgb.g) * .5 - s.Rgb.b) * .5;
+        if (HasFlag(64)) chroma = float2((s.Rgb.g - s.Rgb.b) * sqrt(3.0) / 4, (2 * s.Rgb.r - s.Rgb.g - s.Rgb.b) / 4);
         if (HasFlag(32))
         {
             float hue = ChannelValue(7, s) * 6.2831853, saturation = ChannelValue(8, s) * .5;
-            chroma = float2(cos(hue), sin(hue)) * saturation;
+            chroma = float2(sin(hue), cos(hue)) * saturation;
         }
-        return float2(.5 + 2 * .43 * View.x * chroma.x + View.y, .5 - 2 * .43 * View.x * chroma.y + View.z);
+        float2 position = LayoutA.y != 0 ? LayoutProject(chroma)
+            : float2(.5 + 2 * .43 * View.x * chroma.x + View.y, .5 - 2 * .43 * View.x * chroma.y + View.z);
+        // Split tones: one graph per Y' band (VectorscopeView.TonalBand), side by side.
+        if (Channels.z != 0)
+        {
+            float percent = s.Luma * 100;
+            int band = percent < round(Tone.y * 100) ? 0 : percent < round(Tone.z * 100) ? 1 : 2;
+            position.x = position.x >= 0 && position.x <= 1 ? (band + position.x) / 3 : -1;
+        }
+        return position;
     }
     if (kind == 3)
     {
@@ -430,28 +478,124 @@ float4 OverGuides(float3 color, float level, float2 position)
     return float4(guides.rgb * (1 - level) + color * level, max(level, guides.a));
 }
 
-float4 CompositePS(Screen input) : SV_Target
+// Colour of a vectorscope position (VectorscopeView.TraceColorAt): the layout palette of a custom
+// layout, VectorscopeOpponent.Color, VectorscopeHsv.Color (white to the hue), or the chroma rebuilt
+// at mid luma (VectorscopeTraceColor.FromChroma). Split tones repeat one graph three times.
+float3 PositionColor(int2 pixel)
 {
-    float4 energy = Density.Load(int3(input.Position.xy, 0));
-    float level = Brightness(energy.a);
-    float3 color = HasFlag(16) ? 1 : HasFlag(2) && energy.a > 0 ? saturate(energy.rgb / energy.a) : TraceColor;
-    if (LayoutA.y != 0 && !HasFlag(2)) color = LayoutPalette.Load(int3(input.Position.xy, 0)).rgb;
-    return OverGuides(color, level, input.Position.xy);
-}
-
-// Colour of a vectorscope position: its chroma rebuilt at mid luma (PictureHueSaturation).
-float3 PositionColor(float2 position)
-{
+    int width = Channels.z != 0 ? Target.x / 3 : Target.x;
+    int2 graph = int2(pixel.x % width, pixel.y);
+    if (LayoutA.y != 0) return LayoutPalette.Load(int3(graph, 0)).rgb;
+    float2 position = (graph + .5) / float2(width, Target.y);
     float2 chroma = (float2(position.x, 1 - position.y) - .5 - float2(View.y, -View.z)) / (2 * .43 * View.x);
+    if (HasFlag(64))
+        return saturate(.5 + float3(4 * chroma.y / 3, -2 * chroma.y / 3 + 2 * chroma.x / sqrt(3.0), -2 * chroma.y / 3 - 2 * chroma.x / sqrt(3.0)));
+    if (HasFlag(32))
+    {
+        float hue = (90 - atan2(chroma.y, chroma.x) * 57.2957795) / 360;
+        float3 unit = saturate(abs(frac(hue + float3(1, 2.0 / 3, 1.0 / 3)) * 6 - 3) - 1);
+        return lerp((float3)1, unit, min(1, 2 * length(chroma)));
+    }
     float kr = Weights.x, kb = Weights.y;
     float red = .5 + Weights.z * chroma.y, blue = .5 + Weights.w * chroma.x;
     return saturate(float3(red, (.5 - kr * red - kb * blue) / (1 - kr - kb), blue));
 }
 
+// ChromaticityScopeView.PlotColor: the xy a pixel stands for, as full-brightness sRGB.
+float3 ChromaticityColor(int2 pixel)
+{
+    float2 plot = float2((pixel.x - Target.x * .08) / max(1, Target.x * .84), (Target.y * .95 - pixel.y) / max(1, Target.y * .9));
+    float2 xy = ((plot - .5) / View.x + .5 + View.yz) * float2(.8, .9);
+    if (xy.y <= 1e-6) return float3(170, 255, 150) / 255;
+    float3 xyz = float3(xy.x / xy.y, 1, (1 - xy.x - xy.y) / xy.y);
+    float3 rgb = float3(dot(float3(3.2406, -1.5372, -.4986), xyz), dot(float3(-.9689, 1.8758, .0415), xyz), dot(float3(.0557, -.204, 1.057), xyz));
+    float bright = max(rgb.r, max(rgb.g, rgb.b));
+    if (bright > 0) rgb /= bright;
+    return sqrt(saturate(rgb));
+}
+
+// The vectorscope's trace colour (Channels.w: 0 green, 1 the position's colour, 2 white, 3 the
+// source colour; VectorscopeView's RenderRow) and the chromaticity scope's (ChromaticityColor
+// when coloured); both are green (170, 255, 150) untinted.
+float3 ScopeColor(int2 pixel, float3 source)
+{
+    if (Channels.w == 2) return 1;
+    if (Channels.w == 0 || !HasFlag(2)) return float3(170, 255, 150) / 255;
+    if (Frame.w == 4) return ChromaticityColor(pixel);
+    return Channels.w == 3 ? source : PositionColor(pixel);
+}
+
+// The trace colour and brightness CompositePS draws at a pixel.
+float4 BeamTrace(int2 pixel)
+{
+    float4 energy = Density.Load(int3(pixel, 0));
+    float3 source = energy.a > 0 ? saturate(energy.rgb / energy.a) : 0;
+    float3 color = HasFlag(16) ? 1 : Frame.w == 1 || Frame.w == 4 ? ScopeColor(pixel, source) : HasFlag(2) ? source : TraceColor;
+    return float4(color, Brightness(energy.a));
+}
+
+// Count-based density (histograms and density scopes): bins and peak from AccumulateCS / PeakCS.
+// HistogramView.DrawHistogram: the bins (at most 2^bit depth, HistogramBins) share the width, each
+// bar (int)(log1p(count) / log1p(peak) or count / peak * (height - 2)) + 1 rows high; densities
+// light as DensityRaster.PhosphorStrength, 22 log2(1 + hits at the sample gain) of 255.
+float4 CountTrace(int2 pixel)
+{
+    float peak = max(1, Peak.Load(int3(0, 0, 0)));
+    float3 color;
+    float level;
+    if (Frame.w == 2)
+    {
+        int bins = HistogramBins();
+        uint count = Bins.Load(int4(((pixel.x + 1) * bins - 1) / Target.x, 0, 0, 0));
+        int bar = (int)((HasFlag(4) ? log(1.0 + count) / log(1 + peak) : count / peak) * max(0, Target.y - 2));
+        level = count > 0 && pixel.y >= Target.y - 1 - bar ? Tone.x > 0 ? min(1, Tone.x) : 1 : 0;
+        color = HasFlag(16) ? 1 : TraceColor;
+    }
+    else
+    {
+        uint count = Bins.Load(int4(pixel, 0, 0));
+        float gain = max(1, (float)Frame.x * Frame.y / (((Frame.x + Target.z - 1) / Target.z) * ((Frame.y + Target.w - 1) / Target.w)));
+        level = count == 0 ? 0 : ToneMap(22 * log2(1 + count * gain) * Tone.x / 255, TraceContrast.x);
+        float3 source = count == 0 ? 1 : float3(Bins.Load(int4(pixel, 1, 0)), Bins.Load(int4(pixel, 2, 0)), Bins.Load(int4(pixel, 3, 0))) / (255.0 * count);
+        color = HasFlag(16) || count == 0 ? 1 : Frame.w == 1 || Frame.w == 4 ? ScopeColor(pixel, source)
+            : !HasFlag(2) ? TraceColor : Frame.w == 6 ? BalanceColor(pixel) : source;
+    }
+    return float4(color, level);
+}
+
+float4 Trace(int2 pixel, bool counts)
+{
+    if (counts) return CountTrace(pixel);
+    return BeamTrace(pixel);
+}
+
+// The trace over the guides. Within the outline radius (Options.z) of a lit waveform trace pixel
+// the video background under it darkens by up to 20 % (WaveformView.ApplyVideoBackground,
+// WaveformBackgroundShade: by the brightest trace channel there, full at 32 of 255).
+float4 Present(int2 pixel, bool counts)
+{
+    float4 trace = Trace(pixel, counts);
+    int radius = Frame.w == 0 ? Options.z : 0;
+    float shade = 0;
+    for (int dy = -radius; radius > 0 && dy <= radius; dy++)
+        for (int dx = -radius; dx <= radius; dx++)
+        {
+            int2 near = pixel + int2(dx, dy);
+            if (dx * dx + dy * dy > radius * radius || any(near < 0) || any(near >= Target.xy)) continue;
+            float4 other = Trace(near, counts);
+            shade = max(shade, floor(255 * other.a * max(other.r, max(other.g, other.b))));
+        }
+    float4 guides = Overlay.Load(int3(pixel, 0));
+    guides.rgb *= 1 - .2 * min(1, shade * 8 / 255);
+    return float4(guides.rgb * (1 - trace.a) + trace.rgb * trace.a, max(trace.a, guides.a));
+}
+
+float4 CompositePS(Screen input) : SV_Target { return Present(int2(input.Position.xy), false); }
+
 float4 ScalarCompositePS(Screen input) : SV_Target
 {
     float level = Brightness(ScalarDensity.Load(int3(input.Position.xy, 0)));
-    float3 color = HasFlag(16) ? 1 : PositionColor(input.Position.xy / Target.xy);
+    float3 color = HasFlag(16) ? 1 : ScopeColor(int2(input.Position.xy), 1);
     return OverGuides(color, level, input.Position.xy);
 }
 
@@ -482,31 +626,7 @@ float4 TracePresentPS(Screen input) : SV_Target
     return max(Density.Load(at), History.Load(at) * Retention.x);
 }
 
-// Count-based density (histograms and density scopes): bins and peak from AccumulateCS / PeakCS.
-float4 DensityPS(Screen input) : SV_Target
-{
-    int2 pixel = int2(input.Position.xy);
-    float peak = max(1, Peak.Load(int3(0, 0, 0)));
-    float3 color;
-    float level;
-    if (Frame.w == 2)
-    {
-        // TemporalScopeAnalysis.PopulationLevel: linear or log10(1 + 99 f) / 2 of the peak.
-        float fraction = Bins.Load(int4(pixel.x, 0, 0, 0)) / peak;
-        float height = HasFlag(4) ? log10(1 + 99 * fraction) / 2 : fraction;
-        level = 1 - (pixel.y + .5) / Target.y < height ? Tone.x > 0 ? min(1, Tone.x) : 1 : 0;
-        color = HasFlag(16) ? 1 : TraceColor;
-    }
-    else
-    {
-        uint count = Bins.Load(int4(pixel, 0, 0));
-        float fraction = count / peak;
-        level = count == 0 ? 0 : ToneMap(HasFlag(4) ? log10(1 + 99 * fraction) / 2 : sqrt(fraction) * Tone.x, TraceContrast.x);
-        color = HasFlag(16) || count == 0 ? 1 : !HasFlag(2) ? TraceColor : Frame.w == 6 ? BalanceColor(pixel)
-            : float3(Bins.Load(int4(pixel, 1, 0)), Bins.Load(int4(pixel, 2, 0)), Bins.Load(int4(pixel, 3, 0))) / (255.0 * count);
-    }
-    return OverGuides(color, level, input.Position.xy);
-}
+float4 DensityPS(Screen input) : SV_Target { return Present(int2(input.Position.xy), true); }
 
 void Deposit(float2 position, float3 color)
 {
@@ -553,7 +673,9 @@ void AccumulateCS(uint3 id : SV_DispatchThreadID)
     }
     if (Frame.w == 2)
     {
-        Deposit(float2(saturate(Level(s)), 0), color);
+        // HistogramBinLookup: bin level * (bins - 1) / scale of the level's code.
+        uint scale = FormatScale(Frame.z), code = (uint)round(saturate(Level(s)) * scale);
+        Deposit(float2(code * (HistogramBins() - 1) / scale / max(1.0, Target.x - 1), 0), color);
         return;
     }
     if (Frame.w == 6)
@@ -628,12 +750,17 @@ Beam PhaseVS(uint vertex : SV_VertexID, uint instance : SV_InstanceID)
         from = float2(-1 + 2.0 * segment / (count - 1), a.x * Drive.x);
         to = float2(-1 + 2.0 * (segment + 1) / (count - 1), b.x * Drive.x);
     }
-    else if ((PhaseMode.z & 1) != 0) { from = a * Drive.x; to = b * Drive.x; }
+    else if ((PhaseMode.z & 1) != 0)
+    {
+        // X/Y: the (side, mid) points turned back into (left, right) (AudioPhaseTrace).
+        from = float2(a.y - a.x, a.x + a.y) * Drive.x;
+        to = float2(b.y - b.x, b.x + b.y) * Drive.x;
+    }
     else
     {
-        // Goniometer: mid up, side across.
-        from = float2(a.y - a.x, a.x + a.y) * .70710678 * Drive.x;
-        to = float2(b.y - b.x, b.x + b.y) * .70710678 * Drive.x;
+        // Goniometer: the points as they are, side across and mid up.
+        from = a * Drive.x;
+        to = b * Drive.x;
     }
     float2 p0 = Plot.xy + float2(from.x, -from.y) * Plot.zw, p1 = Plot.xy + float2(to.x, -to.y) * Plot.zw;
     float2 along = p1 - p0;

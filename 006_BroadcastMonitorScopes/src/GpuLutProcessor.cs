@@ -95,12 +95,14 @@ internal sealed class GpuLutProcessor : IDisposable
             raw => uploads!.Rent(raw, context!));
         LutTexture table = GetTable(lut);
         // Bgr10A2 output rows pack each pixel into 4.5 bytes, rounded up to whole 32-bit words:
-        // width 1920 gives (17281/2 + 3)/4 = 2160 bytes. Other formats use 0, the pool's default
+        // width 1920 gives (17281/2 + 3)/4 = 2160 bytes. Float results (BgraFloat, and Gbrp16
+        // written as BgraFloat) take four words a pixel. Other formats use 0, the pool's default
         // layout.
         int outputStructuredRowBytes = source.PixelFormat switch
         {
             VideoPixelFormat.Rgb12 => ((source.Width * 9 + 1) / 2 + 3) / 4,
             VideoPixelFormat.Bgra16 => source.Width * sizeof(ushort),
+            VideoPixelFormat.BgraFloat or VideoPixelFormat.Gbrp16 => source.Width * 4,
             _ => 0
         };
         var outputValue = outputs!.Rent(source, context!, outputStructuredRowBytes);

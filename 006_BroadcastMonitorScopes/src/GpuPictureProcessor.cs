@@ -129,7 +129,7 @@ internal sealed class GpuPictureProcessor : IDisposable
             (settings.Invert ? 64 : 0) | (settings.DisplayMonochrome ? 128 : 0) | ((int)settings.Channels << 8) |
             (settings.BroadcastLimits ? 1 << 14 : 0) |
             (settings.Transparent ? 1 << 11 : 0) | (frame.ColorSpace == BroadcastMonitor.Core.VideoColorSpace.DisplayP3 ? 1 << 12 : 0) |
-            (BroadcastMonitor.Core.DisplayColor.NeedsDisplayP3Conversion(frame) ? 1 << 13 : 0),
+            (BroadcastMonitor.Core.DisplayColor.NeedsDisplayP3Conversion(frame) ? 1 << 13 : 0) | (int)frame.ColorSpace << 15,
             PictureZebraPattern.Phase(frame.Timestamp), settings.ToneInspection,
             c, d, e, f,
             offset * 100 + settings.HighThreshold * range, offset * 100 + settings.LowThreshold * range,
