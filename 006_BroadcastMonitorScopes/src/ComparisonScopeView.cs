@@ -258,13 +258,8 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
 		// The source preview shows blue-yellow with the sources swapped, so its button reads yellow first.
 		sourceModeToolbar = new(false, yellowFirst: true, includeSideBySide: true);
 		scopeModeToolbar = new(false, includeSideBySide: true);
-<<<<<<< HEAD
-		firstWaveform = new(new LumaWaveformMode(), edition); secondWaveform = new(new LumaWaveformMode(), edition);
-		firstVector = new(); secondVector = new(); firstVector.UseComparisonColors(); secondVector.UseComparisonColors();
-=======
 		firstWaveform = new(new LumaWaveformMode(), edition, false, true); secondWaveform = new(new LumaWaveformMode(), edition, false, true);
-		firstVector = new(); secondVector = new();
->>>>>>> issue-33
+		firstVector = new(); secondVector = new(); firstVector.UseComparisonColors(); secondVector.UseComparisonColors();
 		firstChannelPlot = new(); secondChannelPlot = new();
 		firstQuadBalance = new(); secondQuadBalance = new();
 		typeSelector = new() { MinWidth = 150, Margin = new(2) };
