@@ -128,7 +128,7 @@ internal sealed partial class LutBuilderWindow : Window
         AutomationProperties.SetName(enabled, $"Enable {title} adjustment");
         enabled.Checked += (_, _) => { if (!refreshing) setEnabled(true); };
         enabled.Unchecked += (_, _) => { if (!refreshing) setEnabled(false); };
-        refreshControls.Add(() => enabled.IsChecked = readEnabled());
+        refreshControls.Add(() => RefreshEnabled(enabled, readEnabled));
         DockPanel checkbox = new();
         checkbox.Children.Add(enabled);
         checkbox.Children.Add(new TextBlock { Text = title, VerticalAlignment = VerticalAlignment.Center });

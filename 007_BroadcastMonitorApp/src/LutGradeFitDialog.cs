@@ -57,7 +57,7 @@ internal sealed class LutGradeFitDialog : Window
         Closed += (_, _) => { closed = true; snapshot?.Dispose(); };
 
         reviewSelector.Items.Add(new ReviewImage(null, "Input snapshot"));
-        foreach (var choice in GeneratedTestPatterns.Choices.Where(choice => ReviewIds.Contains(choice.Id)))
+        foreach (var choice in ReviewIds.Select(id => GeneratedTestPatterns.Choices.First(pattern => pattern.Id == id)))
             reviewSelector.Items.Add(new ReviewImage(choice.Id, choice.DisplayName[(choice.DisplayName.IndexOf(" · ", StringComparison.Ordinal) + 3)..].Replace(" / ", " · ")));
         reviewSelector.SelectedIndex = 0;
         AutomationProperties.SetName(reviewSelector, "Preview image");
