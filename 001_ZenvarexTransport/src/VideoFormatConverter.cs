@@ -5,7 +5,8 @@ namespace Zenvarex.Transport;
 /// <summary>
 /// Converts rasters between layouts of one color model: any RGB layout to any other, and 8-bit
 /// UYVY to and from 10-bit v210. Integer samples are scaled to the destination's bit depth with
-/// rounding; float samples are clipped to 0..1 (NaN to 0) when written to an integer layout.
+/// rounding, 16-bit RGB with 32768 as full scale, as Core reads it; float samples are clipped to
+/// 0..1 (NaN to 0) when written to an integer layout.
 /// </summary>
 public static class VideoFormatConverter
 {
@@ -95,7 +96,7 @@ public static class VideoFormatConverter
             rgba[c] = bits switch
             {
                 8 => sample[0] / 255f,
-                16 => BinaryPrimitives.ReadUInt16LittleEndian(sample) / 65535f,
+                16 => BinaryPrimitives.ReadUInt16LittleEndian(sample) / 32768f,
                 _ => BinaryPrimitives.ReadSingleLittleEndian(sample),
             };
         }
@@ -115,7 +116,7 @@ public static class VideoFormatConverter
         {
             var sample = destination[(order[c] * size)..];
             if (bits == 8) sample[0] = (byte)Quantize(rgba[c], 255);
-            else if (bits == 16) BinaryPrimitives.WriteUInt16LittleEndian(sample, (ushort)Quantize(rgba[c], 65535));
+            else if (bits == 16) BinaryPrimitives.WriteUInt16LittleEndian(sample, (ushort)Quantize(rgba[c], 32768));
             else BinaryPrimitives.WriteSingleLittleEndian(sample, rgba[c]);
         }
     }

@@ -7,13 +7,15 @@ using Microsoft.Win32.SafeHandles;
 namespace Zenvarex.Transport;
 
 /// <summary>
-/// The named kernel objects of the transport, all under one per-session prefix. Where the system
+/// The named kernel objects of the transport, all under one prefix: per session on Windows, and
+/// off Windows under Global\, because there Local\ names are scoped to one Unix session while the
+/// catalog and pipes serve every session of the user. Where the system
 /// has no named shared memory or named events (outside Windows), a mapping is a file in shared
 /// memory (/dev/shm) named after the object, and an event is local to the process: readers poll.
 /// </summary>
 internal static class WindowsObjects
 {
-    internal const string Prefix = @"Local\ZENVAREX.Transport";
+    internal static readonly string Prefix = (OperatingSystem.IsWindows() ? @"Local\" : @"Global\") + "ZENVAREX.Transport";
     internal const string PipePrefix = "ZENVAREX.Transport";
 
     internal static Mutex Mutex(string name, out bool created) => new(false, name, out created);

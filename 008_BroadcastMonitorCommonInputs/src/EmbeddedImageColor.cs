@@ -25,7 +25,8 @@ internal static class EmbeddedImageColor
         try { profile = ReadProfile(file); }
         catch (Exception error) when (error is InvalidDataException or IOException) { return null; }
         if (profile is null || !TryParse(profile, out double[,] toXyz, out Func<double, double>[] curves)) return null;
-        using Mat decoded = Cv2.ImDecode(file, ImreadModes.Unchanged);
+        // A JPEG decodes in colour, which applies its EXIF orientation as the plain decode does; a PNG keeps its alpha.
+        using Mat decoded = Cv2.ImDecode(file, file[0] == 0xFF ? ImreadModes.Color : ImreadModes.Unchanged);
         if (decoded.Empty()) return null;
         using Mat eight = new();
         if (decoded.Depth() == MatType.CV_16U) decoded.ConvertTo(eight, MatType.MakeType(MatType.CV_8U, decoded.Channels()), 1 / 257d);

@@ -23,6 +23,7 @@ internal sealed class FfmpegFileVideoReader : IDisposable
     private readonly int normalizationWorkers;
     private readonly ExactSizeBytePool? pixelPool;
     private readonly byte[]? planar;
+    private readonly CancellationToken token;
 
     internal FfmpegFileVideoReader(string ffmpeg, string path, int width, int height, double framesPerSecond, double pixelAspectRatio,
         TimeSpan start, CancellationToken token, VideoPixelFormat format, VideoAlphaMode alphaMode, VideoColorSpace colorSpace,
@@ -32,7 +33,7 @@ internal sealed class FfmpegFileVideoReader : IDisposable
         if (width <= 0 || height <= 0) throw new InvalidDataException("The video file reports no frame size.");
         (this.width, this.height, this.framesPerSecond, this.pixelAspectRatio) = (width, height, framesPerSecond, pixelAspectRatio);
         (this.format, this.alphaMode, this.colorSpace, this.transfer, this.codeRange) = (format, alphaMode, colorSpace, transfer, codeRange);
-        (this.normalizationWorkers, this.pixelPool) = (normalizationWorkers, pixelPool);
+        (this.normalizationWorkers, this.pixelPool, this.token) = (normalizationWorkers, pixelPool, token);
         DecodeThreads = threads;
         // 10-bit YUV arrives planar (Y, then U and V at half width) and is packed per row; every
         // other format is read straight into the frame.
@@ -51,8 +52,10 @@ internal sealed class FfmpegFileVideoReader : IDisposable
         var startInfo = new ProcessStartInfo(ffmpeg) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         List<string> arguments = ["-hide_banner", "-nostdin", "-v", "error", "-threads", threads.ToString(CultureInfo.InvariantCulture)];
         if (decoder is not null) arguments.AddRange(["-c:v", decoder]);
+        // Each file frame is one raw frame (no constant-rate duplicates or drops), and full-range YUV keeps its codes.
         arguments.AddRange(["-ss", start.TotalSeconds.ToString("R", CultureInfo.InvariantCulture), "-i", path, "-map", "0:v:0",
-            "-an", "-sn", "-dn", "-vf", $"scale={width}:{height}", "-f", "rawvideo", "-pix_fmt", pixel, "pipe:1"]);
+            "-an", "-sn", "-dn", "-vf", $"scale={width}:{height}" + (codeRange == VideoCodeRange.Full ? ":out_range=full" : ""),
+            "-fps_mode", "passthrough", "-f", "rawvideo", "-pix_fmt", pixel, "pipe:1"]);
         foreach (string argument in arguments) startInfo.ArgumentList.Add(argument);
         process = Process.Start(startInfo) ?? throw new IOException("FFmpeg did not start.");
         _ = FfmpegFileAudioReader.DrainDiagnosticsAsync(process.StandardError, _ => { }, token);
@@ -71,7 +74,8 @@ internal sealed class FfmpegFileVideoReader : IDisposable
         format?.BitDepth > 8 && Environment.ProcessorCount > 2 ? 2 : 1;
 
     /// <summary>
-    /// Reads the next frame; null at the end of the file. The timestamp follows the decode sequence,
+    /// Reads the next frame; null at the end of the file. A read cut short by cancellation (which
+    /// kills FFmpeg) throws OperationCanceledException. The timestamp follows the decode sequence,
     /// while the synchronization time is the file position.
     /// </summary>
     internal async Task<VideoFrame?> ReadAsync(long sequence, TimeSpan position)
@@ -85,7 +89,7 @@ internal sealed class FfmpegFileVideoReader : IDisposable
         {
             // The pipe is read on the thread pool because the frame's pixels are only reachable as a span.
             int read = await Task.Run(() => output.ReadAtLeast(planar is not null ? planar.AsSpan() : frame.WritablePixels[..readBytes], readBytes, throwOnEndOfStream: false)).ConfigureAwait(false);
-            if (read < readBytes) { frame.Dispose(); return null; }
+            if (read < readBytes) { token.ThrowIfCancellationRequested(); frame.Dispose(); return null; }
             if (planar is not null) FileYuvPacking.Pack422(planar, frame);
             else if (format == VideoPixelFormat.Bgra16) ImageInputSource.NormalizeUnsigned16(frame.WritablePixels[..readBytes], normalizationWorkers);
             return frame;

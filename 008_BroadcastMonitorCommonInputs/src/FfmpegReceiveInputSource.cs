@@ -1,6 +1,8 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
+using System.Globalization;
 using System.Net;
+using System.Text.RegularExpressions;
 using BroadcastMonitor.Core;
 using OpenCvSharp;
 
@@ -53,7 +55,8 @@ internal sealed class FfmpegReceiveInputSource(VideoInputDescriptor descriptor, 
 
     private List<string> Arguments()
     {
-        List<string> arguments = ["-hide_banner", "-nostdin", "-v", "error"];
+        // Info lines describe the streams (their pixel aspect ratio), and the level tag tells errors from them; -nostats leaves out the progress lines.
+        List<string> arguments = ["-hide_banner", "-nostdin", "-nostats", "-v", "level+info"];
         if (NetworkStreamOptions.IsRtsp(location)) arguments.AddRange(["-rtsp_transport", rtspTransport]);
         else if (location.StartsWith("rtmp:", StringComparison.Ordinal)) arguments.AddRange(["-listen", "1"]);
         arguments.AddRange(["-i", SrtReceiveOptions.IsSrt(location) ? SrtReceiveOptions.Normalize(location) : location,
@@ -67,13 +70,20 @@ internal sealed class FfmpegReceiveInputSource(VideoInputDescriptor descriptor, 
         while (!token.IsCancellationRequested)
         {
             string diagnostics = "";
+            double aspect = 1;
             try
             {
                 var start = new ProcessStartInfo(executable) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
                 foreach (string argument in Arguments()) start.ArgumentList.Add(argument);
                 using var process = Process.Start(start) ?? throw new IOException("FFmpeg did not start.");
                 using var kill = token.Register(() => { try { process.Kill(true); } catch (InvalidOperationException) { } });
-                var errors = FfmpegFileAudioReader.DrainDiagnosticsAsync(process.StandardError, line => diagnostics = line, token);
+                // A stream line gives the pixel aspect ratio ("720x576 [SAR 16:15 DAR 4:3]"); errors give the diagnostics.
+                var errors = FfmpegFileAudioReader.DrainDiagnosticsAsync(process.StandardError, line =>
+                {
+                    if (Regex.Match(line, @"\[SAR (\d+):(\d+) ") is { Success: true } sar)
+                        aspect = double.Parse(sar.Groups[1].Value, CultureInfo.InvariantCulture) / double.Parse(sar.Groups[2].Value, CultureInfo.InvariantCulture);
+                    else if (Regex.Match(line, @"^(.*?)\[(?:error|fatal|panic)\] (.*)") is { Success: true } error) diagnostics = error.Groups[1].Value + error.Groups[2].Value;
+                }, token);
                 SetStatus(VideoInputState.Starting, "Waiting for the stream…");
                 Stream output = process.StandardOutput.BaseStream;
                 byte[] header = new byte[6];
@@ -90,7 +100,7 @@ internal sealed class FfmpegReceiveInputSource(VideoInputDescriptor descriptor, 
                     if (decoded.Empty()) throw new InvalidDataException("FFmpeg wrote a picture that could not be decoded.");
                     using Mat bgra = new();
                     OpenCvInputSource.ConvertToBgra(decoded, bgra);
-                    var frame = OpenCvInputSource.CopyFrame(bgra, ++sequence, Stopwatch.GetElapsedTime(started), 1, 0);
+                    var frame = OpenCvInputSource.CopyFrame(bgra, ++sequence, Stopwatch.GetElapsedTime(started), aspect, 0);
                     SetStatus(VideoInputState.Running, $"Receiving video · {frame.Width} × {frame.Height}");
                     if (FrameArrived is { } arrived) arrived(frame); else frame.Dispose();
                 }

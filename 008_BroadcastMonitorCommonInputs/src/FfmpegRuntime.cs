@@ -32,7 +32,7 @@ public static class FfmpegRuntime
     }
 
     /// <summary>
-    /// Reads the version and input protocols of the executable. A missing protocol is compatible only
+    /// Reads the version and input protocols (for RTSP, demuxers) of the executable. A missing protocol is compatible only
     /// when the caller does not need FFmpeg to receive it.
     /// </summary>
     public static async Task<FfmpegAvailability> CheckAsync(string protocol, string? executable, bool requireReceiver, CancellationToken token)
@@ -40,12 +40,14 @@ public static class FfmpegRuntime
         string? found = FindExecutable(executable);
         if (found is null)
             return new(false, null, "", "FFmpeg is not installed. Choose an FFmpeg installation in FFmpeg setup.");
-        string version, protocols;
+        string version, protocols, demuxers = "";
         try
         {
             version = (await RunAsync(found, ["-hide_banner", "-version"], token).ConfigureAwait(false))
                 .Split('\n', 2)[0].Trim();
             protocols = await RunAsync(found, ["-hide_banner", "-protocols"], token).ConfigureAwait(false);
+            // RTSP is not a protocol but a demuxer (" D  rtsp  RTSP input"); RTSPS is that demuxer over TLS.
+            if (protocol is "rtsp" or "rtsps") demuxers = await RunAsync(found, ["-hide_banner", "-demuxers"], token).ConfigureAwait(false);
         }
         catch (Exception error) when (error is IOException or InvalidOperationException or System.ComponentModel.Win32Exception)
         {
@@ -54,7 +56,9 @@ public static class FfmpegRuntime
         // The listing has an "Input:" section followed by an "Output:" section, one protocol per line.
         var input = protocols.Split('\n').Select(line => line.Trim())
             .SkipWhile(line => line != "Input:").Skip(1).TakeWhile(line => line != "Output:").ToHashSet(StringComparer.Ordinal);
-        bool supported = string.IsNullOrEmpty(protocol) || input.Contains(protocol);
+        bool supported = string.IsNullOrEmpty(protocol) || (protocol is "rtsp" or "rtsps"
+            ? demuxers.Split('\n').Any(line => line.Split(' ', StringSplitOptions.RemoveEmptyEntries) is [_, "rtsp", ..]) && (protocol == "rtsp" || input.Contains("tls"))
+            : input.Contains(protocol));
         return new(supported || !requireReceiver, found, version, supported
             ? version
             : $"{version} cannot receive {protocol.ToUpperInvariant()}. Choose an FFmpeg build with {protocol} input support.");

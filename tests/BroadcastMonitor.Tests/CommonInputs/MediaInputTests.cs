@@ -108,6 +108,56 @@ public sealed class MediaInputTests : IDisposable
         Assert.Equal(TimeSpan.FromSeconds(0.5), playback.PlaybackState.Duration);
     }
 
+    /// <summary>Makes a 320×240 clip with FFmpeg from the given input and encoding arguments.</summary>
+    private string Clip(string name, params string[] arguments)
+    {
+        string path = Path.Combine(folder, name);
+        using (var make = Process.Start("/usr/bin/ffmpeg", ["-v", "error", "-f", "lavfi", .. arguments, "-c:v", "ffv1", path])) make.WaitForExit();
+        return path;
+    }
+
+    private static FfmpegFileVideoReader PipeReader(string path, VideoPixelFormat format, VideoCodeRange range, CancellationToken token = default) =>
+        new("/usr/bin/ffmpeg", path, 320, 240, 30, 1, TimeSpan.Zero, token, format, VideoAlphaMode.Opaque, VideoColorSpace.Rec709,
+            VideoTransferFunction.Sdr, null, range, 1, 1, null);
+
+    [Fact]
+    public async Task CancelledPipeReadIsACancellationNotTheEndOfTheFile()
+    {
+        string path = Clip("clip.mkv", "-i", "testsrc=size=320x240:rate=30", "-frames:v", "30");
+        using var stop = new CancellationTokenSource();
+        using var reader = PipeReader(path, VideoPixelFormat.Bgra8, VideoCodeRange.Unknown, stop.Token);
+
+        // Cancelling kills FFmpeg: a 300 KB frame cannot be whole in the pipe, so the read is cut short.
+        await stop.CancelAsync();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => reader.ReadAsync(1, TimeSpan.Zero));
+    }
+
+    [Fact]
+    public async Task PipeKeepsEachFrameOfAVariableRateFile()
+    {
+        // 30 frames: 20 at a tenth of a second, then 10 at a thirtieth.
+        string path = Clip("variable.mkv", "-i", "testsrc=size=320x240:rate=30", "-frames:v", "30",
+            "-vf", "setpts='if(lt(N,20),N*3,60+(N-20))'", "-fps_mode", "passthrough", "-pix_fmt", "yuv422p10le");
+        using var reader = PipeReader(path, VideoPixelFormat.Bgra8, VideoCodeRange.Unknown);
+        int frames = 0;
+        while (await reader.ReadAsync(frames + 1, TimeSpan.Zero) is { } frame) { frame.Dispose(); frames++; }
+
+        Assert.Equal(30, frames);
+    }
+
+    [Fact]
+    public async Task PipeKeepsFullRangeYuvCodes()
+    {
+        string path = Clip("full.mkv", "-i", "color=black:size=320x240", "-frames:v", "1", "-vf", "format=yuv420p10le,geq=lum=1020:cb=512:cr=512",
+            "-color_range", "pc", "-colorspace", "bt709");
+        using var reader = PipeReader(path, VideoPixelFormat.V210, VideoCodeRange.Full);
+        using var frame = await reader.ReadAsync(1, TimeSpan.Zero);
+
+        // v210's first word holds Cb0, Y0 and Cr0; limited-range white would be 940.
+        Assert.Equal(1020u, System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(frame!.Pixels) >> 10 & 1023);
+    }
+
     [Fact]
     public async Task MissingFileFaultsTheSource()
     {

@@ -1,8 +1,10 @@
 using System.Buffers.Binary;
+using System.Diagnostics;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
+using BroadcastMonitor.PluginBridge;
 using Zenvarex.Transport;
 
 namespace BroadcastMonitor.Tests.Transport;
@@ -151,6 +153,38 @@ public class TransportTests
         Assert.Equal(pixels, VideoFormatConverter.Convert(packed, v210, uyvy));
         Assert.False(VideoConversionCosts.GetOptions(uyvy).Single(cost => cost.Destination == v210).MayLosePrecision);
         Assert.False(VideoFormatConverter.TryGetFormat(uyvy, 1, out _));
+    }
+
+    [Fact]
+    public void SixteenBitRgbTakes32768AsWhite()
+    {
+        var wide = VideoFormat.Packed(8, 1, 1);
+        Assert.True(VideoFormatConverter.TryGetFormat(wide, 1, out var bgra));
+        Assert.Equal(new byte[] { 255, 255, 255, 255 }, VideoFormatConverter.Convert(MemoryMarshal.AsBytes<ushort>([32768, 32768, 32768, 32768]).ToArray(), wide, bgra));
+        Assert.True(VideoFormatConverter.TryGetFormat(VideoFormat.BgraFloat(1, 1), 8, out wide));
+        var white = VideoFormatConverter.Convert(MemoryMarshal.AsBytes<float>([1f, 1f, 1f, 1f]).ToArray(), VideoFormat.BgraFloat(1, 1), wide);
+        Assert.Equal(new ushort[] { 32768, 32768, 32768, 32768 }, MemoryMarshal.Cast<byte, ushort>(white).ToArray());
+    }
+
+    [Fact]
+    public async Task ReceiverInAnotherUnixSessionGetsFrames()
+    {
+        // The plug-in bridge's probe runs under setsid, in a session of its own, and subscribes for 15 seconds.
+        var track = Video(VideoFormat.BgraFloat(2, 1), BridgeServer.VideoId);
+        var id = Guid.NewGuid();
+        await using var source = new TransportSource(id, "Other session", "zenvarex.resolve.prototype", "Tests", [track]);
+        var start = new ProcessStartInfo("setsid", ["--wait", "dotnet", typeof(BridgeServer).Assembly.Location, "--resolve-probe", id.ToString()])
+            { RedirectStandardOutput = true, RedirectStandardError = true };
+        using var probe = Process.Start(start)!;
+        var output = probe.StandardOutput.ReadToEndAsync();
+        var errors = probe.StandardError.ReadToEndAsync();
+        for (long frame = 1; !probe.HasExited; frame++)
+        {
+            source.PublishVideo(track.TrackId, MemoryMarshal.AsBytes<float>([0.25f, 0.5f, 0.75f, 1f, 1f, 0.5f, 0f, 1f]).ToArray(), frame);
+            await Task.Delay(40);
+        }
+        Assert.True(probe.ExitCode == 0, await errors);
+        Assert.Contains("Received", await output);
     }
 
     [Fact]
