@@ -402,7 +402,7 @@ void CSMain(uint3 id : SV_DispatchThreadID)
     if (tone != 0) rgb = int3(Tone(rgb.r, tone), Tone(rgb.g, tone), Tone(rgb.b, tone));
     if (converts) rgb = DisplayP3ToSrgb(rgb);
     // Zebra overlays.
-    int3 codes = Bytes(pixel.Display);
+    int3 codes = Bytes(pixel.Signal);
     int2 hs = HueSaturation(codes);
     int luma = pixel.Luma * 100;
     bool stripe = Stripe(source.x, source.y);

@@ -57,12 +57,14 @@ internal sealed class RecorderView : IScopeView, IScopeFrameSource, IDisposable
             if (container.SelectedItem is not RecorderContainer format) return;
             wantedContainer = format.Id;
             Show();
-            // The Destination takes the format's first extension, unless another format was chosen meanwhile.
+            // A Destination whose extension the format does not list takes the format's first one, unless another format was chosen meanwhile.
             if (RecorderEncoding.FindExecutable() is not { } executable) return;
             try
             {
                 var extensions = await RecorderEncoding.ExtensionsAsync(executable, format.Id, CancellationToken.None);
-                if (extensions.Length > 0 && wantedContainer == format.Id) filename.Text = Path.ChangeExtension(filename.Text, extensions[0]);
+                if (extensions.Length > 0 && wantedContainer == format.Id
+                    && !extensions.Contains(Path.GetExtension(filename.Text).TrimStart('.'), StringComparer.OrdinalIgnoreCase))
+                    filename.Text = Path.ChangeExtension(filename.Text, extensions[0]);
             }
             catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception or IOException or OperationCanceledException) { }
         };

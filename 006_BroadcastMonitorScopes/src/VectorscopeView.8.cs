@@ -887,6 +887,9 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         internal void OnLoaded(object sender, System.Windows.RoutedEventArgs e)
         {
             refresh.Start();
+            owner.inspectorTargets.Changed -= owner.ColorTargets_Changed;
+            owner.inspectorTargets.Changed += owner.ColorTargets_Changed;
+            owner.ColorTargets_Changed();
         }
 
         internal void OnUnloaded(object sender, System.Windows.RoutedEventArgs e)
@@ -895,6 +898,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
             // unloaded view.
             refresh.Stop();
             owner.ResetClusters();
+            owner.inspectorTargets.Changed -= owner.ColorTargets_Changed;
         }
 
         internal void OnClusterMouseMove(object sender, System.Windows.Input.MouseEventArgs e)

@@ -183,7 +183,8 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
     {
         inspectorTargets.Changed -= ColorTargets_Changed;
         inspectorTargets = targets;
-        inspectorTargets.Changed += ColorTargets_Changed;
+        // The view follows the shared targets only while it is loaded (ClusterHandlers.OnLoaded and OnUnloaded).
+        if (IsLoaded) inspectorTargets.Changed += ColorTargets_Changed;
         ColorTargets_Changed();
     }
 

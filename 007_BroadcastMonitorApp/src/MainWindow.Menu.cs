@@ -17,7 +17,16 @@ public partial class MainWindow
     private void LutBuilder_Click(object sender, RoutedEventArgs e)
     {
         if (!Allowed(EditionPolicy.AllowsLut, "The LUT Builder")) return;
-        new LutBuilderWindow(sessions, AppLicensing.Edition, SonyLutConnections()) { Owner = this }.Show();
+        NewLutBuilder().Show();
+    }
+
+    /// <summary>A LUT Builder whose viewer reads the app's AI settings, as the main window's own panes do.</summary>
+    private LutBuilderWindow NewLutBuilder()
+    {
+        var builder = new LutBuilderWindow(sessions, AppLicensing.Edition, SonyLutConnections()) { Owner = this };
+        builder.Viewer.ReadAiSettings = () => settings.Ai;
+        builder.Viewer.OpenAiSetup = () => AppSettingsWindow.AiSetupWindowForSettings(this, settings, SettingsPath);
+        return builder;
     }
 
     /// <summary>The saved Sony cameras for LUT upload: listed from the catalog, found through Add Sony camera, reconnected by input.</summary>

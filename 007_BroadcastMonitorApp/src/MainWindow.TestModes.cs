@@ -251,7 +251,7 @@ public partial class MainWindow
     internal void RunLutBuilderSmokeAsync(string output) => RunTestMode("lut-builder-smoke", Path.Combine(output, "lut-builder-smoke.json"), async () =>
     {
         if (!EditionPolicy.AllowsLut(AppLicensing.Edition)) throw new InvalidOperationException("The LUT Builder needs an edition with LUTs.");
-        var builder = new LutBuilderWindow(sessions, AppLicensing.Edition, SonyLutConnections()) { Owner = this };
+        var builder = NewLutBuilder();
         builder.Show();
         try { await builder.RunSmokeTestAsync(output, catalog.Inputs); }
         finally { await builder.CloseAfterDocumentationAsync(); }
