@@ -342,12 +342,12 @@ public sealed class CaptionTextDecoder
         {
             var sequence = a >> 6;
             // A new start while bytes are still buffered, or a 2-bit sequence number that does not
-            // follow the last one, means data was lost. All 708 services and their published text
-            // are then discarded.
+            // follow the last one, means data was lost. All 708 services are then discarded and
+            // their published text is cleared.
             if (dtvcc.Count > 0 || (dtvccSequence >= 0 && sequence != ((dtvccSequence + 1) & 3)))
             {
                 services.Clear();
-                foreach (var key in published.Keys.Where(key => key.StartsWith("708 ")).ToArray()) published.Remove(key);
+                foreach (var key in published.Keys.Where(key => key.StartsWith("708 ")).ToArray()) Emit(key, string.Empty);
                 Status = "DTVCC sequence gap · services reset";
             }
             dtvccSequence = sequence;

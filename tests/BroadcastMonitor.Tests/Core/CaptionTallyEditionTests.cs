@@ -29,6 +29,23 @@ public class CaptionTallyEditionTests
         Assert.Equal("CEA-608 parity error", decoder.Status);
     }
 
+    [Fact]
+    public void DtvccSequenceGapClearsShown708Text()
+    {
+        var decoder = new CaptionTextDecoder();
+        // Service 1: define visible window 0, then "HI".
+        var shown = decoder.Decode(new VideoCaptionData(VideoCaptionFormat.Cea708, [0x98, 0x20, 0, 0, 0, 0, 0, (byte)'H', (byte)'I'], serviceNumber: 1));
+        Assert.Contains(shown, caption => caption.Channel == "708 Service 1" && caption.Text.Trim() == "HI");
+
+        // A CDP whose second DTVCC packet starts while the first is still incomplete.
+        byte[] cdp = [0x96, 0x69, 19, 0x4F, 0x43, 0x00, 0x01, 0x72, 0xE2, 0xFF, 0x02, 0x00, 0xFF, 0x42, 0x00, 0x74, 0x00, 0x01, 0];
+        cdp[^1] = (byte)-cdp.Sum(value => value);
+        var cleared = decoder.Decode(new VideoCaptionData(VideoCaptionFormat.CaptionDistributionPacket, cdp));
+
+        Assert.Equal("DTVCC sequence gap · services reset", decoder.Status);
+        Assert.Contains(new DecodedCaption("708 Service 1", string.Empty), cleared);
+    }
+
     private static SwitcherInput Input(long id, bool program, bool preview) =>
         new(id, SwitcherPortType.External, $"C{id}", $"Camera {id}", false, default, default, default, program, preview);
 
