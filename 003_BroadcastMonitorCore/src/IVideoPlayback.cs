@@ -34,7 +34,7 @@ public interface IVideoPlayback
     /// True only for local media whose total duration is known and whose Seek
     /// reaches earlier times without input-reader backtracking.
     /// </summary>
-    bool IsSeekable => true;    /// <summary>
+    bool IsSeekable => false;    /// <summary>
     /// True only for local media whose current original resolution exceeds the
     /// derived output and therefore benefits from download/draw overlap.
     /// </summary>
