@@ -161,7 +161,7 @@ public readonly ref struct PixelBufferReader
         bool narrow = range != PixelBufferRange.Full;
         // 16-bit code paths use scale/256 per 8-bit step and the others (scale+1)/256, so 10-bit
         // gives 4 and 8-bit gives 1; narrow black is then 16*4=64 and 10-bit white 64+219*4=940.
-        double black = Format is PixelBufferFormat.Yuv420P16LittleEndian or PixelBufferFormat.P016 or PixelBufferFormat.Rgb12LittleEndian ? scale / 256d : (scale + 1) / 256d;
+        double black = Format is PixelBufferFormat.Yuv420P16LittleEndian or PixelBufferFormat.P016 ? scale / 256d : (scale + 1) / 256d;
         // Narrow range maps codes 16..235 (or 16..240 for SmpteRgb) to 0..1, scaled by black; full
         // range divides by the code maximum directly.
         double offset = narrow ? 16 * black : 0, gain = narrow ? (range == PixelBufferRange.SmpteRgb ? 224d : 219d) * black : scale;

@@ -73,4 +73,23 @@ public class InputSessionTests
         for (var y = 0; y < 4; y++)
             Assert.True(frame.Pixels.Slice(y * frame.RowBytes, 16).ToArray().Chunk(4).All(pixel => pixel.SequenceEqual(new byte[] { 0, 0, 255, 255 })));
     }
+
+    [Fact]
+    public void NarrowTwelveBitRgbBlackAndWhiteReadAsZeroAndOne()
+    {
+        // Packed 12-bit RGB, two components in three bytes: pixel 0 at narrow black 256, pixel 1 at
+        // narrow white 3760.
+        var row = new byte[9];
+        int[] codes = [256, 256, 256, 3760, 3760, 3760];
+        for (var c = 0; c < codes.Length; c++)
+        {
+            int b = c * 3 / 2, word = codes[c] << (c & 1) * 4;
+            row[b] |= (byte)word; row[b + 1] |= (byte)(word >> 8);
+        }
+        var reader = new PixelBufferReader(PixelBufferFormat.Rgb12LittleEndian, 2, 1, new PixelPlane(row, row.Length),
+            VideoColorSpace.Rec709, PixelBufferRange.VideoLimited);
+
+        Assert.Equal(new SignalRgba(0, 0, 0, 1), reader.ReadEncoded(0, 0));
+        Assert.Equal(new SignalRgba(1, 1, 1, 1), reader.ReadEncoded(1, 0));
+    }
 }
