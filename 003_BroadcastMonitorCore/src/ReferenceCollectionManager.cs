@@ -92,8 +92,18 @@ public sealed class ReferenceFrameCollection {
         }
         // The export holds only the frame's ancestor chain, which is enough to rebuild its path on
         // import.
-        return new() { Name = frame.Name, Frames = [frame], Folders = ancestors };
+        return new() { Name = frame.Name, Frames = [CopyFrame(frame)], Folders = ancestors };
     }
+
+    private static ReferenceFrame CopyFrame(ReferenceFrame frame) => new() {
+        Id = frame.Id, FolderId = frame.FolderId, Name = frame.Name, ScopeId = frame.ScopeId, Width = frame.Width, Height = frame.Height,
+        RowBytes = frame.RowBytes, PixelFormat = frame.PixelFormat, ColorSpace = frame.ColorSpace,
+        AlphaMode = frame.AlphaMode, TransferFunction = frame.TransferFunction, CodeRange = frame.CodeRange,
+        CodeRangeIsOverride = frame.CodeRangeIsOverride, PixelAspectRatio = frame.PixelAspectRatio,
+        FramesPerSecond = frame.FramesPerSecond, Sequence = frame.Sequence, Timestamp = frame.Timestamp, HasSignal = frame.HasSignal,
+        Settings = frame.Settings is null ? null! : new(frame.Settings),
+        Pixels = frame.Pixels?.ToArray()!, ThumbnailPng = frame.ThumbnailPng?.ToArray()!
+    };
 
     /// <summary>Validates hierarchy independently of colliding folder names in different views.</summary>
     public void ValidateFolders() {

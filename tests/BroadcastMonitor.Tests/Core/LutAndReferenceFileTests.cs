@@ -70,6 +70,23 @@ public class LutAndReferenceFileTests
     }
 
     [Fact]
+    public void ExportedFrameImportedIntoItsCollectionIsAddedAsACopy()
+    {
+        var frame = Frame();
+        var id = frame.Id;
+        var collection = new ReferenceFrameCollection { Frames = [frame] };
+
+        collection.Import(collection.ExportFrame(frame), Guid.Empty);
+
+        Assert.Equal(2, collection.Frames.Count);
+        Assert.Same(frame, collection.Frames[0]);
+        Assert.Equal(id, frame.Id);
+        Assert.NotSame(frame, collection.Frames[1]);
+        Assert.NotEqual(id, collection.Frames[1].Id);
+        Assert.Equal(frame.Pixels, collection.Frames[1].Pixels);
+    }
+
+    [Fact]
     public void LutSavedToTheLibraryIsListedAfterARestart()
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
