@@ -44,7 +44,7 @@ public static class OutputSourceControl
             return new OutputSourceInfo(state?.ConnectionId ?? Guid.Empty, null, null, "Source unavailable · switcher disconnected", false, System.Collections.Immutable.ImmutableArray<OutputSourceButton>.Empty);
 
         var output = settings.Kind == SwitcherAssignmentKind.Output ? state.AuxOutputs.FirstOrDefault(output => output.Id == settings.Id) : null;
-        var source = output?.SourceId;
+        var source = settings.Kind == SwitcherAssignmentKind.Input ? settings.Id : output?.SourceId;
         if (settings.Kind is SwitcherAssignmentKind.Program or SwitcherAssignmentKind.Preview)
         {
             // Program and preview always read mix effect 0; if it is missing the source stays
