@@ -145,6 +145,7 @@ public static class VideoCrop
                             .CopyTo(output.WritablePixels.Slice(((plane * bounds.Height) + row) * rowBytes, rowBytes));
                 output.CopyAnalysisFrom(source, source.SampleMask?.Crop(left, bounds.Y, width, bounds.Height),
                     source.SampleColors?.Crop(left, bounds.Y));
+                output.PlaybackRestartVersion = source.PlaybackRestartVersion;
                 return output;
             }
 

@@ -41,6 +41,18 @@ public class InputSessionTests
     }
 
     [Fact]
+    public void CroppedPlanarFrameKeepsItsPlaybackRestart()
+    {
+        // Three 16-bit planes of 4 x 2 pixels, cut to their left half.
+        using var frame = VideoFrame.Rent(48, 4, 2, 8, VideoPixelFormat.Gbrp16);
+        frame.PlaybackRestartVersion = 3;
+
+        using var cropped = VideoCrop.Extract(frame, new CropRectangle(0, 0, 2, 2));
+
+        Assert.Equal(3L, cropped.PlaybackRestartVersion);
+    }
+
+    [Fact]
     public async Task CroppedInputCutsAGridCellOfAnotherInput()
     {
         // An 8x8 BGRA picture whose top-right quadrant is red and the rest blue.
