@@ -31,11 +31,13 @@ internal sealed class AudioChannelLayout
         int next = 0;
         for (int bit = 0; bit < SpeakerLabels.Length; bit++)
             if ((Mask & (1u << bit)) != 0) labels[next++] = SpeakerLabels[bit];
-        int[] standard = new[] { packet.FindChannel(AudioSpeaker.FrontLeft), packet.FindChannel(AudioSpeaker.FrontRight) }
+        int[] standardLeft = new[] { packet.FindChannel(AudioSpeaker.FrontLeft) }
             .Where(channel => channel >= 0).ToArray();
-        DefaultLeft = new[] { 0 }.Union(standard).OrderBy(channel => channel).ToArray();
+        int[] standardRight = new[] { packet.FindChannel(AudioSpeaker.FrontRight) }
+            .Where(channel => channel >= 0).ToArray();
+        DefaultLeft = new[] { 0 }.Union(standardLeft).OrderBy(channel => channel).ToArray();
         // On mono, Math.Min picks channel 0 so the right default still points at a real channel.
-        DefaultRight = new[] { Math.Min(1, Channels - 1) }.Union(standard).OrderBy(channel => channel).ToArray();
+        DefaultRight = new[] { Math.Min(1, Channels - 1) }.Union(standardRight).OrderBy(channel => channel).ToArray();
     }
 
     public string Label(int channel)

@@ -67,6 +67,17 @@ public class AudioAnalysisTests
     }
 
     [Fact]
+    public void StereoProgramDefaultsKeepLeftAndRightApart()
+    {
+        // A plain stereo source that names its front left and right speakers.
+        var packet = new AudioPacket([0.5, -0.25], 2, 48_000, (uint)(AudioSpeaker.FrontLeft | AudioSpeaker.FrontRight));
+        var layout = new AudioChannelLayout(packet);
+        var program = new AudioBusBuffer();
+        Assert.True(AudioBusMixer.Mix(packet, layout.DefaultLeft, layout.DefaultRight, program));
+        Assert.Equal([0.5, -0.25], program.Samples.ToArray());
+    }
+
+    [Fact]
     public void PhaseCorrelationOfInvertedChannelIsMinusOneAndOfEqualChannelsPlusOne()
     {
         var inverted = AudioMeterAnalysis.Phase(Sine(440, 0.5, 0.1, invertRight: true, packetFrames: 4_800)[0], 0, 1);
