@@ -7,8 +7,8 @@ namespace BroadcastMonitor.Scopes;
 
 sealed class AudioQualityCard : Border
 {
-    readonly TextBlock icon;
-    readonly TextBlock advice;
+    readonly TextBlock icon = Label("", 38);
+    readonly TextBlock advice = Label("", 12);
     readonly bool compact;
     readonly bool levels;
     readonly bool includeLevels;
