@@ -215,9 +215,10 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
     private void RestoreAlignment(IReadOnlyDictionary<string, string> settings)
     {
         var defaultAlignment = ComparisonAlignment.Default;
-        // Older settings stored only horizontalOffset/verticalOffset. A missing value parses as
-        // NaN, so the fallback rect is not a valid unit rect when the keys are absent.
-        var legacyOffset = new Rect(Bounded("horizontalOffset"), Bounded("verticalOffset"), 1, 1);
+        // Older settings stored only horizontalOffset/verticalOffset. When those keys are absent,
+        // the default second rect is used as the fallback.
+        var legacyX = Bounded("horizontalOffset"); var legacyY = Bounded("verticalOffset");
+        var legacyOffset = double.IsNaN(legacyX) || double.IsNaN(legacyY) ? defaultAlignment.Second : new Rect(legacyX, legacyY, 1, 1);
         alignment = new ComparisonAlignment(UnitRect("alignment.first", defaultAlignment.First), UnitRect("alignment.second", legacyOffset), UnitRect("alignment.area", defaultAlignment.Area),
             Bool("alignment.areaEnabled"), 0, 0, false) with { OverlapOnly = Bool("alignment.overlapOnly") };
         analyzeFullArea.IsChecked = !alignment.OverlapOnly;
@@ -232,8 +233,9 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
         // it, split toggles are honoured only if the older comparisonDisplay key said Split, and
         // then the vertical split defaults on.
         var axesControlView = Bool("split.axesControlView") || settings.GetValueOrDefault("comparisonDisplay") == nameof(ComparisonDisplay.Split);
-        // Missing split.x/split.y become NaN and are passed to ComparisonSplit as they are.
-        splitSettings = new ComparisonSplit((double)Bounded("split.x"), (double)Bounded("split.y"),
+        // Missing split.x/split.y keep the current split position.
+        var savedSplitX = Bounded("split.x"); var savedSplitY = Bounded("split.y");
+        splitSettings = new ComparisonSplit(double.IsNaN(savedSplitX) ? splitSettings.X : savedSplitX, double.IsNaN(savedSplitY) ? splitSettings.Y : savedSplitY,
             axesControlView && Bool("split.vertical", settings.GetValueOrDefault("comparisonDisplay") == nameof(ComparisonDisplay.Split)),
             axesControlView && Bool("split.horizontal"), Bool("split.swapVertical"), Bool("split.swapHorizontal"), Bool("split.flipHorizontal"), Bool("split.flipVertical"));
         // The button states, handle positions and preview layout are refreshed from the restored
