@@ -188,9 +188,9 @@ internal sealed partial class LuminanceTransform
         var delta = greenCb[cb] + greenCr[cr];
         var magnitude = delta < 0 ? -delta : delta;
         // Rounds the magnitude and then restores the sign so the result is symmetric about zero.
-        // For 10-bit, adding 29360128 (half of 58720256) gives round-half-up on the absolute
-        // value.
-        var rounded = Scale == 1023 ? (int)((magnitude + 29360128) / 58720256) : (int)((magnitude + 7340032) / 14680064);
+        // For 10-bit limited range, adding 29360128 (half of chromaDivisor, 58720256) gives
+        // round-half-up on the absolute value.
+        var rounded = (int)((magnitude + chromaDivisor / 2) / chromaDivisor);
         green = Math.Clamp(luma + (delta < 0 ? -rounded : rounded), 0, Scale);
     }
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
@@ -204,8 +204,8 @@ internal sealed partial class LuminanceTransform
         red = luma + redChroma[cr];
         blue = luma + blueChroma[cb];
         var delta = greenCb[cb] + greenCr[cr];
-        // Uses chromaDivisor here, so full-range input divides by scale * 65536. This can differ
-        // from ReadRgb, which always uses the limited-range constants.
+        // Uses chromaDivisor here, so full-range input divides by scale * 65536. ReadRgb uses
+        // the same divisor.
         green = luma + (int)(((delta < 0 ? -delta : delta) + chromaDivisor / 2) / chromaDivisor * (delta < 0 ? -1 : 1));
     }
     /// <summary>
