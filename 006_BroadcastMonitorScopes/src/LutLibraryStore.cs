@@ -24,6 +24,7 @@ internal sealed class LutLibraryStore(string path, params string[] folders)
     private readonly Lock sync = new();
     private readonly List<CubeLut> saved = [], loaded = [];
     private IReadOnlyList<CubeLut>? snapshot;
+    private bool savedUnread;
 
     // Startup/folder loading is lazy. All consumers receive the same
     // immutable snapshot for each revision.
@@ -48,7 +49,8 @@ internal sealed class LutLibraryStore(string path, params string[] folders)
                 loaded.AddRange(saved);
             }
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException) { }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { savedUnread = true; }
+        catch (JsonException) { }
         LoadFolders();
         Publish();
     }
@@ -183,6 +185,22 @@ internal sealed class LutLibraryStore(string path, params string[] folders)
         lock (sync)
         {
             EnsureLoaded();
+            if (savedUnread)
+            {
+                // The saved library must be read before it is rewritten, so earlier LUTs are kept.
+                List<CubeLut> earlier = [];
+                if (File.Exists(path))
+                {
+                    if (new FileInfo(path).Length > MaxLibraryBytes) throw new InvalidDataException("Saved LUT library exceeds 256 MB.");
+                    // A corrupt library is replaced, as when it is found corrupt at first load.
+                    try { earlier.AddRange(ParseSaved(File.ReadAllText(path))); }
+                    catch (JsonException) { }
+                }
+                saved.AddRange(earlier);
+                loaded.AddRange(earlier.Where(item => !loaded.Any(other => other.CubeText == item.CubeText)));
+                savedUnread = false;
+                Publish();
+            }
             // Explicit persistence cannot create massive growing duplicates.
             CubeLut? existing = saved.FirstOrDefault(item => item.CubeText == lut.CubeText);
             if (existing is not null) return existing;

@@ -100,6 +100,22 @@ public class LutAndReferenceFileTests
     }
 
     [Fact]
+    public void LutsSavedEarlierAreKeptWhenTheLibraryWasBusyAtFirstLoad()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+        try
+        {
+            var look = new LutLibraryStore(path).Save(CubeLut.Parse(Invert, "Look"));
+            var store = new LutLibraryStore(path);
+            // Another program holds the library open while the menus first load.
+            using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) _ = store.Loaded;
+            store.Save(look.Then(look, 2, "Identity"));
+            Assert.Equal(["Look", "Identity"], new LutLibraryStore(path).Loaded.Select(lut => lut.Name));
+        }
+        finally { File.Delete(path); }
+    }
+
+    [Fact]
     public void TruncatedReferenceFileIsRefused()
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".bmref");
