@@ -18,7 +18,7 @@ internal static class NativeShaderCompiler
 
         public LocalIncludes(string? directory)
         {
-            root = directory!;
+            root = string.IsNullOrEmpty(directory) ? "." : directory;
         }
 
         public Stream Open(
