@@ -337,7 +337,7 @@ internal sealed class PicturePausedSapiens : IDisposable
         // For native labels the width is scaled by the pixel aspect ratio, so the letterbox keeps
         // the displayed shape. Scale fits the larger dimension into 768×1024. For example,
         // 1920×1080 gives a scale of 0.4, which makes the inner area 768×432 with top 296.
-        double sourceWidth = bgra.Width * (nativeLabels ? bgra.PixelAspectRatio : 1), scale = Math.Min(Width / sourceWidth, Height / bgra.Height);
+        double sourceWidth = bgra.Width * (nativeLabels ? bgra.PixelAspectRatio : 1), scale = Math.Min(Width / sourceWidth, (double)Height / bgra.Height);
         // The inner size is clamped to 1..768 and 1..1024, so rounding can never push it outside
         // the input tensor or down to zero.
         int innerWidth = Math.Clamp((int)Math.Round(sourceWidth * scale), 1, Width), innerHeight = Math.Clamp((int)Math.Round(bgra.Height * scale), 1, Height);
