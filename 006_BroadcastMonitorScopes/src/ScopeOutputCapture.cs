@@ -38,6 +38,7 @@ public sealed class ScopeOutputCapture : IDisposable
     private (string Caption, Rect Rect, int Width, int Height) overlayState;
     private ScopeFrame referenceOverlayFrame;
     private (int Revision, int Width, int Height, string Caption) referenceOverlayKey;
+    private (Rect Reference, Rect Caption) referenceOverlayLayout;
 
     public ScopeOutputCapture(IScopeView view) => scope = view;
 
@@ -287,9 +288,12 @@ public sealed class ScopeOutputCapture : IDisposable
         // The cache key includes caption text because the caption is drawn into the same reference
         // overlay frame.
         var state = (realtime.ReferenceOverlayRevision, width, height, caption);
-        if (referenceOverlayFrame is null || referenceOverlayKey != state)
+        var reference = realtime.ReferenceImageBounds;
+        var captionBounds = realtime is VideoPreviewView shown && shown.OutputCaptionOverlay?.Visibility == Visibility.Visible
+            ? new Rect(shown.OutputCaptionOverlay.TranslatePoint(default, shown), shown.OutputCaptionOverlay.RenderSize) : Rect.Empty;
+        var layout = (reference, captionBounds);
+        if (referenceOverlayFrame is null || referenceOverlayKey != state || referenceOverlayLayout != layout)
         {
-            var reference = realtime.ReferenceImageBounds;
             // With no target size the overlay is drawn at the on-screen reference image bounds in
             // view coordinates.
             var target = targetWidth > 0 ? new Rect(0, 0, width, height) : reference;
@@ -311,6 +315,7 @@ public sealed class ScopeOutputCapture : IDisposable
             }
             var rendered = Rasterize(drawing, width, height);
             referenceOverlayFrame?.Dispose(); referenceOverlayFrame = rendered; referenceOverlayKey = state;
+            referenceOverlayLayout = layout;
         }
         return referenceOverlayFrame.Acquire();
     }
