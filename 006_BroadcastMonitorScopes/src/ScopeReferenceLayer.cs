@@ -591,11 +591,13 @@ internal sealed class ScopeReferenceLayer : Grid, IScopeReferences
         if (gutter) return false;
         if (reference.Shape == ScopeReferenceShape.Point) return (pointer - center).Length <= 9;
         var picturePoint = plane.Unproject(ReferencePointer(pointer, bounds));
-        var distance = (picturePoint - new Point(reference.X, reference.Y)).Length;
+        var data = new Point(plane.Picture ? ScopeReference.Position(reference.X, reference.Anchor) : reference.X,
+            plane.Picture ? ScopeReference.Position(reference.Y, reference.Anchor) : reference.Y);
+        var distance = (picturePoint - data).Length;
         // The edit handle is the point on the circle in the pointer's direction. At zero distance
         // the direction is undefined, so the handle falls back to the +X side.
-        var editPoint = distance > 0 ? new Point(reference.X + (picturePoint.X - reference.X) * reference.Radius / distance,
-            reference.Y + (picturePoint.Y - reference.Y) * reference.Radius / distance) : new Point(reference.X + reference.Radius, reference.Y);
+        var editPoint = distance > 0 ? new Point(data.X + (picturePoint.X - data.X) * reference.Radius / distance,
+            data.Y + (picturePoint.Y - data.Y) * reference.Radius / distance) : new Point(data.X + reference.Radius, data.Y);
         // The edge handle has a 7 px screen tolerance.
         edge = (pointer - ReferenceScreen(plane.Project(editPoint), bounds)).Length <= 7;
         // A circle is hit on its handle, within half its Width of the ring in plane units, or
@@ -641,19 +643,22 @@ internal sealed class ScopeReferenceLayer : Grid, IScopeReferences
         // plane the point follows the cursor on screen. Lines and circles apply the unprojected
         // delta directly. For a Right-anchored reference on a picture plane the stored coordinate
         // runs the other way, so the delta is negated.
+        var origin = new Point(
+            plane.Picture ? ScopeReference.Position(dragOriginal!.X, dragOriginal.Anchor) : dragOriginal!.X,
+            plane.Picture ? ScopeReference.Position(dragOriginal.Y, dragOriginal.Anchor) : dragOriginal.Y);
         var next = current!.Shape == ScopeReferenceShape.Point
             ? current with
             {
-                X = plane.Unproject(plane.Project(new Point(dragOriginal!.X, dragOriginal.Y)) +
-                    (plane.Project(picture) - plane.Project(dragStart))).X,
-                Y = plane.Unproject(plane.Project(new Point(dragOriginal.X, dragOriginal.Y)) +
-                    (plane.Project(picture) - plane.Project(dragStart))).Y
+                X = dragOriginal.X + (plane.Picture && current.Anchor == ScopeReferenceAnchor.End ? -1 : 1) *
+                    (plane.Unproject(plane.Project(origin) + (plane.Project(picture) - plane.Project(dragStart))).X - origin.X),
+                Y = dragOriginal.Y + (plane.Picture && current.Anchor == ScopeReferenceAnchor.End ? -1 : 1) *
+                    (plane.Unproject(plane.Project(origin) + (plane.Project(picture) - plane.Project(dragStart))).Y - origin.Y)
             }
                 : resizingReference
             ? current with
             {
-                Radius = Math.Sqrt(Math.Pow(picture.X - current.X, 2) +
-                    Math.Pow(picture.Y - current.Y, 2))
+                Radius = Math.Sqrt(Math.Pow(picture.X - (plane.Picture ? ScopeReference.Position(current.X, current.Anchor) : current.X), 2) +
+                    Math.Pow(picture.Y - (plane.Picture ? ScopeReference.Position(current.Y, current.Anchor) : current.Y), 2))
             }
                 : current with
                 {
