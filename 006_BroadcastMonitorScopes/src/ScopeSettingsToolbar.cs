@@ -197,9 +197,13 @@ public sealed class ScopeSettingsToolbar : Grid, IDisposable
                         {
                             loose = new StackPanel();
                             ScopeSettingsGroup.SetTitle(loose, fallbackTitle);
+                            // The whole run of untitled siblings is gathered before the group is
+                            // built, so its availability is judged and watched with its children.
+                            foreach (var next in children.SkipWhile(c => !ReferenceEquals(c, child)).TakeWhile(c => ScopeSettingsGroup.GetTitle(c) is null && c is not Expander))
+                                loose.Children.Add(next);
                             var looseGroup = CreateGroup(loose); groups.Add(looseGroup); panel.Children.Add(looseGroup.Host);
                         }
-                        loose.Children.Add(child);
+                        if (!loose.Children.Contains(child)) loose.Children.Add(child);
                     }
                 }
                 else
