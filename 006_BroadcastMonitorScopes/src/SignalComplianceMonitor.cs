@@ -215,6 +215,8 @@ public sealed class SignalComplianceMonitor
                         Publish(Missing("Audio delivery absent", "audio-missing", audioTime,
                             Stopwatch.GetElapsedTime(lastAudio).TotalSeconds), false);
                 }
+                else
+                    lastVideo = lastAudio = Stopwatch.GetTimestamp();
                 // Poll faster while frames are arriving.
                 await Task.Delay(frames.Length == 0 ? 10 : 1).ConfigureAwait(false);
             }

@@ -44,4 +44,31 @@ public class SignalComplianceTests
         Assert.False(observation.HasEvidence);
         Assert.Equal("no-signal", Assert.Single(observation.Issues).Code);
     }
+
+    private sealed class Playback : IVideoPlayback
+    {
+        private volatile bool playing;
+        public VideoPlaybackState PlaybackState => new(playing, TimeSpan.Zero, TimeSpan.Zero);
+        public void SetLooping(bool enabled) { }
+        public void Play() => playing = true;
+        public void Pause() => playing = false;
+        public void StopPlayback() => playing = false;
+        public void Seek(TimeSpan position) { }
+    }
+
+    [Fact]
+    public async Task ResumingAfterALongPauseReportsNoAbsentDelivery()
+    {
+        using var hub = new VideoFrameHub();
+        var playback = new Playback();
+        var history = new SignalComplianceHistory();
+        using (SignalComplianceMonitor.Subscribe(new SharedFrameSource(hub), history, "Input", true, true, playback))
+        {
+            // Paused for three seconds, then playing again before the next frame or packet.
+            await Task.Delay(3000);
+            playback.Play();
+            await Task.Delay(500);
+            Assert.Empty(history.Read(2).Issues);
+        }
+    }
 }
