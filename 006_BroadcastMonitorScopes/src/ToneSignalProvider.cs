@@ -34,6 +34,11 @@ internal sealed class ToneSignalProvider : IWaveProvider
     private int gainRemaining, transitionRemaining, stereoRemaining;
     private double leftGain, rightGain, targetLeftGain, targetRightGain, leftStep, rightStep;
     private ToneChannelAnnouncements? announcements;
+    /// <summary>
+    /// The announcements captured at the start of the current identification segment, so a
+    /// replacement from UpdateSettings only takes effect at the next segment.
+    /// </summary>
+    private ToneChannelAnnouncements? segmentAnnouncements;
     private int idSegment;
     private long idFrame;
     private double lastLeft, lastRight, idTransitionLeft, idTransitionRight;
@@ -174,7 +179,9 @@ internal sealed class ToneSignalProvider : IWaveProvider
     {
         bool rightSide = idSegment >= 2;
         bool tag = (idSegment & 1) == 0;
-        var voice = rightSide ? announcements!.Right : announcements!.Left;
+        if (idFrame == 0 || segmentAnnouncements == null)
+            segmentAnnouncements = Volatile.Read(ref announcements);
+        var voice = rightSide ? segmentAnnouncements!.Right : segmentAnnouncements!.Left;
         long length = tag ? voice.Length : IdToneFrames;
         double value;
         if (tag) value = voice[(int)idFrame];
