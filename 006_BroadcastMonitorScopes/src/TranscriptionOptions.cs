@@ -405,10 +405,11 @@ internal sealed class TranscriptionOptions : StackPanel, IDisposable
     {
         if (updating || disposed) return;
         downloadError = null;
-        // Marks that the panel holds user choices that the next provider passed to SetSource must
-        // receive before its own settings are shown.
-        restored = true;
-        source?.Transcription?.Configure(ReadSettings());
+        // Marks that the panel holds user choices that no provider has received yet, so the next
+        // provider passed to SetSource must receive them before its own settings are shown.
+        var provider = source?.Transcription;
+        restored = provider == null;
+        provider?.Configure(ReadSettings());
         Refresh();
     }
 
