@@ -145,7 +145,7 @@ internal readonly record struct VectorscopeLayoutTransform(
         {
             var sectorX = (x - .5) / .43;
             var sectorY = (.5 - y) / .43;
-            angle = Math.Atan2(sectorX, sectorY) * 180 / Math.PI;
+            angle = HsvHue.Normalize(Math.Atan2(sectorX, sectorY) * 180 / Math.PI);
             radius = Math.Sqrt(sectorX * sectorX + sectorY * sectorY);
         }
 

@@ -166,4 +166,15 @@ public class ScopeViewLogicTests
         uint cell = VectorscopeTraceColor.WheelCell(VectorscopeTraceColor.FromChroma(409, 960, 1023));
         Assert.Equal((255u, 74u), (cell >> 16 & 255, cell & 255));
     }
+
+    [Fact]
+    public void CircularVectorscopeWithHueFocusUnprojectsALeftHalfPointToItsChroma()
+    {
+        var transform = new VectorscopeLayoutTransform(VectorscopeLayout.Circular, 0, false, 1, HueFocus: 0.3);
+        var (x, y) = transform.Project(-0.2, 0.1);
+        Assert.True(x < 0.5);
+        var (u, v) = transform.Unproject(x, y);
+        Assert.Equal(-0.2, u, 6);
+        Assert.Equal(0.1, v, 6);
+    }
 }
