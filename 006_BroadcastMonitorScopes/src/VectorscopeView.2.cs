@@ -250,6 +250,7 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                 }
                 continue;
             }
+            else
             {
                 for (var lane = 0; lane < 4; lane++)
                 {
