@@ -247,6 +247,10 @@ internal sealed partial class VideoInspectionView : RealtimeScopeView, IScopeCon
                 : selected.Transfer == 2 ? VideoTransferFunction.Hlg
                 : frame.TransferFunction
             : frame.TransferFunction;
+        // Without a PQ or HLG curve the CPU render shows the requirement message instead.
+        if (display == VideoInspectionDisplay.Hdr &&
+            transfer is not (VideoTransferFunction.Pq or VideoTransferFunction.Hlg))
+            return ValueTask.FromResult(false);
         var source = ChromaticityReference.Resolve(ChromaticityGamut.Source, frame.ColorSpace);
         var gamut = selected.Gamut switch
         {
