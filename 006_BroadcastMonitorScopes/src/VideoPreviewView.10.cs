@@ -189,18 +189,24 @@ internal sealed partial class VideoPreviewView
             var crop = view.PresentationViewport.Crop;
             var picture = view.presenter.TranslatePoint(new Point(), this);
             area.Offset(picture.X, picture.Y);
-            dc.PushClip(new RectangleGeometry(area));
-            // The whole mask image is stretched so that only the cropped region fills the area.
-            // With crop width 0.5 the image is drawn twice as wide, shifted left by crop.X over
-            // crop.Width area widths; the clip hides the rest.
-            dc.DrawImage(
-                view.objectOverlay,
-                new Rect(
-                    area.X - (crop.X / crop.Width) * area.Width,
-                    area.Y - (crop.Y / crop.Height) * area.Height,
-                    area.Width / crop.Width,
-                    area.Height / crop.Height));
-            dc.Pop();
+            var columns = view.PictureColumns;
+            area.Width /= columns;
+            for (var column = 0; column < columns; column++)
+            {
+                dc.PushClip(new RectangleGeometry(area));
+                // The whole mask image is stretched so that only the cropped region fills the area.
+                // With crop width 0.5 the image is drawn twice as wide, shifted left by crop.X over
+                // crop.Width area widths; the clip hides the rest.
+                dc.DrawImage(
+                    view.objectOverlay,
+                    new Rect(
+                        area.X - (crop.X / crop.Width) * area.Width,
+                        area.Y - (crop.Y / crop.Height) * area.Height,
+                        area.Width / crop.Width,
+                        area.Height / crop.Height));
+                dc.Pop();
+                area.Offset(area.Width, 0);
+            }
         }
     }
 }
