@@ -531,9 +531,9 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
             value =>
             {
                 string id = (string)value;
-                // An id not in the loaded library gives null, which removes the source LUT while
-                // keeping the current invert setting.
-                CubeLut? lut = LutLibrary.Loaded.FirstOrDefault(lut => LutId(lut) == id);
+                // An id matching neither the loaded library nor the current source LUT gives null,
+                // which removes the source LUT while keeping the current invert setting.
+                CubeLut? lut = LutLibrary.Loaded.Append(lutSource?.Lut?.OriginalLut ?? lutSource?.Lut).FirstOrDefault(lut => lut is not null && LutId(lut) == id);
                 ApplyLutSelectionAsync(lut, lutSource?.Lut?.IsInverse ?? false);
             });
         yield return new ScopeControl(
