@@ -315,7 +315,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView,
                     // VideoRenderer may already advance Position while playback
                     // remains intentionally paused, so do not reject the same
                     // manual/loop target merely because the wall clock moved.
-                    && (!local || latestState == null || latestState.IsPlaying);
+                    && (local || latestState?.IsPlaying == false);
             }
             if (!StillCurrent()) return;
             var produced = await Task.Run(() =>
