@@ -24,8 +24,8 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             int limit = span - 1;
             var totals = new RgbCodeReduction();
             RgbVectorSum redStats = new(), greenStats = new(), blueStats = new();
-            // limit is compared against y itself, so a flush happens only when a sampled row lands
-            // exactly on limit; any remainder is flushed after the loop.
+            // limit is compared against y itself, so a flush happens when a sampled row reaches or
+            // passes limit; any remainder is flushed after the loop.
             for (int y = stepY / 2; y < frame.Height; y += stepY)
             {
                 var row = memory.Span.Slice(y * frame.RowBytes, frame.RowBytes);
@@ -133,7 +133,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
                 }
                 // The flush runs after the whole row, so one row is never split between two
                 // flushes.
-                if (reduce && y == limit)
+                if (reduce && y >= limit)
                 {
                     Store();
                     redStats = new(); greenStats = new(); blueStats = new();
