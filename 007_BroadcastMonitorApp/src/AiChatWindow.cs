@@ -14,7 +14,7 @@ namespace BroadcastMonitor.App;
 internal sealed class AiChatWindow : Window
 {
     /// <summary>
-    /// Registered on Loaded and removed on Closed. Shared across threads without a lock, so
+    /// Registered on Loaded and removed on Closed. Shared across threads under a lock, and
     /// FindForSource only returns windows owned by the calling thread.
     /// </summary>
     private static readonly List<AiChatWindow> openConversations = [];
@@ -68,7 +68,8 @@ internal sealed class AiChatWindow : Window
     internal static IReadOnlyList<AiChatWindow> FindForSource(string? sourceId)
     {
         if (string.IsNullOrWhiteSpace(sourceId)) return [];
-        return openConversations.Where(chat => chat.Dispatcher.CheckAccess() &&
+        lock (openConversations)
+            return openConversations.Where(chat => chat.Dispatcher.CheckAccess() &&
             !chat.closed && chat.IsVisible && chat.capture.SourceId == sourceId).Reverse().ToArray();
     }
 
@@ -130,6 +131,7 @@ internal sealed class AiChatWindow : Window
             // clears it.
             ConversationDescription = $"{capture.CapturedAt:HH:mm:ss} · frame {capture.NativeFrame?.Sequence.ToString() ?? "unavailable"} · {settings.ProviderName}";
         }
+        RefreshProvider();
 
         var header = new Grid { Margin = new Thickness(14, 14, 14, 8) };
         header.ColumnDefinitions.Add(new ColumnDefinition());
@@ -607,13 +609,14 @@ internal sealed class AiChatWindow : Window
         {
             // Loaded can fire more than once for a window, so the window is only added if it is
             // not already registered.
-            if (!openConversations.Contains(this))
-                openConversations.Add(this);
+            lock (openConversations)
+                if (!openConversations.Contains(this))
+                    openConversations.Add(this);
         };
         Closed += (_, _) =>
         {
             closed = true;
-            openConversations.Remove(this);
+            lock (openConversations) openConversations.Remove(this);
             // Cancels any in-flight request. Its handlers check closed before touching the UI.
             pending?.Cancel();
             // Releases the retained frame, so no scope can be rendered for this capture after
