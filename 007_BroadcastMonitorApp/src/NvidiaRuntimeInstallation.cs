@@ -158,6 +158,14 @@ internal static class NvidiaRuntimeInstallation
                 if (replace && !Directory.Exists(target)) Directory.Move(previous, target);
                 throw;
             }
+            // The new install is in place, so the moved-aside folder is no longer needed. A failed
+            // delete leaves it behind without failing the completed install.
+            if (replace)
+            {
+                try { Directory.Delete(previous, true); }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+            }
         }
         finally
         {

@@ -198,11 +198,28 @@ public sealed class AppFilesTests : IDisposable
         Assert.True(File.Exists(Path.Combine(sapiens, "MODEL-SOURCE.txt")));
     }
 
-    /// <summary>Answers every download with three bytes of the declared length.</summary>
-    private sealed class ModelFiles : HttpMessageHandler
+    [Fact]
+    public async Task NvidiaRuntimeReinstallRemovesTheInstallItReplaced()
+    {
+        var zip = new MemoryStream();
+        using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, true))
+        using (var entry = archive.CreateEntry("bin/runtime.dll").Open()) entry.WriteByte(1);
+        var asset = new NvidiaRuntimeInstallation.Asset("Runtime 1.0", "https://runtimes.invalid/runtime.whl",
+            Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(zip.ToArray())), zip.Length, "Runtime");
+        var target = Path.Combine(directory, "acceleration");
+        for (int install = 0; install < 2; install++)
+            await NvidiaRuntimeInstallation.InstallAsync(target, new Progress<string>(), CancellationToken.None,
+                new HttpClient(new ModelFiles(zip.ToArray())), [asset]);
+
+        Assert.Equal([target], Directory.GetDirectories(directory));
+        Assert.True(File.Exists(Path.Combine(target, "Runtime", "runtime.dll")));
+    }
+
+    /// <summary>Answers every download with the given bytes, by default three bytes of the declared length.</summary>
+    private sealed class ModelFiles(byte[]? body = null) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
-            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent([1, 2, 3]) });
+            Task.FromResult(new HttpResponseMessage(System.Net.HttpStatusCode.OK) { Content = new ByteArrayContent(body ?? [1, 2, 3]) });
     }
 
     [Fact]
