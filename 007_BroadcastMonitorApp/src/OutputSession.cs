@@ -542,9 +542,10 @@ sealed class OutputSession
         // Yields at Loaded priority so layout queued by StartRendering completes before the first
         // capture.
         await dispatcher.InvokeAsync(() => { }, DispatcherPriority.Loaded);  // Let pending layout complete
-        // The worker always starts with a snapshot, so pending is non-null when the dependencies
-        // are first updated.
-        pending = source.Capture();
+        // The worker first updates the dependencies from this snapshot, kept in a local because a
+        // layout change on this thread may clear pending before the worker reads it.
+        Snapshot initial = source.Capture();
+        pending = initial;
         Volatile.Write(ref workerStopped, 0);
         var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         worker = Task.Factory.StartNew(() =>
@@ -582,7 +583,7 @@ sealed class OutputSession
                      (loopSource.VideoRoute.Descriptor.ProviderId != "test" &&
                       destination.ProviderId != "omt"));
                 Volatile.Write(ref activeOutput, output);
-                (output as IVideoOutputDependencies)?.UpdateDependencies(pending.UpstreamSourceIds);
+                (output as IVideoOutputDependencies)?.UpdateDependencies(initial.UpstreamSourceIds);
                 OutputAudioBuffer buffer = new();
                 // Audio starts after the newest packet already buffered, so stale audio from
                 // before the start is not played.
@@ -679,7 +680,7 @@ sealed class OutputSession
 
                     long submitStart = Stopwatch.GetTimestamp();
                     if (directCandidate) nativeOutput!.SendNative(directFrame!);
-                    else output.SendVideo(nextFrame!);
+                    else if (nextFrame is not null) output.SendVideo(nextFrame);
                     // The switcher waits on this signal. It is raised only after the first frame
                     // from the new source has been submitted.
                     sourceChange?.Applied.TrySetResult();
