@@ -215,6 +215,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
                 ToolBar.SetOverflowMode(InputSelector, OverflowMode.AsNeeded);
                 SourceControls.MinWidth = sourceMinimumWidth;
                 SourceSelectors.MinWidth = selectorsMinimumWidth;
+                (InputSelector.Parent as Panel)?.Children.Remove(InputSelector);
                 SourceControls.Children.Add(InputSelector);
             }
 
