@@ -175,10 +175,10 @@ public partial class ScopePane : UserControl
     internal void BringToFront()
     {
         if (maximized || Parent is not Canvas canvas) return;
-        // With no children, the maximum is 0. The pane is raised only when something is above it,
-        // so repeated clicks do not keep raising the z-index.
-        int nextZ = canvas.Children.OfType<UIElement>().Select(Panel.GetZIndex).DefaultIfEmpty(0).Max();
-        if (Panel.GetZIndex(this) < nextZ) Panel.SetZIndex(this, nextZ + 1);
+        // With no other children, the maximum is 0. The pane is raised only when something is at or
+        // above its level, so repeated clicks do not keep raising the z-index.
+        int nextZ = canvas.Children.OfType<UIElement>().Where(child => !ReferenceEquals(child, this)).Select(Panel.GetZIndex).DefaultIfEmpty(0).Max();
+        if (Panel.GetZIndex(this) <= nextZ) Panel.SetZIndex(this, nextZ + 1);
     }
 
     private static double Normalize(double value) => double.IsNaN(value) ? 0 : value;
