@@ -287,8 +287,9 @@ internal static class WebsiteCaptureRunner
                                     throw new InvalidOperationException("The two distinct comparison fixtures produced identical native pixels.");
                                 // An empty-string key is used when no input is known. It simply
                                 // finds no LUT.
-                                var appliedCorrection = sessions.SourceLuts.GetValueOrDefault(secondInputId ?? pane.InputId ?? "");
-                                if (request.SourceTransform is not null && appliedCorrection?.Name != correctionFixtures[secondInputId ?? pane.InputId!].Name)
+                                var correctionInputId = (request.SecondSample is null ? null : secondInputId) ?? pane.InputId;
+                                var appliedCorrection = sessions.SourceLuts.GetValueOrDefault(correctionInputId ?? "");
+                                if (request.SourceTransform is not null && appliedCorrection?.Name != correctionFixtures[correctionInputId!].Name)
                                     throw new InvalidOperationException("The requested source correction was not attached.");
                                 using var presentedFrame = ScopeSnapshot.AcquirePresentedFrame(pane.OutputView);
                                 sourceEvidence.Add(new
