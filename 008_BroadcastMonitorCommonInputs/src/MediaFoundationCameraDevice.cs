@@ -463,8 +463,15 @@ internal sealed partial class MediaFoundationCamera :
 
         internal Task<Sample> ExpectSample()
         {
-            lock (sync) return (pending = new TaskCompletionSource<Sample>(
-                TaskCreationOptions.RunContinuationsAsynchronously)).Task;
+            lock (sync)
+            {
+                if (pending?.Task.IsCompletedSuccessfully == true)
+                {
+                    pending.Task.Result.Dispose();
+                }
+                return (pending = new TaskCompletionSource<Sample>(
+                    TaskCreationOptions.RunContinuationsAsynchronously)).Task;
+            }
         }
 
         /// <summary>
