@@ -362,7 +362,7 @@ internal sealed class NdiRuntime
 {
     public const uint FourCcBgrx = 0x58524742; // "BGRX" in NDI's little-endian FourCC storage.
     public const uint FourCcBgra = 0x41524742; // "BGRA" in NDI's little-endian FourCC storage.
-    public const uint FourCcFltp = 0x704C5446; // "FLTp" in NDI's little-endian FourCC storage.
+    public const uint FourCcFltp = 0x70544C46; // "FLTp" in NDI's little-endian FourCC storage.
     /// <summary>
     /// Lazy caches the result of the first load, including null or an exception, so a runtime
     /// installed later is seen only after a restart. TryGet turns a cached exception into false.

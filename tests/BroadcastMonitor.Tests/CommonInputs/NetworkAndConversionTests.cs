@@ -1,4 +1,6 @@
+using System.Buffers.Binary;
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using BroadcastMonitor.CommonInputs;
 using BroadcastMonitor.Core;
 using OpenCvSharp;
@@ -91,5 +93,23 @@ public sealed class NetworkAndConversionTests : IDisposable
 
         Assert.Equal((1280, 720, (byte)200), await arrived.Task);
         await Assert.ThrowsAsync<InvalidOperationException>(() => new OmtInputProvider(() => false).CreateAsync(found));
+    }
+
+    [Fact]
+    public void NdiPlanarFloatAudioIsCopied()
+    {
+        // Two channels of three samples, one row per channel, tagged "FLTp" as NDI stores it.
+        float[] planar = [0.1f, 0.2f, 0.3f, -0.1f, -0.2f, -0.3f];
+        var pinned = GCHandle.Alloc(planar, GCHandleType.Pinned);
+        try
+        {
+            var packet = NdiInputSource.CopyAudio(new NdiAudioFrame
+            {
+                SampleRate = 48_000, Channels = 2, Samples = 3, Timecode = long.MaxValue,
+                FourCc = BinaryPrimitives.ReadUInt32LittleEndian("FLTp"u8), Data = pinned.AddrOfPinnedObject(), ChannelStrideBytes = 3 * sizeof(float)
+            });
+            Assert.Equal((2, 3), (packet.Channels, packet.FrameCount));
+        }
+        finally { pinned.Free(); }
     }
 }
