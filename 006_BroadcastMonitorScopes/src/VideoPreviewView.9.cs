@@ -42,18 +42,24 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
             // space, then clip to the image area so the overlay never bleeds outside it.
             System.Windows.Point origin = view.presenter.TranslatePoint(default, this);
             bounds.Offset(origin.X, origin.Y);
-            dc.PushClip(new System.Windows.Media.RectangleGeometry(bounds));
-            // The image is scaled up by 1/crop size and shifted so that only the cropped part
-            // lands on the bounds. For example, with crop X=0.25 and Width=0.5 over bounds 400
-            // wide at X=0, the overlay is drawn 800 wide starting at X=-200.
-            dc.DrawImage(overlay, new System.Windows.Rect(
-                bounds.X - crop.X / crop.Width * bounds.Width,
-                bounds.Y - crop.Y / crop.Height * bounds.Height,
-                bounds.Width / crop.Width,
-                bounds.Height / crop.Height));
-            // Pops the clip pushed above; the two must stay paired so later drawing is not
-            // clipped.
-            dc.Pop();
+            var columns = view.PictureColumns;
+            bounds.Width /= columns;
+            for (var column = 0; column < columns; column++)
+            {
+                dc.PushClip(new System.Windows.Media.RectangleGeometry(bounds));
+                // The image is scaled up by 1/crop size and shifted so that only the cropped part
+                // lands on the bounds. For example, with crop X=0.25 and Width=0.5 over bounds 400
+                // wide at X=0, the overlay is drawn 800 wide starting at X=-200.
+                dc.DrawImage(overlay, new System.Windows.Rect(
+                    bounds.X - crop.X / crop.Width * bounds.Width,
+                    bounds.Y - crop.Y / crop.Height * bounds.Height,
+                    bounds.Width / crop.Width,
+                    bounds.Height / crop.Height));
+                // Pops the clip pushed above; the two must stay paired so later drawing is not
+                // clipped.
+                dc.Pop();
+                bounds.Offset(bounds.Width, 0);
+            }
         }
     }
     #endregion
