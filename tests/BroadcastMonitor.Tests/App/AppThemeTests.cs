@@ -9,14 +9,14 @@ public class AppThemeTests
     public void EveryResourceKeyTheCodeLooksUpIsInTheTheme()
     {
         var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(root.FullName, "007_BroadcastMonitorApp"))) root = root.Parent!;
-        var theme = File.ReadAllText(Path.Combine(root.FullName, "007_BroadcastMonitorApp", "src", "App.xaml"));
+        while (!Directory.Exists(Path.Combine(root.FullName, "BroadcastMonitor.App"))) root = root.Parent!;
+        var theme = File.ReadAllText(Path.Combine(root.FullName, "BroadcastMonitor.App", "src", "App.xaml"));
         var defined = Regex.Matches(theme, "x:Key=\"([^\"]+)\"").Select(match => match.Groups[1].Value).ToHashSet();
         // Keys named where they are looked up, and the icon keys ("…-small") handed to the helpers
         // that look them up.
         var lookup = new Regex(@"(?:SetResourceReference\([^,]+,|FindResource\(|DynamicResourceExtension\()\s*""([^""]+)""|\{(?:Dynamic|Static)Resource (\w+)\}|""([a-z0-9-]+-small)""");
         var missing = new SortedSet<string>();
-        foreach (var part in new[] { "006_BroadcastMonitorScopes", "007_BroadcastMonitorApp" })
+        foreach (var part in new[] { "BroadcastMonitor.Scopes", "BroadcastMonitor.App" })
             foreach (var file in Directory.EnumerateFiles(Path.Combine(root.FullName, part, "src"), "*", SearchOption.AllDirectories)
                 .Where(file => file.EndsWith(".cs") || file.EndsWith(".xaml")))
                 foreach (Match match in lookup.Matches(File.ReadAllText(file)))

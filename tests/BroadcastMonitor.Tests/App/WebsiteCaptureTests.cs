@@ -24,8 +24,8 @@ public sealed class WebsiteCaptureTests : IDisposable
     {
         var plan = WebsiteCapturePlan.Parse(Resource("WebsiteCaptureRecipes.json"));
         var source = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(source.FullName, "007_BroadcastMonitorApp"))) source = source.Parent!;
-        var scenesCode = File.ReadAllText(Path.Combine(source.FullName, "007_BroadcastMonitorApp", "src", "WebsiteCaptureScenes.cs"));
+        while (!Directory.Exists(Path.Combine(source.FullName, "BroadcastMonitor.App"))) source = source.Parent!;
+        var scenesCode = File.ReadAllText(Path.Combine(source.FullName, "BroadcastMonitor.App", "src", "WebsiteCaptureScenes.cs"));
         foreach (var scene in plan.Recipes.Select(recipe => recipe.Scene).OfType<string>())
             Assert.Contains($"\"{scene}\"", scenesCode);
         var scopes = BuiltInScopes.All.Select(module => module.Id).ToHashSet();

@@ -99,10 +99,10 @@ public class ShaderCompileTests
     {
         for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory is not null; directory = directory.Parent)
         {
-            var shaders = Path.Combine(directory.FullName, "006_BroadcastMonitorScopes", "Shaders");
+            var shaders = Path.Combine(directory.FullName, "BroadcastMonitor.Scopes", "Shaders");
             if (Directory.Exists(shaders)) return shaders;
         }
-        throw new DirectoryNotFoundException("006_BroadcastMonitorScopes/Shaders not found above the test output.");
+        throw new DirectoryNotFoundException("BroadcastMonitor.Scopes/Shaders not found above the test output.");
     }
 
     private static (int Exit, string Output) Compile(string file, string entry, string profile)
