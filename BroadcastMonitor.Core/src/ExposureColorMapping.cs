@@ -3,7 +3,7 @@ namespace BroadcastMonitor.Core;
 /// <summary>Shared coordinates of the standard false-colour stops.</summary>
 public static class ExposureColorMapping
 {
-    private static readonly (byte R, byte G, byte B)[] SpectrumColors =
+    private static readonly (byte B, byte G, byte R)[] SpectrumColors =
     [
         (255, 0, 255),
         (255, 0, 0),
@@ -17,7 +17,7 @@ public static class ExposureColorMapping
     /// <c>preserveDetail</c>, flagged bands are brightness-modulated by the
     /// level's position within the band.
     /// </summary>
-    public static (byte R, byte G, byte B) Map(
+    public static (byte B, byte G, byte R) Map(
         int luma,
         int black,
         int range,
@@ -56,7 +56,7 @@ public static class ExposureColorMapping
     /// Grey inside the target band; outside it, a tint whose saturation grows
     /// with the distance from the band.
     /// </summary>
-    private static (byte R, byte G, byte B) Target(
+    private static (byte B, byte G, byte R) Target(
         int level, int range, int lower, int upper, VideoColorSpace colorSpace)
     {
         // Rounds level/(200*range) to 0-255; the long multiply keeps level*255 from overflowing.
@@ -80,13 +80,13 @@ public static class ExposureColorMapping
         // scaled by saturation.
         var maximumUnclipped = Math.Min(y * 10000 / luma,
             (255 - y) * 10000 / (10000 - luma)) * saturation / 255;
-        var red = (byte)(y - (maximumUnclipped * luma + 5000) / 10000);
-        var blue = (byte)(y + (maximumUnclipped * (10000 - luma) + 5000) / 10000);
+        var untinted = (byte)(y - (maximumUnclipped * luma + 5000) / 10000);
+        var tinted = (byte)(y + (maximumUnclipped * (10000 - luma) + 5000) / 10000);
         // Blue tint for levels below the band, red tint for levels above it.
-        return below ? ((byte)blue, red, red) : ((byte)red, red, blue);
+        return below ? ((byte)tinted, untinted, untinted) : ((byte)untinted, untinted, tinted);
     }
 
-    private static (byte R, byte G, byte B) Spectrum(int level, int range)
+    private static (byte B, byte G, byte R) Spectrum(int level, int range)
     {
         // Level is clamped so the index stays within the five stops; full range lands on the last
         // stop.
@@ -98,13 +98,13 @@ public static class ExposureColorMapping
         var remainder = value - index * width;
         var first = SpectrumColors[index];
         var second = SpectrumColors[index + 1];
-        return ((byte)((first.R * (width - remainder) + second.R * remainder + width / 2) / width),
+        return ((byte)((first.B * (width - remainder) + second.B * remainder + width / 2) / width),
             (byte)((first.G * (width - remainder) + second.G * remainder + width / 2) / width),
-            (byte)((first.B * (width - remainder) + second.B * remainder + width / 2) / width));
+            (byte)((first.R * (width - remainder) + second.R * remainder + width / 2) / width));
     }
 
-    private static (byte R, byte G, byte B) Shade(
-        (byte R, byte G, byte B) color,
+    private static (byte B, byte G, byte R) Shade(
+        (byte B, byte G, byte R) color,
         int level,
         int range,
         int lower,
@@ -115,8 +115,8 @@ public static class ExposureColorMapping
         var progress = Math.Clamp(level - lower * range, 0, (upper - lower) * range);
         // Brightness scales from 166/255 at the band's lower edge to 255/255 at its upper edge.
         var scale = 166 + progress * 89 / ((upper - lower) * range);
-        return ((byte)((color.R * scale + 127) / 255),
+        return ((byte)((color.B * scale + 127) / 255),
             (byte)((color.G * scale + 127) / 255),
-            (byte)((color.B * scale + 127) / 255));
+            (byte)((color.R * scale + 127) / 255));
     }
 }

@@ -36,7 +36,7 @@ internal static class PictureFalseColor
     /// Maps the channel to its exposure palette; any view that isn't B, C or Luma Target uses
     /// palette A.
     /// </summary>
-    internal static (byte Red, byte Green, byte Blue) Map(
+    internal static (byte Blue, byte Green, byte Red) Map(
         int luma, int black, int range, bool preserveDetail = false,
         VideoChannelView channel = VideoChannelView.FalseColor,
         int targetLower = 40,

@@ -71,8 +71,7 @@ internal sealed class PictureFalseColorReference : FrameworkElement
         Enumerable.Range(0, 1201)
             .Select(index =>
             {
-                // Map returns blue first here and the tuple is deconstructed in that order, so the
-                // names line up with Color.FromRgb(red, green, blue).
+                // Map returns blue first, the reverse of Color.FromRgb's order.
                 var (blue, green, red) = PictureFalseColor.Map(
                     index - 100, 0, 1000,
                     preserveDetail, channel, lower, upper,
