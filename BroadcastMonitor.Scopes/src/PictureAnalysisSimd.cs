@@ -132,11 +132,11 @@ internal static class PictureAnalysisSimd
             int fixedLevel = (scale + 1) / 2;
             int chromaCb = cb ? level : fixedLevel;
             int chromaCr = cb ? fixedLevel : level;
-            (byte red, byte green, byte blue) = fullRange
+            (byte blue, byte green, byte red) = fullRange
                 ? VectorscopeTraceColor.FromFullRangeChroma(chromaCb, chromaCr, scale, color)
                 : VectorscopeTraceColor.FromChroma(chromaCb, chromaCr, scale, color);
-            // Red sits in the low byte, so little-endian memory holds R, G, B, A.
-            result[level] = red | (uint)green << 8 | (uint)blue << 16 | 0xFF000000U;
+            // Blue sits in the low byte, so little-endian memory holds B, G, R, A.
+            result[level] = blue | (uint)green << 8 | (uint)red << 16 | 0xFF000000U;
         }
         return result;
     }

@@ -27,14 +27,13 @@ internal static class VectorscopeHsv
     private static double Bound(double value) =>
         double.IsNaN(value) ? 0 : Math.Clamp(value, 0, 1);
 
-    internal static (byte Red, byte Green, byte Blue) Color(double x, double y)
+    internal static (byte Blue, byte Green, byte Red) Color(double x, double y)
     {
         double hue = HsvHue.Normalize(90 - Math.Atan2(y, x) * 180 / Math.PI);
         double radius = Math.Min(1, Math.Sqrt(x * x + y * y));
         HsvHue.UnitRgb(hue, out double red, out double green, out double blue);
-        // This blends from white at the centre toward the hue colour. The red and blue results are
-        // swapped into the opposite slots, so the tuple is returned in the order the display
-        // expects.
+        // This blends from white at the centre toward the hue colour. The tuple is returned blue
+        // first, in the order the display expects.
         return ((byte)Math.Round((1 - radius + blue * radius) * 255),
             (byte)Math.Round((1 - radius + green * radius) * 255),
             (byte)Math.Round((1 - radius + red * radius) * 255));

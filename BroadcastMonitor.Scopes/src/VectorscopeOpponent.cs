@@ -36,7 +36,7 @@ internal static class VectorscopeOpponent
         return Math.Atan2(y, x) * 180 / Math.PI;
     }
 
-    internal static (byte Red, byte Green, byte Blue) Color(double x, double y)
+    internal static (byte Blue, byte Green, byte Red) Color(double x, double y)
     {
         // Shifts by 0.5 so that zero chroma gives mid grey, 128, and clamps so saturated points
         // cannot wrap the byte.

@@ -10,7 +10,7 @@ public static class VectorscopeTraceColor
     /// <summary>
     /// Converts limited-range chroma samples at <paramref name="scale"/> into display R'G'B'.
     /// </summary>
-    public static (byte Red, byte Green, byte Blue) FromChroma(
+    public static (byte Blue, byte Green, byte Red) FromChroma(
         int cb,
         int cr,
         int scale,
@@ -24,7 +24,7 @@ public static class VectorscopeTraceColor
     }
 
     /// <summary>Converts chroma samples sharing <paramref name="scale"/> as both centre and peak.</summary>
-    public static (byte Red, byte Green, byte Blue) FromFullRangeChroma(
+    public static (byte Blue, byte Green, byte Red) FromFullRangeChroma(
         int cb,
         int cr,
         int scale,
@@ -46,7 +46,7 @@ public static class VectorscopeTraceColor
         return (uint)(blue | green << 8 | red << 16) | 0x0100_0000;
     }
 
-    static (byte Red, byte Green, byte Blue) FromChromaCore(
+    static (byte Blue, byte Green, byte Red) FromChromaCore(
         int cb,
         int cr,
         int center,
@@ -70,8 +70,7 @@ public static class VectorscopeTraceColor
         var green = 128 + ComponentReader.DivideRoundSigned(
             ((long)u * gu + (long)v * gv) * 255,
             denominator);
-        // The tuple holds blue, green, red in that order even though the names read Red, Green,
-        // Blue; callers rely on that ordering.
+        // The tuple holds blue, green, red in that order; callers rely on that ordering.
         return ((byte)Math.Clamp(128 + ComponentReader.DivideRoundSigned(
                 (long)u * bu * 255,
                 denominator), 0, 255),

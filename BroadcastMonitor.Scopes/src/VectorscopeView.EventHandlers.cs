@@ -57,7 +57,7 @@ namespace BroadcastMonitor.Scopes { internal sealed partial class VectorscopeVie
         /// (510 + 2) / 4 = 128. A cell with no samples gives black. The tuple is named Red, Green,
         /// Blue, but it is filled from planes 1, 2 and 3, which hold blue, green and red.
         /// </summary>
-        private (byte Red, byte Green, byte Blue) SourceTraceAt(int index) { long weight = sourceTracePlanes[0][index]; return weight <= 0 ? new((byte)0, default, default) : ((byte)Math.Clamp((sourceTracePlanes[1][index] + weight / 2) / weight, 0, 255), (byte)Math.Clamp((sourceTracePlanes[2][index] + weight / 2) / weight, 0, 255), (byte)Math.Clamp((sourceTracePlanes[3][index] + weight / 2) / weight, 0, 255)); }
+        private (byte Blue, byte Green, byte Red) SourceTraceAt(int index) { long weight = sourceTracePlanes[0][index]; return weight <= 0 ? new((byte)0, default, default) : ((byte)Math.Clamp((sourceTracePlanes[1][index] + weight / 2) / weight, 0, 255), (byte)Math.Clamp((sourceTracePlanes[2][index] + weight / 2) / weight, 0, 255), (byte)Math.Clamp((sourceTracePlanes[3][index] + weight / 2) / weight, 0, 255)); }
         /// <summary>
         /// Cluster markers are drawn in WPF over the picture, clipped to the image bounds and
         /// translated into this element's space. They are hidden in the hue/saturation projection,

@@ -12,21 +12,21 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         void DrawBoundary(double angle)
         {
             int x = center + (int)Math.Round(Math.Cos(angle) * radius), y = center - (int)Math.Round(Math.Sin(angle) * radius);
-            var (red, green, blue) = TraceColorAt(x, y, center, radius, 1, colorSpace);
-            int minimum = Math.Min(red, Math.Min(green, blue));
-            int range = Math.Max(red, Math.Max(green, blue)) - minimum;
+            var (blue, green, red) = TraceColorAt(x, y, center, radius, 1, colorSpace);
+            int minimum = Math.Min(blue, Math.Min(green, red));
+            int range = Math.Max(blue, Math.Max(green, red)) - minimum;
             const double chroma = 53 * 0.6;
             // Each guide channel is placed around the neutral grey 53 and varies by at most
             // ±chroma/2 (about ±15.9), so the hue of the boundary shows while its brightness stays
             // near the grid level; an achromatic sample (range 0) gives plain grey.
             byte ReticuleChannel(byte channel) => (byte)Math.Round(range == 0 ? 53 : 53 + ((channel - minimum) / (double)range - 0.5) * chroma);
-            gridIntensity.Line(pixels, size, size, center, center, x, y, ReticuleChannel(red), ReticuleChannel(green), ReticuleChannel(blue), 180, false);
+            gridIntensity.Line(pixels, size, size, center, center, x, y, ReticuleChannel(blue), ReticuleChannel(green), ReticuleChannel(red), 180, false);
         }
         DrawBoundary(GuideAngle(125.27665497440547, colorSpace) * Math.PI / 180);
         DrawBoundary(GuideAngle(128.7546759832986, colorSpace) * Math.PI / 180);
     }
 
-    private (byte Red, byte Green, byte Blue) TraceColorAt(int x, int y, int center, int radius, double magnification, VideoColorSpace colorSpace)
+    private (byte Blue, byte Green, byte Red) TraceColorAt(int x, int y, int center, int radius, double magnification, VideoColorSpace colorSpace)
     {
         // Math.Max keeps the divisor at least 1, so a zero radius or magnification cannot divide
         // by zero.
@@ -277,16 +277,16 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
             {
                 double px = x / (double)width, py = y / (double)height;
                 var (u, v) = transform.Unproject(px, py);
-                var (red, green, blue) = LayoutColor(u, v, space);
-                // Each entry packs red in bits 0–7, green in 8–15 and blue in 16–23, and bit 24
+                var (blue, green, red) = LayoutColor(u, v, space);
+                // Each entry packs blue in bits 0–7, green in 8–15 and red in 16–23, and bit 24
                 // marks pixels that lie inside the layout; DrawLayoutGuides skips any entry
                 // without that bit.
-                layoutPalette[y * width + x] = (uint)(red | green << 8 | blue << 16 | (transform.Contains(px, py) ? 0x0100_0000 : 0));
+                layoutPalette[y * width + x] = (uint)(blue | green << 8 | red << 16 | (transform.Contains(px, py) ? 0x0100_0000 : 0));
             }
         });
         layoutPaletteKey = key;
     }
-    private (byte Red, byte Green, byte Blue) LayoutColor(double u, double v, VideoColorSpace space) =>
+    private (byte Blue, byte Green, byte Red) LayoutColor(double u, double v, VideoColorSpace space) =>
         opponentChroma ? VectorscopeOpponent.Color(u * 2, v * 2)
         : hueSaturation ? VectorscopeHsv.Color(u * 2, v * 2)
         : VectorscopeTraceColor.FromChroma(Math.Clamp(512 + (int)Math.Round(u * 896), 0, 1023), Math.Clamp(512 + (int)Math.Round(v * 896), 0, 1023), 1023, space);
@@ -315,30 +315,30 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
             for (int y = 0; y < height; y++)
             for (int x = 0; x < width; x++)
             {
-                byte red, green, blue;
+                byte blue, green, red;
                 if (LayoutReference)
                 {
                     if (!transform.Contains(x / (double)width, y / (double)height))
                         continue;
                     var (u, v) = transform.Unproject(x / (double)width, y / (double)height);
-                    (red, green, blue) = LayoutColor(u, v, space);
+                    (blue, green, red) = LayoutColor(u, v, space);
                 }
                 else
                 {
                     uint color = layoutPalette[y * width + x];
                     if ((color & 0x0100_0000) == 0)
                         continue;
-                    red = (byte)color;
+                    blue = (byte)color;
                     green = (byte)(color >> 8);
-                    blue = (byte)(color >> 16);
+                    red = (byte)(color >> 16);
                 }
                 int at = y * width * 4 + x * 4, brightness = Math.Max(pixels[at], Math.Max(pixels[at + 1], pixels[at + 2]));
                 // The tint adds at most 30/255 of the palette colour and fades as the existing
                 // pixel gets brighter, so the trace stays readable over the background and the
                 // byte cannot overflow.
-                pixels[at] += (byte)(red * 30 / 255 * (255 - brightness) / 255);
+                pixels[at] += (byte)(blue * 30 / 255 * (255 - brightness) / 255);
                 pixels[at + 1] += (byte)(green * 30 / 255 * (255 - brightness) / 255);
-                pixels[at + 2] += (byte)(blue * 30 / 255 * (255 - brightness) / 255);
+                pixels[at + 2] += (byte)(red * 30 / 255 * (255 - brightness) / 255);
             }
         }
         // With signal gain, only the trace is magnified, so guides are drawn at magnification 1

@@ -223,29 +223,29 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                 if (count != 0L)
                 {
                     int strength = owner.toneMap.Strength(count);
-                    byte red;
-                    byte green;
                     byte blue;
+                    byte green;
+                    byte red;
                     if (!colored)
                     {
-                        red = 150;
+                        blue = 150;
                         green = byte.MaxValue;
-                        blue = 170;
+                        red = 170;
                     }
                     else
                     {
                         (byte, byte, byte) traceColor = owner.TraceColorAt(i, y, center, radius, magnification, frame.ColorSpace);
-                        red = traceColor.Item1;
+                        blue = traceColor.Item1;
                         green = traceColor.Item2;
-                        blue = traceColor.Item3;
+                        red = traceColor.Item3;
                     }
 
                     if (owner.SourceTrace)
                     {
                         (byte, byte, byte) sourceColor = owner.SourceTraceAt(cell);
-                        red = sourceColor.Item1;
+                        blue = sourceColor.Item1;
                         green = sourceColor.Item2;
-                        blue = sourceColor.Item3;
+                        red = sourceColor.Item3;
                     }
 
                     // The colour overrides run in order: trace colour, then source colour, then
@@ -253,9 +253,9 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                     if (owner.WhiteTraceColor)
                     {
                         int white = 255;
-                        blue = (byte)white;
-                        green = (byte)white;
                         red = (byte)white;
+                        green = (byte)white;
+                        blue = (byte)white;
                     }
 
                     // With a highlight active, white trace also forces full strength, so
@@ -263,18 +263,18 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                     if (owner.WhiteTrace && highlight != null)
                     {
                         int white = 255;
-                        blue = (byte)white;
-                        green = (byte)white;
                         red = (byte)white;
+                        green = (byte)white;
+                        blue = (byte)white;
                         strength = 255;
                     }
 
-                    highlight?.Mix(cell, count, ref red, ref green, ref blue);
-                    // Each channel is scaled by strength / 255. Example: red 150 at strength 128
+                    highlight?.Mix(cell, count, ref blue, ref green, ref red);
+                    // Each channel is scaled by strength / 255. Example: blue 150 at strength 128
                     // gives 150·128 / 255 = 75.
-                    span[offset] = (byte)((int)red * strength / 255);
+                    span[offset] = (byte)((int)blue * strength / 255);
                     span[offset + 1] = (byte)((int)green * strength / 255);
-                    span[offset + 2] = (byte)((int)blue * strength / 255);
+                    span[offset + 2] = (byte)((int)red * strength / 255);
                 }
 
                 // Alpha is written for every cell, including empty ones, so the whole bitmap stays
@@ -764,9 +764,9 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                     continue;
                 }
 
-                byte red = 150;
+                byte blue = 150;
                 byte green = byte.MaxValue;
-                byte blue = 170;
+                byte red = 170;
                 if (colored)
                 {
                     if (owner.LayoutReference)
@@ -775,43 +775,43 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
                         double u = unprojected.u;
                         double v = unprojected.v;
                         (byte, byte, byte) layoutColor = owner.LayoutColor(u, v, frame.ColorSpace);
-                        red = layoutColor.Item1;
+                        blue = layoutColor.Item1;
                         green = layoutColor.Item2;
-                        blue = layoutColor.Item3;
+                        red = layoutColor.Item3;
                     }
                     else
                     {
-                        // The palette packs one colour per cell as red in the low byte, then
-                        // green, then blue.
+                        // The palette packs one colour per cell as blue in the low byte, then
+                        // green, then red.
                         uint packed = owner.layoutPalette![cell];
-                        red = (byte)packed;
+                        blue = (byte)packed;
                         green = (byte)(packed >> 8);
-                        blue = (byte)(packed >> 16);
+                        red = (byte)(packed >> 16);
                     }
                 }
 
                 if (owner.SourceTrace)
                 {
                     (byte, byte, byte) sourceColor = owner.SourceTraceAt(cell);
-                    red = sourceColor.Item1;
+                    blue = sourceColor.Item1;
                     green = sourceColor.Item2;
-                    blue = sourceColor.Item3;
+                    red = sourceColor.Item3;
                 }
 
                 if (white || owner.WhiteTraceColor)
                 {
                     int full = 255;
-                    blue = (byte)full;
-                    green = (byte)full;
                     red = (byte)full;
+                    green = (byte)full;
+                    blue = (byte)full;
                 }
 
-                highlight?.Mix(cell, count, ref red, ref green, ref blue);
+                highlight?.Mix(cell, count, ref blue, ref green, ref red);
                 // In white mode every occupied cell is drawn at full strength regardless of count.
                 int strength = (white ? 255 : owner.toneMap.Strength(count));
-                owner.pixels[offset] = (byte)((int)red * strength / 255);
+                owner.pixels[offset] = (byte)((int)blue * strength / 255);
                 owner.pixels[offset + 1] = (byte)((int)green * strength / 255);
-                owner.pixels[offset + 2] = (byte)((int)blue * strength / 255);
+                owner.pixels[offset + 2] = (byte)((int)red * strength / 255);
                 owner.pixels[offset + 3] = byte.MaxValue;
             }
         }
