@@ -8,7 +8,7 @@ namespace BroadcastMonitor.Scopes;
 // rather than synthesising a hue from rounding noise.
 internal static class PictureHueSaturation
 {
-    internal static (byte Red, byte Green, byte Blue) FromRgb(
+    internal static (byte Blue, byte Green, byte Red) FromRgb(
         int red, int green, int blue, int scale, VideoColorSpace colorSpace)
     {
         // Equal components are exactly neutral, so grey is returned before floating-point rounding
@@ -26,7 +26,7 @@ internal static class PictureHueSaturation
         return FromNormalizedChroma(cb, cr, kr, kb);
     }
 
-    internal static (byte Red, byte Green, byte Blue) FromChroma(
+    internal static (byte Blue, byte Green, byte Red) FromChroma(
         int cb, int cr, int scale, VideoColorSpace colorSpace)
     {
         // Only a scale of 1023 is treated as 10-bit (neutral 512, excursion 896); every other
@@ -38,7 +38,7 @@ internal static class PictureHueSaturation
             (cb - neutral) / (double)range, (cr - neutral) / (double)range, kr, kb);
     }
 
-    private static (byte Red, byte Green, byte Blue) FromNormalizedChroma(
+    private static (byte Blue, byte Green, byte Red) FromNormalizedChroma(
         double cb, double cr, double kr, double kb)
     {
         var kg = 1 - kr - kb;
@@ -47,8 +47,7 @@ internal static class PictureHueSaturation
         var redValue = 0.5 + 2 * (1 - kr) * cr;
         var blueValue = 0.5 + 2 * (1 - kb) * cb;
         var greenValue = (0.5 - kr * redValue - kb * blueValue) / kg;
-        // Returned in blue, green, red order even though the tuple names say Red, Green, Blue;
-        // callers rely on this order.
+        // Returned in blue, green, red order; callers rely on this order.
         return (Display(blueValue), Display(greenValue), Display(redValue));
     }
 
