@@ -70,7 +70,7 @@ internal sealed class TracePersistence
     }
 
     public void Apply(byte[] pixels, int width, int height, VideoFrame frame, long epoch,
-        Func<int, int, (byte Red, byte Green, byte Blue)>? background = null,
+        Func<int, int, (byte Blue, byte Green, byte Red)>? background = null,
         int? percentOverride = null)
     {
         int percent = percentOverride ?? Percent;
@@ -118,10 +118,10 @@ internal sealed class TracePersistence
             }
             for (int pixel = y * width; pixel < (y + 1) * width; pixel++)
             {
-                var (red, green, blue) = background(pixel % width, y);
+                var (blue, green, red) = background(pixel % width, y);
                 for (int channel = 0; channel < 3; channel++)
                 {
-                    int state = pixel * 3 + channel, floor = channel == 0 ? red : channel == 1 ? green : blue;
+                    int state = pixel * 3 + channel, floor = channel == 0 ? blue : channel == 1 ? green : red;
                     if (advance)
                         history[state] = Advance(history[state], pixels[pixel * 4 + channel], floor, retention15);
                     // Adds the history back onto the background floor, so the trail decays toward

@@ -15,7 +15,7 @@ namespace BroadcastMonitor.Scopes;
 internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, IChannelInspection
 {
     // Cached hue background rows, keyed by height, magnification and pan
-    private (byte r, byte g, byte b)[] huePersistenceBackground = [];
+    private (byte b, byte g, byte r)[] huePersistenceBackground = [];
     private (int height, double magnification, double pan)? huePersistenceKey;
     private const string HueWidthDescription = "Green: hue, width = saturation · White: luma · Neutral pixels: luma only · Hue wraps at 360°";
     private int[] hueWidthCenters = [];
@@ -156,7 +156,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         return null;
     }
 
-    private (byte r, byte g, byte b)[] HuePersistenceBackground(int height)
+    private (byte b, byte g, byte r)[] HuePersistenceBackground(int height)
     {
         // The rows depend only on height, magnification and pan. The array is reallocated only
         // when the height changes, and refilled whenever any key part changes.
@@ -164,14 +164,14 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         if (huePersistenceKey == key)
             return huePersistenceBackground;
         if (huePersistenceBackground.Length != height)
-            huePersistenceBackground = new (byte r, byte g, byte b)[height];
+            huePersistenceBackground = new (byte b, byte g, byte r)[height];
         for (var y = 0; y < height; y++)
             huePersistenceBackground[y] = HueBackground(y, height);
         huePersistenceKey = key;
         return huePersistenceBackground;
     }
 
-    private (byte r, byte g, byte b) HueBackground(int y, int height)
+    private (byte b, byte g, byte r) HueBackground(int y, int height)
     {
         // Rows whose unzoomed level falls outside 0 to 1 after zoom or pan get no tint.
         var level = UnzoomLevel(y, height);
@@ -188,8 +188,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
     {
         Parallel.For(0, height, ScopeParallel.Options, y =>
         {
-            // HueBackground already returns BGRA order, so this destructuring names the first
-            // element blue.
+            // HueBackground returns the tint in BGRA order.
             var (blue, green, red) = HueBackground(y, height);
             for (var x = startX; x < width; x++)
             {
