@@ -336,7 +336,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         string IreLabel(int code) => levels.ToIre(code).ToString("0.#", CultureInfo.InvariantCulture);
     }
 
-    private (ScopeTraceColor Color, byte R, byte G, byte B)[] GetTraceColors(IReadOnlyList<ScopeTraceColor> selected)
+    private (ScopeTraceColor Color, byte B, byte G, byte R)[] GetTraceColors(IReadOnlyList<ScopeTraceColor> selected)
     {
         // The cached array is reused when its length matches. Only entries whose colour changed
         // are recomputed.
@@ -347,7 +347,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
             var color = selected[i];
             if (!rebuild && traceColors[i].color == color) continue;
             var values = Trace(color);
-            traceColors[i] = (color, values.Red, values.Green, values.Blue);
+            traceColors[i] = (color, values.Blue, values.Green, values.Red);
         }
         return traceColors;
     }

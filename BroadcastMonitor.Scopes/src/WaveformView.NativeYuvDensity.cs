@@ -395,7 +395,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         }
         DrawReferenceLevels(frame, selectedMode, width, height, scale, logarithmic);
     }
-    private static (byte Red, byte Green, byte Blue) Trace(ScopeTraceColor color) => color switch
+    private static (byte Blue, byte Green, byte Red) Trace(ScopeTraceColor color) => color switch
     {
         ScopeTraceColor.PureWhite => ((byte)255, (byte)255, (byte)255),
         ScopeTraceColor.PureRed => ((byte)0, (byte)0, (byte)255),

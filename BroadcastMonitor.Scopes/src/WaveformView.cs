@@ -88,7 +88,7 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
     private bool referenceGuides;
     private WaveformRuler rightRuler = WaveformRuler.Off;
     private WaveformRange referenceRange = WaveformRange.Full;
-    private (ScopeTraceColor color, byte r, byte g, byte b)[] traceColors = [];
+    private (ScopeTraceColor color, byte b, byte g, byte r)[] traceColors = [];
 
     protected override bool ReferenceGutter => true;
 
