@@ -528,11 +528,11 @@ internal sealed class QuadBalanceView : RealtimeScopeView, IScopeControls
         Text(5, mid + 5, "G 1"); Text(topEdgeX, rightEdge, "R 1");
         Text(rightEdgeTop, mid + 5, "B 1"); Text(mid + 5, rightEdge, "R 1");
         Text(mid + 5, mid + 5, "0");
-        void Line(int x1, int y1, int x2, int y2, byte red = 90, byte green = 160, byte blue = 180, byte alpha = 220)
+        void Line(int x1, int y1, int x2, int y2, byte blue = 90, byte green = 160, byte red = 180, byte alpha = 220)
         {
             var a = ToUv(x1, y1); var b = ToUv(x2, y2);
             gridIntensity.Line(pixels, size, size, (int)Math.Round(a.X * end), (int)Math.Round(a.Y * end),
-                (int)Math.Round(b.X * end), (int)Math.Round(b.Y * end), red, green, blue, alpha);
+                (int)Math.Round(b.X * end), (int)Math.Round(b.Y * end), blue, green, red, alpha);
         }
         Point ToUv(int x, int y) => Orient(new(0.1 + 0.8 * x / Math.Max(1.0, end), 0.1 + 0.8 * y / Math.Max(1.0, end)), EffectiveRotation);
         void Text(int x, int y, string text)

@@ -254,21 +254,21 @@ internal sealed partial class WaveformView : RealtimeScopeView, IScopeControls, 
         int Row(int code) => ZoomedPlotRow(code, levels.Maximum, height, logarithmic,
             InspectionMagnification, renderVerticalPan);
 
-        int DrawGuide(int code, string name, byte red, byte green, byte blue, int first, int last)
+        int DrawGuide(int code, string name, byte blue, byte green, byte red, int first, int last)
         {
             var y = Row(code);
             // An off-screen guide returns -textHeight, so later labels treat it as absent.
             if ((uint)y >= (uint)height) return -textHeight;
             for (var x = 0; x < width; x += 10 * textScale)
                 gridIntensity.Line(pixels, width, height, x, y, Math.Min(width - 1, x + 5 * textScale), y,
-                    red, green, blue, 230);
+                    blue, green, red, 230);
             if (last < first) return -textHeight;
             // Clamped into first..last so the White label cannot push the Black label off the
             // allowed band.
             var labelY = Math.Clamp(y - textHeight - padding, first, last);
             var label = rightRuler == WaveformRuler.Ire ? name + " " + IreLabel(code) : $"{name} {code}";
             var labelX = width - padding;
-            gridIntensity.Line(pixels, width, height, labelX, y, labelX, labelY + textHeight / 2, red, green, blue, 230);
+            gridIntensity.Line(pixels, width, height, labelX, y, labelX, labelY + textHeight / 2, blue, green, red, 230);
             RightLabel(label, labelY);
             return labelY;
         }
