@@ -84,7 +84,7 @@ namespace BroadcastMonitor.Scopes
         private readonly System.Windows.Controls.Primitives.ToggleButton hueBackground;
         private bool showHueBackground;
         private (int Size, bool Logarithmic)? hueBackgroundKey;
-        private (byte Red, byte Green, byte Blue)[] hueBackgroundColors = Array.Empty<(byte, byte, byte)>();
+        private (byte Blue, byte Green, byte Red)[] hueBackgroundColors = Array.Empty<(byte, byte, byte)>();
         private PlotChannel xChannel = PlotChannel.H;
         private PlotChannel yChannel = PlotChannel.S;
         private int traceIntensity = 100;
@@ -715,12 +715,12 @@ namespace BroadcastMonitor.Scopes
                 for (int x = 0; x < size; x++)
                 {
                     // A vertical hue axis is read bottom-up, matching the flipped y of the plot.
-                    var (red, green, blue) = hueBackgroundColors[horizontal ? x : size - 1 - y];
+                    var (blue, green, red) = hueBackgroundColors[horizontal ? x : size - 1 - y];
                     int i = (y * size + x) * 4;
                     // Max preserves trace luminance, never dims and can't blow out a dense burst.
-                    pixels[i] = Math.Max(pixels[i], red);
+                    pixels[i] = Math.Max(pixels[i], blue);
                     pixels[i + 1] = Math.Max(pixels[i + 1], green);
-                    pixels[i + 2] = Math.Max(pixels[i + 2], blue);
+                    pixels[i + 2] = Math.Max(pixels[i + 2], red);
                     pixels[i + 3] = 255;
                 }
             });
