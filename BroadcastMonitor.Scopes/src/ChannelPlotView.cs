@@ -454,26 +454,26 @@ internal sealed class ChannelPlotView : RealtimeScopeView, IScopeControls
                 int index = y * width + x;
                 int strength = toneMap.Strength(density[index]);
                 if (strength == 0) continue;
-                byte red, green, blue;
+                byte blue, green, red;
                 // Comparison renders and plots without colour trace use a fixed pale green so the
                 // two comparison layers stay distinguishable.
-                if (!colorTrace || comparisonRender) { red = 225; green = 245; blue = 225; }
-                else (red, green, blue) = PlotColor(x, y, width, height, zoom, panX, panY);
+                if (!colorTrace || comparisonRender) { blue = 225; green = 245; red = 225; }
+                else (blue, green, red) = PlotColor(x, y, width, height, zoom, panX, panY);
                 // In white-trace mode with a highlight, every lit cell is forced to full white so
                 // the highlight mix that follows stands out.
-                if (WhiteTrace && highlight is not null) (red, green, blue, strength) = (255, 255, 255, 255);
-                highlight?.Mix(index, density[index], ref red, ref green, ref blue);
+                if (WhiteTrace && highlight is not null) (blue, green, red, strength) = (255, 255, 255, 255);
+                highlight?.Mix(index, density[index], ref blue, ref green, ref red);
                 int pixel = index * 4;
                 // Colour is scaled by the tone-mapped strength; at a strength of 128 a 225 channel
                 // becomes 112.
-                pixels[pixel] = (byte)(red * strength / 255);
+                pixels[pixel] = (byte)(blue * strength / 255);
                 pixels[pixel + 1] = (byte)(green * strength / 255);
-                pixels[pixel + 2] = (byte)(blue * strength / 255);
+                pixels[pixel + 2] = (byte)(red * strength / 255);
                 pixels[pixel + 3] = 255;
             }
         });
     }
-    private static (byte Red, byte Green, byte Blue) PlotColor(int x, int y, int width, int height, double zoom, double panX, double panY)
+    private static (byte Blue, byte Green, byte Red) PlotColor(int x, int y, int width, int height, double zoom, double panX, double panY)
     {
         // This undoes zoom and pan to find the point on the unzoomed plane, matching the
         // projection used for plotting.
