@@ -498,13 +498,11 @@ internal sealed partial class ThreeDimensionalScopeView : RealtimeScopeView, ISc
                         : TraceToneCurve.Map(componentPeak * gain, TraceContrastPercent) / componentPeak;
                     byte ColorLevel(double value) => (byte)Math.Clamp(
                         Math.Round(value * colorGain * 255), 0, 255);
-                    // Channel bytes are written in B, G, R order to match the pixel buffer layout:
-                    // "code" holds the blue-channel value and "blue" holds the red-channel value,
-                    // despite their names.
-                    byte code = WhiteTrace ? (byte)255 : ColorLevel(bv);
+                    // Channel bytes are written in B, G, R order to match the pixel buffer layout.
+                    byte blue = WhiteTrace ? (byte)255 : ColorLevel(bv);
                     byte green = WhiteTrace ? (byte)255 : ColorLevel(gv);
-                    byte blue = WhiteTrace ? (byte)255 : ColorLevel(rv);
-                    if (InHighlight(highlight, x, y)) { code = 0; green = blue = HighlightByte(1); }
+                    byte red = WhiteTrace ? (byte)255 : ColorLevel(rv);
+                    if (InHighlight(highlight, x, y)) { blue = 0; green = red = HighlightByte(1); }
                     // Trace the colour-space point each sample actually produced,
                     // not adjacent image coordinates. This makes the selected
                     // reference cube show the image colour distribution.
@@ -520,16 +518,16 @@ internal sealed partial class ThreeDimensionalScopeView : RealtimeScopeView, ISc
                             var fraction = (double)step / steps;
                             PutCore((int)Math.Round(previous.X + (screen.X - previous.X) * fraction),
                                 (int)Math.Round(previous.Y + (screen.Y - previous.Y) * fraction),
-                                (byte)Math.Round(previousBlue + (code - previousBlue) * fraction),
+                                (byte)Math.Round(previousBlue + (blue - previousBlue) * fraction),
                                 (byte)Math.Round(previousGreen + (green - previousGreen) * fraction),
-                                (byte)Math.Round(previousRed + (blue - previousRed) * fraction));
+                                (byte)Math.Round(previousRed + (red - previousRed) * fraction));
                         }
                     }
-                    PutCore(screen.X, screen.Y, code, green, blue);
+                    PutCore(screen.X, screen.Y, blue, green, red);
                     previous = screen;
-                    previousBlue = code;
+                    previousBlue = blue;
                     previousGreen = green;
-                    previousRed = blue;
+                    previousRed = red;
                     previousExists = true;
                 }
             }
