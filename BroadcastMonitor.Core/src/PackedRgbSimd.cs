@@ -104,17 +104,17 @@ internal static class PackedRgbSimd
         // high) of each pair of four pixels. Joining the lower halves keeps pixels 0-7 in order.
         var evenChannels = Vector256.Create(0, 2, 4, 6, 0, 0, 0, 0);
         var oddChannels = Vector256.Create(1, 3, 5, 7, 0, 0, 0, 0);
-        var redBlue = Vector256.Create(
+        var blueGreen = Vector256.Create(
             Vector256.GetLower(Avx2.PermuteVar8x32(firstWords, Vector256.AsUInt32(evenChannels))),
             Vector256.GetLower(Avx2.PermuteVar8x32(secondWords, Vector256.AsUInt32(evenChannels))));
-        var greenAlpha = Vector256.Create(
+        var redAlpha = Vector256.Create(
             Vector256.GetLower(Avx2.PermuteVar8x32(firstWords, Vector256.AsUInt32(oddChannels))),
             Vector256.GetLower(Avx2.PermuteVar8x32(secondWords, Vector256.AsUInt32(oddChannels))));
         var mask = Vector256.Create(0xffffu);
         // Red is the low half of the odd words, and green is the high half of the even words.
-        red = Vector256.AsInt32(greenAlpha & mask);
-        green = Vector256.AsInt32(redBlue >> 16);
-        blue = Vector256.AsInt32(redBlue & mask);
+        red = Vector256.AsInt32(redAlpha & mask);
+        green = Vector256.AsInt32(blueGreen >> 16);
+        blue = Vector256.AsInt32(blueGreen & mask);
     }
 
     internal static void ReadFloatNominal(
@@ -167,18 +167,18 @@ internal static class PackedRgbSimd
         var v1 = Vector256.LoadUnsafe(in p, 8);
         var v2 = Vector256.LoadUnsafe(in p, 16);
         var v3 = Vector256.LoadUnsafe(in p, 24);
-        // The unpacks work inside each 128-bit lane. For example, bg holds B0 B2 G0 G2 | B1 B3 G1
-        // G3, and ra holds the same for pixels 4-7.
-        var bg = Avx.UnpackLow(v0, v1);
-        var ra = Avx.UnpackLow(v2, v3);
-        var ar = Avx.UnpackHigh(v0, v1);
-        var ga = Avx.UnpackHigh(v2, v3);
+        // The unpacks work inside each 128-bit lane. For example, firstBlueGreen holds B0 B2 G0 G2 |
+        // B1 B3 G1 G3, and secondBlueGreen holds the same for pixels 4-7.
+        var firstBlueGreen = Avx.UnpackLow(v0, v1);
+        var secondBlueGreen = Avx.UnpackLow(v2, v3);
+        var firstRedAlpha = Avx.UnpackHigh(v0, v1);
+        var secondRedAlpha = Avx.UnpackHigh(v2, v3);
         // The shuffles leave B0 B2 B4 B6 | B1 B3 B5 B7. This permutation restores the order B0 to
         // B7.
         var order = Vector256.Create(0, 4, 1, 5, 2, 6, 3, 7);
-        red = Avx2.PermuteVar8x32(Avx.Shuffle(ar, ga, 0b0100_0100), order);
-        green = Avx2.PermuteVar8x32(Avx.Shuffle(bg, ra, 0b1110_1110), order);
-        blue = Avx2.PermuteVar8x32(Avx.Shuffle(bg, ra, 0b0100_0100), order);
+        red = Avx2.PermuteVar8x32(Avx.Shuffle(firstRedAlpha, secondRedAlpha, 0b0100_0100), order);
+        green = Avx2.PermuteVar8x32(Avx.Shuffle(firstBlueGreen, secondBlueGreen, 0b1110_1110), order);
+        blue = Avx2.PermuteVar8x32(Avx.Shuffle(firstBlueGreen, secondBlueGreen, 0b0100_0100), order);
     }
 
     /// <summary>

@@ -100,22 +100,22 @@ internal static class PictureLuminance
         ref var bytes = ref MemoryMarshal.GetReference(row);
         if (format == VideoPixelFormat.Bgra16)
         {
-            // RGBA memory order; codes above 32768 clamp to it.
+            // BGRA memory order; codes above 32768 clamp to it.
             var offset = (nuint)(x * 8);
             // Two 32-byte loads cover eight 8-byte RGBA64 pixels.
             var first = Vector256.LoadUnsafe(ref bytes, offset).AsInt32();
             var second = Vector256.LoadUnsafe(ref bytes, offset + 32).AsInt32();
             var evenWires = Vector256.Create(0, 2, 4, 6, 0, 0, 0, 0);
             var oddWires = Vector256.Create(1, 3, 5, 7, 0, 0, 0, 0);
-            // The even 32-bit words hold R (low 16 bits) and G (high 16 bits); the odd words hold
-            // B, and alpha is ignored.
+            // The even 32-bit words hold B (low 16 bits) and G (high 16 bits); the odd words hold
+            // R, and alpha is ignored.
             var evenWords = Avx2.Permute2x128(
                 Avx2.PermuteVar8x32(first, evenWires), Avx2.PermuteVar8x32(second, evenWires), 0x20);
             var oddWords = Avx2.Permute2x128(
                 Avx2.PermuteVar8x32(first, oddWires), Avx2.PermuteVar8x32(second, oddWires), 0x20);
             var sixteen = Vector256.Create(0xFFFF);
             var encoded = Vector256.Create(0x8000);
-            // Arguments go in blue, green, red order, matching the float path's LinearBatch call.
+            // Arguments go in red, green, blue order, matching the float path's LinearBatch call.
             return transform.LinearBatch(
                 Avx2.Min(oddWords & sixteen, encoded),
                 Avx2.Min((evenWords.AsUInt32() >> 16).AsInt32(), encoded),
@@ -130,13 +130,13 @@ internal static class PictureLuminance
         // at the end restores pixel order.
         var lowPairs = Avx.Shuffle(fourFloats, fourFloats1, 0x44);
         var highPairs = Avx.Shuffle(fourFloats2, fourFloats3, 0x44);
-        var red = Quantize(Avx.Shuffle(lowPairs, highPairs, 0x88));
+        var blue = Quantize(Avx.Shuffle(lowPairs, highPairs, 0x88));
         var green = Quantize(Avx.Shuffle(lowPairs, highPairs, 0xDD));
-        var blue = Quantize(Avx.Shuffle(
+        var red = Quantize(Avx.Shuffle(
             Avx.Shuffle(fourFloats, fourFloats1, 0xAA),
             Avx.Shuffle(fourFloats2, fourFloats3, 0xAA), 0x88));
         // The indices 0,4,1,5,2,6,3,7 undo the lane interleave from the in-lane shuffles.
-        return Avx2.PermuteVar8x32(transform.LinearBatch(blue, green, red), Vector256.Create(0, 4, 1, 5, 2, 6, 3, 7));
+        return Avx2.PermuteVar8x32(transform.LinearBatch(red, green, blue), Vector256.Create(0, 4, 1, 5, 2, 6, 3, 7));
     }
 
     // Float samples clamp to 0–1, scale to 32768 and round, halves upward.
