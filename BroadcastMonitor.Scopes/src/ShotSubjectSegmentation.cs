@@ -57,11 +57,11 @@ internal sealed class ShotSubjectSegmentation
 		var hues = Enumerable.Range(0, 29).Select(static _ => new List<double>()).ToArray();
 		var saturations = Enumerable.Range(0, 29).Select(static _ => new List<double>()).ToArray();
 		var chroma = Enumerable.Range(0, 29).Select(static _ => new List<double>()).ToArray();
-		var clipped = new ShotMaskBuilder(new Rect(0, 0, 1, 1), sampleColumns, sampleRows);
-		var dark = new ShotMaskBuilder(new Rect(0, 0, 1, 1), sampleColumns, sampleRows);
+		var outsideGuide = new ShotMaskBuilder(new Rect(0, 0, 1, 1), sampleColumns, sampleRows);
+		var withinGuide = new ShotMaskBuilder(new Rect(0, 0, 1, 1), sampleColumns, sampleRows);
 		var stable = new ShotMaskBuilder(new Rect(0, 0, 1, 1), sampleColumns, sampleRows);
-		var clipBound = style is ShotStyle.Wide or ShotStyle.Creative ? 10.0 : 20.0;
-		var darkBound = style is ShotStyle.Wide or ShotStyle.Creative ? 90.0 : 80.0;
+		var guideLower = style is ShotStyle.Wide or ShotStyle.Creative ? 10.0 : 20.0;
+		var guideUpper = style is ShotStyle.Wide or ShotStyle.Creative ? 90.0 : 80.0;
 		var transform = LuminanceTransform.For(frame, false);
 		for (int sampleY = 0; sampleY < sampleRows; sampleY++)
 		{
@@ -128,13 +128,13 @@ internal sealed class ShotSubjectSegmentation
 			// of the masks and the measured count.
 			if (exposures[pixel.Category].Count < 24) continue;
 			measured++;
-			// A sample inside the clip and dark bounds goes to the dark mask and anything outside
-			// goes to clipped; with Wide or Creative the band widens from 20–80 to 10–90.
-			if (pixel.Exposure >= clipBound && pixel.Exposure <= darkBound) dark.Set(pixel.X, pixel.Y);
-			else clipped.Set(pixel.X, pixel.Y);
+			// A sample inside the guide band goes to the within-guide mask and anything outside it
+			// to the outside-guide mask; with Wide or Creative the band widens from 20–80 to 10–90.
+			if (pixel.Exposure >= guideLower && pixel.Exposure <= guideUpper) withinGuide.Set(pixel.X, pixel.Y);
+			else outsideGuide.Set(pixel.X, pixel.Y);
 			if (pixel.Stable && hues[pixel.Category].Count >= 16) stable.Set(pixel.X, pixel.Y);
 		}
-		return new ShotSkinSamples(distributions, Masks(clipped), Masks(dark), Masks(stable), measured);
+		return new ShotSkinSamples(distributions, Masks(outsideGuide), Masks(withinGuide), Masks(stable), measured);
 	}
 
 	/// <summary>
