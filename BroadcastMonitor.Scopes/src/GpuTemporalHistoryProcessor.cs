@@ -174,10 +174,10 @@ internal sealed class GpuTemporalHistoryProcessor : IDisposable
         bool weighted = settings.Mode.UsesWeightedColor && !settings.Histogram;
         void add(int column, int level, int lane, byte brightness)
         {
-            var (red, green, blue) = ThreeDimensionalWaveformView.TraceColor(settings.Mode, lane, slice.Density, level * 192 + column, brightness, settings.Histogram);
-            // The colour is packed as 0x00RRGGBB and stored as raw float bits in W, so it survives
+            var (blue, green, red) = ThreeDimensionalWaveformView.TraceColor(settings.Mode, lane, slice.Density, level * 192 + column, brightness, settings.Histogram);
+            // The colour is packed as 0x00BBGGRR and stored as raw float bits in W, so it survives
             // the 16-byte structured element unchanged.
-            uint packed = blue | (uint)green << 8 | (uint)red << 16;
+            uint packed = red | (uint)green << 8 | (uint)blue << 16;
             samples.Add(new Vector4(column, level, lane, BitConverter.Int32BitsToSingle((int)packed)));
         }
         if (settings.Histogram)

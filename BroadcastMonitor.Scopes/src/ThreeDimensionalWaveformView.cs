@@ -393,10 +393,10 @@ internal sealed class ThreeDimensionalWaveformView : RealtimeScopeView, IScopeCo
         if (mode.UsesWeightedColor)
         {
             const int planeSamples = 192 * 128;
-            int blue = density[bin], green = density[planeSamples + bin], red = density[2 * planeSamples + bin];
+            int red = density[bin], green = density[planeSamples + bin], blue = density[2 * planeSamples + bin];
             // Hue and saturation traces are shown at the brightest channel in grey.
-            if (mode.Id is "hue" or "saturation") blue = green = red = Math.Max(blue, Math.Max(green, red));
-            return ((byte)(red * brightness / 255), (byte)(green * brightness / 255), (byte)(blue * brightness / 255));
+            if (mode.Id is "hue" or "saturation") red = green = blue = Math.Max(red, Math.Max(green, blue));
+            return ((byte)(blue * brightness / 255), (byte)(green * brightness / 255), (byte)(red * brightness / 255));
         }
         return mode.TraceColors[lane] switch
         {
