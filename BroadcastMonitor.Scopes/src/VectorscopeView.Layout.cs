@@ -412,11 +412,11 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
             // Markers lying entirely outside the plot are skipped, while ones that only overlap an
             // edge are still drawn and clipped.
             if (x + marker < 0 || x - marker >= width || y + marker < 0 || y - marker >= height) continue;
-            var (r, g, b) = hue switch { 0 => (55, 75, 225), 60 => (55, 210, 210), 120 => (55, 220, 75), 180 => (210, 210, 65), 240 => (225, 95, 65), _ => (205, 65, 210) };
-            gridIntensity.Line(pixels, width, height, x - marker, y - marker, x + marker, y - marker, (byte)r, (byte)g, (byte)b, 210, false);
-            gridIntensity.Line(pixels, width, height, x + marker, y - marker, x + marker, y + marker, (byte)r, (byte)g, (byte)b, 210, false);
-            gridIntensity.Line(pixels, width, height, x + marker, y + marker, x - marker, y + marker, (byte)r, (byte)g, (byte)b, 210, false);
-            gridIntensity.Line(pixels, width, height, x - marker, y + marker, x - marker, y - marker, (byte)r, (byte)g, (byte)b, 210, false);
+            var (b, g, r) = hue switch { 0 => (55, 75, 225), 60 => (55, 210, 210), 120 => (55, 220, 75), 180 => (210, 210, 65), 240 => (225, 95, 65), _ => (205, 65, 210) };
+            gridIntensity.Line(pixels, width, height, x - marker, y - marker, x + marker, y - marker, (byte)b, (byte)g, (byte)r, 210, false);
+            gridIntensity.Line(pixels, width, height, x + marker, y - marker, x + marker, y + marker, (byte)b, (byte)g, (byte)r, 210, false);
+            gridIntensity.Line(pixels, width, height, x + marker, y + marker, x - marker, y + marker, (byte)b, (byte)g, (byte)r, 210, false);
+            gridIntensity.Line(pixels, width, height, x - marker, y + marker, x - marker, y - marker, (byte)b, (byte)g, (byte)r, 210, false);
             gridIntensity.Text(pixels, width, height, x + marker + 2, y - Raster.TextHeight(scale) / 2, (new[] { "R", "Y", "G", "C", "B", "M" })[hue / 60], scale, false);
         }
     }
