@@ -3,7 +3,6 @@ using System.Buffers.Binary;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using StdSys = System;
  
 namespace BroadcastMonitor.Core;
  
@@ -128,9 +127,9 @@ internal static class JpegXlNative
 	/// Callback entry point that the encoder and decoder use to run work on the runner they create;
 	/// the library is loaded once from the same search paths as the imports.
 	/// </summary>
-	private static readonly StdSys.Lazy<nint> runnerFunction = new(static () =>
-		StdSys.Runtime.InteropServices.NativeLibrary.GetExport(
-			StdSys.Runtime.InteropServices.NativeLibrary.Load(
+	private static readonly System.Lazy<nint> runnerFunction = new(static () =>
+		System.Runtime.InteropServices.NativeLibrary.GetExport(
+			System.Runtime.InteropServices.NativeLibrary.Load(
 				"jxl_threads",
 				typeof(JpegXlNative).Assembly,
 				DllImportSearchPath.AssemblyDirectory | DllImportSearchPath.SafeDirectories),
