@@ -4,7 +4,6 @@ using System.Runtime.InteropServices.Marshalling;
 using System.Runtime.InteropServices.ComTypes;
 using NAudio.MediaFoundation;
 using OpenCvSharp;
-using Error = System.Runtime.InteropServices.COMException;
 
 namespace BroadcastMonitor.CommonInputs;
 
@@ -93,7 +92,7 @@ internal sealed partial class MediaFoundationCamera :
                 }
             }
         }
-        catch (Error) { }
+        catch (COMException) { }
         catch (DllNotFoundException) { }
         catch (EntryPointNotFoundException) { }
         finally
@@ -133,7 +132,7 @@ internal sealed partial class MediaFoundationCamera :
                 index++;
             }
         }
-        catch (Error) { }
+        catch (COMException) { }
         catch (InvalidOperationException) { }
         catch (DllNotFoundException) { }
         catch (EntryPointNotFoundException) { }
