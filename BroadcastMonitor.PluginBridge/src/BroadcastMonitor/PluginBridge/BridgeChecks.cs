@@ -491,24 +491,24 @@ internal static class BridgeChecks
             // bytes per row. The odd size also covers remainders.
             var buffer = Enumerable.Repeat((byte)0xA5, 513 * (16 * 513 + 16)).ToArray();
             var entries = new[] { -.25f, 1.25f, float.NaN, float.NegativeInfinity, float.PositiveInfinity, 0f, 1f, .5f, .09872923f, .4916911f, .8807429f };
-            for (var pair = 0; pair < 513; pair++)
+            for (var row = 0; row < 513; row++)
             {
-                var values = MemoryMarshal.Cast<byte, float>(buffer.AsSpan(pair * (16 * 513 + 16), 16 * 513));
-                for (var i = 0; i < values.Length; i++) values[i] = entries[(i + pair * 7) % entries.Length];
+                var values = MemoryMarshal.Cast<byte, float>(buffer.AsSpan(row * (16 * 513 + 16), 16 * 513));
+                for (var i = 0; i < values.Length; i++) values[i] = entries[(i + row * 7) % entries.Length];
             }
             var preserved = (byte[])buffer.Clone();
             // Expected bytes with the rows reversed and the padding removed, matching a bottom-up
             // submission.
-            var diagonalCibt = new byte[513 * 513 * 16];
-            for (var pair = 0; pair < 513; pair++)
-                buffer.AsSpan((513 - pair - 1) * (16 * 513 + 16), 16 * 513).CopyTo(diagonalCibt.AsSpan(pair * 513 * 16));
+            var expectedFloat = new byte[513 * 513 * 16];
+            for (var row = 0; row < 513; row++)
+                buffer.AsSpan((513 - row - 1) * (16 * 513 + 16), 16 * 513).CopyTo(expectedFloat.AsSpan(row * 513 * 16));
             var fp = VideoFormat.BgraFloat(513, 513, 30000, 1001) with
             {
                 Primaries = "rec709", Transfer = "rec709",
                 PixelAspectNumerator = 4, PixelAspectDenominator = 3
             };
             VideoFormatConverter.TryGetFormat(fp, 4, out var rgb10);
-            var expectedRgb10 = VideoFormatConverter.Convert(diagonalCibt, fp, rgb10);
+            var expectedRgb10 = VideoFormatConverter.Convert(expectedFloat, fp, rgb10);
             var pinned = GCHandle.Alloc(buffer, GCHandleType.Pinned);
             try
             {
@@ -538,7 +538,7 @@ internal static class BridgeChecks
                 // Switching to preserved float must deliver the reversed float bytes unchanged
                 // while keeping the same helper process.
                 await UntilAsync(() => { submit(bridge, top, 513, 513, -8224, 30000, 1001, 9, 4, 3); packet = receiver.ReadAvailable(BridgeServer.VideoId).LastOrDefault(); return packet?.Video == fp; });
-                if (!packet!.Payload.SequenceEqual(diagonalCibt) || TransportDiscovery.GetSources().Single(item => item.SourceId == id && item.IsAvailable).ProcessId != processId)
+                if (!packet!.Payload.SequenceEqual(expectedFloat) || TransportDiscovery.GetSources().Single(item => item.SourceId == id && item.IsAvailable).ProcessId != processId)
                     throw new Exception("Switching to preserved float changed native bits or restarted the helper.");
                 setNativeFloat(bridge, false);
                 await UntilAsync(() => { submit(bridge, top, 513, 513, -8224, 30000, 1001, 9, 4, 3); return receiver.ReadAvailable(BridgeServer.VideoId).Any(item => item.Video == rgb10 && item.Payload.SequenceEqual(expectedRgb10)); });
