@@ -8,9 +8,9 @@ namespace BroadcastMonitor.Core;
 /// </summary>
 public sealed class VideoSampleColors
 {
-    public const byte Selected = (byte)0x80;
-    public const byte Foreground = (byte)0x40;
-    public const byte Category = (byte)0x3f;
+    public const byte Selected = 0x80;
+    public const byte Foreground = 0x40;
+    public const byte Category = 0x3f;
     public const int MaximumCategories = 64;
 
     private readonly byte[] labels;

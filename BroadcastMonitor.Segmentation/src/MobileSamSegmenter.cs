@@ -176,8 +176,8 @@ public sealed class MobileSamSegmenter : IObjectSegmenter, IAsyncDisposable
         // 1024x576, so a click at x 960 maps to 512.
         var scale = 1024.0 / Math.Max(width, height);
         int resizedWidth = Math.Max(1, (int)(width * scale + .5)), resizedHeight = Math.Max(1, (int)(height * scale + .5));
-        var coordinates = new DenseTensor<float>([1, (int)(prompts.Length + 1), 2], false);
-        var labels = new DenseTensor<float>([1, (int)(prompts.Length + 1)], false);
+        var coordinates = new DenseTensor<float>([1, prompts.Length + 1, 2], false);
+        var labels = new DenseTensor<float>([1, prompts.Length + 1], false);
         for (int index = 0; index < prompts.Length; index++)
         {
             coordinates[0, index, 0] = prompts[index].X / (float)width * resizedWidth;
