@@ -175,11 +175,11 @@ sealed class AtemConnection : IAtemConnection
             _ = input.IsProgramTallied(out var program);
             _ = input.IsPreviewTallied(out var preview);
             // Inputs without external ports report the same connector value for both fields.
-            var available = 0x20;
-            var external = 0x20;
+            var available = (int)SwitcherConnector.Internal;
+            var external = (int)SwitcherConnector.Internal;
             // Connector queries are only meaningful for inputs whose port type is this
             // external-port value.
-            if (portType == 0x6578746E) { _ = input.GetAvailableExternalPortTypes(out available); _ = input.GetCurrentExternalPortType(out external); }
+            if (portType == (int)SwitcherPortType.External) { _ = input.GetAvailableExternalPortTypes(out available); _ = input.GetCurrentExternalPortType(out external); }
             inputsBuilder.Add(new(id, (SwitcherPortType)portType, shortName, longName, defaultName, (SwitcherConnector)available, (SwitcherConnector)external, (SwitcherAvailability)availability, program, preview));
         }
         var auxBuilder = System.Collections.Immutable.ImmutableArray.CreateBuilder<SwitcherAuxOutput>();

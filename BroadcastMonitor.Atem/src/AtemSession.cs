@@ -45,7 +45,7 @@ public Task SetInputConnectorAsync(long inputId,Core.SwitcherConnector connector
 {var input=Input(inputId);int value=(int)connector;
  // Only a single flag is accepted: value must be positive and a power of two, so 4 passes and 6
  // fails; the input must also be external and offer that connector.
- if((int)input.PortType!=0x6578746E||value<=0||(value&(value-1))!=0||(input.AvailableConnectors&connector)!=connector)
+ if(input.PortType!=Core.SwitcherPortType.External||value<=0||(value&(value-1))!=0||(input.AvailableConnectors&connector)!=connector)
   throw new ArgumentException("Select one supported external connector.",nameof(connector));
  c.SetInputConnector(inputId,connector);},cancellationToken);
 public Task SetAuxSourceAsync(long outputId,long sourceId,CancellationToken cancellationToken=default)=>Command(c=>
