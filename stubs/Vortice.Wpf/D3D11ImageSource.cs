@@ -14,7 +14,7 @@ public class D3D11ImageSource : D3DImage, IDisposable
         ArgumentNullException.ThrowIfNull(owner);
     }
 
-    // Called by reflection from 006's PhysicalDrawingSurface, as on the real package.
+    // Called by reflection from BroadcastMonitor.Scopes' PhysicalDrawingSurface, as on the real package.
     private void SetRenderTargetDX10(ID3D11Texture2D? target)
     {
         if (target is null && TryLock(new Duration(TimeSpan.Zero)))
