@@ -26,7 +26,7 @@ public class DeckLinkTests
         VideoFrame? picture = null;
         AudioPacket? sound = null;
         source.FrameArrived += frame => picture = frame;
-        source.AudioArrived += packet => sound = packet;
+        ((IAudioInputSource)source).AudioArrived += packet => sound = packet;
 
         await source.StartAsync();
         Assert.StartsWith("Capturing 1080p59.94 · 10-bit · format detection on · audio 32-bit/16 ch", source.Status.Message);
