@@ -7,7 +7,7 @@ internal static class GeneratedSdrSignal
     static Sample AlignmentBars(string id, int x, int row, int width, int height)
     {
         return id == "bars-smpte" ? Smpte(x, row, width, height)
-                                  : Legacy(id, x, row, width, height);
+                                  : HdBars(id, x, row, width, height);
     }
     /// <summary>
     /// SMPTE layout. The top two thirds show seven bars. The next twelfth shows the reverse bars,
@@ -33,7 +33,7 @@ internal static class GeneratedSdrSignal
     /// width, .125 to .875, onto 0..7 so that (int)v picks one of seven bars. Rows are split into
     /// twelfths.
     /// </summary>
-    static Sample Legacy(string id, int x, int row, int width, int height)
+    static Sample HdBars(string id, int x, int row, int width, int height)
     {
         double u = (x + .5) / width, v = (u - .125) * 28 / 3;
         int band = (int)(row * 12L / height);
