@@ -6,14 +6,14 @@ namespace BroadcastMonitor.CommonInputs;
 /// Builds 3 resolutions × 8 rates = 24 modes. The denominator is passed as FrameDuration and the
 /// numerator as TimeScale, which is what SendVideo expects.
 /// </summary>
-public sealed class NdiOutputProvider:IVideoOutputProvider{public IReadOnlyList<VideoOutputDescriptor>Discover(){if(!NdiRuntime.TryGet(out var runtime))return Array.Empty<VideoOutputDescriptor>();var modes=new List<VideoMode>();var rates=new(long,long)[]{(24000,1001),(24,1),(25,1),(30000,1001),(30,1),(50,1),(60000,1001),(60,1)};foreach(var (w,h)in new[]{(1280,720),(1920,1080),(3840,2160)})foreach(var(n,d)in rates){modes.Add(new($"{w}x{h}:{n}/{d}",$"{w} × {h}p · {(double)n/d:0.###} fps",w,h,d,n,VideoScanType.Progressive));}return[new("ndi","sender","NDI network output",modes,false)];}
+public sealed class NdiOutputProvider:IVideoOutputProvider{public IReadOnlyList<VideoOutputDescriptor>Discover(){if(!NdiRuntime.TryGet(out _))return Array.Empty<VideoOutputDescriptor>();var modes=new List<VideoMode>();var rates=new(long,long)[]{(24000,1001),(24,1),(25,1),(30000,1001),(30,1),(50,1),(60000,1001),(60,1)};foreach(var (w,h)in new[]{(1280,720),(1920,1080),(3840,2160)})foreach(var(n,d)in rates){modes.Add(new($"{w}x{h}:{n}/{d}",$"{w} × {h}p · {(double)n/d:0.###} fps",w,h,d,n,VideoScanType.Progressive));}return[new("ndi","sender","NDI network output",modes,false)];}
 public IVideoOutput Open(VideoOutputDescriptor destination,VideoMode mode,string name,bool audio){if(!NdiRuntime.TryGet(out var runtime))throw new InvalidOperationException("Install the NDI Runtime to use NDI output.");return new Sender(runtime.Library,mode,name);}
-static T Export<T>(nint l,string n)where T:Delegate=>Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(l,n));
+static T Export<T>(nint library,string name)where T:Delegate=>Marshal.GetDelegateForFunctionPointer<T>(NativeLibrary.GetExport(library,name));
 sealed class Sender:IVideoOutput{private readonly SendVideo video;private readonly SendAudioData audio;private readonly Destroy destroy;private readonly VideoMode mode;private nint sender;
 /// <summary>
 /// With ClockVideo set, the video send call paces itself to the mode's frame rate.
 /// </summary>
-public Sender(nint l,VideoMode mode,string name){this.mode=mode;video=Export<SendVideo>(l,"NDIlib_send_send_video_v2");audio=Export<SendAudioData>(l,"NDIlib_send_send_audio_v2");destroy=Export<Destroy>(l,"NDIlib_send_destroy");var n=Marshal.StringToCoTaskMemUTF8(name);try{var s=new Settings{Name=n,ClockVideo=true};sender=Export<Create>(l,"NDIlib_send_create")(ref s);if(sender==nint.Zero)throw new InvalidOperationException("NDI output could not be created.");}finally{Marshal.FreeCoTaskMem(n);}}
+public Sender(nint library,VideoMode mode,string name){this.mode=mode;video=Export<SendVideo>(library,"NDIlib_send_send_video_v2");audio=Export<SendAudioData>(library,"NDIlib_send_send_audio_v2");destroy=Export<Destroy>(library,"NDIlib_send_destroy");var n=Marshal.StringToCoTaskMemUTF8(name);try{var s=new Settings{Name=n,ClockVideo=true};sender=Export<Create>(library,"NDIlib_send_create")(ref s);if(sender==nint.Zero)throw new InvalidOperationException("NDI output could not be created.");}finally{Marshal.FreeCoTaskMem(n);}}
 /// <summary>
 /// Packs the FourCC little-endian so the bytes read 'B','G','R','X'. A 1920×1080 frame must be
 /// exactly 8,294,400 bytes with a 7,680-byte stride. TimeScale/FrameDuration becomes the rate, e.g.
