@@ -174,8 +174,7 @@ internal sealed partial class ComparisonScopeView : RealtimeScopeView, IComparis
         track.SetValue(FrameworkElement.HorizontalAlignmentProperty, vertical ? HorizontalAlignment.Center : HorizontalAlignment.Stretch);
         track.SetValue(FrameworkElement.VerticalAlignmentProperty, vertical ? VerticalAlignment.Stretch : VerticalAlignment.Center);
         visual.AppendChild(track);
-        var root = new ControlTemplate(typeof(Thumb)) { VisualTree = visual };
-        return root;
+        return new ControlTemplate(typeof(Thumb)) { VisualTree = visual };
     }
     private void UpdateSplitButtons()
     {
