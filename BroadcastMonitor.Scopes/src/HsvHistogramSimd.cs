@@ -51,14 +51,14 @@ internal static class HsvHistogramSimd
         Vector256<double> max = Avx.Max(red, Avx.Max(green, blue));
         Vector256<double> delta = max - Avx.Min(red, Avx.Min(green, blue));
         // Red wins ties, then green, matching the order of the scalar FromBoundedRgb.
-        Vector256<double> rgbIsMax = Avx.CompareEqual(red, max);
+        Vector256<double> redIsMax = Avx.CompareEqual(red, max);
         Vector256<double> greenIsMax = Avx.CompareEqual(green, max);
         Vector256<double> raw = Avx.BlendVariable(
             Avx.BlendVariable(red - green, blue - red, greenIsMax),
-            green - blue, rgbIsMax);
+            green - blue, redIsMax);
         Vector256<double> hueUnit = Avx.BlendVariable(
             Avx.BlendVariable(Vector256.Create(4.0), Vector256.Create(2.0), greenIsMax),
-            zero, rgbIsMax) + Avx.Divide(raw, delta);
+            zero, redIsMax) + Avx.Divide(raw, delta);
         hueUnit = hueUnit * Vector256.Create(60.0);
         Vector256<double> turns = Vector256.Create(360.0);
         hueUnit = Avx.BlendVariable(hueUnit,
