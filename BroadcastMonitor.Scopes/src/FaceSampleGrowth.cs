@@ -74,33 +74,33 @@ sealed class FaceSampleGrowth
    if (!Included(x, y)) return false;
    transform.ReadRgbUnclamped(frame, frame.Pixels.Slice(y * frame.RowBytes, frame.RowBytes),
     x, frame.PixelFormat, out int r, out int g, out int b);
-   double luma = r / (double)transform.Scale;
+   double red = r / (double)transform.Scale;
    double green = g / (double)transform.Scale;
    double blue = b / (double)transform.Scale;
-   double overdrive = 0.2126 * luma + 0.7152 * green + 0.0722 * blue;
-   double overdriveCb = (blue - overdrive) / 1.8556;
-   double overdriveCr = (luma - overdrive) / 1.5748;
+   double luma = 0.2126 * red + 0.7152 * green + 0.0722 * blue;
+   double pixelCb = (blue - luma) / 1.8556;
+   double pixelCr = (red - luma) / 1.5748;
    if (frame.PixelFormat is Core.VideoPixelFormat.V210 or Core.VideoPixelFormat.Uyvy8)
    {
-    Core.PackedYuvReader.Read(frame, x, y, out int luma10,
-     out int blue10, out int red10, out _);
+    Core.PackedYuvReader.Read(frame, x, y, out int lumaCode,
+     out int cbCode, out int crCode, out _);
     int rangeScale = frame.PixelFormat == Core.VideoPixelFormat.V210 ? 4 : 1;
     // Packed 10-bit samples replace the RGB-derived values with limited-range Y, Cb and Cr. A
     // rangeScale of 4 turns the 8-bit code values 16, 219, 128 and 224 into 64, 876, 512 and 896.
-    overdrive = (luma10 - 16d * rangeScale) / (219d * rangeScale);
-    overdriveCb = (blue10 - 128d * rangeScale) / (224d * rangeScale);
-    overdriveCr = (red10 - 128d * rangeScale) / (224d * rangeScale);
+    luma = (lumaCode - 16d * rangeScale) / (219d * rangeScale);
+    pixelCb = (cbCode - 128d * rangeScale) / (224d * rangeScale);
+    pixelCr = (crCode - 128d * rangeScale) / (224d * rangeScale);
    }
-   if (overdrive is < .02 or > .98) return false;
+   if (luma is < .02 or > .98) return false;
    // Chroma is divided by luma, so the same skin under brighter or dimmer light gives the same
    // ratio as the reference.
-   overdriveCb /= overdrive;
-   overdriveCr /= overdrive;
-   double cb = overdriveCb - referenceCb, cr = overdriveCr - referenceCr;
+   pixelCb /= luma;
+   pixelCr /= luma;
+   double cb = pixelCb - referenceCb, cr = pixelCr - referenceCr;
    // The radius is 0.08 in luma-normalized chroma, and hue must also fall within 12 degrees around
    // the circle.
    if (cb * cb + cr * cr > .0064) return false;
-   double pixelHue = Math.Abs(HsvHue.FromRgb(luma, green, blue) - referenceHue);
+   double pixelHue = Math.Abs(HsvHue.FromRgb(red, green, blue) - referenceHue);
    pixelHue = Math.Min(pixelHue, 360 - pixelHue);
    return pixelHue <= 12;
   }
