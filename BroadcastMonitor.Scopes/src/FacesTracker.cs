@@ -172,13 +172,13 @@ internal sealed class FacesTracker
             {
                 // The crop grows at once to the detection but shrinks only 35% per frame: a
                 // previous width of 200 and a new one of 100 give max(100, 70 + 65) = 135.
-                double latched = Math.Max(target.Width, previousCrop.Width * 0.35 + target.Width * 0.65);
+                double latchedWidth = Math.Max(target.Width, previousCrop.Width * 0.35 + target.Width * 0.65);
                 double latchedHeight = Math.Max(target.Height, previousCrop.Height * 0.35 + target.Height * 0.65);
-                // Despite the names, these are the crop's left and top edges; each is clamped so
-                // the latched crop still contains the detection.
-                double width = latched == target.Width ? target.Left : Math.Clamp(previousCrop.X * 0.35 + target.X * 0.65, Math.Min(target.Left, target.Right - latched), target.Left);
-                double height = latchedHeight == target.Height ? target.Top : Math.Clamp(previousCrop.Y * 0.35 + target.Y * 0.65, Math.Min(target.Top, target.Bottom - latchedHeight), target.Top);
-                track.CropBounds = new Rect(width, height, latched, latchedHeight);
+                // These are the crop's left and top edges; each is clamped so the latched crop
+                // still contains the detection.
+                double left = latchedWidth == target.Width ? target.Left : Math.Clamp(previousCrop.X * 0.35 + target.X * 0.65, Math.Min(target.Left, target.Right - latchedWidth), target.Left);
+                double top = latchedHeight == target.Height ? target.Top : Math.Clamp(previousCrop.Y * 0.35 + target.Y * 0.65, Math.Min(target.Top, target.Bottom - latchedHeight), target.Top);
+                track.CropBounds = new Rect(left, top, latchedWidth, latchedHeight);
             }
             matched.Add(slot);
             used.Add(index);
