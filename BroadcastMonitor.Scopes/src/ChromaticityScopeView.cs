@@ -567,12 +567,11 @@ internal sealed class ChromaticityScopeView : RealtimeScopeView, IScopeControls
             var maxIndex = linear.Length - 1;
             // Raw samples are clamped to the table range before lookup, so out-of-range values
             // cannot index past the linear table.
-            var projectedX = ChromaticityReference.Project(linear[Math.Clamp(red, 0, maxIndex)],
+            var projected = ChromaticityReference.Project(linear[Math.Clamp(red, 0, maxIndex)],
                 linear[Math.Clamp(green, 0, maxIndex)], linear[Math.Clamp(blue, 0, maxIndex)], gamut);
-            var projectedY = projectedX.Y;
             // Projecting onto a 10001-pixel grid and dividing by 10000 gives a normalised position
             // with four-decimal precision.
-            var point = ChromaticityReference.Pixel(projectedX.X, projectedY, 10001, 10001, zoom, panX, panY);
+            var point = ChromaticityReference.Pixel(projected.X, projected.Y, 10001, 10001, zoom, panX, panY);
             return new[] { new Point(point.X / 10000.0, point.Y / 10000.0) };
         };
     }
