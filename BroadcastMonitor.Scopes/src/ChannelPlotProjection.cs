@@ -27,9 +27,9 @@ internal readonly struct ChannelPlotFixedProjection
 	{
 		// Adding 32768 before the 16-bit shift rounds to nearest instead of truncating.
 		var x = originX + (((long)component - green) * horizontal + 32768 >> 16);
-		var world = ((long)green + component) * vertical + 32768 >> 16;
+		var offsetY = ((long)green + component) * vertical + 32768 >> 16;
 		// The upper lobe grows upward and the lower lobe downward from the same origin.
-		return (x, originY + (upper ? -world : world));
+		return (x, originY + (upper ? -offsetY : offsetY));
 	}
 }
 
