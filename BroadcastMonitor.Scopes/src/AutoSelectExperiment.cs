@@ -258,8 +258,8 @@ sealed class AutoSelectExperiment : IDisposable {
         // Example: output width 128, projection width 256, profile width 512 gives 64 columns.
         int columns = Math.Max(1, outputWidth * projectionWidth / Profile.Width);
         int rows = Math.Max(1, outputHeight * projectionHeight / Profile.Height);
-        var result2 = new PicturePersonRegion[columns * rows];
-        var margins = keepMargin ? new byte[result2.Length] : null;
+        var labels = new PicturePersonRegion[columns * rows];
+        var margins = keepMargin ? new byte[labels.Length] : null;
         for (int row = 0; row < rows; row++)
             for (int c = 0; c < columns; c++) {
                 // Samples the centre of each cell: (2*row+1)/(2*rows) of the projected height,
@@ -283,10 +283,10 @@ sealed class AutoSelectExperiment : IDisposable {
                     else if (value > second) second = value;
                 }
                 int output = row * columns + c;
-                result2[output] = (PicturePersonRegion)bestClass;
+                labels[output] = (PicturePersonRegion)bestClass;
                 margins?[output] = PictureExposedSkin.EncodeMargin(best - second);
             }
-        return new PictureExposedSkin.Regions(result2, null, columns, rows, margins);
+        return new PictureExposedSkin.Regions(labels, null, columns, rows, margins);
     }
 
     internal static void ValidateOutputShape(AutoSelectModelProfile profile, ReadOnlySpan<int> dims, bool allowDynamic) {
