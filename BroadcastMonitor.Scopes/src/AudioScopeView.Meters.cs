@@ -458,13 +458,13 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
                 dc.DrawLine(pen, new Point(x + 22, markerY), new Point(x + 28, markerY));
             }
             var panel = LoudnessPanelBounds(size);
-            var pen2 = new Pen(GridBrush, 1);
-            dc.DrawRoundedRectangle(null, pen2, panel, 3, 3);
+            var panelPen = new Pen(GridBrush, 1);
+            dc.DrawRoundedRectangle(null, panelPen, panel, 3, 3);
             double cell = panel.Width / 3;
             Text(dc, LoudnessUnit(alignment.SelectedIndex), panel.X + 5, panel.Y + 4, 9);
             Text(dc, $"Target {SelectedLoudnessTarget:0.#}", panel.Right - 60, panel.Y + 4, 8);
-            dc.DrawLine(pen2, new Point(panel.X, panel.Y + 19), new Point(panel.Right, panel.Y + 19));
-            for (int i = 1; i < 3; i++) dc.DrawLine(pen2, new Point(panel.X + cell * i, panel.Y + 19), new Point(panel.X + cell * i, panel.Bottom));
+            dc.DrawLine(panelPen, new Point(panel.X, panel.Y + 19), new Point(panel.Right, panel.Y + 19));
+            for (int i = 1; i < 3; i++) dc.DrawLine(panelPen, new Point(panel.X + cell * i, panel.Y + 19), new Point(panel.X + cell * i, panel.Bottom));
             Text(dc, "M", panel.X + 5, panel.Y + 22, 8, Green);
             Text(dc, "S", panel.X + cell + 5, panel.Y + 22, 8, Yellow);
             Text(dc, "I", panel.X + cell * 2 + 5, panel.Y + 22, 8);
