@@ -316,9 +316,9 @@ internal sealed class GpuTraceProcessor : IDisposable
         if (!SupportsDensity(frame) || !SupportsDensityTarget(w, h, false)) return false;
         // Subsampling factors are ceil(frame / target) per axis, at least 1; full resolution keeps
         // every sample. The sampled point count must stay within 4 million.
-        int sa = full ? 1 : Math.Max(1, (frame.Width + w - 1) / w);
-        int sb = full ? 1 : Math.Max(1, (frame.Height + h - 1) / h);
-        return (long)((frame.Width + sa - 1) / sa) * ((frame.Height + sb - 1) / sb)
+        int stepX = full ? 1 : Math.Max(1, (frame.Width + w - 1) / w);
+        int stepY = full ? 1 : Math.Max(1, (frame.Height + h - 1) / h);
+        return (long)((frame.Width + stepX - 1) / stepX) * ((frame.Height + stepY - 1) / stepY)
             <= 4_000_000L;
     }
 
