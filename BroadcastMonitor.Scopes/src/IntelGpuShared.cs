@@ -92,13 +92,13 @@ internal sealed class IntelGpuShared : IDisposable {
         using var forced = frame.Acquire(VideoPixelFormat.Bgra8);
         using var gpuLease = forced.AcquireResource<GpuFrameTexture>(new GpuFrameTexture.Key(device.NativePointer),
             (long)GpuFrameTexture.UploadRowBytes(forced) * GpuFrameTexture.UploadHeight(forced), Uploaded);
-        var bg = gpuLease.Value;
+        var texture = gpuLease.Value;
         geometry[0] = forced.Width; geometry[1] = forced.Height; geometry[2] = width; geometry[3] = height;
         geometry[4] = left; geometry[5] = top;
         context.UpdateSubresource(geometry, constants, 0);
         context.CSSetShader(shader);
         context.CSSetConstantBuffer(0, constants);
-        context.CSSetShaderResource(0, bg.View);
+        context.CSSetShaderResource(0, texture.View);
         context.CSSetUnorderedAccessView(0, inputView);
         // 48x64 groups cover the 768x1024 input when each group spans 16x16 pixels; the shader's
         // thread-group size has to stay in step with these counts.
