@@ -84,10 +84,6 @@ internal sealed class GpuPictureProcessor : IDisposable
             BroadcastMonitor.Core.VideoColorSpace.Rec2020 => (Y: 548, V: -48, R: -166, B: 430),
             _ => (Y: 541, V: -55, R: -136, B: 459),
         };
-        int c = coefficients.Y;
-        int d = coefficients.V;
-        int e = coefficients.R;
-        int f = coefficients.B;
         bool packed = format is 1 or 2;
         int scale = frame.SampleScale;
         // Packed formats carry video-range codes. Format 2 starts at 64 with a span of 876
@@ -131,7 +127,7 @@ internal sealed class GpuPictureProcessor : IDisposable
             (settings.Transparent ? 1 << 11 : 0) | (frame.ColorSpace == BroadcastMonitor.Core.VideoColorSpace.DisplayP3 ? 1 << 12 : 0) |
             (BroadcastMonitor.Core.DisplayColor.NeedsDisplayP3Conversion(frame) ? 1 << 13 : 0) | (int)frame.ColorSpace << 15,
             PictureZebraPattern.Phase(frame.Timestamp), settings.ToneInspection,
-            c, d, e, f,
+            coefficients.Y, coefficients.V, coefficients.R, coefficients.B,
             offset * 100 + settings.HighThreshold * range, offset * 100 + settings.LowThreshold * range,
             offset * 100 + settings.BandLower * range, offset * 100 + settings.BandUpper * range,
             settings.Detail ? settings.Peaking ? -1 : settings.DetailStrength : 0, settings.DetailThreshold,
