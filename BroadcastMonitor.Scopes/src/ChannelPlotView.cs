@@ -487,13 +487,13 @@ internal sealed class ChannelPlotView : RealtimeScopeView, IScopeControls
         double otherGreen = 1.0 + ((upper ? -1 : 1) * (planeY - center) / (height * 0.20));
         // The other channel and the pair of channels are recovered from the diamond's axes;
         // dividing by the larger of them gives a hue at full brightness.
-        double red = (otherGreen - rg) * 0.5, blue = (otherGreen + rg) * 0.5;
+        double green = (otherGreen - rg) * 0.5, component = (otherGreen + rg) * 0.5;
         // The floor of 1e-6 stops division by zero or by a negative number where both channels are
         // at or below zero.
-        double scale = Math.Max(1.0E-6, Math.Max(red, blue));
-        byte component = (byte)Math.Round(Math.Clamp(red / scale, 0, 1) * 255);
-        byte other = (byte)Math.Round(Math.Clamp(blue / scale, 0, 1) * 255);
-        return upper ? (other, component, 0) : (0, component, other);
+        double scale = Math.Max(1.0E-6, Math.Max(green, component));
+        byte greenLevel = (byte)Math.Round(Math.Clamp(green / scale, 0, 1) * 255);
+        byte componentLevel = (byte)Math.Round(Math.Clamp(component / scale, 0, 1) * 255);
+        return upper ? (componentLevel, greenLevel, 0) : (0, greenLevel, componentLevel);
     }
     private void DrawReferences(int width, int height, double zoom, double panX, double panY)
     {
