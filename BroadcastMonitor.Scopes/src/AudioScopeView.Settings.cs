@@ -467,7 +467,7 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
                 bgr[offset] = (byte)Math.Min(255, bgr[offset] + (color.B * value + 127) / 255);
                 bgr[offset + 1] = (byte)Math.Min(255, bgr[offset + 1] + (color.G * value + 127) / 255);
                 bgr[offset + 2] = (byte)Math.Min(255, bgr[offset + 2] + (color.R * value + 127) / 255);
-                bgr[offset + 3] = Math.Max(bgr[offset + 3], (byte)value);
+                bgr[offset + 3] = Math.Max(bgr[offset + 3], value);
             }
         }
 

@@ -356,7 +356,7 @@ public sealed partial class AudioScopeView : Grid, IScopeColorInspection, IScope
 			(int)Math.Round(phaseIntensity.Value), phaseXy.IsChecked == true,
 			(int)Math.Round(phasePersistence.Value), IsWaveform,
 			IsWaveform ? (stale ? Array.Empty<double[]>() : waveformReading) : null,
-			(ulong)(IsWaveform ? SelectedWaveformChannels : 0), traceWidth.Value,
+			IsWaveform ? SelectedWaveformChannels : 0, traceWidth.Value,
 			WhiteTrace, false, traceContrast.Percent);
 	}
 

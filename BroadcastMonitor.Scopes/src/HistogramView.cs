@@ -1194,17 +1194,17 @@ internal sealed class HistogramView : RealtimeScopeView, IChannelInspection, ISc
             return channel != PlotChannel.Cr ? (rising, falling, falling) : (falling, falling, rising);
         }
         byte shade = (byte)Math.Round(level * 30.0);
-        if (channel is PlotChannel.R or PlotChannel.LinearR) return ((byte)0, (byte)0, shade);
-        if (channel is PlotChannel.G or PlotChannel.LinearG) return ((byte)0, shade, (byte)0);
-        if (channel is PlotChannel.B or PlotChannel.LinearB) return (shade, (byte)0, (byte)0);
+        if (channel is PlotChannel.R or PlotChannel.LinearR) return (0, 0, shade);
+        if (channel is PlotChannel.G or PlotChannel.LinearG) return (0, shade, 0);
+        if (channel is PlotChannel.B or PlotChannel.LinearB) return (shade, 0, 0);
         if (mode is RgbParadeWaveformMode or YrgbParadeWaveformMode)
         {
             int component = mode is YrgbParadeWaveformMode ? lane - 1 : lane;
             return component switch
             {
-                0 => ((byte)0, (byte)0, shade),
-                1 => ((byte)0, shade, (byte)0),
-                2 => (shade, (byte)0, (byte)0),
+                0 => (0, 0, shade),
+                1 => (0, shade, 0),
+                2 => (shade, 0, 0),
                 _ => (shade, shade, shade)
             };
         }
@@ -1398,10 +1398,10 @@ internal sealed class HistogramView : RealtimeScopeView, IChannelInspection, ISc
 
     private static (byte Blue, byte Green, byte Red) Trace(ScopeTraceColor color) => color switch
     {
-        ScopeTraceColor.PureWhite => ((byte)255, (byte)255, (byte)255), ScopeTraceColor.PureRed => ((byte)0, (byte)0, (byte)255),
-        ScopeTraceColor.PureGreen => ((byte)0, (byte)255, (byte)0), ScopeTraceColor.PureBlue => ((byte)255, (byte)0, (byte)0),
-        ScopeTraceColor.Red => ((byte)45, (byte)65, (byte)255), ScopeTraceColor.Green => ((byte)65, (byte)255, (byte)90),
-        ScopeTraceColor.Blue => ((byte)255, (byte)110, (byte)70), _ => ((byte)225, (byte)245, (byte)225) };
+        ScopeTraceColor.PureWhite => (255, 255, 255), ScopeTraceColor.PureRed => (0, 0, 255),
+        ScopeTraceColor.PureGreen => (0, 255, 0), ScopeTraceColor.PureBlue => (255, 0, 0),
+        ScopeTraceColor.Red => (45, 65, 255), ScopeTraceColor.Green => (65, 255, 90),
+        ScopeTraceColor.Blue => (255, 110, 70), _ => (225, 245, 225) };
 
     IEnumerable<ScopeControl> IScopeControls.GetControls() =>
     [
