@@ -155,7 +155,7 @@ internal readonly record struct AudioChannelWaterfallReading(int Channels, int S
         if (destination.Length < Channels) throw new ArgumentException("Destination must hold every channel.", nameof(destination));
         using Lock.Scope scope = Sync.EnterScope();
         Half[] values = Rows[(Head + 900 - 1 - offset) % 900];
-        for (int channel = 0; channel < Channels; channel++) destination[channel] = values[channel * 512 + column];
+        for (int channel = 0; channel < Channels; channel++) destination[channel] = values[channel * AudioChannelWaterfallAnalysis.FrequencyBins + column];
     }
 
     internal void CopyRowTo(int offset, Span<Half> destination)
@@ -239,7 +239,7 @@ internal sealed class AudioChannelWaterfallBitmap
                         {
                             double sum = 0;
                             for (int row = firstRow; row < lastRow; row++)
-                                sum += overlaps[row] * Power(rows[row][channel * 512 + column]);
+                                sum += overlaps[row] * Power(rows[row][channel * AudioChannelWaterfallAnalysis.FrequencyBins + column]);
                             // Takes the overlap-weighted mean power, converted back to dB; the
                             // 1e-12 floor keeps Log10 finite when the sum is zero.
                             sums[channel] = 10 * Math.Log10(Math.Max(0.000000000001, sum / (endRow - startRow)));

@@ -270,9 +270,9 @@ internal static class ComponentReader
         RgbNative(frame, x, y, out var red, out var green, out var blue, out scale);
         luma = Rec709Luma(red, green, blue);
         var midpoint = (scale + 1) / 2;
-        cb = Math.Clamp(midpoint + DivideRoundSigned((blue - luma) * 35318L, 65536),
+        cb = Math.Clamp(midpoint + DivideRoundSigned((blue - luma) * 35318L, Precision),
             0, scale);
-        cr = Math.Clamp(midpoint + DivideRoundSigned((red - luma) * 41615L, 65536),
+        cr = Math.Clamp(midpoint + DivideRoundSigned((red - luma) * 41615L, Precision),
             0, scale);
     }
 
@@ -344,7 +344,7 @@ internal static class ComponentReader
         };
         var deltaCb = cb - neutral;
         var deltaCr = cr - neutral;
-        var chroma = chromaMax * 2L * 65536;
+        var chroma = chromaMax * 2L * Precision;
         red = Math.Clamp(
             luma + DivideRoundSigned((long)deltaCr * scale * redCr, chroma),
             0,

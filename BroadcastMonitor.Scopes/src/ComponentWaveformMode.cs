@@ -33,7 +33,7 @@ sealed class ComponentWaveformMode : IWaveformMode
     /// Scales the calculator's value by Precision; 0.5 gives 16384.
     /// </summary>
     internal int Level(ChannelValueCalculator calculator, VideoFrame frame, int x, int y, int r, int g, int b) =>
-        (int)Math.Round(calculator.Value(Channel, frame, x, y, r, g, b) * 32768);
+        (int)Math.Round(calculator.Value(Channel, frame, x, y, r, g, b) * Precision);
 
     public int ReadSamples(VideoFrame frame, int x, int y, Span<WaveformSample> destination)
     {

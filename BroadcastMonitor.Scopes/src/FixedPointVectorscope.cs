@@ -15,7 +15,7 @@ internal readonly struct NativeFixedVectorscope
     /// Phase is a 40-bit fraction of a full turn; the top 18 bits index the sine table and the
     /// remaining 22 bits interpolate between entries.
     /// </summary>
-    private const int PhaseBits = 40, TableBits = 18, FractionBits = 40 - TableBits;
+    private const int PhaseBits = 40, TableBits = 18, FractionBits = PhaseBits - TableBits;
     private const long One = 1L << PhaseBits, PhaseMask = One - 1, CoefficientScale = 1L << 24;
 
     internal static long[] FullSineTable => Sines.Value;

@@ -138,7 +138,7 @@ internal sealed class GpuAudioHistoryProcessor : IDisposable
                 // shader finds the oldest row from samples[0].Sequence % Capacity.
                 int slot = (int)(sample.Sequence % Capacity);
                 // The row pitch is 69 floats times 4 bytes, one R32_Float texture row.
-                context.UpdateSubresource<float>(row, history!, 0, 69 * 4,
+                context.UpdateSubresource<float>(row, history!, 0, Columns * 4,
                     0, new Box(0, slot, 0, Columns, slot + 1, 1));
                 uploadedSequence = sample.Sequence;
                 UploadedRows++;

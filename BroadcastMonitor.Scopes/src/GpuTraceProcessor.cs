@@ -323,7 +323,7 @@ internal sealed class GpuTraceProcessor : IDisposable
     }
 
     internal static bool SupportsDensityTarget(int w, int h, bool histogram) =>
-        w is > 0 and <= 16384 && h is > 0 and <= 16384 &&
+        w is > 0 and <= Guard.MaxPixels && h is > 0 and <= Guard.MaxPixels &&
         (long)w * (histogram ? 1 : h) * 16 * sizeof(float) <= 268_435_456L;
 
     public GpuTraceProcessor(ID3D11Device device, ID3D11DeviceContext context,
@@ -491,7 +491,7 @@ internal sealed class GpuTraceProcessor : IDisposable
         // A padded density target is wider than the output by the pad; if that would exceed the
         // 16384 texture limit the padding mode is dropped before the cache check, so the cached
         // mode always matches what was actually allocated.
-        if (w + WavePadding(waveMode) > 16384) waveMode = GpuWaveformRaster.Reference;
+        if (w + WavePadding(waveMode) > Guard.MaxPixels) waveMode = GpuWaveformRaster.Reference;
         // Targets are rebuilt only when size, histogram shape, scalar format or waveform mode
         // changes; outputView doubles as the "targets exist" flag because ReleaseTargets nulls it.
         if (width == w && height == h && histogramTarget == histogram && scalarTarget == scalar &&
