@@ -240,8 +240,8 @@ internal sealed class ThreeDimensionalWaveformView : RealtimeScopeView, IScopeCo
             { dx = x * cy + z * sy; double dz0 = -x * sy + z * cy; dy = y * verticalScale * cp - dz0 * sp; dz = y * verticalScale * sp + dz0 * cp; }
             void L(double x, double y, double z, double xx, double yy, double zz)
             {
-                Rot(x, y, z, out var cx, out var bcx, out _); Rot(xx, yy, zz, out var cxx, out var ccxx, out _);
-                gridIntensity.Line(pixels, size, size, (int)Math.Round(size * .5 + cx * scale), (int)Math.Round(size * .51 - bcx * scale), (int)Math.Round(size * .5 + cxx * scale), (int)Math.Round(size * .51 - ccxx * scale), 60, 70, 60, 150);
+                Rot(x, y, z, out var startX, out var startY, out _); Rot(xx, yy, zz, out var endX, out var endY, out _);
+                gridIntensity.Line(pixels, size, size, (int)Math.Round(size * .5 + startX * scale), (int)Math.Round(size * .51 - startY * scale), (int)Math.Round(size * .5 + endX * scale), (int)Math.Round(size * .51 - endY * scale), 60, 70, 60, 150);
             }
             void Text(double x, double y, double z, string text)
             { Rot(x, y, z, out var bx, out var by, out _); gridIntensity.Text(pixels, size, size, (int)Math.Round(size * .5 + bx * scale) + 4, (int)Math.Round(size * .51 - by * scale) + 2, text, size >= 600 ? 2 : 1); }
