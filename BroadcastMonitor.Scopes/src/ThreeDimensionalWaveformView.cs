@@ -210,7 +210,7 @@ internal sealed class ThreeDimensionalWaveformView : RealtimeScopeView, IScopeCo
         var output = ScopeFrame.Rent(size, size, 1, frame.Sequence, frame.Timestamp, frame.HasSignal);
         var pixels = output.WritableBuffer; Array.Clear(pixels, 0, size * size * 4);
         var cy = Math.Cos(yaw); var sy = Math.Sin(yaw); var cp = Math.Cos(pitch); var sp = Math.Sin(pitch);
-        const int binCount = 192 * 128;
+        const int binCount = WaveformWaterfallHistory.Columns * WaveformWaterfallHistory.Levels;
         var scale = size * .52 * zoom;
         var ages = history.Slices.Select(slice => slice.Time).ToArray();
         // The slice depth comes from the median spacing between slices. Gaps over 0.25 s, such as
@@ -392,7 +392,7 @@ internal sealed class ThreeDimensionalWaveformView : RealtimeScopeView, IScopeCo
         if (histogram && mode.UsesWeightedColor) return (brightness, brightness, brightness);
         if (mode.UsesWeightedColor)
         {
-            const int planeSamples = 192 * 128;
+            const int planeSamples = WaveformWaterfallHistory.Columns * WaveformWaterfallHistory.Levels;
             int red = density[bin], green = density[planeSamples + bin], blue = density[2 * planeSamples + bin];
             // Hue and saturation traces are shown at the brightest channel in grey.
             if (mode.Id is "hue" or "saturation") red = green = blue = Math.Max(red, Math.Max(green, blue));
@@ -435,7 +435,7 @@ internal sealed class ThreeDimensionalWaveformView : RealtimeScopeView, IScopeCo
 
     internal static byte[] Analyze(VideoFrame frame, IWaveformMode reader, bool simd = true)
     {
-        const int binsPerLane = 192 * 128;
+        const int binsPerLane = WaveformWaterfallHistory.Columns * WaveformWaterfallHistory.Levels;
         var density = new byte[binsPerLane * reader.PlaneCount];
         var weights = reader.UsesWeightedColor ? new int[density.Length] : null;
         Span<WaveformSample> samples = stackalloc WaveformSample[4];
