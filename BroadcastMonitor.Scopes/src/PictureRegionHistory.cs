@@ -141,19 +141,19 @@ internal sealed class PictureRegionHistory
         // than clamped.
         if (x < 2 || x + 2 >= ImageWidth || y < 2 || y + 2 >= ImageHeight) return default;
         int best = int.MaxValue, second = int.MaxValue, bestX = 0, bestY = 0;
-        for (int tmpY = -3; tmpY <= 3; tmpY++)
-            for (int tmpX = -3; tmpX <= 3; tmpX++)
+        for (int offsetY = -3; offsetY <= 3; offsetY++)
+            for (int offsetX = -3; offsetX <= 3; offsetX++)
             {
-                if (x + tmpX < 2 || x + tmpX + 2 >= ImageWidth
-                    || y + tmpY < 2 || y + tmpY + 2 >= ImageHeight) continue;
+                if (x + offsetX < 2 || x + offsetX + 2 >= ImageWidth
+                    || y + offsetY < 2 || y + offsetY + 2 >= ImageHeight) continue;
                 int score = 0;
                 for (int dy = -2; dy <= 2; dy++)
                     for (int dx = -2; dx <= 2; dx++)
                         score += Math.Abs(current[(y + dy) * ImageWidth + x + dx]
-                            - prior[(y + tmpY + dy) * ImageWidth + x + tmpX + dx]);
+                            - prior[(y + offsetY + dy) * ImageWidth + x + offsetX + dx]);
                 // A near-exact match in place wins immediately and ends the search early.
-                if (tmpX == 0 && tmpY == 0 && score <= 50) return new Offset(0, 0, true);
-                if (score < best) { second = best; best = score; bestX = tmpX; bestY = tmpY; }
+                if (offsetX == 0 && offsetY == 0 && score <= 50) return new Offset(0, 0, true);
+                if (score < best) { second = best; best = score; bestX = offsetX; bestY = offsetY; }
                 else second = Math.Min(second, score);
             }
         // A match is rejected when it is poor overall or not clearly better than the runner-up,
