@@ -24,11 +24,11 @@ sealed class OpponentProjectionLookup
         // int.MinValue marks an axis value that RoundOpponentAxis rejects, so TryProject can
         // report it as outside the scope.
         for (var h = 0; h < horizontal.Length; ++h)
-            horizontal[h] = owner.RoundOpponentAxis(h - 65535, true, out var vertical)
-                ? (int)vertical : int.MinValue;
+            horizontal[h] = owner.RoundOpponentAxis(h - 65535, true, out var coordinate)
+                ? (int)coordinate : int.MinValue;
         for (var v = 0; v < vertical.Length; ++v)
-            vertical[v] = owner.RoundOpponentAxis(v - 131070, false, out var hor)
-                ? (int)hor : int.MinValue;
+            vertical[v] = owner.RoundOpponentAxis(v - 131070, false, out var coordinate)
+                ? (int)coordinate : int.MinValue;
     }    
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal bool TryProject(int r, int g, int b, out long x, out long y)
