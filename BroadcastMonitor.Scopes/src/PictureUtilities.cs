@@ -318,11 +318,11 @@ internal record struct PictureViewport(double Zoom = 1, double CenterX = .5, dou
             {
                 continue;
             }
-            var target2 = target(section);
-            x += target2.CenterX;
-            y += target2.CenterY;
+            var viewport = target(section);
+            x += viewport.CenterX;
+            y += viewport.CenterY;
             // Zoom comes from the last selected section, while the centers are averaged.
-            zoom = target2.Zoom;
+            zoom = viewport.Zoom;
             count++;
         }
         // An empty selection falls back to the full view.
