@@ -319,9 +319,9 @@ internal sealed partial class VideoInspectionView : RealtimeScopeView, IScopeCon
         var rasterHeight = Math.Clamp(OutputSurface.DisplayPixelSize.Height, 180, 720);
         // The width and aspect passed here are placeholders, since only the preview height is
         // used.
-        var insight = LinePreviewBounds(320, rasterHeight, 1, previewFraction);
+        var preview = LinePreviewBounds(320, rasterHeight, 1, previewFraction);
         lineSplitter.Margin = new(0, Math.Max(0, OutputSurface.ActualHeight *
-            insight.Height / rasterHeight - 3), 0, 0);
+            preview.Height / rasterHeight - 3), 0, 0);
     }
 
     /// <summary>
