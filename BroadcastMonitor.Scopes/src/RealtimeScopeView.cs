@@ -1401,7 +1401,6 @@ internal abstract class RealtimeScopeView : Grid, IScopeColorInspection, IScopeC
             return;
         }
         Rect crop = PictureImageBounds();
-        Rect viewport = PresentationViewport.Crop;
         if (crop.Width <= 0d || crop.Height <= 0d)
         {
             return;
