@@ -228,7 +228,7 @@ public static class RecorderEncoding
         // When channels are not preserved, the input is declared as stereo with mask 3. Mask 0
         // lets the tool guess no layout.
         int inputChannels = settings.PreserveChannels ? audio?.Packet.Channels ?? 2 : 2;
-        uint inputMask = settings.PreserveChannels ? audio is not null ? (uint)audio.Packet.ChannelMask : 0 : 3;
+        uint inputMask = settings.PreserveChannels ? audio is not null ? audio.Packet.ChannelMask : 0 : 3;
         int audioBlock = inputChannels * sizeof(double);
         if (settings.AudioCodec == "flac" && inputChannels > 8)
             throw new InvalidOperationException("FLAC supports up to eight channels. Choose PCM to preserve this source's channels.");

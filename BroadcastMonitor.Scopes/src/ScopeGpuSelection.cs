@@ -58,7 +58,7 @@ public static class ScopeGpuSelection
             var description = adapter.Description1;
             // Software adapters are released and skipped, so they never appear as options or
             // receive an id.
-            if (((AdapterFlags)description.Flags & AdapterFlags.Software) != 0)
+            if ((description.Flags & AdapterFlags.Software) != 0)
             {
                 adapter.Dispose();
                 continue;

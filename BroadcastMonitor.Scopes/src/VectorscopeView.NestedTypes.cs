@@ -22,16 +22,16 @@ internal sealed partial class VectorscopeView : RealtimeScopeView, IScopeControl
         {
             // Keeps the two split sliders from crossing: the highlight minimum is kept one above
             // the shadow boundary.
-            owner.shadowBoundary = (int)((System.Windows.Controls.Primitives.RangeBase)owner.shadowSplit).Value;
-            shadowReadout.Text = (string)$"{owner.shadowBoundary}%";
-            ((System.Windows.Controls.Primitives.RangeBase)owner.highlightSplit).Minimum = (double)(owner.shadowBoundary + 1);
+            owner.shadowBoundary = (int)owner.shadowSplit.Value;
+            shadowReadout.Text = $"{owner.shadowBoundary}%";
+            owner.highlightSplit.Minimum = owner.shadowBoundary + 1;
         }
 
         internal void OnHighlightSplitChanged(object sender, System.Windows.RoutedPropertyChangedEventArgs<double> e)
         {
-            owner.highlightBoundary = (int)((System.Windows.Controls.Primitives.RangeBase)owner.highlightSplit).Value;
-            highlightReadout.Text = (string)$"{owner.highlightBoundary}%";
-            ((System.Windows.Controls.Primitives.RangeBase)owner.shadowSplit).Maximum = (double)(owner.highlightBoundary - 1);
+            owner.highlightBoundary = (int)owner.highlightSplit.Value;
+            highlightReadout.Text = $"{owner.highlightBoundary}%";
+            owner.shadowSplit.Maximum = owner.highlightBoundary - 1;
         }
     }
 
