@@ -6,7 +6,7 @@ namespace BroadcastMonitor.Scopes;
 
 internal static class WhisperAudioCapture
 {
-    internal const int MaximumChunkSamples = 16_000 * 4;
+    internal const int MaximumChunkSamples = SpeechAudioStream.SampleRate * 4;
 
     internal static async Task RunAsync(SpeechAudioStream stream, ChannelWriter<SpeechAudioChunk> writer, CancellationToken cancellation)
     {
@@ -14,7 +14,7 @@ internal static class WhisperAudioCapture
         try
         {
             // Holds 100 ms of 16 kHz mono 16-bit PCM: 1,600 samples in 3,200 bytes.
-            var pcm = new byte[100 * 16_000 / 1000 * sizeof(short)];
+            var pcm = new byte[100 * SpeechAudioStream.SampleRate / 1000 * sizeof(short)];
             var phrase = new float[MaximumChunkSamples];
             var phraseCount = 0;
             var phrasePending = 0;
@@ -46,7 +46,7 @@ internal static class WhisperAudioCapture
                 var consumed = 0;
                 while (consumed < count)
                 {
-                    if (phraseCount == 0) phraseStart = stream.ReadSourceTime + TimeSpan.FromSeconds(consumed / (double)16_000);
+                    if (phraseCount == 0) phraseStart = stream.ReadSourceTime + TimeSpan.FromSeconds(consumed / (double)SpeechAudioStream.SampleRate);
                     var retained = Math.Min(count - consumed, phrase.Length - phraseCount);
                     for (var i = 0; i < retained; i++)
                         phrase[phraseCount++] = BinaryPrimitives.ReadInt16LittleEndian(pcm.AsSpan((consumed + i) * sizeof(short), sizeof(short))) / 32768f;
@@ -55,11 +55,11 @@ internal static class WhisperAudioCapture
                     else phrasePending += retained;
                     // Ends the phrase after 0.4 s (6,400 samples) of trailing silence, or when the
                     // 4 s buffer is full.
-                    if (phrasePending >= 16_000 * 2 / 5 || phraseCount >= phrase.Length)
+                    if (phrasePending >= SpeechAudioStream.SampleRate * 2 / 5 || phraseCount >= phrase.Length)
                     {
                         // Phrases with under 0.2 s (3,200 samples) of audible blocks are discarded
                         // unqueued.
-                        if (phraseSpeech >= 16_000 / 5)
+                        if (phraseSpeech >= SpeechAudioStream.SampleRate / 5)
                             await writer.WriteAsync(new(phrase[..phraseCount], phraseStart, ++sequence, timelineVersion, stream.ReadChannel), cancellation).ConfigureAwait(false);
                         phraseCount = phrasePending = phraseSpeech = 0;
                         // The rest of a silent block is dropped rather than opening a new phrase,
