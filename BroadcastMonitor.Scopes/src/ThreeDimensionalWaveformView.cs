@@ -238,7 +238,7 @@ internal sealed class ThreeDimensionalWaveformView : RealtimeScopeView, IScopeCo
             // ratio. Screen y is flipped, and the centre sits slightly low at 0.51.
             void Rot(double x, double y, double z, out double dx, out double dy, out double dz)
             { dx = x * cy + z * sy; double dz0 = -x * sy + z * cy; dy = y * verticalScale * cp - dz0 * sp; dz = y * verticalScale * sp + dz0 * cp; }
-            void L(double x, double y, double z, double xx, double yy, double zz)
+            void Line(double x, double y, double z, double xx, double yy, double zz)
             {
                 Rot(x, y, z, out var startX, out var startY, out _); Rot(xx, yy, zz, out var endX, out var endY, out _);
                 gridIntensity.Line(pixels, size, size, (int)Math.Round(size * .5 + startX * scale), (int)Math.Round(size * .51 - startY * scale), (int)Math.Round(size * .5 + endX * scale), (int)Math.Round(size * .51 - endY * scale), 60, 70, 60, 150);
@@ -260,11 +260,11 @@ internal sealed class ThreeDimensionalWaveformView : RealtimeScopeView, IScopeCo
                 string[] laneLabels = selectedMode.Id switch { "rgb" => ["R′", "G′", "B′"], "yrgb" => ["Y′", "R′", "G′", "B′"], "ycrcb" => ["Y′", "Cr", "Cb"], "hsv" => ["Hue (°)", "Saturation (%)", "Value (%)"], _ => ["Y′ (%)", "Hue (°) / chroma width"] };
                 for (int i = 0; i < laneLabels.Length; i++) Text((i + .05) / laneLabels.Length - .5, -.54, .5, laneLabels[i]);
             }
-            for (int age = 0; age <= 15; age += 5) { L(-.5, -.5, .5 - age / 15.0, .5, -.5, .5 - age / 15.0); Text(.5, -.5, .5 - age / 15.0, $"{age}s"); }
-            L(-.5, -.5, -.5, -.5, -.5, .5); L(.5, -.5, -.5, .5, -.5, .5);
+            for (int age = 0; age <= 15; age += 5) { Line(-.5, -.5, .5 - age / 15.0, .5, -.5, .5 - age / 15.0); Text(.5, -.5, .5 - age / 15.0, $"{age}s"); }
+            Line(-.5, -.5, -.5, -.5, -.5, .5); Line(.5, -.5, -.5, .5, -.5, .5);
             for (int grid = 0; kind != TemporalScopeKind.Picture && grid <= 4; grid++)
             {
-                double level = grid / 4.0 - .5; L(-.5, level, .5, .5, level, .5);
+                double level = grid / 4.0 - .5; Line(-.5, level, .5, .5, level, .5);
                 // The log labels invert the count mapping (100^t − 1)/99. For example, the middle
                 // grid, t = 0.5, reads (10 − 1)/99 ≈ 9.1%.
                 Text(-.5, level, .5, kind == TemporalScopeKind.Histogram ? logarithmicCounts ? $"{(Math.Pow(100, grid / 4.0) - 1) / 99 * 100:0.#}%" : $"{grid * 25}%" : selectedMode is HueWidthWaveformMode ? $"{grid * 25}% / {grid * 90}°" : selectedMode.GridLabels[4 - grid]);
