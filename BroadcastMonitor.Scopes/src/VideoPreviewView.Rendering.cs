@@ -68,7 +68,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 		var lowerLuma = lumaTargetLower;
 		var upperLuma = lumaTargetUpper;
 		var showDetail = detail && selected == VideoChannelView.Rgb;
-		var star = detailStrength;
+		var detailStrength = this.detailStrength;
 		var detailLimit = detailThreshold;
 		var peaking = focusPeaking;
 		var color = peakingColor;
@@ -83,7 +83,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 			var guide = PictureSkinGuide.For(frame, skinGuideMode, SkinModel);
 			skinMask = WithSkinGuide(skinMask, guide);
 		}
-		var huePosition = saturationThreshold;
+		var saturationThreshold = this.saturationThreshold;
 		var hueStart = this.hueStart;
 		var hueEnd = this.hueEnd;
 		var highLuma = zebras && highZebra;
@@ -145,7 +145,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 				else
 					RenderYuv(frame, pixels, width, height, selected, grayscale);
 			}
-			if(showDetail) PictureDetail.Apply(pixels, width, height, star, detailLimit, peaking, color);
+			if(showDetail) PictureDetail.Apply(pixels, width, height, detailStrength, detailLimit, peaking, color);
 			if(settings.Channels != RgbChannels.None)
 			{
 				// Alpha is always kept. In a little-endian BGRA uint, blue is the low byte. Red
@@ -160,7 +160,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
 			if(convertsDisplayColor)
 				Parallel.For(0, height, ScopeParallel.Options, y => DisplayColor.ConvertP3Bgra(pixels.AsSpan(y * width * 4, width * 4), frame.AlphaMode));
 			if(overlays)
-				PictureOverlays.Render(frame, pixels, highLuma, lowLuma, high, low, bandLuma, bandLower, bandUpper, hueZebra, hueStart, hueEnd, saturationZebraEnabled, huePosition, gamutZebraEnabled, skinMask);
+				PictureOverlays.Render(frame, pixels, highLuma, lowLuma, high, low, bandLuma, bandLower, bandUpper, hueZebra, hueStart, hueEnd, saturationZebraEnabled, saturationThreshold, gamutZebraEnabled, skinMask);
 			// Monochrome is applied here only for HueSaturation or a channel mask. The other paths
 			// already honour it through the grayscale flag computed above.
 			if(settings.Monochrome && (selected == VideoChannelView.HueSaturation || settings.Channels != RgbChannels.None)) PictureToneInspection.Monochrome(pixels);
