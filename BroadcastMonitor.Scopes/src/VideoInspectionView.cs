@@ -187,14 +187,14 @@ internal sealed partial class VideoInspectionView : RealtimeScopeView, IScopeCon
             // HDR margins are the fixed pixel insets used by RenderHdr (55 left, 12 right, 36 top,
             // 42 bottom) as fractions of the presenter. The line plot starts 48 px below the
             // preview strip and ends 22 px above the bottom.
-            var scale = presenterSize;
+            var size = presenterSize;
             (double left, double right) = display == VideoInspectionDisplay.Hdr
-                ? (55d / scale.Width, 1 - 12d / scale.Width)
+                ? (55d / size.Width, 1 - 12d / size.Width)
                 : (0.06, 0.98);
             (double top, double bottom) = display == VideoInspectionDisplay.Hdr
-                ? (36d / scale.Height, 1 - 42d / scale.Height)
-                : ((LinePreviewBounds(scale.Width, scale.Height, sourceAspect, settings.PreviewFraction)
-                    .Height + 48d) / scale.Height, 1 - 22d / scale.Height);
+                ? (36d / size.Height, 1 - 42d / size.Height)
+                : ((LinePreviewBounds(size.Width, size.Height, sourceAspect, settings.PreviewFraction)
+                    .Height + 48d) / size.Height, 1 - 22d / size.Height);
             // On a very small presenter the pixel insets can cross; fall back to fixed fractions
             // so the mapping never divides by zero or inverts.
             if (bottom <= top || right <= left) { (left, right, top, bottom) = (.06, .98, .08, .92); }
