@@ -567,7 +567,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView, IScopeContro
         // unchanged.
         if (settings.TryGetValue("captionChannel", out var channel))
             captionChannelSelector.SelectedItem =
-                ((ItemsControl)captionChannelSelector).Items.Contains(channel)
+                captionChannelSelector.Items.Contains(channel)
                     ? channel : "608 CC1";
         // The older "captionSource" setting takes precedence over the saved channel.
         if (settings.GetValueOrDefault("captionSource") == "Transcribed audio")

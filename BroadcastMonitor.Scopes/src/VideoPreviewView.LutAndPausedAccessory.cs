@@ -223,7 +223,7 @@ internal sealed partial class VideoPreviewView : RealtimeScopeView,
     /// test, because null compares unequal to 0.
     /// </summary>
     private static bool WantsPausedAccessories(AutoSelectOptions options)
-        => (options.Categories & (ulong)(options.Model?.Profile.AccessoryBits ?? 1 << 5)) != 0
+        => (options.Categories & (options.Model?.Profile.AccessoryBits ?? 1 << 5)) != 0
             && options.Model?.Profile.FaceBits != 0;
     private void ClearPausedAccessory()
     {
