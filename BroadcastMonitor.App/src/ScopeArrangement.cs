@@ -77,30 +77,30 @@ internal static class ScopeArrangement
             // The ratios above 1 multiply, so overflowing in both directions is penalised more
             // than overflowing in either one alone.
             var overflow = overflowWidth * Math.Max(minimumHeight, arranged.MinimumSurface.Height / surface.Height);
-            var requestedArea = 0d;
-            var requestedArea486 = items.Sum(item => item.Bounds.Width * item.Bounds.Height);
+            var previewArea = 0d;
+            var requestedArea = items.Sum(item => item.Bounds.Width * item.Bounds.Height);
             var arrangedArea = arranged.Bounds.Sum(bounds => bounds.Width * bounds.Height);
             var shapeError = 0d;
             for (var index = 0; index < items.Count; index++)
             {
                 var assigned = arranged.Bounds[index];
-                var requested = items[index].Bounds.Width * items[index].Bounds.Height / requestedArea486;
-                var actual486 = assigned.Width * assigned.Height / arrangedArea;
+                var requested = items[index].Bounds.Width * items[index].Bounds.Height / requestedArea;
+                var actual = assigned.Width * assigned.Height / arrangedArea;
                 // Preserved sizes may have any aspect; score their packed size, not an
                 // assumed one. A cell too small for its chrome is penalised too:
                 // the preview, not the whole window, is what must stay visible.
-                shapeError += Math.Pow(Math.Log(actual486 / requested), 2) / items.Count;
+                shapeError += Math.Pow(Math.Log(actual / requested), 2) / items.Count;
                 var chrome = items[index].ChromeForWidth(assigned.Width);
                 var preview = Math.Max(0, assigned.Width - chrome.Width);
                 var previewHeight = Math.Max(0, assigned.Height - chrome.Height);
                 var aspectRatio = items[index].PreferredAspect;
                 // With a known aspect, only the largest letterboxed preview at that ratio is
                 // counted. Otherwise the whole area left after chrome counts.
-                requestedArea += aspectRatio > 0
+                previewArea += aspectRatio > 0
                     ? Math.Min(preview, previewHeight * aspectRatio) * Math.Min(previewHeight, preview / aspectRatio)
                     : preview * previewHeight;
             }
-            var onScreen = requestedArea / (surface.Width * surface.Height);
+            var onScreen = previewArea / (surface.Width * surface.Height);
             // Any candidate that overflows scores below every one that fits, and the less it
             // overflows the better. Among fitting candidates, inferred-row mode mainly rewards
             // keeping each window's share of the total area, and visible preview area only breaks
