@@ -71,12 +71,10 @@ internal static class ScopeArrangement
                 .Select(row => row.ToList())
                 .ToList();
             var arranged = Pack(items, rows, surface, inferRows);
-            var minimumWidth = 1d;
-            var overflowWidth = Math.Max(minimumWidth, arranged.MinimumSurface.Width / surface.Width);
-            var minimumHeight = 1d;
+            var overflowWidth = Math.Max(1d, arranged.MinimumSurface.Width / surface.Width);
             // The ratios above 1 multiply, so overflowing in both directions is penalised more
             // than overflowing in either one alone.
-            var overflow = overflowWidth * Math.Max(minimumHeight, arranged.MinimumSurface.Height / surface.Height);
+            var overflow = overflowWidth * Math.Max(1d, arranged.MinimumSurface.Height / surface.Height);
             var previewArea = 0d;
             var requestedArea = items.Sum(item => item.Bounds.Width * item.Bounds.Height);
             var arrangedArea = arranged.Bounds.Sum(bounds => bounds.Width * bounds.Height);
