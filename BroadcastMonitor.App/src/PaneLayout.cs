@@ -107,9 +107,9 @@ internal static class PaneSnapping
             // with no candidate in range the offset stays 0. Ties keep the first candidate found.
             var best = distance + 0.001;
             double offset = 0;
-            foreach (var (value, candidates2) in candidates)
+            foreach (var (value, targets) in candidates)
             {
-                foreach (var candidate in candidates2)
+                foreach (var candidate in targets)
                 {
                     if (Math.Abs(candidate - value) < best) { offset = candidate - value; best = Math.Abs(offset); }
                 }

@@ -379,7 +379,7 @@ sealed class ReferenceFramesWindow : Window
     list.MouseDoubleClick += async (_, _) => { var frame = Selected; if (frame is not null) { await OpenScope(frame, Modules.FirstOrDefault(module => module.Id == frame.ScopeId)); } };
     list.PreviewMouseLeftButtonDown += (_, e) => { dragStart = e.GetPosition(list); dragFrame = ItemsControl.ContainerFromElement(list, e.OriginalSource as DependencyObject) is ListBoxItem { Tag: ReferenceFrame frame } ? frame : null; };
     list.MouseMove += (_, e) =>
-    { Point xc = e.GetPosition(list); if (dragFrame is not null && e.LeftButton == MouseButtonState.Pressed && (Math.Abs(xc.X - dragStart.X) > SystemParameters.MinimumHorizontalDragDistance || Math.Abs(xc.Y - dragStart.Y) > SystemParameters.MinimumVerticalDragDistance)) { DragDrop.DoDragDrop(list, new DataObject(typeof(ReferenceFrame), dragFrame), DragDropEffects.Move); dragFrame = null; } };
+    { Point position = e.GetPosition(list); if (dragFrame is not null && e.LeftButton == MouseButtonState.Pressed && (Math.Abs(position.X - dragStart.X) > SystemParameters.MinimumHorizontalDragDistance || Math.Abs(position.Y - dragStart.Y) > SystemParameters.MinimumVerticalDragDistance)) { DragDrop.DoDragDrop(list, new DataObject(typeof(ReferenceFrame), dragFrame), DragDropEffects.Move); dragFrame = null; } };
     list.Drop += (_, e) => Run(() =>
     { if (e.Data.GetData(typeof(ReferenceFrame)) is not ReferenceFrame dragged || !collection!.Frames.Contains(dragged)) return;
       // A frame dropped on the list moves into the folder being shown, then is reordered.
