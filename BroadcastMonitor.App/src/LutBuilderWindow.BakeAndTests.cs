@@ -257,8 +257,8 @@ internal sealed partial class LutBuilderWindow : Window, IComponentConnector
     }
 
     private Thumb TestGuide(string name) =>
-        ((Panel)picture).Children.OfType<Canvas>()
-            .SelectMany(canvas => ((Panel)canvas).Children.OfType<Thumb>())
+        picture.Children.OfType<Canvas>()
+            .SelectMany(canvas => canvas.Children.OfType<Thumb>())
             .Single(thumb => AutomationProperties.GetName(thumb) == name);
 
     /// <summary>

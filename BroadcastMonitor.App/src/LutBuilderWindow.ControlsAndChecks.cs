@@ -121,7 +121,7 @@ internal sealed partial class LutBuilderWindow : Window
 
     // Look toolbar.
     private void RemoveOriginalLut(object sender, RoutedEventArgs e) =>
-        Edit(grade.WithOriginalLut((CubeLut?)null), true);
+        Edit(grade.WithOriginalLut(null), true);
 
     private void RefreshRemoveOriginal(Button removeOriginal)
     {

@@ -531,7 +531,7 @@ sealed class ReferenceFramesWindow : Window
       // inline on the render path.
       var rendered = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
       Action<ScopeFrame> onFrame = output => rendered.TrySetResult(true);
-      ((IScopeFrameSource)window.View).FrameReady += onFrame;
+      window.View.FrameReady += onFrame;
       window.View.SetOutputEnabled(true);
       window.Show();
       try
@@ -551,7 +551,7 @@ sealed class ReferenceFramesWindow : Window
       }
       finally
       {
-        ((IScopeFrameSource)window.View).FrameReady -= onFrame;
+        window.View.FrameReady -= onFrame;
         // Output is always turned off and the handler removed, even on a timeout. Only thumbnail
         // windows are closed; a visible preview stays open.
         window.View.SetOutputEnabled(false);

@@ -54,14 +54,14 @@ public partial class ScopePane
         if (view is ISeparateAudioScope separateAudio)
         {
             separateAudio.AudioSelectorVisibilityChanged -= UpdateAudioSelectorVisibility;
-            separateAudio.SetAudioSource((SharedFrameSource?)null);
+            separateAudio.SetAudioSource(null);
         }
         // The routes are read into locals and the fields are nulled first, so no later code can
         // reach a route that is being released.
         var oldAudioRoute = audioRoute;
         audioRoute = null;
         if (oldAudioRoute is not null) oldAudioRoute.StatusChanged -= AudioRoute_StatusChanged;
-        if (view is IComparisonScope comparison) comparison.SetSecondSource((SharedFrameSource?)null);
+        if (view is IComparisonScope comparison) comparison.SetSecondSource(null);
         var oldRoute = route;
         var oldSecondRoute = secondRoute;
         route = secondRoute = null;

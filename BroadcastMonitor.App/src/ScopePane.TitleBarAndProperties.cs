@@ -96,7 +96,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
             // The title label and the title actions are kept so the two-row layout can put them
             // back in the same order later.
             titleLabel = PaneToolbar.Children[0];
-            titleActions = ((Panel)TitleActions).Children.Cast<UIElement>().ToArray();
+            titleActions = TitleActions.Children.Cast<UIElement>().ToArray();
             PaneToolbar.Children.Clear();
             TitleActions.Children.Clear();
             SourceSelectors.Orientation = Orientation.Horizontal;

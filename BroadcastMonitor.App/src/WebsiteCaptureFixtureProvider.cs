@@ -163,7 +163,7 @@ internal sealed class WebsiteCaptureFixtureProvider : IVideoInputProvider
             VideoTallyStatus tally = new(sequence % 90 < 45 ? VideoTallyFlags.Preview : VideoTallyFlags.Program, "Generated example");
             // The first payload byte flips between 0 and 1 every 45 frames.
             VideoAncillaryPacket[] packets = [new VideoAncillaryPacket(VideoAncillaryPacketKind.KlvMetadata, new byte[] { (byte)(sequence / 45 % 2), 0x42 },
-                "Generated example · changing test payload", (byte)0x51, (byte)1, 12, null, VideoAncillaryDataSpace.VerticalAncillary)];
+                "Generated example · changing test payload", 0x51, 1, 12, null, VideoAncillaryDataSpace.VerticalAncillary)];
             return new(time, tally, caption.Length == 0 ? [] : [new VideoCaptionData(VideoCaptionFormat.Cea708, caption, 1, "en", null, null)], packets, null);
         }
         public async Task StopAsync(CancellationToken cancellationToken = default)

@@ -346,7 +346,7 @@ internal static class WebsiteCaptureRunner
                             results.Add(new { recipe.Id, recipe.Filename, status = "captured-review-required", width = clean.PixelWidth, height = clean.PixelHeight, dpi = plan.Dpi,
                                 canvasWidth = plan.Width, canvasHeight = plan.Height,
                                 selectedRegion = new { x = crop.X, y = crop.Y, width = crop.Width, height = crop.Height },
-                                cleanSha256 = Convert.ToHexString(SHA256.HashData(cleanData)), annotatedSha256 = annotatedData is null ? (string?)null : Convert.ToHexString(SHA256.HashData(annotatedData)), transcription, sourceEvidence, recipe.Callouts,
+                                cleanSha256 = Convert.ToHexString(SHA256.HashData(cleanData)), annotatedSha256 = annotatedData is null ? null : Convert.ToHexString(SHA256.HashData(annotatedData)), transcription, sourceEvidence, recipe.Callouts,
                                 recipe.Scene, recipe.DocumentationFixture, actions = recipe.Actions, recipe.SettleSeconds });
                         }
                         catch (Exception exception)
