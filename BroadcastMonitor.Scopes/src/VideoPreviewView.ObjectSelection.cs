@@ -89,7 +89,7 @@ private void UpdateObjectSegmenter()
         return;
     // The old source is detached while the old segmenter is still set, because
     // ResetObjectSelectionSource returns early when objectSegmenter is null. The new source is
-    // attached at 101, after the new segmenter is in place.
+    // attached below, after the new segmenter is in place.
     ResetObjectSelectionSource(null);
     objectController?.Dispose();
     objectSegmenter = next;
