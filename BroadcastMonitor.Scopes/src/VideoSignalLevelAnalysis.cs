@@ -27,7 +27,7 @@ internal sealed class VideoSignalLevelAnalysis
 
         // These formats carry no colour levels to measure, so a fixed empty result comes back and
         // no scan is counted.
-        if (frame.PixelFormat is VideoPixelFormat.Bgra8 or VideoPixelFormat.Rgb10 or VideoPixelFormat.Rgb12 or VideoPixelFormat.Rgb12)
+        if (frame.PixelFormat is VideoPixelFormat.Bgra8 or VideoPixelFormat.Rgb10 or VideoPixelFormat.Rgb12 or VideoPixelFormat.Gbrp16)
             return new(0, 1, 0, 0);
 
         bool extended = ExtendedRgbReader.Supports(frame.PixelFormat);

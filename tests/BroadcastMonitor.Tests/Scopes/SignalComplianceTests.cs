@@ -37,6 +37,17 @@ public class SignalComplianceTests
     }
 
     [Fact]
+    public void PlanarSixteenBitGreyPasses()
+    {
+        // Gbrp16: green, blue and red planes of 16-bit words, every word 0xC000 (75% grey).
+        const int width = 64, height = 16;
+        var pixels = new byte[width * 2 * height * 3];
+        for (int i = 1; i < pixels.Length; i += 2) pixels[i] = 0xC0;
+        using var grey = VideoFrame.FromOwnedPixels(pixels, width, height, width * 2, VideoPixelFormat.Gbrp16, framesPerSecond: 25);
+        Assert.Empty(new SignalComplianceAnalysis().Video(grey).Issues);
+    }
+
+    [Fact]
     public void MissingSignalCarriesNoEvidence()
     {
         using var dark = Uyvy(16, signal: false);
