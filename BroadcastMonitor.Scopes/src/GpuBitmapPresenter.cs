@@ -218,7 +218,7 @@ internal sealed class GpuBitmapPresenter : PhysicalDrawingSurface
             context.UpdateSubresource<byte>(overlay.Pixels.Span, sourceTexture!, 0, (uint)(settings.Width * 4));
             // Inspection output replaces every other mode. Clearing these flags stops OnDraw from
             // choosing a different shader or input.
-            pictureActive = comparisonActive = comparisonPictureActive = traceActive = densityActive = false;
+            graphsActive = pictureActive = comparisonActive = comparisonPictureActive = traceActive = densityActive = false;
             pictureProcessor?.ReleaseOutput();
             comparisonPictureProcessor?.ReleaseOutput();
             inspectionColors = overlay.InspectionColors ?? default;
@@ -308,7 +308,7 @@ internal sealed class GpuBitmapPresenter : PhysicalDrawingSurface
             // the old picture edges.
             if (Math.Abs(sourceDisplayAspectRatio - aspect) > 0.000001) backgroundNeedsClear = true;
             sourceDisplayAspectRatio = aspect;
-            traceActive = densityActive = false;
+            graphsActive = traceActive = densityActive = false;
             needsDraw = hasFrame = pictureActive = comparisonPictureActive = comparisonActive = true;
             SetAlphaMode(ScopeAlphaMode.Opaque);
             Invalidate();
