@@ -61,7 +61,7 @@ public partial class ScopePane : UserControl, IAsyncDisposable
         // Text to Speech. Re-acquiring that source would re-preview and block a
         // speaking clip even though the selection is semantically unchanged.
         if (secondRoute == null || selected?.Id != (SecondInputSelector.SelectedItem as VideoInputDescriptor)?.Id ||
-            secondRoute.Status.State is VideoInputState.Connected or VideoInputState.Running)
+            secondRoute.Status.State is VideoInputState.Faulted or VideoInputState.Stopped)
             SecondInput_Changed(null, null);
     }
     private async void SecondInput_Changed(object sender, SelectionChangedEventArgs e)
