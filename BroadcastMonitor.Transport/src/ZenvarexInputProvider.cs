@@ -152,11 +152,11 @@ public sealed class ZenvarexInputProvider : IVideoInputProvider
             {
                 // Alpha is copied into the result unchanged.
                 uint source = row[x], result = source & 0xff000000; int alpha = (int)(source >> 24);
-                // For unassociated alpha, each channel is divided by alpha with rounding and
+                // For premultiplied alpha, each channel is divided by alpha with rounding and
                 // capped at 255, remapped, then multiplied back. Example: alpha 128 and code 64
                 // give (64·255+64)/128 = 128, so the output is (table[128]·128+127)/255. Zero
                 // alpha yields zero.
-                for (int c = 0; c < 3; c++) { byte encoded = (byte)(source >> c*8); if (format.Alpha == Zenvarex.Transport.AlphaMode.Straight) { int linear = alpha == 0 ? 0 : Math.Min(255,(encoded*255+alpha/2)/alpha); encoded = (byte)((transfer709[linear]*alpha+127)/255); } else encoded = transfer709[encoded]; result |= (uint)encoded << (c*8); }
+                for (int c = 0; c < 3; c++) { byte encoded = (byte)(source >> c*8); if (format.Alpha == Zenvarex.Transport.AlphaMode.Premultiplied) { int linear = alpha == 0 ? 0 : Math.Min(255,(encoded*255+alpha/2)/alpha); encoded = (byte)((transfer709[linear]*alpha+127)/255); } else encoded = transfer709[encoded]; result |= (uint)encoded << (c*8); }
                 row[x] = result;
             }
         }

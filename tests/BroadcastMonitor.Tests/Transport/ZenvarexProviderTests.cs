@@ -30,6 +30,23 @@ public class ZenvarexProviderTests
     }
 
     [Fact]
+    public async Task InputProviderRemapsStraightAlphaSrgbWithoutDividingByAlpha()
+    {
+        var id = Guid.NewGuid();
+        var track = TransportTests.Video(VideoFormat.Bgra(1, 1) with { Transfer = "srgb", Alpha = AlphaMode.Straight });
+        await using var source = TransportTests.Publish(id, track);
+        var provider = new ZenvarexInputProvider();
+        await using var receiver = await provider.CreateAsync((await provider.DiscoverAsync()).Single(input => input.DeviceId == $"{id:N}/{track.TrackId:N}"));
+        var arrived = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+        receiver.FrameArrived += frame => { arrived.TrySetResult(frame.Pixels.ToArray()); frame.Dispose(); };
+        await receiver.StartAsync();
+        await TransportTests.UntilAsync(() => source.VideoSubscriberCount == 1 ? source : null);
+        source.PublishVideo(track.TrackId, [64, 64, 64, 128], 1);
+        // sRGB code 64 is Rec.709 code 48 whatever the straight alpha beside it.
+        Assert.Equal([48, 48, 48, 128], await arrived.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
     public async Task InputProviderTakesUyvyAndRefusesArgb()
     {
         var uyvy = TransportTests.Video(VideoFormat.Uyvy(4, 2));
